@@ -1,0 +1,38 @@
+using UnityEngine;
+using TelneMex;
+using UnityEngine.UI;
+
+namespace IxsaRa.UI
+{
+    /// <summary>
+    /// Toggle that writes its state into a bool property of the selected data object.
+    /// </summary>
+    [RequireComponent(typeof(Toggle))]
+    public class BoolEditor : Bind_to_TargetProperty_Base
+    {
+        protected Toggle input;
+        protected override void Awake()
+        {
+            base.Awake();
+
+            this.input = this.GetComponent<Toggle>();            
+            this.input.onValueChanged.AddListener(this.UpdateValue);
+        }
+        private void UpdateValue(bool s)
+        {
+            // Stored as "True" or "False", which bool.Parse reads back.
+            this.SetValueFromString(s.ToString());
+        }
+
+        private void OnDestroy()
+        {
+            this.input.onValueChanged.RemoveListener(this.UpdateValue);
+        }
+
+        protected override void SetValueWithoutNotify(string value)
+        {
+            // Without notify, so showing a value does not write it back to the target.
+            input.SetIsOnWithoutNotify(bool.Parse(value));
+        }
+    }
+}

@@ -1,0 +1,39 @@
+using UnityEngine;
+using TelneMex;
+using System.Globalization;
+using UnityEngine.UI;
+
+namespace IxsaRa.UI
+{
+    /// <summary>
+    /// Slider bound to a float property of the selected data object.
+    /// </summary>
+    [RequireComponent(typeof(Slider))]
+    public class FloatEditor : Bind_to_TargetProperty_Base
+    {
+        protected Slider input;
+        protected override void Awake()
+        {
+            base.Awake();
+
+            this.input = this.GetComponent<Slider>();            
+            this.input.onValueChanged.AddListener(this.UpdateValue);
+        }
+        private void UpdateValue(float s)
+        {
+            // Invariant culture keeps "." as the decimal mark on all locales, so the text parses
+            // the same everywhere.
+            this.SetValueFromString(s.ToString(CultureInfo.InvariantCulture));
+        }
+
+        private void OnDestroy()
+        {
+            this.input.onValueChanged.RemoveListener(this.UpdateValue);
+        }
+
+        protected override void SetValueWithoutNotify(string value)
+        {
+            input.SetValueWithoutNotify(float.Parse(value, CultureInfo.InvariantCulture));
+        }
+    }
+}

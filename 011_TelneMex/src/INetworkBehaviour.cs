@@ -1,0 +1,10 @@
+namespace TelneMex
+{
+    /// <summary>
+    /// Components that attach to a NetworkObject on registration.
+    /// </summary>
+    public interface INetworkBehaviour
+    {
+        void Register(NetworkObject networkObject);
+    }
+}

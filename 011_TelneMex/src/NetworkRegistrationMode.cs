@@ -1,0 +1,14 @@
+namespace TelneMex
+{
+    /// <summary>
+    /// How an object got its network registration; Unknown is the default value.
+    /// </summary>
+    public enum NetworkRegistrationMode {
+        Unknown,
+        Link,
+        FromLocal,
+        FromNetwork,
+        LinkFromAncestor,
+        LocalOnly
+    }
+}

@@ -1,0 +1,13 @@
+using TMPro;
+using UnityEngine;
+using IxsaRa.Client;
+using IxsaRa.Database;
+using IxsaRa.Global;
+using IxsaRa.UI;
+
+/// <summary>
+/// Adds nothing to UIListView; only fixes the item type to SceneReference.
+/// </summary>
+public class SceneListView : UIListView<SceneReference>
+{
+}

@@ -1,0 +1,10 @@
+using UnityEngine;
+
+/// <summary>
+/// Empty component with no fields or behaviour.
+/// </summary>
+public class VarioDriveControlMenu : MonoBehaviour
+{
+
+
+}
