@@ -1,0 +1,105 @@
+// Stand-in for UnityEngine.Resources (Unity engine): prefabs read from Resources/<path>.prefab.json next to the program;
+// art (textures, sprites, materials, clips, ...) is a blank placeholder of the requested type.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using UnityEngine.StandIn;
+
+namespace UnityEngine
+{
+    public static class Resources
+    {
+        static readonly Dictionary<string, GameObject> prefabs = new Dictionary<string, GameObject>();
+
+        public static string Root => Path.Combine(AppContext.BaseDirectory, "Resources");
+
+        public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
+        public static Object Load(string path) => Load(path, typeof(Object));
+
+        public static Object Load(string path, Type type)
+        {
+            string file = Path.Combine(Root, path + ".prefab.json");
+            if (File.Exists(file) && type.IsAssignableFrom(typeof(GameObject)))
+            {
+                if (!prefabs.TryGetValue(path, out var prefab) || prefab == null)
+                    prefabs[path] = prefab = ReadPrefab(JObject.Parse(File.ReadAllText(file)));
+                return prefab;
+            }
+            if (typeof(GameObject).IsAssignableFrom(type) || typeof(Component).IsAssignableFrom(type) || type == typeof(Object))
+                return null;
+            var art = (Object)Object.CreateInstance(type);
+            art.name = Path.GetFileName(path);
+            return art;
+        }
+
+        public static T[] LoadAll<T>(string path) where T : Object
+        {
+            string dir = Path.Combine(Root, path);
+            if (!Directory.Exists(dir)) return new T[0];
+            return Directory.GetFiles(dir, "*.prefab.json")
+                .Select(f => Load<T>(Path.Combine(path, Path.GetFileName(f).Replace(".prefab.json", ""))))
+                .Where(o => o != null).ToArray();
+        }
+
+        public static ResourceRequest LoadAsync<T>(string path) where T : Object
+        {
+            var request = new ResourceRequest { asset = Load<T>(path) };
+            request.Complete();
+            return request;
+        }
+
+        public static AsyncOperation UnloadUnusedAssets() { var op = new AsyncOperation(); op.Complete(); return op; }
+
+        /// <summary>Builds the prefab asset: {name, layer, active, rect, components:[{type, fields}], children:[...]}.
+        /// A field value {"ref": "child/path", "type": "Component type"} refers to an object inside the prefab.</summary>
+        static GameObject ReadPrefab(JObject json)
+        {
+            Player.LoadingAsset = true;
+            var pending = new List<(Component c, JObject fields)>();
+            GameObject root;
+            try { root = Build(json, null, pending); }
+            finally { Player.LoadingAsset = false; }
+            foreach (var (c, fields) in pending)
+                foreach (var p in fields.Properties())
+                {
+                    var f = Object.AllFields(c.GetType()).FirstOrDefault(x => x.Name == p.Name);
+                    if (f == null) continue;
+                    if (p.Value is JObject o && o["ref"] != null)
+                    {
+                        var t = root.transform.Find((string)o["ref"]);
+                        Object target = t == null ? null : o["type"] == null ? t.gameObject : (Object)t.GetComponent(FindType((string)o["type"]));
+                        f.SetValue(c, target);
+                    }
+                    else f.SetValue(c, p.Value.ToObject(f.FieldType));
+                }
+            return root;
+        }
+
+        static GameObject Build(JObject json, Transform parent, List<(Component, JObject)> pending)
+        {
+            var go = new GameObject((string)json["name"] ?? "Prefab", json.Value<bool?>("rect") ?? false, true);
+            go.layer = json.Value<int?>("layer") ?? 0;
+            if (json.Value<bool?>("active") == false) go.SetActive(false);
+            if (parent != null) go.transform.SetParentRaw(parent);
+            foreach (JObject c in json["components"] as JArray ?? new JArray())
+            {
+                var type = FindType((string)c["type"]);
+                var component = typeof(Transform).IsAssignableFrom(type) ? go.transform : go.AddComponentSilently(type);
+                if (c["fields"] is JObject fields) pending.Add((component, fields));
+            }
+            foreach (JObject child in json["children"] as JArray ?? new JArray()) Build(child, go.transform, pending);
+            return go;
+        }
+
+        static Type FindType(string name) =>
+            AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name)).FirstOrDefault(t => t != null)
+            ?? throw new ArgumentException("Unknown component type in prefab: " + name);
+    }
+
+    public class ResourceRequest : AsyncOperation
+    {
+        public Object asset { get; internal set; }
+    }
+}
