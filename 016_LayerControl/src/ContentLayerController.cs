@@ -13,8 +13,7 @@ namespace LayerControl
         [SerializeField] private Camera targetCamera;
 
         private bool contentHidden = false;
-
-        public bool IsContentHidden => contentHidden;
+        private int hiddenLayers = 0;
 
         protected override void OnAwake()
         {
@@ -24,11 +23,6 @@ namespace LayerControl
             }
         }
 
-        public void SetCamera(Camera camera)
-        {
-            targetCamera = camera;
-        }
-
         public void HideContent()
         {
             if (contentHidden || targetCamera == null)
@@ -36,6 +30,8 @@ namespace LayerControl
                 return;
             }
 
+            // Only the layers that were visible are remembered, so ShowContent restores the mask as it was.
+            hiddenLayers = targetCamera.cullingMask & contentLayers.value;
             targetCamera.cullingMask &= ~contentLayers.value;
             contentHidden = true;
             DebugLog("[ContentLayerController] Content hidden");
@@ -48,7 +44,7 @@ namespace LayerControl
                 return;
             }
 
-            targetCamera.cullingMask |= contentLayers.value;
+            targetCamera.cullingMask |= hiddenLayers;
             contentHidden = false;
             DebugLog("[ContentLayerController] Content shown");
         }

@@ -74,7 +74,7 @@ namespace UnityEngine
             GameObject clone = GameObject.CloneTree(sourceGo, map);
             clone.name = sourceGo.name + "(Clone)";
             foreach (var pair in map.ToList())
-                if (pair.Key is Component src)
+                if (pair.Key is Component src && !(src is Transform))
                     CopyFields(src, (Component)pair.Value, map, src.GetType().Assembly == typeof(Object).Assembly);
             if (parent != null) clone.transform.SetParent(parent, worldPositionStays);
             if (position.HasValue) clone.transform.position = position.Value;
@@ -106,7 +106,7 @@ namespace UnityEngine
             foreach (var f in AllFields(src.GetType()))
             {
                 if (f.DeclaringType == typeof(Object) || f.DeclaringType == typeof(Component)) continue;
-                if (!allFields && !IsSerializedField(f)) continue;
+                if (f.IsInitOnly || (!allFields && !IsSerializedField(f))) continue;
                 if (!allFields && !IsSerializableType(f.FieldType)) continue;
                 f.SetValue(dst, CloneValue(f.FieldType, f.GetValue(src), map, !allFields));
             }
