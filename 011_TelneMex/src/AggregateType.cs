@@ -7,6 +7,7 @@ namespace TelneMex
         /// The value is not combined with other entries.
         /// </summary>
         NONE,
-        SUM
+        SUM,
+        Or
     }
 }

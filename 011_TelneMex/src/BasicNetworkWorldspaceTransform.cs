@@ -3,7 +3,6 @@ using System.Collections; // IEnumerator
 using System.Collections.Generic; // Dictionary
 using System.Collections.ObjectModel; // IReadOnlyDictionary
 #if !UNITY_2019_3_OR_NEWER
-using UnityEngine.Experimental.LowLevel;
 #else
 using UnityEngine.LowLevel;
 #endif

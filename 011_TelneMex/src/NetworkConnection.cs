@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using HybridWebSocket;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 
 namespace TelneMex
 {

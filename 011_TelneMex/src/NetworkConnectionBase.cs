@@ -258,7 +258,7 @@ namespace TelneMex {
 
         protected void LoadPrefabs() {
             if (networkPrefabs.Count > 0) {
-                Debug.LogWarning("NetworkConnection.networkPrefabs is DEPRECATED. Use a TelneMex.PrefabIndex!");
+                Debug.LogWarning("NetworkConnection.networkPrefabs is DEPRECATED. Use a TelneMex.PrefabList!");
             }
             foreach (GameObject prefab in networkPrefabs) {
                 prefabs[prefab.name] = prefab;

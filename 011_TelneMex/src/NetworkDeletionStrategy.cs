@@ -6,6 +6,8 @@ namespace TelneMex
     public enum NetworkDeletionStrategy
     {
         DestroyGameObject = 1,
-        RemoveComponent = 2
+        RemoveComponent = 2,
+        OWNER,
+        MasterClientControlled
     };
 }

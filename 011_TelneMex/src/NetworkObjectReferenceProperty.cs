@@ -24,6 +24,11 @@ namespace TelneMex
             return serializer;
         }
 
+        public NetworkObjectReferenceProperty(NetworkObject _self) : base(CreateSerializer(_self, out NetworkObjectSerializer s))
+        {
+            nobjSerializer = s;
+        }
+
         public override void Read(NetworkReader reader)
         {
             // A null result, meaning id 0, is ignored, so a received null does not clear the

@@ -9,6 +9,19 @@ namespace TelneMex
         FromLocal,
         FromNetwork,
         LinkFromAncestor,
-        LocalOnly
+        LocalOnly,
+        Global,
+        Auto,
+        AUTOMATIC = Auto,
+        NONE,
+        Manual,
+        ASSIGN,
+        DEFAULT,
+        MASTER,
+        LAST,
+        PERSISTENT_MANUALLY,
+        NoNetworkObject,
+        AutoGameObject,
+        LocalCreateFullSync
     }
 }

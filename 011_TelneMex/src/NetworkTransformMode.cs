@@ -6,6 +6,7 @@ namespace TelneMex
     public enum NetworkTransformMode
     {
         Interpolated,
-        LocalOnly
+        LocalOnly,
+        ServerONLY
     }
 }

@@ -10,6 +10,16 @@ namespace TelneMex
         Client,
         Scene,
         Session,
-        Persistent
+        Persistent,
+        None,
+        NONE = None,
+        Deletable,
+        LOCAL,
+        Global,
+        DEFAULT,
+        INT_PERSISTENT,
+        EXPLICIT_DESTROY,
+        PersistUntilOwnerDisconnect,
+        NonTransientLost
     }
 }

@@ -306,7 +306,7 @@ public class PropertyObject : MonoBehaviour, IFixture {
             // Grows the set when the sender holds more transforms than this peer, then checks
             // whether index i now exists.
             if (i >= dict.Count) {
-                CreateNeccessaryTransforms(i);
+                CreateNeccessaryTransforms(i + 1);
             }
             if (dict.ContainsKey((uint)i)) {
                 var prop = dict[(uint)i];

@@ -37,6 +37,7 @@ namespace TelneMex
             AddProperty("sendIntervalMultiplier", sendIntervalMultiplier);
             timelineOffset = new NetworkProperty<float>((v) => InterpolatedNetworkTransform.Settings.timelineOffset = v, InterpolatedNetworkTransform.Settings.timelineOffset);
             AddProperty("timelineOffset", timelineOffset);
+            base.Awake();
         }
     }
 

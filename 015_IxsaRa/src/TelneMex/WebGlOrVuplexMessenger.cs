@@ -21,7 +21,7 @@ public class WebGlOrVuplexMessenger : WebViewMessenger
     /// Messages sent before the page is ready are dropped unless buffer is true; buffered messages
     /// are sent in order by SignalReady.
     /// </summary>
-    public override void SendMessageToWeb(string message, bool buffer = false)
+    public override void SendMessageToWeb(string message, bool buffer = true)
     {
         if (!isReady)
         {
