@@ -100,5 +100,12 @@ namespace Mechanics
         {
             return speed;
         }
+
+        public Vector3 GetAxis() => axis;
+        public void SetAxis(Vector3 newAxis) { axis = newAxis; }
+        public float GetMinAngle() => minAngle;
+        public void SetMinAngle(float newMin) { minAngle = newMin; }
+        public float GetMaxAngle() => maxAngle;
+        public void SetMaxAngle(float newMax) { maxAngle = newMax; }
     }
 }

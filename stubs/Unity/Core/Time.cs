@@ -5,7 +5,9 @@ namespace UnityEngine
     {
         public static float time { get; private set; }
         public static double timeAsDouble => time;
-        public static float deltaTime { get; private set; }
+        /// <summary>Inside FixedUpdate this is the fixed step, as in Unity.</summary>
+        public static float deltaTime { get => inFixedTimeStep ? fixedDeltaTime : frameDeltaTime; private set => frameDeltaTime = value; }
+        static float frameDeltaTime;
         public static float unscaledTime { get; private set; }
         public static double unscaledTimeAsDouble => unscaledTime;
         public static float unscaledDeltaTime { get; private set; }

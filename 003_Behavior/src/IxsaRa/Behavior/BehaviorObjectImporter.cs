@@ -2,6 +2,7 @@ using TelneMex;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
+using Mechanics;
 using UnityEngine.Events;
 using UnityEngine.Networking;
 

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
+using Mechanics;
 
 namespace IxsaRa.Behavior
 {
@@ -187,9 +188,8 @@ namespace IxsaRa.Behavior
         public static SerializedTransformAnimator Serialize(TransformAnimator a)
         {
             SerializedTransformAnimator sa = new SerializedTransformAnimator();
-            // Stores the ID of the control component, not of its GameObject, so the importer's
-            // object-ID lookup will not find it.
-            sa.transformControlID = a.GetTransformControl().GetInstanceID();
+            // Stores the ID of the control's GameObject, the key the importer looks it up by.
+            sa.transformControlID = a.GetTransformControl().gameObject.GetInstanceID();
             sa.speed = a.GetSpeed();
             sa.rampDistance = a.GetRampDistance();
             sa.normalized = a.GetNormalized();
