@@ -17,9 +17,20 @@ namespace IxsaRa.Behavior
         protected Vector3 restLocalPosition;
         protected Quaternion restLocalRotation;
         protected Vector3 restLocalScale;
+        private bool restCaptured;
 
         protected virtual void Awake()
         {
+            CaptureRest();
+        }
+
+        /// <summary>
+        /// The rest pose is taken once, at Awake or at the first change before it.
+        /// </summary>
+        private void CaptureRest()
+        {
+            if (restCaptured) return;
+            restCaptured = true;
             restLocalPosition = transform.localPosition;
             restLocalRotation = transform.localRotation;
             restLocalScale = transform.localScale;
@@ -30,6 +41,7 @@ namespace IxsaRa.Behavior
         public void SetAxis(Vector3 newAxis)
         {
             axis = newAxis;
+            CaptureRest();
             Apply();
         }
 
@@ -52,6 +64,7 @@ namespace IxsaRa.Behavior
         public void SetValue(float newValue)
         {
             value = Mathf.Clamp(newValue, minLimit, maxLimit);
+            CaptureRest();
             Apply();
         }
 
