@@ -10,15 +10,14 @@ namespace UnityEngine.XR.Interaction.Toolkit
     public partial class XRInteractionManager : MonoBehaviour
     {
         /// <summary>
-        /// An interactor holds one interactable at a time and an interactable is held by one
-        /// interactor (XRI's single select mode): what either side held before is exited first.
+        /// An interactable is held by one interactor at a time (XRI's single select mode): a
+        /// previous holder is exited first.
         /// </summary>
         public virtual void SelectEnter(IXRSelectInteractor interactor, IXRSelectInteractable interactable)
         {
             var x = interactor as XRBaseInteractor;
             var y = interactable as XRBaseInteractable;
             if (x == null || y == null || x.interactablesSelected.Contains(interactable)) return;
-            foreach (var held in x.interactablesSelected.ToList()) SelectExit(interactor, held);
             foreach (var other in y.interactorsSelecting.ToList()) SelectExit(other, interactable);
 
             var args = new SelectEnterEventArgs { manager = this, interactorObject = interactor, interactableObject = interactable };
