@@ -99,11 +99,11 @@ namespace IxsaRa.CameraRaycast
             }
         }
 
-        public bool Raycast(Ray ray, out CrcHitInfo hitInfo) {
+        public bool Raycast(Ray ray, ref CrcHitInfo hitInfo) {
             return RaycastBase(ray, out hitInfo);
         }
 
-        public bool Raycast(Ray ray, out CrcHitInfo hitInfo, float maxDistance) {
+        public bool Raycast(Ray ray, ref CrcHitInfo hitInfo, float maxDistance) {
             m_Camera.farClipPlane = maxDistance;
             return RaycastBase(ray, out hitInfo);
         }
@@ -393,11 +393,11 @@ namespace IxsaRa.CameraRaycast
             return !(hitInfo.distance < m_Camera.nearClipPlane);
         }
 
-        public bool GetClosestPixel(Ray ray, out CrcHitInfo hitInfo) {
+        public bool GetClosestPixel(Ray ray, ref CrcHitInfo hitInfo) {
             return GetClosestPixelBase(ray,out hitInfo);
         }
 
-        public bool GetClosestPixel(Ray ray, out CrcHitInfo hitInfo, float maxDistance) {
+        public bool GetClosestPixel(Ray ray, ref CrcHitInfo hitInfo, float maxDistance) {
             m_Camera.farClipPlane = maxDistance;
             return GetClosestPixelBase(ray, out hitInfo);
         }

@@ -1,6 +1,6 @@
 namespace WorldLock
 {
-    public enum SimpleTracking { Unknown, Limited, Tracking }
+    public enum SimpleTracking { Unknown, Limited, Tracking, None = Unknown }
     public enum InitializationStatus 
     { 
         NotStarted,

@@ -1,8 +1,6 @@
-using TelneMex.PreferencesModule;
 using System;
 using UnityEngine;
 using IxsaRa.CameraRaycast;
-using IxsaRa.Utils;
 using IxsaRa.ViewingSetupModule;
 
 namespace IxsaRa.Navigation

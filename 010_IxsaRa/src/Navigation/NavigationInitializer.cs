@@ -3,6 +3,7 @@ using IxsaRa.InputSystem;
 using LayerControl;
 using IxsaRa.CameraRaycast;
 using UnityEngine.Events;
+using IxsaRa.ViewingSetupModule;
 using static IxsaRa.ViewingSetupModule.NavigationSetupType;
 using static IxsaRa.ViewingSetupModule.NavigationSetupType.Type;
 

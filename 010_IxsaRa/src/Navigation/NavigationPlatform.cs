@@ -367,6 +367,6 @@ namespace IxsaRa.Navigation
 
 
         public enum ReferenceMode { PLATFORM, CAMERA }
-        public enum TransitionType { INSTANT, FADE_TO_BLACK, INTERPOLATION }
+        public enum TransitionType { INSTANT, FADE_TO_BLACK, INTERPOLATION, FADE_IN_FADE_OUT = FADE_TO_BLACK }
     }
 }

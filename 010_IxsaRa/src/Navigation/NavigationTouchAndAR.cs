@@ -171,8 +171,8 @@ namespace IxsaRa.Navigation
             touchContact2Buffer = new TouchContactBuffer(1);
             // GetDevice returns null on devices without an attitude sensor. MapLookAroundInput
             // checks for that null.
-            attitudeSensor = InputSystem.GetDevice<AttitudeSensor>();
-            InputSystem.EnableDevice(attitudeSensor);
+            attitudeSensor = UnityEngine.InputSystem.InputSystem.GetDevice<AttitudeSensor>();
+            UnityEngine.InputSystem.InputSystem.EnableDevice(attitudeSensor);
         }
 
         /// <summary>

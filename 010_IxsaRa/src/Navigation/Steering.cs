@@ -50,7 +50,8 @@ namespace IxsaRa.Navigation
         {
             YAW = 0,
             YAW_PITCH,
-            YAW_PITCH_ROLL
+            YAW_PITCH_ROLL,
+            NONE = YAW
         }
         public RotMode rotMode = RotMode.YAW;
         private float scaleLevelSavTime;

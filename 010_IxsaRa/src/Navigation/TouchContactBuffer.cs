@@ -34,7 +34,8 @@ namespace IxsaRa.Navigation
 			OFF,
 			HOLD,
 			DOUBLETAP_HOLD,
-			DOUBLETAP_RELEASED
+			DOUBLETAP_RELEASED,
+			INACTIVE = OFF
 		}
 		public State state = State.OFF;
 

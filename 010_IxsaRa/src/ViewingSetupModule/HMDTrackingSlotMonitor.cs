@@ -54,7 +54,7 @@ namespace IxsaRa.ViewingSetupModule
         private int rotationState = 0;
         private float flippedDownTime = 0;
 
-        public enum ActivityType { UNTRACKED, STATIC, ACTIVE };
+        public enum ActivityType { UNTRACKED, STATIC, ACTIVE, OFF = UNTRACKED, Unknown = UNTRACKED };
 
         public UnityEvent<ActivityType> activityTypeChangedEvent = new UnityEvent<ActivityType>();
         public UnityEvent shakeGestureEvent = new UnityEvent();

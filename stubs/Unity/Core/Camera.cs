@@ -19,7 +19,14 @@ namespace UnityEngine
 
         /// <summary>Unity's camera space looks down -Z, so the view matrix flips Z of the camera's local space.</summary>
         public Matrix4x4 worldToCameraMatrix => Matrix4x4.Scale(new Vector3(1, 1, -1)) * transform.worldToLocalMatrix;
-        public Matrix4x4 projectionMatrix => Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane);
+        Matrix4x4? customProjection;
+        /// <summary>Perspective from the settings unless a projection was set (as Unity allows, e.g. off-axis).</summary>
+        public Matrix4x4 projectionMatrix
+        {
+            get => customProjection ?? Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane);
+            set => customProjection = value;
+        }
+        public void ResetProjectionMatrix() => customProjection = null;
 
         public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
     }

@@ -1,0 +1,36 @@
+// Stand-in for UnityEngine.Screen, Cursor and FullScreenMode (Unity engine): window values held for the host.
+namespace UnityEngine
+{
+    public enum FullScreenMode { ExclusiveFullScreen = 0, FullScreenWindow = 1, MaximizedWindow = 2, Windowed = 3 }
+
+    public static partial class Screen
+    {
+        public static int width { get; set; } = 1920;
+        public static int height { get; set; } = 1080;
+        public static float dpi { get; set; } = 96f;
+        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
+
+        public static void SetResolution(int width, int height, FullScreenMode fullscreenMode)
+        {
+            Screen.width = width;
+            Screen.height = height;
+            fullScreenMode = fullscreenMode;
+        }
+    }
+
+    public static class Cursor
+    {
+        public static bool visible { get; set; } = true;
+    }
+
+    public static class Gizmos
+    {
+        public static Color color { get; set; } = Color.white;
+        public static void DrawLine(Vector3 from, Vector3 to) { }
+    }
+
+    public static class RenderSettings
+    {
+        public static Material skybox { get; set; }
+    }
+}

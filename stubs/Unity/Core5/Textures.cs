@@ -1,0 +1,73 @@
+// Stand-in for UnityEngine.Texture2D/RenderTexture, quality settings and GPU readback (Unity engine): holders; nothing is rendered,
+// so a readback returns blank (all zero) pixels.
+using Unity.Collections;
+
+namespace UnityEngine
+{
+    public enum TextureFormat { RGBA32 = 4, ARGB32 = 5 }
+    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1 }
+    public enum ColorSpace { Uninitialized = -1, Gamma = 0, Linear = 1 }
+    [System.Flags] public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2 }
+
+    public static class QualitySettings
+    {
+        public static ColorSpace activeColorSpace { get; set; } = ColorSpace.Gamma;
+    }
+
+    public partial class Texture
+    {
+        public virtual int width { get; set; }
+        public virtual int height { get; set; }
+    }
+
+    public class Texture2D : Texture
+    {
+        Color[] pixels;
+        public Texture2D(int width, int height) { this.width = width; this.height = height; pixels = new Color[width * height]; }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) : this(width, height) { }
+        public Texture2D(int width, int height, Experimental.Rendering.GraphicsFormat format, int mipCount, Experimental.Rendering.TextureCreationFlags flags) : this(width, height) { }
+
+        /// <summary>Reads the active render target: nothing is rendered here, so the pixels stay blank.</summary>
+        public void ReadPixels(Rect source, int destX, int destY) { System.Array.Clear(pixels, 0, pixels.Length); }
+        public Color[] GetPixels() => (Color[])pixels.Clone();
+        public void Apply() { }
+    }
+
+    public class RenderTexture : Texture
+    {
+        public static RenderTexture active { get; set; }
+        public RenderTextureFormat format;
+        public Experimental.Rendering.GraphicsFormat graphicsFormat;
+        public int depth;
+        public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; this.depth = depth; }
+    }
+
+    public partial class Material
+    {
+        public void SetTexture(string name, Texture value) => properties[name] = value;
+        public Texture GetTexture(string name) => properties.TryGetValue(name, out var v) ? v as Texture : null;
+    }
+}
+
+namespace UnityEngine.Experimental.Rendering
+{
+    public enum GraphicsFormat { None = 0, R8G8B8A8_UNorm = 4, R32G32B32A32_SFloat = 52 }
+    [System.Flags] public enum TextureCreationFlags { None = 0, MipChain = 1 }
+}
+
+namespace UnityEngine.Rendering
+{
+    public struct AsyncGPUReadbackRequest
+    {
+        internal int width, height;
+        public bool done => true;
+        public bool hasError => false;
+        public NativeArray<T> GetData<T>(int layer = 0) where T : struct => new NativeArray<T>(width * height, Allocator.None);
+    }
+
+    public static class AsyncGPUReadback
+    {
+        public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex, Experimental.Rendering.GraphicsFormat dstFormat) =>
+            new AsyncGPUReadbackRequest { width = src.width, height = src.height };
+    }
+}

@@ -1,0 +1,32 @@
+// Stand-in for UnityEngine.XR / SubsystemManager (Unity engine XR module): no XR device is attached, so no input subsystem exists unless the host adds one.
+using System;
+using System.Collections.Generic;
+using UnityEngine.StandIn;
+
+namespace UnityEngine.XR
+{
+    public class XRInputSubsystem
+    {
+        public event Action<XRInputSubsystem> trackingOriginUpdated;
+        /// <summary>Host side: the device reports a new tracking origin (recenter).</summary>
+        public void RaiseTrackingOriginUpdated() => trackingOriginUpdated?.Invoke(this);
+    }
+}
+
+namespace UnityEngine
+{
+    public static class SubsystemManager
+    {
+        static readonly List<object> subsystems = new List<object>();
+        static SubsystemManager() { Player.ResetHooks += () => subsystems.Clear(); }
+
+        /// <summary>Host side: attaches a subsystem (e.g. an XRInputSubsystem).</summary>
+        public static void AddSubsystem(object subsystem) => subsystems.Add(subsystem);
+
+        public static void GetSubsystems<T>(List<T> result)
+        {
+            result.Clear();
+            foreach (var s in subsystems) if (s is T t) result.Add(t);
+        }
+    }
+}
