@@ -1,6 +1,7 @@
 using IxsaRa.UI;
 using UnityEngine;
 using UnityEngine.Events;
+using TelneMex;
 
 namespace IxsaRa.UI
 {

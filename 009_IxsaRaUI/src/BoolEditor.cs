@@ -13,9 +13,9 @@ namespace IxsaRa.UI
         protected Toggle input;
         protected override void Awake()
         {
+            this.input = this.GetComponent<Toggle>();            
             base.Awake();
 
-            this.input = this.GetComponent<Toggle>();            
             this.input.onValueChanged.AddListener(this.UpdateValue);
         }
         private void UpdateValue(bool s)

@@ -14,9 +14,9 @@ namespace IxsaRa.UI
         protected Slider input;
         protected override void Awake()
         {
+            this.input = this.GetComponent<Slider>();            
             base.Awake();
 
-            this.input = this.GetComponent<Slider>();            
             this.input.onValueChanged.AddListener(this.UpdateValue);
         }
         private void UpdateValue(float s)

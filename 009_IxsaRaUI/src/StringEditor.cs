@@ -13,9 +13,9 @@ namespace IxsaRa.UI
         protected UIInputField input;
         protected override void Awake()
         {
+            this.input = this.GetComponent<UIInputField>();
             base.Awake();
 
-            this.input = this.GetComponent<UIInputField>();
             this.input.onValueChanged.AddListener(this.UpdateValue);
         }
         private void UpdateValue(string s)

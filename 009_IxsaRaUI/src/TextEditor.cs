@@ -13,9 +13,9 @@ namespace IxsaRa.UI
         protected TMP_InputField input;
         protected override void Awake()
         {
+            this.input = this.GetComponent<TMP_InputField>();            
             base.Awake();
 
-            this.input = this.GetComponent<TMP_InputField>();            
             this.input.onValueChanged.AddListener(this.UpdateValue);
         }
         private void UpdateValue(string s)

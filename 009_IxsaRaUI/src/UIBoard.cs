@@ -16,6 +16,7 @@ namespace IxsaRa.UI
             // Seeded with the current rect size. ApplyDimensions writes sizeDelta, which equals
             // that size only when the anchors coincide.
             dimensions = new NetworkProperty<Vector2>(ApplyDimensions, new Vector2(rectTransform.rect.width, rectTransform.rect.height));
+            AddProperty("dimensions", dimensions);
             base.Awake();
         }
 

@@ -106,6 +106,7 @@ namespace IxsaRa.UI
                     textComponent.color = GetStyle().GetTextColor(style.Get());
                 }
             }, this.initialStyle);
+            AddProperty("style", style);
 
 
             // The parent repository is looked up only once ready fires. Colours applied before

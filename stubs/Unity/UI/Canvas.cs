@@ -1,4 +1,5 @@
 // Stand-in for UnityEngine.Canvas and UnityEngine.UI.CanvasScaler (Unity UI): hold their settings; no layout or drawing.
+// Canvas.willRenderCanvases is raised once per stepped frame, after LateUpdate, where Unity raises it before drawing.
 namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
@@ -6,9 +7,21 @@ namespace UnityEngine
     [RequireComponent(typeof(RectTransform))]
     public partial class Canvas : Behaviour
     {
+        public delegate void WillRenderCanvases();
+
         public RenderMode renderMode;
         public int sortingOrder;
         public Camera worldCamera;
+
+        static event WillRenderCanvases willRender;
+
+        static Canvas()
+        {
+            StandIn.Player.AfterLateUpdate += () => willRender?.Invoke();
+            StandIn.Player.ResetHooks += () => willRender = null;
+        }
+
+        public static event WillRenderCanvases willRenderCanvases { add => willRender += value; remove => willRender -= value; }
     }
 }
 

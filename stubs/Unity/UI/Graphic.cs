@@ -1,11 +1,6 @@
-// Stand-in for UnityEngine.UI graphics and controls (Unity UI): Graphic, Image, Selectable, Slider keep their state and fire their events.
+// Stand-in for UnityEngine.UI graphics (Unity UI): Graphic, MaskableGraphic, Image hold their colour and sprite; nothing is drawn.
 using System;
 using UnityEngine.Events;
-
-namespace UnityEngine.EventSystems
-{
-    public partial class UIBehaviour : MonoBehaviour { }
-}
 
 namespace UnityEngine.UI
 {
@@ -15,37 +10,19 @@ namespace UnityEngine.UI
         public virtual Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
         public RectTransform rectTransform => transform as RectTransform;
+
+        /// <summary>Unity tweens the canvas renderer's tint (not <see cref="color"/>); here the target tint is only held.</summary>
+        public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) { crossFadeTarget = targetColor; }
+        internal Color crossFadeTarget = Color.white;
     }
 
     public partial class MaskableGraphic : Graphic { }
 
-    public partial class Image : MaskableGraphic { }
-
-    public partial class Selectable : EventSystems.UIBehaviour
+    public partial class Image : MaskableGraphic
     {
-        public bool interactable { get; set; } = true;
-    }
-
-    public partial class Slider : Selectable
-    {
-        [Serializable] public class SliderEvent : UnityEvent<float> { }
-
-        float minimum, maximum = 1f, current;
-        public SliderEvent onValueChanged = new SliderEvent();
-        public bool wholeNumbers { get; set; }
-        public float minValue { get => minimum; set { minimum = value; Set(current, false); } }
-        public float maxValue { get => maximum; set { maximum = value; Set(current, false); } }
-        public float value { get => current; set => Set(value, true); }
-        public float normalizedValue { get => Mathf.Approximately(minimum, maximum) ? 0 : Mathf.InverseLerp(minimum, maximum, current); set => this.value = Mathf.Lerp(minimum, maximum, value); }
-        public void SetValueWithoutNotify(float input) => Set(input, false);
-
-        void Set(float input, bool notify)
-        {
-            float v = Mathf.Clamp(input, minimum, maximum);
-            if (wholeNumbers) v = Mathf.Round(v);
-            if (current == v) return;
-            current = v;
-            if (notify) onValueChanged.Invoke(v);
-        }
+        public enum Type { Simple, Sliced, Tiled, Filled }
+        public Sprite sprite { get; set; }
+        public Type type { get; set; }
+        public float pixelsPerUnitMultiplier { get; set; } = 1f;
     }
 }
