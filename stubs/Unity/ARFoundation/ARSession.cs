@@ -14,6 +14,8 @@ namespace UnityEngine.XR.ARSubsystems
         public bool Equals(TrackableId other) => subId1 == other.subId1 && subId2 == other.subId2;
         public override bool Equals(object obj) => obj is TrackableId t && Equals(t);
         public override int GetHashCode() => (subId1, subId2).GetHashCode();
+        public static bool operator ==(TrackableId a, TrackableId b) => a.Equals(b);
+        public static bool operator !=(TrackableId a, TrackableId b) => !a.Equals(b);
         public override string ToString() => subId1.ToString("X16") + "-" + subId2.ToString("X16");
     }
 
@@ -30,8 +32,24 @@ namespace UnityEngine.XR.ARFoundation
 
     public enum ARSessionState { None, Unsupported, CheckingAvailability, NeedsInstall, Installing, Ready, SessionInitializing, SessionTracking }
 
+    /// <summary>The session's tracking state; no device tracks here unless the host sets it.</summary>
+    public class XRSessionSubsystem
+    {
+        public TrackingState trackingState { get; set; } = TrackingState.None;
+    }
+
+    public class TrackableCollection<T> : IEnumerable<T>
+    {
+        readonly ICollection<T> items;
+        public TrackableCollection(ICollection<T> items) { this.items = items; }
+        public int count => items.Count;
+        public IEnumerator<T> GetEnumerator() => items.GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
     public class ARSession : MonoBehaviour
     {
+        public XRSessionSubsystem subsystem { get; } = new XRSessionSubsystem();
         static ARSessionState sessionState = ARSessionState.None;
         static ARSession() { Player.ResetHooks += () => sessionState = ARSessionState.None; }
         public static ARSessionState state { get => sessionState; set => sessionState = value; }
@@ -56,7 +74,7 @@ namespace UnityEngine.XR.ARFoundation
     public class ARTrackedImageManager : MonoBehaviour
     {
         readonly Dictionary<TrackableId, ARTrackedImage> images = new Dictionary<TrackableId, ARTrackedImage>();
-        public IEnumerable<ARTrackedImage> trackables => images.Values;
+        public TrackableCollection<ARTrackedImage> trackables => new TrackableCollection<ARTrackedImage>(images.Values);
 
         /// <summary>Host side: the camera recognises an image at a world pose.</summary>
         public ARTrackedImage AddTrackedImage(string imageName, Vector3 position, Quaternion rotation)

@@ -14,27 +14,20 @@ namespace UnityEngine
         public static ColorSpace activeColorSpace { get; set; } = ColorSpace.Gamma;
     }
 
-    public partial class Texture
+    public partial class Texture2D
     {
-        public virtual int width { get; set; }
-        public virtual int height { get; set; }
-    }
-
-    public class Texture2D : Texture
-    {
-        Color[] pixels;
-        public Texture2D(int width, int height) { this.width = width; this.height = height; pixels = new Color[width * height]; }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) : this(width, height) { }
         public Texture2D(int width, int height, Experimental.Rendering.GraphicsFormat format, int mipCount, Experimental.Rendering.TextureCreationFlags flags) : this(width, height) { }
 
-        /// <summary>Reads the active render target: nothing is rendered here, so the pixels stay blank.</summary>
-        public void ReadPixels(Rect source, int destX, int destY) { System.Array.Clear(pixels, 0, pixels.Length); }
-        public Color[] GetPixels() => (Color[])pixels.Clone();
-        public void Apply() { }
+        /// <summary>Reads the active render target: nothing is rendered here, so the read pixels are blank.</summary>
+        public void ReadPixels(Rect source, int destX, int destY) { pixels = new byte[width * height * 4]; }
+        public Color[] GetPixels() => new Color[width * height];
     }
 
     public class RenderTexture : Texture
     {
+        public int width { get; }
+        public int height { get; }
         public static RenderTexture active { get; set; }
         public RenderTextureFormat format;
         public Experimental.Rendering.GraphicsFormat graphicsFormat;
@@ -67,7 +60,7 @@ namespace UnityEngine.Rendering
 
     public static class AsyncGPUReadback
     {
-        public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex, Experimental.Rendering.GraphicsFormat dstFormat) =>
+        public static AsyncGPUReadbackRequest Request(RenderTexture src, int mipIndex, Experimental.Rendering.GraphicsFormat dstFormat) =>
             new AsyncGPUReadbackRequest { width = src.width, height = src.height };
     }
 }
