@@ -33,6 +33,7 @@ namespace IxsaRa.ViewingSetupModule
         {
             if (transform.hasChanged)
             {
+                UpdateViewportSettings();
                 CalcProjection();
 
                 // compensate head rotation using conjugate of the head rotation

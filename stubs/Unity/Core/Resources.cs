@@ -53,7 +53,7 @@ namespace UnityEngine
         public static AsyncOperation UnloadUnusedAssets() { var op = new AsyncOperation(); op.Complete(); return op; }
 
         /// <summary>Builds the prefab asset: {name, layer, active, rect, components:[{type, fields}], children:[...]}.
-        /// A field value {"ref": "child/path", "type": "Component type"} refers to an object inside the prefab.</summary>
+        /// A field value {"ref": "child/path", "type": "Component type"} refers to an object inside the prefab (a list field takes an array of them).</summary>
         static GameObject ReadPrefab(JObject json)
         {
             Player.LoadingAsset = true;
@@ -71,6 +71,17 @@ namespace UnityEngine
                         var t = root.transform.Find((string)o["ref"]);
                         Object target = t == null ? null : o["type"] == null ? t.gameObject : (Object)t.GetComponent(FindType((string)o["type"]));
                         f.SetValue(c, target);
+                    }
+                    else if (p.Value is JArray refs && refs.Count > 0 && refs.All(x => x is JObject xo && xo["ref"] != null))
+                    {
+                        // A list of references to objects inside the prefab (e.g. List<GameObject> cameras).
+                        var list = (System.Collections.IList)Activator.CreateInstance(f.FieldType);
+                        foreach (JObject r in refs)
+                        {
+                            var t = root.transform.Find((string)r["ref"]);
+                            list.Add(t == null ? null : r["type"] == null ? t.gameObject : (Object)t.GetComponent(FindType((string)r["type"])));
+                        }
+                        f.SetValue(c, list);
                     }
                     else f.SetValue(c, p.Value.ToObject(f.FieldType));
                 }
@@ -95,6 +106,7 @@ namespace UnityEngine
 
         static Type FindType(string name) =>
             AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name)).FirstOrDefault(t => t != null)
+            ?? Type.GetType(name) // "Namespace.Type, Assembly" for an assembly not loaded yet
             ?? throw new ArgumentException("Unknown component type in prefab: " + name);
     }
 
