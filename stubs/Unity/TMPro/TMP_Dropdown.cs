@@ -13,18 +13,21 @@ namespace TMPro
         [Serializable]
         public class OptionData
         {
-            public string text { get; set; }
+            [SerializeField] string m_Text;
+            public string text { get => m_Text; set => m_Text = value; }
             public OptionData() { }
-            public OptionData(string text) { this.text = text; }
+            public OptionData(string text) { m_Text = text; }
         }
 
         [Serializable] public class DropdownEvent : UnityEvent<int> { }
 
-        int current;
+        [SerializeField] int current;
+        [SerializeField] List<OptionData> m_Options = new List<OptionData>();
         public TMP_Text captionText;
         public TMP_Text itemText;
-        public List<OptionData> options { get; set; } = new List<OptionData>();
-        public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
+        /// <summary>The list is replaced, not changed in place, when options are added or cleared (Instantiate copies share it).</summary>
+        public List<OptionData> options { get => m_Options; set => m_Options = value; }
+        public readonly DropdownEvent onValueChanged = new DropdownEvent();
 
         public int value { get => current; set => Set(value, true); }
         public void SetValueWithoutNotify(int input) => Set(input, false);
@@ -42,11 +45,11 @@ namespace TMPro
             if (captionText != null) captionText.text = options.Count > 0 ? options[Mathf.Clamp(current, 0, options.Count - 1)].text : "";
         }
 
-        public void AddOptions(List<OptionData> list) { options.AddRange(list); RefreshShownValue(); }
+        public void AddOptions(List<OptionData> list) { m_Options = new List<OptionData>(m_Options); m_Options.AddRange(list); RefreshShownValue(); }
 
         public void ClearOptions()
         {
-            options.Clear();
+            m_Options = new List<OptionData>();
             current = 0;
             RefreshShownValue();
         }

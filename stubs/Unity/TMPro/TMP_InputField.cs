@@ -14,12 +14,13 @@ namespace TMPro
         [Serializable] public class SelectionEvent : UnityEvent<string> { }
         [Serializable] public class TextSelectionEvent : UnityEvent<string, int, int> { }
 
-        string current = "";
+        [SerializeField] string current = "";
+        [SerializeField] Color m_SelectionColor = new Color(0.6588235f, 0.8078431f, 1f, 0.7529412f);
         public TMP_Text textComponent;
-        public Color selectionColor { get; set; } = new Color(0.6588235f, 0.8078431f, 1f, 0.7529412f);
-        public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
-        public SelectionEvent onSelect { get; set; } = new SelectionEvent();
-        public TextSelectionEvent onTextSelection { get; set; } = new TextSelectionEvent();
+        public Color selectionColor { get => m_SelectionColor; set => m_SelectionColor = value; }
+        public readonly OnChangeEvent onValueChanged = new OnChangeEvent();
+        public readonly SelectionEvent onSelect = new SelectionEvent();
+        public readonly TextSelectionEvent onTextSelection = new TextSelectionEvent();
         public bool isFocused { get; private set; }
 
         public string text { get => current; set => SetText(value, true); }

@@ -3,8 +3,10 @@ namespace TMPro
 {
     public abstract partial class TMP_Text : UnityEngine.UI.MaskableGraphic
     {
-        public virtual string text { get; set; } = "";
-        public virtual TMP_FontAsset font { get; set; }
+        [UnityEngine.SerializeField] string m_text = "";
+        [UnityEngine.SerializeField] TMP_FontAsset m_fontAsset;
+        public virtual string text { get => m_text; set => m_text = value; }
+        public virtual TMP_FontAsset font { get => m_fontAsset; set => m_fontAsset = value; }
         public void SetText(string sourceText) => text = sourceText;
     }
 

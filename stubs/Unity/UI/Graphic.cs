@@ -1,4 +1,5 @@
 // Stand-in for UnityEngine.UI graphics (Unity UI): Graphic, MaskableGraphic, Image hold their colour and sprite; nothing is drawn.
+// Values a scene sets are [SerializeField] fields (copied by Instantiate); events are readonly (each copy gets its own).
 using System;
 using UnityEngine.Events;
 
@@ -7,13 +8,16 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public partial class Graphic : EventSystems.UIBehaviour
     {
-        public virtual Color color { get; set; } = Color.white;
-        public bool raycastTarget { get; set; } = true;
+        [SerializeField] Color m_Color = Color.white;
+        [SerializeField] bool m_RaycastTarget = true;
+        [SerializeField] Color m_CrossFadeTarget = Color.white;
+
+        public virtual Color color { get => m_Color; set => m_Color = value; }
+        public bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
         public RectTransform rectTransform => transform as RectTransform;
 
         /// <summary>Unity tweens the canvas renderer's tint (not <see cref="color"/>); here the target tint is only held.</summary>
-        public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) { crossFadeTarget = targetColor; }
-        internal Color crossFadeTarget = Color.white;
+        public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) { m_CrossFadeTarget = targetColor; }
     }
 
     public partial class MaskableGraphic : Graphic { }
@@ -21,8 +25,13 @@ namespace UnityEngine.UI
     public partial class Image : MaskableGraphic
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
-        public Sprite sprite { get; set; }
-        public Type type { get; set; }
-        public float pixelsPerUnitMultiplier { get; set; } = 1f;
+
+        [SerializeField] Sprite m_Sprite;
+        [SerializeField] Type m_Type;
+        [SerializeField] float m_PixelsPerUnitMultiplier = 1f;
+
+        public Sprite sprite { get => m_Sprite; set => m_Sprite = value; }
+        public Type type { get => m_Type; set => m_Type = value; }
+        public float pixelsPerUnitMultiplier { get => m_PixelsPerUnitMultiplier; set => m_PixelsPerUnitMultiplier = value; }
     }
 }

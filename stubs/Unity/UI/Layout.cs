@@ -4,20 +4,22 @@ namespace UnityEngine.UI
 {
     public partial class LayoutElement : EventSystems.UIBehaviour
     {
-        public virtual float preferredHeight { get; set; } = -1f;
-        public virtual float preferredWidth { get; set; } = -1f;
+        [SerializeField] float m_PreferredHeight = -1f;
+        public virtual float preferredHeight { get => m_PreferredHeight; set => m_PreferredHeight = value; }
     }
 
     public partial class ContentSizeFitter : EventSystems.UIBehaviour
     {
         public enum FitMode { Unconstrained, MinSize, PreferredSize }
-        public FitMode horizontalFit { get; set; }
-        public FitMode verticalFit { get; set; }
+        [SerializeField] FitMode m_HorizontalFit, m_VerticalFit;
+        public FitMode horizontalFit { get => m_HorizontalFit; set => m_HorizontalFit = value; }
+        public FitMode verticalFit { get => m_VerticalFit; set => m_VerticalFit = value; }
     }
 
     public partial class AspectRatioFitter : EventSystems.UIBehaviour
     {
-        public float aspectRatio { get; set; } = 1f;
+        [SerializeField] float m_AspectRatio = 1f;
+        public float aspectRatio { get => m_AspectRatio; set => m_AspectRatio = value; }
     }
 
     public static class LayoutRebuilder

@@ -11,21 +11,29 @@ namespace UnityEngine.UI
         public enum MovementType { Unrestricted, Elastic, Clamped }
         [Serializable] public class ScrollRectEvent : UnityEvent<Vector2> { }
 
-        Vector2 position = new Vector2(0f, 1f);
+        [SerializeField] Vector2 position = new Vector2(0f, 1f);
         Vector2 reported = new Vector2(0f, 1f);
+        [SerializeField] RectTransform m_Content;
+        [SerializeField] RectTransform m_Viewport;
+        [SerializeField] bool m_Horizontal = true;
+        [SerializeField] bool m_Vertical = true;
+        [SerializeField] MovementType m_MovementType = MovementType.Elastic;
+        [SerializeField] Scrollbar m_VerticalScrollbar;
+        readonly ScrollRectEvent m_OnValueChanged = new ScrollRectEvent();
 
-        public RectTransform content { get; set; }
-        public RectTransform viewport { get; set; }
-        public bool horizontal { get; set; } = true;
-        public bool vertical { get; set; } = true;
-        public MovementType movementType { get; set; } = MovementType.Elastic;
-        public Scrollbar horizontalScrollbar { get; set; }
-        public Scrollbar verticalScrollbar { get; set; }
-        public ScrollRectEvent onValueChanged { get; set; } = new ScrollRectEvent();
+        public RectTransform content { get => m_Content; set => m_Content = value; }
+        public RectTransform viewport { get => m_Viewport; set => m_Viewport = value; }
+        public bool horizontal { get => m_Horizontal; set => m_Horizontal = value; }
+        public bool vertical { get => m_Vertical; set => m_Vertical = value; }
+        public MovementType movementType { get => m_MovementType; set => m_MovementType = value; }
+        public Scrollbar verticalScrollbar { get => m_VerticalScrollbar; set => m_VerticalScrollbar = value; }
+        public ScrollRectEvent onValueChanged => m_OnValueChanged;
 
         public Vector2 normalizedPosition { get => position; set => position = value; }
         public float horizontalNormalizedPosition { get => position.x; set => position = new Vector2(value, position.y); }
         public float verticalNormalizedPosition { get => position.y; set => position = new Vector2(position.x, value); }
+
+        protected override void OnEnable() => reported = position;
 
         protected virtual void LateUpdate()
         {

@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine.UI.Selectable, ColorBlock, Button, Toggle, ToggleGroup, Slider, Scrollbar (Unity UI): controls keep their
 // state, follow pointer/selection events into their selection state and fire their events as Unity does; *WithoutNotify fires nothing.
+// Values a scene sets are [SerializeField] fields (copied by Instantiate); events are readonly (each copy gets its own).
 using System;
 using System.Collections.Generic;
 using UnityEngine.Events;
@@ -35,13 +36,15 @@ namespace UnityEngine.UI
         public enum Transition { None, ColorTint, SpriteSwap, Animation }
         protected enum SelectionState { Normal, Highlighted, Pressed, Selected, Disabled }
 
-        bool interactableFlag = true;
+        [SerializeField] bool interactableFlag = true;
+        [SerializeField] Transition m_Transition = Transition.ColorTint;
+        [SerializeField] ColorBlock m_Colors = ColorBlock.defaultColorBlock;
+        [SerializeField] Graphic m_TargetGraphic;
         bool pointerInside, pointerDown, hasSelection;
 
-        public Transition transition { get; set; } = Transition.ColorTint;
-        public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
-        public Graphic targetGraphic { get; set; }
-        public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
+        public Transition transition { get => m_Transition; set => m_Transition = value; }
+        public ColorBlock colors { get => m_Colors; set { m_Colors = value; OnSetProperty(); } }
+        public Graphic targetGraphic { get => m_TargetGraphic; set => m_TargetGraphic = value; }
 
         public bool interactable
         {
@@ -124,7 +127,8 @@ namespace UnityEngine.UI
     {
         [Serializable] public class ButtonClickedEvent : UnityEvent { }
 
-        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
+        readonly ButtonClickedEvent m_OnClick = new ButtonClickedEvent();
+        public ButtonClickedEvent onClick => m_OnClick;
 
         /// <summary>A click reaches onClick only while the button is active and interactable.</summary>
         public virtual void OnPointerClick(PointerEventData eventData)
@@ -138,10 +142,9 @@ namespace UnityEngine.UI
     {
         [Serializable] public class ToggleEvent : UnityEvent<bool> { }
 
-        bool on;
-        ToggleGroup toggleGroup;
-        public ToggleEvent onValueChanged = new ToggleEvent();
-        public Graphic graphic;
+        [SerializeField] bool on;
+        [SerializeField] ToggleGroup toggleGroup;
+        public readonly ToggleEvent onValueChanged = new ToggleEvent();
 
         public ToggleGroup group
         {
@@ -190,7 +193,8 @@ namespace UnityEngine.UI
     public partial class ToggleGroup : UIBehaviour
     {
         readonly List<Toggle> toggles = new List<Toggle>();
-        public bool allowSwitchOff { get; set; }
+        [SerializeField] bool m_AllowSwitchOff;
+        public bool allowSwitchOff { get => m_AllowSwitchOff; set => m_AllowSwitchOff = value; }
 
         internal void RegisterToggle(Toggle t) { if (!toggles.Contains(t)) toggles.Add(t); }
         internal void UnregisterToggle(Toggle t) => toggles.Remove(t);
@@ -213,9 +217,10 @@ namespace UnityEngine.UI
     {
         [Serializable] public class SliderEvent : UnityEvent<float> { }
 
-        float minimum, maximum = 1f, current;
-        public SliderEvent onValueChanged = new SliderEvent();
-        public bool wholeNumbers { get; set; }
+        [SerializeField] float minimum, maximum = 1f, current;
+        [SerializeField] bool m_WholeNumbers;
+        public readonly SliderEvent onValueChanged = new SliderEvent();
+        public bool wholeNumbers { get => m_WholeNumbers; set => m_WholeNumbers = value; }
         public float minValue { get => minimum; set { minimum = value; Set(current, false); } }
         public float maxValue { get => maximum; set { maximum = value; Set(current, false); } }
         public float value { get => current; set => Set(value, true); }
@@ -236,8 +241,8 @@ namespace UnityEngine.UI
     {
         [Serializable] public class ScrollEvent : UnityEvent<float> { }
 
-        float current;
-        public ScrollEvent onValueChanged { get; set; } = new ScrollEvent();
+        [SerializeField] float current;
+        public readonly ScrollEvent onValueChanged = new ScrollEvent();
         public float value { get => current; set { float v = Mathf.Clamp01(value); if (current == v) return; current = v; onValueChanged.Invoke(v); } }
     }
 }
