@@ -20,6 +20,7 @@ namespace TMPro
         public Color selectionColor { get => m_SelectionColor; set => m_SelectionColor = value; }
         public readonly OnChangeEvent onValueChanged = new OnChangeEvent();
         public readonly SelectionEvent onSelect = new SelectionEvent();
+        public readonly SelectionEvent onDeselect = new SelectionEvent();
         public readonly TextSelectionEvent onTextSelection = new TextSelectionEvent();
         public bool isFocused { get; private set; }
 
@@ -47,6 +48,7 @@ namespace TMPro
         {
             isFocused = false;
             base.OnDeselect(eventData);
+            onDeselect.Invoke(current);
         }
     }
 }

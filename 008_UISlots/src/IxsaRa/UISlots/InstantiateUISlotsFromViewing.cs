@@ -17,12 +17,12 @@ namespace IxsaRa.UISlots
 
             // Mobile splits into phone or tablet by screen size; unlisted device types fall back
             // to desktop layout.
-            UI.UICanvasMode mode = viewingSetup.deviceType switch
+            UICanvasMode mode = viewingSetup.deviceType switch
             {
-                ViewingDeviceType.Mobile => DeviceFormFactor.IsPhone() ? UI.UICanvasMode.Phone : UI.UICanvasMode.Tablet,
-                ViewingDeviceType.Desktop => UI.UICanvasMode.Desktop,
-                ViewingDeviceType.HMD => UI.UICanvasMode.HMD,
-                _ => UI.UICanvasMode.Desktop // fallback
+                ViewingDeviceType.MOBILE => DeviceFormFactor.IsPhone() ? UICanvasMode.Phone : UICanvasMode.Tablet,
+                ViewingDeviceType.DESKTOP => UICanvasMode.Desktop,
+                ViewingDeviceType.QUEST or ViewingDeviceType.VIVE or ViewingDeviceType.VISIONPRO => UICanvasMode.HMD,
+                _ => UICanvasMode.Desktop // fallback
             };
             UISlots.Instance.Initialize(mode);
         }
