@@ -85,6 +85,25 @@ namespace IxsaRa.Tests.Behavior
         }
 
         [Fact]
+        public void GenericIKRejectsTargetsOutOfReachOrSwingLimitsAndSolvesTheRest()
+        {
+            var excavator = SceneFields.InactiveRoot("Excavator");
+            var p0 = excavator.Child("P0");
+            Joint(p0, Vector3.up, -90, 90);
+            GameObject Link(string name, float x) { var go = p0.Child(name, new Vector3(x, 1, 0)); Joint(go, Vector3.forward, -100, 100); return go; }
+            var ik = excavator.AddComponent<Generic_IK>().With("P0", p0).With("P1", Link("P1", 0)).With("P2", Link("P2", 1))
+                .With("P3", Link("P3", 2)).With("P4", Link("P4", 3)).With("excavatorParent", excavator);
+            excavator.SetActive(true);
+
+            Assert.False(ik.IsReachable(new Vector3(3.5f, 1, 0)));               // beyond the 3 m of links
+            Assert.False(ik.IsReachable(new Vector3(-2, 1, 0)));                 // swing of 180 degrees is outside +-90
+            float[] angles = null;
+            Assert.True(ik.SetNozzlePose(new Vector3(1.5f, 1, 1.5f), 0, ref angles));
+            Assert.Equal(5, angles.Length);
+            Assert.Equal(-45f, angles[0], 1);
+        }
+
+        [Fact]
         public void ArmMovementControllerAppliesAngleListsToItsJoints()
         {
             var arm = SceneFields.InactiveRoot("Arm");
