@@ -9,6 +9,9 @@ namespace UnityEngine
         public Color startColor = Color.white, endColor = Color.white;
         public int numCornerVertices;
         public int numCapVertices;
+        /// <summary>Lines come with the default line material, as the line prefabs and Unity's line component carry one.</summary>
+        public LineRenderer() { sharedMaterial = new Material(Shader.Find("Sprites/Default")); }
+
         public float widthMultiplier { get => startWidth; set { startWidth = value; endWidth = value; } }
 
         public void SetPosition(int index, Vector3 position) => points[index] = position;

@@ -37,6 +37,9 @@ namespace UnityEngine
 
     public partial class Material
     {
+        /// <summary>Blank material for Resources placeholders (art is a blank object of the requested type).</summary>
+        internal Material() : this((Shader)null) { }
+
         public void SetTexture(string name, Texture value) => properties[name] = value;
         public Texture GetTexture(string name) => properties.TryGetValue(name, out var v) ? v as Texture : null;
     }

@@ -46,6 +46,8 @@ namespace IxsaRa.Tests.Navigation
             Set(input, "inputActions", new List<InputActionAsset> { Asset });
             managers.AddComponent<CurtainControllerFallback>();
             managers.AddComponent<BackgroundController>();
+            managers.AddComponent<LoadingScreenController>();
+            managers.AddComponent<TelneMex.NetworkConnection>(); // not connected: network properties apply locally
             managers.SetActive(true);
         }
 
