@@ -31,13 +31,13 @@ namespace IxsaRa.Tests.UI
             var buttonGo = LocalWidget("Ok", menu.transform);
             buttonGo.AddComponent<Button>();
             var button = buttonGo.AddComponent<UIButton>();
-            button.registrationMode = NetworkRegistrationMode.LocalOnly;
+            Offline(button);
             button.audioClip = click;
             buttonGo.SetActive(true);
             var toggleGo = LocalWidget("Sound", menu.transform);
             toggleGo.AddComponent<Toggle>();
             var toggle = toggleGo.AddComponent<UIToggle>();
-            toggle.registrationMode = NetworkRegistrationMode.LocalOnly;
+            Offline(toggle);
             toggle.audioClip = Resources.Load<AudioClip>("Audio/switch");
             Frames(1);
             toggleGo.SetActive(true);
@@ -59,7 +59,7 @@ namespace IxsaRa.Tests.UI
             var go = LocalWidget("Ok", null);
             go.AddComponent<Button>();
             var button = go.AddComponent<UIButton>();
-            button.registrationMode = NetworkRegistrationMode.LocalOnly;
+            Offline(button);
             go.SetActive(true);
             Frames(1);
             int clicks = 0;
@@ -104,7 +104,7 @@ namespace IxsaRa.Tests.UI
             go.AddComponent<Button>();
             var hand = Node("Hand", go.transform).AddComponent<ButtonHandInteractionManager>();
             var button = go.AddComponent<UIDepthButton>();
-            button.registrationMode = NetworkRegistrationMode.LocalOnly;
+            Offline(button);
             go.SetActive(true);
             Frames(1);
 

@@ -25,7 +25,7 @@ namespace IxsaRa.Tests.UI
             brightness.AddComponent<FloatEditor>().propertyName = "brightness";
             var caption = Node("Caption", root.transform);
             Node("Field", caption.transform).AddComponent<TMP_InputField>();
-            caption.AddComponent<UIInputField>().registrationMode = NetworkRegistrationMode.LocalOnly;
+            Offline(caption.AddComponent<UIInputField>());
             caption.AddComponent<StringEditor>().propertyName = "label";
             return root;
         }

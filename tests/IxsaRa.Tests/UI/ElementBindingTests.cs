@@ -77,7 +77,7 @@ namespace IxsaRa.Tests.UI
             var uiText = Child(panel, "UIText", go =>
             {
                 Node("Label", go.transform).AddComponent<TextMeshProUGUI>();
-                go.AddComponent<UIText>().registrationMode = NetworkRegistrationMode.LocalOnly;
+                Offline(go.AddComponent<UIText>());
                 go.AddComponent<UITextDataView>().propertyName = "label";
             }).GetComponent<UIText>();
             var field = Child(panel, "Field", go =>
