@@ -124,8 +124,9 @@ namespace UnityEngine
                 foreach (var g in child.gameObject.SelfAndDescendants(includeInactive)) yield return g;
         }
 
-        public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) => SelfAndDescendants(includeInactive).Select(g => g.GetComponent(type)).FirstOrDefault(c => c != null);
+        // As in Unity, the object the search starts on is checked even when it is inactive itself; inactive children are skipped.
+        public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponents<T>().Concat(GetComponentsInChildren<T>(true).Where(c => includeInactive || !(c is Component k) || k.gameObject.activeInHierarchy)).FirstOrDefault();
+        public Component GetComponentInChildren(Type type, bool includeInactive = false) => GetComponent(type) ?? SelfAndDescendants(includeInactive).Select(g => g.GetComponent(type)).FirstOrDefault(c => c != null);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => SelfAndDescendants(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
         public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);

@@ -124,6 +124,27 @@ namespace IxsaRa.Tests.Navigation
         }
 
         [Fact]
+        public void TeleportHitsTheFloorPlaneMovesThereAndKeepsAnUndoHistory()
+        {
+            var rig = Desktop();
+            var teleport = rig.Platform.GetComponent<Teleport>();
+            teleport.transitionType = NavigationPlatform.TransitionType.INSTANT;
+            teleport.targetSelector.staticPlaneIntersectionFlag = true;
+            var pointer = Matrix4x4.TRS(new Vector3(0, 2, 0), Quaternion.LookRotation(new Vector3(0, -1, 1)), Vector3.one);
+
+            teleport.SetTeleportState(Teleport.TeleportState.POSITION_DEF);
+            teleport.UpdateTeleportRayAndCalcIntersection(pointer);
+            Assert.True(teleport.hitFlag);
+            teleport.SetTeleportState(Teleport.TeleportState.TRANSITION);
+            Player.Step(1f / 60f);
+            Assert.Equal(2f, rig.Platform.transform.position.z, 3);
+            Assert.Equal(Teleport.TeleportState.OFF, teleport.teleportState);
+
+            Assert.True(teleport.ResetNavigationToLastPose());
+            Assert.False(teleport.ResetNavigationToLastPose());
+        }
+
+        [Fact]
         public void StereoWallGetsOffAxisFrustaAndSideBySideViewports()
         {
             var rig = new NavRig().Init(ViewingSetup.DeviceType.STEREO_PROJECTION, NavigationSetupType.Type.KEYBOARD_MOUSE);
