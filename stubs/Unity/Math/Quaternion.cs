@@ -39,7 +39,9 @@ namespace UnityEngine
         {
             Quaternion q = Normalized(this);
             float cw = Mathf.Clamp(q.w, -1f, 1f);
-            angle = 2f * (float)Math.Acos(cw) * Mathf.Rad2Deg;
+            // atan2 keeps near-identity rotations at ~0 (acos of a w rounded below 1 gives hundredths of a degree).
+            angle = 2f * (float)Math.Atan2(Math.Sqrt(q.x * q.x + q.y * q.y + q.z * q.z), Math.Abs(cw)) * Mathf.Rad2Deg;
+            if (cw < 0) angle = 360f - angle;
             float s = (float)Math.Sqrt(1f - cw * cw);
             axis = s < 1e-6f ? Vector3.right : new Vector3(q.x / s, q.y / s, q.z / s);
         }
