@@ -92,7 +92,7 @@ namespace IxsaRa.Tests.Navigation
         public void MobileRegistersToTheTrackedImage()
         {
             var rig = new NavRig().Init(ViewingSetup.DeviceType.MOBILE, NavigationSetupType.Type.TOUCH);
-            var offset = rig.ViewingSetup.transform.Find("Head").gameObject; // the phone's tracking space is its camera parent here
+            var offset = rig.ViewingSetup.transform.Find("XR Origin").gameObject;
             var reg = rig.ViewingSetup.gameObject.AddComponent<TrackingSpaceRegistrationMobile>();
             reg.viewingSetup = rig.ViewingSetup;
             reg.trackingSpaceOffsetGO = offset;
