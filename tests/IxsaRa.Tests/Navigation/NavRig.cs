@@ -60,7 +60,7 @@ namespace IxsaRa.Tests.Navigation
         public InputAction Action(string name) => Asset.FindAction(name);
 
         /// <summary>Bootstraps viewing + navigation the way ViewingSetupModuleInitializer does at start.</summary>
-        public NavRig Init(ViewingSetup.DeviceType device, NavigationSetupType.Type nav)
+        public NavRig Init(ViewingSetup.DeviceType device, NavigationSetupType.Type nav, System.Action<NavigationInitializer> scene = null)
         {
             var go = new GameObject("ViewingSetupModule");
             var vsm = go.AddComponent<ViewingSetupManager>();
@@ -68,6 +68,7 @@ namespace IxsaRa.Tests.Navigation
             var init = go.AddComponent<ViewingSetupModuleInitializer>();
             init.viewingSetupManager = vsm;
             init.navigationInitializer = ni;
+            scene?.Invoke(ni);
             init.Init(device, nav);
             ViewingSetup = vsm.GetViewingSetup();
             Platform = ni.GetNavigationPlatform();
