@@ -14,7 +14,6 @@ namespace UnityEngine.XR.ARSubsystems
     {
         readonly ulong low, high;
         public SerializableGuid(ulong guidLow, ulong guidHigh) { low = guidLow; high = guidHigh; }
-        public static SerializableGuid empty => default;
         public bool Equals(SerializableGuid other) => low == other.low && high == other.high;
         public override bool Equals(object obj) => obj is SerializableGuid g && Equals(g);
         public override int GetHashCode() => (low, high).GetHashCode();
@@ -29,7 +28,6 @@ namespace UnityEngine.XR.ARSubsystems
         public XRResultStatus(StatusCode code) { statusCode = code; }
         public StatusCode statusCode { get; }
         public bool IsSuccess() => statusCode >= 0;
-        public bool IsError() => statusCode < 0;
         public override string ToString() => statusCode.ToString();
     }
 
@@ -44,8 +42,6 @@ namespace UnityEngine.XR.ARSubsystems
     {
         public bool supportsSaveAnchor = true;
         public bool supportsLoadAnchor = true;
-        public bool supportsEraseAnchor = true;
-        public bool supportsGetSavedAnchorIds = true;
     }
 
     public class XRAnchorSubsystem
@@ -125,9 +121,6 @@ namespace UnityEngine.XR.ARFoundation
 
         static XRResultStatus Ok => new XRResultStatus(XRResultStatus.StatusCode.UnqualifiedSuccess);
         static XRResultStatus Failed => new XRResultStatus(XRResultStatus.StatusCode.UnknownError);
-
-        /// <summary>Host side: the tracker moved an anchor (reported as updated in the next frame).</summary>
-        public void ReportUpdated(ARAnchor anchor) => updated.Add(anchor);
 
         void Update()
         {

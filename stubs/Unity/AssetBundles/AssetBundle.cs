@@ -23,8 +23,6 @@ namespace UnityEngine
                 loaded[name] = prefab = (GameObject)readPrefab.Invoke(null, new object[] { json });
             return prefab;
         }
-
-        public void Unload(bool unloadAllLoadedObjects) { assets = null; loaded.Clear(); }
     }
 }
 

@@ -26,7 +26,6 @@ namespace UnityEngine
             get => customProjection ?? Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane);
             set => customProjection = value;
         }
-        public void ResetProjectionMatrix() => customProjection = null;
 
         public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
     }

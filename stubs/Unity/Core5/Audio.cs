@@ -6,8 +6,5 @@ namespace UnityEngine
         public float pitch = 1f;
     }
 
-    public class Animator : Behaviour
-    {
-        public bool applyRootMotion;
-    }
+    public class Animator : Behaviour { }
 }

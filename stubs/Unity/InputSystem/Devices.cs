@@ -16,12 +16,9 @@ namespace UnityEngine.InputSystem
         public bool isPressed { get => IsPressed(); set => pressValue = value ? 1f : 0f; }
     }
 
-    public class KeyControl : ButtonControl { }
-
     public class QuaternionControl : InputControl
     {
         public Quaternion value = Quaternion.identity;
-        public Quaternion ReadValue() => value;
     }
 
     public class Vector2Control : InputControl
@@ -33,7 +30,6 @@ namespace UnityEngine.InputSystem
     public class InputDevice
     {
         public bool enabled { get; internal set; }
-        public bool added = true;
     }
 
     public class Keyboard : InputDevice
@@ -41,8 +37,8 @@ namespace UnityEngine.InputSystem
         static Keyboard currentKeyboard;
         static Keyboard() { Player.ResetHooks += () => currentKeyboard = null; }
         public static Keyboard current => currentKeyboard ?? (currentKeyboard = new Keyboard());
-        public KeyControl leftAltKey { get; } = new KeyControl();
-        public KeyControl rightAltKey { get; } = new KeyControl();
+        public ButtonControl leftAltKey { get; } = new ButtonControl();
+        public ButtonControl rightAltKey { get; } = new ButtonControl();
     }
 
     public class Mouse : InputDevice
@@ -51,7 +47,6 @@ namespace UnityEngine.InputSystem
         static Mouse() { Player.ResetHooks += () => currentMouse = null; }
         public static Mouse current => currentMouse ?? (currentMouse = new Mouse());
         public Vector2Control position { get; } = new Vector2Control();
-        public ButtonControl leftButton { get; } = new ButtonControl();
     }
 
     /// <summary>The device's attitude; only present when the host adds one (InputSystem.AddDevice).</summary>

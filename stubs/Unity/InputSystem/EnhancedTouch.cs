@@ -13,7 +13,6 @@ namespace UnityEngine.InputSystem.EnhancedTouch
     {
         public static bool enabled { get; private set; }
         public static void Enable() => enabled = true;
-        public static void Disable() => enabled = false;
     }
 
     public struct Touch
@@ -25,7 +24,6 @@ namespace UnityEngine.InputSystem.EnhancedTouch
         public double startTime;
 
         public bool ended => phase == TouchPhase.Ended || phase == TouchPhase.Canceled;
-        public bool began => phase == TouchPhase.Began;
 
         static readonly List<Touch> touches = new List<Touch>();
         static Touch() { Player.ResetHooks += () => touches.Clear(); }

@@ -21,7 +21,6 @@ namespace UnityEngine.InputSystem
 
         public string name => actionName;
         public Guid id { get; }
-        public InputActionMap actionMap { get; internal set; }
         public bool enabled => enabledFlag;
         public InputActionPhase phase => !enabledFlag ? InputActionPhase.Disabled : pressed ? InputActionPhase.Performed : InputActionPhase.Waiting;
 
@@ -66,7 +65,7 @@ namespace UnityEngine.InputSystem
 
         public InputAction AddAction(string actionName)
         {
-            var a = new InputAction(actionName) { actionMap = this };
+            var a = new InputAction(actionName);
             if (enabled) a.Enable();
             actionList.Add(a);
             return a;
@@ -82,7 +81,6 @@ namespace UnityEngine.InputSystem
     public class InputActionAsset : ScriptableObject
     {
         readonly List<InputActionMap> maps = new List<InputActionMap>();
-        public IReadOnlyList<InputActionMap> actionMaps => maps;
 
         public InputActionMap AddActionMap(string mapName)
         {

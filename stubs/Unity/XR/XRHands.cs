@@ -7,8 +7,6 @@ namespace UnityEngine.XR.Hands
     {
         public UnityEvent<bool> trackingChanged = new UnityEvent<bool>();
         public bool handIsTracked { get; private set; }
-        /// <summary>Host side: the hand is found or lost.</summary>
-        public void SetTracked(bool tracked) { handIsTracked = tracked; trackingChanged.Invoke(tracked); }
     }
 
     public class XRHandSkeletonDriver : MonoBehaviour

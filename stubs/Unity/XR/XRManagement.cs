@@ -23,12 +23,7 @@ namespace UnityEngine.XR.OpenXR
     public class OpenXRSettings
     {
         public static bool AllowRecentering { get; private set; }
-        public static float FloorOffset { get; private set; }
-        public static void SetAllowRecentering(bool allowRecentering, float floorOffset = 1.5f)
-        {
-            AllowRecentering = allowRecentering;
-            FloorOffset = floorOffset;
-        }
+        public static void SetAllowRecentering(bool allowRecentering, float floorOffset = 1.5f) => AllowRecentering = allowRecentering;
     }
 }
 

@@ -7,9 +7,9 @@ namespace UnityEngine.XR
 {
     public class XRInputSubsystem
     {
+#pragma warning disable CS0067 // raised by a device; none is attached
         public event Action<XRInputSubsystem> trackingOriginUpdated;
-        /// <summary>Host side: the device reports a new tracking origin (recenter).</summary>
-        public void RaiseTrackingOriginUpdated() => trackingOriginUpdated?.Invoke(this);
+#pragma warning restore CS0067
     }
 }
 

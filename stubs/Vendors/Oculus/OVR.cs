@@ -33,9 +33,9 @@ public class OVRManager : MonoBehaviour
     static OVRManager() { Player.ResetHooks += () => { boundaryInstance = new OVRBoundary(); InputFocusAcquired = null; }; }
 
     public static OVRBoundary boundary => boundaryInstance;
+#pragma warning disable CS0067 // raised by the headset runtime; none is attached
     public static event Action InputFocusAcquired;
-    /// <summary>Host side: the app regains input focus (e.g. after the system menu).</summary>
-    public static void RaiseInputFocusAcquired() => InputFocusAcquired?.Invoke();
+#pragma warning restore CS0067
 }
 
 public static class OVRExtensions
