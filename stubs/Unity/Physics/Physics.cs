@@ -20,6 +20,9 @@ namespace UnityEngine
 
     public partial class Collider
     {
+        // The first collider hooks the physics step (trigger messages) into the frame loop.
+        static Collider() => System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(Physics).TypeHandle);
+
         /// <summary>World axis-aligned bounds of the collider shape (local shape transformed by the object's matrix).</summary>
         public Bounds bounds
         {
