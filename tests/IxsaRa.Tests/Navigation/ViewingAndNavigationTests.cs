@@ -145,6 +145,21 @@ namespace IxsaRa.Tests.Navigation
         }
 
         [Fact]
+        public void TappingTheTeleportKeyJumpsToTheFloorUnderTheMouse()
+        {
+            var rig = Desktop();
+            var cam = rig.ViewingSetup.GetCameraGO(0).transform;
+            cam.localPosition = new Vector3(0, 1.7f, 0);
+            cam.localRotation = Quaternion.Euler(30, 0, 0);
+            rig.Value("MouseScreenSpacePos", new Vector2(Screen.width / 2f, Screen.height / 2f));
+            rig.Press("TeleportKey");
+            Player.Step(1f / 60f);
+            rig.Release("TeleportKey"); // a tap (under 0.3 s): instant teleport, no GPU hit so the floor plane is used
+            NavRig.Frames(200);
+            Assert.Equal(1.7f / Mathf.Tan(30f * Mathf.Deg2Rad), rig.Platform.transform.position.z, 2);
+        }
+
+        [Fact]
         public void StereoWallGetsOffAxisFrustaAndSideBySideViewports()
         {
             var rig = new NavRig().Init(ViewingSetup.DeviceType.STEREO_PROJECTION, NavigationSetupType.Type.KEYBOARD_MOUSE);
