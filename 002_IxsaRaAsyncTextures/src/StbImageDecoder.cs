@@ -3,7 +3,7 @@ using System.IO;
 using System.Threading.Tasks;
 using IxsaRa.AsyncTextures.Types;
 
-using vStbImageSharp;
+using StbImageSharp;
 
 namespace IxsaRa.AsyncTextures;
 

@@ -109,8 +109,8 @@ namespace Galdatec.RalbeTorPlayback
             currentFrame = 0;
             foreach (ObjectRecord record in objectsToPlayback)
             {
-                record.obj.transform.position = record.keyFrameData[0].position;
-                record.obj.transform.rotation = record.keyFrameData[0].rotation;
+                record.obj.transform.localPosition = record.keyFrameData[0].position;
+                record.obj.transform.localRotation = record.keyFrameData[0].rotation;
                 record.obj.transform.localScale = record.keyFrameData[0].scale;
             }
         }
@@ -146,8 +146,8 @@ namespace Galdatec.RalbeTorPlayback
             }
             for (int i = 0; i < objectsToPlayback.Count; i++)
             {
-                objectsToPlayback[i].obj.transform.position      = objectsToPlayback[i].keyFrameData[currentFrame].position;
-                objectsToPlayback[i].obj.transform.rotation      = objectsToPlayback[i].keyFrameData[currentFrame].rotation;
+                objectsToPlayback[i].obj.transform.localPosition = objectsToPlayback[i].keyFrameData[currentFrame].position;
+                objectsToPlayback[i].obj.transform.localRotation = objectsToPlayback[i].keyFrameData[currentFrame].rotation;
                 objectsToPlayback[i].obj.transform.localScale    = objectsToPlayback[i].keyFrameData[currentFrame].scale;
             }
         }
@@ -167,8 +167,8 @@ namespace Galdatec.RalbeTorPlayback
 
             for (int i = 0; i < objectsToPlayback.Count; i++)
             {
-                objectsToPlayback[i].obj.transform.position = objectsToPlayback[i].keyFrameData[currentFrame].position;
-                objectsToPlayback[i].obj.transform.rotation = objectsToPlayback[i].keyFrameData[currentFrame].rotation;
+                objectsToPlayback[i].obj.transform.localPosition = objectsToPlayback[i].keyFrameData[currentFrame].position;
+                objectsToPlayback[i].obj.transform.localRotation = objectsToPlayback[i].keyFrameData[currentFrame].rotation;
                 objectsToPlayback[i].obj.transform.localScale = objectsToPlayback[i].keyFrameData[currentFrame].scale;
             }
         }
@@ -192,8 +192,8 @@ namespace Galdatec.RalbeTorPlayback
                 currentFrame = i;
 
                 float timeElapsed   = 0.0f;
-                Vector3 startPosition   = record.obj.transform.position;
-                Quaternion startRotation = record.obj.transform.rotation;
+                Vector3 startPosition   = record.obj.transform.localPosition;
+                Quaternion startRotation = record.obj.transform.localRotation;
                 Vector3 startScale  = record.obj.transform.localScale;
                 
                 // On the end frame the previous step's duration is kept, so the last segment
@@ -212,11 +212,11 @@ namespace Galdatec.RalbeTorPlayback
                 {
                     if (!disableTranslate)
                     {
-                        record.obj.transform.position = Vector3.Lerp(startPosition, record.keyFrameData[i].position, timeElapsed / keyFrameDur);
+                        record.obj.transform.localPosition = Vector3.Lerp(startPosition, record.keyFrameData[i].position, timeElapsed / keyFrameDur);
                     }
                     if (!disableRotate)
                     {
-                        record.obj.transform.rotation = Quaternion.Slerp(startRotation, record.keyFrameData[i].rotation, timeElapsed / keyFrameDur);
+                        record.obj.transform.localRotation = Quaternion.Slerp(startRotation, record.keyFrameData[i].rotation, timeElapsed / keyFrameDur);
                     }
                     record.obj.transform.localScale    = Vector3.Lerp(startScale, record.keyFrameData[i].scale, timeElapsed / keyFrameDur);
 
@@ -227,11 +227,11 @@ namespace Galdatec.RalbeTorPlayback
                 // factor reaches 1.
                 if (!disableTranslate)
                 {
-                    record.obj.transform.position = record.keyFrameData[i].position;
+                    record.obj.transform.localPosition = record.keyFrameData[i].position;
                 }
                 if (!disableRotate)
                 {
-                    record.obj.transform.rotation = record.keyFrameData[i].rotation;
+                    record.obj.transform.localRotation = record.keyFrameData[i].rotation;
                 }
                 record.obj.transform.localScale    = record.keyFrameData[i].scale;
                 
