@@ -48,6 +48,7 @@ namespace UnityEngine
     {
         public TextureFormat format { get; private set; }
         public bool isLinear { get; }
+        readonly bool mipChain;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
@@ -55,6 +56,7 @@ namespace UnityEngine
         {
             format = textureFormat;
             isLinear = linear;
+            this.mipChain = mipChain;
             Resize(width, height);
             mipLevels = mipChain ? FullMipCount(width, height) : 1;
         }
@@ -71,13 +73,12 @@ namespace UnityEngine
             {
                 return false;
             }
-            bool mips = mipLevels > 1;
             Resize(image.Width, image.Height);
             int row = image.Width * 4;
             for (int y = 0; y < image.Height; y++)
                 Buffer.BlockCopy(image.Data, (image.Height - 1 - y) * row, pixels, y * row, row);
             format = TextureFormat.RGBA32;
-            mipLevels = mips ? FullMipCount(image.Width, image.Height) : 1;
+            mipLevels = mipChain ? FullMipCount(image.Width, image.Height) : 1;
             return true;
         }
 
@@ -95,7 +96,7 @@ namespace UnityEngine
         public bool Reinitialize(int width, int height)
         {
             Resize(width, height);
-            if (mipLevels > 1) mipLevels = FullMipCount(width, height);
+            mipLevels = mipChain ? FullMipCount(width, height) : 1;
             return true;
         }
 

@@ -1099,6 +1099,12 @@ namespace IxsaRa.GLoD
                                     mustSplit.Insert(pay);
                                 }
                             }
+                            else
+                            {
+                                // A loaded node in the cut that is hidden (after Hide or a root
+                                // collapse) is shown again by Split.
+                                mustSplit.Insert(new Payload(id, traversalId, error));
+                            }
                         }
                         else
                         {
