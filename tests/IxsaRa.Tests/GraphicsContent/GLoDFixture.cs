@@ -103,7 +103,7 @@ namespace IxsaRa.Tests.GraphicsContent
             {
                 objects = new[] {
                     new {
-                        name = "Machine", url = packedUrl, objectId = 2, errorThreshold,
+                        name = "Machine", url = packedUrl, objectId = 2, errorThreshold, asyncTextureUpload = true,
                         nodes = new[] {
                             Node("machine_root", rootUrl, 0, 0, -1, 4f, 0f, 2f),
                             Node("machine_left", null, 0, left.Length, 0, 1f, -0.5f, 1f),

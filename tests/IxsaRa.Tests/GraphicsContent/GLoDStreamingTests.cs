@@ -63,6 +63,9 @@ namespace IxsaRa.Tests.GraphicsContent
             for (int i = 0; i < 10; i++) Player.Step(0.02f);
             Assert.True(GLoDFixture.Settled(glod, 0));
             Assert.Null(glod.nodes[1].handle);
+            // Textures of this model are decoded off the main thread into render textures.
+            Texture uploaded = glod.nodes[0].handle.GetMaterials()[0].GetTexture("_MainTex");
+            Assert.Equal((4, 8), (Assert.IsType<RenderTexture>(uploaded).width, uploaded.height));
 
             f.LookFrom(-3);
             Assert.True(Player.StepUntil(() => GLoDFixture.Settled(glod, 1, 2)));
