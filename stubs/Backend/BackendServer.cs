@@ -100,6 +100,19 @@ namespace IxsaRa.Backend
 				await RoomSocket(ctx);
 				return;
 			}
+			// Content files (/content/...) are public, like a CDN: GLB data is fetched without auth
+			// (GLoDLoaderManager sends no data auth string); byte ranges are served for packed files.
+			if (method == "GET" && seg.Length > 1 && seg[0] == "content" && ContentFile(seg) is string publicFile)
+			{
+				await Results.File(publicFile, "application/octet-stream", enableRangeProcessing: true).ExecuteAsync(ctx);
+				return;
+			}
+			// Licence server stand-in: every licence check is refused.
+			if (path == "/license/")
+			{
+				await Json(ctx, 403, new JsonObject { ["licensed"] = false, ["detail"] = "Licence refused." });
+				return;
+			}
 			JsonObject user = UserOf(ctx.Request.Headers.Authorization.ToString(), "Token ");
 			if (user == null)
 			{

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
 using System.Text;
-using System.Threading;
 using IxsaRa.Backend;
 using IxsaRa.GLoD;
 using Newtonsoft.Json;
@@ -41,7 +40,7 @@ namespace IxsaRa.Tests.GraphicsContent
             };
             string settingsPath = Path.Combine(root, "settings.json");
             File.WriteAllText(settingsPath, settings.ToString());
-            backend = WithoutMainThreadContext(() => BackendServer.Start(0, settingsPath, Path.Combine(root, "store")));
+            backend = BackendServer.Start(0, settingsPath, Path.Combine(root, "store"));
             using (var http = new HttpClient())
             {
                 var login = http.PostAsync(backend.BaseUrl + "/auth/login/", new StringContent("{\"email\":\"viewer@example.org\",\"password\":\"viewer-pw\"}", Encoding.UTF8, "application/json")).Result;
@@ -136,19 +135,10 @@ namespace IxsaRa.Tests.GraphicsContent
             return !glod.loading;
         }
 
-        /// <summary>The server's own awaits must not wait for the engine's main-thread queue.</summary>
-        static T WithoutMainThreadContext<T>(Func<T> action)
-        {
-            SynchronizationContext context = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(null);
-            try { return action(); }
-            finally { SynchronizationContext.SetSynchronizationContext(context); }
-        }
-
         public void Dispose()
         {
             Player.Reset();
-            WithoutMainThreadContext(() => { backend.Dispose(); return 0; });
+            backend.Dispose();
             try { Directory.Delete(root, true); } catch (IOException) { }
         }
     }
