@@ -132,5 +132,15 @@ namespace Unity.Cinemachine
     public static class CinemachineCore
     {
         public static UnityEvent<CinemachineBrain> CameraUpdatedEvent = new UnityEvent<CinemachineBrain>();
+
+        static CinemachineCore()
+        {
+            // A fresh player starts without the listeners and cameras of the previous one.
+            UnityEngine.StandIn.Player.ResetHooks += () =>
+            {
+                CameraUpdatedEvent.RemoveAllListeners();
+                CinemachineVirtualCamera.active.Clear();
+            };
+        }
     }
 }

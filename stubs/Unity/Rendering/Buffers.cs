@@ -19,8 +19,6 @@ namespace UnityEngine
             data = new byte[count * stride];
         }
 
-        public bool IsValid() => data != null;
-
         public void SetData(Array values)
         {
             int bytes = Buffer.ByteLength(values);
@@ -56,8 +54,6 @@ namespace UnityEngine
             this.stride = stride;
             data = new byte[count * stride];
         }
-
-        public bool IsValid() => data != null;
 
         public void SetData(Array values)
         {

@@ -16,7 +16,6 @@ namespace UnityEngine
         public Vector4 GetVector(string name) => properties.TryGetValue(name, out var v) ? (v is Vector4 x ? x : v is Color c ? (Vector4)c : default(Vector4)) : default(Vector4);
 
         public void SetInteger(string name, int value) => properties[name] = value;
-        public int GetInteger(string name) => GetInt(name);
 
         public void SetTexture(string name, Texture value) => properties[name] = value;
         public Texture GetTexture(string name) => properties.TryGetValue(name, out var v) ? v as Texture : null;
@@ -34,7 +33,6 @@ namespace UnityEngine
         public void SetColorArray(string name, Color[] values) => properties[name] = values.Select(c => (Vector4)c).ToArray();
 
         public void SetFloatArray(string name, float[] values) => properties[name] = (float[])values.Clone();
-        public float[] GetFloatArray(string name) => properties.TryGetValue(name, out var v) && v is float[] a ? (float[])a.Clone() : null;
 
         public void SetBuffer(string name, ComputeBuffer value) => properties[name] = value;
         public void SetBuffer(string name, GraphicsBuffer value) => properties[name] = value;
@@ -42,7 +40,6 @@ namespace UnityEngine
         public void EnableKeyword(string keyword) => properties[KeywordPrefix + keyword] = true;
         public void DisableKeyword(string keyword) => properties.Remove(KeywordPrefix + keyword);
         public bool IsKeywordEnabled(string keyword) => properties.ContainsKey(KeywordPrefix + keyword);
-        public string[] shaderKeywords => properties.Keys.Where(k => k.StartsWith(KeywordPrefix)).Select(k => k.Substring(KeywordPrefix.Length)).ToArray();
 
         public void SetOverrideTag(string tag, string value) => properties[TagPrefix + tag] = value;
         public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") =>

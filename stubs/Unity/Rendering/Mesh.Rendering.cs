@@ -20,10 +20,7 @@ namespace UnityEngine
         SubMeshDescriptor[] subMeshes = new SubMeshDescriptor[0];
 
         public int vertexCount => vertexCountValue;
-        public int subMeshCount => subMeshes.Length;
         public IndexFormat indexFormat { get => indexFormatValue; set => indexFormatValue = value; }
-        public SubMeshDescriptor GetSubMesh(int index) => subMeshes[index];
-        public VertexAttributeDescriptor[] GetVertexAttributes() => (VertexAttributeDescriptor[])layout.Clone();
 
         public void SetVertexBufferParams(int vertexCount, params VertexAttributeDescriptor[] attributes)
         {

@@ -47,7 +47,6 @@ namespace UnityEngine
     public class Texture2D : Texture
     {
         public TextureFormat format { get; private set; }
-        public bool isLinear { get; }
         readonly bool mipChain;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
@@ -55,7 +54,6 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
             format = textureFormat;
-            isLinear = linear;
             this.mipChain = mipChain;
             Resize(width, height);
             mipLevels = mipChain ? FullMipCount(width, height) : 1;
@@ -100,14 +98,6 @@ namespace UnityEngine
             return true;
         }
 
-        public Color32[] GetPixels32()
-        {
-            var result = new Color32[pixelWidth * pixelHeight];
-            for (int i = 0; i < result.Length; i++)
-                result[i] = new Color32(pixels[i * 4], pixels[i * 4 + 1], pixels[i * 4 + 2], pixels[i * 4 + 3]);
-            return result;
-        }
-
         public Color GetPixel(int x, int y) => PixelAt(x, y);
 
         /// <summary>Copies a region of RenderTexture.active into this texture at (destX, destY).</summary>
@@ -130,7 +120,6 @@ namespace UnityEngine
         public bool autoGenerateMips;
         public bool enableRandomWrite;
         public int volumeDepth;
-        public int msaaSamples;
 
         public RenderTextureDescriptor(int width, int height, GraphicsFormat colorFormat, int depthBufferBits)
         {
@@ -143,7 +132,6 @@ namespace UnityEngine
             autoGenerateMips = true;
             enableRandomWrite = false;
             volumeDepth = 1;
-            msaaSamples = 1;
         }
 
         public bool sRGB => graphicsFormat == GraphicsFormat.R8G8B8A8_SRGB || graphicsFormat == GraphicsFormat.B8G8R8A8_SRGB;

@@ -100,16 +100,17 @@ namespace IxsaRa.GLoD
             {
                 Destroy(texture);
             }
-            foreach (Texture texture in gpuBytesUsed.Keys)
-            {
-                if (!usedTextures.Contains(texture))
-                    continue;
-                gpuMemoryBytes -= gpuBytesUsed[texture];
-            }
             freeTextures.Clear();
             usedTextures.Clear();
             gpuBytesUsed.Clear();
             freeSlots = 0;
+
+            // Only the asynchronously loaded textures that are still registered stay counted.
+            gpuMemoryBytes = 0;
+            foreach (ulong bytes in asyncBytesUsed.Values)
+            {
+                gpuMemoryBytes += bytes;
+            }
         }
 
         /// <summary>
