@@ -46,7 +46,8 @@ namespace IxsaRa.AsyncTextures
         /// Decodes the image and writes it into destination with its lower left corner at (x, y) of
         /// mip level destinationMip. The rows are flipped so that row 0 is the image's bottom row, as
         /// Unity textures are stored. Interleaved uploads write sliceSize rows per frame; with
-        /// autoCalibrate the band height adapts to stay within frameBudgetMs.
+        /// autoCalibrate the band height adapts to stay within frameBudgetMs. The destination's format
+        /// and mip chain are given, so mipCount and skipGammaCorrection only matter for new textures.
         /// </summary>
         public async Task LoadTextureAsync(RenderTexture destination,
                                            byte[] encodedData,

@@ -81,6 +81,16 @@ namespace IxsaRa.Tests.GraphicsContent
             Assert.True(Player.StepUntil(() => GLoDFixture.Settled(glod, 0)));
             Assert.Equal(new[] { 0 }, glod.cut);
             Assert.Contains(1, glod.deleteCandidate);
+
+            int cleanups = 0;
+            f.runtime.onCleanup.AddListener(go => cleanups++);
+            var cleanup = f.runtime.Cleanup();
+            Assert.True(Player.StepUntil(() => cleanup.IsCompleted));
+            Player.Step(0.02f);
+            Assert.Equal(1, cleanups);
+            Assert.False(f.runtime.IsRunning());
+            Assert.True(glod == null);
+            Assert.Equal(0ul, f.runtime.memMngr.GetCurrentGPUMemoryBytes());
         }
 
         [Fact]

@@ -170,7 +170,7 @@ namespace IxsaRa.GLoD
 
             running = true;
             loading = true;
-            _ = LoadScene();
+            LoadScene().ContinueWith(t => Debug.LogException(t.Exception.InnerException), TaskContinuationOptions.OnlyOnFaulted);
         }
 
         async Task LoadScene()
