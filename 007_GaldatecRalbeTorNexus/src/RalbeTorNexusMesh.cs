@@ -58,6 +58,20 @@ namespace Galdatec.RalbeTorNexus
             public UInt16 height; // uint16
         }
 
+        // Download state of a node, kept as a byte in status[].
+        public enum NodeStatus : byte
+        {
+            EMPTY = 0,
+            PENDING = 1,
+            LOADED = 2
+        }
+
+        // The same states under their byte names, for comparing with status[] directly.
+        public static class RalbeTorNexusNodeStatus
+        {
+            public const byte NNS_EMPTY = (byte)NodeStatus.EMPTY;
+        }
+
         public void Initialize(string dcp, string dcpSpecular)
         {
             diskCachePath = dcp;

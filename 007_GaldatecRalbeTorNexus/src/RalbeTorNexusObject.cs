@@ -595,14 +595,13 @@ public class RalbeTorNexusObject : MonoBehaviour
     float[] mvpinv = this.modelViewProjInv;
     float[] planes = this.planes;
     // Each row holds one frustum plane as (a, b, c, d) built from the column-major MVP; a point is
-    // inside when a*x + b*y + c*z + d >= 0. The Far and Near rows are built identically here, so
-    // both test the same plane.
+    // inside when a*x + b*y + c*z + d >= 0.
     planes[ 0] = mvp[ 0] + mvp[ 3]; planes[ 1] = mvp[ 4] + mvp[ 7]; planes[ 2] = mvp[ 8] + mvp[11]; planes[ 3] = mvp[12] + mvp[15];  // Left
     planes[ 4] = -mvp[ 0] + mvp[ 3]; planes[ 5] = -mvp[ 4] + mvp[ 7]; planes[ 6] = -mvp[ 8] + mvp[11]; planes[ 7] = -mvp[12] + mvp[15];  // Right
     planes[ 8] = mvp[ 1] + mvp[ 3]; planes[ 9] = mvp[ 5] + mvp[ 7]; planes[10] = mvp[ 9] + mvp[11]; planes[11] = mvp[13] + mvp[15];  // Bottom
     planes[12] = -mvp[ 1] + mvp[ 3]; planes[13] = -mvp[ 5] + mvp[ 7]; planes[14] = -mvp[ 9] + mvp[11]; planes[15] = -mvp[13] + mvp[15];  // Top
     planes[16] = -mvp[ 2] + mvp[ 3]; planes[17] = -mvp[ 6] + mvp[ 7]; planes[18] = -mvp[10] + mvp[11]; planes[19] = -mvp[14] + mvp[15];  // Far
-    planes[20] = -mvp[ 2] + mvp[ 3]; planes[21] = -mvp[ 6] + mvp[ 7]; planes[22] = -mvp[10] + mvp[11]; planes[23] = -mvp[14] + mvp[15];  // Near
+    planes[20] = mvp[ 2] + mvp[ 3]; planes[21] = mvp[ 6] + mvp[ 7]; planes[22] = mvp[10] + mvp[11]; planes[23] = mvp[14] + mvp[15];  // Near
 
     // Normalize.
     for (int i = 0; i < 24; i += 4)

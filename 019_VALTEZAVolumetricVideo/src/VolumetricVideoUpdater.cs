@@ -102,8 +102,8 @@ namespace VALTEZA.VolumetricVideo
         private float[]  received_decompressed_calibration_payload             = new float[128 * 2];
         private float[]  received_decompressed_calibration_payload_back        = new float[128 * 2];
         private byte[]   received_decompressed_calibration_payload_back_as_bytes = new byte[1024];
-        private byte[]   received_decompressed_tsdf_payload                    = new byte[1];
-        private byte[]   received_decompressed_tsdf_payload_back               = new byte[1];
+        private byte[]   received_decompressed_tsdf_payload                    = new byte[10000 * 4 + 50000 * 4];
+        private byte[]   received_decompressed_tsdf_payload_back               = new byte[10000 * 4 + 50000 * 4];
         private byte[]   received_decompressed_block_indices_payload           = new byte[50000];
         private byte[]   received_decompressed_block_indices_payload_back      = new byte[50000];
         private byte[]   received_compressed_jpeg_image                        = new byte[4000000];
@@ -670,14 +670,13 @@ namespace VALTEZA.VolumetricVideo
                                     triangle_back_message_header.texture.block_index_data_payload_offset[0], 
                                     debug_buffer, 0, 
                                     10 * sizeof(UInt32));
-
+                    }
 
                         Buffer.BlockCopy(message, 
                                     triangle_back_message_header.texture.block_index_data_payload_offset[0], 
                                     received_decompressed_block_indices_payload_back, 0, 
                                     triangle_back_message_header.texture.num_occupied_tiles[0] 
                                     * sizeof(UInt32));
-                    }
                 }
                 else
                 {
@@ -846,6 +845,9 @@ namespace VALTEZA.VolumetricVideo
             _update_occupied_tsdf_volume_blocks_compute_shader = Resources.Load("ComputeShaders/UpdateOccupiedTSDFVolumeBlocks") as ComputeShader;
             _update_occupied_color_render_texture_tiles = Resources.Load("ComputeShaders/UpdateOccupiedColorTiles") as ComputeShader;
             _clear_tsdf_volume_compute_shader = Resources.Load("ComputeShaders/ClearTSDFVolume") as ComputeShader;
+            clear_tsdf_volume_kernel_index = _clear_tsdf_volume_compute_shader.FindKernel("CSMain");
+            update_occupied_tsdf_volume_blocks_kernel_index = _update_occupied_tsdf_volume_blocks_compute_shader.FindKernel("CSMain");
+            update_color_render_texture_kernel_index = _update_occupied_color_render_texture_tiles.FindKernel("CSMain");
          }
 
         void _load_procedural_draw_materials()
@@ -890,7 +892,7 @@ namespace VALTEZA.VolumetricVideo
                     int read_offset = 0;
 
                     int flat_frame_header_size = 92;
-                    Buffer.BlockCopy(m_recorded_video_bytes, read_offset, avatar_recorded_stream_info_header, 0, flat_frame_header_size);
+                    avatar_recorded_stream_info_header[0] = System.Runtime.InteropServices.MemoryMarshal.Read<ProtocolHeaders.general_frame_header_t>(new ReadOnlySpan<byte>(m_recorded_video_bytes, read_offset, flat_frame_header_size));
                     read_offset += flat_frame_header_size;
 
                     int running_offset       = read_offset + avatar_recorded_stream_info_header[0].num_recorded_frames * sizeof(UInt32);
@@ -898,6 +900,7 @@ namespace VALTEZA.VolumetricVideo
                     // Read Offset data
                     for(int i = 0; i < avatar_recorded_stream_info_header[0].num_recorded_frames; i++)
                     {
+                        package_lengths[i] = BitConverter.ToInt32(m_recorded_video_bytes, read_offset + i * sizeof(UInt32));
                         package_start_offsets[i] = running_offset;
                         running_offset += package_lengths[i];
                     }
