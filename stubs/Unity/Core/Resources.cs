@@ -9,7 +9,7 @@ using UnityEngine.StandIn;
 
 namespace UnityEngine
 {
-    public static class Resources
+    public static partial class Resources
     {
         static readonly Dictionary<string, GameObject> prefabs = new Dictionary<string, GameObject>();
 
@@ -27,6 +27,8 @@ namespace UnityEngine
                     prefabs[path] = prefab = ReadPrefab(JObject.Parse(File.ReadAllText(file)));
                 return prefab;
             }
+            var fileAsset = LoadAssetFile(path, type);
+            if (fileAsset != null) return fileAsset;
             if (typeof(GameObject).IsAssignableFrom(type) || typeof(Component).IsAssignableFrom(type) || type == typeof(Object))
                 return null;
             var art = (Object)Object.CreateInstance(type);
