@@ -16,6 +16,7 @@ namespace UnityEngine
             return kernels.IndexOf(name);
         }
 
+        // Kernel-bound values are keyed "<kernel>/<name>", global ones by name.
         public void SetBuffer(int kernelIndex, string name, ComputeBuffer buffer) => values[kernelIndex + "/" + name] = buffer;
         public void SetBuffer(int kernelIndex, string name, GraphicsBuffer buffer) => values[kernelIndex + "/" + name] = buffer;
         public void SetTexture(int kernelIndex, string name, Texture texture) => values[kernelIndex + "/" + name] = texture;
@@ -27,7 +28,7 @@ namespace UnityEngine
 
         public void Dispatch(int kernelIndex, int threadGroupsX, int threadGroupsY, int threadGroupsZ)
         {
-            RenderLog.dispatches.Add(new RenderLog.Dispatch { shader = this, kernel = kernelIndex, x = threadGroupsX, y = threadGroupsY, z = threadGroupsZ });
+            RenderLog.dispatches.Add(new RenderLog.Dispatch { shader = this, kernel = kernelIndex, x = threadGroupsX, y = threadGroupsY, z = threadGroupsZ, bindings = new Dictionary<string, object>(values) });
         }
     }
 }

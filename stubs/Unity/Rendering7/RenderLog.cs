@@ -19,6 +19,8 @@ namespace UnityEngine.StandIn
             public ComputeShader shader;
             public int kernel;
             public int x, y, z;
+            // the values bound to the shader when it was dispatched
+            public Dictionary<string, object> bindings;
         }
 
         public static readonly List<Draw> draws = new List<Draw>();
