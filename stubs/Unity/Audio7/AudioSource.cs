@@ -3,11 +3,9 @@ namespace UnityEngine
 {
     public partial class AudioSource : Behaviour
     {
-        public AudioClip clip;
         public float time;
         public bool isPlaying { get; private set; }
 
-        public void Play() { isPlaying = true; }
         public void Stop() { isPlaying = false; time = 0; }
     }
 }

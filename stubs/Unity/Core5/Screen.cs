@@ -21,11 +21,6 @@ namespace UnityEngine
         public static bool visible { get; set; } = true;
     }
 
-    public static class Gizmos
-    {
-        public static Color color { get; set; } = Color.white;
-        public static void DrawLine(Vector3 from, Vector3 to) { }
-    }
 
     public static class RenderSettings
     {

@@ -5,5 +5,6 @@ namespace UnityEngine
     {
         public static Color color { get; set; } = Color.white;
         public static void DrawRay(Vector3 from, Vector3 direction) { }
+        public static void DrawLine(Vector3 from, Vector3 to) { }
     }
 }

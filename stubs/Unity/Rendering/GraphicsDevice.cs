@@ -10,8 +10,6 @@ namespace UnityEngine.StandIn
     {
         public static bool supportsComputeShaders = true;
         public static int graphicsMemorySize = 4096;
-        public static int screenWidth = 1920;
-        public static int screenHeight = 1080;
 
         static GraphicsDevice()
         {
@@ -22,15 +20,13 @@ namespace UnityEngine.StandIn
         {
             supportsComputeShaders = true;
             graphicsMemorySize = 4096;
-            screenWidth = 1920;
-            screenHeight = 1080;
         }
     }
 }
 
 namespace UnityEngine
 {
-    public static class SystemInfo
+    public static partial class SystemInfo
     {
         public static bool supportsComputeShaders => StandIn.GraphicsDevice.supportsComputeShaders;
 
@@ -41,11 +37,6 @@ namespace UnityEngine
         public static GraphicsFormat GetCompatibleFormat(GraphicsFormat format, FormatUsage usage) => format;
     }
 
-    public static partial class Screen
-    {
-        public static int width => StandIn.GraphicsDevice.screenWidth;
-        public static int height => StandIn.GraphicsDevice.screenHeight;
-    }
 }
 
 namespace UnityEngine.Rendering

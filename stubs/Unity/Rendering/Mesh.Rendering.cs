@@ -60,6 +60,22 @@ namespace UnityEngine
             source.CopyTo(new Span<byte>(indexData, offset, source.Length));
         }
 
+        public VertexAttributeDescriptor[] GetVertexAttributes() => (VertexAttributeDescriptor[])layout.Clone();
+        public int subMeshCount => subMeshes.Length;
+        public SubMeshDescriptor GetSubMesh(int index) => subMeshes[index];
+
+        public int[] GetIndices(int submesh)
+        {
+            var d = subMeshes[submesh];
+            int[] res = new int[d.indexCount];
+            for (int i = 0; i < d.indexCount; i++)
+            {
+                int k = d.indexStart + i;
+                res[i] = d.baseVertex + (indexFormatValue == IndexFormat.UInt16 ? BitConverter.ToUInt16(indexData, k * 2) : (int)BitConverter.ToUInt32(indexData, k * 4));
+            }
+            return res;
+        }
+
         public void SetSubMeshes(SubMeshDescriptor[] desc, MeshUpdateFlags flags = MeshUpdateFlags.Default)
         {
             foreach (var d in desc)
@@ -155,11 +171,15 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Box around the vertex positions.</summary>
+        Bounds? boundsSet;
+
+        /// <summary>Box around the vertex positions, unless bounds were set (as Unity allows).</summary>
         public Bounds bounds
         {
+            set => boundsSet = value;
             get
             {
+                if (boundsSet.HasValue) return boundsSet.Value;
                 var v = vertices;
                 if (v.Length == 0) return new Bounds(Vector3.zero, Vector3.zero);
                 var b = new Bounds(v[0], Vector3.zero);
@@ -302,6 +322,7 @@ namespace UnityEngine.Rendering
         public int indexCount { get; set; }
         public MeshTopology topology { get; set; }
         public int baseVertex { get; set; }
+        public Bounds bounds { get; set; }
 
         public SubMeshDescriptor(int indexStart, int indexCount, MeshTopology topology = MeshTopology.Triangles)
         {
@@ -309,6 +330,7 @@ namespace UnityEngine.Rendering
             this.indexCount = indexCount;
             this.topology = topology;
             baseVertex = 0;
+            bounds = default;
         }
     }
 }

@@ -7,6 +7,11 @@ namespace UnityEngine
 {
     public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
 
+    public partial class Texture
+    {
+        public static bool allowThreadedTextureCreation = true;
+    }
+
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, BGRA32 = 14, RGBAFloat = 20 }
 
     public partial class Texture
@@ -44,7 +49,7 @@ namespace UnityEngine
         }
     }
 
-    public class Texture2D : Texture
+    public partial class Texture2D : Texture
     {
         public TextureFormat format { get; private set; }
         readonly bool mipChain;
@@ -137,9 +142,13 @@ namespace UnityEngine
         public bool sRGB => graphicsFormat == GraphicsFormat.R8G8B8A8_SRGB || graphicsFormat == GraphicsFormat.B8G8R8A8_SRGB;
     }
 
-    public class RenderTexture : Texture
+    public partial class RenderTexture : Texture
     {
         public static RenderTexture active { get; set; }
+        public int depth;
+        public RenderTextureFormat format;
+        public UnityEngine.Rendering.TextureDimension dimension = UnityEngine.Rendering.TextureDimension.Tex2D;
+        public int volumeDepth = 1;
 
         RenderTextureDescriptor desc;
         bool created;
@@ -150,7 +159,12 @@ namespace UnityEngine
         }
 
         public RenderTexture(int width, int height, int depth)
-            : this(new RenderTextureDescriptor(width, height, GraphicsFormat.R8G8B8A8_UNorm, depth)) { }
+            : this(new RenderTextureDescriptor(width, height, GraphicsFormat.R8G8B8A8_UNorm, depth)) { this.depth = depth; }
+
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth) { this.format = format; }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite) : this(width, height, depth, format) { }
+
+        public void DiscardContents() { }
 
         public RenderTextureDescriptor descriptor => desc;
         public GraphicsFormat graphicsFormat { get => desc.graphicsFormat; set => desc.graphicsFormat = value; }

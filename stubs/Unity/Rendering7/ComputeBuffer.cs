@@ -14,6 +14,7 @@ namespace UnityEngine
         public ComputeBuffer(int count, int stride, ComputeBufferType type) : this(count, stride, type, ComputeBufferMode.Immutable) { }
         public ComputeBuffer(int count, int stride, ComputeBufferType type, ComputeBufferMode usage)
         {
+            if (count <= 0 || stride <= 0) throw new ArgumentException("ComputeBuffer: count and stride must be positive.");
             this.count = count;
             this.stride = stride;
             store = new byte[count * stride];
@@ -27,6 +28,7 @@ namespace UnityEngine
             NativeArray<T>.View(store, computeBufferStartIndex * System.Runtime.InteropServices.Marshal.SizeOf<T>(), count);
         public void EndWrite<T>(int countWritten) where T : struct { }
 
-        public void Dispose() { store = new byte[0]; }
+        public void Release() { store = new byte[0]; }
+        public void Dispose() => Release();
     }
 }

@@ -6,7 +6,7 @@ namespace UnityEngine
     public class GraphicsBuffer : IDisposable
     {
         [Flags]
-        public enum Target { Vertex = 1, Index = 2, Structured = 16, Raw = 32, Counter = 128 }
+        public enum Target { Vertex = 1, Index = 2, Structured = 16, Raw = 32, Append = 64, Counter = 128, IndirectArguments = 256, Constant = 512 }
 
         internal byte[] store;
         public Target target { get; }
@@ -15,6 +15,7 @@ namespace UnityEngine
 
         public GraphicsBuffer(Target target, int count, int stride)
         {
+            if (count <= 0 || stride <= 0) throw new ArgumentException("GraphicsBuffer: count and stride must be positive.");
             this.target = target;
             this.count = count;
             this.stride = stride;
@@ -25,6 +26,7 @@ namespace UnityEngine
         public void SetData(Array data, int managedBufferStartIndex, int graphicsBufferStartIndex, int count) =>
             GpuData.Write(data, managedBufferStartIndex, store, graphicsBufferStartIndex * stride, count);
         public void GetData(Array data) => GpuData.Read(store, 0, data, data.Length);
-        public void Dispose() { store = new byte[0]; }
+        public void Release() { store = new byte[0]; }
+        public void Dispose() => Release();
     }
 }

@@ -11,7 +11,7 @@ namespace UnityEngine
         public AudioClip clip;
         public float volume { get; set; } = 1f;
 
-        public void Play() => StandIn.AudioOutput.Record(this, clip);
+        public void Play() { isPlaying = true; StandIn.AudioOutput.Record(this, clip); }
         public void PlayOneShot(AudioClip clip) => StandIn.AudioOutput.Record(this, clip);
     }
 }

@@ -1,8 +1,0 @@
-// Stand-in for UnityEngine.Rendering.GraphicsSettings (Unity engine): built-in render pipeline (no pipeline asset).
-namespace UnityEngine.Rendering
-{
-    public static partial class GraphicsSettings
-    {
-        public static RenderPipelineAsset currentRenderPipeline => null;
-    }
-}

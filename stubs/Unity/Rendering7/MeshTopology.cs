@@ -1,5 +1,0 @@
-// Stand-in for UnityEngine.MeshTopology (Unity engine).
-namespace UnityEngine
-{
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
-}
