@@ -9,6 +9,11 @@ namespace UnityEngine
         public static int height { get; set; } = 1080;
         public static float dpi { get; set; } = 96f;
 
+        static Screen()
+        {
+            StandIn.Player.ResetHooks += () => { width = 1920; height = 1080; dpi = 96f; };
+        }
+
         public static void SetResolution(int width, int height, FullScreenMode fullscreenMode)
         {
             Screen.width = width;
