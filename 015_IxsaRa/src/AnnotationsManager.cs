@@ -1,9 +1,7 @@
 using System;
-using Unity.VisualScripting;
 using UnityEngine;
 using UnityEngine.Events;
 using IxsaRa.Core;
-using IxsaRa.Core.Utils;
 using IxsaRa.Database;
 using TelneMex;
 using IxsaRa.UI;

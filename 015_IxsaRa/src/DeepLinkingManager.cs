@@ -3,7 +3,6 @@ using UnityEngine.Events;
 using System;
 using IxsaRa;
 
-using UnityEngine.Scripting;
 using System.Globalization;
 
 /// <summary>

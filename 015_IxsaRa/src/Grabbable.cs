@@ -1,4 +1,3 @@
-using Unity.VisualScripting;
 using UnityEngine;
 using IxsaRa.Core;
 

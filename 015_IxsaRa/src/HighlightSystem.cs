@@ -4,7 +4,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using IxsaRa.Core;
 using Galdatec.RalbeTorNexus;
-using Galdatec.ViewingSetup;
 using TelneMex;
 using IxsaRa.Utility;
 

@@ -2,12 +2,10 @@ using UnityEngine;
 using IxsaRa.Core;
 using IxsaRa.Database;
 
-using SimpleJSON;
 using UnityEngine.Events;
 using System;
 using System.Linq;
 using static AnnotationsManager;
-using DataML.Module.DataIO;
 using Vuplex.WebView;
 using System.Collections.Generic;
 using TelneMex;

@@ -1,11 +1,8 @@
-using Galdatec.GLOD.BestGLODRuntimeScripts;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
 using IxsaRa.Core;
 using IxsaRa;
-using Galdatec.GLOD;
-using IxsaRa.Components;
 using Galdatec.RalbeTorNexus;
 
 /// <summary>

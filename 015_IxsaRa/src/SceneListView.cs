@@ -1,8 +1,6 @@
 using TMPro;
 using UnityEngine;
-using IxsaRa.Client;
 using IxsaRa.Database;
-using IxsaRa.Global;
 using IxsaRa.UI;
 
 /// <summary>

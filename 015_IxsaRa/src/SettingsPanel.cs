@@ -1,5 +1,4 @@
 using TelneMex;
-using IxsaRa.UserInterface;
 using IxsaRa.Core;
 using IxsaRa.Utility;
 using IxsaRa.ViewingSetupModule;

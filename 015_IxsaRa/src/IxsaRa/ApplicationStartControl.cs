@@ -14,9 +14,7 @@ using IxsaRa.OldUI;
 
 using WebSocketSharp;
 using Vuplex.WebView;
-using IxsaRa.Internationalization;
 
-using TelneMexColors = IxsaRa.TelneMex.TelneMexColors;
 
 using LoginManager = IxsaRa.Core.LoginManager;
 using ApplicationManager = IxsaRa.Core.ApplicationManager;

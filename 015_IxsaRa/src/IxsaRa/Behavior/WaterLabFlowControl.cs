@@ -1,5 +1,3 @@
-using IxsaRa.Closedloop;
-using IxsaRa.Closedloop.Behavior;
 
 
 namespace IxsaRa.Behavior {

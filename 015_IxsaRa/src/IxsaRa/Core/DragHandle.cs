@@ -1,15 +1,10 @@
 using TelneMex;
-using Galdatec.CameraRaycast;
-using Galdatec.CRuntimeBinding;
-using Futurus.RemoteInput.Slots.UI;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.Events;
-using UnityEngine.XR.Content.Interaction;
 using IxsaRa.GLoD;
-using static IxsaRa.Core.Utils.CustomProperties;
 
 namespace IxsaRa.Core {
     /// <summary>

@@ -1,7 +1,4 @@
-using Galdatec.CameraRaycast;
-using Galdatec.CRuntimeBinding;
 using UnityEngine;
-using static IxsaRa.Core.Utils.CustomProperties;
 
 namespace IxsaRa.Core {
     /// <summary>

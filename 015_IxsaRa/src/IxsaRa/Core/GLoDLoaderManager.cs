@@ -5,7 +5,6 @@ using System.IO;
 using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.Events;
-using WorldLockPublic;
 using static IxsaRa.GLoD.GLoDRuntime;
 
 namespace IxsaRa.Core

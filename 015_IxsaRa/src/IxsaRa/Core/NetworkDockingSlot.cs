@@ -1,7 +1,6 @@
 using TelneMex;
 using UnityEngine;
 using UnityEngine.Events;
-using static ObjectDraggingManager;
 
 namespace IxsaRa.Core
 {

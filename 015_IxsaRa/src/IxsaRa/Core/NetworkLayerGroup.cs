@@ -1,7 +1,6 @@
 using UnityEngine;
 using TelneMex;
 using UnityEngine.UI;
-using Unity.VisualScripting;
 
 namespace IxsaRa.Core
 {

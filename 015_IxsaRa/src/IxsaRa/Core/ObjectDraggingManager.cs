@@ -12,9 +12,7 @@ using CollisionDetector = global::CollisionDetector;
 
 using GLoD = IxsaRa.GLoD;
 using Nexus = Galdatec.RalbeTorNexus;
-using PM = IxsaRa.ParticipantsModule;
 using VSM = IxsaRa.ViewingSetupModule;
-using GameUI = IxsaRa.GameUI;
 
 using XR = UnityEngine.XR;
 

@@ -3,7 +3,6 @@ using UnityEngine;
 
 
 using UnityEngine.Events;
-using UnityEngine.UIElements;
 using UnityEngine.InputSystem;
 using System.Threading.Tasks;
 using static IxsaRa.Core.SettingsTool;
@@ -14,7 +13,6 @@ using UnityEngine.InputSystem.EnhancedTouch;
 using IxsaRa.InputSystem;
 
 using IxsaRa.ViewingSetupModule;
-using Galdatec.WorldLock;
 
 namespace IxsaRa.Core
 {

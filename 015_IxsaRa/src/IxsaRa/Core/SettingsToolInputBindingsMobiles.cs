@@ -3,7 +3,6 @@ using UnityEngine;
 
 
 using UnityEngine.Events;
-using UnityEngine.UIElements;
 using UnityEngine.InputSystem;
 using System.Threading.Tasks;
 using static IxsaRa.Core.SettingsTool;

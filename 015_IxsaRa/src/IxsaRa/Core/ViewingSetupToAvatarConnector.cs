@@ -2,14 +2,12 @@ using UnityEngine;
 
 using IxsaRa.ViewingSetupModule;
 using IxsaRa.People;
-using IxsaRa.GlodRuntimeModule;
 using UnityEngine.XR.Hands;
 using UnityEngine.InputSystem;
 using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine.Events;
 using UnityEngine.InputSystem.XR;
-using UnityEngine.InputSystem.Controls;
 
 namespace IxsaRa.Core {
 /// <summary>

@@ -7,7 +7,6 @@ using TMPro;
 using IxsaRa.Core;
 using IxsaRa.Navigation;
 using IxsaRa.Utility;
-using IxsaRa.NetworkMenu;
 using IxsaRa.ViewingSetupModule;
 
 using UnityEngine.Events;

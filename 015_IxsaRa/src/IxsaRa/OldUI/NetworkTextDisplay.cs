@@ -1,6 +1,5 @@
 using UnityEngine;
 
-using IxsaRa.NetworkMenu;
 
 using TelneMex;
 

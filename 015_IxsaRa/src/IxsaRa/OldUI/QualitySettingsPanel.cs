@@ -1,4 +1,3 @@
-using Galdatec.RalbeTor.NexusTraverser;
 using System;
 using System.Linq;
 using TMPro;

@@ -1,7 +1,6 @@
 using UnityEngine;
 using TMPro;
 using IxsaRa.Core;
-using Unity.VisualScripting;
 
 namespace IxsaRa.UI
 {

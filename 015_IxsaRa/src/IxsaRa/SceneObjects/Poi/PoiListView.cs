@@ -1,8 +1,6 @@
 using TelneMex;
 using System;
 using System.Collections.Generic;
-using UI;
-using Unity.VisualScripting;
 using UnityEngine;
 using UnityEngine.Events;
 using IxsaRa.UI;

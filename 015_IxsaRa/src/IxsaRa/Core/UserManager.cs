@@ -1,0 +1,348 @@
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.Events;
+using TelneMex;
+using IxsaRa.Navigation;
+using IxsaRa.ViewingSetupModule;
+
+namespace IxsaRa.Core
+{
+    /// <summary>
+    /// A participant of the session. The local user is this application's user: its device type,
+    /// viewing setup and navigation platform come from the viewing rig, and its alias, navigation
+    /// group, colour and avatar are the player's choices kept in PlayerPrefs. Remote users stand
+    /// for the peers of the room.
+    /// </summary>
+    public class User
+    {
+        public UnityEvent<string> userAliasChangedEvent = new UnityEvent<string>();
+        public UnityEvent<string> navigationGroupChangedEvent = new UnityEvent<string>();
+        public UnityEvent<string> userRoleChangedEvent = new UnityEvent<string>();
+
+        private readonly UserManager manager;
+        private readonly bool isLocal;
+        private readonly Peer peer;
+        private ViewingSetup.DeviceType? deviceType;
+        private string role;
+
+        internal User(UserManager manager)
+        {
+            this.manager = manager;
+            isLocal = true;
+        }
+
+        internal User(UserManager manager, Peer peer)
+        {
+            this.manager = manager;
+            this.peer = peer;
+        }
+
+        public bool IsLocal() => isLocal;
+
+        public Peer GetPeer() => peer;
+
+        public ViewingSetup GetViewingSetup()
+        {
+            if (!isLocal || ViewingSetupManager.instance == null)
+            {
+                return null;
+            }
+            return ViewingSetupManager.instance.GetViewingSetup();
+        }
+
+        /// <summary>The device chosen with SetDeviceType, else the one the viewing rig was made for.</summary>
+        public ViewingSetup.DeviceType GetDeviceType()
+        {
+            if (deviceType.HasValue)
+            {
+                return deviceType.Value;
+            }
+            ViewingSetup vs = GetViewingSetup();
+            return vs != null ? vs.deviceType : ViewingSetup.DeviceType.DESKTOP;
+        }
+
+        public void SetDeviceType(ViewingSetup.DeviceType type)
+        {
+            deviceType = type;
+        }
+
+        /// <summary>The GameObject of the navigation platform that carries the viewing rig.</summary>
+        public GameObject GetviewingSetupPlatformGO()
+        {
+            ViewingSetup vs = GetViewingSetup();
+            return vs != null ? vs.GetNavigationPlatformGO() : null;
+        }
+
+        public NavigationPlatform GetNavigationPlatform()
+        {
+            GameObject go = GetviewingSetupPlatformGO();
+            return go != null ? go.GetComponent<NavigationPlatform>() : null;
+        }
+
+        /// <summary>
+        /// Camera pose relative to the navigation platform: the local rig's, or for a remote user
+        /// the head pose its peer publishes (identity when it has none).
+        /// </summary>
+        public Matrix4x4 GetLocalCameraMatrix()
+        {
+            if (isLocal)
+            {
+                ViewingSetup vs = GetViewingSetup();
+                return vs != null ? vs.CalcAndGetLocalCameraMatrix() : Matrix4x4.identity;
+            }
+            if (peer != null && peer.headTransform != null)
+            {
+                return Matrix4x4.TRS(peer.headTransform.localPosition, peer.headTransform.localRotation, Vector3.one);
+            }
+            return Matrix4x4.identity;
+        }
+
+        /// <summary>Account name of the local user; the name a remote peer announces.</summary>
+        public string GetUserName()
+        {
+            if (!isLocal)
+            {
+                return peer != null && peer.userName != null ? peer.userName.Get() : "";
+            }
+            var userData = manager.database != null ? manager.database.userData : null;
+            return userData != null ? userData.username : "";
+        }
+
+        public string GetUserAlias()
+        {
+            if (!isLocal)
+            {
+                return GetUserName();
+            }
+            return PlayerPrefs.GetString("UserAlias", "");
+        }
+
+        /// <summary>Stores the alias (PlayerPrefs "UserAlias") and reports a change.</summary>
+        public void SetUserAlias(string alias)
+        {
+            alias = alias ?? "";
+            if (alias == GetUserAlias() && PlayerPrefs.HasKey("UserAlias"))
+            {
+                return;
+            }
+            PlayerPrefs.SetString("UserAlias", alias);
+            userAliasChangedEvent.Invoke(alias);
+        }
+
+        public void ClearUserAliasFromPrefs()
+        {
+            PlayerPrefs.DeleteKey("UserAlias");
+            userAliasChangedEvent.Invoke(GetUserAlias());
+        }
+
+        public string GetNavigationGroup()
+        {
+            return isLocal ? PlayerPrefs.GetString("NavigationGroup", "") : "";
+        }
+
+        /// <summary>Stores the navigation group (PlayerPrefs "NavigationGroup") and reports a change.</summary>
+        public void SetNavigationGroup(string group)
+        {
+            group = group ?? "";
+            if (group == GetNavigationGroup() && PlayerPrefs.HasKey("NavigationGroup"))
+            {
+                return;
+            }
+            PlayerPrefs.SetString("NavigationGroup", group);
+            navigationGroupChangedEvent.Invoke(group);
+        }
+
+        public Color GetUserColor()
+        {
+            string hex = PlayerPrefs.GetString("UserColor", "");
+            if (isLocal && ColorUtility.TryParseHtmlString("#" + hex, out Color color))
+            {
+                return color;
+            }
+            return manager.defaultUserColor;
+        }
+
+        public void SetUserColor(Color color)
+        {
+            PlayerPrefs.SetString("UserColor", ColorUtility.ToHtmlStringRGBA(color));
+        }
+
+        public string GetAvatarType()
+        {
+            return PlayerPrefs.GetString("AvatarType", manager.defaultAvatarType);
+        }
+
+        public void SetAvatarType(string avatarType)
+        {
+            PlayerPrefs.SetString("AvatarType", avatarType);
+        }
+
+        /// <summary>The role picked from the manager's role list; the default role until one is picked.</summary>
+        public string GetUserRole()
+        {
+            return string.IsNullOrEmpty(role) ? manager.GetDefaultRole() : role;
+        }
+
+        /// <summary>Steps through the manager's roles by inc, wrapping around at both ends.</summary>
+        public void SelectNextRole(int inc)
+        {
+            List<string> roles = manager.roles;
+            if (roles == null || roles.Count == 0)
+            {
+                return;
+            }
+            int idx = roles.IndexOf(GetUserRole());
+            idx = ((idx + inc) % roles.Count + roles.Count) % roles.Count;
+            role = roles[idx];
+            userRoleChangedEvent.Invoke(role);
+        }
+    }
+
+    /// <summary>
+    /// Singleton with the local user and the remote users of the room. After sign-in it fetches
+    /// the user's configuration from the backend; when a session starts it has the avatar manager
+    /// set up the local avatar.
+    /// </summary>
+    public class UserManager : MonoBehaviour
+    {
+        public static UserManager instance { get; private set; }
+
+        public Database.Database database;
+
+        public List<string> roles = new List<string> { "Default", "HMD" };
+        public string defaultRole = "Default";
+        public string defaultHMDRole = "HMD";
+        public string ignorePOIRole = "IgnorePOI";
+        public Color defaultUserColor = Color.white;
+        public string defaultAvatarType = "";
+
+        public bool userConfigurationDescriptionRequestHandledFlag = false;
+        public IxsaRa.Database.UserConfigurationDescription userConfigurationDescription = null;
+
+        private User localUser;
+        private readonly Dictionary<int, User> remoteUsers = new Dictionary<int, User>();
+        private NetworkConnection observedConnection;
+
+        private void Awake()
+        {
+            if (instance != null && instance != this)
+            {
+                Destroy(this);
+                return;
+            }
+            instance = this;
+            localUser = new User(this);
+        }
+
+        private void Start()
+        {
+            if (database != null)
+            {
+                database.AddAuthorizedListener(RequestUserConfigurationDescription);
+            }
+            if (ApplicationManager.instance != null)
+            {
+                ApplicationManager.instance.sessionStateChangedEvent.AddListener(OnSessionStateChangedEvent);
+            }
+        }
+
+        public User GetLocalUser()
+        {
+            return localUser;
+        }
+
+        public List<User> GetRemoteUsers()
+        {
+            return new List<User>(remoteUsers.Values);
+        }
+
+        /// <summary>The users of list that are in navigation group; an empty group matches no one.</summary>
+        public List<User> FilterUsersByNavigationGroup(string navigationGroup, List<User> users)
+        {
+            List<User> result = new List<User>();
+            if (string.IsNullOrEmpty(navigationGroup))
+            {
+                return result;
+            }
+            foreach (User user in users)
+            {
+                if (user.GetNavigationGroup() == navigationGroup)
+                {
+                    result.Add(user);
+                }
+            }
+            return result;
+        }
+
+        public string GetDefaultRole() => defaultRole;
+        public string GetDefaultHMDRole() => defaultHMDRole;
+        public string GetIgnorePOIRole() => ignorePOIRole;
+
+        private void RequestUserConfigurationDescription()
+        {
+            userConfigurationDescriptionRequestHandledFlag = false;
+            database.GetUserConfigurationDescription((IxsaRa.Database.UserConfigurationDescription ucd, string error) =>
+            {
+                if (error != null)
+                {
+                    Debug.LogWarning("No user configuration: " + error);
+                    userConfigurationDescription = null;
+                }
+                else
+                {
+                    userConfigurationDescription = ucd;
+                    // A configured navigation group is taken unless the player chose one.
+                    if (ucd?.navigationDescription != null && !PlayerPrefs.HasKey("NavigationGroup")
+                        && !string.IsNullOrEmpty(ucd.navigationDescription.navigationGroup))
+                    {
+                        localUser.SetNavigationGroup(ucd.navigationDescription.navigationGroup);
+                    }
+                }
+                userConfigurationDescriptionRequestHandledFlag = true;
+            });
+        }
+
+        /// <summary>
+        /// On entering a scene session: follow the room's peers, and once the room is ready set up
+        /// the local avatar. Leaving the session forgets the remote users.
+        /// </summary>
+        private void OnSessionStateChangedEvent(ApplicationManager.SessionState newState, ApplicationManager.SessionState oldState)
+        {
+            if (newState == ApplicationManager.SessionState.SCENE && NetworkManager.instance != null)
+            {
+                NetworkConnection connection = NetworkManager.instance.networkConnection;
+                if (observedConnection != connection)
+                {
+                    observedConnection = connection;
+                    connection.AddPeerJoinedListener(OnPeerJoined);
+                    connection.AddPeerLeftListener(OnPeerLeft);
+                }
+                connection.WhenReady(() =>
+                {
+                    if (AvatarManager.instance != null)
+                    {
+                        AvatarManager.instance.InitAvatar(localUser, localUser.GetViewingSetup());
+                    }
+                });
+            }
+            else if (oldState == ApplicationManager.SessionState.SCENE)
+            {
+                remoteUsers.Clear();
+            }
+        }
+
+        private void OnPeerJoined(Peer peer)
+        {
+            if (peer.IsOwnedByMe())
+            {
+                return;
+            }
+            remoteUsers[peer.clientId.Get()] = new User(this, peer);
+        }
+
+        private void OnPeerLeft(int clientId)
+        {
+            remoteUsers.Remove(clientId);
+        }
+    }
+}
