@@ -27,7 +27,7 @@ namespace UnityEngine
     }
 
 
-    public static class RenderSettings
+    public static partial class RenderSettings
     {
         public static Material skybox { get; set; }
     }

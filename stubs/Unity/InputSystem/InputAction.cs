@@ -9,7 +9,7 @@ namespace UnityEngine.InputSystem
 
     /// <summary>An action whose value and press state are set by the host (test or example); a press made between
     /// frames is seen by the next frame, as with the Input System's dynamic update.</summary>
-    public class InputAction
+    public partial class InputAction
     {
         readonly string actionName;
         object value;
@@ -45,13 +45,17 @@ namespace UnityEngine.InputSystem
         public void Press()
         {
             if (!pressed) pressedFrame = Time.frameCount + 1;
+            bool wasPressed = pressed;
             pressed = true;
+            if (!wasPressed) RaisePerformed();
         }
 
         public void Release()
         {
             if (pressed) releasedFrame = Time.frameCount + 1;
+            bool wasPressed = pressed;
             pressed = false;
+            if (wasPressed) RaiseCanceled();
         }
     }
 

@@ -5,7 +5,7 @@ namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode { Single, Additive }
 
-    public struct Scene
+    public partial struct Scene
     {
         public string name { get; internal set; }
         public int buildIndex { get; internal set; }
@@ -13,7 +13,7 @@ namespace UnityEngine.SceneManagement
         public bool IsValid() => true;
     }
 
-    public static class SceneManager
+    public static partial class SceneManager
     {
         static Scene active = new Scene { name = "Main", buildIndex = 0 };
         public static Scene GetActiveScene() => active;

@@ -3,13 +3,6 @@ using UnityEngine.Events;
 
 namespace IxsaRa.StateMachines
 {
-    public interface IStatefulEntity
-    {
-        string GetName();
-        State GetCurrentState();
-        void RegisterState(State state);
-        void Transition(State nextState);
-    }
 
     /// <summary>
     /// A named state with hooks; isActive mirrors whether it is its entity's current state.

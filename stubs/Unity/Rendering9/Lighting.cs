@@ -1,0 +1,55 @@
+// Stand-in for UnityEngine lights, reflection probes, RenderSettings and QualitySettings lighting values (Unity engine): values held; nothing is lit or rendered.
+namespace UnityEngine
+{
+    public enum LightType { Spot = 0, Directional = 1, Point = 2 }
+    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
+    public enum LightShadowResolution { FromQualitySettings = -1, Low = 0, Medium = 1, High = 2, VeryHigh = 3 }
+
+    public class Light : Behaviour
+    {
+        public LightType type = LightType.Point;
+        public Color color = Color.white;
+        public float intensity = 1f;
+        public LightShadows shadows = LightShadows.None;
+        public LightShadowResolution shadowResolution = LightShadowResolution.FromQualitySettings;
+    }
+
+    public class ReflectionProbe : Behaviour
+    {
+        public Rendering.ReflectionProbeMode mode = Rendering.ReflectionProbeMode.Baked;
+        public Rendering.ReflectionProbeRefreshMode refreshMode = Rendering.ReflectionProbeRefreshMode.OnAwake;
+        public bool renderDynamicObjects;
+        public Vector3 size = new Vector3(10, 10, 10);
+        public int cullingMask = -1;
+        public int renderCount { get; private set; }
+
+        /// <summary>Nothing is rendered; the stand-in counts the requests.</summary>
+        public int RenderProbe() => ++renderCount;
+    }
+
+    public static partial class RenderSettings
+    {
+        public static Rendering.AmbientMode ambientMode { get; set; } = Rendering.AmbientMode.Skybox;
+        public static Rendering.DefaultReflectionMode defaultReflectionMode { get; set; } = Rendering.DefaultReflectionMode.Skybox;
+        public static Color ambientLight { get; set; } = Color.white;
+        public static float ambientIntensity { get; set; } = 1f;
+        public static Color ambientSkyColor { get; set; } = Color.white;
+        public static Color ambientEquatorColor { get; set; } = Color.white;
+        public static Color ambientGroundColor { get; set; } = Color.white;
+        public static float reflectionIntensity { get; set; } = 1f;
+    }
+
+    public static partial class QualitySettings
+    {
+        public static int antiAliasing { get; set; }
+        public static int vSyncCount { get; set; } = 1;
+    }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
+    public enum DefaultReflectionMode { Skybox = 0, Custom = 1 }
+    public enum ReflectionProbeMode { Baked = 0, Realtime = 1, Custom = 2 }
+    public enum ReflectionProbeRefreshMode { OnAwake = 0, EveryFrame = 1, ViaScripting = 2 }
+}
