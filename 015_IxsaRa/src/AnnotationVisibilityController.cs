@@ -1,7 +1,6 @@
 using TelneMex;
 using UnityEngine;
 using IxsaRa.Core;
-using IxsaRa.Core.Utils;
 
 /// <summary>
 /// Shows or hides an annotation's canvas and line from the shared policy, the parent object's

@@ -2,6 +2,7 @@ using UnityEngine;
 using UnityEngine.Events;
 using System;
 using IxsaRa;
+using IxsaRa.Core;
 
 using System.Globalization;
 

@@ -1,3 +1,4 @@
+using Unity.VisualScripting;
 using UnityEngine;
 using IxsaRa.Core;
 

@@ -673,7 +673,7 @@ public class HighlightSystem : NetworkObject
     /// A selection counts only when press and release hit the same object within 2.5 cm, so drags
     /// do not highlight.
     /// </summary>
-    public void UpdateSelectedObject(GameObject go, Vector3 selectPosition, bool click)
+    public void UpdateSelectedObject(GameObject go, Vector3 selectPosition, bool click = true)
     {
         if (!click)
         {

@@ -4,6 +4,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.Events;
 using TelneMex;
+using IxsaRa.UI;
 
 public class UIAnnotation : NetworkBehaviourCollection, IPointerDownHandler
 {

@@ -11,7 +11,6 @@ using static UnityEngine.UI.GridLayoutGroup;
 using TMPro;
 using Vuplex;
 using System.Linq;
-using static Annotations.Annotation;
 using WebSocketSharp;
 
 /// <summary>

@@ -7,7 +7,7 @@ namespace UnityEngine
 {
     public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, IPhonePlayer = 8, Android = 11, LinuxPlayer = 13, LinuxEditor = 16, WebGLPlayer = 17, VisionOS = 47 }
 
-    public static class Application
+    public static partial class Application
     {
         static string root;
 

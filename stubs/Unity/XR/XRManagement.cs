@@ -3,7 +3,7 @@ using UnityEngine.StandIn;
 
 namespace UnityEngine.XR.Management
 {
-    public class XRManagerSettings
+    public partial class XRManagerSettings
     {
         public bool isInitializationComplete { get; private set; }
         public void InitializeLoaderSync() => isInitializationComplete = true;

@@ -27,7 +27,7 @@ public class OVRBoundary
     public Vector3[] GetGeometry(BoundaryType boundaryType) => playArea == null ? new Vector3[0] : (Vector3[])playArea.Clone();
 }
 
-public class OVRManager : MonoBehaviour
+public partial class OVRManager : MonoBehaviour
 {
     static OVRBoundary boundaryInstance = new OVRBoundary();
     static OVRManager() { Player.ResetHooks += () => { boundaryInstance = new OVRBoundary(); InputFocusAcquired = null; }; }

@@ -8,7 +8,6 @@ using UnityEngine.XR.Interaction.Toolkit.Interactables;
 using UnityEngine.XR.Interaction.Toolkit.Transformers;
 using UI = UnityEngine.UI;
 
-using CollisionDetector = global::CollisionDetector;
 
 using GLoD = IxsaRa.GLoD;
 using Nexus = Galdatec.RalbeTorNexus;

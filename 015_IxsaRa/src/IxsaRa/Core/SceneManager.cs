@@ -106,9 +106,9 @@ namespace IxsaRa.Core
 
         private void OnSessionStateChangedEvent(ApplicationManager.SessionState newState, ApplicationManager.SessionState oldState)
         {
-            // The scene list is fetched only on the CONNECTING to LOBBY transition, not on later
-            // state changes.
-            if (oldState == ApplicationManager.SessionState.CONNECTING && newState == ApplicationManager.SessionState.LOBBY)
+            // The scene list is fetched only on the LOGIN to LOBBY transition (after sign-in), not
+            // on later state changes.
+            if (oldState == ApplicationManager.SessionState.LOGIN && newState == ApplicationManager.SessionState.LOBBY)
             {
                 GetAvailableOnlineSceneList();
             }

@@ -126,7 +126,7 @@ namespace IxsaRa.PVS
         /// Without the root check the caller must ensure root is set and the position lies inside
         /// the bounds.
         /// </summary>
-        public KDTree.Node SearchNode(Vector3 position, bool performRootCheck)
+        public KDTree.Node SearchNode(Vector3 position, bool performRootCheck = true)
         {
             if (performRootCheck)
             {

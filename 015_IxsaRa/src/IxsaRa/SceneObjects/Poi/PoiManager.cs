@@ -2,6 +2,8 @@ using System.Collections.Generic;
 using UnityEngine;
 using IxsaRa.Core;
 using IxsaRa.Navigation;
+using IxsaRa.ViewingSetupModule;
+using TelneMex;
 
 namespace IxsaRa.SceneObjects.Poi
 {
