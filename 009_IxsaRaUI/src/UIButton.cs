@@ -20,7 +20,10 @@ namespace IxsaRa.UI
             NORMAL = 1,
             HIGHLIGHTED = 2,
             PRESSED = 3,
-            SELECTED = 4
+            SELECTED = 4,
+            Disabled = DISABLED,
+            DEFAULT = NORMAL,
+            ACTIVELY_PRESSED = PRESSED
         }
 
         public ElementStyle initialStyle = ElementStyle.PRIMARY;

@@ -24,7 +24,8 @@ public abstract class AnnotationsManager : NetworkObject
     {
         Off,
         On,
-        SizeDependent
+        SizeDependent,
+        Unknown
     }
 
     public UnityEvent<VisibilityState> visibilityChange = new UnityEvent<VisibilityState>();

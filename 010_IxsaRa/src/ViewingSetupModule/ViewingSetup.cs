@@ -51,15 +51,25 @@ namespace IxsaRa.ViewingSetupModule
             UNKNOWN,
             WORKSTATION,
             YOUR_PLATFORM_HERE,
+            Enclosure,
+            HMD_WEB_BROWSER,
+            ROOM_SETUP,
+            Tablet,
+            VUPLEX_2D,
+            VUPLEX_CYLINDRICAL,
+            VUPLEX_SPHERICAL,
+            Window,
             Desktop = DESKTOP,
             Quest = QUEST,
-            WebGL = WEBGL
+            WebGL = WEBGL,
+            Mobile = MOBILE
         }
 
         public enum ScreenType
         {
             flatScreen,
-            deepScreen
+            deepScreen,
+            HEADSET
         }
 
         //api components
@@ -175,7 +185,7 @@ namespace IxsaRa.ViewingSetupModule
             }
         }
 
-        public GameObject GetCameraGO(int id)
+        public GameObject GetCameraGO(int id = 0)
         {
             // Negative ids pass this test and make the indexer throw.
             if (cameras.Count!=0 && id < cameras.Count)

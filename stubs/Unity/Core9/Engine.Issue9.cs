@@ -63,7 +63,7 @@ namespace UnityEngine
         public CollisionDetectionMode collisionDetectionMode;
     }
 
-    public class PhysicsMaterial : Object { }
+    public partial class PhysicsMaterial : Object { }
 
     public partial class Collider
     {
@@ -132,5 +132,33 @@ namespace UnityEngine.XR.Management
     {
         /// <summary>No XR loader is active without a device.</summary>
         public XRLoader activeLoader => null;
+    }
+}
+
+namespace UnityEngine
+{
+    public partial class PhysicsMaterial
+    {
+        public float dynamicFriction = 0.6f;
+        public float staticFriction = 0.6f;
+    }
+
+    public static class ScreenCapture
+    {
+        /// <summary>Nothing is rendered: no file is written; the requested path is recorded for the host.</summary>
+        public static string LastRequestedPath { get; private set; }
+        public static void CaptureScreenshot(string filename) => LastRequestedPath = filename;
+    }
+
+    public partial class Camera
+    {
+        /// <summary>Nothing is drawn; the target texture keeps its (blank) content.</summary>
+        public void Render() { }
+    }
+
+    public partial class Texture2D
+    {
+        /// <summary>The stand-in renders nothing and has no JPEG encoder: an empty readback (no bytes).</summary>
+        public byte[] EncodeToJPG(int quality = 75) => new byte[0];
     }
 }

@@ -5,7 +5,7 @@ using UnityEngine.StandIn;
 
 namespace UnityEngine.InputSystem.XR
 {
-    public class TrackedPoseDriver : MonoBehaviour
+    public partial class TrackedPoseDriver : MonoBehaviour
     {
         static readonly List<TrackedPoseDriver> active = new List<TrackedPoseDriver>();
         static TrackedPoseDriver()

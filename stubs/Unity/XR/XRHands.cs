@@ -3,7 +3,7 @@ using UnityEngine.Events;
 
 namespace UnityEngine.XR.Hands
 {
-    public class XRHandTrackingEvents : MonoBehaviour
+    public partial class XRHandTrackingEvents : MonoBehaviour
     {
         public UnityEvent<bool> trackingChanged = new UnityEvent<bool>();
         public bool handIsTracked { get; private set; }

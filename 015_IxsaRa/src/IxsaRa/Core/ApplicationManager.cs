@@ -15,7 +15,7 @@ namespace IxsaRa.Core
 {
     public class ApplicationManager : MonoBehaviour
     {
-        public enum SessionState { LOGIN, LOBBY, SCENE, NONE, INIT };
+        public enum SessionState { LOGIN, LOBBY, SCENE, NONE, INIT, IDLE };
         
         public static ApplicationManager instance { get; private set; }
 

@@ -31,7 +31,8 @@ namespace IxsaRa.POI
         {
             KEEP_AS_IS,
             OFF,
-            ON
+            ON,
+            KeepAsIs = KEEP_AS_IS
         }
 
         [SerializeField]
@@ -697,9 +698,9 @@ namespace IxsaRa.POI
             else
             {
                 UserManager.instance.GetLocalUser().GetNavigationPlatform().GetNavigationPose(
-                    out userPosition,
-                    out userRotation,
-                    out userScale,
+                    ref userPosition,
+                    ref userRotation,
+                    ref userScale,
                     Navigation.NavigationPlatform.ReferenceMode.WORLD);
             }
 
@@ -793,9 +794,9 @@ namespace IxsaRa.POI
             Vector3 currentPlatformScale = Vector3.zero;
 
             UserManager.instance.GetLocalUser().GetNavigationPlatform().GetNavigationPose(
-                out currentPlatformPosition,
-                out currentPlatformRotation,
-                out currentPlatformScale,
+                ref currentPlatformPosition,
+                ref currentPlatformRotation,
+                ref currentPlatformScale,
                 Navigation.NavigationPlatform.ReferenceMode.WORLD);
 
             // only apply navigation platform pose change if:
@@ -1208,9 +1209,9 @@ namespace IxsaRa.POI
             Vector3 currentPlatformScale = Vector3.zero;
 
             UserManager.instance.GetLocalUser().GetNavigationPlatform().GetNavigationPose(
-                out currentPlatformPosition,
-                out currentPlatformRotation,
-                out currentPlatformScale,
+                ref currentPlatformPosition,
+                ref currentPlatformRotation,
+                ref currentPlatformScale,
                 referenceMode);
 
             // add POI pose

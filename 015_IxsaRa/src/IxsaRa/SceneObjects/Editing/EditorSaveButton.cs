@@ -42,7 +42,7 @@ namespace IxsaRa.SceneObjects.Editing
         void Save()
         {
             Debug.Log("SAVE"); 
-            NetworkObject.saveObjectEvent.Invoke(editor.GetTarget()); 
+            NetworkObject.saveObjectEvent.Invoke(editor.GetTarget() as NetworkObject); 
             
         }
 

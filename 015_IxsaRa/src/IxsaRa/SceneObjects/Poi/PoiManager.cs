@@ -107,13 +107,13 @@ namespace IxsaRa.SceneObjects.Poi
             var epsilonMove = 0.01f;
             var epsilonTurn = 0.1f;
 
-            Vector3 currentPosePosition;
-            Quaternion currentPoseOrientation;
-            Vector3 currentPoseScale;
+            Vector3 currentPosePosition = Vector3.zero;
+            Quaternion currentPoseOrientation = Quaternion.identity;
+            Vector3 currentPoseScale = Vector3.one;
             NavigationPlatform platform = UserManager.instance.GetLocalUser().GetNavigationPlatform();
             // The current pose is always read in platform mode, even when the move uses reference
             // mode.
-            platform.GetNavigationPose(out currentPosePosition, out currentPoseOrientation, out currentPoseScale, NavigationPlatform.ReferenceMode.PLATFORM);
+            platform.GetNavigationPose(ref currentPosePosition, ref currentPoseOrientation, ref currentPoseScale, NavigationPlatform.ReferenceMode.PLATFORM);
 
 
             if (Vector3.Distance(currentPosePosition, newPose.transform.position) > epsilonMove ||
