@@ -194,7 +194,7 @@ namespace IxsaRa.Tests.RalbeTorNexus
             Assert.True(patchMaterial.IsKeywordEnabled("_EMISSION"));
 
             // a clipping plane in front of the model (world z = 5, facing away) culls all of it
-            nxo.UpdateClippingPlanes(new List<ClippingPlane> { new ClippingPlane(new Vector3(0, 0, 5), new Vector3(0, 0, 1)) });
+            nxo.UpdateClippingPlanes(new List<Galdatec.RalbeTorNexus.ClippingPlane> { new Galdatec.RalbeTorNexus.ClippingPlane(new Vector3(0, 0, 5), new Vector3(0, 0, 1)) });
             Assert.True(Player.StepUntil(() => loader.GetSummedTrianglesRenderedOfAllNexusObjects() == 0, 0.02f, 50, 0));
         }
 
