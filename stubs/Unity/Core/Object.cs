@@ -149,7 +149,16 @@ namespace UnityEngine
         internal static object CreateInstance(Type t)
         {
             var ctor = t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-            return ctor != null ? ctor.Invoke(null) : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(t);
+            if (ctor != null) return ctor.Invoke(null);
+            // No parameterless constructor: the object is made without one, but the nearest base that
+            // has one still runs on it, so engine fields (coroutine lists, ...) are initialised.
+            object obj = System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(t);
+            for (Type b = t.BaseType; b != null; b = b.BaseType)
+            {
+                var baseCtor = b.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+                if (baseCtor != null) { baseCtor.Invoke(obj, null); break; }
+            }
+            return obj;
         }
 
         // ---- Find ----
