@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
 using System.Reflection;
+using System.Text;
+using Newtonsoft.Json.Linq;
 using System.Threading.Tasks;
 using Galdatec.RalbeTorNexus;
 using IxsaRa.Backend;
@@ -18,15 +21,23 @@ namespace IxsaRa.Tests.RalbeTorNexus
         readonly string dir = Path.Combine(Path.GetTempPath(), "ixsara-nexus-" + Guid.NewGuid().ToString("N"));
         readonly BackendServer backend;
         readonly Camera camera;
+        readonly string authString;
         readonly List<string> errors = new List<string>();
 
         public RalbeTorNexusTests()
         {
             Player.Reset();
             Directory.CreateDirectory(Path.Combine(dir, "content", "nexus"));
-            File.WriteAllText(Path.Combine(dir, "settings.json"), "{\"users\":[],\"contentDir\":\".\"}");
+            File.WriteAllText(Path.Combine(dir, "settings.json"),
+                "{\"users\":[{\"email\":\"viewer@example.org\",\"password\":\"viewer-password\",\"username\":\"viewer\"}],\"contentDir\":\".\"}");
             // started and stopped off the player's main-thread context, which runs only inside Step
             backend = Task.Run(() => BackendServer.Start(0, Path.Combine(dir, "settings.json"))).Result;
+            using (var http = new HttpClient())
+            {
+                var login = http.PostAsync(backend.BaseUrl + "/auth/login/", new StringContent(
+                    "{\"email\":\"viewer@example.org\",\"password\":\"viewer-password\"}", Encoding.UTF8, "application/json")).Result;
+                authString = "Token " + JObject.Parse(login.Content.ReadAsStringAsync().Result)["token"];
+            }
             camera = new GameObject("Main Camera").AddComponent<Camera>();
             camera.transform.position = new Vector3(0, 0, -50);
             Application.logMessageReceived += OnLog;
@@ -60,6 +71,8 @@ namespace IxsaRa.Tests.RalbeTorNexus
             var loader = go.AddComponent<RalbeTorNexusObjectLoader>();
             loader.jsonUrl = jsonUrl;
             loader.cutUpdateCamera = camera;
+            loader.jsonAuthString = authString;
+            loader.dataAuthString = authString;
             loader.licenseID = licenseID;
             loader.licenseKey = licenseKey;
             go.SetActive(true);
@@ -98,7 +111,6 @@ namespace IxsaRa.Tests.RalbeTorNexus
         [Fact]
         public void SceneLoadReadsConfigHeaderAndIndexOverHttp()
         {
-            var allLoaded = new List<GameObject>();
             var nxo = LoadBehindLicenceCheck(Publish(NexusFiles.Build(0.01f)));
 
             Assert.Equal("Hall", nxo.gameObject.name);
