@@ -152,6 +152,22 @@ namespace IxsaRa.Tests.RalbeTorNexus
         }
 
         [Fact]
+        public void TexturedNodeGetsItsImageAndTextureCoordinates()
+        {
+            var nxo = LoadBehindLicenceCheck(Publish(NexusFiles.Build(0.01f, textured: true)));
+            Assert.True(Player.StepUntil(() => Patch(nxo, 0) != null && Patch(nxo, 0).activeSelf, 0.02f, 500, 2));
+
+            var node = nxo.nexusCache.getNode(0);
+            Assert.True(node.hasTexture);
+            Assert.Equal(2, node.texture.width);
+            Assert.Equal(16ul, node.gpuTextureSizeBytes);
+            Assert.Same(node.texture, Patch(nxo, 0).GetComponent<MeshRenderer>().sharedMaterials[0].mainTexture);
+            var uv = Patch(nxo, 0).GetComponent<MeshFilter>().sharedMesh.GetVertexAttributes()
+                .Single(a => a.attribute == UnityEngine.Rendering.VertexAttribute.TexCoord0);
+            Assert.Equal(UnityEngine.Rendering.VertexAttributeFormat.UNorm16, uv.format);
+        }
+
+        [Fact]
         public void NodeWithLargestErrorIsRequestedFirst()
         {
             var nxo = LoadBehindLicenceCheck(Publish(NexusFiles.Build(0.01f)));
