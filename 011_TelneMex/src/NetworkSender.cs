@@ -89,6 +89,15 @@ namespace TelneMex {
             obj.WriteTransforms(writer, timestamp);
             obj.WriteProperties(writer);
             EndMessage(writer);
+            // The server combines aggregate properties from SetProperty contributions only, so our
+            // starting contribution follows the registration.
+            if (id != 0 && this is INetworkConnection connection) {
+                for (ushort i = 0; i < obj.networkProperties.Count; i++) {
+                    if (obj.networkProperties[i].GetAggregateType() != AggregateType.NONE) {
+                        obj.networkProperties[i].SendSetPropertyMessage(connection, id, i);
+                    }
+                }
+            }
         }
 
         public void SendDeleteMessage(uint id) {
