@@ -71,7 +71,7 @@ namespace IxsaRa.Tests.TelneMex
             Application.logMessageReceived += OnLog;
             var prefabs = new GameObject("Prefabs");
             prefabs.SetActive(false);
-            prefabs.AddComponent<PrefabList>().prefabs = new[] { "Cube", "RecordingPeer", "AudioPeer", "BlobProbe", "PropertyProbe" }
+            prefabs.AddComponent<PrefabList>().prefabs = new[] { "Cube", "RecordingPeer", "AudioPeer", "BlobProbe", "PropertyProbe", "SharedInterpolationSettings" }
                 .Select(n => Resources.Load<GameObject>("TelneMexTests/" + n)).ToList();
             prefabs.SetActive(true);
         }
