@@ -55,6 +55,27 @@ namespace IxsaRa.Tests.TelneMex
     }
 
     /// <summary>
+    /// Two synced child transforms, made after Awake the way NetworkTransformListObject expects: the
+    /// owner adds them at Start, a receiver when the first pose arrives (CreateNeccessaryTransforms).
+    /// </summary>
+    public class Limbs : NetworkTransformListObject
+    {
+        Transform Limb(uint i) => transform.GetChild((int)i);
+        public override Vector3 GetPosition(uint i) => Limb(i).localPosition;
+        public override Quaternion GetRotation(uint i) => Limb(i).localRotation;
+        public override Vector3 GetScale(uint i) => Limb(i).localScale;
+        public override void SetPosition(Vector3 pos, uint i) => Limb(i).localPosition = pos;
+        public override void SetRotation(Quaternion rot, uint i) => Limb(i).localRotation = rot;
+        public override void SetScale(Vector3 scale, uint i) => Limb(i).localScale = scale;
+
+        protected override void Start()
+        {
+            if (registrationMode == NetworkRegistrationMode.FromLocal) AddTransforms(2);
+            base.Start();
+        }
+    }
+
+    /// <summary>
     /// A room server on a free loopback port and clients made the way a scene holds them: a GameObject
     /// with a NetworkConnection whose serverAddress points at the server, plus a PrefabList.
     /// </summary>
@@ -71,7 +92,7 @@ namespace IxsaRa.Tests.TelneMex
             Application.logMessageReceived += OnLog;
             var prefabs = new GameObject("Prefabs");
             prefabs.SetActive(false);
-            prefabs.AddComponent<PrefabList>().prefabs = new[] { "Cube", "RecordingPeer", "AudioPeer", "BlobProbe", "PropertyProbe", "SharedInterpolationSettings" }
+            prefabs.AddComponent<PrefabList>().prefabs = new[] { "Cube", "RecordingPeer", "AudioPeer", "BlobProbe", "PropertyProbe", "SharedInterpolationSettings", "Limbs" }
                 .Select(n => Resources.Load<GameObject>("TelneMexTests/" + n)).ToList();
             prefabs.SetActive(true);
         }
@@ -120,6 +141,7 @@ namespace IxsaRa.Tests.TelneMex
         {
             var go = new GameObject(prefabName);
             if (prefabName == "PropertyProbe") { new GameObject("Lamp").transform.SetParent(go.transform); new GameObject("Panel", typeof(RectTransform)).transform.SetParent(go.transform); }
+            if (prefabName == "Limbs") { new GameObject("L0").transform.SetParent(go.transform); new GameObject("L1").transform.SetParent(go.transform); }
             var obj = (T)NetworkObject.AddNetworkObjectComponent<T>(go, NetworkRegistrationMode.FromLocal, level, prefabName, connection);
             obj.persistenceLevel = level;
             return obj;

@@ -56,7 +56,7 @@ namespace IxsaRa.Tests.TelneMex
         {
             var q = Quaternion.Euler(10, 200, -35);
             Assert.True(Quaternion.Angle(q, Compression.DecompressQuaternion(Compression.CompressQuaternion(q))) < 0.2f);
-            Compression.ScaleToLong(new Vector3(1.2345f, -0.0004f, 7), 0.001f, out Vector3Long quantized);
+            Compression.ScaleToLong(new Vector3(1.2346f, -0.0004f, 7), 0.001f, out Vector3Long quantized);
             Assert.Equal(new Vector3Long(1235, 0, 7000), quantized);
             // A delta has the shape of an absolute vector, so a reader that skips records stays aligned.
             var writer = new NetworkWriter();

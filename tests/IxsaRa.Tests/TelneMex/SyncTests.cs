@@ -8,38 +8,43 @@ namespace IxsaRa.Tests.TelneMex
     [Collection("Engine")]
     public class SyncTests : NetTest
     {
+        // NetworkTransformObject resolves its connection in Awake through the scene's one connection;
+        // with two clients in this process the test uses list transforms, which are made after Awake.
         [Fact]
-        public void MovedObjectArrivesQuantizedAndInterpolatedAlsoForALateJoiner()
+        public void MovedTransformsArriveQuantizedAndInterpolatedAlsoForALateJoiner()
         {
             NetworkConnection a = Connect("A"), b = Connect("B");
-            var cube = Spawn<NetworkLocalTransformObject>(a, "Cube");
-            cube.transform.localPosition = new Vector3(1, 2, 3);
-            var onB = CopyOn<NetworkLocalTransformObject>(b, cube);
-            Assert.True(Pump(() => (onB.transform.localPosition - new Vector3(1, 2, 3)).magnitude < 0.001f));
+            var limbs = Spawn<Limbs>(a, "Limbs");
+            Transform arm = limbs.transform.GetChild(1);
+            arm.localPosition = new Vector3(1, 2, 3);
+            var onB = CopyOn<Limbs>(b, limbs);
+            Transform armOnB = onB.transform.GetChild(1);
+            Assert.True(Pump(() => (armOnB.localPosition - new Vector3(1, 2, 3)).magnitude < 0.001f));
 
             // Several moves: the first update is absolute, the following ones are deltas.
             for (int i = 1; i <= 5; i++)
             {
-                cube.transform.localPosition = new Vector3(1 + 0.1f * i, 2, 3.25f);
-                cube.transform.localRotation = Quaternion.Euler(0, 18 * i, 0);
+                arm.localPosition = new Vector3(1 + 0.1f * i, 2, 3.25f);
+                arm.localRotation = Quaternion.Euler(0, 18 * i, 0);
                 Frames(6);
             }
             Vector3 target = new Vector3(1.5f, 2, 3.25f);
             bool sawMidway = false;
             Assert.True(Pump(() =>
             {
-                float x = onB.transform.localPosition.x;
+                float x = armOnB.localPosition.x;
                 sawMidway |= x > 1.01f && x < 1.49f;
-                return (onB.transform.localPosition - target).magnitude < 0.0011f;
+                return (armOnB.localPosition - target).magnitude < 0.0011f;
             }));
             Assert.True(sawMidway);
-            Assert.True(Quaternion.Angle(onB.transform.localRotation, Quaternion.Euler(0, 90, 0)) < 0.5f);
+            Assert.True(Quaternion.Angle(armOnB.localRotation, Quaternion.Euler(0, 90, 0)) < 0.5f);
 
+            // A late joiner gets the pose the server built from the absolute update and the deltas.
             NetworkConnection c = Connect("C");
-            var onC = CopyOn<NetworkLocalTransformObject>(c, cube);
-            Assert.True(Pump(() => (onC.transform.localPosition - target).magnitude < 0.0011f));
-            cube.transform.localPosition = new Vector3(0, 0, 0);
-            Assert.True(Pump(() => onC.transform.localPosition.magnitude < 0.0011f && onB.transform.localPosition.magnitude < 0.0011f));
+            Transform armOnC = CopyOn<Limbs>(c, limbs).transform.GetChild(1);
+            Assert.True(Pump(() => (armOnC.localPosition - target).magnitude < 0.0011f));
+            arm.localPosition = Vector3.zero;
+            Assert.True(Pump(() => armOnC.localPosition.magnitude < 0.0011f && armOnB.localPosition.magnitude < 0.0011f));
         }
 
         [Fact]
@@ -56,7 +61,7 @@ namespace IxsaRa.Tests.TelneMex
             try
             {
                 var settings = Spawn<SharedInterpolationSettings>(a, "SharedInterpolationSettings");
-                var onB = CopyOn<SharedInterpolationSettings>(b, settings);
+                CopyOn<SharedInterpolationSettings>(b, settings);
                 settings.SetTimelineOffset(0.3f);
                 // Both clients share this process's statics: undo A's local write so only B's
                 // receipt of the property can set it again.

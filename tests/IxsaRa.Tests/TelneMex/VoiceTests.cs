@@ -72,7 +72,9 @@ namespace IxsaRa.Tests.TelneMex
             var theirs = Spawn<AudioPeer>(b, "AudioPeer");
             ushort aId = a.GetId(), bId = b.GetId();
             Assert.True(Pump(() => page.PostedMessages.Any(m => m.Contains("\"type\":\"addPeer\",\"peerId\":" + bId + ",\"myId\":" + aId))));
-            Assert.True(Pump(() => page.PostedMessages.Any(m => m.Contains("peerAudioSettings") && m.Contains("\"peerId\":" + aId) && m.Contains("\"speakGroup\":\"team\""))));
+            // Settings a user publishes reach the page through that user's AudioPeer on the other client
+            // (this process has one VoiceManager for both clients, so B's peer is "local" now too).
+            Assert.True(Pump(() => page.PostedMessages.Any(m => m.Contains("peerAudioSettings") && m.Contains("\"peerId\":" + aId) && m.Contains("\"mute\":true"))));
             page.EmitMessage("{\"type\":\"message\",\"peerId\":" + bId + ",\"message\":\"offer-sdp\"}");
             Assert.True(Pump(() => page.PostedMessages.Any(m => m.Contains("\"type\":\"message\",\"peerId\":" + aId + ",\"myId\":-1,\"message\":\"offer-sdp\""))));
             page.EmitMessage("{\"type\":\"status\",\"peerId\":" + bId + ",\"message\":\"2\"}");
