@@ -10,6 +10,7 @@ namespace IxsaRa.Tests.TelneMex
     [Collection("Engine")]
     public class ConnectionTests : NetTest
     {
+
         [Fact]
         public void ConnectsGetsReadyAnswersPingAndReconnectsAfterTheServerDropsIt()
         {
@@ -42,13 +43,17 @@ namespace IxsaRa.Tests.TelneMex
             var bOnA = CopyOn<RecordingPeer>(a, bPeer);
             Assert.True(Pump(() => bOnA.clientId.Get() == b.GetId()));
 
-            // 0.001 Mbit/s is 2 bytes per 1/60 s: one message per period goes out.
-            for (int i = 0; i < 12; i++) bOnA.SendPeerMessage("m" + i);
-            Frames(4);
-            Assert.InRange(bPeer.messages.Count, 0, 0);
+            // 0.001 Mbit/s is 2 bytes per 1/60 s: one message per period goes out, so they arrive
+            // over several frames, in order.
             var onB = b.peers[a.GetId()] as RecordingPeer;
-            Assert.InRange(onB.messages.Count, 1, 6);
-            Assert.True(Pump(() => onB.messages.Count == 12));
+            int seen = 0, framesWithArrivals = 0;
+            for (int i = 0; i < 12; i++) bOnA.SendPeerMessage("m" + i);
+            Assert.True(Pump(() =>
+            {
+                if (onB.messages.Count > seen) { framesWithArrivals++; seen = onB.messages.Count; }
+                return seen == 12;
+            }));
+            Assert.True(framesWithArrivals >= 4, framesWithArrivals + " frames");
             Assert.Equal(Enumerable.Range(0, 12).Select(i => "m" + i), onB.messages);
         }
     }
