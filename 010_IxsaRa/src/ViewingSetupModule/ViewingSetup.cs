@@ -28,7 +28,6 @@ namespace IxsaRa.ViewingSetupModule
             AUTOMOTIVEDISPLAY,
             Android,
             CAVE,
-            COMPUTER,
             CONTROLLER,
             DesktopPC,
             FeelIt,
@@ -62,7 +61,8 @@ namespace IxsaRa.ViewingSetupModule
             Desktop = DESKTOP,
             Quest = QUEST,
             WebGL = WEBGL,
-            Mobile = MOBILE
+            Mobile = MOBILE,
+            COMPUTER = DESKTOP
         }
 
         public enum ScreenType

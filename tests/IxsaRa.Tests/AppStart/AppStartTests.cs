@@ -1,0 +1,210 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+using IxsaRa.Core;
+using IxsaRa.ViewingSetupModule;
+using LayerControl;
+using UnityEngine;
+using UnityEngine.Rendering;
+using Xunit;
+using State = IxsaRa.Core.ApplicationManager.SessionState;
+
+namespace IxsaRa.Tests.AppStart
+{
+    /// <summary>The application start as the example runs it: login -> lobby -> room -> scene, against the
+    /// backend and room-server stand-ins.</summary>
+    [Collection("Engine")]
+    public class AppStartTests
+    {
+        static string CredentialsFile => Path.Combine(Application.persistentDataPath, "configs/login_credentials.json");
+
+        [Fact]
+        public void LoginLeadsToTheLobbyWithSceneListUserAndEnvironment()
+        {
+            using var host = new AppStartHost();
+            var s = host.Build();
+            var states = new List<(State, State)>();
+            s.ApplicationManager.sessionStateChangedEvent.AddListener((now, before) => states.Add((before, now)));
+
+            Assert.True(host.Until(host.InLobby));
+            Assert.Equal(new[] { (State.LOGIN, State.LOGIN), (State.LOGIN, State.LOBBY) }, states);
+            Assert.False(s.LoginMenu.activeSelf);
+            Assert.NotNull(s.ApplicationManager.cameraRaycast);
+            Assert.NotNull(s.ApplicationManager.depthSamplingCameraRaycast);
+            Assert.Equal(new[] { "Test Hall" }, s.SceneManager.GetSceneReferenceList().Select(r => r.name));
+            Assert.Equal("IxsaRa 3.5.9", s.VersionText.text);
+            Assert.Equal("tester", s.UserText.text);
+            Assert.Equal("Local test", s.EnvironmentText.text);
+            Assert.Equal("tester", s.UserAliasField.text);
+            Assert.Equal(ApplicationStartControl.ParseHexColor("#3366AA"), s.StartControl.environmentBackgroundImage[0].color);
+            s.ActiveSessionsTab.EnableTab();
+            Assert.False(s.StartButton.interactable); // no room selected yet
+        }
+
+        [Fact]
+        public void PasswordLoginSavesEncryptedCredentialsThatLogInOnTheNextStart()
+        {
+            using var host = new AppStartHost();
+            host.Build();
+            Assert.True(host.Until(host.InLobby));
+            string saved = File.ReadAllText(CredentialsFile);
+            Assert.DoesNotContain("tester-password", saved);
+            Assert.DoesNotContain("tester@example.org", saved);
+
+            UnityEngine.StandIn.Player.Reset();
+            var s = host.Build(email: "", password: "");
+            var feedback = new List<string>();
+            s.LoginManager.feedbackMessageEvent.AddListener((kind, text) => feedback.Add(text));
+            Assert.True(host.Until(host.InLobby));
+            Assert.Contains("Performing Auto Login ...", feedback);
+        }
+
+        [Fact]
+        public void TokenLoginReachesTheLobby()
+        {
+            using var host = new AppStartHost();
+            var body = new StringContent("{\"email\":\"tester@example.org\",\"password\":\"tester-password\"}", Encoding.UTF8, "application/json");
+            string token = JsonNode.Parse(new HttpClient().PostAsync(host.Backend.BaseUrl + "/auth/login/", body).Result.Content.ReadAsStringAsync().Result)["token"].ToString();
+            var s = host.Build(email: "", password: "");
+            Assert.True(host.Until(() => s.State == State.LOGIN && s.LoginMenu.activeSelf));
+
+            s.LoginManager.LoginWithToken(token);
+            Assert.True(host.Until(host.InLobby));
+            Assert.False(File.Exists(CredentialsFile)); // no password was given, nothing is saved
+        }
+
+        [Fact]
+        public void MissingFieldsAndAWrongPasswordGiveFeedbackAndKeepTheLoginMenu()
+        {
+            using var host = new AppStartHost();
+            var s = host.Build(email: "", password: "");
+            var feedback = new List<(int, string)>();
+            s.LoginManager.feedbackMessageEvent.AddListener((kind, text) => feedback.Add((kind, text)));
+            Assert.True(host.Until(() => s.LoginMenu.activeSelf));
+
+            s.LoginManager.SetEmail("tester@example.org");
+            s.LoginManager.Login();
+            Assert.Equal((1, "Email or Password missing!"), feedback.Last());
+
+            s.LoginManager.SetPassword("wrong");
+            s.LoginManager.Login();
+            Assert.True(host.Until(() => feedback.Last().Item1 == 1 && feedback.Last().Item2.StartsWith("Login failed!")));
+            Assert.Equal(State.LOGIN, s.State);
+            Assert.True(s.LoginMenu.activeSelf);
+            Assert.False(File.Exists(CredentialsFile));
+        }
+
+        [Fact]
+        public void NewSessionCreatesTheRoomJoinsItAndLoadsTheScene()
+        {
+            using var host = new AppStartHost();
+            var s = host.Build();
+            Assert.True(host.Until(host.InLobby));
+            var listed = new List<IxsaRa.Database.RoomDescription>();
+            s.RoomManager.roomAddedEvent.AddListener(listed.Add);
+            int loadingsStarted = 0, loadingsCompleted = 0;
+            LoadingProgressAccumulator.Instance.OnLoadingStarted += () => loadingsStarted++;
+            LoadingProgressAccumulator.Instance.OnLoadingCompleted += () => loadingsCompleted++;
+
+            s.NewSessionTab.EnableTab();
+            s.StartControl.CreateAndSelectRoomDescription(AppStartHost.HallId);
+            Assert.Matches(new Regex(@"^Session-tester-\d{8}-\d{4}-\d{2}$"), s.RoomTitleField.text);
+            Assert.Equal("Test Hall", s.SceneNameField.text);
+            Assert.True(s.StartButton.interactable);
+            s.StartButton.onClick.Invoke();
+
+            Assert.True(host.Until(() => s.State == State.SCENE));
+            Assert.False(s.LobbyMenu.activeSelf);
+            Assert.True(host.Until(() => listed.Any(r => r.title == s.RoomTitleField.text)));
+            IxsaRa.Database.RoomDescription room = listed.First(r => r.title == s.RoomTitleField.text);
+            Assert.StartsWith(room.url + "?token=", s.NetworkConnection.serverAddress);
+
+            Assert.True(host.Until(host.SceneLoaded));
+            Assert.Equal("Test Hall", s.SceneManager.GetActiveSceneDescription().sceneName);
+            Assert.Equal(AppStartHost.HallId, PlayerPrefs.GetString("SelectedScene"));
+            Assert.Equal(new Vector3(1, 2, 3), s.SceneManager.GetSceneCenter());
+            Assert.Equal(new Vector3(10, 4, 6), s.SceneManager.GetSceneDimensions());
+            Assert.True(host.Until(() => loadingsCompleted > 0)); // the loading steps were reported and completed
+            Assert.True(loadingsStarted > 0);
+        }
+
+        [Fact]
+        public void SceneLightingQualityAndDesktopBudgetsComeFromTheDescription()
+        {
+            using var host = new AppStartHost();
+            var s = host.Build();
+            Assert.True(host.Until(host.InLobby));
+            host.StartSessionInHall();
+            Assert.True(host.Until(() => host.SceneLoaded() && RenderSettings.ambientMode == AmbientMode.Flat));
+
+            Assert.Equal(new Color(0.5f, 0.25f, 0f, 1f), RenderSettings.ambientLight);
+            Assert.Equal(0.8f, RenderSettings.ambientIntensity);
+            Assert.Equal(1f, RenderSettings.reflectionIntensity); // 3 clamped to [0,1]
+            Light sun = Object.FindObjectsOfType<Light>().Single(l => l.name == "Sun");
+            Assert.Equal(LightType.Directional, sun.type);
+            Assert.Equal(1.5f, sun.intensity);
+            // desktop: the scene's triangle budget, capped at the maximum
+            Assert.Equal(GLoDLoaderManager.instance.maxTriangleBudget, GLoDLoaderManager.instance.glodRuntime.maxTriangleCount);
+        }
+
+        [Fact]
+        public void AnUnknownSceneIdIsReportedAndEndsTheLoad()
+        {
+            using var host = new AppStartHost();
+            var s = host.Build();
+            Assert.True(host.Until(host.InLobby));
+            host.StartSessionInHall();
+            Assert.True(host.Until(host.SceneLoaded));
+
+            s.SceneManager.SetActiveSceneID("00000000-0000-0000-0000-000000000000");
+            Assert.True(host.Until(() => InfoDisplayManager.instance.LogLines.Any(l => l.StartsWith("Error getting scene configuration"))));
+            Assert.True(host.Until(() => s.SceneManager.IsSceneLoaded && !s.SceneManager.GetSceneInitInProgressFlag()));
+        }
+
+        [Fact]
+        public void LeavingTheRoomReturnsToTheLobbyAndClearsTheScene()
+        {
+            using var host = new AppStartHost();
+            var s = host.Build();
+            Assert.True(host.Until(host.InLobby));
+            host.StartSessionInHall();
+            Assert.True(host.Until(host.SceneLoaded));
+
+            s.ApplicationManager.SetSessionState(State.LOBBY);
+            Assert.True(host.Until(() => s.LobbyMenu.activeSelf));
+            Assert.Null(s.SceneManager.GetActiveSceneDescription());
+            Assert.False(s.NetworkGO.activeSelf); // the Scene state's connection is switched off
+        }
+
+        [Fact]
+        public void TheDatabaseAutostartRoomIsJoinedWithoutTheLobby()
+        {
+            using var host = new AppStartHost(autostartScene: AppStartHost.HallId);
+            var s = host.Build();
+            Assert.True(host.Until(host.SceneLoaded));
+            Assert.Equal(State.SCENE, s.State);
+            Assert.False(s.LobbyMenu.activeSelf);
+            Assert.Equal("Auto", s.RoomManager.GetActiveRoomDescription().title);
+        }
+
+        [Fact]
+        public void DesktopOnlyObjectsStayOnlyOnDesktopSetups()
+        {
+            using var host = new AppStartHost();
+            var s = host.Build();
+            Assert.True(host.Until(host.InLobby));
+            var desktopOnly = new GameObject("DesktopOnly");
+            desktopOnly.AddComponent<CheckForDesktopSetup>();
+            Assert.False(desktopOnly.activeSelf); // the rig is a DESKTOP one, not WORKSTATION / HMD_ASSISTED_MOBILE
+
+            UserManager.instance.GetLocalUser().SetDeviceType(ViewingSetup.DeviceType.WORKSTATION);
+            var workstationOnly = new GameObject("WorkstationOnly");
+            workstationOnly.AddComponent<CheckForDesktopSetup>();
+            Assert.True(workstationOnly.activeSelf);
+        }
+    }
+}
