@@ -1,4 +1,5 @@
 using UnityEngine;
+using IxsaRa.Core;
 using System.Collections.Generic;
 
 

@@ -162,3 +162,13 @@ namespace UnityEngine
         public byte[] EncodeToJPG(int quality = 75) => new byte[0];
     }
 }
+
+namespace UnityEngine
+{
+    /// <summary>Collision details passed to OnCollisionEnter (no dynamics here: only what the host reports).</summary>
+    public class Collision
+    {
+        public Collider collider { get; set; }
+        public GameObject gameObject => collider != null ? collider.gameObject : null;
+    }
+}

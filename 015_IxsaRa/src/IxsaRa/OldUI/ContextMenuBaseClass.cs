@@ -25,7 +25,7 @@ namespace IxsaRa.OldUI
         [Range(0.01f, 0.1f)]
         public float intersectionSphereSize = 0.015f;
 
-        public IxsaRa.Core.RayPointer rayPointer;
+        public IxsaRa.RayPointer.RayPointer rayPointer;
 
         public bool screenSpaceMenuFlag;
 

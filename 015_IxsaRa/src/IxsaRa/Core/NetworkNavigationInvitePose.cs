@@ -1,0 +1,140 @@
+using System;
+using System.Globalization;
+using UnityEngine;
+using UnityEngine.Events;
+using TelneMex;
+using IxsaRa.Navigation;
+
+namespace IxsaRa.Core
+{
+    /// <summary>
+    /// A navigation invite shared with the room: the pose other users are invited to, who sent it,
+    /// to which navigation group, when, whether it is one-time or continuous and whether it must be
+    /// accepted (consent) or is applied directly (enforce). It registers with the invite manager once
+    /// networked and leaves it when destroyed. One-time invites expire after their lifetime.
+    /// </summary>
+    public class NetworkNavigationInvitePose : NetworkObject
+    {
+        public enum AcceptanceType { CONSENT, ENFORCE }
+        public enum InviteType { ONETIME, CONTINUOUS }
+
+        /// <summary>Seconds a one-time invite stays valid after its creation.</summary>
+        public float onetimeInviteLifetime = 30f;
+
+        public UnityEvent propertiesHaveChangedEvent = new UnityEvent();
+
+        private NetworkProperty<string> invitorName;
+        private NetworkProperty<string> navigationGroup;
+        private NetworkProperty<string> creationTime;
+        private NetworkProperty<int> inviteType;
+        private NetworkProperty<int> acceptanceType;
+        private NetworkProperty<Vector3> position;
+        private NetworkProperty<Quaternion> rotation;
+        private NetworkProperty<Vector3> scale;
+        private bool visualizationEnabled;
+
+        protected override void Awake()
+        {
+            invitorName = new NetworkProperty<string>(_ => Changed(), "");
+            AddProperty("invitorName", invitorName);
+            navigationGroup = new NetworkProperty<string>(_ => Changed(), "");
+            AddProperty("navigationGroup", navigationGroup);
+            creationTime = new NetworkProperty<string>(_ => Changed(), DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture));
+            AddProperty("creationTime", creationTime);
+            inviteType = new NetworkProperty<int>(_ => Changed(), (int)InviteType.ONETIME);
+            AddProperty("inviteType", inviteType);
+            acceptanceType = new NetworkProperty<int>(_ => Changed(), (int)AcceptanceType.CONSENT);
+            AddProperty("acceptanceType", acceptanceType);
+            position = new NetworkProperty<Vector3>(p => transform.localPosition = p, Vector3.zero);
+            AddProperty("position", position);
+            rotation = new NetworkProperty<Quaternion>(r => transform.localRotation = r, Quaternion.identity);
+            AddProperty("rotation", rotation);
+            scale = new NetworkProperty<Vector3>(s => transform.localScale = s, Vector3.one);
+            AddProperty("scale", scale);
+
+            ready.AddListener(() =>
+            {
+                if (NavigationInviteManager.instance != null)
+                {
+                    NavigationInviteManager.instance.RegisterNavigationInvitePose(this);
+                }
+            });
+            base.Awake();
+        }
+
+        private void OnDestroy()
+        {
+            if (NavigationInviteManager.instance != null)
+            {
+                NavigationInviteManager.instance.DeregisterNavigationInvitePose(this);
+            }
+        }
+
+        private void Changed()
+        {
+            propertiesHaveChangedEvent.Invoke();
+        }
+
+        private void SetShared<T>(NetworkProperty<T> property, T value)
+        {
+            if (!IsOwnedByMe())
+            {
+                TakeOwnership();
+            }
+            property.Set(value);
+        }
+
+        /// <summary>Shows or hides the pose's own marker (its renderers); local only.</summary>
+        public void SetEnableVisualization(bool flag)
+        {
+            visualizationEnabled = flag;
+            foreach (Renderer r in GetComponentsInChildren<Renderer>(true))
+            {
+                r.enabled = flag;
+            }
+        }
+
+        public bool GetEnableVisualization() => visualizationEnabled;
+
+        public void SetInvitorName(string name) => SetShared(invitorName, name ?? "");
+        public string GetInvitorName() => invitorName.Get();
+
+        public void SetNavigationGroup(string group) => SetShared(navigationGroup, group ?? "");
+        public string GetNavigationGroup() => navigationGroup.Get();
+
+        public void SetCreationTime(DateTime utc) => SetShared(creationTime, utc.ToUniversalTime().ToString("o", CultureInfo.InvariantCulture));
+        public DateTime GetCreationTime() => DateTime.Parse(creationTime.Get(), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
+
+        public void SetInviteType(InviteType type) => SetShared(inviteType, (int)type);
+        public InviteType GetInviteType() => (InviteType)inviteType.Get();
+
+        public void SetAcceptanceType(AcceptanceType type) => SetShared(acceptanceType, (int)type);
+        public AcceptanceType GetAcceptanceType() => (AcceptanceType)acceptanceType.Get();
+
+        /// <summary>Sets the invited pose (relative to the invite manager the pose hangs under).</summary>
+        public void SetTransform(Vector3 pos, Quaternion rot, Vector3 scl)
+        {
+            SetShared(position, pos);
+            SetShared(rotation, rot);
+            SetShared(scale, scl);
+        }
+
+        /// <summary>Seconds left for a one-time invite (0 once expired); continuous invites do not expire.</summary>
+        public float GetRemainingLivetime()
+        {
+            if (GetInviteType() == InviteType.CONTINUOUS)
+            {
+                return float.PositiveInfinity;
+            }
+            float age = (float)(DateTime.UtcNow - GetCreationTime()).TotalSeconds;
+            return Mathf.Max(0f, onetimeInviteLifetime - age);
+        }
+
+        /// <summary>Moves the local user's navigation platform to the invited pose.</summary>
+        public void ExecuteInviteTeleport()
+        {
+            NavigationInviteManager.instance.ExecuteTransition(position.Get(), rotation.Get(), scale.Get(),
+                NavigationPlatform.TransitionType.INTERPOLATION, NavigationPlatform.ReferenceMode.PLATFORM);
+        }
+    }
+}
