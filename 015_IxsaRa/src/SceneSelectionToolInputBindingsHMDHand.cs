@@ -1,10 +1,8 @@
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.XR.Hands;
-using CurvedUI;
 using IxsaRa.Core;
 using TMPro;
-using TelneMex.Math;
 
 public class SceneSelectionToolInputBindingsHMDHand : MonoBehaviour
 {

@@ -1,9 +1,7 @@
 using UnityEngine;
 using UnityEngine.UI;
-using CurvedUI;
 using IxsaRa.Core;
 using TMPro;
-using TelneMex.Math;
 
 public class SettingsToolInputBindingsHMDHand : MonoBehaviour
 {

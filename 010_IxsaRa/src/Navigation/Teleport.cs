@@ -27,7 +27,7 @@ namespace IxsaRa.Navigation
     public NavigationPlatform.TransitionType transitionType = NavigationPlatform.TransitionType.FADE_IN_FADE_OUT;
     public NavigationPlatform.ReferenceMode referenceMode = NavigationPlatform.ReferenceMode.CAMERA;
 
-    public enum TeleportState { OFF, POSITION_DEF, ROTATION_DEF, TRANSITION, INSTANT_DEF };
+    public enum TeleportState { OFF, POSITION_DEF, ROTATION_DEF, TRANSITION, INSTANT_DEF, Idle = OFF, Active = POSITION_DEF, Targeting = ROTATION_DEF };
     public TeleportState teleportState = TeleportState.OFF;
 
     private CameraRaycastObject.CrcHitInfo hitInfo = new CameraRaycastObject.CrcHitInfo();

@@ -58,6 +58,33 @@ namespace IxsaRa.ViewingSetupModule
             VUPLEX_CYLINDRICAL,
             VUPLEX_SPHERICAL,
             Window,
+            DesktopClient,
+            FLYSTICK,
+            FLYSTICKS,
+            Flystick,
+            HMDStereo,
+            HMD_CONTROLLER,
+            HMD_CONTROLLER_AND_HAND,
+            HMD_Cardboard,
+            HMD_Controller,
+            HMD_HAND,
+            HMD_Hand,
+            HMD_OCULUS_XR,
+            HMD_OPEN_XR,
+            HMD_SEATED,
+            HMD_SEATED_SINGLE_ONLY,
+            HMD_STANDING,
+            HMD_Standalone,
+            HMD_WaveVR_XR,
+            MOBILE_HANDHELD,
+            MOBILE_TERMINAL,
+            MobileClient,
+            Mobiles,
+            PBD,
+            STANDALONE,
+            TangibleDisplayPhysical,
+            XR_HMD,
+            XR_HMD_HandTracking,
             Desktop = DESKTOP,
             Quest = QUEST,
             WebGL = WEBGL,
@@ -69,7 +96,8 @@ namespace IxsaRa.ViewingSetupModule
         {
             flatScreen,
             deepScreen,
-            HEADSET
+            HEADSET,
+            FLAT = flatScreen
         }
 
         //api components

@@ -16,6 +16,8 @@ namespace UnityEngine.InputSystem
         public event Action<CallbackContext> performed;
         public event Action<CallbackContext> canceled;
 
+        public bool WasPerformedThisFrame() => WasPressedThisFrame();
+
         void RaisePerformed() { if (enabled) performed?.Invoke(new CallbackContext { source = this }); }
         void RaiseCanceled() { if (enabled) canceled?.Invoke(new CallbackContext { source = this }); }
     }

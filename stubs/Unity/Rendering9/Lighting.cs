@@ -11,6 +11,11 @@ namespace UnityEngine
         public float intensity = 1f;
         public LightShadows shadows = LightShadows.None;
         public Rendering.LightShadowResolution shadowResolution = Rendering.LightShadowResolution.FromQualitySettings;
+        public float range = 10f;
+        public float spotAngle = 30f;
+        public float shadowBias = 0.05f;
+        public float shadowNearPlane = 0.2f;
+        public int cullingMask = -1;
     }
 
     public class ReflectionProbe : Behaviour

@@ -9,7 +9,7 @@ namespace UnityEngine.XR.Hands
         public bool handIsTracked { get; private set; }
     }
 
-    public class XRHandSkeletonDriver : MonoBehaviour
+    public partial class XRHandSkeletonDriver : MonoBehaviour
     {
         public XRHandTrackingEvents handTrackingEvents;
     }

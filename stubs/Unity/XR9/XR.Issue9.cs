@@ -33,3 +33,33 @@ namespace UnityEngine.InputSystem.XR
         public InputActionProperty trackingStateInput;
     }
 }
+
+namespace UnityEngine.XR.Hands
+{
+    public enum XRHandJointID { Invalid = 0, Wrist = 1, Palm = 2, ThumbTip = 6, IndexTip = 11 }
+
+    /// <summary>Which transform a skeleton driver moves for a hand joint.</summary>
+    [System.Serializable]
+    public class JointToTransformReference
+    {
+        public XRHandJointID xrHandJointID;
+        public Transform jointTransform;
+    }
+
+    public partial class XRHandSkeletonDriver
+    {
+        public List<JointToTransformReference> jointTransformReferences = new List<JointToTransformReference>();
+    }
+}
+
+namespace UnityEngine.XR.Hands.Samples.GestureSample
+{
+    /// <summary>Stand-in for the XR Hands sample's static hand gesture: its events fire when the host reports the pose (no hand tracking here).</summary>
+    public class StaticHandGesture : MonoBehaviour
+    {
+        public XRHandTrackingEvents handTrackingEvents;
+        public UnityEngine.UI.Image background;
+        public UnityEngine.Events.UnityEvent gesturePerformed = new UnityEngine.Events.UnityEvent();
+        public UnityEngine.Events.UnityEvent gestureEnded = new UnityEngine.Events.UnityEvent();
+    }
+}

@@ -24,7 +24,7 @@ namespace IxsaRa.Core
                     #region init_tool
                     // Tool
                     var _tool = controller.AddComponent<MeasurementTool>();
-                    _tool.rayPointer = controller.GetComponent<RayPointer>();
+                    _tool.rayPointer = controller.GetComponent<RayPointer.RayPointer>();
                     // Desktop and mobile rays reach the camera far clip and follow it through
                     // farPlaneValueHasChangedEvent; HMD and Flystick use a fixed 10.
                     _tool.rayLength = viewingSetup.GetFarClip();
@@ -66,7 +66,7 @@ namespace IxsaRa.Core
                     #region init_tool
                     // Tool
                     var _tool = controller.AddComponent<MeasurementTool>();
-                    _tool.rayPointer = controller.GetComponent<RayPointer>();
+                    _tool.rayPointer = controller.GetComponent<RayPointer.RayPointer>();
                     _tool.rayLength = viewingSetup.GetFarClip();
                     _tool.rayWidth = 0.015f;
                     _tool.intersectionSphereSize = 0.03f;
@@ -98,7 +98,7 @@ namespace IxsaRa.Core
                     #region init_tool
                     // Tool
                     var _tool = controller.AddComponent<MeasurementTool>();
-                    _tool.rayPointer = controller.GetComponent<RayPointer>();
+                    _tool.rayPointer = controller.GetComponent<RayPointer.RayPointer>();
                     _tool.rayLength = 10f;
                     _tool.rayWidth = 0.010f;
                     _tool.intersectionSphereSize = 0.03f;
@@ -120,7 +120,7 @@ namespace IxsaRa.Core
                 #region init_tool
                 // Tool
                 var _tool = controller.AddComponent<MeasurementTool>();
-                _tool.rayPointer = controller.GetComponent<RayPointer>();
+                _tool.rayPointer = controller.GetComponent<RayPointer.RayPointer>();
                 _tool.rayLength = 10f;
                 _tool.rayWidth = 0.01f;
                 _tool.intersectionSphereSize = 0.03f;

@@ -16,7 +16,7 @@ namespace IxsaRa.Core
                 if (viewingSetup.GetCameraGO() != null)
                 {
                     NavigationContextMenu menu = go.AddComponent<NavigationContextMenu>();
-                    menu.rayPointer = go.GetComponent<RayPointer>();
+                    menu.rayPointer = go.GetComponent<RayPointer.RayPointer>();
 
                     menu.rayLength = 0.5f;
                     menu.rayWidth = 0.015f;
@@ -31,7 +31,7 @@ namespace IxsaRa.Core
             else if (viewingSetup.deviceType == ViewingSetup.DeviceType.HMD_STANDING || viewingSetup.deviceType == ViewingSetup.DeviceType.HMD_SEATED || viewingSetup.deviceType == ViewingSetup.DeviceType.HMD_SEATED_SINGLE_ONLY || viewingSetup.deviceType == ViewingSetup.DeviceType.FLYSTICK)
             {
                 NavigationContextMenu menu = go.AddComponent<NavigationContextMenu>();
-                menu.rayPointer = go.GetComponent<RayPointer>();
+                menu.rayPointer = go.GetComponent<RayPointer.RayPointer>();
 
                 menu.rayLength = 0.5f;
                 // The ray is 0.01 here, thinner than the 0.015 used on desktop.

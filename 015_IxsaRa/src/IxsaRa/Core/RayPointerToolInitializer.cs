@@ -20,7 +20,7 @@ namespace IxsaRa.Core
             {
                 // Tool
                 var _tool = controller.AddComponent<RayPointerTool>();
-                _tool.rayPointer = controller.GetComponent<RayPointer>();
+                _tool.rayPointer = controller.GetComponent<RayPointer.RayPointer>();
                 _tool.rayLength = viewingSetup.GetFarClip();
                 _tool.rayWidth = 0.015f;
                 // Desktop uses a smaller 0.01 intersection sphere than the 0.03 used on other
@@ -51,7 +51,7 @@ namespace IxsaRa.Core
 
                     // Tool
                     var _tool = controller.AddComponent<RayPointerTool>();
-                    _tool.rayPointer = controller.GetComponent<RayPointer>();
+                    _tool.rayPointer = controller.GetComponent<RayPointer.RayPointer>();
                     _tool.rayLength = viewingSetup.GetFarClip();
                     _tool.rayWidth = 0.015f;
                     _tool.intersectionSphereSize = 0.03f;
@@ -79,7 +79,7 @@ namespace IxsaRa.Core
                 {
                     // Tool
                     var _tool = controller.AddComponent<RayPointerTool>();
-                    _tool.rayPointer = controller.GetComponent<RayPointer>();
+                    _tool.rayPointer = controller.GetComponent<RayPointer.RayPointer>();
                     _tool.rayLength = 10f;
                     _tool.rayWidth = 0.01f;
                     _tool.intersectionSphereSize = 0.03f;
@@ -99,7 +99,7 @@ namespace IxsaRa.Core
                     {
                         // Tool
                         var _tool = controller.AddComponent<RayPointerTool>();
-                        _tool.rayPointer = controller.GetComponent<RayPointer>();
+                        _tool.rayPointer = controller.GetComponent<RayPointer.RayPointer>();
                         _tool.rayLength = 10f;
                         _tool.rayWidth = 0.01f;
                         _tool.intersectionSphereSize = 0.03f;
@@ -118,7 +118,7 @@ namespace IxsaRa.Core
             {
                 // Tool
                 var _tool = controller.AddComponent<RayPointerTool>();
-                _tool.rayPointer = controller.GetComponent<RayPointer>();
+                _tool.rayPointer = controller.GetComponent<RayPointer.RayPointer>();
                 _tool.rayLength = 10f;
                 _tool.rayWidth = 0.01f;
                 _tool.intersectionSphereSize = 0.03f;

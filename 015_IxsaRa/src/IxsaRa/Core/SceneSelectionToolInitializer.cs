@@ -23,7 +23,7 @@ namespace IxsaRa.Core
                 if(mainCamGO != null)
                 {
                     SceneSelectionTool option = controller.AddComponent<SceneSelectionTool>();
-                    option.rayPointer = controller.GetComponent<RayPointer>();
+                    option.rayPointer = controller.GetComponent<RayPointer.RayPointer>();
                     // Screen-based targets use a 100 m ray, while HMD and flystick targets use 25
                     // m with a thinner ray.
                     option.rayLength = 100.0f;
@@ -43,7 +43,7 @@ namespace IxsaRa.Core
                 if(mainCamGO != null)
                 {
                     SceneSelectionTool option = controller.AddComponent<SceneSelectionTool>();
-                    option.rayPointer = controller.GetComponent<RayPointer>();
+                    option.rayPointer = controller.GetComponent<RayPointer.RayPointer>();
                     option.rayLength = 100.0f;
                     option.rayWidth = 0.015f;
                     option.intersectionSphereSize = 0.03f;
@@ -66,7 +66,7 @@ namespace IxsaRa.Core
                 if(controller.GetComponent<InputSystem.InputAdapterHMDHand>() != null) // hand gestures
                 {
                     SceneSelectionTool option = controller.AddComponent<SceneSelectionTool>();
-                    option.rayPointer = controller.GetComponent<RayPointer>();
+                    option.rayPointer = controller.GetComponent<RayPointer.RayPointer>();
                     option.rayLength = 25.0f;
                     option.rayWidth = 0.01f;
                     option.intersectionSphereSize = 0.03f;
@@ -83,7 +83,7 @@ namespace IxsaRa.Core
                 else if(controller.GetComponent<InputSystem.InputAdapterHMDController>() != null) // controller
                 {
                     SceneSelectionTool option = controller.AddComponent<SceneSelectionTool>();
-                    option.rayPointer = controller.GetComponent<RayPointer>();
+                    option.rayPointer = controller.GetComponent<RayPointer.RayPointer>();
                     option.rayLength = 25.0f;
                     option.rayWidth = 0.01f;
                     option.intersectionSphereSize = 0.03f;
@@ -98,7 +98,7 @@ namespace IxsaRa.Core
             else if(viewingSetup.deviceType == IxsaRa.ViewingSetupModule.ViewingSetup.DeviceType.FLYSTICKS)
             {
                 SceneSelectionTool option = controller.AddComponent<SceneSelectionTool>();
-                option.rayPointer = controller.GetComponent<RayPointer>();
+                option.rayPointer = controller.GetComponent<RayPointer.RayPointer>();
                 option.rayLength = 25.0f;
                 option.rayWidth = 0.01f;
                 option.intersectionSphereSize = 0.03f;

@@ -18,7 +18,7 @@ namespace IxsaRa.Core
                 // setup tool
                 ScribbleTool tool = controller.AddComponent<ScribbleTool>();
                 {
-                    tool.rayPointer = controller.GetComponent<RayPointer>();
+                    tool.rayPointer = controller.GetComponent<RayPointer.RayPointer>();
                     // On desktop the ray reaches the camera far clip, so scribbles land on distant
                     // geometry; the listener below keeps the length in step when the far plane
                     // changes.
@@ -59,7 +59,7 @@ namespace IxsaRa.Core
                 // setup tool
                 ScribbleTool tool = controller.AddComponent<ScribbleTool>();
                 {
-                    tool.rayPointer = controller.GetComponent<RayPointer>();
+                    tool.rayPointer = controller.GetComponent<RayPointer.RayPointer>();
                     tool.rayLength = viewingSetup.GetFarClip();
                     tool.rayWidth = 0.015f;
                     tool.intersectionSphereSize = 0.03f;
@@ -92,7 +92,7 @@ namespace IxsaRa.Core
                     // setup tool
                     ScribbleTool tool = controller.AddComponent<ScribbleTool>();
                     {
-                        tool.rayPointer = controller.GetComponent<RayPointer>();
+                        tool.rayPointer = controller.GetComponent<RayPointer.RayPointer>();
                         tool.rayWidth = 0.01f;
                         tool.intersectionSphereSize = 0.03f;
                         // With a 1 m ray, strokes that miss geometry land close to the hand
@@ -115,7 +115,7 @@ namespace IxsaRa.Core
                 // setup tool
                 ScribbleTool tool = controller.AddComponent<ScribbleTool>();
                 {
-                    tool.rayPointer = controller.GetComponent<RayPointer>();
+                    tool.rayPointer = controller.GetComponent<RayPointer.RayPointer>();
                     tool.rayLength = 1.0f;
                     tool.rayWidth = 0.01f;
                     tool.intersectionSphereSize = 0.03f;

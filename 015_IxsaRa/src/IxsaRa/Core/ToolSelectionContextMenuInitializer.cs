@@ -15,7 +15,7 @@ namespace IxsaRa.Core
             if (viewingSetup.deviceType == ViewingSetup.DeviceType.STANDALONE)
             {
                 ToolSelectionContextMenu contextMenu = controller.AddComponent<ToolSelectionContextMenu>();
-                contextMenu.rayPointer = controller.GetComponent<RayPointer>();
+                contextMenu.rayPointer = controller.GetComponent<RayPointer.RayPointer>();
 
                 // Keeping this equal to the navigation menu's length keeps ray hits the same when
                 // moving between the two menus.
@@ -36,7 +36,7 @@ namespace IxsaRa.Core
                 if (controller.GetComponent<InputAdapterHMDHand>() == null)
                 {
                     ToolSelectionContextMenu contextMenu = controller.AddComponent<ToolSelectionContextMenu>();
-                    contextMenu.rayPointer = controller.GetComponent<RayPointer>();
+                    contextMenu.rayPointer = controller.GetComponent<RayPointer.RayPointer>();
 
                     contextMenu.rayLength = 0.5f;
                     contextMenu.rayWidth = 0.01f;
@@ -52,7 +52,7 @@ namespace IxsaRa.Core
                 else
                 {
                     ToolSelectionContextMenu contextMenu = controller.AddComponent<ToolSelectionContextMenu>();
-                    contextMenu.rayPointer = controller.GetComponent<RayPointer>();
+                    contextMenu.rayPointer = controller.GetComponent<RayPointer.RayPointer>();
 
                     contextMenu.rayLength = 0.5f;
                     contextMenu.rayWidth = 0.01f;
@@ -72,7 +72,7 @@ namespace IxsaRa.Core
             else if (viewingSetup.deviceType == ViewingSetup.DeviceType.FLYSTICK)
             {
                 ToolSelectionContextMenu contextMenu = controller.AddComponent<ToolSelectionContextMenu>();
-                contextMenu.rayPointer = controller.GetComponent<RayPointer>();
+                contextMenu.rayPointer = controller.GetComponent<RayPointer.RayPointer>();
 
                 contextMenu.rayLength = 0.5f;
                 contextMenu.rayWidth = 0.01f;

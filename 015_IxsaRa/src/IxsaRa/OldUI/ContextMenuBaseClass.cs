@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using IxsaRa.Core;
 using UnityEngine.EventSystems;
 
 namespace IxsaRa.OldUI
@@ -85,7 +86,7 @@ namespace IxsaRa.OldUI
                     navigationContextMenuIconGO.name += "_NavigationContextMenuIcon";
                     NetworkPanel navigationContextMenuIconPanel = navigationContextMenuIconGO.GetComponent<NetworkPanel>();
                     navigationContextMenuIconPanel.SetDimensions(new Vector2(25f, 25f));
-                    navigationContextMenuIconPanel.SetTransform(position: new Vector3(-25f, 0f, 0f));
+                    navigationContextMenuIconPanel.SetTransform(pos: new Vector3(-25f, 0f, 0f));
                     navigationContextMenuIconPanel.SetAnchor(new Vector2(1f, 1f), new Vector2(1f, 1f), new Vector2(1f, 1f));
 
                     navigationContextMenuIconGO = Instantiate(Resources.Load("UIElements/NetworkButton", typeof(GameObject)), navigationContextMenuIconGO.transform, false) as GameObject;
@@ -103,7 +104,7 @@ namespace IxsaRa.OldUI
                     GameObject navigationContextMenuIconGO = Instantiate(Resources.Load("UIElements/NetworkCanvas", typeof(GameObject)), this.transform, false) as GameObject;
                     navigationContextMenuIconGO.name += "_NavigationContextMenuIcon";
                     menuIconCanvas = navigationContextMenuIconGO.GetComponent<NetworkCanvas>();
-                    menuIconCanvas.SetTransform(position: new Vector3(-0.12f, 0.04f, 0f));
+                    menuIconCanvas.SetTransform(pos: new Vector3(-0.12f, 0.04f, 0f));
 
                     navigationContextMenuIconGO = Instantiate(Resources.Load("UIElements/NetworkPanel", typeof(GameObject)), navigationContextMenuIconGO.transform, false) as GameObject;
                     navigationContextMenuIconGO.name += "_NavigationContextMenuIcon";
@@ -302,7 +303,7 @@ namespace IxsaRa.OldUI
             npGO.name += "_" + buttonName;          
             NetworkPanel np = npGO.GetComponent<NetworkPanel>();
             np.SetDimensions(new Vector2(width, height));
-            np.SetTransform(position: localPos);
+            np.SetTransform(pos: localPos);
 
             nbGO = Instantiate(Resources.Load("UIElements/NetworkButton", typeof(GameObject)), np.transform, false) as GameObject;
             nbGO.name += "_" + buttonName;

@@ -1,4 +1,5 @@
 using UnityEngine;
+using IxsaRa.Core;
 using TelneMex;
 
 namespace IxsaRa.OldUI
