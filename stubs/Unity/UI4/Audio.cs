@@ -1,24 +1,20 @@
-// Stand-in for UnityEngine.AudioSource and AudioClip (Unity engine): no audio output; sounds that would play are recorded in
-// UnityEngine.StandIn.AudioOutput for the host to read.
+// Stand-in for UnityEngine.AudioSource (Unity engine), UI sounds part: volume and PlayOneShot; no audio output, one-shot sounds are
+// recorded in UnityEngine.StandIn.AudioOutput for the host to read.
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public partial class AudioClip : Object { }
-
-    public partial class AudioSource : Behaviour
+    public partial class AudioSource
     {
-        public AudioClip clip;
         public float volume { get; set; } = 1f;
 
-        public void Play() => StandIn.AudioOutput.Record(this, clip);
         public void PlayOneShot(AudioClip clip) => StandIn.AudioOutput.Record(this, clip);
     }
 }
 
 namespace UnityEngine.StandIn
 {
-    /// <summary>The host's view of the audio device: every sound started, in order (cleared by Player.Reset).</summary>
+    /// <summary>The host's view of the audio device: every one-shot sound started, in order (cleared by Player.Reset).</summary>
     public static class AudioOutput
     {
         static readonly List<(AudioSource source, AudioClip clip)> played = new List<(AudioSource, AudioClip)>();
