@@ -228,5 +228,19 @@ namespace IxsaRa.Tests.UI
             tabsA.transform.parent.gameObject.SetActive(false);
             Assert.Equal(1, PlayerPrefs.GetInt("menu.tab"));
         }
+
+        [Fact]
+        public void AButtonLockedByTheOtherClientIsSwitchedOffUntilUnlocked()
+        {
+            var (buttonA, buttonB) = Pair<UIButton>("Edit", go => { go.AddComponent<Image>(); go.AddComponent<Button>(); Label(go); });
+            buttonA.TakeOwnership();
+            buttonA.Lock();
+            Assert.True(Pump(() => buttonB.IsLockedByOther() && !buttonB.button.interactable));
+            Assert.False(buttonB.TakeOwnership());
+            Assert.True(buttonA.button.interactable);
+
+            buttonA.Unlock();
+            Assert.True(Pump(() => !buttonB.IsLockedByOther() && buttonB.button.interactable));
+        }
     }
 }
