@@ -12,14 +12,12 @@ namespace IxsaRa.UI
         public Color bgTop = Color.white;
         public Color bgBottom = Color.white;
 
-        public int refreshCount { get; private set; }
-
         /// <summary>
         /// Asks for the mesh to be rebuilt after the colour fields were changed directly.
         /// </summary>
         public void ForceRefresh()
         {
-            refreshCount++;
+            SetVerticesDirty();
         }
     }
 }

@@ -40,7 +40,7 @@ namespace TMPro
             if (notify) onValueChanged.Invoke(current);
         }
 
-        public void RefreshShownValue()
+        void RefreshShownValue()
         {
             if (captionText != null) captionText.text = options.Count > 0 ? options[Mathf.Clamp(current, 0, options.Count - 1)].text : "";
         }

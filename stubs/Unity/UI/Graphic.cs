@@ -18,6 +18,9 @@ namespace UnityEngine.UI
 
         /// <summary>Unity tweens the canvas renderer's tint (not <see cref="color"/>); here the target tint is only held.</summary>
         public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) { m_CrossFadeTarget = targetColor; }
+
+        /// <summary>Unity rebuilds the mesh before drawing; nothing is drawn here.</summary>
+        public virtual void SetVerticesDirty() { }
     }
 
     public partial class MaskableGraphic : Graphic { }

@@ -30,7 +30,6 @@ namespace UnityEngine.UI
         public ScrollRectEvent onValueChanged => m_OnValueChanged;
 
         public Vector2 normalizedPosition { get => position; set => position = value; }
-        public float horizontalNormalizedPosition { get => position.x; set => position = new Vector2(value, position.y); }
         public float verticalNormalizedPosition { get => position.y; set => position = new Vector2(position.x, value); }
 
         protected override void OnEnable() => reported = position;

@@ -1,8 +1,7 @@
-// Stand-in for UnityEngine.UI.Selectable, ColorBlock, Button, Toggle, ToggleGroup, Slider, Scrollbar (Unity UI): controls keep their
+// Stand-in for UnityEngine.UI.Selectable, ColorBlock, Button, Toggle, Slider, Scrollbar (Unity UI): controls keep their
 // state, follow pointer/selection events into their selection state and fire their events as Unity does; *WithoutNotify fires nothing.
 // Values a scene sets are [SerializeField] fields (copied by Instantiate); events are readonly (each copy gets its own).
 using System;
-using System.Collections.Generic;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
@@ -143,19 +142,7 @@ namespace UnityEngine.UI
         [Serializable] public class ToggleEvent : UnityEvent<bool> { }
 
         [SerializeField] bool on;
-        [SerializeField] ToggleGroup toggleGroup;
         public readonly ToggleEvent onValueChanged = new ToggleEvent();
-
-        public ToggleGroup group
-        {
-            get => toggleGroup;
-            set
-            {
-                toggleGroup?.UnregisterToggle(this);
-                toggleGroup = value;
-                if (value != null && IsActive()) { value.RegisterToggle(this); if (on) value.NotifyToggleOn(this); }
-            }
-        }
 
         public bool isOn { get => on; set => Set(value, true); }
         public void SetIsOnWithoutNotify(bool value) => Set(value, false);
@@ -163,22 +150,8 @@ namespace UnityEngine.UI
         void Set(bool value, bool notify)
         {
             if (on == value) return;
-            if (!value && toggleGroup != null && toggleGroup.isActiveAndEnabled && !toggleGroup.allowSwitchOff && toggleGroup.IsOnlyOn(this)) return;
             on = value;
-            if (value && toggleGroup != null && toggleGroup.isActiveAndEnabled) toggleGroup.NotifyToggleOn(this, notify);
             if (notify) onValueChanged.Invoke(on);
-        }
-
-        protected override void OnEnable()
-        {
-            base.OnEnable();
-            if (toggleGroup != null) { toggleGroup.RegisterToggle(this); if (on) toggleGroup.NotifyToggleOn(this); }
-        }
-
-        protected override void OnDisable()
-        {
-            toggleGroup?.UnregisterToggle(this);
-            base.OnDisable();
         }
 
         void InternalToggle()
@@ -188,29 +161,6 @@ namespace UnityEngine.UI
         }
 
         public virtual void OnPointerClick(PointerEventData eventData) => InternalToggle();
-    }
-
-    public partial class ToggleGroup : UIBehaviour
-    {
-        readonly List<Toggle> toggles = new List<Toggle>();
-        [SerializeField] bool m_AllowSwitchOff;
-        public bool allowSwitchOff { get => m_AllowSwitchOff; set => m_AllowSwitchOff = value; }
-
-        internal void RegisterToggle(Toggle t) { if (!toggles.Contains(t)) toggles.Add(t); }
-        internal void UnregisterToggle(Toggle t) => toggles.Remove(t);
-        internal bool IsOnlyOn(Toggle t) => toggles.TrueForAll(o => o == t || !o.isOn);
-
-        /// <summary>Switches every other toggle of the group off.</summary>
-        public void NotifyToggleOn(Toggle toggle, bool sendCallback = true)
-        {
-            foreach (var t in toggles.ToArray())
-            {
-                if (t == toggle) continue;
-                if (sendCallback) t.isOn = false; else t.SetIsOnWithoutNotify(false);
-            }
-        }
-
-        public bool AnyTogglesOn() => toggles.Exists(t => t.isOn);
     }
 
     public partial class Slider : Selectable
@@ -237,12 +187,5 @@ namespace UnityEngine.UI
         }
     }
 
-    public partial class Scrollbar : Selectable
-    {
-        [Serializable] public class ScrollEvent : UnityEvent<float> { }
-
-        [SerializeField] float current;
-        public readonly ScrollEvent onValueChanged = new ScrollEvent();
-        public float value { get => current; set { float v = Mathf.Clamp01(value); if (current == v) return; current = v; onValueChanged.Invoke(v); } }
-    }
+    public partial class Scrollbar : Selectable { }
 }
