@@ -67,6 +67,28 @@ namespace IxsaRa.Tests.UI
         }
 
         [Fact]
+        public void RangeSliderEditsARangePropertyAndKeepsItsEndsInOrder()
+        {
+            var lamp = Local<Lamp>(new GameObject("Lamp"));
+            var panel = Panel();
+            UIRangeSlider slider = null;
+            Child(panel, "Range", go =>
+            {
+                slider = go.AddComponent<UIRangeSlider>();
+                go.AddComponent<RangeSliderValue>();
+                go.AddComponent<Bind_ElementValue_to_DataTarget>().propertyName = "range";
+            });
+            lamp.range.Set(new Range<float>(0.25f, 0.5f));
+            panel.SetTarget(lamp);
+            Assert.Equal(0.25f, slider.GetMinValue());
+
+            slider.Set(0.9f, 0.1f, true);
+            Assert.Equal(new Range<float>(0.1f, 0.9f), lamp.range.Get());
+            slider.Set(-3f, 0.5f, true);
+            Assert.Equal(new Range<float>(0f, 0.5f), lamp.range.Get());
+        }
+
+        [Fact]
         public void DataViewsShowTheTargetsPropertyAndFollowANewTarget()
         {
             var first = Local<Lamp>(new GameObject("First"));

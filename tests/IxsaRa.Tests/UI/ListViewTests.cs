@@ -105,6 +105,25 @@ namespace IxsaRa.Tests.UI
             Assert.Equal(new[] { a }, chosen);
         }
 
+        [Fact]
+        public void FocusEntryScrollsTheRowIntoTheMiddleOfTheViewport()
+        {
+            StringList("Lobby", "Lab", "Hall", "Roof");
+            var scroll = view.gameObject.AddComponent<ScrollRect>();
+            scroll.viewport = (RectTransform)view.transform;
+            scroll.content = (RectTransform)view.slot.transform;
+            scroll.content.sizeDelta = new Vector2(100, 400);
+            for (int i = 0; i < 4; i++) // where a vertical layout group puts the 100-high rows
+                ((RectTransform)Row(i).transform).anchoredPosition = new Vector2(0, 150 - 100 * i);
+
+            view.FocusEntry(1);
+            Assert.Equal(2f / 3f, scroll.normalizedPosition.y, 4);
+            view.FocusEntry(3);
+            Assert.Equal(0f, scroll.normalizedPosition.y);
+            view.FocusEntry(0);
+            Assert.Equal(1f, scroll.normalizedPosition.y);
+        }
+
         static void Player_Step(float dt) => UnityEngine.StandIn.Player.Step(dt);
     }
 }

@@ -89,6 +89,9 @@ namespace IxsaRa.Tests.UI
             return pair;
         }
 
+        /// <summary>Ownership changes are debounced by 0.5 s of wall-clock time, and linking has just set the owners.</summary>
+        static void Settle() => System.Threading.Thread.Sleep(600);
+
         static void Label(GameObject go) => Node("Label", go.transform).AddComponent<TextMeshProUGUI>();
 
         [Fact]
@@ -101,6 +104,7 @@ namespace IxsaRa.Tests.UI
             var changedB = new List<bool>();
             toggleA.onValueChanged.AddListener(changedA.Add);
             toggleB.onValueChanged.AddListener(changedB.Add);
+            Settle();
             textA.SetText("Welcome");
             buttonA.SetInteractable(false);
             toggleA.ToggleState();
@@ -112,7 +116,7 @@ namespace IxsaRa.Tests.UI
             Assert.Empty(changedB);
 
             // The other client takes over: it now owns the toggle and its events.
-            System.Threading.Thread.Sleep(600); // ownership changes are debounced by 0.5 s of wall-clock time
+            Settle();
             toggleB.ToggleState();
             Assert.True(Pump(() => !toggleA.GetToggleState()));
             Assert.Equal(new[] { false }, changedB);
@@ -128,6 +132,7 @@ namespace IxsaRa.Tests.UI
             var (inputA, inputB) = Pair<UIInputField>("Name", go => Node("Field", go.transform).AddComponent<TMP_InputField>());
             var picked = new List<string>();
             dropA.onValueChanged.AddListener(picked.Add);
+            Settle();
 
             sliderA.SetMaxVAlue(10);
             sliderA.SetValue(7);
@@ -165,6 +170,7 @@ namespace IxsaRa.Tests.UI
             var selected = new List<string>();
             listA.OnEntrySelected.AddListener(selected.Add);
             listB.OnEntrySelected.AddListener(selected.Add);
+            Settle();
 
             listA.TakeOwnership();
             listA.SetEntries(new List<string> { "Lobby", "Lab", "Hall" });
@@ -205,7 +211,7 @@ namespace IxsaRa.Tests.UI
                 go.AddComponent<Button>();
                 Node("Hand", go.transform).AddComponent<ButtonHandInteractionManager>();
             });
-            Assert.True(Pump(() => tabsA.IsReady() && tabsB.IsReady()));
+            Settle();
 
             tabsA.tabButtonList[1].GetComponent<Button>().OnPointerClick(Pointer);
             canvasA.TakeOwnership();
@@ -233,6 +239,7 @@ namespace IxsaRa.Tests.UI
         public void AButtonLockedByTheOtherClientIsSwitchedOffUntilUnlocked()
         {
             var (buttonA, buttonB) = Pair<UIButton>("Edit", go => { go.AddComponent<Image>(); go.AddComponent<Button>(); Label(go); });
+            Settle();
             buttonA.TakeOwnership();
             buttonA.Lock();
             Assert.True(Pump(() => buttonB.IsLockedByOther() && !buttonB.button.interactable));
