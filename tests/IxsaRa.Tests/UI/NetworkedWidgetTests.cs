@@ -202,7 +202,7 @@ namespace IxsaRa.Tests.UI
                     tab.AddComponent<TabButtton>().menuPanel = Node(n + " panel", go.transform);
                 }
             }, m => { m.tabButtonList = m.GetComponentsInChildren<TabButtton>(true).ToList(); m.saveSelection = true; m.tabManagerSaveID = "menu.tab"; });
-            var (canvasA, canvasB) = Pair<UICanvas>("Overlay", go => go.AddComponent<Canvas>());
+            var (canvasA, canvasB) = Pair<UICanvas>("Overlay", go => go.AddComponent<CanvasScaler>());
             var (boardA, boardB) = Pair<UIBoard>("Board", Label);
             var (imageA, imageB) = Pair<UIImage>("Icon", go => Node("Picture", go.transform).AddComponent<Image>());
             var (depthA, depthB) = Pair<UIDepthButton>("Press", go =>
@@ -230,6 +230,12 @@ namespace IxsaRa.Tests.UI
             Assert.Equal(new Vector2(300, 200), ((RectTransform)boardB.transform).sizeDelta);
             Assert.Equal("info", imageB.image.sprite.name);
             Assert.True(Pump(() => imageB.image.color == Color.red));
+
+            canvasB.SetRenderMode(RenderMode.ScreenSpaceOverlay);
+            Assert.Equal(CanvasScaler.ScaleMode.ScaleWithScreenSize, canvasB.GetComponent<CanvasScaler>().uiScaleMode);
+            canvasB.SetRenderMode(RenderMode.WorldSpace);
+            Assert.Equal(RenderMode.WorldSpace, canvasB.GetComponent<Canvas>().renderMode);
+            Assert.False(canvasB.GetComponent<CanvasScaler>().enabled);
 
             tabsA.transform.parent.gameObject.SetActive(false);
             Assert.Equal(1, PlayerPrefs.GetInt("menu.tab"));

@@ -15,6 +15,27 @@ namespace IxsaRa.Tests.UI
     public class WidgetTests : UiScene
     {
         [Fact]
+        public void UITextShowsAtMostOneUpdatePerTenthOfASecond()
+        {
+            var go = Node("Status");
+            go.SetActive(false);
+            var label = Node("Label", go.transform).AddComponent<TextMeshProUGUI>();
+            var text = Offline(go.AddComponent<UIText>());
+            go.SetActive(true);
+            var shown = new List<string>();
+            text.textChanged.AddListener(shown.Add);
+
+            text.SetText("1");
+            text.SetText("2");
+            text.SetText("3");
+            Assert.Equal("1", label.text);
+            Assert.Equal("3", text.GetText());
+            Frames(6);
+            Assert.Equal("3", label.text);
+            Assert.Equal(new[] { "1", "3" }, shown);
+        }
+
+        [Fact]
         public void ToggleButtonTintsByStateAndOnOffAndSwapsItsLabel()
         {
             var go = Node("Mute");
