@@ -1,11 +1,13 @@
 // Stand-in for Unity.Collections.NativeArray<T> (Unity Collections package): a typed view on managed bytes
 // (own storage, or the memory of a GPU buffer holder for ComputeBuffer.BeginWrite).
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.Runtime.InteropServices;
 
 namespace Unity.Collections
 {
-    public struct NativeArray<T> : IDisposable where T : struct
+    public struct NativeArray<T> : IDisposable, IEnumerable<T> where T : struct
     {
         byte[] store;
         int byteOffset;
@@ -16,6 +18,11 @@ namespace Unity.Collections
             store = new byte[length * Marshal.SizeOf<T>()];
             byteOffset = 0;
             this.length = length;
+        }
+
+        public NativeArray(T[] array, Allocator allocator) : this(array.Length, allocator)
+        {
+            Copy(array, 0, this, 0, array.Length);
         }
 
         internal static NativeArray<T> View(byte[] store, int byteOffset, int length) =>
@@ -46,5 +53,8 @@ namespace Unity.Collections
         public T[] ToArray() => Span.ToArray();
 
         public void Dispose() { store = null; length = 0; }
+
+        public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)ToArray()).GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }

@@ -9,6 +9,9 @@ namespace UnityEngine
         public static int height { get; set; } = 1080;
         public static float dpi { get; set; } = 96f;
 
+        // The host's window goes back to its default size when the player is reset.
+        static Screen() => StandIn.Player.ResetHooks += () => { width = 1920; height = 1080; };
+
         public static void SetResolution(int width, int height, FullScreenMode fullscreenMode)
         {
             Screen.width = width;

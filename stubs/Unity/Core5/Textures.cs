@@ -4,19 +4,10 @@ using Unity.Collections;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { RGBA32 = 4, ARGB32 = 5 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1 }
-    public enum ColorSpace { Uninitialized = -1, Gamma = 0, Linear = 1 }
     [System.Flags] public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2 }
-
-    public static class QualitySettings
-    {
-        public static ColorSpace activeColorSpace { get; set; } = ColorSpace.Gamma;
-    }
 
     public partial class Texture2D
     {
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain) : this(width, height) { }
         public Texture2D(int width, int height, Experimental.Rendering.GraphicsFormat format, int mipCount, Experimental.Rendering.TextureCreationFlags flags) : this(width, height) { }
 
         /// <summary>Reads the active render target: nothing is rendered here, so the read pixels are blank.</summary>
@@ -24,24 +15,17 @@ namespace UnityEngine
         public Color[] GetPixels() => new Color[width * height];
     }
 
-    public class RenderTexture : Texture
+    public partial class RenderTexture
     {
-        public int width { get; }
-        public int height { get; }
         public static RenderTexture active { get; set; }
-        public RenderTextureFormat format;
         public Experimental.Rendering.GraphicsFormat graphicsFormat;
-        public int depth;
-        public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; this.depth = depth; }
+        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.ARGB32) { }
     }
 
     public partial class Material
     {
         /// <summary>Blank material for Resources placeholders (art is a blank object of the requested type).</summary>
         internal Material() : this((Shader)null) { }
-
-        public void SetTexture(string name, Texture value) => properties[name] = value;
-        public Texture GetTexture(string name) => properties.TryGetValue(name, out var v) ? v as Texture : null;
     }
 }
 

@@ -8,10 +8,6 @@ namespace UnityEngine
     {
         public enum StereoscopicEye { Left = 0, Right = 1 }
 
-        public int pixelWidth => Screen.width;
-        public int pixelHeight => Screen.height;
-        public bool stereoEnabled => false;
-
         public Matrix4x4 GetStereoProjectionMatrix(StereoscopicEye eye) => projectionMatrix;
         public Matrix4x4 GetStereoViewMatrix(StereoscopicEye eye) => worldToCameraMatrix;
 

@@ -100,7 +100,7 @@ namespace IxsaRa.Tests.Input
         public void NetworkedPrimitiveBuildsItsShapeAndColourOffline()
         {
             var managers = new GameObject("Managers");
-            managers.AddComponent<TelneMex.NetworkConnection>();
+            managers.AddComponent<global::TelneMex.NetworkConnection>();
             var prefab = Resources.Load<GameObject>("Prefabs/NetworkGeometryPrimitive");
             var ngp = UnityEngine.Object.Instantiate(prefab).GetComponent<NetworkGeometryPrimitive>();
             ngp.InitPrimitive(PrimitiveType.Sphere);

@@ -47,7 +47,7 @@ namespace IxsaRa.Tests.Navigation
             managers.AddComponent<CurtainControllerFallback>();
             managers.AddComponent<BackgroundController>();
             managers.AddComponent<LoadingScreenController>();
-            managers.AddComponent<TelneMex.NetworkConnection>(); // not connected: network properties apply locally
+            managers.AddComponent<global::TelneMex.NetworkConnection>(); // not connected: network properties apply locally
             managers.SetActive(true);
         }
 

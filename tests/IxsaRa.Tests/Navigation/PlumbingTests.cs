@@ -66,7 +66,7 @@ namespace IxsaRa.Tests.Navigation
         [Fact]
         public void NetworkLineKeepsItsPointsColourAndWidthOffline()
         {
-            new GameObject("Managers").AddComponent<TelneMex.NetworkConnection>();
+            new GameObject("Managers").AddComponent<global::TelneMex.NetworkConnection>();
             var line = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Prefabs/NetworkLineRenderer")).GetComponent<NetworkLineRenderer>();
             line.SetControlPointList(new List<Vector3> { Vector3.zero, Vector3.one });
             line.AddControlPoint(new Vector3(2, 0, 0));
@@ -83,7 +83,7 @@ namespace IxsaRa.Tests.Navigation
         [Fact]
         public void GeometryPrefabLoadsItsPrefabAndToggles()
         {
-            new GameObject("Managers").AddComponent<TelneMex.NetworkConnection>();
+            new GameObject("Managers").AddComponent<global::TelneMex.NetworkConnection>();
             var ngp = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Prefabs/NetworkGeometryPrefab")).GetComponent<NetworkGeometryPrefab>();
             ngp.SetPrefabPath("Navigation/Avatar/Avatar-PosePreview");
             Assert.NotNull(ngp.transform.Find("Avatar-PosePreview/Body"));

@@ -19,12 +19,12 @@ namespace IxsaRa.Tests.People
     [Collection("Engine")]
     public class PeopleTests : IDisposable
     {
-        public PeopleTests() { Player.Reset(); new GameObject("Network").AddComponent<TelneMex.NetworkConnection>(); }
+        public PeopleTests() { Player.Reset(); new GameObject("Network").AddComponent<global::TelneMex.NetworkConnection>(); }
         public void Dispose() => Player.Reset();
 
         /// <summary>As the avatar manager makes one: a network object with its registration options and name.</summary>
-        static Avatar NewAvatar() => (Avatar)TelneMex.NetworkObject.AddNetworkObjectComponent<Avatar>(new GameObject("Avatar"),
-            TelneMex.NetworkRegistrationMode.FromLocal, TelneMex.PersistenceLevel.Session, "Avatar_1");
+        static Avatar NewAvatar() => (Avatar)global::TelneMex.NetworkObject.AddNetworkObjectComponent<Avatar>(new GameObject("Avatar"),
+            global::TelneMex.NetworkRegistrationMode.FromLocal, global::TelneMex.PersistenceLevel.Session, "Avatar_1");
 
         static Avatar LocalAvatar()
         {
