@@ -22,7 +22,7 @@ namespace Unity.Collections
 
         public NativeArray(T[] array, Allocator allocator) : this(array.Length, allocator)
         {
-            new ReadOnlySpan<T>(array).CopyTo(Span);
+            Copy(array, 0, this, 0, array.Length);
         }
 
         internal static NativeArray<T> View(byte[] store, int byteOffset, int length) =>
@@ -52,13 +52,9 @@ namespace Unity.Collections
 
         public T[] ToArray() => Span.ToArray();
 
-        public void Dispose()
-        {
-            if (store == null) throw new ObjectDisposedException("NativeArray was not allocated or is already disposed");
-            store = null; length = 0;
-        }
+        public void Dispose() { store = null; length = 0; }
 
-        public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)(store == null ? new T[0] : ToArray())).GetEnumerator();
+        public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)ToArray()).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }

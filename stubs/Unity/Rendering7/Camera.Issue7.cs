@@ -8,7 +8,6 @@ namespace UnityEngine
     {
         public enum StereoscopicEye { Left = 0, Right = 1 }
 
-
         public Matrix4x4 GetStereoProjectionMatrix(StereoscopicEye eye) => projectionMatrix;
         public Matrix4x4 GetStereoViewMatrix(StereoscopicEye eye) => worldToCameraMatrix;
 
