@@ -48,6 +48,7 @@ namespace IxsaRa.Tests.AppStart
                 ["users"] = new JsonArray(user),
                 ["scenes"] = new JsonArray(new JsonObject { ["id"] = HallId, ["name"] = "Test Hall", ["group"] = "default", ["description"] = hall }),
                 // the autostart waits for a user configuration whose projection is enabled
+                ["appReleases"] = JsonNode.Parse("[{\"app\":\"IxsaRa\",\"platform\":\"windows\",\"version\":\"9.9.9\",\"url\":\"http://127.0.0.1/ixsara-9.9.9.zip\"}]"),
                 ["userConfig"] = JsonNode.Parse("{\"projectionDescription\":{\"enabledFlag\":true}}"),
                 ["roomServerUrl"] = "ws://127.0.0.1:" + Rooms.Port + "/room/",
             };

@@ -206,5 +206,38 @@ namespace IxsaRa.Tests.AppStart
             workstationOnly.AddComponent<CheckForDesktopSetup>();
             Assert.True(workstationOnly.activeSelf);
         }
+    
+        [Fact]
+        public void ANewerReleaseIsAnnouncedAfterLogin()
+        {
+            using var host = new AppStartHost();
+            var s = host.Build();
+            IxsaRa.Database.AppRelease announced = null;
+            VersionManager.instance.newVersionAvailableEvent.AddListener(r => announced = r);
+            Assert.True(host.Until(() => announced != null));
+            Assert.Equal("9.9.9", announced.version);
+        }
+
+        [Fact]
+        public void CameraRaycastRegistrationGivesIdsToObjectsAndTheirMaterials()
+        {
+            using var host = new AppStartHost();
+            host.Build();
+            Assert.True(host.Until(host.InLobby));
+            var cube = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            var child = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+            child.transform.SetParent(cube.transform);
+
+            CameraRaycastObjectRegistration.instance.RegisterObject(cube);
+            int id = IxsaRa.CameraRaycast.LookupTable.Instance.GetGameObjectID(cube), childId = IxsaRa.CameraRaycast.LookupTable.Instance.GetGameObjectID(child);
+            Assert.True(id != 0 && childId != 0 && id != childId);
+            Assert.Same(cube, IxsaRa.CameraRaycast.LookupTable.Instance.GetGameObject(id));
+            Material m = cube.GetComponent<MeshRenderer>().sharedMaterials[0];
+            Assert.Equal(id, m.GetInt("objectId"));
+            Assert.Equal("Intersection", m.GetTag("RenderType", false));
+
+            CameraRaycastObjectRegistration.instance.DeregisterObject(cube);
+            Assert.Equal(0, IxsaRa.CameraRaycast.LookupTable.Instance.GetGameObjectID(child));
+        }
     }
 }
