@@ -15,7 +15,7 @@ namespace IxsaRa.RoomServer
                 Console.WriteLine("Room server on " + host.RoomUrl("<room>") + " (default " + host.Url + "); Ctrl+C stops it.");
                 var stop = new ManualResetEventSlim();
                 Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };
-                stop.Wait();
+                WaitHandle.WaitAny(new[] { stop.WaitHandle, host.Stopping.WaitHandle });
             }
         }
     }

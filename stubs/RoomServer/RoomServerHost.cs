@@ -37,6 +37,9 @@ namespace IxsaRa.RoomServer
         /// <summary>Prints connects, disconnects and dropped frames.</summary>
         public bool Verbose { get; set; }
 
+        /// <summary>Cancelled when the host is asked to stop (SIGTERM).</summary>
+        public CancellationToken Stopping => app.Lifetime.ApplicationStopping;
+
         public string RoomUrl(string room) => "ws://127.0.0.1:" + Port + "/room/" + room + "/";
 
         public static RoomServerHost Start(int port) => new RoomServerHost(port);
