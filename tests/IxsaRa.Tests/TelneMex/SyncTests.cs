@@ -50,9 +50,13 @@ namespace IxsaRa.Tests.TelneMex
         [Fact]
         public void RoomClockFollowsTheServerAndInterpolationSettingsAreShared()
         {
-            NetworkConnection a = Connect("A"), b = Connect("B");
+            // The first Time message sets the clock to the server's; checked in the frame it arrives.
+            NetworkConnection a = Connect("A");
             Assert.True(Pump(() => a.GetTime() > 0));
-            Assert.True(Math.Abs(a.GetTime() - server.Now) < 0.5, a.GetTime() + " vs " + server.Now);
+            Assert.True(Math.Abs(a.GetTime() - server.Now) < 0.2, a.GetTime() + " vs " + server.Now);
+            NetworkConnection b = Connect("B");
+            Assert.True(Pump(() => b.GetTime() > 0));
+            Assert.True(Math.Abs(b.GetTime() - server.Now) < 0.2, b.GetTime() + " vs " + server.Now);
             double before = NetworkConnectionBase.now;
             Frames(10);
             Assert.True(NetworkConnectionBase.now > before);
