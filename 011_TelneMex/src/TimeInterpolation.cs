@@ -18,7 +18,6 @@ namespace TelneMex {
 
         bool haveTime = false;
         double lastRemoteTime;
-        double lastLocalTime;
         ExponentialMovingAverage drift = new ExponentialMovingAverage(10);
 
         public void InitTimeInterpolation() {
@@ -34,7 +33,6 @@ namespace TelneMex {
                 return;
             }
             lastRemoteTime = remoteTime;
-            lastLocalTime = localTime;
             double offset = remoteTime - renderTimeline;
             if (!haveTime || Math.Abs(offset) > snapThreshold) {
                 renderTimeline = remoteTime;
