@@ -118,15 +118,20 @@ namespace IxsaRa.RoomServer
                     }
                 }
             }
-            catch (Exception e) when (e is WebSocketException || e is OperationCanceledException) { }
+            // A reset connection or one cut off by shutdown (its context may already be disposed).
+            catch (Exception e) { Log("client " + client.id + " connection ended: " + e.GetType().Name); }
             finally
             {
                 lock (sync) room.Leave(client);
                 Log("client " + client.id + " left '" + roomName + "'");
                 client.Stop();
                 try { await sending; } catch (Exception) { }
-                if (socket.State == WebSocketState.CloseReceived)
-                    try { await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None); } catch (Exception) { }
+                try
+                {
+                    if (socket.State == WebSocketState.CloseReceived)
+                        await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
+                }
+                catch (Exception) { }
             }
         }
 
@@ -142,7 +147,10 @@ namespace IxsaRa.RoomServer
         {
             timeTimer.Dispose();
             DropAllClients();
-            Task.Run(async () => { await app.StopAsync(); await app.DisposeAsync(); }).GetAwaiter().GetResult();
+            // Shutting down a stand-in server does not fail its caller: errors of connections being cut
+            // off are only logged.
+            try { Task.Run(async () => { await app.StopAsync(); await app.DisposeAsync(); }).GetAwaiter().GetResult(); }
+            catch (Exception e) { Log("shutdown: " + e.Message); }
         }
     }
 

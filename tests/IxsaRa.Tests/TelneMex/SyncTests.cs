@@ -50,13 +50,15 @@ namespace IxsaRa.Tests.TelneMex
         [Fact]
         public void RoomClockFollowsTheServerAndInterpolationSettingsAreShared()
         {
-            // The first Time message sets the clock to the server's; checked in the frame it arrives.
+            // The first Time message sets the clock to the server's (sent between t0 and t1).
+            double t0 = server.Now;
             NetworkConnection a = Connect("A");
             Assert.True(Pump(() => a.GetTime() > 0));
-            Assert.True(Math.Abs(a.GetTime() - server.Now) < 0.2, a.GetTime() + " vs " + server.Now);
+            Assert.InRange(a.GetTime(), t0, server.Now + 0.05);
+            t0 = server.Now;
             NetworkConnection b = Connect("B");
-            Assert.True(Pump(() => b.GetTime() > 0));
-            Assert.True(Math.Abs(b.GetTime() - server.Now) < 0.2, b.GetTime() + " vs " + server.Now);
+            Assert.True(Pump(() => b.GetTime() > t0));
+            Assert.InRange(b.GetTime(), t0, server.Now + 0.05);
             double before = NetworkConnectionBase.now;
             Frames(10);
             Assert.True(NetworkConnectionBase.now > before);
