@@ -180,7 +180,8 @@ namespace IxsaRa.RoomServer
         public void Abort()
         {
             Stop();
-            socket.Abort();
+            // The request may have ended meanwhile; its socket is then gone already.
+            try { socket.Abort(); } catch (ObjectDisposedException) { }
         }
     }
 }
