@@ -73,6 +73,10 @@ namespace IxsaRa.Tests.VolumetricVideo
                 Assert.True(placeholder.enabled);
 
                 byte[] frame = VolumetricFrames.Mesh(Indices, Positions, Uvs, new Vector3(0.4f, 1.2f, 0.2f));
+                // WebSocketSharp 1.0.1 hands a message that arrives while the socket is still opening to
+                // delegate BeginInvoke, which .NET does not support; so frames go out once the client is open.
+                Assert.True(Player.StepUntil(() => server.WebSocketServices["/vv"].Sessions.Count > 0, 0.02f, 400, 10));
+                System.Threading.Thread.Sleep(300);
                 Assert.True(Player.StepUntil(() =>
                 {
                     server.WebSocketServices["/vv"].Sessions.Broadcast(frame);
