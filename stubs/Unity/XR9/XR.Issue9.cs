@@ -63,3 +63,38 @@ namespace UnityEngine.XR.Hands.Samples.GestureSample
         public UnityEngine.Events.UnityEvent gestureEnded = new UnityEngine.Events.UnityEvent();
     }
 }
+
+namespace UnityEngine.XR.Hands
+{
+    /// <summary>A tracked hand joint: its pose when the host has set one.</summary>
+    public struct XRHandJoint
+    {
+        internal Pose? pose;
+        public XRHandJointID id { get; internal set; }
+        public bool TryGetPose(out Pose p) { p = pose ?? default; return pose.HasValue; }
+    }
+
+    /// <summary>A hand of the hand subsystem: joints by id (poses set by the host).</summary>
+    public class XRHand
+    {
+        readonly Dictionary<XRHandJointID, Pose> poses = new Dictionary<XRHandJointID, Pose>();
+        public XRHandJoint GetJoint(XRHandJointID id) => new XRHandJoint { id = id, pose = poses.TryGetValue(id, out Pose p) ? p : (Pose?)null };
+        /// <summary>Host side: sets the pose a joint reports.</summary>
+        public void SetJointPose(XRHandJointID id, Pose pose) => poses[id] = pose;
+    }
+
+    /// <summary>Stand-in for the XR hand subsystem: no device; the host sets joint poses and raises an update.</summary>
+    public class XRHandSubsystem
+    {
+        [System.Flags]
+        public enum UpdateSuccessFlags { None = 0, LeftHandRootPose = 1, LeftHandJoints = 2, RightHandRootPose = 4, RightHandJoints = 8, All = 15 }
+        public enum UpdateType { Dynamic = 0, BeforeRender = 1 }
+
+        public XRHand leftHand { get; } = new XRHand();
+        public XRHand rightHand { get; } = new XRHand();
+        public event Action<XRHandSubsystem, UpdateSuccessFlags, UpdateType> updatedHands;
+
+        /// <summary>Host side: reports a hand update as the device would.</summary>
+        public void RaiseUpdate(UpdateSuccessFlags flags, UpdateType type = UpdateType.Dynamic) => updatedHands?.Invoke(this, flags, type);
+    }
+}
