@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using UnityEngine;
@@ -24,7 +23,6 @@ namespace IxsaRa.GLoD
         // Licence
         public string licenseID = "";
         public string licenseKey = "";
-        public string licenseServerUrl = "http://127.0.0.1:8787/license";
 
         // Scene description and data access
         public string url = "";
@@ -563,47 +561,13 @@ namespace IxsaRa.GLoD
         }
 
         /// <summary>
-        /// Asks the licence server whether licenseID/licenseKey may run the GLoD module. Anything but
-        /// a success answer granting it counts as refused.
+        /// Asks the Galdatec licence server whether licenseID/licenseKey may run the GLoD module.
         /// </summary>
         async Task<bool> CheckLicense()
         {
             if (string.IsNullOrEmpty(licenseID) || string.IsNullOrEmpty(licenseKey))
                 return false;
-
-            string body = JsonConvert.SerializeObject(new Dictionary<string, string>
-            {
-                { "id", licenseID },
-                { "key", licenseKey },
-                { "module", "GLoD" }
-            });
-
-            using (UnityWebRequest uwr = new UnityWebRequest(licenseServerUrl, "POST"))
-            {
-                uwr.uploadHandler = new UploadHandlerRaw(Encoding.UTF8.GetBytes(body));
-                uwr.downloadHandler = new DownloadHandlerBuffer();
-                uwr.SetRequestHeader("Content-Type", "application/json");
-
-                var tcs = new TaskCompletionSource<bool>();
-                uwr.SendWebRequest().completed += operation =>
-                {
-                    bool granted = false;
-                    if (UnityWebRequest.Result.Success == uwr.result)
-                    {
-                        try
-                        {
-                            var answer = JsonConvert.DeserializeObject<Dictionary<string, object>>(uwr.downloadHandler.text);
-                            granted = answer != null && answer.TryGetValue("licensed", out object value) && value is bool b && b;
-                        }
-                        catch (JsonException)
-                        {
-                            granted = false;
-                        }
-                    }
-                    tcs.SetResult(granted);
-                };
-                return await tcs.Task;
-            }
+            return await Galdatec.Licensing.LicenseServer.Validate(licenseID, licenseKey, "GLoD", "IxsaRa GLoD Runtime");
         }
 
         async Task<string> DownloadText(string address, string authString)
