@@ -29,7 +29,11 @@ namespace UnityEngine
                 ImageResult image = ImageResult.FromMemory(data, ColorComponents.RedGreenBlueAlpha);
                 width = image.Width;
                 height = image.Height;
-                pixels = image.Data;
+                // Unity keeps texture rows bottom first; the decoder gives them top first.
+                int row = image.Width * 4;
+                pixels = new byte[image.Data.Length];
+                for (int y = 0; y < image.Height; y++)
+                    Buffer.BlockCopy(image.Data, (image.Height - 1 - y) * row, pixels, y * row, row);
                 return true;
             }
             catch (Exception)
