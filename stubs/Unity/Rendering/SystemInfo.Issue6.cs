@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.SystemInfo.GetCompatibleFormat, GraphicsSettings.defaultRenderPipeline and GraphicsFormat/FormatUsage (Unity engine), members used by 002/005: the stand-in device takes every format; built-in pipeline.
+// Stand-in for UnityEngine.SystemInfo.GetCompatibleFormat, GraphicsSettings.defaultRenderPipeline and FormatUsage (Unity engine), members used by 002/005: the stand-in device takes every format; built-in pipeline.
 using UnityEngine.Experimental.Rendering;
 
 namespace UnityEngine
@@ -19,13 +19,6 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.Experimental.Rendering
 {
-    public enum GraphicsFormat
-    {
-        None = 0,
-        R8G8B8A8_UNorm = 4,
-        R8G8B8A8_SRGB = 8
-    }
-
     public enum FormatUsage
     {
         Sample = 0,

@@ -33,11 +33,19 @@ namespace UnityEngine
             return new Color32(Pixels[i], Pixels[i + 1], Pixels[i + 2], Pixels[i + 3]);
         }
 
-        /// <summary>Copies a region of RenderTexture.active into this texture at (destX, destY).</summary>
+        /// <summary>
+        /// Copies a region of RenderTexture.active into this texture at (destX, destY). Nothing is
+        /// rendered here, so a render target no one wrote pixels into reads blank.
+        /// </summary>
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
         {
             RenderTexture src = RenderTexture.active;
-            if (src == null) throw new InvalidOperationException("Texture2D.ReadPixels: no active render texture.");
+            if (src == null)
+            {
+                for (int row = 0; row < (int)source.height; row++)
+                    Array.Clear(Pixels, ((destY + row) * width + destX) * 4, (int)source.width * 4);
+                return;
+            }
             Graphics.CopyTexture(src, 0, 0, (int)source.x, (int)source.y, (int)source.width, (int)source.height, this, 0, 0, destX, destY);
         }
     }
@@ -68,9 +76,6 @@ namespace UnityEngine
 
     public partial class RenderTexture
     {
-        public static RenderTexture active { get; set; }
-
-        public GraphicsFormat graphicsFormat = GraphicsFormat.R8G8B8A8_UNorm;
         public bool useMipMap;
         public bool autoGenerateMips = true;
         int mipLevels = 1;

@@ -1,51 +1,40 @@
-// Stand-in for UnityEngine.UI graphics and controls (Unity UI): Graphic, Image, Selectable, Slider keep their state and fire their events.
+// Stand-in for UnityEngine.UI graphics (Unity UI): Graphic, MaskableGraphic, Image hold their colour and sprite; nothing is drawn.
+// Values a scene sets are [SerializeField] fields (copied by Instantiate); events are readonly (each copy gets its own).
 using System;
 using UnityEngine.Events;
-
-namespace UnityEngine.EventSystems
-{
-    public partial class UIBehaviour : MonoBehaviour { }
-}
 
 namespace UnityEngine.UI
 {
     [RequireComponent(typeof(RectTransform))]
     public partial class Graphic : EventSystems.UIBehaviour
     {
-        public virtual Color color { get; set; } = Color.white;
-        public bool raycastTarget { get; set; } = true;
+        [SerializeField] Color m_Color = Color.white;
+        [SerializeField] bool m_RaycastTarget = true;
+        [SerializeField] Color m_CrossFadeTarget = Color.white;
+
+        public virtual Color color { get => m_Color; set => m_Color = value; }
+        public bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
         public RectTransform rectTransform => transform as RectTransform;
+
+        /// <summary>Unity tweens the canvas renderer's tint (not <see cref="color"/>); here the target tint is only held.</summary>
+        public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) { m_CrossFadeTarget = targetColor; }
+
+        /// <summary>Unity rebuilds the mesh before drawing; nothing is drawn here.</summary>
+        public virtual void SetVerticesDirty() { }
     }
 
     public partial class MaskableGraphic : Graphic { }
 
-    public partial class Image : MaskableGraphic { }
-
-    public partial class Selectable : EventSystems.UIBehaviour
+    public partial class Image : MaskableGraphic
     {
-        public bool interactable { get; set; } = true;
-    }
+        public enum Type { Simple, Sliced, Tiled, Filled }
 
-    public partial class Slider : Selectable
-    {
-        [Serializable] public class SliderEvent : UnityEvent<float> { }
+        [SerializeField] Sprite m_Sprite;
+        [SerializeField] Type m_Type;
+        [SerializeField] float m_PixelsPerUnitMultiplier = 1f;
 
-        float minimum, maximum = 1f, current;
-        public SliderEvent onValueChanged = new SliderEvent();
-        public bool wholeNumbers { get; set; }
-        public float minValue { get => minimum; set { minimum = value; Set(current, false); } }
-        public float maxValue { get => maximum; set { maximum = value; Set(current, false); } }
-        public float value { get => current; set => Set(value, true); }
-        public float normalizedValue { get => Mathf.Approximately(minimum, maximum) ? 0 : Mathf.InverseLerp(minimum, maximum, current); set => this.value = Mathf.Lerp(minimum, maximum, value); }
-        public void SetValueWithoutNotify(float input) => Set(input, false);
-
-        void Set(float input, bool notify)
-        {
-            float v = Mathf.Clamp(input, minimum, maximum);
-            if (wholeNumbers) v = Mathf.Round(v);
-            if (current == v) return;
-            current = v;
-            if (notify) onValueChanged.Invoke(v);
-        }
+        public Sprite sprite { get => m_Sprite; set => m_Sprite = value; }
+        public Type type { get => m_Type; set => m_Type = value; }
+        public float pixelsPerUnitMultiplier { get => m_PixelsPerUnitMultiplier; set => m_PixelsPerUnitMultiplier = value; }
     }
 }
