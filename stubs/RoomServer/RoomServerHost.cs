@@ -37,6 +37,9 @@ namespace IxsaRa.RoomServer
         /// <summary>Prints connects, disconnects and dropped frames.</summary>
         public bool Verbose { get; set; }
 
+        /// <summary>Cancelled when the host is asked to stop (SIGTERM).</summary>
+        public CancellationToken Stopping => app.Lifetime.ApplicationStopping;
+
         public string RoomUrl(string room) => "ws://127.0.0.1:" + Port + "/room/" + room + "/";
 
         public static RoomServerHost Start(int port) => new RoomServerHost(port);
@@ -115,15 +118,20 @@ namespace IxsaRa.RoomServer
                     }
                 }
             }
-            catch (Exception e) when (e is WebSocketException || e is OperationCanceledException) { }
+            // A reset connection or one cut off by shutdown (its context may already be disposed).
+            catch (Exception e) { Log("client " + client.id + " connection ended: " + e.GetType().Name); }
             finally
             {
                 lock (sync) room.Leave(client);
                 Log("client " + client.id + " left '" + roomName + "'");
                 client.Stop();
                 try { await sending; } catch (Exception) { }
-                if (socket.State == WebSocketState.CloseReceived)
-                    try { await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None); } catch (Exception) { }
+                try
+                {
+                    if (socket.State == WebSocketState.CloseReceived)
+                        await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
+                }
+                catch (Exception) { }
             }
         }
 
@@ -139,7 +147,10 @@ namespace IxsaRa.RoomServer
         {
             timeTimer.Dispose();
             DropAllClients();
-            Task.Run(async () => { await app.StopAsync(); await app.DisposeAsync(); }).GetAwaiter().GetResult();
+            // Shutting down a stand-in server does not fail its caller: errors of connections being cut
+            // off are only logged.
+            try { Task.Run(async () => { await app.StopAsync(); await app.DisposeAsync(); }).GetAwaiter().GetResult(); }
+            catch (Exception e) { Log("shutdown: " + e.Message); }
         }
     }
 
@@ -169,7 +180,8 @@ namespace IxsaRa.RoomServer
         public void Abort()
         {
             Stop();
-            socket.Abort();
+            // The request may have ended meanwhile; its socket is then gone already.
+            try { socket.Abort(); } catch (ObjectDisposedException) { }
         }
     }
 }
