@@ -107,12 +107,6 @@ namespace IxsaRa.Backend
 				await Results.File(publicFile, "application/octet-stream", enableRangeProcessing: true).ExecuteAsync(ctx);
 				return;
 			}
-			// Licence server stand-in: every licence check is refused.
-			if (path == "/license/")
-			{
-				await Json(ctx, 403, new JsonObject { ["licensed"] = false, ["detail"] = "Licence refused." });
-				return;
-			}
 			JsonObject user = UserOf(ctx.Request.Headers.Authorization.ToString(), "Token ");
 			if (user == null)
 			{

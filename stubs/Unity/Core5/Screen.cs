@@ -9,10 +9,8 @@ namespace UnityEngine
         public static int height { get; set; } = 1080;
         public static float dpi { get; set; } = 96f;
 
-        static Screen()
-        {
-            StandIn.Player.ResetHooks += () => { width = 1920; height = 1080; dpi = 96f; };
-        }
+        // The host's window goes back to its default size when the player is reset.
+        static Screen() => StandIn.Player.ResetHooks += () => { width = 1920; height = 1080; };
 
         public static void SetResolution(int width, int height, FullScreenMode fullscreenMode)
         {
@@ -26,6 +24,12 @@ namespace UnityEngine
         public static bool visible { get; set; } = true;
     }
 
+    public static partial class Gizmos
+    {
+        public static Color color { get; set; } = Color.white;
+        public static void DrawLine(Vector3 from, Vector3 to) { }
+        public static void DrawRay(Vector3 from, Vector3 direction) { }
+    }
 
     public static partial class RenderSettings
     {

@@ -13,6 +13,13 @@ namespace UnityEngine
         public Color[] GetPixels() => new Color[width * height];
     }
 
+    public partial class RenderTexture
+    {
+        public static RenderTexture active { get; set; }
+        public Experimental.Rendering.GraphicsFormat graphicsFormat;
+        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.ARGB32) { }
+    }
+
     public partial class Material
     {
         /// <summary>Blank material for Resources placeholders (art is a blank object of the requested type).</summary>
@@ -22,6 +29,7 @@ namespace UnityEngine
 
 namespace UnityEngine.Experimental.Rendering
 {
+    public enum GraphicsFormat { None = 0, R8G8B8A8_UNorm = 4, R8G8B8A8_SRGB = 8, R32G32B32A32_SFloat = 52 }
     [System.Flags] public enum TextureCreationFlags { None = 0, MipChain = 1 }
 }
 

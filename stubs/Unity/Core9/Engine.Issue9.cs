@@ -172,3 +172,12 @@ namespace UnityEngine
         public GameObject gameObject => collider != null ? collider.gameObject : null;
     }
 }
+
+namespace UnityEngine
+{
+    public static partial class Gizmos
+    {
+        public static void DrawWireSphere(Vector3 center, float radius) { }
+        public static void DrawSphere(Vector3 center, float radius) { }
+    }
+}

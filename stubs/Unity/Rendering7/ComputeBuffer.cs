@@ -14,7 +14,6 @@ namespace UnityEngine
         public ComputeBuffer(int count, int stride, ComputeBufferType type) : this(count, stride, type, ComputeBufferMode.Immutable) { }
         public ComputeBuffer(int count, int stride, ComputeBufferType type, ComputeBufferMode usage)
         {
-            if (count <= 0 || stride <= 0) throw new ArgumentException("ComputeBuffer: count and stride must be positive.");
             this.count = count;
             this.stride = stride;
             store = new byte[count * stride];
@@ -28,7 +27,6 @@ namespace UnityEngine
             NativeArray<T>.View(store, computeBufferStartIndex * System.Runtime.InteropServices.Marshal.SizeOf<T>(), count);
         public void EndWrite<T>(int countWritten) where T : struct { }
 
-        public void Release() { store = new byte[0]; }
-        public void Dispose() => Release();
+        public void Dispose() { store = new byte[0]; }
     }
 }

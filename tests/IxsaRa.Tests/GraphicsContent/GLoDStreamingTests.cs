@@ -192,7 +192,6 @@ namespace IxsaRa.Tests.GraphicsContent
         {
             f.runtime.licenseID = "YOUR_GLOD_LICENSE_ID";
             f.runtime.licenseKey = "YOUR_GLOD_LICENSE_KEY";
-            f.runtime.licenseServerUrl = f.backend.BaseUrl + "/license/";
             f.runtime.url = f.ServeMachine();
 
             var init = f.runtime.Initialize(f.camera, false);
