@@ -1,0 +1,73 @@
+using System.Linq;
+using IxsaRa.Interactables;
+using IxsaRa.Tests.TelneMex;
+using TelneMex;
+using UnityEngine;
+using Xunit;
+
+namespace IxsaRa.Tests.Interactables
+{
+    /// <summary>Network state helpers of 006 between two clients of the room-server stand-in.</summary>
+    [Collection("Engine")]
+    public class NetworkHelperTests : NetTest
+    {
+        public NetworkHelperTests()
+        {
+            var prefabs = new GameObject("Prefabs8");
+            prefabs.SetActive(false);
+            prefabs.AddComponent<PrefabList>().prefabs = new[] { "SyncedLine", "Bin" }.Select(n => Resources.Load<GameObject>("Interactables8/" + n)).ToList();
+            prefabs.SetActive(true);
+        }
+
+        /// <summary>The owner's object, built as a manager script does: components first, then the networked collection.</summary>
+        static GameObject Place(NetworkConnection connection, string prefab, params System.Type[] components)
+        {
+            var go = new GameObject(prefab);
+            foreach (var type in components) go.AddComponent(type);
+            NetworkObject.AddNetworkObjectComponent<NetworkBehaviourCollection>(go, NetworkRegistrationMode.FromLocal, PersistenceLevel.Deletable, prefab, connection);
+            return go;
+        }
+
+        [Fact]
+        public void OwnersLineAndActiveStateArriveAtTheOtherClient()
+        {
+            NetworkConnection a = Connect("A"), b = Connect("B");
+            var line = Place(a, "SyncedLine", typeof(LineRenderer), typeof(NetworkLineSerializer), typeof(NetworkActiveState));
+            line.GetComponent<NetworkLineSerializer>().updatePolicy = NetworkLineSerializer.UpdatePolicy.Always;
+            var renderer = line.GetComponent<LineRenderer>();
+            renderer.positionCount = 3;
+            renderer.SetPosition(0, Vector3.zero); renderer.SetPosition(1, Vector3.up); renderer.SetPosition(2, new Vector3(1, 1, 0));
+            renderer.startColor = Color.red;
+            renderer.endWidth = 0.2f;
+            var copy = CopyOn<NetworkBehaviourCollection>(b, line.GetComponent<NetworkObject>());
+            Assert.NotNull(copy);
+            var copyRenderer = copy.GetComponent<LineRenderer>();
+            Assert.True(Pump(() => copyRenderer.positionCount == 3 && copyRenderer.GetPosition(2) == new Vector3(1, 1, 0)));
+            Assert.True(Pump(() => copyRenderer.startColor == Color.red && copyRenderer.endWidth == 0.2f));
+
+            bool shown = false;
+            copy.GetComponent<NetworkActiveState>().activeStateChanged.AddListener(s => shown = s);
+            line.GetComponent<NetworkActiveState>().SetActive(true);
+            Assert.True(Pump(() => shown && copy.GetComponent<NetworkActiveState>().currentActiveState));
+        }
+
+        [Fact]
+        public void DeleteZoneWarningIsOnForEveryoneWhileAnyUserHasAnObjectInside()
+        {
+            NetworkConnection a = Connect("A"), b = Connect("B");
+            var bin = Place(a, "Bin", typeof(BoxCollider), typeof(DeleteZone));
+            var copy = CopyOn<NetworkBehaviourCollection>(b, bin.GetComponent<NetworkObject>());
+            var warning = new GameObject("Warning");
+            copy.GetComponent<DeleteZone>().deletionFeedbackObjects.Add(warning);
+            warning.SetActive(false);
+            var trash = new GameObject("Trash");
+            trash.AddComponent<BaseInteractable>();
+            var deletable = trash.AddComponent<DeleteZoneInteractableExtension>();
+
+            bin.GetComponent<DeleteZone>().OnDeleteZoneEnter(deletable);
+            Assert.True(Pump(() => warning.activeSelf));
+            bin.GetComponent<DeleteZone>().OnDeleteZoneExit(deletable);
+            Assert.True(Pump(() => !warning.activeSelf));
+        }
+    }
+}
