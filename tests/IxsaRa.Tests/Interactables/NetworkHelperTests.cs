@@ -15,7 +15,7 @@ namespace IxsaRa.Tests.Interactables
         {
             var prefabs = new GameObject("Prefabs8");
             prefabs.SetActive(false);
-            prefabs.AddComponent<PrefabList>().prefabs = new[] { "SyncedLine", "Bin" }.Select(n => Resources.Load<GameObject>("Interactables8/" + n)).ToList();
+            prefabs.AddComponent<PrefabList>().prefabs = new[] { "SyncedLine", "Bin", "SnapPart", "NullValue" }.Select(n => Resources.Load<GameObject>("Interactables8/" + n)).ToList();
             prefabs.SetActive(true);
         }
 
@@ -49,6 +49,24 @@ namespace IxsaRa.Tests.Interactables
             copy.GetComponent<NetworkActiveState>().activeStateChanged.AddListener(s => shown = s);
             line.GetComponent<NetworkActiveState>().SetActive(true);
             Assert.True(Pump(() => shown && copy.GetComponent<NetworkActiveState>().currentActiveState));
+        }
+
+        [Fact]
+        public void SnapLinkMadeByTheOwnerIsFollowedByTheOtherClient()
+        {
+            NetworkConnection a = Connect("A"), b = Connect("B");
+            var nullValue = new GameObject("NullValue");
+            NetworkObject.AddNetworkObjectComponent<NetworkObjectNullValue>(nullValue, NetworkRegistrationMode.FromLocal, PersistenceLevel.Deletable, "NullValue", a);
+            var plug = Place(a, "SnapPart", typeof(SnapTarget)).GetComponent<SnapTarget>();
+            var socket = Place(a, "SnapPart", typeof(SnapTarget)).GetComponent<SnapTarget>();
+            Assert.NotNull(CopyOn<NetworkObjectNullValue>(b, nullValue.GetComponent<NetworkObject>()));
+            var plugOnB = CopyOn<NetworkBehaviourCollection>(b, plug.networkObject).GetComponent<SnapTarget>();
+            Assert.NotNull(CopyOn<NetworkBehaviourCollection>(b, socket.networkObject));
+
+            plug.Connect(socket);
+            Assert.True(Pump(() => plugOnB.connectedSnapTarget != null && plugOnB.connectedSnapTarget.networkObject.GetId() == socket.networkObject.GetId()));
+            plug.Disconnect();                                                // sent as the shared null-value object
+            Assert.True(Pump(() => plugOnB.connectedSnapTarget == null));
         }
 
         [Fact]
