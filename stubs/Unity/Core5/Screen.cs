@@ -8,13 +8,14 @@ namespace UnityEngine
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
         public static float dpi { get; set; } = 96f;
-        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
+
+        // The host's window goes back to its default size when the player is reset.
+        static Screen() => StandIn.Player.ResetHooks += () => { width = 1920; height = 1080; };
 
         public static void SetResolution(int width, int height, FullScreenMode fullscreenMode)
         {
             Screen.width = width;
             Screen.height = height;
-            fullScreenMode = fullscreenMode;
         }
     }
 

@@ -46,6 +46,8 @@ namespace IxsaRa.Tests.Navigation
             Set(input, "inputActions", new List<InputActionAsset> { Asset });
             managers.AddComponent<CurtainControllerFallback>();
             managers.AddComponent<BackgroundController>();
+            managers.AddComponent<LoadingScreenController>();
+            managers.AddComponent<global::TelneMex.NetworkConnection>(); // not connected: network properties apply locally
             managers.SetActive(true);
         }
 
@@ -58,7 +60,7 @@ namespace IxsaRa.Tests.Navigation
         public InputAction Action(string name) => Asset.FindAction(name);
 
         /// <summary>Bootstraps viewing + navigation the way ViewingSetupModuleInitializer does at start.</summary>
-        public NavRig Init(ViewingSetup.DeviceType device, NavigationSetupType.Type nav)
+        public NavRig Init(ViewingSetup.DeviceType device, NavigationSetupType.Type nav, System.Action<NavigationInitializer> scene = null)
         {
             var go = new GameObject("ViewingSetupModule");
             var vsm = go.AddComponent<ViewingSetupManager>();
@@ -66,6 +68,7 @@ namespace IxsaRa.Tests.Navigation
             var init = go.AddComponent<ViewingSetupModuleInitializer>();
             init.viewingSetupManager = vsm;
             init.navigationInitializer = ni;
+            scene?.Invoke(ni);
             init.Init(device, nav);
             ViewingSetup = vsm.GetViewingSetup();
             Platform = ni.GetNavigationPlatform();
