@@ -15,7 +15,7 @@ namespace IxsaRa.Tests.Interactables
         {
             var prefabs = new GameObject("Prefabs8");
             prefabs.SetActive(false);
-            prefabs.AddComponent<PrefabList>().prefabs = new[] { "SyncedLine", "Bin", "SnapPart", "NullValue" }.Select(n => Resources.Load<GameObject>("Interactables8/" + n)).ToList();
+            prefabs.AddComponent<PrefabList>().prefabs = new[] { "SyncedLine", "Bin", "SnapPart", "NullValue", "Valve" }.Select(n => Resources.Load<GameObject>("Interactables8/" + n)).ToList();
             prefabs.SetActive(true);
         }
 
@@ -49,6 +49,25 @@ namespace IxsaRa.Tests.Interactables
             copy.GetComponent<NetworkActiveState>().activeStateChanged.AddListener(s => shown = s);
             line.GetComponent<NetworkActiveState>().SetActive(true);
             Assert.True(Pump(() => shown && copy.GetComponent<NetworkActiveState>().currentActiveState));
+        }
+
+        [Fact]
+        public void HoverIsSharedAndALockByTheOtherUserShowsAsLocked()
+        {
+            NetworkConnection a = Connect("A"), b = Connect("B");
+            var valve = Place(a, "Valve", typeof(BaseInteractable), typeof(VisualFeedbackInteractableExtension));
+            var lockShown = new GameObject("LockShown");
+            valve.GetComponent<VisualFeedbackInteractableExtension>().lockFeedbackGameObjects.Add(lockShown);
+            var copy = CopyOn<NetworkBehaviourCollection>(b, valve.GetComponent<NetworkObject>()).GetComponent<BaseInteractable>();
+            var mine = valve.GetComponent<BaseInteractable>();
+            var hand = new GameObject("Hand").AddComponent<UnityEngine.XR.Interaction.Toolkit.Interactors.XRDirectInteractor>();
+
+            mine.interactionManager.HoverEnter(hand, mine);
+            Assert.True(Pump(() => copy.GetNetworkState().isHovered));
+            bool locked = false;
+            copy.GetNetworkState().SetLocked(true, ok => locked = ok);
+            Assert.True(Pump(() => locked && mine.GetNetworkState().isLockedByOther && lockShown.activeSelf));
+            Assert.False(mine.GetNetworkState().isLockedByMe);
         }
 
         [Fact]
