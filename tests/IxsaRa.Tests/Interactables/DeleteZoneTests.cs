@@ -11,12 +11,7 @@ namespace IxsaRa.Tests.Interactables
     [Collection("Engine")]
     public class DeleteZoneTests : IDisposable
     {
-        public DeleteZoneTests()
-        {
-            Player.Reset();
-            // The physics stand-in hooks its trigger pass into the frame loop when Physics is first used.
-            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(Physics).TypeHandle);
-        }
+        public DeleteZoneTests() => Player.Reset();
         public void Dispose() => Player.Reset();
 
         [Fact]
