@@ -1,0 +1,81 @@
+using System.Linq;
+using IxsaRa.Core;
+using IxsaRa.Example;
+using TelneMex;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+using Avatar = IxsaRa.People.Avatar;
+
+namespace IxsaRa.Tests.AppStart
+{
+    /// <summary>The scene session after the start: avatars and what a second user of the room sees. The app's
+    /// singletons allow one full client per process, so the second user is a room-server client made from the
+    /// TelneMex classes (as in tests/TelneMex) on the app's room address.</summary>
+    [Collection("Engine")]
+    public class SceneSessionTests
+    {
+        static StartScene InHall(AppStartHost host)
+        {
+            var s = host.Build();
+            Assert.True(host.Until(host.InLobby));
+            host.StartSessionInHall();
+            Assert.True(host.Until(host.SceneLoaded));
+            return s;
+        }
+
+        static NetworkConnection SecondClient(AppStartHost host, StartScene s)
+        {
+            var go = new GameObject("SecondUser");
+            go.SetActive(false);
+            var connection = go.AddComponent<NetworkConnection>();
+            connection.serverAddress = s.NetworkConnection.serverAddress;
+            go.SetActive(true);
+            bool ready = false;
+            connection.WhenReady(() => ready = true);
+            Assert.True(host.Until(() => ready));
+            return connection;
+        }
+
+        static float NameTagAlpha(Avatar a) => a.transform.Find("FemaleHMD(Clone)/NameTag/Background").GetComponent<Image>().color.a;
+
+        [Fact]
+        public void EachPeerGetsOneAvatarTheLocalOneFollowsTheRigAndNearOnesFade()
+        {
+            using var host = new AppStartHost();
+            var s = InHall(host);
+            Assert.True(host.Until(() => AvatarManager.instance.GetLocalAvatar() != null && AvatarManager.instance.GetAllAvatars().Count == 1));
+            Avatar local = AvatarManager.instance.GetLocalAvatar();
+            Assert.True(local.IsOwnedByMe());
+            Assert.Equal("tester", local.GetUserName());
+            Assert.Equal(UserManager.instance.GetLocalUser().GetUserColor(), local.GetColor());
+
+            // poses streamed: the rig's camera and platform drive the avatar each frame
+            Transform camera = UserManager.instance.GetLocalUser().GetViewingSetup().GetCameraGO(0).transform;
+            camera.localPosition = new Vector3(0.2f, 1.6f, 0.1f);
+            UserManager.instance.GetLocalUser().GetviewingSetupPlatformGO().transform.localPosition = new Vector3(3, 0, 0);
+            Assert.True(host.Until(() => local.GetHeadGO().transform.localPosition == camera.localPosition, 5));
+            Assert.Equal(new Vector3(3, 0, 0), local.GetPlatformPosition());
+
+            // a second user's avatar (the same prefab, owned by that client) joins the room
+            NetworkConnection other = SecondClient(host, s);
+            NetworkObject.SetInitializationOptions(other, 0, NetworkRegistrationMode.FromLocal, PersistenceLevel.Client, "Avatar");
+            var theirs = Object.Instantiate(Resources.Load<GameObject>("Avatars/Avatar")).GetComponent<Avatar>();
+            NetworkObject.ClearInitializationOptions();
+            theirs.GetComponentInChildren<Peer>()._connection = other; // its linked peer belongs to the same client
+            theirs.Initialize(true);
+            theirs.SetUserName("guest");
+            Assert.True(host.Until(() => AvatarManager.instance.GetAllAvatars().Count == 2));
+            Avatar copy = AvatarManager.instance.GetAllAvatars().Select(a => a.GetComponent<Avatar>()).Single(a => a != local);
+            Assert.True(host.Until(() => copy.GetUserName() == "guest" && copy.GetHeadGO() != null && NameTagAlpha(copy) == 1f)); // faded in
+
+            // distance fade: 1 m between the heads (fade from 1.5 m to 0.5 m) makes the other half transparent
+            AvatarManager.instance.SetFadeActive(true);
+            copy.transform.position += local.GetHeadGO().transform.position + Vector3.right - copy.GetHeadGO().transform.position;
+            Assert.True(host.Until(() => Mathf.Abs(NameTagAlpha(copy) - 0.5f) < 0.01f));
+            AvatarManager.instance.SetFadeActive(false);
+            Assert.Equal(1f, NameTagAlpha(copy), 3);
+            Assert.Equal(0, PlayerPrefs.GetInt("AvatarFadeActive"));
+        }
+    }
+}
