@@ -14,6 +14,7 @@ namespace IxsaRa.Tests.AppStart
     public sealed class AppStartHost : IDisposable
     {
         public const string HallId = "11111111-1111-1111-1111-111111111111";
+        public const string YardId = "22222222-2222-2222-2222-222222222222";
         public const float Dt = 1f / 60f;
 
         public readonly BackendServer Backend;
@@ -21,8 +22,8 @@ namespace IxsaRa.Tests.AppStart
         public readonly string Dir;
         public StartScene Scene;
 
-        /// <summary>autostartScene: the user's database autostart room opens this scene.</summary>
-        public AppStartHost(string autostartScene = null)
+        /// <summary>autostartScene: the user's database autostart room opens this scene; yard: a second scene "Test Yard" (YardId).</summary>
+        public AppStartHost(string autostartScene = null, bool yard = false)
         {
             Player.Reset();
             Dir = Path.Combine(Path.GetTempPath(), "ixsara-appstart-" + Guid.NewGuid().ToString("N"));
@@ -43,10 +44,17 @@ namespace IxsaRa.Tests.AppStart
                 ["sceneLightingSettings"] = JsonNode.Parse("{\"environmentLightingSource\":0,\"ambientLightColor\":{\"r\":0.5,\"g\":0.25,\"b\":0,\"a\":1},\"ambientLightIntensity\":0.8,\"reflectionIntensity\":3,\"directionalLights\":[{\"name\":\"Sun\",\"eulerAngles\":[50,30,0],\"color\":[1,1,1,1],\"intensity\":1.5,\"shadowType\":1}]}"),
                 ["triangleBudgetSettings"] = new JsonObject { ["triangleBudget_Desktop"] = 500000000 },
             };
+            var scenes = new JsonArray(new JsonObject { ["id"] = HallId, ["name"] = "Test Hall", ["group"] = "default", ["description"] = hall });
+            if (yard)
+                scenes.Add(new JsonObject { ["id"] = YardId, ["name"] = "Test Yard", ["group"] = "default", ["description"] = new JsonObject
+                {
+                    ["id"] = YardId, ["sceneName"] = "Test Yard", ["editable"] = false,
+                    ["sceneCenter"] = new JsonObject { ["x"] = -5, ["y"] = 0, ["z"] = 0 }, ["sceneDimensions"] = new JsonObject { ["x"] = 40, ["y"] = 8, ["z"] = 20 },
+                } });
             var settings = new JsonObject
             {
                 ["users"] = new JsonArray(user),
-                ["scenes"] = new JsonArray(new JsonObject { ["id"] = HallId, ["name"] = "Test Hall", ["group"] = "default", ["description"] = hall }),
+                ["scenes"] = scenes,
                 // the autostart waits for a user configuration whose projection is enabled
                 ["appReleases"] = JsonNode.Parse("[{\"app\":\"IxsaRa\",\"platform\":\"windows\",\"version\":\"9.9.9\",\"url\":\"http://127.0.0.1/ixsara-9.9.9.zip\"}]"),
                 ["userConfig"] = JsonNode.Parse("{\"projectionDescription\":{\"enabledFlag\":true}}"),

@@ -1,6 +1,7 @@
 using System.Linq;
 using IxsaRa.Core;
 using IxsaRa.Example;
+using LayerControl;
 using TelneMex;
 using UnityEngine;
 using UnityEngine.UI;
@@ -12,6 +13,18 @@ namespace IxsaRa.Tests.AppStart
     /// <summary>The scene session after the start: avatars and what a second user of the room sees. The app's
     /// singletons allow one full client per process, so the second user is a room-server client made from the
     /// TelneMex classes (as in tests/TelneMex) on the app's room address.</summary>
+    /// <summary>The second user's side of the room's networked SceneManager: linked by the same name, with its
+    /// scene-id property (what that client's SceneManager holds and reacts to).</summary>
+    public class SceneIdProbe : NetworkObject
+    {
+        public NetworkProperty<string> activeSceneID;
+        protected override void Awake()
+        {
+            AddProperty("activeSceneID", activeSceneID = new NetworkProperty<string>(v => { }));
+            base.Awake();
+        }
+    }
+
     [Collection("Engine")]
     public class SceneSessionTests
     {
@@ -76,6 +89,29 @@ namespace IxsaRa.Tests.AppStart
             AvatarManager.instance.SetFadeActive(false);
             Assert.Equal(1f, NameTagAlpha(copy), 3);
             Assert.Equal(0, PlayerPrefs.GetInt("AvatarFadeActive"));
+        }
+    
+        [Fact]
+        public void TheActiveSceneIsSharedWithTheRoomAndAChangeFromTheOtherUserLoadsOnThisClient()
+        {
+            using var host = new AppStartHost(yard: true);
+            var s = InHall(host);
+            NetworkConnection other = SecondClient(host, s);
+            var remote = (SceneIdProbe)NetworkObject.AddNetworkObjectComponent<SceneIdProbe>(new GameObject("SceneManager"),
+                NetworkRegistrationMode.Link, PersistenceLevel.Deletable, "SceneManager", other);
+            Assert.True(host.Until(() => remote.activeSceneID.Get() == AppStartHost.HallId)); // the late joiner gets the room's scene
+            int loadings = 0;
+            LoadingProgressAccumulator.Instance.OnLoadingCompleted += () => loadings++;
+
+            Assert.True(host.Until(remote.TakeOwnership)); // as SceneManager.SetActiveSceneID does on that client (ownership changes are debounced)
+            remote.activeSceneID.Set(AppStartHost.YardId);
+            Assert.True(host.Until(() => host.SceneLoaded() && s.SceneManager.GetActiveSceneDescription().sceneName == "Test Yard" && loadings > 0));
+            Assert.Equal(new Vector3(-5, 0, 0), s.SceneManager.GetSceneCenter());
+            Assert.Equal(new Vector3(40, 8, 20), s.SceneManager.GetSceneDimensions());
+
+            System.Threading.Thread.Sleep(600); // the user picks the next scene later than the ownership debounce (0.5 s)
+            s.SceneManager.SetActiveSceneID(AppStartHost.HallId);
+            Assert.True(host.Until(() => remote.activeSceneID.Get() == AppStartHost.HallId && host.SceneLoaded() && s.SceneManager.GetActiveSceneDescription().sceneName == "Test Hall"));
         }
     }
 }
