@@ -22,8 +22,9 @@ namespace IxsaRa.Tests.AppStart
         public readonly string Dir;
         public StartScene Scene;
 
-        /// <summary>autostartScene: the user's database autostart room opens this scene; yard: a second scene "Test Yard" (YardId).</summary>
-        public AppStartHost(string autostartScene = null, bool yard = false)
+        /// <summary>autostartScene: the user's database autostart room opens this scene; yard: a second scene "Test Yard" (YardId);
+        /// glod: the hall streams two GLoD models, Pipe_1 and Tank_1, with a subgroup "Pipes".</summary>
+        public AppStartHost(string autostartScene = null, bool yard = false, bool glod = false)
         {
             Player.Reset();
             Dir = Path.Combine(Path.GetTempPath(), "ixsara-appstart-" + Guid.NewGuid().ToString("N"));
@@ -44,6 +45,12 @@ namespace IxsaRa.Tests.AppStart
                 ["sceneLightingSettings"] = JsonNode.Parse("{\"environmentLightingSource\":0,\"ambientLightColor\":{\"r\":0.5,\"g\":0.25,\"b\":0,\"a\":1},\"ambientLightIntensity\":0.8,\"reflectionIntensity\":3,\"directionalLights\":[{\"name\":\"Sun\",\"eulerAngles\":[50,30,0],\"color\":[1,1,1,1],\"intensity\":1.5,\"shadowType\":1}]}"),
                 ["triangleBudgetSettings"] = new JsonObject { ["triangleBudget_Desktop"] = 500000000 },
             };
+            if (glod)
+            {
+                hall["ralbetorLoaderSettings"] = new JsonObject { ["url"] = "glod.json" };
+                hall["subgroupSettings"] = JsonNode.Parse("{\"subgroups\":[{\"subgroupName\":\"Pipes\",\"prefixes\":[\"Pipe\"]}]}");
+                ServeGlod();
+            }
             var scenes = new JsonArray(new JsonObject { ["id"] = HallId, ["name"] = "Test Hall", ["group"] = "default", ["description"] = hall });
             if (yard)
                 scenes.Add(new JsonObject { ["id"] = YardId, ["name"] = "Test Yard", ["group"] = "default", ["description"] = new JsonObject
@@ -55,6 +62,7 @@ namespace IxsaRa.Tests.AppStart
             {
                 ["users"] = new JsonArray(user),
                 ["scenes"] = scenes,
+                ["contentDir"] = "data",
                 // the autostart waits for a user configuration whose projection is enabled
                 ["appReleases"] = JsonNode.Parse("[{\"app\":\"IxsaRa\",\"platform\":\"windows\",\"version\":\"9.9.9\",\"url\":\"http://127.0.0.1/ixsara-9.9.9.zip\"}]"),
                 ["userConfig"] = JsonNode.Parse("{\"projectionDescription\":{\"enabledFlag\":true}}"),
@@ -62,6 +70,22 @@ namespace IxsaRa.Tests.AppStart
             };
             File.WriteAllText(Path.Combine(Dir, "settings.json"), settings.ToJsonString());
             Backend = BackendServer.Start(0, Path.Combine(Dir, "settings.json"));
+        }
+
+        /// <summary>The hall's GLoD description: two objects of one 2x2 quad node each.</summary>
+        void ServeGlod()
+        {
+            string dir = Path.Combine(Dir, "data", "scenes", HallId);
+            Directory.CreateDirectory(dir);
+            byte[] png = GraphicsContent.ContentFiles.Png(2, 2, (x, y) => new Color32(200, 200, 200, 255));
+            var objects = new JsonArray();
+            foreach (var (name, id, x) in new[] { ("Pipe_1", 1, -2f), ("Tank_1", 2, 2f) })
+            {
+                File.WriteAllBytes(Path.Combine(dir, name + ".glb"), GraphicsContent.ContentFiles.QuadGlb(2f, new[] { x, 0f, 0f }, new[] { 1f, 1f, 1f, 1f }, png));
+                objects.Add(JsonNode.Parse("{\"name\":\"" + name + "\",\"objectId\":" + id + ",\"errorThreshold\":300,\"nodes\":[{\"name\":\"" + name + "_root\",\"url\":\"/scenes/" + HallId + "/" + name
+                    + ".glb\",\"offset\":0,\"size\":0,\"parent\":-1,\"error\":1,\"bboxCenter\":[" + x + ",0,0],\"bboxSize\":[2,2,0.2],\"triangleCount\":2,\"memoryFootprint\":1000,\"textureMemoryFootprint\":16,\"meshMemoryFootprint\":92}]}"));
+            }
+            File.WriteAllText(Path.Combine(dir, "glod.json"), new JsonObject { ["objects"] = objects }.ToJsonString());
         }
 
         public StartScene Build(string email = "tester@example.org", string password = "tester-password")

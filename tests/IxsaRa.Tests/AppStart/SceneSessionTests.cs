@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Linq;
+using IxsaRa.GLoD;
 using IxsaRa.Core;
 using IxsaRa.Example;
 using LayerControl;
@@ -112,6 +114,46 @@ namespace IxsaRa.Tests.AppStart
             System.Threading.Thread.Sleep(600); // the user picks the next scene later than the ownership debounce (0.5 s)
             s.SceneManager.SetActiveSceneID(AppStartHost.HallId);
             Assert.True(host.Until(() => remote.activeSceneID.Get() == AppStartHost.HallId && host.SceneLoaded() && s.SceneManager.GetActiveSceneDescription().sceneName == "Test Hall"));
+        }
+    
+        /// <summary>The hall with two streamed GLoD models, started behind the licence check the way
+        /// tests/GraphicsContent do: the check refuses, then the runtime runs as Initialize does once granted.</summary>
+        static List<GLoDObject> StreamedHall(AppStartHost host)
+        {
+            var s = host.Build();
+            Assert.True(host.Until(host.InLobby));
+            var glod = GLoDLoaderManager.instance;
+            bool checkedLicence = false;
+            glod.glodRuntimeInitializedEvent.AddListener(() => checkedLicence = true);
+            UserManager.instance.GetLocalUser().GetviewingSetupPlatformGO().transform.localPosition = new Vector3(0, 0, -8);
+            host.StartSessionInHall();
+            Assert.True(host.Until(() => checkedLicence));
+            Assert.False(glod.glodRuntime.IsRunning()); // refused
+            glod.glodRuntime.Run(UserManager.instance.GetLocalUser().GetViewingSetup().GetCameraGO(0).GetComponent<Camera>(), false);
+            Assert.True(host.Until(host.SceneLoaded));
+            return glod.glodRuntime.GetGLoDObjects();
+        }
+
+        [Fact]
+        public void SubgroupsGatherStreamedObjectsByPrefixAndSwitchTheirVisibility()
+        {
+            using var host = new AppStartHost(glod: true);
+            List<GLoDObject> objects = StreamedHall(host);
+            GLoDObject pipe = objects.Single(o => o.name == "Pipe_1"), tank = objects.Single(o => o.name == "Tank_1");
+            var subgroups = SubgroupManager.instance;
+            Assert.Equal(new[] { "Pipe_1" }, subgroups.GetSubgroupObject("Pipes").GetObjectNameList());
+            int changes = 0;
+            subgroups.subgroupStateHasChangedEvent.AddListener(() => changes++);
+
+            subgroups.SetSubgroupVisibility("Pipes", IObjectVisualizationManager.Visibility.ForceOff);
+            Assert.False(pipe.wantsToBeTraversed);
+            Assert.True(tank.wantsToBeTraversed);
+            Assert.Equal(IObjectVisualizationManager.Visibility.ForceOff, subgroups.GetSubgroupVisibility("Pipes"));
+            subgroups.SetSubgroupVisibility("Pipes", IObjectVisualizationManager.Visibility.Default);
+            Assert.True(pipe.wantsToBeTraversed);
+            subgroups.SetSubgroupVisibility("Tanks", IObjectVisualizationManager.Visibility.ForceOff); // no such subgroup: ignored
+            Assert.Null(subgroups.GetSubgroupVisibility("Tanks"));
+            Assert.Equal(2, changes);
         }
     }
 }
