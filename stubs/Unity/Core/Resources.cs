@@ -21,11 +21,12 @@ namespace UnityEngine
         public static Object Load(string path, Type type)
         {
             string file = Path.Combine(Root, path + ".prefab.json");
-            if (File.Exists(file) && type.IsAssignableFrom(typeof(GameObject)))
+            bool component = typeof(Component).IsAssignableFrom(type);
+            if (File.Exists(file) && (type.IsAssignableFrom(typeof(GameObject)) || component))
             {
                 if (!prefabs.TryGetValue(path, out var prefab) || prefab == null)
                     prefabs[path] = prefab = ReadPrefab(JObject.Parse(File.ReadAllText(file)));
-                return prefab;
+                return component ? prefab.GetComponent(type) : prefab;
             }
             var fileAsset = LoadAssetFile(path, type);
             if (fileAsset != null) return fileAsset;

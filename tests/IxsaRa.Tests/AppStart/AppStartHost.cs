@@ -48,6 +48,7 @@ namespace IxsaRa.Tests.AppStart
             if (glod)
             {
                 hall["ralbetorLoaderSettings"] = new JsonObject { ["url"] = "glod.json" };
+                hall["memoryUsageSettings"] = new JsonObject { ["gpuMemoryPercentageLimit_GLoD_Desktop"] = 0.5 };
                 hall["subgroupSettings"] = JsonNode.Parse("{\"subgroups\":[{\"subgroupName\":\"Pipes\",\"prefixes\":[\"Pipe\"]}]}");
                 ServeGlod();
             }
@@ -72,7 +73,7 @@ namespace IxsaRa.Tests.AppStart
             Backend = BackendServer.Start(0, Path.Combine(Dir, "settings.json"));
         }
 
-        /// <summary>The hall's GLoD description: two objects of one 2x2 quad node each.</summary>
+        /// <summary>The hall's GLoD description (with the scene, signed-in) and its data (public content): two objects of one 2x2 quad node each.</summary>
         void ServeGlod()
         {
             string dir = Path.Combine(Dir, "data", "scenes", HallId);
@@ -81,8 +82,9 @@ namespace IxsaRa.Tests.AppStart
             var objects = new JsonArray();
             foreach (var (name, id, x) in new[] { ("Pipe_1", 1, -2f), ("Tank_1", 2, 2f) })
             {
-                File.WriteAllBytes(Path.Combine(dir, name + ".glb"), GraphicsContent.ContentFiles.QuadGlb(2f, new[] { x, 0f, 0f }, new[] { 1f, 1f, 1f, 1f }, png));
-                objects.Add(JsonNode.Parse("{\"name\":\"" + name + "\",\"objectId\":" + id + ",\"errorThreshold\":300,\"nodes\":[{\"name\":\"" + name + "_root\",\"url\":\"/scenes/" + HallId + "/" + name
+                Directory.CreateDirectory(Path.Combine(Dir, "data", "content", "hall"));
+                File.WriteAllBytes(Path.Combine(Dir, "data", "content", "hall", name + ".glb"), GraphicsContent.ContentFiles.QuadGlb(2f, new[] { x, 0f, 0f }, new[] { 1f, 1f, 1f, 1f }, png));
+                objects.Add(JsonNode.Parse("{\"name\":\"" + name + "\",\"objectId\":" + id + ",\"errorThreshold\":300,\"nodes\":[{\"name\":\"" + name + "_root\",\"url\":\"/content/hall/" + name
                     + ".glb\",\"offset\":0,\"size\":0,\"parent\":-1,\"error\":1,\"bboxCenter\":[" + x + ",0,0],\"bboxSize\":[2,2,0.2],\"triangleCount\":2,\"memoryFootprint\":1000,\"textureMemoryFootprint\":16,\"meshMemoryFootprint\":92}]}"));
             }
             File.WriteAllText(Path.Combine(dir, "glod.json"), new JsonObject { ["objects"] = objects }.ToJsonString());

@@ -155,5 +155,30 @@ namespace IxsaRa.Tests.AppStart
             Assert.Null(subgroups.GetSubgroupVisibility("Tanks"));
             Assert.Equal(2, changes);
         }
+    
+        [Fact]
+        public void AStreamedObjectsRenderModeColourAndBoundingBoxFollowItsVisualizationManager()
+        {
+            using var host = new AppStartHost(glod: true);
+            GLoDObject tank = StreamedHall(host).Single(o => o.name == "Tank_1");
+            Assert.True(host.Until(() => tank.GetComponentInChildren<GLBObject>() != null)); // its node streamed in view
+            IObjectVisualizationManager look = tank.GetComponent<GLoDObjectVisualizationManager>(); // added by the loader manager
+            MeshRenderer mr = tank.GetComponentInChildren<MeshRenderer>();
+            Material transparent = MaterialOverrideSwitcher.instance._transparentOverrideMaterial;
+
+            look.SetRenderMode(IObjectVisualizationManager.RenderMode.Transparent);
+            Assert.Same(transparent, mr.sharedMaterial);
+            look.SetColorOverride(Color.red);
+            Assert.Equal(Color.red, mr.sharedMaterial.GetColor("_Color"));
+            Assert.NotEqual(Color.red, transparent.GetColor("_Color")); // tinted on the renderer's own copy
+
+            look.EnableBoundingBox(true);
+            var box = tank.GetComponentInChildren<BoundingBoxVisualization>();
+            Assert.Equal(new Vector3(2, 0, 0), box.transform.Find("center").localPosition); // the model's bbox centre
+            Assert.Equal(25, box.transform.childCount); // centre and 8 corners x 3 brackets
+            look.EnableBoundingBox(false);
+            host.Until(() => false, 2);
+            Assert.Null(tank.GetComponentInChildren<BoundingBoxVisualization>(true));
+        }
     }
 }
