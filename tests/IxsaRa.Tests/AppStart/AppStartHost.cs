@@ -23,8 +23,9 @@ namespace IxsaRa.Tests.AppStart
         public StartScene Scene;
 
         /// <summary>autostartScene: the user's database autostart room opens this scene; yard: a second scene "Test Yard" (YardId);
-        /// glod: the hall streams two GLoD models, Pipe_1 and Tank_1, with a subgroup "Pipes".</summary>
-        public AppStartHost(string autostartScene = null, bool yard = false, bool glod = false)
+        /// glod: the hall streams two GLoD models, Pipe_1 and Tank_1, with a subgroup "Pipes"; wireUrl: the hall holds an FBGS wire
+        /// visualization object fed from this WebSocket address (and one of an unknown type).</summary>
+        public AppStartHost(string autostartScene = null, bool yard = false, bool glod = false, string wireUrl = null)
         {
             Player.Reset();
             Dir = Path.Combine(Path.GetTempPath(), "ixsara-appstart-" + Guid.NewGuid().ToString("N"));
@@ -52,6 +53,9 @@ namespace IxsaRa.Tests.AppStart
                 hall["subgroupSettings"] = JsonNode.Parse("{\"subgroups\":[{\"subgroupName\":\"Pipes\",\"prefixes\":[\"Pipe\"]}]}");
                 ServeGlod();
             }
+            if (wireUrl != null)
+                hall["visualizationObjectSettings"] = JsonNode.Parse("{\"visualizationObjects\":[{\"visualizationType\":\"FBGSWire\",\"name\":\"Wire\",\"pos\":{\"x\":1,\"y\":0,\"z\":2},"
+                    + "\"handleScale\":0.2,\"divisor\":0.001,\"url\":\"" + wireUrl + "\"},{\"visualizationType\":\"Heatmap\",\"name\":\"Other\"}]}");
             var scenes = new JsonArray(new JsonObject { ["id"] = HallId, ["name"] = "Test Hall", ["group"] = "default", ["description"] = hall });
             if (yard)
                 scenes.Add(new JsonObject { ["id"] = YardId, ["name"] = "Test Yard", ["group"] = "default", ["description"] = new JsonObject

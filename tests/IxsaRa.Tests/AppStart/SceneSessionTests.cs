@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Net;
 using System.Linq;
 using IxsaRa.GLoD;
 using IxsaRa.Core;
@@ -7,6 +9,7 @@ using LayerControl;
 using TelneMex;
 using UnityEngine;
 using UnityEngine.UI;
+using WebSocketSharp.Server;
 using Xunit;
 using Avatar = IxsaRa.People.Avatar;
 
@@ -75,7 +78,7 @@ namespace IxsaRa.Tests.AppStart
             // a second user's avatar (the same prefab, owned by that client) joins the room
             NetworkConnection other = SecondClient(host, s);
             NetworkObject.SetInitializationOptions(other, 0, NetworkRegistrationMode.FromLocal, PersistenceLevel.Client, "Avatar");
-            var theirs = Object.Instantiate(Resources.Load<GameObject>("Avatars/Avatar")).GetComponent<Avatar>();
+            var theirs = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Avatars/Avatar")).GetComponent<Avatar>();
             NetworkObject.ClearInitializationOptions();
             theirs.GetComponentInChildren<Peer>()._connection = other; // its linked peer belongs to the same client
             theirs.Initialize(true);
@@ -179,6 +182,43 @@ namespace IxsaRa.Tests.AppStart
             look.EnableBoundingBox(false);
             host.Until(() => false, 2);
             Assert.Null(tank.GetComponentInChildren<BoundingBoxVisualization>(true));
+        }
+    
+        /// <summary>A fibre-optic shape sensor's server: sends one frame of two points when the wire connects.</summary>
+        class WireService : WebSocketBehavior
+        {
+            protected override void OnOpen()
+            {
+                var frame = new byte[16];
+                BitConverter.GetBytes((ushort)1).CopyTo(frame, 0); // message id
+                BitConverter.GetBytes((ushort)2).CopyTo(frame, 2); // points
+                short[] xyz = { 0, 0, 0, 1500, -500, 250 };
+                for (int i = 0; i < xyz.Length; i++) BitConverter.GetBytes(xyz[i]).CopyTo(frame, 4 + 2 * i);
+                Send(frame);
+            }
+        }
+
+        [Fact]
+        public void TheScenesVisualizationObjectDrawsTheWireItsServerStreams()
+        {
+            int port = VolumetricVideo.VolumetricFrames.FreePort();
+            var server = new WebSocketServer(IPAddress.Loopback, port);
+            server.AddWebSocketService<WireService>("/fbgs");
+            server.Start();
+            try
+            {
+                using var host = new AppStartHost(wireUrl: "ws://127.0.0.1:" + port + "/fbgs");
+                InHall(host);
+                Transform visualizations = VisualizationObjectManager.instance.transform;
+                Transform handle = visualizations.Find("FBGS");
+                Assert.True(handle.position == new Vector3(1, 0, 2));
+                Assert.NotNull(handle.GetComponent<DragHandle>()); // draggable
+                var line = handle.Find("Wire").GetComponent<LineRenderer>();
+                Assert.True(host.Until(() => line.positionCount == 2));
+                Assert.True(line.GetPosition(1) == new Vector3(1.5f, -0.5f, 0.25f)); // millimetres scaled by the divisor
+                Assert.Null(visualizations.Find("Other")); // unknown type: logged and skipped
+            }
+            finally { server.Stop(); }
         }
     }
 }
