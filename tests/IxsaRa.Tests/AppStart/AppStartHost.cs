@@ -24,8 +24,9 @@ namespace IxsaRa.Tests.AppStart
 
         /// <summary>autostartScene: the user's database autostart room opens this scene; yard: a second scene "Test Yard" (YardId);
         /// glod: the hall streams two GLoD models, Pipe_1 and Tank_1, with a subgroup "Pipes"; wireUrl: the hall holds an FBGS wire
-        /// visualization object fed from this WebSocket address (and one of an unknown type).</summary>
-        public AppStartHost(string autostartScene = null, bool yard = false, bool glod = false, string wireUrl = null)
+        /// visualization object fed from this WebSocket address (and one of an unknown type); animation: the hall links the
+        /// animation of fixture "Follow" to fixture "Lead".</summary>
+        public AppStartHost(string autostartScene = null, bool yard = false, bool glod = false, string wireUrl = null, bool animation = false)
         {
             Player.Reset();
             Dir = Path.Combine(Path.GetTempPath(), "ixsara-appstart-" + Guid.NewGuid().ToString("N"));
@@ -56,6 +57,13 @@ namespace IxsaRa.Tests.AppStart
             if (wireUrl != null)
                 hall["visualizationObjectSettings"] = JsonNode.Parse("{\"visualizationObjects\":[{\"visualizationType\":\"FBGSWire\",\"name\":\"Wire\",\"pos\":{\"x\":1,\"y\":0,\"z\":2},"
                     + "\"handleScale\":0.2,\"divisor\":0.001,\"url\":\"" + wireUrl + "\"},{\"visualizationType\":\"Heatmap\",\"name\":\"Other\"}]}");
+            int backendPort = VolumetricVideo.VolumetricFrames.FreePort();
+            if (animation)
+            {
+                Directory.CreateDirectory(Path.Combine(Dir, "data", "content", "hall"));
+                File.WriteAllText(Path.Combine(Dir, "data", "content", "hall", "animation.json"), "{\"animationLinks\":[{\"nameLead\":\"Lead\",\"nameFollow\":\"Follow\"}]}");
+                hall["ralbetorNexusAnimationUrl"] = "http://127.0.0.1:" + backendPort + "/content/hall/animation.json";
+            }
             var scenes = new JsonArray(new JsonObject { ["id"] = HallId, ["name"] = "Test Hall", ["group"] = "default", ["description"] = hall });
             if (yard)
                 scenes.Add(new JsonObject { ["id"] = YardId, ["name"] = "Test Yard", ["group"] = "default", ["description"] = new JsonObject
@@ -74,7 +82,7 @@ namespace IxsaRa.Tests.AppStart
                 ["roomServerUrl"] = "ws://127.0.0.1:" + Rooms.Port + "/room/",
             };
             File.WriteAllText(Path.Combine(Dir, "settings.json"), settings.ToJsonString());
-            Backend = BackendServer.Start(0, Path.Combine(Dir, "settings.json"));
+            Backend = BackendServer.Start(backendPort, Path.Combine(Dir, "settings.json"));
         }
 
         /// <summary>The hall's GLoD description (with the scene, signed-in) and its data (public content): two objects of one 2x2 quad node each.</summary>

@@ -220,5 +220,22 @@ namespace IxsaRa.Tests.AppStart
             }
             finally { server.Stop(); }
         }
+    
+        [Fact]
+        public void TheScenesAnimationLinksMakeTheFollowingObjectTrackItsLead()
+        {
+            Fixture.ClearFixtures();
+            using var host = new AppStartHost(animation: true);
+            var lead = new GameObject("Lead");
+            lead.AddComponent<Fixture>();
+            var follow = new GameObject("Follow");
+            follow.AddComponent<Fixture>();
+            InHall(host);
+
+            lead.transform.SetPositionAndRotation(new Vector3(1, 2, 3), Quaternion.Euler(0, 90, 0));
+            Assert.True(host.Until(() => follow.transform.position == lead.transform.position, 200));
+            Assert.True(follow.transform.rotation == lead.transform.rotation);
+            Assert.Same(follow, AnimationLinker.instance.GetLinkedNexusObject(lead));
+        }
     }
 }
