@@ -237,5 +237,31 @@ namespace IxsaRa.Tests.AppStart
             Assert.True(follow.transform.rotation == lead.transform.rotation);
             Assert.Same(follow, AnimationLinker.instance.GetLinkedNexusObject(lead));
         }
+    
+        [Fact]
+        public void AnEventVolumeCountsWhatEntersItAndShowsItselfWhileOccupied()
+        {
+            using var host = new AppStartHost();
+            InHall(host);
+            // as the scene content holds it: a trigger box with its renderer, linked by name in the room
+            var zone = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            zone.name = "DangerZone";
+            zone.GetComponent<BoxCollider>().isTrigger = true;
+            zone.GetComponent<MeshRenderer>().enabled = false;
+            var volume = (EventVolume)NetworkObject.AddNetworkObjectComponent<EventVolume>(zone, NetworkRegistrationMode.Link, PersistenceLevel.Scene, "DangerZone");
+            var states = new List<bool>();
+            volume.intersetionStateEvent.AddListener(states.Add);
+            var box = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            box.transform.position = new Vector3(5, 0, 0);
+            Assert.True(host.Until(volume.IsReady));
+
+            box.transform.position = new Vector3(0.5f, 0, 0);
+            Assert.True(host.Until(() => volume.numberOfIntersectedObjects.Get() == 1, 20));
+            Assert.True(zone.GetComponent<MeshRenderer>().enabled);
+            box.transform.position = new Vector3(5, 0, 0);
+            Assert.True(host.Until(() => volume.numberOfIntersectedObjects.Get() == 0, 20));
+            Assert.False(zone.GetComponent<MeshRenderer>().enabled);
+            Assert.Equal(new[] { true, false }, states);
+        }
     }
 }
