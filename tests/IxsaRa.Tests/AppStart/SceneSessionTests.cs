@@ -263,5 +263,33 @@ namespace IxsaRa.Tests.AppStart
             Assert.False(zone.GetComponent<MeshRenderer>().enabled);
             Assert.Equal(new[] { true, false }, states);
         }
+    
+        static NetworkLight Lamp(INetworkConnection connection = null)
+        {
+            var go = new GameObject("Lamp");
+            go.AddComponent<Light>().type = LightType.Spot;
+            return (NetworkLight)NetworkObject.AddNetworkObjectComponent<NetworkLight>(go, NetworkRegistrationMode.Link, PersistenceLevel.Scene, "Lamp", connection);
+        }
+
+        [Fact]
+        public void ANetworkedLightsSettingsReachTheOtherUsersCopy()
+        {
+            using var host = new AppStartHost();
+            var s = InHall(host);
+            NetworkLight mine = Lamp();
+            NetworkLight theirs = Lamp(SecondClient(host, s));
+            Assert.True(host.Until(() => mine.IsReady() && theirs.IsReady()));
+            Assert.True(host.Until(mine.TakeOwnership)); // the user who changes it owns it (ownership changes are debounced)
+
+            mine.SetColor(Color.red);
+            mine.SetIntensity(2.5f);
+            mine.SetAngle(40f);
+            mine.SetEnableFlag(false);
+            Light light = theirs.GetComponent<Light>();
+            Assert.True(host.Until(() => !light.enabled));
+            Assert.Equal(Color.red, light.color);
+            Assert.Equal(2.5f, light.intensity);
+            Assert.Equal(40f, light.spotAngle);
+        }
     }
 }
