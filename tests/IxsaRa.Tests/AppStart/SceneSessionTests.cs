@@ -291,5 +291,32 @@ namespace IxsaRa.Tests.AppStart
             Assert.Equal(2.5f, light.intensity);
             Assert.Equal(40f, light.spotAngle);
         }
+    
+        static NetworkLayerGroup Panel(INetworkConnection connection = null)
+        {
+            var go = new GameObject("Panel", typeof(RectTransform));
+            NetworkObject.AddNetworkObjectComponent<NetworkObject>(go, NetworkRegistrationMode.Link, PersistenceLevel.Scene, "Panel", connection);
+            return go.AddComponent<NetworkLayerGroup>(); // adds its property before the object registers
+        }
+
+        [Fact]
+        public void ALayoutGroupChosenByOneUserIsBuiltOnTheOtherUsersPanel()
+        {
+            using var host = new AppStartHost();
+            var s = InHall(host);
+            NetworkLayerGroup mine = Panel();
+            NetworkLayerGroup theirs = Panel(SecondClient(host, s));
+            NetworkObject mineNet = mine.GetComponent<NetworkObject>();
+            Assert.True(host.Until(() => mineNet.IsReady() && theirs.GetComponent<NetworkObject>().IsReady()));
+            Assert.True(host.Until(mineNet.TakeOwnership));
+
+            mine.SetLayoutGroupType(NetworkLayerGroup.LayoutGroupType.VERTICAL);
+            Assert.True(host.Until(() => theirs.GetComponent<VerticalLayoutGroup>() != null));
+            var layout = theirs.GetComponent<VerticalLayoutGroup>();
+            Assert.Equal(10, layout.padding.left);
+            Assert.Equal(10f, layout.spacing);
+            Assert.Equal(TextAnchor.MiddleCenter, layout.childAlignment);
+            Assert.Null(theirs.GetComponent<HorizontalLayoutGroup>());
+        }
     }
 }
