@@ -248,7 +248,7 @@ namespace IxsaRa.Tests.AppStart
             zone.name = "DangerZone";
             zone.GetComponent<BoxCollider>().isTrigger = true;
             zone.GetComponent<MeshRenderer>().enabled = false;
-            var volume = (EventVolume)NetworkObject.AddNetworkObjectComponent<EventVolume>(zone, NetworkRegistrationMode.Link, PersistenceLevel.Scene, "DangerZone");
+            var volume = (EventVolume)NetworkObject.AddNetworkObjectComponent<EventVolume>(zone, NetworkRegistrationMode.Link, PersistenceLevel.Scene, "DangerZone", host.Scene.NetworkConnection);
             var states = new List<bool>();
             volume.intersetionStateEvent.AddListener(states.Add);
             var box = GameObject.CreatePrimitive(PrimitiveType.Cube);
@@ -276,7 +276,7 @@ namespace IxsaRa.Tests.AppStart
         {
             using var host = new AppStartHost();
             var s = InHall(host);
-            NetworkLight mine = Lamp();
+            NetworkLight mine = Lamp(s.NetworkConnection);
             NetworkLight theirs = Lamp(SecondClient(host, s));
             Assert.True(host.Until(() => mine.IsReady() && theirs.IsReady()));
             Assert.True(host.Until(mine.TakeOwnership)); // the user who changes it owns it (ownership changes are debounced)
@@ -304,7 +304,7 @@ namespace IxsaRa.Tests.AppStart
         {
             using var host = new AppStartHost();
             var s = InHall(host);
-            NetworkLayerGroup mine = Panel();
+            NetworkLayerGroup mine = Panel(s.NetworkConnection);
             NetworkLayerGroup theirs = Panel(SecondClient(host, s));
             NetworkObject mineNet = mine.GetComponent<NetworkObject>();
             Assert.True(host.Until(() => mineNet.IsReady() && theirs.GetComponent<NetworkObject>().IsReady()));
