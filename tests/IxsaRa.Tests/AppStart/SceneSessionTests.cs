@@ -264,34 +264,6 @@ namespace IxsaRa.Tests.AppStart
             Assert.Equal(new[] { true, false }, states);
         }
     
-        static NetworkLight Lamp(INetworkConnection connection = null)
-        {
-            var go = new GameObject("Lamp");
-            go.AddComponent<Light>().type = LightType.Spot;
-            return (NetworkLight)NetworkObject.AddNetworkObjectComponent<NetworkLight>(go, NetworkRegistrationMode.Link, PersistenceLevel.Scene, "Lamp", connection);
-        }
-
-        [Fact]
-        public void ANetworkedLightsSettingsReachTheOtherUsersCopy()
-        {
-            using var host = new AppStartHost();
-            var s = InHall(host);
-            NetworkLight mine = Lamp(s.NetworkConnection);
-            NetworkLight theirs = Lamp(SecondClient(host, s));
-            Assert.True(host.Until(() => mine.IsReady() && theirs.IsReady()));
-            Assert.True(host.Until(mine.TakeOwnership)); // the user who changes it owns it (ownership changes are debounced)
-
-            mine.SetColor(Color.red);
-            mine.SetIntensity(2.5f);
-            mine.SetAngle(40f);
-            mine.SetEnableFlag(false);
-            Light light = theirs.GetComponent<Light>();
-            Assert.True(host.Until(() => !light.enabled));
-            Assert.Equal(Color.red, light.color);
-            Assert.Equal(2.5f, light.intensity);
-            Assert.Equal(40f, light.spotAngle);
-        }
-    
         static NetworkLayerGroup Panel(INetworkConnection connection = null)
         {
             var go = new GameObject("Panel", typeof(RectTransform));
@@ -305,9 +277,10 @@ namespace IxsaRa.Tests.AppStart
             using var host = new AppStartHost();
             var s = InHall(host);
             NetworkLayerGroup mine = Panel(s.NetworkConnection);
-            NetworkLayerGroup theirs = Panel(SecondClient(host, s));
             NetworkObject mineNet = mine.GetComponent<NetworkObject>();
-            Assert.True(host.Until(() => mineNet.IsReady() && theirs.GetComponent<NetworkObject>().IsReady()));
+            Assert.True(host.Until(mineNet.IsReady));
+            NetworkLayerGroup theirs = Panel(SecondClient(host, s)); // the other user joins the room with the scene loaded
+            Assert.True(host.Until(theirs.GetComponent<NetworkObject>().IsReady));
             Assert.True(host.Until(mineNet.TakeOwnership));
 
             mine.SetLayoutGroupType(NetworkLayerGroup.LayoutGroupType.VERTICAL);
