@@ -58,7 +58,6 @@ namespace IxsaRa.ViewingSetupModule
             VUPLEX_CYLINDRICAL,
             VUPLEX_SPHERICAL,
             Window,
-            DesktopClient,
             FLYSTICK,
             FLYSTICKS,
             Flystick,
@@ -81,7 +80,6 @@ namespace IxsaRa.ViewingSetupModule
             MobileClient,
             Mobiles,
             PBD,
-            STANDALONE,
             TangibleDisplayPhysical,
             XR_HMD,
             XR_HMD_HandTracking,
@@ -89,7 +87,9 @@ namespace IxsaRa.ViewingSetupModule
             Quest = QUEST,
             WebGL = WEBGL,
             Mobile = MOBILE,
-            COMPUTER = DESKTOP
+            COMPUTER = DESKTOP,
+            STANDALONE = DESKTOP,
+            DesktopClient = DESKTOP
         }
 
         public enum ScreenType

@@ -1,0 +1,61 @@
+using System.Collections.Generic;
+using IxsaRa.Core;
+using IxsaRa.ViewingSetupModule;
+using UnityEngine;
+
+namespace IxsaRa.Example
+{
+    /// <summary>
+    /// The start scene's interaction part: the InteractionSetupInitializer with the tool initializers the
+    /// scene holds (each registers its tool for the Scene state), the navigation-invite manager among the
+    /// scene's modules, and the link the pointer initializer makes: once the desktop rig exists it gets its
+    /// mouse interaction origin with a ray pointer, and on entering the Scene state the registered tools are
+    /// initialised on every interaction origin.
+    /// </summary>
+    public static class InteractionSetup
+    {
+        public static GameObject InteractionGO;
+
+        public static void Build(StartScene s)
+        {
+            InteractionGO = new GameObject("InteractionSetup");
+            InteractionGO.SetActive(false);
+            InteractionGO.transform.SetParent(s.ManagersGO.transform, false);
+            InteractionGO.AddComponent<InteractionSetupInitializer>();
+            var scene = new List<ApplicationManager.SessionState> { ApplicationManager.SessionState.SCENE };
+            InteractionGO.AddComponent<RayPointerToolInitializer>().supportedSessionStatesList = scene;
+            InteractionGO.AddComponent<MeasurementToolInitializer>().supportedSessionStatesList = scene;
+            InteractionGO.AddComponent<ScribbleToolInitializer>().supportedSessionStatesList = scene;
+            InteractionGO.AddComponent<FlashlightToolInitializer>().supportedSessionStatesList = scene;
+            InteractionGO.AddComponent<SettingsToolInitializer>().supportedSessionStatesList = scene;
+            InteractionGO.AddComponent<SceneSelectionToolInitializer>().supportedSessionStatesList = scene;
+            InteractionGO.AddComponent<NavigationContextMenuInitializer>().supportedSessionStatesList = scene;
+            InteractionGO.AddComponent<ToolSelectionContextMenuInitializer>().supportedSessionStatesList = scene;
+            InteractionGO.SetActive(true);
+
+            var invites = new GameObject("NavigationInviteManager");
+            invites.transform.SetParent(s.SceneGO.transform, false);
+            invites.AddComponent<AudioSource>();
+            invites.AddComponent<NavigationInviteManager>();
+
+            var vsInit = s.ViewingGO.GetComponent<ViewingSetupModuleInitializer>();
+            vsInit.viewingAndNavigationSetupInitializedEvent.AddListener(() => AddInteractionOrigin(ViewingSetupManager.instance.GetViewingSetup()));
+            s.ApplicationManager.sessionStateChangedEvent.AddListener((now, before) =>
+            {
+                if (now == ApplicationManager.SessionState.SCENE && now != before)
+                    InteractionSetupInitializer.instance.InitToolSetup(ViewingSetupManager.instance.GetViewingSetup(), now);
+            });
+        }
+
+        /// <summary>The mouse pointer of a desktop rig: an origin at the camera carrying the ray pointer.</summary>
+        static void AddInteractionOrigin(ViewingSetup vs)
+        {
+            if (vs == null || vs.interactionOriginList.Count > 0)
+                return;
+            var origin = new GameObject("MouseInteractionOrigin");
+            origin.transform.SetParent(vs.GetCameraGO(0).transform, false);
+            origin.AddComponent<RayPointer.RayPointer>();
+            vs.interactionOriginList.Add(origin);
+        }
+    }
+}
