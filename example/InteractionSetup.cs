@@ -42,8 +42,15 @@ namespace IxsaRa.Example
             vsInit.viewingAndNavigationSetupInitializedEvent.AddListener(() => AddInteractionOrigin(ViewingSetupManager.instance.GetViewingSetup()));
             s.ApplicationManager.sessionStateChangedEvent.AddListener((now, before) =>
             {
-                if (now == ApplicationManager.SessionState.SCENE && now != before)
-                    InteractionSetupInitializer.instance.InitToolSetup(ViewingSetupManager.instance.GetViewingSetup(), now);
+                if (now != ApplicationManager.SessionState.SCENE || now == before)
+                    return;
+                // the menus' look, as the scene's MenuManager holds it
+                if (MenuManager.instance.GetActiveMenuStyle() == null)
+                {
+                    MenuManager.instance.AddMenuStyle("Default", new OldUI.MenuStyle(), false);
+                    MenuManager.instance.SetMenuStyle("Default");
+                }
+                InteractionSetupInitializer.instance.InitToolSetup(ViewingSetupManager.instance.GetViewingSetup(), now);
             });
         }
 

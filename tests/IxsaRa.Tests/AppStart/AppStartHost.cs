@@ -21,8 +21,8 @@ namespace IxsaRa.Tests.AppStart
         public readonly string Dir;
         public StartScene Scene;
 
-        /// <summary>autostartScene: the user's database autostart room opens this scene.</summary>
-        public AppStartHost(string autostartScene = null)
+        /// <summary>autostartScene: the user's database autostart room opens this scene; editHall: changes to the hall's description.</summary>
+        public AppStartHost(string autostartScene = null, Action<JsonObject> editHall = null)
         {
             Player.Reset();
             Dir = Path.Combine(Path.GetTempPath(), "ixsara-appstart-" + Guid.NewGuid().ToString("N"));
@@ -43,6 +43,7 @@ namespace IxsaRa.Tests.AppStart
                 ["sceneLightingSettings"] = JsonNode.Parse("{\"environmentLightingSource\":0,\"ambientLightColor\":{\"r\":0.5,\"g\":0.25,\"b\":0,\"a\":1},\"ambientLightIntensity\":0.8,\"reflectionIntensity\":3,\"directionalLights\":[{\"name\":\"Sun\",\"eulerAngles\":[50,30,0],\"color\":[1,1,1,1],\"intensity\":1.5,\"shadowType\":1}]}"),
                 ["triangleBudgetSettings"] = new JsonObject { ["triangleBudget_Desktop"] = 500000000 },
             };
+            editHall?.Invoke(hall); // a test adds scene settings (tools, dragging, ...)
             var settings = new JsonObject
             {
                 ["users"] = new JsonArray(user),

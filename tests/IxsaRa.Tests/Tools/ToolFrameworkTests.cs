@@ -1,5 +1,6 @@
 using System.Linq;
 using IxsaRa.Core;
+using UnityEngine;
 using Xunit;
 
 namespace IxsaRa.Tests.Tools
@@ -12,13 +13,23 @@ namespace IxsaRa.Tests.Tools
         {
             using var rig = new ToolRig();
             var tools = InteractionSetupInitializer.instance.GetInitializedTools(rig.Origin).Select(t => t.toolName).ToList();
-            Assert.Contains("RayPointerTool", tools);
-            Assert.Contains("MeasurementTool", tools);
-            Assert.Contains("ScribbleTool", tools);
-            Assert.Contains("FlashlightTool", tools);
-            Assert.Contains("SettingsTool", tools);
-            Assert.Contains("SceneSelectionTool", tools);
+            Assert.Equal(new[] { "RayPointerTool", "MeasurementTool", "ScribbleTool", "FlashlightTool", "SettingsTool", "SceneSelectionTool" }, tools);
             Assert.Contains(InfoDisplayManager.instance.LogLines, l => l == "Init <MeasurementToolInitializer>");
+        }
+
+        [Fact]
+        public void TheRadialMenuSelectsTheRayPointerToolAndSwitchesToTheChosenTool()
+        {
+            using var rig = new ToolRig();
+            Assert.True(rig.Tool<RayPointerTool>().enabled);
+            Assert.False(rig.Tool<MeasurementTool>().enabled);
+            var canvas = MenuManager.instance.GetComponentsInChildren<IxsaRa.OldUI.NetworkCanvas>(true).First(c => c.name.EndsWith("_ToolSelectionContextMenu"));
+            // centre, the six tools of the scene's list (EditTool left out: the hall is not editable), "Nav"
+            Assert.Equal(8, canvas.GetComponentsInChildren<IxsaRa.OldUI.NetworkButton>(true).Length);
+
+            rig.Select<MeasurementTool>();
+            Assert.True(rig.Tool<MeasurementTool>().enabled);
+            Assert.False(rig.Tool<RayPointerTool>().enabled);
         }
     }
 }

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Text.Json.Nodes;
 using IxsaRa.Core;
 using IxsaRa.Tests.AppStart;
 using IxsaRa.ViewingSetupModule;
@@ -15,13 +16,35 @@ namespace IxsaRa.Tests.Tools
         public GameObject Origin => Rig.interactionOriginList[0];
         public Camera Camera => Rig.GetCameraGO(0).GetComponent<Camera>();
 
-        public ToolRig()
+        public static readonly string[] SceneTools = { "RayPointerTool", "MeasurementTool", "ScribbleTool", "FlashlightTool", "SettingsTool", "SceneSelectionTool", "EditTool" };
+
+        /// <summary>The hall lists the tools of SceneTools; editHall adds further scene settings.</summary>
+        public ToolRig(System.Action<JsonObject> editHall = null)
         {
-            Host = new AppStartHost();
+            Host = new AppStartHost(editHall: hall =>
+            {
+                var tools = new JsonArray();
+                foreach (var t in SceneTools) tools.Add(new JsonObject { ["name"] = t });
+                hall["toolSettings"] = new JsonObject { ["toolDescriptions"] = tools };
+                editHall?.Invoke(hall);
+            });
             Host.Build();
             Xunit.Assert.True(Host.Until(Host.InLobby));
             Host.StartSessionInHall();
             Xunit.Assert.True(Host.Until(Host.SceneLoaded));
+        }
+
+        public ToolSelectionContextMenu Menu => Origin.GetComponent<ToolSelectionContextMenu>();
+
+        /// <summary>Chooses a tool as its radial-menu button does.</summary>
+        public T Select<T>() where T : ToolBaseClass { var t = Tool<T>(); Menu.SelectTool(t); Step(); return t; }
+
+        /// <summary>Left mouse button pressed over world point a, held while moving to b, released there.</summary>
+        public void Drag(Vector3 a, Vector3 b, int frames = 3)
+        {
+            PointAt(a); Action("MouseButtonLeft").Press(); Step(2);
+            for (int i = 1; i <= frames; i++) { PointAt(Vector3.Lerp(a, b, i / (float)frames)); Step(); }
+            Action("MouseButtonLeft").Release(); Step(2);
         }
 
         public T Tool<T>() where T : ToolBaseClass => Origin.GetComponents<T>().Last();
