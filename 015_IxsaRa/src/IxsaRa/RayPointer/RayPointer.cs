@@ -61,8 +61,10 @@ namespace IxsaRa.RayPointer
         {
             this.ray = ray;
             float dist = maxDistance ?? rayLength;
-            PointerHitInfo hit = new PointerHitInfo { distance = dist, point = ray.origin + ray.direction * dist, normal = -ray.direction };
-            if (pointerEnabled && geometryRaycastEnabled && Physics.Raycast(ray, out RaycastHit rh, dist))
+            // a miss has distance 0 (the tools read distance > 0 as "hit"); its point is the ray's end
+            PointerHitInfo hit = new PointerHitInfo { distance = 0f, point = ray.origin + ray.direction * dist, normal = -ray.direction };
+            // an explicit cast works while the pointer is switched off too (the tools cast once more on release)
+            if (geometryRaycastEnabled && Physics.Raycast(ray, out RaycastHit rh, dist))
             {
                 hit.distance = rh.distance;
                 hit.point = rh.point;
