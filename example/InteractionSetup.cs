@@ -33,6 +33,19 @@ namespace IxsaRa.Example
             InteractionGO.AddComponent<ToolSelectionContextMenuInitializer>().supportedSessionStatesList = scene;
             InteractionGO.SetActive(true);
 
+            // the content loaders' networked hierarchy roots (scene content is parented under them)
+            foreach (var loader in new[] { "GLoDLoader", "NexusLoader" })
+            {
+                var h = s.LoadersGO.transform.Find(loader).gameObject.AddComponent<TelneMex.NetworkHierarchyObject>();
+                h.registrationMode = TelneMex.NetworkRegistrationMode.Link;
+                h.networkName = loader;
+            }
+
+            var dockingAudio = new GameObject("DockingAudio");
+            dockingAudio.transform.SetParent(s.SceneGO.transform, false);
+            dockingAudio.AddComponent<AudioSource>();
+            dockingAudio.AddComponent<DockingAudioHandler>();
+
             var invites = new GameObject("NavigationInviteManager");
             invites.transform.SetParent(s.SceneGO.transform, false);
             invites.AddComponent<AudioSource>();
@@ -59,9 +72,13 @@ namespace IxsaRa.Example
         {
             if (vs == null || vs.interactionOriginList.Count > 0)
                 return;
+            // the rig's camera is the main camera (tagged so in the rig prefab)
+            vs.GetCameraGO(0).tag = "MainCamera";
             var origin = new GameObject("MouseInteractionOrigin");
             origin.transform.SetParent(vs.GetCameraGO(0).transform, false);
             origin.AddComponent<RayPointer.RayPointer>();
+            // as the pointer initializer equips a mouse origin: it follows the mouse ray
+            origin.AddComponent<PointerProxyMouse>();
             vs.interactionOriginList.Add(origin);
         }
     }

@@ -58,7 +58,9 @@ namespace IxsaRa.Tests.Tools
             Vector3 l = c.transform.InverseTransformDirection(p - c.transform.position);
             float tan = Mathf.Tan(c.fieldOfView * 0.5f * Mathf.Deg2Rad);
             float x = l.x / l.z / (tan * c.aspect), y = l.y / l.z / tan;
-            Action("MouseScreenSpacePos").SetValue(new Vector2((x + 1f) * 0.5f * Screen.width, (y + 1f) * 0.5f * Screen.height));
+            var screen = new Vector2((x + 1f) * 0.5f * Screen.width, (y + 1f) * 0.5f * Screen.height);
+            Action("MouseScreenSpacePos").SetValue(screen);
+            Mouse.current.position.value = screen;
         }
 
         /// <summary>A box collider the ray can hit, standing in front of the camera.</summary>

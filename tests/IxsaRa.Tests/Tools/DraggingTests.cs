@@ -1,0 +1,41 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json.Nodes;
+using IxsaRa.Core;
+using UnityEngine;
+using Xunit;
+
+namespace IxsaRa.Tests.Tools
+{
+    [Collection("Engine")]
+    public class DraggingTests
+    {
+        static void Dragging(JsonObject hall) => hall["draggingSettings"] = JsonNode.Parse(
+            "{\"draggableObjects\":[{\"objectId\":\"Box1\",\"maxTransDelta\":0.3,\"maxRotDelta\":45,\"targetPoseIDs\":[1],\"useRalbeTorInteractable\":true}]," +
+            "\"targetPoses\":[{\"id\":1,\"name\":\"Slot1\",\"pos\":{\"x\":1,\"y\":1.6,\"z\":5},\"rot\":{\"x\":0,\"y\":0,\"z\":0},\"scale\":{\"x\":1,\"y\":1,\"z\":1}}]}");
+
+        [Fact]
+        public void ABoxDraggedWithTheRayPointerDocksIntoTheNearSlot()
+        {
+            using var rig = new ToolRig(Dragging);
+            var box = new GameObject("Box1");
+            box.transform.position = new Vector3(-1, 1.6f, 5);
+            box.AddComponent<BoxCollider>().size = Vector3.one * 0.3f;
+            box.AddComponent<global::TelneMex.Fixture>();
+            NexusLoaderManager.instance.loader.onAllLoaded.Invoke(new List<GameObject> { box }); // the scene content has loaded
+            Assert.True(rig.Host.Until(() => box.GetComponent<DragHandle>() != null, 200));
+            rig.Step(10);
+
+            rig.Drag(box.transform.position, new Vector3(0.9f, 1.6f, 5), frames: 5);
+            Assert.True(rig.Host.Until(() => Vector3.Distance(box.transform.position, new Vector3(1, 1.6f, 5)) < 1e-3f, 200));
+            var slot = Object.FindObjectsOfType<NetworkDockingSlot>().Single();
+            Assert.Same(slot.transform, box.transform.parent);
+            Assert.Equal("Box1", slot.GetDockedObjectId());
+
+            // dragged out of reach: it stays where it was dropped and the slot is free again
+            rig.Drag(box.transform.position, new Vector3(-1, 1.6f, 5), frames: 5);
+            Assert.True(Vector3.Distance(box.transform.position, new Vector3(-1, 1.6f, 5)) < 0.2f);
+            Assert.Equal("", slot.GetDockedObjectId());
+        }
+    }
+}
