@@ -52,7 +52,14 @@ namespace IxsaRa.Example
             invites.AddComponent<NavigationInviteManager>();
 
             var vsInit = s.ViewingGO.GetComponent<ViewingSetupModuleInitializer>();
-            vsInit.viewingAndNavigationSetupInitializedEvent.AddListener(() => AddInteractionOrigin(ViewingSetupManager.instance.GetViewingSetup()));
+            vsInit.viewingAndNavigationSetupInitializedEvent.AddListener(() =>
+            {
+                AddInteractionOrigin(ViewingSetupManager.instance.GetViewingSetup());
+                // the navigation platform's snapping extension (the snapping menu and POIs look it up there)
+                var platform = Navigation.NavigationInitializer.instance.GetNavigationPlatform();
+                if (platform != null && platform.GetComponent<NavigationPlatformPoseSetterExtension>() == null)
+                    platform.gameObject.AddComponent<NavigationPlatformPoseSetterExtension>();
+            });
             s.ApplicationManager.sessionStateChangedEvent.AddListener((now, before) =>
             {
                 if (now != ApplicationManager.SessionState.SCENE || now == before)

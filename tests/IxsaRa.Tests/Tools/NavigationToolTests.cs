@@ -53,5 +53,22 @@ namespace IxsaRa.Tests.Tools
             pose.SetInviteType(NetworkNavigationInvitePose.InviteType.CONTINUOUS);
             Assert.True(float.IsPositiveInfinity(pose.GetRemainingLivetime()));
         }
+        [Fact]
+        public void TheSnappingMenuMovesThePlatformToTheSceneCentreAndResetsHome()
+        {
+            using var rig = new ToolRig();
+            var platform = IxsaRa.Navigation.NavigationInitializer.instance.GetNavigationPlatform();
+            var snap = platform.GetComponent<NavigationPlatformPoseSetterExtension>();
+
+            _ = snap.SnapToSceneCenter();
+            // animated to the hall's centre (desktop: 1:1)
+            Assert.True(rig.Host.Until(() => Vector3.Distance(new Vector3(1, 2, 3), platform.transform.position) < 1e-3f, 600));
+            Assert.Equal(Vector3.one, platform.transform.lossyScale);
+
+            int resets = 0;
+            platform.navigationResetEvent.AddListener(() => resets++);
+            snap.SnapToHomePose(); // hands over to the platform's navigation reset
+            Assert.Equal(1, resets);
+        }
     }
 }
