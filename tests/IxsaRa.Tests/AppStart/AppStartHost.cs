@@ -24,8 +24,8 @@ namespace IxsaRa.Tests.AppStart
 
         /// <summary>autostartScene: the user's database autostart room opens this scene; yard: a second scene "Test Yard" (YardId);
         /// glod: the hall streams two GLoD models, Pipe_1 and Tank_1, with a subgroup "Pipes"; wireUrl: the hall holds an FBGS wire
-        /// visualization object fed from this WebSocket address (and one of an unknown type).</summary>
-        public AppStartHost(string autostartScene = null, bool yard = false, bool glod = false, string wireUrl = null)
+        /// visualization object fed from this WebSocket address (and one of an unknown type); editHall: changes to the hall's description.</summary>
+        public AppStartHost(string autostartScene = null, bool yard = false, bool glod = false, string wireUrl = null, Action<JsonObject> editHall = null)
         {
             Player.Reset();
             Dir = Path.Combine(Path.GetTempPath(), "ixsara-appstart-" + Guid.NewGuid().ToString("N"));
@@ -63,6 +63,7 @@ namespace IxsaRa.Tests.AppStart
                     ["id"] = YardId, ["sceneName"] = "Test Yard", ["editable"] = false,
                     ["sceneCenter"] = new JsonObject { ["x"] = -5, ["y"] = 0, ["z"] = 0 }, ["sceneDimensions"] = new JsonObject { ["x"] = 40, ["y"] = 8, ["z"] = 20 },
                 } });
+            editHall?.Invoke(hall); // a test adds scene settings (tools, dragging, ...)
             var settings = new JsonObject
             {
                 ["users"] = new JsonArray(user),
