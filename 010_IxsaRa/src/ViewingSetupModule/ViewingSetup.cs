@@ -77,6 +77,8 @@ namespace IxsaRa.ViewingSetupModule
             HMD_Standalone,
             HMD_WaveVR_XR,
             MOBILE_HANDHELD,
+            Mono,
+            PASSTHROUGH,
             MOBILE_TERMINAL,
             MobileClient,
             Mobiles,

@@ -3,7 +3,7 @@ using System.Globalization;
 
 namespace UnityEngine
 {
-    public static class ColorUtility
+    public static partial class ColorUtility
     {
         /// <summary>"RRGGBBAA", upper-case hex of the colour's 8-bit channels.</summary>
         public static string ToHtmlStringRGBA(Color color)

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.UI.GridLayoutGroup (Unity UI package): type only; layout is not computed.
 namespace UnityEngine.UI
 {
-    public class GridLayoutGroup : MonoBehaviour { }
+    public partial class GridLayoutGroup : MonoBehaviour { }
 }

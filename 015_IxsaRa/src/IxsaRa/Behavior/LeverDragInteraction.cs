@@ -59,9 +59,9 @@ namespace IxsaRa.Behavior {
 
             // attach drag handle
             DragHandle dh = ObjectDraggingManager.instance.AddDragHandle(
-                gameObject: leverObject,
-                persistentID: leverObject.name + "_NTLO",
-                networkRegistrationMode: TelneMex.NetworkRegistrationMode.AUTOMATIC,
+                go: leverObject,
+                networkName: leverObject.name + "_NTLO",
+                registrationMode: TelneMex.NetworkRegistrationMode.AUTOMATIC,
                 persistenceLevel: TelneMex.PersistenceLevel.NonTransientLost
             );
 
@@ -72,7 +72,7 @@ namespace IxsaRa.Behavior {
                 constRX: Vector2.zero,
                 constRY: Vector2.zero,
                 constRZ: Vector2.zero,
-                attach: true
+                useObjectOriginAsRotationCenter: true
             );
             ixsaraRayInteractable.draggingStartStopEvent.AddListener(dh.OnDraggingStartStopEvent);
 

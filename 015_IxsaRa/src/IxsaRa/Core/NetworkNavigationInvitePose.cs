@@ -16,7 +16,7 @@ namespace IxsaRa.Core
     public class NetworkNavigationInvitePose : NetworkObject
     {
         public enum AcceptanceType { CONSENT, ENFORCE }
-        public enum InviteType { ONETIME, CONTINUOUS }
+        public enum InviteType { ONETIME, CONTINUOUS, ONE_TIME = ONETIME }
 
         /// <summary>Seconds a one-time invite stays valid after its creation.</summary>
         public float onetimeInviteLifetime = 30f;

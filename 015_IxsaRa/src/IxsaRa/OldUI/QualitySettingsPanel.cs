@@ -11,6 +11,7 @@ using IxsaRa.UI;
 using IxsaRa.Utility;
 using static IxsaRa.ViewingSetupModule.ViewingSetup;
 using IxsaRa.ViewingSetupModule;
+using DeviceType = IxsaRa.ViewingSetupModule.ViewingSetup.DeviceType;
 using UnityEngine.Networking;
 
 

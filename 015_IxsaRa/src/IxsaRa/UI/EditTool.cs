@@ -2,6 +2,7 @@ using System;
 using UnityEngine;
 using IxsaRa.CameraRaycast;
 using IxsaRa.UI;
+using IxsaRa.Core;
 
 namespace IxsaRa.UI
 {

@@ -34,6 +34,15 @@ namespace IxsaRa.Utility
             return null;
         }
 
+        /// <summary>
+        /// The same search for callers that import this class with <c>using static</c> and call it by
+        /// its simple name (extension methods are not found that way).
+        /// </summary>
+        public static GameObject FindRecursive(Object parent, string name)
+        {
+            return FindRecursive(parent as GameObject, name);
+        }
+
         /// <summary>The direct children of parent, in sibling order.</summary>
         public static List<GameObject> GetChildrenAsList(this GameObject parent)
         {

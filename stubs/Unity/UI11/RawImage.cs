@@ -1,0 +1,9 @@
+// Stand-in for UnityEngine.UI.RawImage (Unity UI): holds its texture; nothing is drawn.
+namespace UnityEngine.UI
+{
+    public class RawImage : MaskableGraphic
+    {
+        [SerializeField] Texture m_Texture;
+        public Texture texture { get => m_Texture; set => m_Texture = value; }
+    }
+}
