@@ -58,6 +58,7 @@ namespace IxsaRa.Tests.App11
             Assert.Equal(new Vector2(980f / 3, 980f / 3 / 1.5f), grid.GetComponent<GridLayoutGroup>().cellSize);
 
             var button = hall.GetComponent<Button>();
+            UnityEngine.StandIn.Player.Step(0.5f); // the tile's click timer starts at time 0
             button.onClick.Invoke();
             Assert.Equal(AppStartHost.HallId, s.RoomManager.GetActiveRoomDescription().sceneId);
             Assert.Equal(Color.red, hall.GetComponent<Image>().color); // the selected scene's tile is highlighted
