@@ -43,5 +43,28 @@ namespace IxsaRa.Tests.App11
             Assert.Equal(0, listener.Available);
             Player.Reset();
         }
+        [Fact]
+        public void LinkedObjectFollowsItsLeadEachFrameUntilTheLeadIsGone()
+        {
+            Player.Reset();
+            new GameObject("Links").AddComponent<LinkTransformManager>();
+            var lead = new GameObject("Lead");
+            var follower = new GameObject("Follower").transform;
+            var link = new LinkTransform(lead, p => follower.position = p, r => follower.rotation = r, sc => follower.localScale = Vector3.one * sc);
+            link.EnableRotLink(false);
+            lead.transform.position = new Vector3(1, 2, 3);
+            lead.transform.rotation = Quaternion.Euler(0, 90, 0);
+            lead.transform.localScale = Vector3.one * 2;
+            Player.Step(0.02f);
+            Assert.Equal(new Vector3(1, 2, 3), follower.position);
+            Assert.Equal(Quaternion.identity, follower.rotation);
+            Assert.Equal(Vector3.one * 2, follower.localScale);
+
+            Object.Destroy(lead);
+            Player.Step(0.02f);
+            Player.Step(0.02f); // the link is dropped, nothing more is set
+            Assert.Equal(new Vector3(1, 2, 3), follower.position);
+            Player.Reset();
+        }
     }
 }
