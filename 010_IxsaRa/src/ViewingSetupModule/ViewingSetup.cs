@@ -76,6 +76,8 @@ namespace IxsaRa.ViewingSetupModule
             HMD_Standalone,
             HMD_WaveVR_XR,
             MOBILE_HANDHELD,
+            Mono,
+            PASSTHROUGH,
             MOBILE_TERMINAL,
             MobileClient,
             Mobiles,
