@@ -23,7 +23,9 @@ namespace IxsaRa.UI
             SELECTED = 4,
             Disabled = DISABLED,
             DEFAULT = NORMAL,
-            ACTIVELY_PRESSED = PRESSED
+            ACTIVELY_PRESSED = PRESSED,
+            highlightSelect = NORMAL,
+            required = SELECTED
         }
 
         public ElementStyle initialStyle = ElementStyle.PRIMARY;

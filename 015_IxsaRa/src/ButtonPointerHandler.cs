@@ -1,6 +1,5 @@
 using UnityEngine;
 using vBELTARIA;
-using vBELTARIA.Utility;
 using UnityEngine.EventSystems;
 using static vBELTARIA.TaskManager;
 

@@ -7,7 +7,6 @@ using TMPro;
 using TelneMex;
 using IxsaRa;
 using System;
-using IxsaRa.Core.UI;
 using UnityEngine.EventSystems;
 
 /// <summary>

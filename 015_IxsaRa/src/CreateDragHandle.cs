@@ -22,7 +22,7 @@ public class CreateDragHandle : MonoBehaviour
             return;
 
         // generate drag link if drag manager is present
-        DragHandle dh = ObjectDraggingManager.instance.AddDragHandle(gameObject, handleName: this.name + namePostfix);
+        DragHandle dh = ObjectDraggingManager.instance.AddDragHandle(gameObject, networkName: this.name + namePostfix);
 
         IxsaRaRayInteractable vr4iw = ObjectDraggingManager.instance.AddIxsaRaRayInteractable(gameObject);
 

@@ -73,20 +73,20 @@ public class HMDHighPrecisionRegistration : MonoBehaviour
     void AddDraggingFunctionality(GameObject go)
     {
         DragHandle dragHandle_pos_0 =
-            ObjectDraggingManager.instance.AddDragHandle(go, go.name, null, null, false, 0.1f, 10, name: go.name + "_DH");
+            ObjectDraggingManager.instance.AddDragHandle(go, go.name, null, null, false, 0.1f, 10, networkName: go.name + "_DH");
 
         // Translation is clamped to zero on every axis and X rotation to zero; the marker is still
         // moved through its drag handle.
         IxsaRaRayInteractable IxsaRaRayInteractable_Slider_pos_0 =
             ObjectDraggingManager.instance.AddIxsaRaRayInteractable(
-                go, minMaxTranslationX: new Vector2(0,0),
-                minMaxTranslationY: new Vector2(0, 0),
-                minMaxTranslationZ: new Vector2(0, 0),
-                minMaxRotationX: new Vector2(0, 0),
-                minMaxRotationY: null,
-                minMaxRotationZ: null,
-                minMaxScaleX: null,
-                minMaxScaleY: null);
+                go, constTX: new Vector2(0,0),
+                constTY: new Vector2(0, 0),
+                constTZ: new Vector2(0, 0),
+                constRX: new Vector2(0, 0),
+                constRY: null,
+                constRZ: null,
+                constSX: null,
+                constSY: null);
         go.GetComponentInChildren<MeshRenderer>().gameObject.AddComponent<DragTrigger>().rayInteractable
             = IxsaRaRayInteractable_Slider_pos_0;
 

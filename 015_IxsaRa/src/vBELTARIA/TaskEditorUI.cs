@@ -3,7 +3,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
 using TelneMex;
-using TelneMex.HierarchyExtensions;
 using IxsaRa.UI;
 using IxsaRa.Core;
 

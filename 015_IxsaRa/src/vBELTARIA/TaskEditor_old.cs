@@ -1,5 +1,4 @@
 using TelneMex;
-using TelneMex.Serialization;
 using System.Collections.Generic;
 using UnityEngine;
 

@@ -4,6 +4,7 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
 using IxsaRa.UI;
+using TelneMex;
 
 namespace vBELTARIA
 {

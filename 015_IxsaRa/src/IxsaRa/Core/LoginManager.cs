@@ -30,6 +30,9 @@ namespace IxsaRa.Core
 
         public static LoginManager instance { get; private set; }
 
+        // Kinds of feedbackMessageEvent: 0 while a login runs (the menu locks its buttons), 1 when it failed.
+        public enum FeedbackMessageTypes { success = 0, failure = 1 }
+
         public UnityEvent<string> emailChangedEvent                    = new UnityEvent<string>();
         public UnityEvent<string> passwordChangedEvent                 = new UnityEvent<string>();
         public UnityEvent<int, string> feedbackMessageEvent            = new UnityEvent<int, string>();

@@ -1,4 +1,5 @@
 using UnityEngine;
+using IxsaRa.Portals;
 
 namespace IxsaRa.Core
 {
@@ -13,6 +14,9 @@ namespace IxsaRa.Core
 
         public bool initialized { get; private set; }
 
+        /// <summary>Makes the scene's portals as children of this object.</summary>
+        public PortalLoader loader { get; private set; }
+
         private void Awake()
         {
             if (instance != null && instance != this)
@@ -21,6 +25,7 @@ namespace IxsaRa.Core
                 return;
             }
             instance = this;
+            loader = new PortalLoader(transform);
         }
 
         public void Init()
