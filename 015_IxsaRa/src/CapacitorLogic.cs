@@ -40,6 +40,9 @@ public class CapacitorLogic : NetworkObject
 
     protected override void Awake()
     {
+        // The network properties are registered before base.Awake, which registers the object with them.
+        AddProperty("voltage", voltage = new NetworkProperty<float>(ApplyVoltage));
+        AddProperty("permittivityDielectricum", permittivityDielectricum = new NetworkProperty<float>(ApplyPermittivityDielectricum));
         base.Awake();
 
         // Only the first instance is kept. Later ones remove their component and skip the setup.
@@ -86,9 +89,6 @@ public class CapacitorLogic : NetworkObject
 
         dielectricum.SetActive(false);
 
-        // The network properties are registered after base.Awake in this class.
-        AddProperty("voltage", voltage = new NetworkProperty<float>(ApplyVoltage));
-        AddProperty("permittivityDielectricum", permittivityDielectricum = new NetworkProperty<float>(ApplyPermittivityDielectricum));
 
     }
 

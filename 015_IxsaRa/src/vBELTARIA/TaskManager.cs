@@ -505,9 +505,8 @@ namespace vBELTARIA
         {
             if (string.IsNullOrWhiteSpace(taskID))
             {
-                // With no id, a blank placeholder becomes active and targets tagged with its id
-                // are kept.
-                activeTaskData = new TaskDataObj();
+                // With no id, no task is active (a TaskDataObj made with new has no data).
+                activeTaskData = null;
                 ResetTask();
                 if (activeTaskData != null)
                 {
