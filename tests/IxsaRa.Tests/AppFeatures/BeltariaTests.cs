@@ -1,5 +1,8 @@
 using System.Collections.Generic;
+using IxsaRa.Tests.AppStart;
 using IxsaRa.Tests.UI;
+using TMPro;
+using UnityEngine.InputSystem;
 using Mechanics;
 using TelneMex;
 using UnityEngine;
@@ -25,11 +28,18 @@ namespace IxsaRa.Tests.AppFeatures
         }
 
         /// <summary>Arm root, P0 (swing) .. P4 (nozzle) with three 1 m links after the lift joint P1.</summary>
-        static (GameObject arm, ArmController controller, IKTargetController targetController, GameObject target, List<JointControl> joints) BuildArm()
+        static (GameObject arm, ArmController controller, IKTargetController targetController, GameObject target, List<JointControl> joints) BuildArm(bool inRoom = false)
         {
+            T Net<T>(T component) where T : NetworkObject
+            {
+                if (!inRoom) return Offline(component);
+                component.registrationMode = NetworkRegistrationMode.Link; // placed in the scene, linked by name
+                component.networkName = component.gameObject.name + "." + typeof(T).Name;
+                return component;
+            }
             var taskManagerGO = new GameObject("TaskManager");
             taskManagerGO.SetActive(false);
-            Offline(taskManagerGO.AddComponent<TaskManager>());
+            Net(taskManagerGO.AddComponent<TaskManager>());
             taskManagerGO.SetActive(true);
 
             var root = new GameObject("ArmRoot");
@@ -45,25 +55,89 @@ namespace IxsaRa.Tests.AppFeatures
             var target = new GameObject("IKTarget");
             target.transform.position = new Vector3(2f, 1, 0);
             target.SetActive(false);
-            Offline(target.AddComponent<NetworkObject>());
+            Net(target.AddComponent<NetworkObject>());
             target.SetActive(true);
 
-            var arm = new GameObject("Arm");
+            var arm = new GameObject("SuctionArmGST");
             arm.SetActive(false);
             var ik = arm.AddComponent<BELTARIA_IK>();
             ik.P0 = p0.gameObject; ik.P1 = p1.gameObject; ik.P2 = p2.gameObject; ik.P3 = p3.gameObject; ik.P4 = p4.gameObject; ik.armRoot = root;
-            var movement = Offline(arm.AddComponent<ArmMovementController>());
+            var movement = Net(arm.AddComponent<ArmMovementController>());
             movement.joints = joints;
             var targetController = arm.AddComponent<IKTargetController>();
             Set(targetController, "ikTarget", target);
             Set(targetController, "relativeMovementList", new List<GameObject> { camera });
-            var controller = Offline(arm.AddComponent<ArmController>());
+            var controller = Net(arm.AddComponent<ArmController>());
             Set(controller, "ik", ik);
             Set(controller, "movementCtrl", movement);
             Set(controller, "ikTarget", target);
+            if (inRoom)
+            {
+                arm.AddComponent<Fixture>();
+                var input = arm.AddComponent<ArmInputAdapter>();
+                Set(input, "armController", controller);
+                Set(input, "armIKController", targetController);
+                Set(input, "armMovementController", movement);
+            }
             arm.SetActive(true);
             Frames(3, 0.1f);
             return (arm, controller, targetController, target, joints);
+        }
+
+        /// <summary>The application started into the hall scene (login, lobby, room), as the example runs it.</summary>
+        static AppStartHost InHallScene()
+        {
+            var host = new AppStartHost();
+            host.Build();
+            Assert.True(host.Until(host.InLobby));
+            host.StartSessionInHall();
+            Assert.True(host.Until(host.SceneLoaded));
+            return host;
+        }
+
+        static void Tap(string action)
+        {
+            InputAction a = VRSP_Controls.gamepad.FindAction(action);
+            a.Press();
+            Frames(2);
+            a.Release();
+            Frames(2);
+        }
+
+        [Fact]
+        public void GamepadButtonsDriveTheMachineStatesIntoTheArm()
+        {
+            using var host = InHallScene();
+            var collisions = new GameObject("CollisionControl");
+            collisions.SetActive(false);
+            var collisionControl = collisions.AddComponent<CollisionControl>();
+            collisionControl.registrationMode = NetworkRegistrationMode.Link;
+            collisionControl.networkName = "CollisionControl";
+            collisions.SetActive(true);
+            var statesGO = new GameObject("MachineStates");
+            statesGO.SetActive(false);
+            var text = new GameObject("DebugText").AddComponent<TextMeshProUGUI>();
+            Set(statesGO.AddComponent<MachineStates>(), "debugText", new List<TMP_Text> { text });
+            statesGO.SetActive(true);
+            var (_, arm, _, _, _) = BuildArm(inRoom: true);
+
+            Tap("ArmActions/StartSuction"); // the motor is off: no suction
+            Assert.Equal(0, arm.GetSuctionStrength());
+            Tap("ArmActions/StartMotor");
+            Assert.True(host.Until(() => arm.GetMotorRPM() == 1, 200));
+            Tap("ArmActions/StartSuction");
+            Assert.Equal(1, arm.GetSuctionStrength()); // the selected strength starts at Low
+            VRSP_Controls.gamepad.FindAction("ArmActions/SuctionModeLeft").Press();
+            Frames(2);
+            VRSP_Controls.gamepad.FindAction("ArmActions/SuctionModeLeft").Release();
+            Assert.Equal(3, arm.GetSuctionStrength());
+            Assert.Contains("Motor: On\nSuction: On\nSelectedSuctionStrength: High\nEffectiveSuction: High", text.text);
+
+            Tap("ArmActions/StopMotor"); // stopping the motor stops the suction
+            Assert.Equal(0, arm.GetMotorRPM());
+            Assert.Equal(0, arm.GetSuctionStrength());
+            Tap("ArmActions/SwitchToForward");
+            Assert.Equal(ArmController.KinematicMode.Forward, arm.GetControlMode());
         }
 
         [Fact]
