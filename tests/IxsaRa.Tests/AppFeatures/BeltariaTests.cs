@@ -158,5 +158,52 @@ namespace IxsaRa.Tests.AppFeatures
             for (int i = 0; i < 3; i++) { move.MoveForwardsBackwards(1); Frames(1, 0.1f); } // 2.6, 2.9, then 3.2: beyond the 3 m of links
             Near(new Vector3(2.9f, 1, -0.3f), target.transform.position);
         }
+
+        [Fact]
+        public void NozzleCollisionsAreCountedOncePerContactAndColourTheNozzle()
+        {
+            var (_, arm, _, _, _) = BuildArm();
+            arm.TakeOver(); // only the arm's owner tracks collisions
+            var nozzle = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            nozzle.name = "Nozzle";
+            nozzle.SetActive(false);
+            nozzle.GetComponent<Collider>().isTrigger = true;
+            var control = Offline(nozzle.AddComponent<CollisionControl>());
+            var coloring = nozzle.AddComponent<CollisionColoring>();
+            var paint = nozzle.GetComponent<MeshRenderer>();
+            paint.material.color = Color.gray;
+            Set(coloring, "meshRenderers", new List<MeshRenderer> { paint });
+            Set(coloring, "collisionManager", control);
+            Set(coloring, "collisionColorCritical", Color.red);
+            Set(coloring, "collisionColorUncritical", Color.yellow);
+            nozzle.SetActive(true);
+            var events = new List<CollisionControl.collisionType>();
+            control.nozzleCollisonEvent.AddListener(events.Add);
+            Frames(1);
+
+            var wall = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            wall.transform.position = new Vector3(10, 0, 0);
+            var pipe = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            pipe.tag = "CriticalCollisionObject";
+            pipe.transform.position = new Vector3(-10, 0, 0);
+            Frames(1);
+
+            wall.transform.position = new Vector3(0.5f, 0, 0);
+            Frames(1);
+            Assert.Equal(Color.yellow, paint.material.color);
+            pipe.transform.position = new Vector3(-0.5f, 0, 0);
+            Frames(1);
+            Assert.Equal(Color.red, paint.material.color);
+            Assert.Equal((1, 1), (control.GetTotalCollisionCount(), control.GetCriticalCollisionCount()));
+            pipe.transform.position = new Vector3(-10, 0, 0);
+            wall.transform.position = new Vector3(10, 0, 0);
+            Frames(1);
+            Assert.Equal(CollisionControl.collisionType.None, control.GetCollisionType());
+            Assert.Equal(Color.gray, paint.material.color);
+            wall.transform.position = new Vector3(0.5f, 0, 0); // a new contact counts again
+            Frames(1);
+            Assert.Equal((2, 1), (control.GetTotalCollisionCount(), control.GetCriticalCollisionCount()));
+            Assert.Equal(CollisionControl.collisionType.Uncritical, events[events.Count - 1]);
+        }
     }
 }
