@@ -205,5 +205,58 @@ namespace IxsaRa.Tests.AppFeatures
             Assert.Equal((2, 1), (control.GetTotalCollisionCount(), control.GetCriticalCollisionCount()));
             Assert.Equal(CollisionControl.collisionType.Uncritical, events[events.Count - 1]);
         }
+
+        static AudioClip Clip(string name, float length) { var c = new AudioClip { length = length }; c.name = name; return c; }
+
+        [Fact]
+        public void TruckSuctionSoundStepsThroughTransitionsAndPitSoundNeedsSuctionAndTube()
+        {
+            var truck = new GameObject("TruckSounds");
+            truck.SetActive(false);
+            var audio = truck.AddComponent<TruckAudioController>();
+            var motor = truck.AddComponent<AudioSource>();
+            var suction = new GameObject("Suction").AddComponent<AudioSource>();
+            Set(audio, "motorAudio", motor);
+            Set(audio, "suctionAudio", suction);
+            foreach (var n in new[] { "motorStart", "motorStop", "motorLoop", "suction1", "suction2", "suction3", "suction01", "suction12", "suction23", "suction32", "suction21", "suction10" })
+                Set(audio, n, Clip(n, 0.5f));
+            truck.SetActive(true);
+            Frames(1);
+
+            audio.UpdateMotorSound(1);
+            Assert.Equal("motorStart", motor.clip.name);
+            Frames(30);
+            Assert.Equal(("motorLoop", true), (motor.clip.name, motor.isPlaying));
+
+            var played = new List<string>();
+            audio.UpdateSuctionSound(3);
+            for (int i = 0; i < 100; i++) { Frames(1); if (played.Count == 0 || played[^1] != suction.clip.name) played.Add(suction.clip.name); }
+            Assert.Equal(new[] { "suction01", "suction12", "suction23", "suction3" }, played);
+            Assert.True(suction.loop && suction.isPlaying);
+            audio.UpdateSuctionSound(2);
+            Frames(40);
+            Assert.Equal("suction2", suction.clip.name);
+
+            // pit: loops only while the suction is on and the suction tube is inside its trigger
+            var pit = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            pit.SetActive(false);
+            pit.GetComponent<Collider>().isTrigger = true;
+            var pitAudio = pit.AddComponent<PitAudioController>();
+            var pitSource = pit.AddComponent<AudioSource>();
+            Set(pitAudio, "pitAudio", pitSource);
+            Set(pitAudio, "pitSound", Clip("pit", 1));
+            pit.SetActive(true);
+            var tube = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+            tube.tag = "SuctionTube";
+            tube.transform.position = new Vector3(5, 0, 0);
+            Frames(1);
+            pitAudio.EnablePitSounds(true);
+            Assert.False(pitSource.isPlaying);
+            tube.transform.position = Vector3.zero;
+            Frames(1);
+            Assert.True(pitSource.isPlaying && pitSource.loop);
+            pitAudio.EnablePitSounds(false);
+            Assert.False(pitSource.isPlaying);
+        }
     }
 }
