@@ -258,5 +258,74 @@ namespace IxsaRa.Tests.AppFeatures
             pitAudio.EnablePitSounds(false);
             Assert.False(pitSource.isPlaying);
         }
+
+        [Fact]
+        public void TaskSessionLoadsTasksSpawnsTargetsCollectsThemInGroupOrderAndSavesTheRankedResult()
+        {
+            using var host = InHallScene();
+            var collisions = new GameObject("CollisionControl");
+            collisions.SetActive(false);
+            Offline(collisions.AddComponent<CollisionControl>());
+            collisions.SetActive(true);
+            var dbGO = new GameObject("TaskDatabase");
+            dbGO.SetActive(false);
+            Set(dbGO.AddComponent<TaskDatabaseManager>(), "taskSceneID", AppStartHost.HallId);
+            dbGO.SetActive(true);
+            var (_, arm, _, _, _) = BuildArm();
+            var tasks = TaskManager.instance;
+
+            var taskPrefab = Prefab("TaskPrefab");
+            Offline(taskPrefab.AddComponent<TaskDataObj>());
+            var targetPrefab = Prefab("TargetPrefab");
+            var targetBody = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+            targetBody.transform.SetParent(targetPrefab.transform, false);
+            Offline(targetBody.AddComponent<TaskTargetObj>());
+            Set(tasks, "taskPrefab", taskPrefab);
+            Set(tasks, "targetPrefab", targetPrefab);
+            Set(tasks, "armController", arm);
+
+            // a task stored in the scene's things, with an earlier slow result
+            var stored = new TaskData { name = "Pit A" };
+            stored.targets.Add(new TaskTargetData { pos = new Vector3(1, 0, 0), order = 0 });
+            stored.targets.Add(new TaskTargetData { pos = new Vector3(2, 0, 0), order = 0 });
+            stored.targets.Add(new TaskTargetData { pos = new Vector3(3, 0, 0), order = 1 });
+            stored.results.Add(new TaskResult { userName = "slow", time = 600000 });
+            TaskData added = null;
+            TaskDatabaseManager.instance.AddTask(stored, (t, e) => added = t);
+            Assert.True(host.Until(() => added != null, 300));
+
+            tasks.ImportFromDatabase();
+            Assert.True(host.Until(() => tasks.GetAvailableTasks().Count == 1, 300));
+            tasks.SetActiveTaskID(added.id);
+            Frames(3);
+            var targets = tasks.GetComponentsInChildren<TaskTargetObj>();
+            Assert.Equal(3, targets.Length);
+            TaskTargetObj At(float x) => System.Array.Find(targets, t => Mathf.Approximately(t.transform.parent.localPosition.x, x));
+            Assert.Equal(new[] { TaskTargetObj.State.ACTIVE, TaskTargetObj.State.ACTIVE, TaskTargetObj.State.INACTIVE },
+                new[] { At(1).GetState(), At(2).GetState(), At(3).GetState() });
+
+            var collected = new List<int>();
+            tasks.targetsCollectedChanged.AddListener(collected.Add);
+            tasks.TryTargetCollect(At(1).gameObject); // suction off: nothing is collected
+            Assert.Empty(collected);
+            arm.SetSuctionStrength(1);
+            tasks.TryTargetCollect(At(3).gameObject); // the second group is not active yet
+            tasks.TryTargetCollect(At(1).gameObject);
+            tasks.TryTargetCollect(At(2).gameObject);
+            Assert.Equal(TaskTargetObj.State.ACTIVE, At(3).GetState());
+            tasks.TryTargetCollect(At(3).gameObject);
+            Assert.Equal(new[] { 1, 2, 3 }, collected);
+
+            TaskData saved = null;
+            Assert.True(host.Until(() =>
+            {
+                TaskDatabaseManager.instance.GetTask(added.id, (t, e) => saved = t);
+                Frames(5);
+                return saved != null && saved.results.Count == 2;
+            }, 300));
+            Assert.Equal(new[] { "tester", "slow" }, saved.results.ConvertAll(r => r.userName)); // ranked by score
+            Assert.True(saved.results[0].time >= 0 && saved.results[0].time < 600000);
+            Assert.Equal(600000 + 2 + 5 * 3, tasks.CalculateTaskScore(new TaskResult { time = 600000, totalCollisions = 5, criticalCollisions = 3 }));
+        }
     }
 }
