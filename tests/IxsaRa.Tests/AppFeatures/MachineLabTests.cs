@@ -1,5 +1,8 @@
 using System.Collections.Generic;
+using IxsaRa.Core;
+using IxsaRa.Tests.AppStart;
 using IxsaRa.Tests.UI;
+using TelneMex;
 using UnityEngine;
 using Xunit;
 
@@ -42,6 +45,48 @@ namespace IxsaRa.Tests.AppFeatures
             Assert.Equal(0f, idler.GetRpm());
             Assert.Equal(90f, pinion.transform.localEulerAngles.z, 1);
             Assert.Equal(360f - 45f, wheel.transform.localEulerAngles.z, 1); // half the speed, the other way
+        }
+
+        [Fact]
+        public void RobotPathPlaybackMovesTheTargetAlongTheTimedPosesOnceTheRoomGrantsTheLock()
+        {
+            using var host = new AppStartHost();
+            host.Build();
+            Assert.True(host.Until(host.InLobby));
+            host.StartSessionInHall();
+            Assert.True(host.Until(host.SceneLoaded));
+
+            var target = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            target.name = "RobotTarget";
+            target.SetActive(false);
+            var handle = target.AddComponent<DragHandle>();
+            handle.registrationMode = NetworkRegistrationMode.Link;
+            handle.networkName = "RobotTarget";
+            target.SetActive(true);
+            var robot = new GameObject("RobotPath");
+            robot.transform.position = new Vector3(0, 1, 0);
+            robot.SetActive(false);
+            var animator = robot.AddComponent<ArmTargetAnimator>();
+            animator.registrationMode = NetworkRegistrationMode.Link;
+            animator.networkName = "RobotPath";
+            Set(animator, "target", target);
+            Set(animator, "startAnimated", true);
+            var start = new System.DateTime(2026, 1, 1);
+            var poses = new List<Vector3> { Vector3.zero, new Vector3(1, 0, 0), new Vector3(1, 1, 0), new Vector3(0, 1, 0), new Vector3(0, 0, 1), Vector3.one, Vector3.one, Vector3.one };
+            animator.SetPositions(poses.ToArray());
+            animator.SetRotations(poses.ConvertAll(p => Quaternion.identity).ToArray());
+            animator.SetTimes(poses.ConvertAll(p => start.AddSeconds(poses.IndexOf(p))).ToArray());
+            var indices = new List<int>();
+            animator.indexChangedEvent.AddListener(indices.Add);
+            robot.SetActive(true);
+            Assert.True(host.Until(() => indices.Count > 0 && !target.GetComponent<Renderer>().enabled, 300)); // playing hides the handle
+
+            int frames = 0;
+            while (indices[^1] != 1 && frames++ < 200) Frames(1, 0.05f);
+            Assert.True(frames < 200);
+            Frames(10, 0.05f); // half way from the 2nd to the 3rd pose, in the path's space
+            Assert.True(Vector3.Distance(new Vector3(1, 1.5f, 0), target.transform.position) < 0.06f, target.transform.position + " " + string.Join(",", indices) + " f" + frames + " own " + animator.IsOwnedByMe());
+            Assert.Equal(new[] { -1, 0, 1 }, indices);
         }
     }
 }
