@@ -21,6 +21,9 @@ namespace IxsaRa.UI
             HIGHLIGHTED = 2,
             PRESSED = 3,
             SELECTED = 4,
+            Normal = NORMAL,
+            Pressed = PRESSED,
+            Selected = SELECTED,
             Disabled = DISABLED,
             DEFAULT = NORMAL,
             ACTIVELY_PRESSED = PRESSED

@@ -68,6 +68,15 @@ public class AnnotationEditor : MonoBehaviour
         }
     }
 
+    /// <summary>Shows or hides the edit board; it is shown only while editing.</summary>
+    public void ApplyEditBoardVisibility(bool flag)
+    {
+        if (editBoard != null)
+        {
+            editBoard.SetActive(flag && editMode);
+        }
+    }
+
     /// <summary>A newly created annotation opens directly in edit mode.</summary>
     public void CreateEditing()
     {

@@ -5,7 +5,7 @@ using Object = UnityEngine.Object;
 /// <summary>
 /// Attribute for instantiating a method-button in the Inspector
 /// </summary>
-[AttributeUsage(AttributeTargets.Method)]
+[AttributeUsage(AttributeTargets.Field)]
 public class InspectorButtonAttribute : PropertyAttribute
 {
 #pragma warning disable 1591

@@ -5,7 +5,6 @@ using UnityEngine.Events;
 using TelneMex;
 using IxsaRa;
 using IxsaRa.Behavior;
-using Avrahamy;
 using IxsaRa.StateMachines;
 using IxsaRa.UI;
 using UnityEngine.UI;

@@ -4,14 +4,10 @@ using System;
 using System.Collections.Generic;
 using TelneMex;
 using IxsaRa.StateMachines;
-using ProgramRuntime;
 using TMPro;
 using IxsaRa.Core;
 using IxsaRa.UI;
 using IxsaRa;
-using Dropdown = IxsaRa.UI.Dropdown;
-using BinaryIO;
-using Quiz;
 using static IxsaRa.StateMachines.StateEnteredTrigger;
 
 public class MachineStates : MonoBehaviour
@@ -616,7 +612,7 @@ public class MachineStates : MonoBehaviour
 
     public TMP_Text debugText;
     public MachineMovement machineMovement;
-    public ProgramRuntime.ProgramRuntime programManager;
+    public ProgramRuntime programManager;
 
     private NetworkStatefulEntity LubricantNozzle;
     private State LubricantNozzle_Stopped, LubricantNozzle_Running;

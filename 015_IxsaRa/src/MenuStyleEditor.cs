@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 using IxsaRa.OldUI;
+using IxsaRa.Core;
 
 /// <summary>
 /// Awake also runs in the editor, so styles are loaded and applied without entering play mode.

@@ -36,7 +36,7 @@ public class Metronome : NetworkObject
 
     private void OnAudioFilterRead(float[] data, int channels)
     {
-        var dspTime = AudioSettings.dspTime;
+        var dspTime = UnityEngine.AudioSettings.dspTime;
         if (dspTime == lastDspTime)
         {
             t += Time.unscaledDeltaTime;

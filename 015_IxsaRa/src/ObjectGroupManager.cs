@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Events;
 using TelneMex;
-using Utility.JSON;
-using UI.KeyboardExtra;
 using UnityEngine.UI;
 using TMPro;
 

@@ -6,7 +6,6 @@ using Futurus.RemoteInput;
 using UnityEngine.XR.Hands;
 using UnityEngine.XR.Interaction.Toolkit.Interactors.Visuals;
 using UnityEngine.XR.Interaction.Toolkit.Interactors;
-using UnityEngine.XR.Interaction.Toolkit.Locomotion;
 using IxsaRa.InputSystem;
 using System;
 using IxsaRa.Interactables;
@@ -17,12 +16,8 @@ using WebRtcVideoPlugin;
 
 using IxsaRa.Core;
 using IxsaRa.ViewingSetupModule;
-using IxsaRa.ViewingSetup;
-using IxsaRa.ChangeDetection;
-using IxsaRa.Communication;
 
 using IxsaRa.Utility;
-using IxsaRa.Avatar;
 
 
 using IxsaRa.RayPointer;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using IxsaRa.Core.UI;
 using IxsaRa.UI;
 
 /*

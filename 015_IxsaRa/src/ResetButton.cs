@@ -37,10 +37,10 @@ public class ResetButton : MonoBehaviour
         bool applyObjectCenterScale = false;
         float objectCenterScaleMaxDistance = 0.1f;
         float objectCenterScaleMinDistance = 10f;
-        DragHandle dragHandle = odmInstance.AddDragHandle(objectToManipulate, filter: transformationFilter, 
-            applyDistanceScale: applyObjectCenterScale, distanceScaleMax: objectCenterScaleMaxDistance,
-            distanceScaleMin: objectCenterScaleMinDistance, networkRegistrationMode: NetworkRegistrationMode.NONE, persistenceLevel: PersistenceLevel.LOCAL,
-            networkEntityPath:gameObject.name + "_NTHO");
+        DragHandle dragHandle = odmInstance.AddDragHandle(objectToManipulate, objectId: transformationFilter, 
+            relativeConstFlag: applyObjectCenterScale, maxTransDelta: objectCenterScaleMaxDistance,
+            maxRotDelta: objectCenterScaleMinDistance, registrationMode: NetworkRegistrationMode.NONE, persistenceLevel: PersistenceLevel.LOCAL,
+            networkName:gameObject.name + "_NTHO");
 
         IxsaRaRayInteractable rayInteractable = ObjectDraggingManager.instance.AddIxsaRaRayInteractable(gameObject,
               Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero, false);

@@ -2,7 +2,6 @@ using TelneMex;
 using System.Collections.Generic;
 using Unity.VisualScripting;
 using UnityEngine;
-using UnityEngine.UIElements;
 
 /// <summary>
 /// Measures the time between direction reversals along local z and turns the average of three into

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Unity.Mathematics;
 using UnityEngine;
 using IxsaRa.Core;
-using IxsaRa.Interaction;
 using IxsaRa.Utility;
 
 /// <summary>
@@ -50,10 +49,10 @@ public class RopeHandle : MonoBehaviour
         bool applyObjectCenterScale = false;
         float objectCenterScaleMaxDistance = 0.1f;
         float objectCenterScaleMinDistance = 10f;
-        DragHandle dragHandle = odmInstance.AddDragHandle(objectToManipulate, filter: transformationFilter,
-            applyDistanceScale: applyObjectCenterScale, distanceScaleMax: objectCenterScaleMaxDistance,
-            distanceScaleMin: objectCenterScaleMinDistance, networkRegistrationMode: NetworkRegistrationMode.NONE, persistenceLevel: PersistenceLevel.LOCAL,
-            networkEntityPath: gameObject.name);
+        DragHandle dragHandle = odmInstance.AddDragHandle(objectToManipulate, objectId: transformationFilter,
+            relativeConstFlag: applyObjectCenterScale, maxTransDelta: objectCenterScaleMaxDistance,
+            maxRotDelta: objectCenterScaleMinDistance, registrationMode: NetworkRegistrationMode.NONE, persistenceLevel: PersistenceLevel.LOCAL,
+            networkName: gameObject.name);
 
         IxsaRaRayInteractable rayInteractable = ObjectDraggingManager.instance.AddIxsaRaRayInteractable(gameObject);
         gameObject.GetComponentInChildren<MeshRenderer>().gameObject.AddComponent<DragTrigger>().rayInteractable = rayInteractable;

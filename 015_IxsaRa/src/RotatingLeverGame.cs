@@ -2,7 +2,6 @@ using TelneMex;
 using UnityEngine;
 using UnityEngine.UI;
 using IxsaRa;
-using IxsaRa.HMD;
 using IxsaRa.UI;
 using TMPro;
 using Unity.Mathematics;

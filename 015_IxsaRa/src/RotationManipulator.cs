@@ -4,11 +4,9 @@ using UnityEngine.Events;
 using IxsaRa.Core;
 using IxsaRa.ViewingSetupModule;
 using IxsaRa.InputSystem;
-using IxsaRa.General;
 using IxsaRa.UI;
 using Futurus.RemoteInput;
 using System.Linq;
-using Unity.XR.CoreUtils;
 using UnityEngine.XR;
 
 /// <summary>

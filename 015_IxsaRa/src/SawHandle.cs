@@ -34,14 +34,14 @@ public class SawHandle : MonoBehaviour
         {
             return;
         }
-        DragHandle tempGrabTrigger3 = ObjectDraggingManager.instance.AddDragHandle(base.gameObject, "", null,null, kinematicField: false, 0.1f, 10f, null, null, null, NetworkRegistrationMode.AutoGameObject, PersistenceLevel.PersistUntilOwnerDisconnect, name + "_NTHO");
+        DragHandle tempGrabTrigger3 = ObjectDraggingManager.instance.AddDragHandle(base.gameObject, "", null,null, relativeConstFlag: false, 0.1f, 10f, null, null, null, NetworkRegistrationMode.AutoGameObject, PersistenceLevel.PersistUntilOwnerDisconnect, name + "_NTHO");
         IxsaRaRayInteractable ixsaRaRayInteractable3 = ObjectDraggingManager.instance.AddIxsaRaRayInteractable(base.gameObject);
         ixsaRaRayInteractable3.draggingStartStopEvent.AddListener(tempGrabTrigger3.OnDraggingStartStopEvent);
         // ResetPos also listens for drag start and stop so a released handle snaps back beside the
         // blade.
         ixsaRaRayInteractable3.draggingStartStopEvent.AddListener(ResetPos);
 
-        ObjectDraggingManager.instance.AddDragTrigger(base.gameObject, ixsaRaRayInteractable3, useCloseTriggerAssistance: true);
+        ObjectDraggingManager.instance.AddDragTrigger(base.gameObject, ixsaRaRayInteractable3, recursive: true);
 
         if (CameraRaycastObjectRegistration.instance == null)
         {

@@ -6,7 +6,6 @@ using UnityEngine.Events;
 using UnityEngine.XR;
 using UnityEngine.XR.Management;
 using TelneMex;
-using TelneMex.Avatar;
 using IxsaRa.Core;
 using IxsaRa.Database;
 using IxsaRa.UI;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Events;
-using IxsaRa.Interactions;
 using IxsaRa.UI;
 
 /// <summary>

@@ -18,8 +18,6 @@ using IxsaRa.Core;
 using IxsaRa.Database;
 using IxsaRa.ViewingSetupModule;
 using IxsaRa.UI;
-using IxsaRa.Portals;
-using IxsaRa.RayInteractableModule;
 
 using SceneManager = IxsaRa.Core.SceneManager;
 
@@ -204,7 +202,7 @@ public class TrackersSpaceRegisteration : MonoBehaviour
 
     private void VisualizeTrackerPoseAndActivityState()
     {
-        IxsaRa.Core.ApplicationManager.AppSessionState appState = ApplicationManager.instance.GetSessionState();
+        IxsaRa.Core.ApplicationManager.SessionState appState = ApplicationManager.instance.GetSessionState();
      }
 
     /// <summary>

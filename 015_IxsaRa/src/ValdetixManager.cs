@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using IxsaRa.Core;
-using IxsaRa.Interaction;
 using IxsaRa.Navigation;
 using IxsaRa.PVS;
 using IxsaRa.UI;
@@ -14,7 +13,6 @@ using Unity.Mathematics;
 using UnityEngine.UI;
 using Vuplex.WebView;
 using TMPro;
-using IxsaRa.HMD;
 using System;
 using Random = UnityEngine.Random;
 using UnityEngine.InputSystem;
@@ -52,7 +50,7 @@ public class ValdetixManager : MonoBehaviour
         navigationPlatform = UserManager.instance.GetLocalUser().GetNavigationPlatform();
 
         steering = navigationPlatform.GetComponentInChildren<Steering>();
-        GameObject cam = UserManager.instance.GetLocalUser().GetViewingSetup().GetCameraGO(eyeIndex: 0);
+        GameObject cam = UserManager.instance.GetLocalUser().GetViewingSetup().GetCameraGO(id: 0);
         Camera camComp = cam.GetComponent<Camera>();
         // Hides the NavigationObstacles layer from the eye camera, so obstacle geometry still
         // blocks movement but is never drawn.

@@ -3,7 +3,6 @@ using TMPro;
 using System;
 using TelneMex;
 using Vuplex.WebView;
-using UI.KeyboardExtra;
 using IxsaRa.Core;
 using IxsaRa.Utility;
 

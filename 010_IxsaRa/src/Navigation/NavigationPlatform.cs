@@ -367,6 +367,6 @@ namespace IxsaRa.Navigation
 
 
         public enum ReferenceMode { PLATFORM, CAMERA, WORLD, OBJECT, REFERENCE, InitialCalibration }
-        public enum TransitionType { INSTANT, FADE_TO_BLACK, INTERPOLATION, FADE_IN_FADE_OUT = FADE_TO_BLACK, ABSOLUTE = INSTANT, JUMP = INSTANT, Animated = INTERPOLATION }
+        public enum TransitionType { INSTANT, FADE_TO_BLACK, INTERPOLATION, FADE_IN_FADE_OUT = FADE_TO_BLACK, ABSOLUTE = INSTANT, JUMP = INSTANT, Animated = INTERPOLATION, LINEAR = INTERPOLATION }
     }
 }

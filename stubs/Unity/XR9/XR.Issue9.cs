@@ -75,7 +75,7 @@ namespace UnityEngine.XR.Hands
     }
 
     /// <summary>A hand of the hand subsystem: joints by id (poses set by the host).</summary>
-    public class XRHand
+    public partial class XRHand
     {
         readonly Dictionary<XRHandJointID, Pose> poses = new Dictionary<XRHandJointID, Pose>();
         public XRHandJoint GetJoint(XRHandJointID id) => new XRHandJoint { id = id, pose = poses.TryGetValue(id, out Pose p) ? p : (Pose?)null };

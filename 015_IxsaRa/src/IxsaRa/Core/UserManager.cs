@@ -183,6 +183,13 @@ namespace IxsaRa.Core
             return string.IsNullOrEmpty(role) ? manager.GetDefaultRole() : role;
         }
 
+        /// <summary>Sets the role by name (as a stage direction does) and announces it.</summary>
+        public void SetUserRole(string newRole)
+        {
+            role = newRole;
+            userRoleChangedEvent.Invoke(role);
+        }
+
         /// <summary>Steps through the manager's roles by inc, wrapping around at both ends.</summary>
         public void SelectNextRole(int inc)
         {
