@@ -11,6 +11,7 @@ public class SpawnArea : NetworkObject
     GameObject lastInstance;
     protected override void Awake()
     {
+        base.Awake();
         // When the lock is released by anyone, this client tries to take it so the area always has
         // a spawner.
         lockChange.AddListener(() =>

@@ -29,7 +29,7 @@ public class UIContentFrameEditBoard : UIAnnotationEditBoard
         // If the annotation is not in the json-file yet, find the annotation through the name
         else
         {
-            annotation = GameObject.Find("UILabelAnnotation" + value);
+            annotation = GameObject.Find("UIContentFrameAnnotation" + value);
         }
 
         if (annotation == null)

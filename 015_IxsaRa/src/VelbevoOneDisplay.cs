@@ -10,11 +10,10 @@ public class VelbevoOneDisplay : MonoBehaviour
     public VarioDriveController varioDriveController;
 
     /// <summary>
-    /// These fields are never assigned here, so something else must set them before the first event
-    /// arrives.
+    /// The two text fields, set in the scene.
     /// </summary>
-    private TMPro.TMP_Text tmpText_velocity;
-    private TMPro.TMP_Text tmpText_rpm;
+    [SerializeField] private TMPro.TMP_Text tmpText_velocity;
+    [SerializeField] private TMPro.TMP_Text tmpText_rpm;
 
     void Start()
     {

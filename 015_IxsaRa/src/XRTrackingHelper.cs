@@ -15,6 +15,7 @@ public class XRTrackingHelper : MonoBehaviour
     // Update is called once per frame
     void Update()
     {
+        CheckHandTracking();
     }
 
     private void CheckHandTracking()

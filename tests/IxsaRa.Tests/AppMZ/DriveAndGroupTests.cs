@@ -1,0 +1,94 @@
+using System;
+using IxsaRa.Tests.Behavior;
+using TMPro;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace IxsaRa.Tests.AppMZ
+{
+    [Collection("Engine")]
+    public class DriveAndGroupTests : IDisposable
+    {
+        public DriveAndGroupTests() { Player.Reset(); }
+        public void Dispose() => Player.Reset();
+
+        static VarioDriveController BuildDrive(out Stellachse axis, out GameObject[] bolts)
+        {
+            GameObject root = SceneFields.InactiveRoot("VarioDrive");
+            VarioDriveController controller = root.AddComponent<VarioDriveController>();
+            GameObject axisGo = root.Child("Stellachse");
+            bolts = new[] { axisGo.Child("Bolt1"), axisGo.Child("Bolt2"), axisGo.Child("Bolt3") };
+            axis = axisGo.AddComponent<Stellachse>().With("bolt1", bolts[0]).With("bolt2", bolts[1]).With("bolt3", bolts[2]);
+            root.SetActive(true);
+            return controller;
+        }
+
+        [Fact]
+        public void DriveVelocityMovesTheStelleinheitAndTheShaftBolts()
+        {
+            VarioDriveController controller = BuildDrive(out Stellachse axis, out GameObject[] bolts);
+            var display = new GameObject("Display").AddComponent<VelbevoOneDisplay>();
+            var velocityText = new GameObject("v").AddComponent<TextMeshProUGUI>();
+            display.With("varioDriveController", controller).With("tmpText_velocity", velocityText).With("tmpText_rpm", new GameObject("r").AddComponent<TextMeshProUGUI>());
+            Player.Step(0.02f);
+
+            // Neutral: velocity 0 -> Stelleinheit 0.5454546 (the shaft at 0 degrees).
+            Assert.Equal(0.5454546f, controller.stelleinheit, 4);
+            Assert.Equal(1f, controller.planetaryGearRatio);
+
+            controller.SetNormalizedDrivingVelocity(1f);
+            Player.Step(0.02f);
+            Assert.Equal(0f, axis.GetAngle(), 4);
+            // Full forward: -180 degrees, bolt 3 at the first table value.
+            Assert.Equal(-0.145f, bolts[2].transform.localPosition.z, 4);
+            Assert.Equal("60.00", velocityText.text);
+
+            controller.SetNormalizedDrivingVelocity(-1f);
+            Player.Step(0.02f);
+            Assert.Equal(1f, axis.GetAngle(), 4);
+            Assert.Equal(-0.1635f, bolts[2].transform.localPosition.z, 4);
+            Assert.Equal("-30.00", velocityText.text);
+        }
+
+        [Fact]
+        public void SlowDrivingSnapsToNeutral()
+        {
+            VarioDriveController controller = BuildDrive(out _, out _);
+            Player.Step(0.02f);
+            controller.SetNormalizedDrivingVelocity(0.05f);
+            controller.TestForNeutralDrivingModeSnapping(0.05f); // 3 km/h < 5
+            Assert.Equal(0f, controller.GetNormalizedDrivingVelocity());
+            controller.SetNormalizedDrivingVelocity(0.1f);
+            controller.TestForNeutralDrivingModeSnapping(0.1f); // 6 km/h stays
+            Assert.Equal(0.1f, controller.GetNormalizedDrivingVelocity());
+        }
+
+        [Fact]
+        public void GroupVisibilityIsRememberedForObjectsThatComeLater()
+        {
+            var shown = new GameObject("Arrow");
+            var early = SceneFields.InactiveRoot("Early");
+            early.AddComponent<VisibilityEnableBehaviour>().With("visibilityGroupName", "arrows").With("visualization", shown);
+            early.SetActive(true);
+
+            VisibilityManager.instance.Toggle("arrows", false);
+            Assert.False(shown.activeSelf);
+
+            // An object of the group enabled afterwards takes the remembered state.
+            var lateShown = new GameObject("LateArrow");
+            var late = SceneFields.InactiveRoot("Late");
+            late.AddComponent<VisibilityEnableBehaviour>().With("visibilityGroupName", "arrows").With("visualization", lateShown);
+            late.SetActive(true);
+            Assert.False(lateShown.activeSelf);
+
+            // Another group is untouched; a disabled object leaves the group.
+            VisibilityManager.instance.Toggle("labels", false);
+            Assert.False(lateShown.activeSelf);
+            late.SetActive(false);
+            VisibilityManager.instance.Toggle("arrows", true);
+            Assert.True(shown.activeSelf);
+            Assert.False(lateShown.activeSelf);
+        }
+    }
+}
