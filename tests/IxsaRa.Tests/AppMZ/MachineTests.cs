@@ -1,0 +1,86 @@
+using System;
+using System.Collections.Generic;
+using IxsaRa.Behavior;
+using IxsaRa.Tests.Behavior;
+using TelneMex;
+using TMPro;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace IxsaRa.Tests.AppMZ
+{
+    /// <summary>The IL600 machine as its scene holds it: state machines, axes (named fixtures), animator and program runtime.</summary>
+    [Collection("Engine")]
+    public class MachineTests : IDisposable
+    {
+        public MachineTests() { Player.Reset(); Fixture.ClearFixtures(); Offline.Connection(); }
+        public void Dispose() { Player.Reset(); Fixture.ClearFixtures(); }
+
+        static T Axis<T>(string fixtureName, float min, float max) where T : TransformControl
+        {
+            var go = new GameObject(fixtureName);
+            go.AddComponent<Fixture>();
+            T control = go.AddComponent<T>();
+            control.With("minLimit", min).With("maxLimit", max);
+            return control;
+        }
+
+        static GameObject BuildMachine(out RotationControl rotation, out TMP_Text debug)
+        {
+            rotation = Axis<RotationControl>("Spannsystem_RotationAxis_Behavior", -180, 180);
+            GameObject machine = SceneFields.InactiveRoot("IL600");
+            debug = new GameObject("Debug").AddComponent<TextMeshProUGUI>();
+            var states = machine.AddComponent<MachineStates>();
+            states.debugText = debug;
+            states.machineMovement = Offline.Local(machine.AddComponent<MachineMovement>(), "MachineMovement");
+            Offline.Local(machine.AddComponent<MachineAnimator>(), "MachineAnimator");
+            states.programManager = Offline.Local(machine.AddComponent<ProgramRuntime>(), "ProgramRuntime");
+            machine.SetActive(true);
+            return machine;
+        }
+
+        [Fact]
+        public void MachineStatesListOneLinePerPartAndFollowTheCameraPosture()
+        {
+            BuildMachine(out _, out TMP_Text debug);
+            Player.Step(0.02f);
+            Assert.Contains("LargeMeasurementCamera: ", debug.text);
+            Assert.True(debug.text.Split('\n').Length > 15);
+
+            MachineStates.instance.SetMeasurmentCameraPostureState(1);
+            Player.Step(0.02f);
+            Assert.Contains("LargeMeasurementCamera: Sideview", debug.text);
+            MachineStates.instance.EnableLubricantNozzle(true);
+            Player.Step(0.02f);
+            Assert.Contains("LubricantNozzle: Running", debug.text);
+        }
+
+        [Fact]
+        public void CameraTurnProgramRunsItsStepsInOrderAndPausesAtBreaks()
+        {
+            BuildMachine(out RotationControl rotation, out TMP_Text debug);
+            var states = new List<ProgramRuntime.Program.State>();
+            ProgramRuntime.instance.programStateChangedEvent.AddListener(states.Add);
+            Player.Step(0.02f);
+
+            ProgramRuntime.instance.Call("SetSelectedProgramIdx", 1); // Camera Turn
+            ProgramRuntime.instance.StartProgram();
+            // Step 0: rotate to 0 (already there) -> top view, then the break waits.
+            for (int i = 0; i < 5; i++) Player.Step(0.1f);
+            Assert.Equal(ProgramRuntime.Program.State.WAITING, states[^1]);
+            Assert.Equal(2, ProgramRuntime.instance.GetActiveActionIdx());
+
+            ProgramRuntime.instance.StartProgram();
+            for (int i = 0; i < 200 && states[^1] == ProgramRuntime.Program.State.RUNNING; i++) Player.Step(0.1f);
+            Assert.Equal(-90f, rotation.GetValue(), 3);
+            Player.Step(0.02f);
+            Assert.Contains("LargeMeasurementCamera: Sideview", debug.text);
+            Assert.Equal(4, ProgramRuntime.instance.GetActiveActionIdx());
+
+            // Reset rewinds to step 0.
+            ProgramRuntime.instance.ResetProgram();
+            Assert.Equal(0, ProgramRuntime.instance.GetActiveActionIdx());
+        }
+    }
+}
