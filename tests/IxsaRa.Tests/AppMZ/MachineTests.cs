@@ -41,6 +41,39 @@ namespace IxsaRa.Tests.AppMZ
         }
 
         [Fact]
+        public void JoggingStepsTheSelectedAxisWithinItsLimits()
+        {
+            TranslationControl x = Axis<TranslationControl>("Restmontage_X_Schlitten_IL600_Behavior", 0, 0.5f);
+            TranslationControl z = Axis<TranslationControl>("Montage_Abdeckung_Y-Achse_IL600_Behavior", -0.5f, 0.5f);
+            Axis<TranslationControl>("Restmontage_stehend_Y-Schlitten_Behavior", -0.5f, 0.5f);
+            GameObject machine = SceneFields.InactiveRoot("IL600");
+            MachineMovement movement = Offline.Local(machine.AddComponent<MachineMovement>(), "MachineMovement");
+            machine.SetActive(true);
+            var axis = IxsaRa.StateMachines.NetworkStatefulEntity.Create("ManualMovementAxis");
+            var none = new IxsaRa.StateMachines.State(axis, "None", true);
+            var sx = new IxsaRa.StateMachines.State(axis, "X");
+            var sy = new IxsaRa.StateMachines.State(axis, "Y");
+            var sz = new IxsaRa.StateMachines.State(axis, "Z");
+            movement.SetManualMovementAxisStates(none, sx, sy, sz, null);
+            Player.Step(0.02f);
+
+            movement.StepAxisForward(); // no axis selected: nothing moves
+            axis.Transition(sx);
+            movement.SetStepIncrement(0.1f);  // speed button "100" / 1000
+            movement.StepAxisForward();
+            movement.StepAxis(2f);
+            Assert.Equal(0.3f, x.GetValue(), 4);
+            for (int i = 0; i < 5; i++) movement.StepAxisForward();
+            Assert.Equal(0.5f, x.GetValue(), 4); // clamped at the limit
+
+            // The Z control runs against the jog direction.
+            axis.Transition(sz);
+            movement.StepAxisForward();
+            Assert.Equal(-0.1f, z.GetValue(), 4);
+            Assert.Equal(new Vector3(0.5f, 0, -0.1f), movement.GetAbsolutePos());
+        }
+
+        [Fact]
         public void MachineStatesListOneLinePerPartAndFollowTheCameraPosture()
         {
             BuildMachine(out _, out TMP_Text debug);
