@@ -74,6 +74,30 @@ namespace IxsaRa.Tests.AppMZ
         }
 
         [Fact]
+        public void SpeedKnobScalesTheProgramMovement()
+        {
+            BuildMachine(out RotationControl rotation, out _);
+            GameObject knobGo = SceneFields.InactiveRoot("ProgramMovementVelocityFactorCalculator");
+            knobGo.AddComponent<Fixture>();
+            knobGo.AddComponent<IxsaRa.Core.RotationKnobHandle>();
+            var knob = Offline.Local(knobGo.AddComponent<ProgramMovementVelocityFactorCalculator>(), "SpeedKnob");
+            knobGo.SetActive(true);
+            Player.Step(0.02f);
+
+            // The knob turned to 90 of 0..180 degrees: half speed.
+            knobGo.transform.localRotation = Quaternion.Euler(0, 90, 0);
+            knobGo.GetComponent<IxsaRa.Core.RotationKnobHandle>().transformChangedEvent.Invoke();
+            Assert.Equal(0.5f, knob.GetVelocityFactor());
+
+            var animator = MachineStates.instance.GetComponent<MachineAnimator>();
+            animator.RequestOwnership();
+            animator.SetRotateTowardsVelocity(10f);
+            animator.SetTargetRotation(-90f);
+            for (int i = 0; i < 10; i++) Player.Step(0.1f);
+            Assert.Equal(-5f, rotation.GetValue(), 1);
+        }
+
+        [Fact]
         public void MachineStatesListOneLinePerPartAndFollowTheCameraPosture()
         {
             BuildMachine(out _, out TMP_Text debug);
