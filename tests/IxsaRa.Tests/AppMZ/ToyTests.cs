@@ -59,5 +59,49 @@ namespace IxsaRa.Tests.AppMZ
             Assert.True(logLeft.isKinematic);
             Assert.Equal(1f, blade.transform.localPosition.y, 4);
         }
+    
+        [Fact]
+        public void SwordBreaksIntoTwoHalfSizeCopiesWhenABladeLayerObjectHitsIt()
+        {
+            var piece = new GameObject("Half");
+            piece.SetActive(false);
+            var sword = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            sword.name = "Sword";
+            sword.transform.localScale = new Vector3(1, 2, 1);
+            sword.GetComponent<Collider>().isTrigger = true;
+            sword.AddComponent<SwordBreakable>().prefab = piece;
+            var stone = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+            stone.transform.position = new Vector3(5, 0, 0);
+            stone.AddComponent<Rigidbody>();
+            Player.Step(0.02f);
+
+            stone.transform.position = Vector3.zero; // layer 0: nothing happens
+            Player.Step(0.02f);
+            Assert.True(sword.activeSelf);
+
+            stone.transform.position = new Vector3(5, 0, 0);
+            Player.Step(0.02f);
+            stone.layer = 6;
+            stone.transform.position = Vector3.zero;
+            Player.Step(0.02f);
+            Assert.False(sword.activeSelf);
+            var halves = System.Array.FindAll(UnityEngine.Object.FindObjectsOfType<Transform>(), t => t.name.StartsWith("Half") && t.gameObject.activeSelf);
+            Assert.Equal(2, halves.Length);
+            Assert.All(halves, h => Assert.Equal(new Vector3(0.5f, 1, 0.5f), h.localScale));
+            Assert.Contains(halves, h => h.position.x == 0.5f);
+        }
+
+        [Fact]
+        public void RotatorSpinsUntilToggledOff()
+        {
+            var wheel = new GameObject("Wheel").AddComponent<Rotator>();
+            wheel.rotVelocity = 90f;
+            Player.Step(0.25f);
+            Player.Step(0.25f);
+            Assert.Equal(45f, wheel.transform.localRotation.eulerAngles.x, 1);
+            wheel.ToggleSetEnabledFlag();
+            Player.Step(0.25f);
+            Assert.Equal(45f, wheel.transform.localRotation.eulerAngles.x, 1);
+        }
     }
 }
