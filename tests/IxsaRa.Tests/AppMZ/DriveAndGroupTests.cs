@@ -65,6 +65,37 @@ namespace IxsaRa.Tests.AppMZ
         }
 
         [Fact]
+        public void PlanetaryGearSplitsTheCarrierSpeedByTheRatio()
+        {
+            GameObject root = SceneFields.InactiveRoot("Planetary");
+            Gear Make(GameObject go, int teeth) => go.AddComponent<Gear>().With("teeth", teeth).With("axisDir", Vector3.forward);
+            Gear sun = Make(root.Child("Sun"), 20), ring = Make(root.Child("Ring"), 60);
+            GameObject carrierGo = root.Child("Carrier");
+            Gear carrier = Make(carrierGo, 1), planet = Make(carrierGo.Child("Planet"), 20);
+            var gear = root.AddComponent<PlanetaryGear>();
+            gear.sunObj = sun.gameObject; gear.ringObj = ring.gameObject; gear.carrierObj = carrierGo;
+            root.SetActive(true);
+            Player.Step(0.02f);
+            carrier.SetRpm(100);
+
+            gear.SetRatio(0f); // locked: all turn with the carrier
+            gear.Rotate();
+            Assert.Equal(100f, sun.GetRpm());
+            Assert.Equal(100f, ring.GetRpm());
+
+            gear.SetRatio(0.5f); // ring faster, sun at half the ring speed
+            gear.Rotate();
+            Assert.Equal(8000f / 70f, ring.GetRpm(), 3);
+            Assert.Equal(4000f / 70f, sun.GetRpm(), 3);
+            Assert.Equal(-20f * (8000f / 70f + 100f) / 60f, planet.GetRpm(), 3);
+
+            gear.SetRatio(-0.5f); // sun faster
+            gear.Rotate();
+            Assert.Equal(8000f / 50f, sun.GetRpm(), 3);
+            Assert.Equal(4000f / 50f, ring.GetRpm(), 3);
+        }
+
+        [Fact]
         public void GroupVisibilityIsRememberedForObjectsThatComeLater()
         {
             var shown = new GameObject("Arrow");
