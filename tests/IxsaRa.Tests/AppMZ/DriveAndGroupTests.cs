@@ -96,6 +96,29 @@ namespace IxsaRa.Tests.AppMZ
         }
 
         [Fact]
+        public void ShearsTurnToTheIntersectionOfTheirTwoCircles()
+        {
+            GameObject root = SceneFields.InactiveRoot("Shears");
+            GameObject a = root.Child("ShearsSchere1", Vector3.zero);
+            GameObject b = root.Child("ShearsSchere2", new Vector3(2, 0, 0));
+            GameObject target = new GameObject("Hydro-M");
+            target.transform.position = new Vector3(1, 1, 0);
+            var shears = root.AddComponent<ShearControl>().With("intersetObject", target);
+            root.SetActive(true); // radii sqrt(2); start at the lower intersection (1,-1)
+
+            b.transform.localPosition = new Vector3(1.5f, 0, 0);
+            shears.RotateShears();
+            // Circles of radius sqrt(2) 1.5 apart meet at (0.75, -1.199): A turns by -12.97, B by +12.97 degrees.
+            Assert.Equal(360f - 12.97f, a.transform.localEulerAngles.z, 1);
+            Assert.Equal(12.97f, b.transform.localEulerAngles.z, 1);
+
+            // Circles apart: no intersection; the target falls back to the origin (A's centre, angle 0).
+            b.transform.localPosition = new Vector3(5, 0, 0);
+            shears.RotateShears();
+            Assert.Equal(45f, a.transform.localEulerAngles.z, 1);
+        }
+
+        [Fact]
         public void GroupVisibilityIsRememberedForObjectsThatComeLater()
         {
             var shown = new GameObject("Arrow");
