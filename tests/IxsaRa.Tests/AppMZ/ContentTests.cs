@@ -27,5 +27,37 @@ namespace IxsaRa.Tests.AppMZ
             Assert.Matches(@"^\d\d:\d\d:\d\d$", lines[0]);
             Assert.Equal(DateTime.Now.ToString("dd.MM.yyyy"), lines[1]);
         }
+    
+        [Fact]
+        public void DiskCachePathPanelSavesAWritableFolderAndRejectsOthers()
+        {
+            new GameObject("DataCacheManager").AddComponent<DataCacheManager>();
+            GameObject panel = SceneFields.InactiveRoot("PathChanger");
+            UnityEngine.UI.Button Btn(string n) => panel.Child(n).AddComponent<UnityEngine.UI.Button>();
+            UnityEngine.UI.Button def = Btn("Default"), cancel = Btn("Cancel"), save = Btn("Save");
+            var input = panel.Child("Input").AddComponent<TMP_InputField>();
+            var feedback = panel.Child("Feedback").AddComponent<TextMeshProUGUI>();
+            panel.AddComponent<PathChangerUI>().With("button_Default", def).With("button_Cancel", cancel).With("button_Save", save)
+                .With("inputField_DiskCachePath", input).With("feedbackText", feedback);
+            panel.SetActive(true);
+            Player.Step(0.02f);
+            string defaultPath = DataCacheManager.instance.GetDefaultDiskCachePath();
+            Assert.Equal(defaultPath, input.text);
+
+            string blocked = System.IO.Path.Combine(Application.persistentDataPath, "a-file");
+            System.IO.File.WriteAllText(blocked, "");
+            input.text = blocked;
+            save.onClick.Invoke();
+            Assert.StartsWith("Directory is not writable", feedback.text);
+            Assert.True(panel.activeSelf);
+
+            string folder = System.IO.Path.Combine(Application.persistentDataPath, "cache2");
+            input.text = folder;
+            Assert.True(def.interactable);
+            save.onClick.Invoke();
+            Assert.Equal(folder, DataCacheManager.instance.diskCachePath);
+            Assert.Equal(folder, PlayerPrefs.GetString("DiskCachePath"));
+            Assert.False(panel.activeSelf);
+        }
     }
 }
