@@ -59,5 +59,31 @@ namespace IxsaRa.Tests.AppMZ
             Assert.Equal(folder, PlayerPrefs.GetString("DiskCachePath"));
             Assert.False(panel.activeSelf);
         }
+    
+        [Fact]
+        public void QuizShowsTheRightAnswerGreenAndClearsAnswersWhenShown()
+        {
+            GameObject quiz = new GameObject("Quiz", typeof(RectTransform));
+            quiz.SetActive(false);
+            var manager = Offline.Local(quiz.AddComponent<QuizManager>(), "Quiz");
+            IxsaRa.UI.UIToggle Answer(string n)
+            {
+                GameObject a = quiz.Child(n);
+                a.AddComponent<UnityEngine.UI.Toggle>().isOn = true;
+                a.Child("Background").AddComponent<UnityEngine.UI.Image>();
+                return Offline.Local(a.AddComponent<IxsaRa.UI.UIToggle>(), n);
+            }
+            var right = Answer("A1");
+            var wrong = Answer("A2");
+            manager.answers.AddRange(new[] { right, wrong });
+            manager.rightAnswer = right;
+            quiz.SetActive(true);
+            Player.Step(0.02f);
+
+            Assert.Equal(Color.green, right.transform.Find("Background").GetComponent<UnityEngine.UI.Image>().color);
+            Assert.Equal(Color.red, wrong.transform.Find("Background").GetComponent<UnityEngine.UI.Image>().color);
+            Assert.False(right.GetComponent<UnityEngine.UI.Toggle>().isOn);
+            Assert.False(wrong.GetComponent<UnityEngine.UI.Toggle>().isOn);
+        }
     }
 }
