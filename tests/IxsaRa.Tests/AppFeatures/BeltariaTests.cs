@@ -117,7 +117,7 @@ namespace IxsaRa.Tests.AppFeatures
             var statesGO = new GameObject("MachineStates");
             statesGO.SetActive(false);
             var text = new GameObject("DebugText").AddComponent<TextMeshProUGUI>();
-            Set(statesGO.AddComponent<MachineStates>(), "debugText", new List<TMP_Text> { text });
+            Set(statesGO.AddComponent<vBELTARIA.MachineStates>(), "debugText", new List<TMP_Text> { text });
             statesGO.SetActive(true);
             var (_, arm, _, _, _) = BuildArm(inRoom: true);
 
