@@ -85,5 +85,26 @@ namespace IxsaRa.Tests.AppMZ
             Assert.False(right.GetComponent<UnityEngine.UI.Toggle>().isOn);
             Assert.False(wrong.GetComponent<UnityEngine.UI.Toggle>().isOn);
         }
+    
+        [Fact]
+        public void AnnotationTakesItsIdAndHangsUnderItsParentFixture()
+        {
+            var table = new GameObject("Table");
+            table.AddComponent<Fixture>();
+            table.transform.position = new Vector3(1, 0, 2);
+            GameObject go = SceneFields.InactiveRoot("UIAnnotation");
+            var editor = go.AddComponent<AnnotationEditor>();
+            var annotation = Offline.Local(go.AddComponent<UIAnnotation>(), "UIAnnotation");
+            go.SetActive(true);
+            Player.Step(0.02f);
+
+            annotation.SetAnnotationID(7);
+            Assert.Equal(7, editor.GetID());
+            annotation.SetParentGameObject("Table");
+            Assert.Equal("ScaleCompensation", go.transform.parent.name);
+            Assert.Same(table.transform, go.transform.parent.parent);
+            Assert.Equal(new Vector3(1, 0, 2), go.transform.position);
+
+        }
     }
 }
