@@ -65,6 +65,34 @@ namespace IxsaRa.Tests.AppMZ
         }
 
         [Fact]
+        public void JoystickLeverAngleDrivesTheVelocityAndSnapsToNeutralWhenSlow()
+        {
+            VarioDriveController controller = BuildDrive(out _, out _);
+            GameObject stick = SceneFields.InactiveRoot("Joystick");
+            GameObject knob = stick.Child("Grabbable", new Vector3(0, 1, 0));
+            var joystick = stick.AddComponent<VelbevoOneJoystickController>();
+            joystick.myGrabbable = knob;
+            joystick.varioDriveController = controller;
+            stick.SetActive(true);
+            Player.Step(0.02f);
+
+            Vector3 Tilted(float deg) => new Vector3(-Mathf.Sin(deg * Mathf.Deg2Rad), Mathf.Cos(deg * Mathf.Deg2Rad), 0);
+            joystick.StartGrabInteraction();
+            knob.transform.position = Tilted(20); // half of the 40 degree forward range
+            Player.Step(0.02f);
+            joystick.StopGrabInteraction();
+            Assert.Equal(0.5f, controller.GetNormalizedDrivingVelocity(), 3);
+            Assert.Equal(20f, stick.transform.localRotation.eulerAngles.z, 1);
+
+            joystick.StartGrabInteraction();
+            knob.transform.position = Tilted(2); // 3 km/h: below 5, snaps back
+            Player.Step(0.02f);
+            joystick.StopGrabInteraction();
+            Assert.Equal(0f, controller.GetNormalizedDrivingVelocity());
+            Assert.Equal(0f, stick.transform.localRotation.eulerAngles.z, 1);
+        }
+
+        [Fact]
         public void PlanetaryGearSplitsTheCarrierSpeedByTheRatio()
         {
             GameObject root = SceneFields.InactiveRoot("Planetary");
