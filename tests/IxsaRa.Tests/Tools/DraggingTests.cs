@@ -14,10 +14,8 @@ namespace IxsaRa.Tests.Tools
             "{\"draggableObjects\":[{\"objectId\":\"Box1\",\"maxTransDelta\":0.3,\"maxRotDelta\":45,\"targetPoseIDs\":[1],\"useRalbeTorInteractable\":true}]," +
             "\"targetPoses\":[{\"id\":1,\"name\":\"Slot1\",\"pos\":{\"x\":1,\"y\":1.6,\"z\":5},\"rot\":{\"x\":0,\"y\":0,\"z\":0},\"scale\":{\"x\":1,\"y\":1,\"z\":1}}]}");
 
-        [Fact]
-        public void ABoxDraggedWithTheRayPointerDocksIntoTheNearSlot()
+        static GameObject Box(ToolRig rig)
         {
-            using var rig = new ToolRig(Dragging);
             var box = new GameObject("Box1");
             box.transform.position = new Vector3(-1, 1.6f, 5);
             box.AddComponent<BoxCollider>().size = Vector3.one * 0.3f;
@@ -25,6 +23,14 @@ namespace IxsaRa.Tests.Tools
             NexusLoaderManager.instance.loader.onAllLoaded.Invoke(new List<GameObject> { box }); // the scene content has loaded
             Assert.True(rig.Host.Until(() => box.GetComponent<DragHandle>() != null, 200));
             rig.Step(10);
+            return box;
+        }
+
+        [Fact]
+        public void ABoxDraggedWithTheRayPointerDocksIntoTheNearSlot()
+        {
+            using var rig = new ToolRig(Dragging);
+            var box = Box(rig);
 
             rig.Drag(box.transform.position, new Vector3(0.9f, 1.6f, 5), frames: 5);
             Assert.True(rig.Host.Until(() => Vector3.Distance(box.transform.position, new Vector3(1, 1.6f, 5)) < 1e-3f, 200));
@@ -36,6 +42,18 @@ namespace IxsaRa.Tests.Tools
             rig.Drag(box.transform.position, new Vector3(-1, 1.6f, 5), frames: 5);
             Assert.True(Vector3.Distance(box.transform.position, new Vector3(-1, 1.6f, 5)) < 0.2f);
             Assert.Equal("", slot.GetDockedObjectId());
+        }
+        [Fact]
+        public void AChangeOfTheActivePoiEndsARunningDrag()
+        {
+            using var rig = new ToolRig(Dragging);
+            var box = Box(rig);
+            rig.PointAt(box.transform.position); rig.Action("MouseButtonLeft").Press(); rig.Step(2);
+            Assert.True(box.GetComponent<DragHandle>().IsDragged());
+
+            ApplicationManager.instance.activePOIChangedEvent.Invoke(new IxsaRa.POI.POI());
+            Assert.False(box.GetComponent<DragHandle>().IsDragged());
+            Assert.False(rig.Tool<RayPointerTool>().actionFlag);
         }
     }
 }
