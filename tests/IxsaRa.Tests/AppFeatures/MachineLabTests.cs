@@ -88,5 +88,25 @@ namespace IxsaRa.Tests.AppFeatures
             Assert.True(Vector3.Distance(new Vector3(1, 1.5f, 0), target.transform.position) < 0.06f, target.transform.position + " " + string.Join(",", indices) + " f" + frames + " own " + animator.IsOwnedByMe());
             Assert.Equal(new[] { -1, 0, 1 }, indices);
         }
+
+        [Fact]
+        public void Il600ControlLightBlinksEveryFourTenthsOfASecondUntilSwitched()
+        {
+            var lamp = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+            lamp.SetActive(false);
+            var light = lamp.AddComponent<ControlLight>();
+            Set(light, "onColor", Color.green);
+            lamp.SetActive(true);
+            var paint = lamp.GetComponent<MeshRenderer>().material;
+            Assert.Equal(Color.gray, paint.color); // starts off
+
+            light.SetState(ControlLight.LightMode.BLINK);
+            var seen = new List<Color>();
+            for (int i = 0; i < 12; i++) { Frames(1, 0.1f); seen.Add(lamp.GetComponent<MeshRenderer>().material.color); }
+            Assert.Equal(new[] { Color.green, Color.green, Color.green, Color.gray, Color.gray, Color.gray, Color.gray, Color.green }, seen.GetRange(0, 8));
+            light.SetState(ControlLight.LightMode.ON);
+            Frames(10, 0.1f);
+            Assert.Equal(Color.green, lamp.GetComponent<MeshRenderer>().material.color);
+        }
     }
 }
