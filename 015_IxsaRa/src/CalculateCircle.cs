@@ -41,6 +41,11 @@ public class CalculateCircle : MonoBehaviour
         {
             return;
         }
+        // Three points on one line have no circle through them (the fit would divide by zero).
+        if(Mathf.Approximately((newVector2.x - newVector1.x) * (newVector3.y - newVector1.y) - (newVector2.y - newVector1.y) * (newVector3.x - newVector1.x), 0f))
+        {
+            return;
+        }
         //formular for 3 vector middle point and radius calculation.
         Vector3 circleInfo = CircleCalc(newVector1,newVector2,newVector3);
         Debug.Log("Center: "+circleInfo.x+"/"+circleInfo.y+", Radius: "+circleInfo.z);

@@ -3,6 +3,9 @@ using IxsaRa.Core;
 using IxsaRa.Tests.AppStart;
 using IxsaRa.Tests.UI;
 using TelneMex;
+using IxsaRa.UI;
+using TMPro;
+using UnityEngine.UI;
 using UnityEngine;
 using Xunit;
 
@@ -107,6 +110,68 @@ namespace IxsaRa.Tests.AppFeatures
             light.SetState(ControlLight.LightMode.ON);
             Frames(10, 0.1f);
             Assert.Equal(Color.green, lamp.GetComponent<MeshRenderer>().material.color);
+        }
+
+        static T Widget<T>(string name) where T : Component
+        {
+            var go = Node(name);
+            go.SetActive(false);
+            if (typeof(T) == typeof(UIButton)) { go.AddComponent<Image>(); go.AddComponent<Button>(); }
+            Node("Label", go.transform).AddComponent<TextMeshProUGUI>();
+            var c = go.AddComponent<T>();
+            if (c is NetworkObject n) Offline(n);
+            go.SetActive(true);
+            return c;
+        }
+
+        [Fact]
+        public void MillingToolCircleIsFittedThroughThreeControlPointsAndCollinearPointsGiveNone()
+        {
+            var entry = Prefab("PointEntry");
+            entry.AddComponent<Image>();
+            entry.AddComponent<Button>();
+            foreach (var axis in new[] { "Input_X", "Input_Y", "Input_Z" }) Node(axis, entry.transform).AddComponent<TMP_InputField>();
+            entry.AddComponent<ControlPointPositionListEntry>();
+            var listGO = Node("ControlPoints");
+            listGO.SetActive(false);
+            listGO.AddComponent<ScrollRect>();
+            var list = Offline(listGO.AddComponent<ControlPointsPositionListView>());
+            list.slot = Node("Content", listGO.transform);
+            list.entryPrefab = entry;
+            list.addButton = Widget<UIButton>("Add");
+            list.deleteButton = Widget<UIButton>("Delete");
+            list.calculateButton = Widget<UIButton>("Calculate");
+            listGO.SetActive(true);
+
+            var toolGO = Node("SaveTool");
+            toolGO.SetActive(false);
+            toolGO.AddComponent<Button>();
+            var tool = toolGO.AddComponent<SaveToolData>();
+            foreach (var f in new[] { "radiusText", "xText", "yText", "zText", "newRadiusText", "newXText", "newYText", "newZText", "SelectedTool_Radius", "SelectedTool_X", "SelectedTool_Y", "SelectedTool_Z" })
+                Set(tool, f, Widget<UIText>(f));
+            toolGO.SetActive(true);
+            var calcGO = Node("CalculateCircle");
+            calcGO.SetActive(false);
+            var calcButton = calcGO.AddComponent<Button>();
+            var calc = calcGO.AddComponent<CalculateCircle>();
+            Set(calc, "controlPointsListView", list);
+            calc.toolData = tool;
+            calc.saveButton = Widget<UIButton>("Save");
+            calcGO.SetActive(true);
+            Frames(3);
+
+            list.UpdateEntries(new List<Vector3> { new Vector3(8, 2, 1), new Vector3(3, 2, 6), new Vector3(-2, 2, 1) });
+            Assert.False(list.addButton.GetComponent<Button>().interactable);
+            Assert.True(list.calculateButton.GetComponent<Button>().interactable);
+            calcButton.onClick.Invoke();
+            Assert.Equal(("5.000", "3.000", "2.000", "1.000"), (tool.newRadiusText.GetText(), tool.newXText.GetText(), tool.newYText.GetText(), tool.newZText.GetText()));
+            Assert.True(calc.saveButton.GetComponent<Button>().interactable);
+            toolGO.GetComponent<Button>().onClick.Invoke(); // save: the fitted tool becomes the selected one
+            Assert.Equal("5.000000", tool.SelectedTool_Radius.GetText());
+
+            list.UpdateEntries(new List<Vector3> { new Vector3(0, 0, 0), new Vector3(1, 0, 1), new Vector3(2, 0, 2) });
+            calcButton.onClick.Invoke();
+            Assert.Equal("5.000", tool.newRadiusText.GetText()); // a line has no circle: the last fit stays
         }
     }
 }
