@@ -116,9 +116,11 @@ namespace IxsaRa.Tests.AppFeatures
         {
             var go = Node(name);
             go.SetActive(false);
-            if (typeof(T) == typeof(UIButton)) { go.AddComponent<Image>(); go.AddComponent<Button>(); }
-            Node("Label", go.transform).AddComponent<TextMeshProUGUI>();
+            if (typeof(T) == typeof(UIButton) || typeof(T) == typeof(UIImage)) { go.AddComponent<Image>(); go.AddComponent<Button>(); }
+            if (typeof(T) == typeof(UISlider)) Node("Slider", go.transform).AddComponent<Slider>();
+            var label = Node("Label", go.transform).AddComponent<TextMeshProUGUI>();
             var c = go.AddComponent<T>();
+            if (c is UISlider slider) slider.minimumValueText = slider.maximumValueText = label;
             if (c is NetworkObject n) Offline(n);
             go.SetActive(true);
             return c;
@@ -172,6 +174,64 @@ namespace IxsaRa.Tests.AppFeatures
             list.UpdateEntries(new List<Vector3> { new Vector3(0, 0, 0), new Vector3(1, 0, 1), new Vector3(2, 0, 2) });
             calcButton.onClick.Invoke();
             Assert.Equal("5.000", tool.newRadiusText.GetText()); // a line has no circle: the last fit stays
+        }
+
+        [Fact]
+        public void CapacitorLabComputesCapacityEnergyAndChargeAndLightsGreenAtOneJoule()
+        {
+            GameObject Plate(string name, float x)
+            {
+                var plate = GameObject.CreatePrimitive(PrimitiveType.Cube);
+                plate.name = name;
+                plate.transform.localPosition = new Vector3(x, 0, 0);
+                plate.transform.localScale = new Vector3(1, 0.2f, 0.2f); // 0.1 m x 0.1 m (the lab uses half the scale)
+                plate.AddComponent<Fixture>();
+                return plate;
+            }
+            Plate("CapacitorPlatePositive1", 0);
+            Plate("CapacitorPlateNegative1", 0.01f);
+            var logicGO = new GameObject("Capacitor");
+            logicGO.SetActive(false);
+            var logic = Offline(logicGO.AddComponent<CapacitorLogic>());
+            var menuGO = Node("CapacitorMenu");
+            menuGO.SetActive(false);
+            var menu = menuGO.AddComponent<CapacitorMenu>();
+            menu.spannung = Widget<UISlider>("Spannung");
+            menu.hoehe = Widget<UISlider>("Hoehe");
+            menu.energie = Widget<UISlider>("Energie");
+            menu.abstand = Widget<UISlider>("Abstand");
+            menu.kapazitat = Widget<UISlider>("Kapazitaet");
+            menu.ladung = Widget<UISlider>("Ladung");
+            menu.permittivitat = Widget<UIText>("Permittivitaet");
+            menu.reset = Widget<UIButton>("Reset");
+            menu.feedback = Widget<UIImage>("Feedback");
+            logicGO.SetActive(true);
+            menuGO.SetActive(true);
+            Frames(2);
+            Assert.Equal((0.01f, 0.01f), (logic.plateDistance, logic.plateArea), new ToleranceComparer());
+
+            logic.SelectDielectricum("Vakuum"); // the material toggle the user picks
+            logic.SetVoltage(475000); // W = C U^2 / 2 with C = e0 * 1 * 0.01 m^2 / 0.01 m
+            Frames(2);
+            Assert.Equal(8.854188e-12f, logic.capacity, 15);
+            Assert.Equal(0.9989f, logic.energy, 3);
+            Assert.Equal(8.854188e-12f * 475000, logic.charge, 9);
+            Assert.Equal("UIIcons/a_Traffic_green", menu.feedback.GetImageAssetPath());
+
+            logic.SelectDielectricum("Glas"); // er = 6: six times the energy, the light goes red
+            Frames(2);
+            Assert.Equal(6 * 0.9989f, logic.energy, 2);
+            Assert.Equal("UIIcons/a_Traffic_red", menu.feedback.GetImageAssetPath());
+            Assert.Equal("Permittivität (ε): 6 f/m", menu.permittivitat.GetText());
+            logic.SelectDielectricum("Beton"); // unknown material: unchanged
+            Frames(1);
+            Assert.Equal(6 * 0.9989f, logic.energy, 2);
+        }
+
+        sealed class ToleranceComparer : IEqualityComparer<(float, float)>
+        {
+            public bool Equals((float, float) a, (float, float) b) => Mathf.Abs(a.Item1 - b.Item1) < 1e-5f && Mathf.Abs(a.Item2 - b.Item2) < 1e-5f;
+            public int GetHashCode((float, float) v) => 0;
         }
     }
 }
