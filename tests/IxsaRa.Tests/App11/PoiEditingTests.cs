@@ -1,0 +1,52 @@
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Text.Json.Nodes;
+using IxsaRa.POI;
+using IxsaRa.Tests.AppStart;
+using Xunit;
+using static IxsaRa.Tests.App11.PoiNavigationTests;
+
+namespace IxsaRa.Tests.App11
+{
+    [Collection("Engine")]
+    public class PoiEditingTests
+    {
+        static JsonArray StoredPois(AppStartHost host)
+        {
+            var http = new HttpClient();
+            var login = new StringContent("{\"email\":\"tester@example.org\",\"password\":\"tester-password\"}", Encoding.UTF8, "application/json");
+            string token = JsonNode.Parse(http.PostAsync(host.Backend.BaseUrl + "/auth/login/", login).Result.Content.ReadAsStringAsync().Result)["token"].ToString();
+            http.DefaultRequestHeaders.Add("Authorization", "Token " + token);
+            return JsonNode.Parse(http.GetStringAsync(host.Backend.BaseUrl + "/scenes/" + AppStartHost.HallId + "/pois/").Result)["pois"].AsArray();
+        }
+
+        [Fact]
+        public void PoisAreAddedUpdatedAndDeletedInTheBackend()
+        {
+            using var host = new AppStartHost();
+            SeedPois(host, Poi("Entrance", 5, Pose("Default", 1, 2)));
+            host.Build();
+            Assert.True(host.Until(host.InLobby));
+            host.StartSessionInHall();
+            Assert.True(host.Until(() => host.SceneLoaded() && POIManager.instance.availablePOIs.Count == 1));
+            var pois = POIManager.instance;
+
+            var added = pois.AddNewPOI("Tank");
+            Assert.True(host.Until(() => added.IsCompleted));
+            Assert.Equal(2, added.Result.id);
+            Assert.Equal(15, added.Result.order); // ten after the highest order
+            Assert.Equal(new[] { "Entrance", "Tank" }, pois.availablePOIs.Select(p => p.poiId));
+
+            added.Result.description = "Water tank";
+            bool updated = false;
+            pois.UpdatePOIParameters(added.Result, () => updated = true);
+            Assert.True(host.Until(() => updated));
+            Assert.Equal("Water tank", StoredPois(host).Single(p => p["poiId"].ToString() == "Tank")["description"].ToString());
+
+            pois.DeletePOI(pois.availablePOIs[0]);
+            Assert.True(host.Until(() => pois.availablePOIs.Count == 1));
+            Assert.Equal(new[] { "Tank" }, StoredPois(host).Select(p => p["poiId"].ToString()));
+        }
+    }
+}
