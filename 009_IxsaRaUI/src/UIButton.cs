@@ -21,9 +21,14 @@ namespace IxsaRa.UI
             HIGHLIGHTED = 2,
             PRESSED = 3,
             SELECTED = 4,
+            Normal = NORMAL,
+            Pressed = PRESSED,
+            Selected = SELECTED,
             Disabled = DISABLED,
             DEFAULT = NORMAL,
-            ACTIVELY_PRESSED = PRESSED
+            ACTIVELY_PRESSED = PRESSED,
+            highlightSelect = NORMAL,
+            required = SELECTED
         }
 
         public ElementStyle initialStyle = ElementStyle.PRIMARY;
