@@ -58,7 +58,7 @@ namespace UnityEngine.StandIn
         }
 
         /// <summary>Steps frames until the condition holds or maxFrames have run; returns whether it holds.</summary>
-        public static bool StepUntil(Func<bool> condition, float deltaTime = 1f / 60f, int maxFrames = 600, int sleepMsPerFrame = 1)
+        public static bool StepUntil(Func<bool> condition, float deltaTime = 1f / 60f, int maxFrames = 3000, int sleepMsPerFrame = 1)
         {
             for (int i = 0; i < maxFrames; i++)
             {

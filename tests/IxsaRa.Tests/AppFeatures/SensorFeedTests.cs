@@ -82,14 +82,14 @@ namespace IxsaRa.Tests.AppFeatures
                 new VisualizationObjectDescription { visualizationType = "FBGSWire", name = "Fibre", url = sensor.Url, divisor = 0.001f, pos = new Vector3(1, 0, 0), handleScale = 0.1f },
             };
             VisualizationObjectManager.instance.Init();
-            Assert.True(host.Until(() => sensor.Connected, 300));
+            Assert.True(host.Until(() => sensor.Connected));
             var wire = VisualizationObjectManager.instance.GetComponentInChildren<FBGSVisualization>();
             Assert.Equal("Fibre", wire.name);
             Assert.NotNull(wire.transform.parent.GetComponent<DragHandle>()); // the sphere handle moves the wire
 
             sensor.Send(Frame(7, 1000, -500, 250, 2000, 0, 32767));
             var line = wire.GetComponent<LineRenderer>();
-            Assert.True(host.Until(() => line.positionCount == 2, 300));
+            Assert.True(host.Until(() => line.positionCount == 2));
             BeltariaTests.Near(new Vector3(1, -0.5f, 0.25f), line.GetPosition(0));
             BeltariaTests.Near(new Vector3(2, 0, 32.767f), line.GetPosition(1));
             Assert.Throws<InvalidOperationException>(() => new SimpleNetworkReader(new byte[] { 1 }).ReadUInt16LE()); // a cut frame

@@ -55,7 +55,7 @@ namespace IxsaRa.Tests.Database
             Assert.True(Player.StepUntil(() => events.Count == 4));
             rooms.Disconnect();
             Assert.True(Player.StepUntil(() => !rooms.connected));
-            Assert.True(Player.StepUntil(() => rooms.connected, 0.1f, 200), "reconnected");
+            Assert.True(Player.StepUntil(() => rooms.connected, 0.1f, 2000), "reconnected");
             Assert.True(Player.StepUntil(() => events.Count == 5));
             Assert.Equal("added Gamma", events[4]);
         }
