@@ -54,10 +54,7 @@ namespace IxsaRa.Tests.AppFeatures
         public void RobotPathPlaybackMovesTheTargetAlongTheTimedPosesOnceTheRoomGrantsTheLock()
         {
             using var host = new AppStartHost();
-            host.Build();
-            Assert.True(host.Until(host.InLobby));
-            host.StartSessionInHall();
-            Assert.True(host.Until(host.SceneLoaded));
+            host.EnterHall();
 
             var target = GameObject.CreatePrimitive(PrimitiveType.Cube);
             target.name = "RobotTarget";

@@ -54,10 +54,7 @@ namespace IxsaRa.Tests.AppFeatures
         static AppStartHost InHallScene()
         {
             var host = new AppStartHost();
-            host.Build();
-            Assert.True(host.Until(host.InLobby));
-            host.StartSessionInHall();
-            Assert.True(host.Until(host.SceneLoaded));
+            host.EnterHall();
             return host;
         }
 

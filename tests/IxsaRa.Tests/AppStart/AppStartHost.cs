@@ -7,6 +7,7 @@ using IxsaRa.Example;
 using IxsaRa.RoomServer;
 using UnityEngine;
 using UnityEngine.StandIn;
+using Xunit;
 
 namespace IxsaRa.Tests.AppStart
 {
@@ -128,6 +129,16 @@ namespace IxsaRa.Tests.AppStart
             Scene.NewSessionTab.EnableTab();
             Scene.StartControl.CreateAndSelectRoomDescription(HallId);
             Scene.StartButton.onClick.Invoke();
+        }
+
+        /// <summary>Builds the start scene and goes through login and lobby into the hall, as the example runs it.</summary>
+        public StartScene EnterHall()
+        {
+            var s = Build();
+            Assert.True(Until(InLobby));
+            StartSessionInHall();
+            Assert.True(Until(SceneLoaded));
+            return s;
         }
 
         public bool SceneLoaded() => Scene.SceneManager.IsSceneLoaded && Scene.SceneManager.GetActiveSceneDescription() != null;

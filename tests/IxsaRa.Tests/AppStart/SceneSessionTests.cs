@@ -33,15 +33,6 @@ namespace IxsaRa.Tests.AppStart
     [Collection("Engine")]
     public class SceneSessionTests
     {
-        static StartScene InHall(AppStartHost host)
-        {
-            var s = host.Build();
-            Assert.True(host.Until(host.InLobby));
-            host.StartSessionInHall();
-            Assert.True(host.Until(host.SceneLoaded));
-            return s;
-        }
-
         static NetworkConnection SecondClient(AppStartHost host, StartScene s)
         {
             var go = new GameObject("SecondUser");
@@ -61,7 +52,7 @@ namespace IxsaRa.Tests.AppStart
         public void EachPeerGetsOneAvatarTheLocalOneFollowsTheRigAndNearOnesFade()
         {
             using var host = new AppStartHost();
-            var s = InHall(host);
+            var s = host.EnterHall();
             Assert.True(host.Until(() => AvatarManager.instance.GetLocalAvatar() != null && AvatarManager.instance.GetAllAvatars().Count == 1));
             Avatar local = AvatarManager.instance.GetLocalAvatar();
             Assert.True(local.IsOwnedByMe());
@@ -100,7 +91,7 @@ namespace IxsaRa.Tests.AppStart
         public void TheActiveSceneIsSharedWithTheRoomAndAChangeFromTheOtherUserLoadsOnThisClient()
         {
             using var host = new AppStartHost(yard: true);
-            var s = InHall(host);
+            var s = host.EnterHall();
             NetworkConnection other = SecondClient(host, s);
             var remote = (SceneIdProbe)NetworkObject.AddNetworkObjectComponent<SceneIdProbe>(new GameObject("SceneManager"),
                 NetworkRegistrationMode.Link, PersistenceLevel.Deletable, "SceneManager", other);
@@ -208,7 +199,7 @@ namespace IxsaRa.Tests.AppStart
             try
             {
                 using var host = new AppStartHost(wireUrl: "ws://127.0.0.1:" + port + "/fbgs");
-                InHall(host);
+                host.EnterHall();
                 Transform visualizations = VisualizationObjectManager.instance.transform;
                 Transform handle = visualizations.Find("FBGS");
                 Assert.True(handle.position == new Vector3(1, 0, 2));
@@ -230,7 +221,7 @@ namespace IxsaRa.Tests.AppStart
             lead.AddComponent<Fixture>();
             var follow = new GameObject("Follow");
             follow.AddComponent<Fixture>();
-            InHall(host);
+            host.EnterHall();
 
             lead.transform.SetPositionAndRotation(new Vector3(1, 2, 3), Quaternion.Euler(0, 90, 0));
             Assert.True(host.Until(() => follow.transform.position == lead.transform.position, 200));
@@ -242,7 +233,7 @@ namespace IxsaRa.Tests.AppStart
         public void AnEventVolumeCountsWhatEntersItAndShowsItselfWhileOccupied()
         {
             using var host = new AppStartHost();
-            InHall(host);
+            host.EnterHall();
             // as the scene content holds it: a trigger box with its renderer, linked by name in the room
             var zone = GameObject.CreatePrimitive(PrimitiveType.Cube);
             zone.name = "DangerZone";
@@ -275,7 +266,7 @@ namespace IxsaRa.Tests.AppStart
         public void ALayoutGroupChosenByOneUserIsBuiltOnTheOtherUsersPanel()
         {
             using var host = new AppStartHost();
-            var s = InHall(host);
+            var s = host.EnterHall();
             NetworkLayerGroup mine = Panel(s.NetworkConnection);
             NetworkObject mineNet = mine.GetComponent<NetworkObject>();
             Assert.True(host.Until(mineNet.IsReady));
