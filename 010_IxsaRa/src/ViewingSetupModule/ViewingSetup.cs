@@ -105,7 +105,7 @@ namespace IxsaRa.ViewingSetupModule
         {
             flatScreen,
             deepScreen,
-            HEADSET,
+            HEADSET = deepScreen,
             FLAT = flatScreen
         }
 

@@ -98,6 +98,7 @@ public class CameraExtensionsManager : MonoBehaviour
         {
             inputAllowed = !selected;
         });
+        InitCameraMovement();
   
 
     }
