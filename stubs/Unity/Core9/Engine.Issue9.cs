@@ -1,5 +1,6 @@
 // Stand-in for engine members used by the application start (Unity engine): window/display values the host sets, deep links, rigidbody settings, renderer bounds, PlayerInput. No dynamics, nothing drawn.
 using System;
+using System.Linq;
 using UnityEngine.InputSystem;
 
 namespace UnityEngine
@@ -123,15 +124,16 @@ namespace UnityEngine.XR
 
 namespace UnityEngine.XR.Management
 {
-    public class XRLoader
+    public partial class XRLoader
     {
-        public T GetLoadedSubsystem<T>() where T : class => null;
+        /// <summary>The subsystem of type T the host's stand-in device carries (none without a device).</summary>
+        public T GetLoadedSubsystem<T>() where T : class => subsystems.OfType<T>().FirstOrDefault();
     }
 
     public partial class XRManagerSettings
     {
-        /// <summary>No XR loader is active without a device.</summary>
-        public XRLoader activeLoader => null;
+        /// <summary>No XR loader is active without a device; the host sets one for a stand-in device.</summary>
+        public XRLoader activeLoader { get; set; }
     }
 }
 

@@ -18,10 +18,10 @@ namespace IxsaRa.Tests.Tools
 
         public static readonly string[] SceneTools = { "RayPointerTool", "MeasurementTool", "ScribbleTool", "FlashlightTool", "SettingsTool", "SceneSelectionTool", "EditTool" };
 
-        /// <summary>The hall lists the tools of SceneTools; editHall adds further scene settings.</summary>
-        public ToolRig(System.Action<JsonObject> editHall = null)
+        /// <summary>The hall lists the tools of SceneTools; editHall adds further scene settings; yard: the backend also serves the second scene.</summary>
+        public ToolRig(System.Action<JsonObject> editHall = null, bool yard = false)
         {
-            Host = new AppStartHost(editHall: hall =>
+            Host = new AppStartHost(yard: yard, editHall: hall =>
             {
                 var tools = new JsonArray();
                 foreach (var t in SceneTools) tools.Add(new JsonObject { ["name"] = t });
