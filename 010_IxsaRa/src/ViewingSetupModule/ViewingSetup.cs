@@ -60,20 +60,16 @@ namespace IxsaRa.ViewingSetupModule
             Window,
             FLYSTICK,
             FLYSTICKS,
-            Flystick,
             HMDStereo,
             HMD_CONTROLLER,
             HMD_CONTROLLER_AND_HAND,
             HMD_Cardboard,
-            HMD_Controller,
             HMD_HAND,
-            HMD_Hand,
             HMD_OCULUS_XR,
             HMD_OPEN_XR,
             HMD_SEATED,
             HMD_SEATED_SINGLE_ONLY,
             HMD_STANDING,
-            HMD_Standalone,
             HMD_WaveVR_XR,
             MOBILE_HANDHELD,
             Mono,
@@ -98,7 +94,11 @@ namespace IxsaRa.ViewingSetupModule
             Mobile = MOBILE,
             COMPUTER = DESKTOP,
             STANDALONE = DESKTOP,
-            DesktopClient = DESKTOP
+            DesktopClient = DESKTOP,
+            Flystick = FLYSTICK,
+            HMD_Controller = HMD_CONTROLLER,
+            HMD_Hand = HMD_HAND,
+            HMD_Standalone = HMD_STANDALONE
         }
 
         public enum ScreenType
