@@ -24,7 +24,7 @@ using Microsoft.Extensions.Logging;
 
 namespace IxsaRa.Backend
 {
-	public sealed class BackendServer : IDisposable
+	public sealed partial class BackendServer : IDisposable
 	{
 		private static readonly string[] ThingVerbs = { "get", "create", "update", "delete" };
 		// Non-ASCII text goes out as plain UTF-8 rather than \u escapes.
@@ -155,6 +155,8 @@ namespace IxsaRa.Backend
 			}
 			else if (method == "GET" && ContentFile(seg) is string file)
 				await Results.File(file, "application/octet-stream", enableRangeProcessing: true).ExecuteAsync(ctx);
+			else if (seg[0] == "scenes" && seg.Length == 5 && seg[2] == "obj" && seg[3] == "create" && method == "POST")
+				await CreateSceneObject(ctx, seg);
 			else
 				await Things(ctx, method, seg);
 		}
