@@ -67,6 +67,7 @@ namespace TelneMex {
 		
 		private void OnObjectRegistered() {
 			onceAbsolute = true;
+			connection = nobj.connection; // the object's own connection (its Awake sets it after this transform was made)
 			connection.RegisterTransform(nobj.id, transformIndex, this);
 		}
 

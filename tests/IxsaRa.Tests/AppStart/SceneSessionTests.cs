@@ -212,6 +212,42 @@ namespace IxsaRa.Tests.AppStart
             finally { server.Stop(); }
         }
     
+        /// <summary>A volumetric video server: keeps the viewing feedback its avatars send.</summary>
+        class VideoService : WebSocketBehavior
+        {
+            public System.Collections.Concurrent.ConcurrentQueue<byte[]> feedback;
+            protected override void OnMessage(WebSocketSharp.MessageEventArgs e) { feedback.Enqueue(e.RawData); }
+        }
+
+        [Fact]
+        public void TheScenesVideoAvatarIsPlacedAndItsUpdaterStreamsFromTheScenesServer()
+        {
+            var feedback = new System.Collections.Concurrent.ConcurrentQueue<byte[]>();
+            int port = VolumetricVideo.VolumetricFrames.FreePort();
+            var server = new WebSocketServer(IPAddress.Loopback, port);
+            server.AddWebSocketService<VideoService>("/vv", v => v.feedback = feedback);
+            server.Start();
+            try
+            {
+                using var host = new AppStartHost(editHall: hall => hall["videoAvatarObjectSettings"] = System.Text.Json.Nodes.JsonNode.Parse(
+                    "{\"videoAvatarObjects\":[{\"name\":\"Presenter\",\"pos\":{\"x\":2,\"y\":0,\"z\":1},\"rot\":{\"x\":0,\"y\":90,\"z\":0},\"scale\":{\"x\":1,\"y\":1,\"z\":1},"
+                    + "\"websocketServer\":\"ws://127.0.0.1:" + port + "/vv\",\"sendViewingFeedback\":true}]}"));
+                host.EnterHall();
+                Transform avatar = VideoAvatarObjectManager.instance.transform.Find("VolumetricAvatar_TransformableParent(Clone)_Presenter");
+                Assert.True(avatar.localPosition == new Vector3(2, 0, 1) && avatar.localRotation == Quaternion.Euler(0, 90, 0));
+                var updater = avatar.GetComponentInChildren<VALTEZA.VolumetricVideo.VolumetricVideoUpdater>();
+                Assert.Equal("ws://127.0.0.1:" + port + "/vv", updater.volumetric_video_geometry_websocket_server);
+
+                // the updater runs: it connects to the scene's server and sends it what the app's cameras see
+                Assert.True(host.Until(() => !feedback.IsEmpty));
+                feedback.TryDequeue(out byte[] message);
+                int cameras = BitConverter.ToInt32(message, 0);
+                Assert.True(cameras > 0);
+                Assert.Equal(4 + cameras * (64 + 8), message.Length); // a view-projection matrix and a resolution per camera
+            }
+            finally { server.Stop(); }
+        }
+    
         [Fact]
         public void TheScenesAnimationLinksMakeTheFollowingObjectTrackItsLead()
         {
@@ -253,6 +289,35 @@ namespace IxsaRa.Tests.AppStart
             Assert.True(host.Until(() => volume.numberOfIntersectedObjects.Get() == 0, 20));
             Assert.False(zone.GetComponent<MeshRenderer>().enabled);
             Assert.Equal(new[] { true, false }, states);
+        }
+    
+        static NetworkLight Lamp(INetworkConnection connection = null)
+        {
+            var go = new GameObject("Lamp");
+            go.AddComponent<Light>().type = LightType.Spot;
+            return (NetworkLight)NetworkObject.AddNetworkObjectComponent<NetworkLight>(go, NetworkRegistrationMode.Link, PersistenceLevel.Scene, "Lamp", connection);
+        }
+
+        [Fact]
+        public void ANetworkedLightsSettingsReachTheOtherUsersCopy()
+        {
+            using var host = new AppStartHost();
+            var s = host.EnterHall();
+            NetworkLight mine = Lamp(s.NetworkConnection);
+            Assert.True(host.Until(mine.IsReady));
+            NetworkLight theirs = Lamp(SecondClient(host, s)); // links to the room's lamp, which by now has a pose to send
+            Assert.True(host.Until(theirs.IsReady));
+            Assert.Same(mine.networkTransform, s.NetworkConnection.GetTransforms(mine.id)[0]); // each copy's pose on its own connection
+            Assert.Same(theirs.networkTransform, theirs.connection.GetTransforms(theirs.id)[0]);
+            Assert.True(host.Until(mine.TakeOwnership)); // the user who changes it owns it (ownership changes are debounced)
+
+            mine.SetColor(Color.red);
+            mine.SetIntensity(2.5f);
+            mine.SetAngle(40f);
+            mine.SetEnableFlag(false);
+            Light light = theirs.GetComponent<Light>(); // each value is its own message: wait for all of them
+            Assert.True(host.Until(() => !light.enabled && light.color == Color.red && light.intensity == 2.5f && light.spotAngle == 40f));
+            Assert.True(theirs.gameObject.activeSelf); // a false flag turns off only the Light
         }
     
         static NetworkLayerGroup Panel(INetworkConnection connection = null)
