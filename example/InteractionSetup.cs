@@ -50,6 +50,8 @@ namespace IxsaRa.Example
             invites.transform.SetParent(s.SceneGO.transform, false);
             invites.AddComponent<AudioSource>();
             invites.AddComponent<NavigationInviteManager>();
+            // the other users' invites arrive as this prefab (by its network name)
+            s.NetworkGO.GetComponent<TelneMex.PrefabList>().prefabs.Add(Resources.Load<GameObject>("Prefabs/NetworkNavigationInvitePose"));
 
             var vsInit = s.ViewingGO.GetComponent<ViewingSetupModuleInitializer>();
             vsInit.viewingAndNavigationSetupInitializedEvent.AddListener(() =>

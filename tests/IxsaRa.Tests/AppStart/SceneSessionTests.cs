@@ -33,7 +33,7 @@ namespace IxsaRa.Tests.AppStart
     [Collection("Engine")]
     public class SceneSessionTests
     {
-        static NetworkConnection SecondClient(AppStartHost host, StartScene s)
+        internal static NetworkConnection SecondClient(AppStartHost host, StartScene s)
         {
             var go = new GameObject("SecondUser");
             go.SetActive(false);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using UnityEngine;
 using UnityEngine.Events;
@@ -12,6 +13,7 @@ namespace IxsaRa.Core
     /// to which navigation group, when, whether it is one-time or continuous and whether it must be
     /// accepted (consent) or is applied directly (enforce). It registers with the invite manager once
     /// networked and leaves it when destroyed. One-time invites expire after their lifetime.
+    /// Another user's invite is followed by the invited user's client (see Received).
     /// </summary>
     public class NetworkNavigationInvitePose : NetworkObject
     {
@@ -32,6 +34,7 @@ namespace IxsaRa.Core
         private NetworkProperty<Quaternion> rotation;
         private NetworkProperty<Vector3> scale;
         private bool visualizationEnabled;
+        private bool answered; // a one-time invite is followed once, a consent asked once
 
         protected override void Awake()
         {
@@ -45,11 +48,11 @@ namespace IxsaRa.Core
             AddProperty("inviteType", inviteType);
             acceptanceType = new NetworkProperty<int>(_ => Changed(), (int)AcceptanceType.CONSENT);
             AddProperty("acceptanceType", acceptanceType);
-            position = new NetworkProperty<Vector3>(p => transform.localPosition = p, Vector3.zero);
+            position = new NetworkProperty<Vector3>(p => { transform.localPosition = p; Received(); }, Vector3.zero);
             AddProperty("position", position);
-            rotation = new NetworkProperty<Quaternion>(r => transform.localRotation = r, Quaternion.identity);
+            rotation = new NetworkProperty<Quaternion>(r => { transform.localRotation = r; Received(); }, Quaternion.identity);
             AddProperty("rotation", rotation);
-            scale = new NetworkProperty<Vector3>(s => transform.localScale = s, Vector3.one);
+            scale = new NetworkProperty<Vector3>(s => { transform.localScale = s; Received(); }, Vector3.one);
             AddProperty("scale", scale);
 
             ready.AddListener(() =>
@@ -58,6 +61,7 @@ namespace IxsaRa.Core
                 {
                     NavigationInviteManager.instance.RegisterNavigationInvitePose(this);
                 }
+                Received();
             });
             base.Awake();
         }
@@ -73,6 +77,42 @@ namespace IxsaRa.Core
         private void Changed()
         {
             propertiesHaveChangedEvent.Invoke();
+            Received();
+        }
+
+        /// <summary>
+        /// What the invited user's client does with another user's invite once it is networked and on
+        /// each change: only invites the local user's navigation group can reach count; a one-time
+        /// invite only while alive and only once, a continuous one only while it is the oldest
+        /// continuous invite. ENFORCE moves the user to the pose at once (a continuous one on every
+        /// move of its pose); CONSENT opens the consent dialog once, whose accept moves the user.
+        /// </summary>
+        private void Received()
+        {
+            NavigationInviteManager manager = NavigationInviteManager.instance;
+            if (manager == null || !IsReady() || IsOwnedByMe() || UserManager.instance == null)
+            {
+                return;
+            }
+            List<NetworkNavigationInvitePose> reachable = manager.GetValidatedNavigationInvitePoseList(UserManager.instance.GetLocalUser().GetNavigationGroup());
+            if (!reachable.Contains(this))
+            {
+                return;
+            }
+            if (GetInviteType() == InviteType.ONETIME ? answered || GetRemainingLivetime() <= 0f : !manager.IsFirstContinuousInviteInstance(this, reachable))
+            {
+                return;
+            }
+            if (GetAcceptanceType() == AcceptanceType.ENFORCE)
+            {
+                answered = true;
+                ExecuteInviteTeleport();
+            }
+            else if (!answered)
+            {
+                answered = true;
+                manager.OpenConsentDialog(this, GetInvitorName());
+            }
         }
 
         private void SetShared<T>(NetworkProperty<T> property, T value)
