@@ -1,6 +1,5 @@
 using UnityEngine;
 using TelneMex;
-using TelneMex.SceneCameraSystem;
 using IxsaRa.Core;
 using IxsaRa.ViewingSetupModule;
 using UnityEngine.Events;
@@ -287,7 +286,7 @@ public class CreateContentFrameTool : ToolBaseClass
         annotationLabel = null;
         actionFlag = false;
 
-        if (annotationLabel)
+        if (annotationLabelCopy)
         {
             ContentFramesManager.instance.UpdateAnnotationJson(ContentFramesManager.instance.GetAnnotationJson(annotationLabelCopy).id);
         }

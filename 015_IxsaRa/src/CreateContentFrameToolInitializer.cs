@@ -1,6 +1,8 @@
 using UnityEngine;
 using IxsaRa.ViewingSetupModule;
 using IxsaRa.InputSystem;
+using IxsaRa.Core;
+using IxsaRa.RayPointer;
 
 
 /// <summary>

@@ -2,6 +2,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using System.Threading.Tasks;
 using IxsaRa.UI;
+using IxsaRa.Core;
 
 /// <summary>
 /// Mouse bindings: the left button turns the tool on, moves the ray while held, and stops the
@@ -84,7 +85,7 @@ public class EditToolInputBindingsDesktop : MonoBehaviour
     }
     private async Task UpdateRayAndStartAction()
     {
-        RayPointer.PointerHitInfo hitInfo;
+        IxsaRa.RayPointer.PointerHitInfo hitInfo;
         if (feedbackRayOrigin != null)
         {
             hitInfo = await tool.AsyncRayUpdate(

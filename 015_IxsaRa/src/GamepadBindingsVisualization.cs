@@ -40,7 +40,7 @@ public class GamepadBindingsVisualization : MonoBehaviour
     void PlaceInFrontOfCamera()
     {
         if (UserManager.instance.GetLocalUser() == null) { return; }
-        GameObject cam = UserManager.instance.GetLocalUser().GetViewingSetup().GetCameraGO(eyeIndex: 0);
+        GameObject cam = UserManager.instance.GetLocalUser().GetViewingSetup().GetCameraGO(id: 0);
         Quaternion camQuat = cam.transform.rotation;
         // Distance and size are multiplied by the camera's lossy scale, so the card keeps the same
         // apparent size when the user is scaled.

@@ -34,7 +34,7 @@ public class GrabbingTool : MonoBehaviour
     private Vector3 initialPosition;
     private Vector3 currentPosition;
 
-    private UnityEngine.Touch touch;
+    private Touch touch;
     private InputAction mouseScreenSpacePosAction;
 
     private void Awake()

@@ -97,7 +97,7 @@ public class MobileToolsMenu : MonoBehaviour
 
     internal static void AddTouchFrame(float time, TouchContactBuffer history, Touch? touch = null)
     {
-        history.AddTouchContactFrame(time, touch);
+        history.AddTouchContactFrame(time, touch, false);
     }
 
 

@@ -36,6 +36,7 @@ public class RotationManipulator : NetworkObject, RotationTool
   protected override void Awake()
   {
     base.Awake();
+    mouseScreenSpacePosAction = ApplicationManager.instance.ixsaraIA.FindAction("MouseScreenSpacePos");
   }
 
   protected override void Start()

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
-using IxsaRa.Client;
 using IxsaRa.Core;
 using IxsaRa.ViewingSetupModule;
 

@@ -366,7 +366,7 @@ namespace IxsaRa.Navigation
         }
 
 
-        public enum ReferenceMode { PLATFORM, CAMERA, OBJECT, REFERENCE, InitialCalibration, WORLD = PLATFORM }
-        public enum TransitionType { INSTANT, FADE_TO_BLACK, INTERPOLATION, FADE_IN_FADE_OUT = FADE_TO_BLACK, ABSOLUTE = INSTANT, JUMP = INSTANT, Animated = INTERPOLATION, LINEAR = INTERPOLATION }
+        public enum ReferenceMode { PLATFORM, CAMERA, OBJECT, REFERENCE, InitialCalibration, WORLD = PLATFORM, head = CAMERA }
+        public enum TransitionType { INSTANT, FADE_TO_BLACK, INTERPOLATION, FADE_IN_FADE_OUT = FADE_TO_BLACK, ABSOLUTE = INSTANT, JUMP = INSTANT, Animated = INTERPOLATION, LINEAR = INTERPOLATION, direct = INSTANT }
     }
 }

@@ -35,7 +35,8 @@ namespace IxsaRa.Navigation
 			HOLD,
 			DOUBLETAP_HOLD,
 			DOUBLETAP_RELEASED,
-			INACTIVE = OFF
+			INACTIVE = OFF,
+			Active = HOLD
 		}
 		public State state = State.OFF;
 

@@ -98,7 +98,17 @@ namespace IxsaRa.ViewingSetupModule
             Mobile = MOBILE,
             COMPUTER = DESKTOP,
             STANDALONE = DESKTOP,
-            DesktopClient = DESKTOP
+            DesktopClient = DESKTOP,
+            OCULUS = Oculus,
+            LEAP_HAND,
+            ONYX,
+            ONYX_MIRROR,
+            ONYX_EXTERNAL_INPUT,
+            desktopViewer = DESKTOP,
+            powerwallViewer = STEREO_PROJECTION,
+            vrBrowser,
+            arBrowser,
+            HMDHand = HMD_Hand
         }
 
         public enum ScreenType

@@ -54,7 +54,7 @@ namespace UnityEngine.XR.ARFoundation
 {
     using UnityEngine.XR.ARSubsystems;
 
-    public class ARAnchor : ARTrackable { }
+    public partial class ARAnchor : ARTrackable { }
 
     public class ARTrackablesChangedEventArgs<TTrackable> where TTrackable : ARTrackable
     {

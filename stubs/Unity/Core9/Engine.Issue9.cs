@@ -166,7 +166,7 @@ namespace UnityEngine
 namespace UnityEngine
 {
     /// <summary>Collision details passed to OnCollisionEnter (no dynamics here: only what the host reports).</summary>
-    public class Collision
+    public partial class Collision
     {
         public Collider collider { get; set; }
         public GameObject gameObject => collider != null ? collider.gameObject : null;

@@ -36,7 +36,7 @@ namespace UnityEngine.InputSystem.XR
 
 namespace UnityEngine.XR.Hands
 {
-    public enum XRHandJointID { Invalid = 0, Wrist = 1, Palm = 2, ThumbTip = 6, IndexTip = 11 }
+    public enum XRHandJointID { Invalid = 0, Wrist = 1, Palm = 2, ThumbProximal = 4, ThumbTip = 6, IndexProximal = 8, IndexTip = 11, MiddleProximal = 13, MiddleTip = 16 }
 
     /// <summary>Which transform a skeleton driver moves for a hand joint.</summary>
     [System.Serializable]
