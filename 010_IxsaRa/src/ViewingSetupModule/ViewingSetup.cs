@@ -88,6 +88,12 @@ namespace IxsaRa.ViewingSetupModule
             MobileDevice,
             CAVE_STEREO_GLASSES_WAND,
             CAVE_WAND,
+            LEAP_HAND,
+            ONYX,
+            ONYX_MIRROR,
+            ONYX_EXTERNAL_INPUT,
+            vrBrowser,
+            arBrowser,
             Desktop = DESKTOP,
             Quest = QUEST,
             WebGL = WEBGL,
@@ -98,7 +104,11 @@ namespace IxsaRa.ViewingSetupModule
             Flystick = FLYSTICK,
             HMD_Controller = HMD_CONTROLLER,
             HMD_Hand = HMD_HAND,
-            HMD_Standalone = HMD_STANDALONE
+            HMD_Standalone = HMD_STANDALONE,
+            OCULUS = Oculus,
+            desktopViewer = DESKTOP,
+            powerwallViewer = STEREO_PROJECTION,
+            HMDHand = HMD_HAND
         }
 
         public enum ScreenType
