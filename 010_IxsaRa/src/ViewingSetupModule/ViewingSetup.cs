@@ -115,7 +115,7 @@ namespace IxsaRa.ViewingSetupModule
         {
             flatScreen,
             deepScreen,
-            HEADSET,
+            HEADSET = deepScreen,
             FLAT = flatScreen
         }
 
