@@ -155,8 +155,31 @@ namespace IxsaRa.Backend
 			}
 			else if (method == "GET" && ContentFile(seg) is string file)
 				await Results.File(file, "application/octet-stream", enableRangeProcessing: true).ExecuteAsync(ctx);
+			else if (seg.Length >= 6 && seg.Length <= 7 && seg[0] == "api" && seg[1] == "scenes" && seg[3] == "instruction" && seg[5] == "page")
+				await InstructionPage(ctx, method, seg);
 			else
 				await Things(ctx, method, seg);
+		}
+
+		// ---- instruction pages: /api/scenes/{id}/instruction/{iid}/page/[{pid}/] ----
+
+		private async Task InstructionPage(HttpContext ctx, string method, string[] seg)
+		{
+			string instructions = "/" + string.Concat(seg.Take(4).Select(s => s + "/"));
+			string pageId = seg.Length == 7 ? seg[6] : null;
+			if ((method == "POST") != (pageId == null) || (method != "POST" && method != "PUT" && method != "DELETE"))
+			{
+				await Error(ctx, 405, "Method " + method + " not allowed.");
+				return;
+			}
+			JsonObject page = null;
+			if (method != "DELETE" && (page = await ReadJson(ctx)) == null)
+			{
+				await Error(ctx, 400, "JSON parse error.");
+				return;
+			}
+			JsonObject result = store.ChangePage(instructions, seg[4], pageId, page);
+			await (result != null ? Json(ctx, 200, result) : Error(ctx, 404, "Not found."));
 		}
 
 		// ---- sign-in ----
@@ -403,19 +426,25 @@ namespace IxsaRa.Backend
 			{
 				JsonObject body = await ReadJson(ctx);
 				if (body == null) { await Error(ctx, 400, "JSON parse error."); return; }
-				await Json(ctx, 200, store.Add(thing ? basePath : ownPath, body));
+				await Json(ctx, 200, store.Add(thing ? basePath : ownPath, Instruction(ownPath, body)));
 			}
 			else if (method == "PUT")
 			{
 				JsonObject body = await ReadJson(ctx);
 				if (body == null) { await Error(ctx, 400, "JSON parse error."); return; }
-				JsonObject item = store.Replace(basePath, id, body);
+				JsonObject item = store.Replace(basePath, id, Instruction(basePath, body));
 				await (item != null ? Json(ctx, 200, item) : Error(ctx, 404, "Not found."));
 			}
 			else if (method == "DELETE")
 				await (store.Remove(basePath, id) ? Json(ctx, 200, new JsonObject()) : Error(ctx, 404, "Not found."));
 			else
 				await Error(ctx, 405, "Method " + method + " not allowed.");
+		}
+
+		// An instruction's new pages (id 0) are numbered when it is stored.
+		private static JsonObject Instruction(string basePath, JsonObject body)
+		{
+			return basePath.StartsWith("/api/scenes/", StringComparison.Ordinal) && basePath.EndsWith("/instruction/", StringComparison.Ordinal) ? Store.NumberPages(body) : body;
 		}
 
 		// ---- helpers ----

@@ -194,6 +194,58 @@ namespace IxsaRa.Backend
 			return item.ContainsKey("uid") ? "uid" : "id";
 		}
 
+		// ---- instruction pages: kept in the "pages" array of their instruction, numbered per instruction ----
+
+		// Pages sent with id 0 (new) get the next free number; the instruction is then added or replaced as usual.
+		public static JsonObject NumberPages(JsonObject instruction)
+		{
+			if (instruction["pages"] is not JsonArray pages)
+				return instruction;
+			long next = pages.OfType<JsonObject>().Select(PageId).DefaultIfEmpty(0).Max() + 1;
+			foreach (JsonObject page in pages.OfType<JsonObject>())
+				if (PageId(page) == 0)
+					page["id"] = next++;
+			return instruction;
+		}
+
+		// Adds (pageId null), replaces or removes (page null) one page; null when the instruction or page is not there.
+		public JsonObject ChangePage(string basePath, string instructionId, string pageId, JsonObject page)
+		{
+			lock (gate)
+			{
+				JsonObject instruction = Find(basePath, instructionId);
+				if (instruction == null)
+					return null;
+				if (instruction["pages"] is not JsonArray pages)
+					instruction["pages"] = pages = new JsonArray();
+				JsonObject old = pageId == null ? null : pages.OfType<JsonObject>().FirstOrDefault(p => PageId(p).ToString() == pageId);
+				if (pageId != null && old == null)
+					return null;
+				JsonObject result;
+				if (page == null)
+				{
+					pages.Remove(old);
+					result = new JsonObject();
+				}
+				else
+				{
+					page["id"] = old != null ? PageId(old) : pages.OfType<JsonObject>().Select(PageId).DefaultIfEmpty(0).Max() + 1;
+					if (old != null)
+						pages[pages.IndexOf(old)] = page;
+					else
+						pages.Add(page);
+					result = (JsonObject)page.DeepClone();
+				}
+				Save();
+				return result;
+			}
+		}
+
+		private static long PageId(JsonObject page)
+		{
+			return page["id"] is JsonValue v && v.GetValueKind() == JsonValueKind.Number ? v.GetValue<long>() : 0;
+		}
+
 		// ---- uploads ----
 
 		public void PutUpload(string path, byte[] data)

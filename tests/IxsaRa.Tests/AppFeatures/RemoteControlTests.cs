@@ -58,7 +58,7 @@ namespace IxsaRa.Tests.AppFeatures
             Frames(1);
             new GameObject("BeltariaModel").AddComponent<TrackingSpaceRegistrationByTrackerAnchor>();
             Core.SceneManager.instance.localSceneLoadedEvent.Invoke(UnityEngine.SceneManagement.SceneManager.GetActiveScene()); // the scene's local part loaded
-            PlayerPrefs.SetInt("SelectedTrackerSlot", 1);
+            PlayerPrefs.SetInt("SelectedTrackerSlot", 0); // a slot without stored offset
             position.SetValue(new Vector3(1, 2, 3));
             state.SetValue(3);
 
@@ -71,20 +71,20 @@ namespace IxsaRa.Tests.AppFeatures
             arm.TakeOwnership(); // who drives the arm holds the remote
             Assert.True(host.Until(() => remote.transform.localPosition != Vector3.zero, 100));
             Assert.True(remote.IsOwnedByMe());
-            Vector3 withOffset = remote.transform.localPosition;
+            Vector3 atTracker = remote.transform.localPosition;
             var turn = remote.transform.localRotation;
+            PlayerPrefs.SetInt("SelectedTrackerSlot", 1); // the slot whose offset the backend holds
+            Vector3 withOffset = atTracker - new Vector3(0, 0.5f, 0);
+            Assert.True(host.Until(() => Vector3.Distance(withOffset, remote.transform.localPosition) < 1e-3f, 300));
             position.SetValue(new Vector3(2, 2, 3));
             Frames(2);
             BeltariaTests.Near(withOffset + Vector3.right, remote.transform.localPosition);
             Assert.Equal(turn, remote.transform.localRotation);
-            PlayerPrefs.SetInt("SelectedTrackerSlot", 0); // a slot without stored offset
-            Frames(2);
-            BeltariaTests.Near(withOffset + Vector3.right + new Vector3(0, 0.5f, 0), remote.transform.localPosition);
 
             state.SetValue(0); // tracking lost: the remote stays where it was
             position.SetValue(new Vector3(9, 9, 9));
             Frames(2);
-            BeltariaTests.Near(withOffset + Vector3.right + new Vector3(0, 0.5f, 0), remote.transform.localPosition);
+            BeltariaTests.Near(withOffset + Vector3.right, remote.transform.localPosition);
         }
     }
 }

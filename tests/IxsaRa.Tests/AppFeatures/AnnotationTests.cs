@@ -1,0 +1,195 @@
+using System.Collections.Generic;
+using IxsaRa.Core;
+using IxsaRa.Database;
+using IxsaRa.Tests.AppStart;
+using IxsaRa.Tests.UI;
+using TelneMex;
+using UnityEngine;
+using Xunit;
+
+namespace IxsaRa.Tests.AppFeatures
+{
+    /// <summary>Annotations of an editable hall: stored in the backend by the scene's annotation managers, rebuilt on load, shown by policy.</summary>
+    [Collection("Engine")]
+    public class AnnotationTests : UiScene
+    {
+        static AppStartHost EditableHall()
+        {
+            var host = new AppStartHost(editHall: h => h["editable"] = true);
+            host.EnterHall();
+            return host;
+        }
+
+        /// <summary>The label prefab as the scene's asset holds it: canvas, line, design, editor with its ray-start cube, visibility.</summary>
+        static Canvas LabelPrefab()
+        {
+            var label = Prefab("UILabelAnnotation");
+            var canvas = label.AddComponent<Canvas>();
+            label.AddComponent<LineRenderer>();
+            label.AddComponent<AnnotationDesign>();
+            label.AddComponent<AnnotationLineRendererUpdate>().rayStartingPoint = Node("RayStart", label.transform);
+            var ui = label.AddComponent<UILabelAnnotation>();
+            ui.registrationMode = NetworkRegistrationMode.FromLocal;
+            ui.networkName = "UILabelAnnotation";
+            var cube = Prefab("RayStartCube");
+            cube.AddComponent<IxsaRaRayInteractable>();
+            label.AddComponent<LabelAnnotationEditor>().draggableCube = cube;
+            label.AddComponent<AnnotationVisibilityController>();
+            return canvas;
+        }
+
+        static T Stored<T>(AppStartHost host, string kind, int id) where T : class
+        {
+            T item = null;
+            string error = null;
+            new RESTDatabase<T>(ApplicationManager.instance.database, "/api/scenes/" + AppStartHost.HallId + "/" + kind + "/").Get(id.ToString(), (t, e) => { item = t; error = e; });
+            Assert.True(host.Until(() => item != null || error != null, 600));
+            return item;
+        }
+
+        [Fact]
+        public void LabelIsStoredEditedReloadedShownByPolicyAndDeleted()
+        {
+            using var host = EditableHall();
+            var labels = LabelAnnotationsManager.instance;
+            labels.annotationLabelPrefabs = new List<Canvas> { LabelPrefab() };
+            var table = new GameObject("Table");
+            table.transform.position = new Vector3(4, 0, 0);
+            table.AddComponent<Fixture>();
+
+            // what the creation tool does: a label placed on the table, then stored
+            var placed = Object.Instantiate(labels.annotationLabelPrefabs[0]).GetComponent<UILabelAnnotation>();
+            Assert.True(host.Until(placed.IsReady));
+            placed.SetParentGameObject("Table");
+            placed.transform.localPosition = new Vector3(0, 1, 0);
+            labels.CreateNewAnnotationJson(placed.gameObject);
+            Assert.True(host.Until(() => placed.GetAnnotationID() > 0, 600));
+            int id = placed.GetAnnotationID();
+            Assert.Equal("UILabelAnnotation" + id, placed.name);
+            Assert.NotNull(GameObject.Find("rayEditingGameObject" + id)); // a new label opens in edit mode
+
+            placed.SetScale(2);
+            placed.SetDesign(Color.yellow);
+            placed.SetVisibilityRange(new Range<float>(0.5f, 2));
+            placed.GetComponent<AnnotationEditor>().UpdateAnnotationJson(); // the edit board's "done"
+            Assert.True(host.Until(() => Stored<LabelAnnotation>(host, "labelAnnotation", id).scale == 2, 600));
+            var stored = Stored<LabelAnnotation>(host, "labelAnnotation", id);
+            Assert.Equal(("Table", Color.yellow, new Vector3(0, 1, 0)), (stored.gameObject, stored.color, stored.position));
+
+            // a new load of the scene's labels rebuilds it from the backend
+            labels.Clear();
+            Frames(1);
+            Assert.True(placed == null);
+            labels.Init(AppStartHost.HallId, true);
+            UILabelAnnotation loaded = null;
+            Assert.True(host.Until(() => (loaded = Object.FindObjectOfType<UILabelAnnotation>()) != null && loaded.GetScale() == 2, 600));
+            Assert.Equal((id, Color.yellow), (loaded.GetAnnotationID(), loaded.GetDesign()));
+            BeltariaTests.Near(new Vector3(4, 1, 0), loaded.transform.position);
+
+            // shown by the room-wide policy: off, on, or only while the user's platform scale is in the label's range
+            var canvas = loaded.GetComponent<Canvas>();
+            Frames(1);
+            Assert.False(canvas.enabled);
+            labels.SetVisibilityState(AnnotationsManager.VisibilityState.On);
+            Assert.True(canvas.enabled);
+            labels.SetVisibilityState(AnnotationsManager.VisibilityState.SizeDependent);
+            Assert.True(canvas.enabled);
+            loaded.SetVisibilityRange(new Range<float>(2, 5)); // the user's scale 1 is below the range
+            Assert.False(canvas.enabled);
+
+            loaded.GetComponent<AnnotationEditor>().DeleteAnnotation();
+            Assert.True(host.Until(() => loaded == null, 600));
+            Assert.True(host.Until(() => Stored<LabelAnnotation>(host, "labelAnnotation", id) == null, 600));
+        }
+
+        static T Networked<T>(GameObject go, string name) where T : NetworkObject
+        {
+            var n = go.AddComponent<T>();
+            n.registrationMode = NetworkRegistrationMode.FromLocal;
+            n.networkName = name;
+            return n;
+        }
+
+        static GameObject InstructionPrefab()
+        {
+            var panel = Prefab("UIInstruction");
+            panel.AddComponent<Canvas>();
+            panel.AddComponent<IxsaRaRayInteractable>();
+            var editor = panel.AddComponent<InstructionEditor>();
+            foreach (var (field, name) in new[] { ("AddPage", "AddPageButton"), ("DeletePage", "DeletePageButton") })
+            {
+                var b = Node(name, panel.transform);
+                b.AddComponent<UnityEngine.UI.Image>();
+                b.AddComponent<UnityEngine.UI.Button>();
+                Set(editor, field, Networked<IxsaRa.UI.UIButton>(b, name));
+            }
+            editor.editFooter = Node("EditFooter", panel.transform);
+            var ui = Networked<UIInstruction>(panel, "UIInstruction");
+            ui.scrollView = Node("InstructionScrollView", panel.transform);
+            ui.scrollView.AddComponent<UnityEngine.UI.ScrollRect>();
+            Node("PagesIndexText", panel.transform).AddComponent<UnityEngine.UI.LayoutElement>();
+            Node("Footer", panel.transform);
+            var picture = Node("Picture", panel.transform);
+            picture.AddComponent<ImageProperty>();
+            ui.image = Node("Image", picture.transform).AddComponent<UnityEngine.UI.Image>();
+            return panel;
+        }
+
+        static GameObject ContentFramePrefab()
+        {
+            var frame = Prefab("UIContentFrame");
+            frame.AddComponent<Canvas>();
+            frame.AddComponent<ContentFrameEditor>();
+            var ui = Networked<UIContentFrame>(frame, "UIContentFrame");
+            ui.slot = Node("Slot", frame.transform);
+            ui.titleText = Node("Title", frame.transform).AddComponent<TMPro.TextMeshProUGUI>();
+            ui.bodyText = Node("Body", frame.transform);
+            Node("Text", ui.bodyText.transform).AddComponent<TMPro.TextMeshProUGUI>();
+            return frame;
+        }
+
+        static T Add<T>(AppStartHost host, string kind, T item) where T : class
+        {
+            T added = null;
+            new RESTDatabase<T>(ApplicationManager.instance.database, "/api/scenes/" + AppStartHost.HallId + "/" + kind + "/").Add(item, (t, e) => added = t);
+            Assert.True(host.Until(() => added != null, 600));
+            return added;
+        }
+
+        [Fact]
+        public void ContentFramesAndInstructionsAreLoadedFromTheBackendAndInstructionPagesAreKeptThere()
+        {
+            using var host = EditableHall();
+            InstructionsManager.instance.instructionLabelPrefab = InstructionPrefab();
+            ContentFramesManager.instance.contentFramePrefab = ContentFramePrefab();
+            var frame = Add(host, "contentFrame", new ContentFrameAnnotation { position = new Vector3(0, 2, 0), scale = 0.02f, textFontSize = 5, titleFontSize = 8, sizeFactor = 300, visibilityRange = new Range<float>(0, 10) });
+            var instruction = Add(host, "instruction", new InstructionAnnotation { size = new Vector2(300, 400), footerVisibility = true,
+                pages = new List<InstructionPage> { new InstructionPage { title = "Open valve" }, new InstructionPage { title = "Close valve" } } });
+            Assert.Equal(new[] { 1, 2 }, instruction.pages.ConvertAll(p => p.id)); // new pages are numbered
+
+            // the scene's annotations are loaded again (as on entering the scene)
+            foreach (AnnotationsManager m in new AnnotationsManager[] { ContentFramesManager.instance, InstructionsManager.instance }) { m.Clear(); m.Init(AppStartHost.HallId, true); }
+            UIContentFrame shownFrame = null;
+            UIInstruction panel = null;
+            Assert.True(host.Until(() => (shownFrame = Object.FindObjectOfType<UIContentFrame>()) != null && shownFrame.GetTitleFontSize() == 8
+                && (panel = Object.FindObjectOfType<UIInstruction>()) != null && panel.GetPages()?.Count == 2, 600));
+            Assert.Equal(("UIContentFrameAnnotation" + frame.id, 0.02f, 5f, 300f), (shownFrame.name, shownFrame.GetScale(), shownFrame.GetTextFontSize(), shownFrame.GetSizeFactor()));
+            Assert.Equal(8, shownFrame.titleText.fontSize);
+            Assert.Equal(("UIInstructionAnnotation" + instruction.id, new Vector2(300, 400), "Close valve"), (panel.name, panel.GetSize(), panel.GetPages()[1].title));
+
+            // a page added after the first one is numbered by the backend; one page's change and a deletion go to the page route
+            var editor = panel.GetComponent<InstructionEditor>();
+            editor.AddPage.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            Assert.True(host.Until(() => panel.GetPages().Count == 3 && panel.GetPages()[1].id == 3, 600));
+            InstructionsManager.instance.UpdatePageJson(new InstructionPage { id = 3, title = "Check pressure" }, instruction.id);
+            Assert.True(host.Until(() => Stored<InstructionAnnotation>(host, "instruction", instruction.id).pages.Exists(p => p.title == "Check pressure"), 600));
+            editor.DeletePage.GetComponent<UnityEngine.UI.Button>().onClick.Invoke(); // the current page: the new one
+            Assert.True(host.Until(() => Stored<InstructionAnnotation>(host, "instruction", instruction.id).pages.Count == 2, 600));
+            Assert.Equal(new[] { "Open valve", "Close valve" }, Stored<InstructionAnnotation>(host, "instruction", instruction.id).pages.ConvertAll(p => p.title));
+
+            shownFrame.GetComponent<AnnotationEditor>().DeleteAnnotation();
+            Assert.True(host.Until(() => shownFrame == null, 600));
+            Assert.Null(Stored<ContentFrameAnnotation>(host, "contentFrame", frame.id));
+        }
+    }
+}
