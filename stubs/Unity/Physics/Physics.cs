@@ -139,7 +139,7 @@ namespace UnityEngine
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Colliders(layerMask, queryTriggerInteraction).Where(c => c.bounds.SqrDistance(position) <= radius * radius).ToArray();
 
-        /// <summary>Sends OnTriggerEnter/OnTriggerExit(Collider other) to both objects when a pair with a trigger starts or stops overlapping.</summary>
+        /// <summary>Sends OnTriggerEnter/OnTriggerExit(Collider other) to both objects when a pair with a trigger starts or stops overlapping (no exit when one of them was disabled or destroyed).</summary>
         static void UpdateTriggers()
         {
             var all = Object.FindObjectsOfType<Collider>().Where(c => c.Active).ToList();
@@ -152,7 +152,7 @@ namespace UnityEngine
                         now.Add(a.GetInstanceID() < b.GetInstanceID() ? (a, b) : (b, a));
                 }
             foreach (var pair in now.Where(p => !touching.Contains(p)).ToList()) Notify(pair, "OnTriggerEnter");
-            foreach (var pair in touching.Where(p => !now.Contains(p)).ToList()) Notify(pair, "OnTriggerExit");
+            foreach (var pair in touching.Where(p => !now.Contains(p) && p.Item1.Active && p.Item2.Active).ToList()) Notify(pair, "OnTriggerExit"); // as in Unity, no exit for a collider disabled or destroyed inside
             touching.Clear();
             touching.UnionWith(now);
         }
