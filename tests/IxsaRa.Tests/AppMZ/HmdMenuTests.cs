@@ -1,0 +1,78 @@
+using IxsaRa.Core;
+using IxsaRa.Tests.AppStart;
+using IxsaRa.Tests.Behavior;
+using IxsaRa.ViewingSetupModule;
+using TMPro;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.StandIn;
+using UnityEngine.UI;
+using Xunit;
+
+namespace IxsaRa.Tests.AppMZ
+{
+    /// <summary>The headset menus on the local user's viewing setup in the hall (head, hand and controller stand-in devices set by the test).</summary>
+    [Collection("Engine")]
+    public class HmdMenuTests
+    {
+        static void Near(Vector3 expected, Vector3 actual) => Assert.True(Vector3.Distance(expected, actual) < 1e-3f, expected + " != " + actual);
+
+        static Vector3 AheadOf(GameObject camera) => camera.transform.position + Quaternion.Euler(0, camera.transform.eulerAngles.y, 0) * new Vector3(0, 0, 1.2f);
+
+        [Fact]
+        public void MenuIsPlacedAheadOfTheHeadOnceTrackedAndAgainOnButtonThree()
+        {
+            using var host = new AppStartHost();
+            host.EnterHall();
+            InputActionMap hmd = ApplicationManager.instance.ixsaraIA.FindActionMap("HMD"); // the headset's bindings
+            InputAction button3 = hmd.AddAction("ControllerRightButton3"), head = hmd.AddAction("HeadTrackingState");
+            GameObject camera = ViewingSetupManager.instance.GetViewingSetup().GetCameraGO(0);
+            camera.transform.rotation = Quaternion.Euler(20, 90, 0);
+            var menu = new GameObject("SceneSelectionMenu").AddComponent<MenuPlacementHMD>();
+            host.Until(() => false, 10);
+            Assert.Equal(Vector3.zero, menu.transform.position); // no head tracking yet
+            Assert.Contains("Press B or Y to place menu in front of camera", InfoDisplayManager.instance.onDemandInfoDisplay.Entries);
+
+            head.SetValue(1);
+            host.Until(() => false, 8);
+            Near(AheadOf(camera), menu.transform.position);
+            Assert.Equal(90f, menu.transform.eulerAngles.y, 2);
+            Assert.Equal(0f, menu.transform.eulerAngles.x, 2); // upright
+
+            camera.transform.rotation = Quaternion.Euler(0, 180, 0);
+            host.Until(() => false, 3);
+            Assert.NotEqual(AheadOf(camera), menu.transform.position); // placed once only
+            button3.Press();
+            host.Until(() => false, 2);
+            Near(AheadOf(camera), menu.transform.position);
+        }
+
+        [Fact]
+        public void TaskMenuOpensHalfAMetreAheadOfTheControllerAndTheCloseButtonPutsItBack()
+        {
+            using var host = new AppStartHost();
+            host.EnterHall();
+            GameObject controller = new GameObject("Controller0");
+            controller.transform.position = new Vector3(0, 1, 0);
+            controller.transform.rotation = Quaternion.Euler(0, 90, 0);
+            GameObject taskMenu = SceneFields.InactiveRoot("TaskMenu");
+            taskMenu.transform.position = new Vector3(0, 0, 5);
+            taskMenu.transform.localScale = Vector3.one * 0.001f;
+            var facing = taskMenu.Child("Panel").AddComponent<MenuOriantation>();
+            GameObject handMenu = SceneFields.InactiveRoot("HandMenu");
+            var handler = handMenu.AddComponent<MenuHandler>();
+            handler.handMenuText = handMenu.Child("WatchButtons").AddComponent<TextMeshProUGUI>();
+            handler.menu = taskMenu.AddComponent<Canvas>();
+            handler.closeButton = handMenu.Child("Close").AddComponent<Button>();
+            handMenu.SetActive(true);
+            host.Until(() => false, 2);
+
+            handler.OpenTaskMenu(controller, true);
+            Assert.True(taskMenu.activeSelf);
+            Near(new Vector3(0.5f, 1, 0), taskMenu.transform.position);
+            handler.closeButton.onClick.Invoke();
+            Near(new Vector3(0, 0, 5), taskMenu.transform.position);
+            Assert.Equal(Vector3.one * 0.001f, taskMenu.transform.localScale);
+        }
+    }
+}
