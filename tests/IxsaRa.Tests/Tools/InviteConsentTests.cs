@@ -80,6 +80,24 @@ namespace IxsaRa.Tests.Tools
         }
 
         [Fact]
+        public void ThisUsersContinuousInviteReachesTheOtherUserAndFollowsThisUsersMoves()
+        {
+            Invite Copy() => Array.Find(UnityEngine.Object.FindObjectsOfType<Invite>(), p => p.connection == other); // on the other user's client
+            invites.EnableContinuousInvite(true);
+            platform.localPosition = new Vector3(2, 0, 3); // the desktop bindings send the pose under the camera whenever the platform moves
+            Assert.True(host.Until(() => Copy() != null && Vector3.Distance(Copy().transform.localPosition, new Vector3(2, 0, 3)) < 1e-3f));
+            Invite copy = Copy();
+            Assert.Equal("tester", copy.GetInvitorName());
+            Assert.Equal(Invite.InviteType.CONTINUOUS, copy.GetInviteType());
+            Assert.Equal(Invite.AcceptanceType.CONSENT, copy.GetAcceptanceType());
+
+            platform.localPosition = new Vector3(-1, 0, 5);
+            Assert.True(host.Until(() => Vector3.Distance(copy.transform.localPosition, new Vector3(-1, 0, 5)) < 1e-3f));
+            invites.EnableContinuousInvite(false); // withdrawn: gone from the room
+            Assert.True(host.Until(() => copy == null));
+        }
+
+        [Fact]
         public void InvitesOfAnotherGroupOrExpiredAreIgnoredAndAnUnansweredConsentRunsOut()
         {
             UserManager.instance.GetLocalUser().SetNavigationGroup("red");

@@ -66,12 +66,13 @@ namespace IxsaRa.Core
             base.Awake();
         }
 
-        private void OnDestroy()
+        protected override void OnDestroy()
         {
             if (NavigationInviteManager.instance != null)
             {
                 NavigationInviteManager.instance.DeregisterNavigationInvitePose(this);
             }
+            base.OnDestroy(); // leaves the room (the other users' copies go too)
         }
 
         private void Changed()
