@@ -196,6 +196,7 @@ namespace IxsaRa.Tests.AppMZ
             colour.AddComponent<Button>();
             board.changeColor = Net(colour.AddComponent<UIImageButton>(), "LabelColour");
             RangeToggles(board, "Label");
+            board.CloseButton = Rect("Close", boardGo.transform).AddComponent<Button>();
             var boardNet = Net(boardGo.AddComponent<UILabelAnnotationEditBoard>(), "LabelEditBoard");
             boardGo.SetActive(true);
             boardNet.SetAnnotationID(4);
@@ -226,8 +227,11 @@ namespace IxsaRa.Tests.AppMZ
             host.Until(() => false, 2);
             Assert.True(Vector3.Dot(labelGo.transform.forward, Vector3.right) > 0.99f); // its front faces the camera
 
-            LabelAnnotationsManager.instance.EnableEditing(false);
+            board.CloseButton.onClick.Invoke(); // closed while the user keeps editing
             Assert.False(boardGo.activeSelf);
+            LabelAnnotationsManager.instance.EnableEditing(false);
+            LabelAnnotationsManager.instance.EnableEditing(true); // editing again shows it again
+            Assert.True(boardGo.activeSelf);
         }
 
         [Fact]
