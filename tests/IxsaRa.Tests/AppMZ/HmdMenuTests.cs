@@ -7,6 +7,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
 using UnityEngine.UI;
+using UnityEngine.XR.Hands;
 using Xunit;
 
 namespace IxsaRa.Tests.AppMZ
@@ -48,24 +49,40 @@ namespace IxsaRa.Tests.AppMZ
         }
 
         [Fact]
-        public void TaskMenuOpensHalfAMetreAheadOfTheControllerAndTheCloseButtonPutsItBack()
+        public void WatchMenuFollowsTheTrackedHandAndTheTaskMenuOpensAtTheController()
         {
             using var host = new AppStartHost();
             host.EnterHall();
+            ViewingSetup setup = UserManager.instance.GetLocalUser().GetViewingSetup();
+            var hand = setup.gameObject.AddComponent<XRHandTrackingEvents>();
             GameObject controller = new GameObject("Controller0");
             controller.transform.position = new Vector3(0, 1, 0);
             controller.transform.rotation = Quaternion.Euler(0, 90, 0);
+            controller.Child("Adapter").AddComponent<IxsaRa.InputSystem.InputAdapterBaseClass>();
+            setup.AddController(controller);
+            new GameObject("WatchFollowObject").transform.position = new Vector3(0.3f, 1.2f, 0.2f);
+
             GameObject taskMenu = SceneFields.InactiveRoot("TaskMenu");
             taskMenu.transform.position = new Vector3(0, 0, 5);
             taskMenu.transform.localScale = Vector3.one * 0.001f;
-            var facing = taskMenu.Child("Panel").AddComponent<MenuOriantation>();
+            taskMenu.Child("Panel").AddComponent<MenuOriantation>();
             GameObject handMenu = SceneFields.InactiveRoot("HandMenu");
+            GameObject watchButtons = handMenu.Child("WatchButtons");
+            watchButtons.SetActive(false);
             var handler = handMenu.AddComponent<MenuHandler>();
-            handler.handMenuText = handMenu.Child("WatchButtons").AddComponent<TextMeshProUGUI>();
+            handler.handMenuText = watchButtons.AddComponent<TextMeshProUGUI>();
             handler.menu = taskMenu.AddComponent<Canvas>();
             handler.closeButton = handMenu.Child("Close").AddComponent<Button>();
+            handler.positionOffset = new Vector3(0, 0.05f, 0);
             handMenu.SetActive(true);
             host.Until(() => false, 2);
+            Assert.False(watchButtons.activeSelf);
+
+            hand.SetTracked(true);
+            host.Until(() => false, 2);
+            Assert.True(watchButtons.activeSelf);
+            Assert.Equal("Open Menu", handler.handMenuText.text);
+            Near(new Vector3(0.3f, 1.25f, 0.2f), handMenu.transform.position); // on the watch
 
             handler.OpenTaskMenu(controller, true);
             Assert.True(taskMenu.activeSelf);
@@ -73,6 +90,33 @@ namespace IxsaRa.Tests.AppMZ
             handler.closeButton.onClick.Invoke();
             Near(new Vector3(0, 0, 5), taskMenu.transform.position);
             Assert.Equal(Vector3.one * 0.001f, taskMenu.transform.localScale);
+
+            hand.SetTracked(false);
+            host.Until(() => false, 2);
+            Assert.False(watchButtons.activeSelf);
+        }
+
+        [Fact]
+        public void TrackingHelperReportsEachChangeOfTheChosenHandsTracking()
+        {
+            UnityEngine.StandIn.Player.Reset();
+            GameObject hands = SceneFields.InactiveRoot("Hands");
+            var visualizer = hands.AddComponent<UnityEngine.XR.Hands.Samples.VisualizerSample.HandVisualizer>();
+            visualizer.m_Subsystem = new UnityEngine.XR.Hands.XRHandSubsystem();
+            var helper = hands.AddComponent<XRTrackingHelper>().With("handVisualizer", visualizer).With("isLeft", true);
+            var reports = new System.Collections.Generic.List<bool>();
+            helper.isTracking.AddListener(reports.Add);
+            hands.SetActive(true);
+            UnityEngine.StandIn.Player.Step(0.02f);
+            visualizer.m_Subsystem.rightHand.isTracked = true; // the other hand
+            UnityEngine.StandIn.Player.Step(0.02f);
+            visualizer.m_Subsystem.leftHand.isTracked = true;
+            UnityEngine.StandIn.Player.Step(0.02f);
+            UnityEngine.StandIn.Player.Step(0.02f);
+            visualizer.m_Subsystem.leftHand.isTracked = false;
+            UnityEngine.StandIn.Player.Step(0.02f);
+            Assert.Equal(new[] { true, false }, reports);
+            UnityEngine.StandIn.Player.Reset();
         }
     }
 }

@@ -11,30 +11,31 @@ namespace IxsaRa.Core
     /// A participant of the session. The local user is this application's user: its device type,
     /// viewing setup and navigation platform come from the viewing rig, and its alias, navigation
     /// group, colour and avatar are the player's choices kept in PlayerPrefs. Remote users stand
-    /// for the peers of the room.
+    /// for the peers of the room. Each user is a component on its own child of the UserManager's
+    /// GameObject (the local user first), where callers look it up.
     /// </summary>
-    public class User
+    public class User : MonoBehaviour
     {
         public UnityEvent<string> userAliasChangedEvent = new UnityEvent<string>();
         public UnityEvent<string> navigationGroupChangedEvent = new UnityEvent<string>();
         public UnityEvent<string> userRoleChangedEvent = new UnityEvent<string>();
 
-        private readonly UserManager manager;
-        private readonly bool isLocal;
-        private readonly Peer peer;
+        private UserManager manager;
+        private bool isLocal;
+        private Peer peer;
         private ViewingSetup.DeviceType? deviceType;
         private string role;
 
-        internal User(UserManager manager)
+        /// <summary>A user of manager on a new child of its GameObject; the local user when peer is null.</summary>
+        internal static User Create(UserManager manager, Peer peer = null)
         {
-            this.manager = manager;
-            isLocal = true;
-        }
-
-        internal User(UserManager manager, Peer peer)
-        {
-            this.manager = manager;
-            this.peer = peer;
+            var go = new GameObject(peer == null ? "LocalUser" : "RemoteUser");
+            go.transform.SetParent(manager.transform, false);
+            User user = go.AddComponent<User>();
+            user.manager = manager;
+            user.peer = peer;
+            user.isLocal = peer == null;
+            return user;
         }
 
         public bool IsLocal() => isLocal;
@@ -238,7 +239,7 @@ namespace IxsaRa.Core
                 return;
             }
             instance = this;
-            localUser = new User(this);
+            localUser = User.Create(this);
         }
 
         private void Start()
@@ -334,6 +335,10 @@ namespace IxsaRa.Core
             }
             else if (oldState == ApplicationManager.SessionState.SCENE)
             {
+                foreach (User user in remoteUsers.Values)
+                {
+                    Destroy(user.gameObject);
+                }
                 remoteUsers.Clear();
             }
         }
@@ -344,12 +349,17 @@ namespace IxsaRa.Core
             {
                 return;
             }
-            remoteUsers[peer.clientId.Get()] = new User(this, peer);
+            OnPeerLeft(peer.clientId.Get());
+            remoteUsers[peer.clientId.Get()] = User.Create(this, peer);
         }
 
         private void OnPeerLeft(int clientId)
         {
-            remoteUsers.Remove(clientId);
+            if (remoteUsers.TryGetValue(clientId, out User user))
+            {
+                Destroy(user.gameObject);
+                remoteUsers.Remove(clientId);
+            }
         }
     }
 }
