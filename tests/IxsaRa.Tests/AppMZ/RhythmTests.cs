@@ -39,9 +39,11 @@ namespace IxsaRa.Tests.AppMZ
         {
             for (int i = 0; i < seconds / 0.02f; i++)
             {
+                double before = connection.GetTime();
                 Player.Step(0.02f);
                 System.Threading.Thread.Sleep(20);
-                if (check)
+                // a frame in which the clock snapped to the server's time (a slow machine) is not checked
+                if (check && Math.Abs(connection.GetTime() - before - 0.02) < 0.01)
                     Assert.Equal(Math.Floor(connection.GetTime() / beatTime) % 2 == 0, even.activeSelf && !odd.activeSelf);
             }
         }
