@@ -84,5 +84,23 @@ namespace IxsaRa.Tests.AppMZ
             Assert.True(host.Until(() => error != null, 300));
             Assert.NotEqual("found", error);
         }
+
+        [Fact]
+        public void TaskEditorPanelHidesWhileTheUsersHandIsTracked()
+        {
+            using var host = new AppStartHost();
+            host.EnterHall();
+            var hand = IxsaRa.Core.UserManager.instance.GetLocalUser().GetViewingSetup().gameObject.AddComponent<UnityEngine.XR.Hands.XRHandTrackingEvents>();
+            GameObject panel = new GameObject("TaskEditorPanel");
+            new GameObject("TaskEditor").AddComponent<TaskEditorVisability>().TaskEditorPanel = panel;
+            Frames(2);
+            Assert.True(panel.activeSelf);
+            hand.SetTracked(true);
+            Frames(1);
+            Assert.False(panel.activeSelf);
+            hand.SetTracked(false);
+            Frames(1);
+            Assert.True(panel.activeSelf);
+        }
     }
 }

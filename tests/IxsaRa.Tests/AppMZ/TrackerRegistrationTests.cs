@@ -66,6 +66,11 @@ namespace IxsaRa.Tests.AppMZ
             state0.SetValue(1);
             Assert.True(host.Until(() => registration.GetMainTrackerWorldTransform()?.GetPosition() == new Vector3(1, -0.5f, 0), 300));
 
+            calibration.onClick.Invoke();
+            calibrate.onClick.Invoke(); // tracker 1 is not tracked: nothing is stored, the trackers' states are shown
+            Assert.Equal(new[] { "Tracker0: tracked", "Tracker1: untracked" }, InfoDisplayManager.instance.onDemandInfoDisplay.Entries);
+            InfoDisplayManager.instance.onDemandInfoDisplay.ClearEntries();
+
             state1.SetValue(1);
             calibration.onClick.Invoke();
             Assert.True(dialog.activeSelf && !calibration.interactable);
