@@ -8,8 +8,8 @@ namespace IxsaRa.Example
     /// <summary>
     /// The start scene's interaction part: the InteractionSetupInitializer with the tool initializers the
     /// scene holds (each registers its tool for the Scene state), the navigation-invite manager among the
-    /// scene's modules, and the link the pointer initializer makes: once the desktop rig exists it gets its
-    /// mouse interaction origin with a ray pointer, and on entering the Scene state the registered tools are
+    /// scene's modules, and the pointer initializer: once the desktop rig exists it gets its mouse interaction
+    /// origin, which PointersAndInteractionsInitializer equips for the device type, and on entering the Scene state the registered tools are
     /// initialised on every interaction origin.
     /// </summary>
     public static class InteractionSetup
@@ -22,6 +22,7 @@ namespace IxsaRa.Example
             InteractionGO.SetActive(false);
             InteractionGO.transform.SetParent(s.ManagersGO.transform, false);
             InteractionGO.AddComponent<InteractionSetupInitializer>();
+            var pointers = InteractionGO.AddComponent<PointersAndInteractionsInitializer>();
             var scene = new List<ApplicationManager.SessionState> { ApplicationManager.SessionState.SCENE };
             InteractionGO.AddComponent<RayPointerToolInitializer>().supportedSessionStatesList = scene;
             InteractionGO.AddComponent<MeasurementToolInitializer>().supportedSessionStatesList = scene;
@@ -54,7 +55,7 @@ namespace IxsaRa.Example
             var vsInit = s.ViewingGO.GetComponent<ViewingSetupModuleInitializer>();
             vsInit.viewingAndNavigationSetupInitializedEvent.AddListener(() =>
             {
-                AddInteractionOrigin(ViewingSetupManager.instance.GetViewingSetup());
+                AddInteractionOrigin(ViewingSetupManager.instance.GetViewingSetup(), pointers);
                 // the navigation platform's snapping extension (the snapping menu and POIs look it up there)
                 var platform = Navigation.NavigationInitializer.instance.GetNavigationPlatform();
                 if (platform != null && platform.GetComponent<NavigationPlatformPoseSetterExtension>() == null)
@@ -75,7 +76,7 @@ namespace IxsaRa.Example
         }
 
         /// <summary>The mouse pointer of a desktop rig: an origin at the camera carrying the ray pointer.</summary>
-        static void AddInteractionOrigin(ViewingSetup vs)
+        static void AddInteractionOrigin(ViewingSetup vs, PointersAndInteractionsInitializer pointers)
         {
             if (vs == null || vs.interactionOriginList.Count > 0)
                 return;
@@ -83,10 +84,9 @@ namespace IxsaRa.Example
             vs.GetCameraGO(0).tag = "MainCamera";
             var origin = new GameObject("MouseInteractionOrigin");
             origin.transform.SetParent(vs.GetCameraGO(0).transform, false);
-            origin.AddComponent<RayPointer.RayPointer>();
-            // as the pointer initializer equips a mouse origin: it follows the mouse ray
-            origin.AddComponent<PointerProxyMouse>();
             vs.interactionOriginList.Add(origin);
+            // the pointer initializer equips it for the device type: pointer and ray pointer, on the desktop the mouse proxy
+            pointers.InitInteractors(vs);
         }
     }
 }

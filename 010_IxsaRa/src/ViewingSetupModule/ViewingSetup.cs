@@ -86,7 +86,7 @@ namespace IxsaRa.ViewingSetupModule
             XR_HMD,
             XR_HMD_HandTracking,
             MobileHMD,
-            DesktopMouse,
+            DesktopMouse = DESKTOP,
             DesktopTouch,
             DisplayWall,
             MobileDevice,
