@@ -47,7 +47,7 @@ namespace IxsaRa.Example
             dockingAudio.AddComponent<AudioSource>();
             dockingAudio.AddComponent<DockingAudioHandler>();
 
-            var invites = new GameObject("NavigationInviteManager");
+            var invites = new GameObject("NavigationInvitationManager");
             invites.transform.SetParent(s.SceneGO.transform, false);
             invites.AddComponent<AudioSource>();
             invites.AddComponent<NavigationInviteManager>();
