@@ -61,6 +61,11 @@ namespace IxsaRa.Tests.Build15
             Assert.Equal(90f / 500f, Mathf.Abs(v), 2); // 500 degrees of turn per unit
             Assert.Equal(v, slider.value);
             Assert.Equal(System.Math.Round(controller.CalcActualDrivingVelocity(v), 2) + " km/h", text.text);
+
+            // the slider sets the speed too; below 0.5 km/h it snaps to standstill
+            slider.value = 0.005f; // 0.3 km/h
+            Assert.Equal(0f, controller.GetNormalizedDrivingVelocity());
+            Assert.Equal("0 km/h", text.text);
         }
     }
 }

@@ -74,6 +74,29 @@ namespace IxsaRa.Tests.Build15
             Player.Reset();
         }
 
+        [Fact]
+        public void HoldingTheBindingsKeyShowsTheGamepadBindingsHalfAMetreInFrontOfTheEyes()
+        {
+            using var host = new AppStartHost();
+            host.EnterHall();
+            var card = new GameObject("GamepadBindings");
+            var quad = GameObject.CreatePrimitive(PrimitiveType.Quad);
+            quad.transform.SetParent(card.transform, false);
+            card.AddComponent<GamepadBindingsVisualization>().quad = quad;
+            Player.Step(AppStartHost.Dt);
+            Assert.False(quad.activeSelf);
+
+            var key = ApplicationManager.instance.ixsaraIA.FindAction("InputBindingsImageKey");
+            key.Press();
+            Player.Step(AppStartHost.Dt);
+            Transform eye = UserManager.instance.GetLocalUser().GetViewingSetup().GetCameraGO(0).transform;
+            Assert.True(quad.activeSelf);
+            Assert.True(Vector3.Distance(eye.position + eye.forward * 0.5f * eye.lossyScale.x, card.transform.position) < 1e-3f);
+            key.Release();
+            Player.Step(AppStartHost.Dt);
+            Assert.False(quad.activeSelf);
+        }
+
         static Vector3 Flat(Vector3 v) => new Vector3(v.x, 0, v.z);
     }
 }
