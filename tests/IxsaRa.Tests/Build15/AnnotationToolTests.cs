@@ -67,6 +67,23 @@ namespace IxsaRa.Tests.Build15
         }
 
         [Fact]
+        public void HoldingOnAnObjectOutsideAnyFixtureCreatesNoLabel()
+        {
+            using var rig = Editable<CreateAnnotationToolInitializer>();
+            LabelAnnotationsManager.instance.annotationLabelPrefabs = new List<Canvas> { Resources.Load<Canvas>("Annotations/UILabelAnnotation") };
+            Transform cam = rig.Camera.transform;
+            var wall = rig.Wall(cam.position + cam.forward * 5f, new Vector3(2, 2, 2));
+            rig.Select<CreateAnnotationTool>();
+
+            rig.PointAt(wall.transform.position);
+            rig.Action("MouseButtonLeft").Press();
+            rig.Step(40);
+            rig.Action("MouseButtonLeft").Release();
+            rig.Step(2);
+            Assert.Empty(Object.FindObjectsOfType<UIAnnotation>());
+        }
+
+        [Fact]
         public void HoldingOnAFixtureCreatesAContentFrameAndReleasingSavesIt()
         {
             using var rig = Editable<CreateContentFrameToolInitializer>();
