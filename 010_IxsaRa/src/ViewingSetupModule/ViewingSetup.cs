@@ -82,7 +82,7 @@ namespace IxsaRa.ViewingSetupModule
             XR_HMD,
             XR_HMD_HandTracking,
             MobileHMD,
-            DesktopMouse,
+            DesktopMouse = DESKTOP,
             DesktopTouch,
             DisplayWall,
             MobileDevice,
