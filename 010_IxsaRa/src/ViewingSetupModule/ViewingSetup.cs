@@ -82,7 +82,6 @@ namespace IxsaRa.ViewingSetupModule
             XR_HMD,
             XR_HMD_HandTracking,
             MobileHMD,
-            DesktopMouse = DESKTOP,
             DesktopTouch,
             DisplayWall,
             MobileDevice,
@@ -108,7 +107,8 @@ namespace IxsaRa.ViewingSetupModule
             OCULUS = Oculus,
             desktopViewer = DESKTOP,
             powerwallViewer = STEREO_PROJECTION,
-            HMDHand = HMD_HAND
+            HMDHand = HMD_HAND,
+            DesktopMouse = DESKTOP
         }
 
         public enum ScreenType
