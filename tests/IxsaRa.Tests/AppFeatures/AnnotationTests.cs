@@ -102,6 +102,23 @@ namespace IxsaRa.Tests.AppFeatures
             Assert.True(host.Until(() => Stored<LabelAnnotation>(host, "labelAnnotation", id) == null, 600));
         }
 
+        [Fact]
+        public void EditingNeedsTheScenesEditPermission()
+        {
+            using var host = new AppStartHost(); // the hall is not editable
+            host.EnterHall();
+            var labels = LabelAnnotationsManager.instance;
+            var modes = new List<bool>();
+            labels.ChangeEditMode.AddListener(modes.Add);
+            labels.EnableEditing(true);
+            Assert.False(labels.GetEditMode());
+            labels.Clear();
+            labels.Init(AppStartHost.HallId, true); // loaded again with permission (an editable scene)
+            labels.EnableEditing(true);
+            Assert.True(labels.GetEditMode());
+            Assert.Equal(new[] { true }, modes);
+        }
+
         static T Networked<T>(GameObject go, string name) where T : NetworkObject
         {
             var n = go.AddComponent<T>();

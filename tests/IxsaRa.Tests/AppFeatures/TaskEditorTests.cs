@@ -121,6 +121,24 @@ namespace IxsaRa.Tests.AppFeatures
         }
     
         [Fact]
+        public void TargetDraggedOutWithoutAnActiveTaskIsRemoved()
+        {
+            using var host = new AppStartHost();
+            var tasks = TaskRoom(host);
+            var spawn = Zone("SpawnArea", new Vector3(0, 0, 3));
+            var editor = new GameObject("TaskEditor").AddComponent<TaskEditor>();
+            Set(editor, "spawnArea", spawn.gameObject);
+            Assert.True(host.Until(tasks.IsReady));
+            tasks.EditSelectedTask(); // nothing selected
+            Frames(3);
+            var target = spawn.GetObjsInArea()[0].GetComponent<TaskTargetObj>();
+            target.transform.parent.position = new Vector3(-2, 0, 3);
+            Frames(2);
+            Assert.True(target == null);
+            Assert.Equal(1, spawn.GetObjCount()); // the zone refilled itself
+        }
+
+        [Fact]
         public void TaskPanelsShowProgressTimerAndCollisionsOneButtonPerTaskAndTheButtonsOfEachMode()
         {
             using var host = new AppStartHost();
