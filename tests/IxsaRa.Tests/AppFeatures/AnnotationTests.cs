@@ -43,7 +43,7 @@ namespace IxsaRa.Tests.AppFeatures
             T item = null;
             string error = null;
             new RESTDatabase<T>(ApplicationManager.instance.database, "/api/scenes/" + AppStartHost.HallId + "/" + kind + "/").Get(id.ToString(), (t, e) => { item = t; error = e; });
-            Assert.True(host.Until(() => item != null || error != null, 600));
+            Assert.True(host.Until(() => item != null || error != null));
             return item;
         }
 
@@ -63,7 +63,7 @@ namespace IxsaRa.Tests.AppFeatures
             placed.SetParentGameObject("Table");
             placed.transform.localPosition = new Vector3(0, 1, 0);
             labels.CreateNewAnnotationJson(placed.gameObject);
-            Assert.True(host.Until(() => placed.GetAnnotationID() > 0, 600));
+            Assert.True(host.Until(() => placed.GetAnnotationID() > 0));
             int id = placed.GetAnnotationID();
             Assert.Equal("UILabelAnnotation" + id, placed.name);
             Assert.NotNull(GameObject.Find("rayEditingGameObject" + id)); // a new label opens in edit mode
@@ -72,7 +72,7 @@ namespace IxsaRa.Tests.AppFeatures
             placed.SetDesign(Color.yellow);
             placed.SetVisibilityRange(new Range<float>(0.5f, 2));
             placed.GetComponent<AnnotationEditor>().UpdateAnnotationJson(); // the edit board's "done"
-            Assert.True(host.Until(() => Stored<LabelAnnotation>(host, "labelAnnotation", id).scale == 2, 600));
+            Assert.True(host.Until(() => Stored<LabelAnnotation>(host, "labelAnnotation", id).scale == 2));
             var stored = Stored<LabelAnnotation>(host, "labelAnnotation", id);
             Assert.Equal(("Table", Color.yellow, new Vector3(0, 1, 0)), (stored.gameObject, stored.color, stored.position));
 
@@ -82,7 +82,7 @@ namespace IxsaRa.Tests.AppFeatures
             Assert.True(placed == null);
             labels.Init(AppStartHost.HallId, true);
             UILabelAnnotation loaded = null;
-            Assert.True(host.Until(() => (loaded = Object.FindObjectOfType<UILabelAnnotation>()) != null && loaded.GetScale() == 2, 600));
+            Assert.True(host.Until(() => (loaded = Object.FindObjectOfType<UILabelAnnotation>()) != null && loaded.GetScale() == 2));
             Assert.Equal((id, Color.yellow), (loaded.GetAnnotationID(), loaded.GetDesign()));
             BeltariaTests.Near(new Vector3(4, 1, 0), loaded.transform.position);
 
@@ -98,8 +98,8 @@ namespace IxsaRa.Tests.AppFeatures
             Assert.False(canvas.enabled);
 
             loaded.GetComponent<AnnotationEditor>().DeleteAnnotation();
-            Assert.True(host.Until(() => loaded == null, 600));
-            Assert.True(host.Until(() => Stored<LabelAnnotation>(host, "labelAnnotation", id) == null, 600));
+            Assert.True(host.Until(() => loaded == null));
+            Assert.True(host.Until(() => Stored<LabelAnnotation>(host, "labelAnnotation", id) == null));
         }
 
         [Fact]
@@ -169,7 +169,7 @@ namespace IxsaRa.Tests.AppFeatures
         {
             T added = null;
             new RESTDatabase<T>(ApplicationManager.instance.database, "/api/scenes/" + AppStartHost.HallId + "/" + kind + "/").Add(item, (t, e) => added = t);
-            Assert.True(host.Until(() => added != null, 600));
+            Assert.True(host.Until(() => added != null));
             return added;
         }
 
@@ -197,15 +197,15 @@ namespace IxsaRa.Tests.AppFeatures
             // a page added after the first one is numbered by the backend; one page's change and a deletion go to the page route
             var editor = panel.GetComponent<InstructionEditor>();
             editor.AddPage.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
-            Assert.True(host.Until(() => panel.GetPages().Count == 3 && panel.GetPages()[1].id == 3, 600));
+            Assert.True(host.Until(() => panel.GetPages().Count == 3 && panel.GetPages()[1].id == 3));
             InstructionsManager.instance.UpdatePageJson(new InstructionPage { id = 3, title = "Check pressure" }, instruction.id);
-            Assert.True(host.Until(() => Stored<InstructionAnnotation>(host, "instruction", instruction.id).pages.Exists(p => p.title == "Check pressure"), 600));
+            Assert.True(host.Until(() => Stored<InstructionAnnotation>(host, "instruction", instruction.id).pages.Exists(p => p.title == "Check pressure")));
             editor.DeletePage.GetComponent<UnityEngine.UI.Button>().onClick.Invoke(); // the current page: the new one
-            Assert.True(host.Until(() => Stored<InstructionAnnotation>(host, "instruction", instruction.id).pages.Count == 2, 600));
+            Assert.True(host.Until(() => Stored<InstructionAnnotation>(host, "instruction", instruction.id).pages.Count == 2));
             Assert.Equal(new[] { "Open valve", "Close valve" }, Stored<InstructionAnnotation>(host, "instruction", instruction.id).pages.ConvertAll(p => p.title));
 
             shownFrame.GetComponent<AnnotationEditor>().DeleteAnnotation();
-            Assert.True(host.Until(() => shownFrame == null, 600));
+            Assert.True(host.Until(() => shownFrame == null));
             Assert.Null(Stored<ContentFrameAnnotation>(host, "contentFrame", frame.id));
         }
     }

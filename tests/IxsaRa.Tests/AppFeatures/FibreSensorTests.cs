@@ -34,7 +34,7 @@ namespace IxsaRa.Tests.AppFeatures
             FiberTubeCable.FiberTubeData stored = null;
             things.Add(new FiberTubeCable.FiberTubeData { fiberCableControlPoints = new[] { Vector3.zero, new Vector3(2, 0, 0) }, position = new Vector3(1, 0, 0), ringSides = 4, segmentCount = 2, interval = 1000 },
                 (d, e) => stored = d);
-            Assert.True(host.Until(() => stored != null, 600));
+            Assert.True(host.Until(() => stored != null));
 
             var go = new GameObject("FiberTube");
             go.SetActive(false);
@@ -44,14 +44,14 @@ namespace IxsaRa.Tests.AppFeatures
             OpenFeed(go, sensor, host);
             var cable = go.AddComponent<FiberTubeCable>();
             var mesh = go.GetComponent<MeshFilter>().mesh;
-            Assert.True(host.Until(() => mesh.vertexCount > 0, 600));
+            Assert.True(host.Until(() => mesh.vertexCount > 0));
             Assert.Equal(new Vector3(1, 0, 0), go.transform.position);
             Assert.Equal(5, cable.controlPoints.Count); // 2 m cut into spans of at most 0.5 m
             Assert.Equal((20, 4 * 4 * 6), (mesh.vertices.Length, mesh.triangles.Length)); // a ring of 4 per point
             BeltariaTests.Near(new Vector3(0.5f, 0.1f, 0), mesh.vertices[4 + 1]);
 
             sensor.Send("0,100"); // strain along the fibre: 0 % at the start, 100 % at the end
-            Assert.True(host.Until(() => mesh.colors[19] != Color.green, 600));
+            Assert.True(host.Until(() => mesh.colors[19] != Color.green));
             Near(Color.green, mesh.colors[0]);
             Near(new Color(0.5f, 0.5f, 0), mesh.colors[8]); // the ring in the middle
             Near(Color.red, mesh.colors[19]);
@@ -78,10 +78,10 @@ namespace IxsaRa.Tests.AppFeatures
             var material = pipe.GetComponent<Renderer>().material;
 
             sensor.Send("10,20,30,40"); // the first message only sets the range
-            Assert.True(host.Until(() => material.GetInt("numberOfControlPoints") == 5, 600));
+            Assert.True(host.Until(() => material.GetInt("numberOfControlPoints") == 5));
             Assert.Equal(new Vector4[] { new(0, 0, 0, 0), new(1, 0, 0, 0), new(2, 0, 0, 0), new(2, 0, 0, 0), new(3, 0, 0, 0) }, material.GetVectorArray("control_points"));
             sensor.Send("10,20,30,40");
-            Assert.True(host.Until(() => material.GetFloatArray("intensities")[0] == 0, 600));
+            Assert.True(host.Until(() => material.GetFloatArray("intensities")[0] == 0));
             var values = material.GetFloatArray("intensities");
             Assert.Equal(new[] { 0, 1 / 3f, 2 / 3f, 2 / 3f, 1 }, values); // the bend's value is shared by both intervals
             Assert.Equal(1 / 3f, indicator.GetComponent<Renderer>().material.GetColor("_Color").a, 4); // nearest point: 1 m

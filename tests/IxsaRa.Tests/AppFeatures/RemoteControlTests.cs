@@ -46,7 +46,7 @@ namespace IxsaRa.Tests.AppFeatures
                 "/scenes/" + AppStartHost.HallId + "/things/BELTARIARemoteControlTrackerAnchor/");
             BELTARIARemoteControlTrackerAnchor stored = null;
             anchors.Add(new BELTARIARemoteControlTrackerAnchor { name = "Remote", slotID = 1, offsetPos = new Vector3(0, 0.5f, 0) }, (a, e) => stored = a);
-            Assert.True(host.Until(() => stored != null, 600));
+            Assert.True(host.Until(() => stored != null));
 
             // the Vive rig's trackers and their registration, on the local user's viewing setup
             var rig = UserManager.instance.GetLocalUser().GetViewingSetup().gameObject;
@@ -69,13 +69,13 @@ namespace IxsaRa.Tests.AppFeatures
             remote.gameObject.SetActive(true);
             Assert.True(host.Until(() => arm.IsReady() && remote.IsReady()));
             arm.TakeOwnership(); // who drives the arm holds the remote
-            Assert.True(host.Until(() => remote.transform.localPosition != Vector3.zero, 100));
+            Assert.True(host.Until(() => remote.transform.localPosition != Vector3.zero));
             Assert.True(remote.IsOwnedByMe());
             Vector3 atTracker = remote.transform.localPosition;
             var turn = remote.transform.localRotation;
             PlayerPrefs.SetInt("SelectedTrackerSlot", 1); // the slot whose offset the backend holds
             Vector3 withOffset = atTracker - new Vector3(0, 0.5f, 0);
-            Assert.True(host.Until(() => Vector3.Distance(withOffset, remote.transform.localPosition) < 1e-3f, 300));
+            Assert.True(host.Until(() => Vector3.Distance(withOffset, remote.transform.localPosition) < 1e-3f));
             position.SetValue(new Vector3(2, 2, 3));
             Frames(2);
             BeltariaTests.Near(withOffset + Vector3.right, remote.transform.localPosition);

@@ -63,7 +63,7 @@ namespace IxsaRa.Tests.AppFeatures
         {
             TaskData saved = null;
             TaskDatabaseManager.instance.GetTask(id, (t, e) => saved = t);
-            Assert.True(host.Until(() => saved != null, 600));
+            Assert.True(host.Until(() => saved != null));
             return saved;
         }
 
@@ -81,7 +81,7 @@ namespace IxsaRa.Tests.AppFeatures
             Assert.False(spawn.gameObject.activeSelf); // run mode hides the zones
 
             tasks.NewTask();
-            Assert.True(host.Until(() => !string.IsNullOrEmpty(tasks.GetActiveTaskID()), 600));
+            Assert.True(host.Until(() => !string.IsNullOrEmpty(tasks.GetActiveTaskID())));
             string id = tasks.GetActiveTaskID();
             tasks.EditSelectedTask();
             Frames(3);
@@ -114,7 +114,7 @@ namespace IxsaRa.Tests.AppFeatures
             tasks.SaveAndRunMode();
             Frames(2);
             Assert.False(spawn.gameObject.activeSelf);
-            Assert.True(host.Until(() => tasks.GetTaskData(id).data.Get().targets.Count == 1, 600)); // the backend's reply
+            Assert.True(host.Until(() => tasks.GetTaskData(id).data.Get().targets.Count == 1)); // the backend's reply
             var saved = Stored(host, id).targets[0];
             Assert.Equal(0, saved.order);
             BeltariaTests.Near(new Vector3(-2, 0, 3), saved.pos);
@@ -181,7 +181,7 @@ namespace IxsaRa.Tests.AppFeatures
             bool Shown(params string[] names) => System.Array.TrueForAll(names, n => buttons[n].gameObject.activeSelf);
 
             buttons["newTaskButton"].onClick.Invoke();
-            Assert.True(host.Until(() => list.transform.childCount == 1, 600));
+            Assert.True(host.Until(() => list.transform.childCount == 1));
             var taskButton = list.transform.GetChild(0).GetComponent<UIButton>();
             Assert.Equal("New Task", taskButton.GetText());
             Assert.Equal(("0/0", "0:0"), (progress.text, timer.text));
@@ -193,7 +193,7 @@ namespace IxsaRa.Tests.AppFeatures
             Assert.False(buttons["newTaskButton"].gameObject.activeSelf || list.activeSelf || buttons["editTaskButton"].interactable);
             nameField.text = "Pit B";
             buttons["saveEditButton"].onClick.Invoke();
-            Assert.True(host.Until(() => taskButton.GetText() == "Pit B", 600));
+            Assert.True(host.Until(() => taskButton.GetText() == "Pit B"));
             Assert.True(Shown("newTaskButton", "editTaskButton", "initDeleteButton") && list.activeSelf);
 
             tasks.timerChanged.Invoke(125500); // the running stopwatch, in ms
@@ -205,7 +205,7 @@ namespace IxsaRa.Tests.AppFeatures
             buttons["initDeleteButton"].onClick.Invoke(); // delete asks for confirmation first
             Assert.True(Shown("deleteButton", "cancelDeleteButton") && !buttons["newTaskButton"].interactable);
             buttons["deleteButton"].onClick.Invoke();
-            Assert.True(host.Until(() => list.transform.childCount == 0, 600));
+            Assert.True(host.Until(() => list.transform.childCount == 0));
             Assert.True(buttons["newTaskButton"].interactable && !buttons["deleteButton"].gameObject.activeSelf);
         }
     }
