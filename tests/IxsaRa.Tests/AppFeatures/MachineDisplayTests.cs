@@ -43,6 +43,7 @@ namespace IxsaRa.Tests.AppFeatures
             var nexus = model.AddComponent<RalbeTorNexusObject>(); // as the Nexus loader gives the streamed model
             nexus.SetMaterial(new Material(Shader.Find("Nexus/Default")) { color = Color.gray });
             host.EnterHall();
+            Assert.True(host.Until(() => AnimationLinker.instance.GetLinkedNexusObject(housing) == model)); // the hall's animation links arrived
             MaterialOverrideSwitcher.instance._transparentOverrideMaterial.shader = Shader.Find("Nexus/Transparent"); // the scene's override material
 
             var root = SceneFields.InactiveRoot("FlowVisualization");
@@ -118,6 +119,7 @@ namespace IxsaRa.Tests.AppFeatures
             gear.transform.position = new Vector3(3, 0, 0);
             var gearMaterial = gear.GetComponent<MeshRenderer>().material;
             host.EnterHall();
+            Assert.True(host.Until(() => AnimationLinker.instance.GetLinkedNexusObject(housing) == model)); // the hall's animation links arrived
             MaterialOverrideSwitcher.instance._colorOverrideMaterial.shader = Shader.Find("Nexus/Color"); // the scene's override material
 
             var controller = new GameObject("Controller"); // the name the click selection looks for
