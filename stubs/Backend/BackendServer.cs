@@ -1,5 +1,5 @@
 // Stand-in for the IxsaRa REST backend: sign-in from a settings file, rooms (pushed on /ws/rooms/),
-// scenes, app releases, user config, uploads, static content and a generic things/objects store,
+// scenes, app releases, user config, uploads, static content, a generic things/objects store and instruction pages,
 // on 127.0.0.1 only.
 using System;
 using System.Collections.Concurrent;
