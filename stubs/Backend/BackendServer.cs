@@ -1,5 +1,5 @@
 // Stand-in for the IxsaRa REST backend: sign-in from a settings file, rooms (pushed on /ws/rooms/),
-// scenes, app releases, user config, uploads, static content and a generic things/objects store,
+// scenes, app releases, user config, uploads, static content, a generic things/objects store and instruction pages,
 // on 127.0.0.1 only.
 using System;
 using System.Collections.Concurrent;
@@ -157,8 +157,31 @@ namespace IxsaRa.Backend
 				await Results.File(file, "application/octet-stream", enableRangeProcessing: true).ExecuteAsync(ctx);
 			else if (seg[0] == "scenes" && seg.Length == 5 && seg[2] == "obj" && seg[3] == "create" && method == "POST")
 				await CreateSceneObject(ctx, seg);
+			else if (seg.Length >= 6 && seg.Length <= 7 && seg[0] == "api" && seg[1] == "scenes" && seg[3] == "instruction" && seg[5] == "page")
+				await InstructionPage(ctx, method, seg);
 			else
 				await Things(ctx, method, seg);
+		}
+
+		// ---- instruction pages: /api/scenes/{id}/instruction/{iid}/page/[{pid}/] ----
+
+		private async Task InstructionPage(HttpContext ctx, string method, string[] seg)
+		{
+			string instructions = "/" + string.Concat(seg.Take(4).Select(s => s + "/"));
+			string pageId = seg.Length == 7 ? seg[6] : null;
+			if ((method == "POST") != (pageId == null) || (method != "POST" && method != "PUT" && method != "DELETE"))
+			{
+				await Error(ctx, 405, "Method " + method + " not allowed.");
+				return;
+			}
+			JsonObject page = null;
+			if (method != "DELETE" && (page = await ReadJson(ctx)) == null)
+			{
+				await Error(ctx, 400, "JSON parse error.");
+				return;
+			}
+			JsonObject result = store.ChangePage(instructions, seg[4], pageId, page);
+			await (result != null ? Json(ctx, 200, result) : Error(ctx, 404, "Not found."));
 		}
 
 		// ---- sign-in ----
@@ -405,19 +428,25 @@ namespace IxsaRa.Backend
 			{
 				JsonObject body = await ReadJson(ctx);
 				if (body == null) { await Error(ctx, 400, "JSON parse error."); return; }
-				await Json(ctx, 200, store.Add(thing ? basePath : ownPath, body));
+				await Json(ctx, 200, store.Add(thing ? basePath : ownPath, Instruction(ownPath, body)));
 			}
 			else if (method == "PUT")
 			{
 				JsonObject body = await ReadJson(ctx);
 				if (body == null) { await Error(ctx, 400, "JSON parse error."); return; }
-				JsonObject item = store.Replace(basePath, id, body);
+				JsonObject item = store.Replace(basePath, id, Instruction(basePath, body));
 				await (item != null ? Json(ctx, 200, item) : Error(ctx, 404, "Not found."));
 			}
 			else if (method == "DELETE")
 				await (store.Remove(basePath, id) ? Json(ctx, 200, new JsonObject()) : Error(ctx, 404, "Not found."));
 			else
 				await Error(ctx, 405, "Method " + method + " not allowed.");
+		}
+
+		// An instruction's new pages (id 0) are numbered when it is stored.
+		private static JsonObject Instruction(string basePath, JsonObject body)
+		{
+			return basePath.StartsWith("/api/scenes/", StringComparison.Ordinal) && basePath.EndsWith("/instruction/", StringComparison.Ordinal) ? Store.NumberPages(body) : body;
 		}
 
 		// ---- helpers ----
