@@ -181,7 +181,7 @@ namespace IxsaRa.RoomServer
         {
             Stop();
             // The request may have ended meanwhile; its socket is then gone already.
-            try { socket.Abort(); } catch (ObjectDisposedException) { }
+            try { socket.Abort(); } catch (Exception e) when (e is ObjectDisposedException || e is NullReferenceException) { }
         }
     }
 }
