@@ -163,6 +163,34 @@ namespace IxsaRa.Tests.AppFeatures
         }
 
         [Fact]
+        public void AnEditFormsIndicatorTurnsRedWhileTypingAndGreyOnSaveAndItsSettingsTabStartsClosed()
+        {
+            using var host = new AppStartHost();
+            host.EnterHall();
+            var form = Node("TaskForm");
+            form.SetActive(false);
+            form.AddComponent<Image>();
+            var indicator = form.AddComponent<IndecatorColor>();
+            indicator.inputField = Node("Name", form.transform).AddComponent<TMP_InputField>();
+            indicator.saveButton = NewButton("Save", form.transform);
+            indicator.registrationMode = NetworkRegistrationMode.FromLocal;
+            indicator.networkName = "TaskFormIndicator";
+            var tab = Node("SettingsTab", form.transform);
+            var tabNo = tab.AddComponent<NetworkHierarchyObject>();
+            tabNo.registrationMode = NetworkRegistrationMode.Link;
+            tabNo.networkName = "SettingsTab";
+            tab.AddComponent<ClosedTab>();
+            form.SetActive(true);
+            Assert.True(host.Until(() => indicator.IsReady() && !tab.activeSelf, 300)); // the tab folds once the room links it
+            Assert.Equal(Color.white, form.GetComponent<Image>().color);
+
+            indicator.inputField.text = "Pit 3";
+            Assert.Equal(Color.red, form.GetComponent<Image>().color);
+            indicator.saveButton.onClick.Invoke();
+            Assert.Equal(Color.grey, form.GetComponent<Image>().color);
+        }
+
+        [Fact]
         public void DranenorThemeGivesItsButtonsTheirColoursAndSpriteOnceTheyAreInTheRoom()
         {
             using var host = new AppStartHost();

@@ -112,6 +112,72 @@ namespace IxsaRa.Tests.AppFeatures
         }
 
         [Fact]
+        public void DockingAndUndockingAHandleSoundsItsClips()
+        {
+            using var rig = new Tools.ToolRig(hall => hall["draggingSettings"] = System.Text.Json.Nodes.JsonNode.Parse(
+                "{\"draggableObjects\":[{\"objectId\":\"Box1\",\"maxTransDelta\":0.3,\"maxRotDelta\":45,\"targetPoseIDs\":[1]}]," +
+                "\"targetPoses\":[{\"id\":1,\"name\":\"Slot1\",\"pos\":{\"x\":1,\"y\":1.6,\"z\":5},\"rot\":{\"x\":0,\"y\":0,\"z\":0},\"scale\":{\"x\":1,\"y\":1,\"z\":1}}]}"));
+            var handler = DockingAudioHandler.instance; // the scene's docking speaker, with its clips
+            var source = handler.GetComponent<AudioSource>();
+            AudioClip click = Resources.Load<AudioClip>("Audio/attach"), clack = Resources.Load<AudioClip>("Audio/detach");
+            handler.With("attachedClip", click).With("deattachedClip", clack);
+            var box = new GameObject("Box1");
+            box.transform.position = new Vector3(-1, 1.6f, 5);
+            box.AddComponent<BoxCollider>().size = Vector3.one * 0.3f;
+            box.AddComponent<global::TelneMex.Fixture>();
+            NexusLoaderManager.instance.loader.onAllLoaded.Invoke(new System.Collections.Generic.List<GameObject> { box });
+            Assert.True(rig.Host.Until(() => box.GetComponent<DragHandle>() != null, 200));
+            rig.Step(10);
+
+            rig.Drag(box.transform.position, new Vector3(0.9f, 1.6f, 5), frames: 5);
+            Assert.True(rig.Host.Until(() => source.clip == click && source.isPlaying, 100));
+            source.Stop();
+            rig.Drag(box.transform.position, new Vector3(-1, 1.6f, 5), frames: 5);
+            Assert.True(rig.Host.Until(() => source.clip == clack && source.isPlaying, 100));
+        }
+
+        [Fact]
+        public void AHoseBetweenTwoPointsBowsAlongItsEndTangentsAndFollowsThem()
+        {
+            Transform start = new GameObject("Pump").transform, end = new GameObject("Nozzle").transform;
+            end.position = new Vector3(2, 0, 0);
+            var hose = new GameObject("Hose");
+            hose.SetActive(false);
+            var curve = hose.AddComponent<BezierInterpolation>();
+            (curve.startPoint, curve.endPoint, curve.tangentStart, curve.tangentEnd, curve.sphereNumbers) = (start, end, Vector3.up, Vector3.up, 3);
+            hose.SetActive(true);
+            Frames(1);
+            Transform beads = curve.sphereParent.transform;
+            Assert.Equal(3, beads.childCount);
+            Assert.Equal(new Vector3(1, 0.75f, 0), beads.GetChild(1).position); // handles of half the span, straight up
+
+            end.position = new Vector3(4, 0, 0);
+            Frames(1);
+            Assert.Equal(new Vector3(2, 1.5f, 0), beads.GetChild(1).position);
+            Assert.Equal(end.position, beads.GetChild(2).position);
+        }
+
+        [Fact]
+        public void ThePitHidesWhileTheHeadsetShowsTheRealRoom()
+        {
+            using var host = new AppStartHost();
+            host.EnterHall();
+            var pit = SceneFields.InactiveRoot("Pit");
+            GameObject.CreatePrimitive(PrimitiveType.Cube).transform.SetParent(pit.transform);
+            pit.AddComponent<HidePitObj>();
+            pit.SetActive(true);
+            Frames(1);
+            var wall = pit.GetComponentInChildren<Renderer>();
+            Assert.True(wall.enabled);
+
+            IxsaRa.ViewingSetupModule.ViewingSetupManager.instance.GetViewingSetup().deviceType = IxsaRa.ViewingSetupModule.ViewingSetup.DeviceType.META_QUEST;
+            LightingAndVisualizationManager.instance.EnablePassthroughMode(true);
+            Assert.False(wall.enabled);
+            LightingAndVisualizationManager.instance.EnablePassthroughMode(false);
+            Assert.True(wall.enabled);
+        }
+
+        [Fact]
         public void HideChildrenHidesAllOrSingleChildrenAndShowingAllForgetsTheSingleOnes()
         {
             var group = new GameObject("Layers");
