@@ -146,7 +146,7 @@ namespace IxsaRa.Tests.AppFeatures
             Set(ui, "micButton", mic);
             Set(ui, "canvas", canvas.AddComponent<Canvas>());
             canvas.SetActive(true);
-            Assert.True(host.Until(() => peer.IsReady() && WebViewMessenger.Instance.isReady, 300));
+            Assert.True(host.Until(() => peer.IsReady() && WebViewMessenger.Instance.isReady));
             string Icon() { Frames(2); return mic.GetComponent<Image>().sprite.name; }
             Assert.Equal("unmute", Icon());
 
@@ -181,7 +181,7 @@ namespace IxsaRa.Tests.AppFeatures
             tabNo.networkName = "SettingsTab";
             tab.AddComponent<ClosedTab>();
             form.SetActive(true);
-            Assert.True(host.Until(() => indicator.IsReady() && !tab.activeSelf, 300)); // the tab folds once the room links it
+            Assert.True(host.Until(() => indicator.IsReady() && !tab.activeSelf)); // the tab folds once the room links it
             Assert.Equal(Color.white, form.GetComponent<Image>().color);
 
             indicator.inputField.text = "Pit 3";
@@ -208,7 +208,7 @@ namespace IxsaRa.Tests.AppFeatures
             button.registrationMode = NetworkRegistrationMode.FromLocal;
             button.networkName = "ThemedButton";
             go.SetActive(true);
-            Assert.True(host.Until(button.IsReady, 300));
+            Assert.True(host.Until(button.IsReady));
             Frames(1);
 
             Assert.Same(theme.buttonSprite, go.GetComponent<Image>().sprite);

@@ -43,7 +43,7 @@ namespace IxsaRa.Tests.AppFeatures
 
             question.SetActive(false); // the user answered: the answer page shows
             answerGo.SetActive(true);
-            Assert.True(host.Until(answer.IsReady, 300));
+            Assert.True(host.Until(answer.IsReady));
             Frames(5);
             back.onClick.Invoke();
             Assert.True(host.Until(() => question.activeSelf && !answerGo.activeSelf, 50));

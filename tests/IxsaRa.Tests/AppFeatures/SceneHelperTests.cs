@@ -36,7 +36,7 @@ namespace IxsaRa.Tests.AppFeatures
             box.SetActive(true);
 
             BehaviorManager.instance.ImportFromUrl(host.Backend.BaseUrl + "/content/press.json");
-            Assert.True(host.Until(() => BehaviorManager.instance.GetBehaviorObjects().Count == 1, 300));
+            Assert.True(host.Until(() => BehaviorManager.instance.GetBehaviorObjects().Count == 1));
             var loaded = BehaviorManager.instance.GetBehaviorObjects()[0];
             var piston = loaded.GetComponentInChildren<DragHandle>(true).gameObject;
             Assert.Equal("Piston_draggable", piston.name);
@@ -98,7 +98,7 @@ namespace IxsaRa.Tests.AppFeatures
             var siren = zone.AddComponent<AudioSource>();
             zone.AddComponent<DangerousAreaSoundTrigger>();
             zone.SetActive(true);
-            Assert.True(host.Until(volume.IsReady, 300));
+            Assert.True(host.Until(volume.IsReady));
             var worker = new GameObject("Worker");
             worker.transform.position = new Vector3(5, 0, 0);
             worker.AddComponent<SphereCollider>().radius = 0.2f;
@@ -211,7 +211,7 @@ namespace IxsaRa.Tests.AppFeatures
             sun.registrationMode = global::TelneMex.NetworkRegistrationMode.Link;
             sun.networkName = "Sun";
             go.SetActive(true);
-            Assert.True(host.Until(sun.IsReady, 300));
+            Assert.True(host.Until(sun.IsReady));
             var head = AvatarManager.instance.GetLocalAvatar().GetHeadGO().transform;
             head.rotation = Quaternion.Euler(0, 100, 0);
             Frames(1);
