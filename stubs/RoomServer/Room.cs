@@ -236,7 +236,9 @@ namespace IxsaRa.RoomServer
                 o.owner = sender.id;
                 objects[o.id] = o;
                 if (name != null) linkedByName[name] = o.id;
-                SendState(sender, o);
+                // The linker holds these values already (and may have changed them since it sent
+                // them): the reply gives it the id only, not its own values back.
+                sender.Send(RegisterFrame(o, false));
                 return;
             }
             if (id == 0) throw new InvalidOperationException("register without id");
@@ -309,7 +311,7 @@ namespace IxsaRa.RoomServer
             foreach (var index in o.contributions.Keys) client.Send(AggregateFrame(o, index));
         }
 
-        byte[] RegisterFrame(RoomObject o)
+        byte[] RegisterFrame(RoomObject o, bool withProperties = true)
         {
             byte mask = (byte)(o.level & 0x0f);
             if (o.owner != 0) mask |= 0x80;
@@ -332,7 +334,7 @@ namespace IxsaRa.RoomServer
                     w.VarUInt(t.parent);
                 }
             }
-            return w.Bytes(o.registeredProperties).ToArray();
+            return (withProperties ? w.Bytes(o.registeredProperties) : w).ToArray();
         }
 
         // ---- transforms ----

@@ -86,7 +86,7 @@ namespace IxsaRa.Tests.AppFeatures
             Assert.True(frames < 200);
             Frames(10, 0.05f); // half way from the 2nd to the 3rd pose, in the path's space
             Assert.True(Vector3.Distance(new Vector3(1, 1.5f, 0), target.transform.position) < 0.06f, target.transform.position + " " + string.Join(",", indices) + " f" + frames + " own " + animator.IsOwnedByMe());
-            Assert.Equal(new[] { -1, 0, 1 }, indices);
+            Assert.Equal(new[] { 0, 1 }, indices); // from the start pose on; the room does not send the linker its own -1 back
         }
 
         [Fact]
