@@ -208,5 +208,26 @@ namespace IxsaRa.Tests.AppFeatures
             Assert.True(host.Until(() => shownFrame == null));
             Assert.Null(Stored<ContentFrameAnnotation>(host, "contentFrame", frame.id));
         }
+
+        [Fact]
+        public void ContentFramesPictureIsShownAndSavedBackWithTheFrame()
+        {
+            using var host = EditableHall();
+            ContentFramesManager.instance.contentFramePrefab = Resources.Load<GameObject>("Annotations/UIContentFrame");
+            var frame = Add(host, "contentFrame", new ContentFrameAnnotation { position = new Vector3(0, 2, 0), scale = 0.02f, sizeFactor = 300, visibilityRange = new Range<float>(0, 10), imageUrl = "Textures/Pump" });
+            ContentFramesManager.instance.Clear();
+            ContentFramesManager.instance.Init(AppStartHost.HallId, true);
+            GameObject shownGo = null;
+            Assert.True(host.Until(() => (shownGo = GameObject.Find("UIContentFrameAnnotation" + frame.id)) != null, 600));
+            var shown = shownGo.GetComponent<UIContentFrame>();
+            Assert.Equal("Textures/Pump", shown.GetPropertyValueAsString("image"));
+            Assert.True(shown.transform.Find("Layout/Picture").gameObject.activeSelf);
+
+            shown.SetPropertyValueFromString("image", "Textures/Valve"); // another picture, then saved: the record is rebuilt from the frame
+            ContentFramesManager.instance.UpdateAnnotationJson(frame.id);
+            Assert.True(host.Until(() => Stored<ContentFrameAnnotation>(host, "contentFrame", frame.id).imageUrl == "Textures/Valve"));
+            shown.SetPropertyValueFromString("image", "");
+            Assert.False(shown.transform.Find("Layout/Picture").gameObject.activeSelf); // no picture: hidden
+        }
     }
 }

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace IxsaRa.Tests.AppMZ
 {
-    /// <summary>A text field of an annotation prefab: the string property its annotation writes by name ("title", "pageIndex", ...), shown on its text.</summary>
+    /// <summary>A text field of an annotation prefab: the string property its annotation writes by name ("title", "text", "pageIndex"), shown on its text. Nothing in the project names the component that provides these.</summary>
     public class PrefabTextField : global::TelneMex.NetworkBehaviour
     {
         public string property;
@@ -117,7 +117,6 @@ namespace IxsaRa.Tests.AppMZ
             instruction.content = Rect("Content", scroll.transform);
             instruction.content.AddComponent<ImageProperty>();
             instruction.image = Rect("Image", instruction.content.transform).AddComponent<Image>();
-            instruction.image.gameObject.AddComponent<PrefabTextField>().property = "image";
             TMP_Text title = Field(instruction.content.transform, "Title", "title"), body = Field(instruction.content.transform, "BodyText", "text");
             GameObject footer = Rect("Footer", prefab.transform);
             TMP_Text index = Field(footer.transform, "PagesIndexText", "pageIndex");
