@@ -98,8 +98,9 @@ namespace UnityEngine.Networking
             Task.Run(async () =>
             {
                 await Run();
-                isDone = true;
-                op.Complete();
+                // Unity marks a request done in its player loop, never between two statements of a coroutine's
+                // step: done on the main thread, so a coroutine yielding it resumes in a later frame.
+                StandIn.Player.Post(() => { isDone = true; op.Complete(); });
             });
             return op;
         }

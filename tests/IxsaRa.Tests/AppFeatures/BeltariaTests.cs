@@ -92,6 +92,9 @@ namespace IxsaRa.Tests.AppFeatures
             return host;
         }
 
+        /// <summary>Frames at the wall clock's pace until a server's answer has come, up to 10 s.</summary>
+        static bool Within(System.Func<bool> condition) => UnityEngine.StandIn.Player.StepUntil(condition, AppStartHost.Dt, 600, 17);
+
         static void Tap(string action)
         {
             InputAction a = VRSP_Controls.gamepad.FindAction(action);
@@ -117,11 +120,12 @@ namespace IxsaRa.Tests.AppFeatures
             Set(statesGO.AddComponent<vBELTARIA.MachineStates>(), "debugText", new List<TMP_Text> { text });
             statesGO.SetActive(true);
             var (_, arm, _, _, _) = BuildArm(inRoom: true);
+            Assert.True(Within(arm.IsReady)); // linked in the room: an arm with no id yet never hears back about its lock
 
             Tap("ArmActions/StartSuction"); // the motor is off: no suction
             Assert.Equal(0, arm.GetSuctionStrength());
             Tap("ArmActions/StartMotor");
-            Assert.True(host.Until(() => arm.GetMotorRPM() == 1, 200));
+            Assert.True(Within(() => arm.GetMotorRPM() == 1)); // the motor starts once the room grants the arm's lock
             Tap("ArmActions/StartSuction");
             Assert.Equal(1, arm.GetSuctionStrength()); // the selected strength starts at Low
             VRSP_Controls.gamepad.FindAction("ArmActions/SuctionModeLeft").Press();
@@ -289,10 +293,10 @@ namespace IxsaRa.Tests.AppFeatures
             stored.results.Add(new TaskResult { userName = "slow", time = 600000 });
             TaskData added = null;
             TaskDatabaseManager.instance.AddTask(stored, (t, e) => added = t);
-            Assert.True(host.Until(() => added != null, 300));
+            Assert.True(Within(() => added != null));
 
             tasks.ImportFromDatabase();
-            Assert.True(host.Until(() => tasks.GetAvailableTasks().Count == 1, 300));
+            Assert.True(Within(() => tasks.GetAvailableTasks().Count == 1));
             tasks.SetActiveTaskID(added.id);
             Frames(3);
             var targets = tasks.GetComponentsInChildren<TaskTargetObj>();
@@ -314,12 +318,12 @@ namespace IxsaRa.Tests.AppFeatures
             Assert.Equal(new[] { 1, 2, 3 }, collected);
 
             TaskData saved = null;
-            Assert.True(host.Until(() =>
+            Assert.True(Within(() =>
             {
                 TaskDatabaseManager.instance.GetTask(added.id, (t, e) => saved = t);
                 Frames(5);
                 return saved != null && saved.results.Count == 2;
-            }, 300));
+            }));
             Assert.Equal(new[] { "tester", "slow" }, saved.results.ConvertAll(r => r.userName)); // ranked by score
             Assert.True(saved.results[0].time >= 0 && saved.results[0].time < 600000);
             Assert.Equal(600000 + 2 + 5 * 3, tasks.CalculateTaskScore(new TaskResult { time = 600000, totalCollisions = 5, criticalCollisions = 3 }));

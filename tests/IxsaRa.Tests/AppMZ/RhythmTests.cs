@@ -34,6 +34,12 @@ namespace IxsaRa.Tests.AppMZ
             Assert.True(Pump(() => metronome.IsReady()));
         }
 
+        /// <summary>
+        /// Waits run their frames in real time too: frames faster than the wall clock carry the room clock ahead of the
+        /// server's, and a clock more than 1 s ahead snaps back, leaving the metronome's last beat in its future.
+        /// </summary>
+        new static bool Pump(Func<bool> until, int frames = 500) => Player.StepUntil(until, 0.02f, frames, 20);
+
         /// <summary>Frames in real time (the room clock follows the frames and the server's time samples); after each the shown beat is the room time's.</summary>
         void Beats(float seconds, float beatTime, bool check = true)
         {

@@ -62,7 +62,8 @@ namespace IxsaRa.Tests.UI
             return connection;
         }
 
-        static bool Pump(Func<bool> until, int frames = 400) => Player.StepUntil(until, 0.02f, frames, 3);
+        /// <summary>Frames at the wall clock's pace (game time never outruns the room's ping timeout) until the condition holds, up to 8 s.</summary>
+        static bool Pump(Func<bool> until, int frames = 400) => Player.StepUntil(until, 0.02f, frames, 20);
 
         /// <summary>
         /// The same control in both clients' scenes (under a root per client), placed with its scene fields
