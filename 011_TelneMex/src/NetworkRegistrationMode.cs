@@ -11,8 +11,6 @@ namespace TelneMex
         LinkFromAncestor,
         LocalOnly,
         Global,
-        Auto,
-        AUTOMATIC = Auto,
         NONE,
         Manual,
         ASSIGN,
@@ -22,6 +20,9 @@ namespace TelneMex
         PERSISTENT_MANUALLY,
         NoNetworkObject,
         AutoGameObject,
-        LocalCreateFullSync
+        LocalCreateFullSync,
+        // Scene objects named uniquely on every client: linked by name. Aliases at the end, so no member after them moves.
+        Auto = Link,
+        AUTOMATIC = Link
     }
 }

@@ -12,6 +12,17 @@ namespace IxsaRa.Tests.Build15
 {
     /// <summary>The vario drive's speed knob: StelleinheitManipulatorCreator equips the scene object's linked Nexus twin, and the
     /// ray pointer tool turns it with the mouse (RotationManipulator) into the networked drive speed.</summary>
+    /// <summary>The other user's copy of the knob's networked value.</summary>
+    public class KnobTwin : NetworkObject
+    {
+        public float value;
+        protected override void Awake()
+        {
+            AddProperty("stelleinheitValue", new NetworkProperty<float>(v => value = v));
+            base.Awake();
+        }
+    }
+
     [Collection("Engine")]
     public class DriveKnobTests
     {
@@ -61,6 +72,12 @@ namespace IxsaRa.Tests.Build15
             Assert.Equal(90f / 500f, Mathf.Abs(v), 2); // 500 degrees of turn per unit
             Assert.Equal(v, slider.value);
             Assert.Equal(System.Math.Round(controller.CalcActualDrivingVelocity(v), 2) + " km/h", text.text);
+
+            // a second user's scene links its knob twin by the same name and shows the same speed
+            var other = AppStart.SceneSessionTests.SecondClient(rig.Host, rig.Host.Scene);
+            var theirs = (KnobTwin)NetworkObject.AddNetworkObjectComponent<KnobTwin>(new GameObject("StelleinheitNexus"), NetworkRegistrationMode.Link,
+                PersistenceLevel.Global, "StelleinheitStelleinheitManipulator", other);
+            Assert.True(UnityEngine.StandIn.Player.StepUntil(() => theirs.value == v, AppStart.AppStartHost.Dt, 600, 17));
 
             // the slider sets the speed too; below 0.5 km/h it snaps to standstill
             slider.value = 0.005f; // 0.3 km/h
