@@ -44,7 +44,9 @@ namespace IxsaRa.Core
 
         public ViewingSetup GetViewingSetup()
         {
-            if (!isLocal || ViewingSetupManager.instance == null)
+            // A reference test, not Unity's destroyed-equals-null: while the scene is torn down the manager may be gone
+            // before a caller's OnDisable, whose destroyed rig still answers its fields as in Unity.
+            if (!isLocal || ViewingSetupManager.instance is null)
             {
                 return null;
             }
