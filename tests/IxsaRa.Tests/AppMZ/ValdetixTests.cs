@@ -23,7 +23,7 @@ namespace IxsaRa.Tests.AppMZ
             root.SetActive(true);
             host.Until(() => false, 2);
             Camera eye = UserManager.instance.GetLocalUser().GetViewingSetup().GetCameraGO(0).GetComponent<Camera>();
-            Assert.NotNull(eye.transform.Find("CameraCollisionResponse(Clone)")); // the camera's collision body
+            Assert.NotNull(eye.transform.Find("CameraCollisionResponse(Clone)").GetComponent<CollisionResponse>()); // the camera's collision body
             Steering steering = UserManager.instance.GetLocalUser().GetNavigationPlatform().GetComponentInChildren<Steering>();
             Assert.NotNull(steering);
 
