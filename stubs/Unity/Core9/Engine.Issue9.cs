@@ -147,9 +147,12 @@ namespace UnityEngine
 
     public static class ScreenCapture
     {
-        /// <summary>Nothing is rendered: no file is written; the requested path is recorded for the host.</summary>
-        public static string LastRequestedPath { get; private set; }
-        public static void CaptureScreenshot(string filename) => LastRequestedPath = filename;
+        /// <summary>Nothing is rendered: the file written is a blank PNG of the screen's size.</summary>
+        public static void CaptureScreenshot(string filename)
+        {
+            using var file = System.IO.File.Create(filename);
+            new StbImageWriteSharp.ImageWriter().WritePng(new byte[Screen.width * Screen.height * 4], Screen.width, Screen.height, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, file);
+        }
     }
 
     public partial class Camera
@@ -160,8 +163,16 @@ namespace UnityEngine
 
     public partial class Texture2D
     {
-        /// <summary>The stand-in renders nothing and has no JPEG encoder: an empty readback (no bytes).</summary>
-        public byte[] EncodeToJPG(int quality = 75) => new byte[0];
+        /// <summary>The texture's pixels as a JPEG (StbImageWriteSharp); rows are written top first.</summary>
+        public byte[] EncodeToJPG(int quality = 75)
+        {
+            int row = width * 4;
+            byte[] topFirst = new byte[Pixels.Length];
+            for (int y = 0; y < height; y++) System.Buffer.BlockCopy(Pixels, (height - 1 - y) * row, topFirst, y * row, row);
+            using var stream = new System.IO.MemoryStream();
+            new StbImageWriteSharp.ImageWriter().WriteJpg(topFirst, width, height, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, stream, quality);
+            return stream.ToArray();
+        }
     }
 }
 

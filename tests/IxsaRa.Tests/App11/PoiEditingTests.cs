@@ -1,7 +1,9 @@
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json.Nodes;
+using IxsaRa.Core;
 using IxsaRa.POI;
 using IxsaRa.Tests.AppStart;
 using Xunit;
@@ -12,13 +14,40 @@ namespace IxsaRa.Tests.App11
     [Collection("Engine")]
     public class PoiEditingTests
     {
-        static JsonArray StoredPois(AppStartHost host)
+        static HttpClient SignedIn(AppStartHost host)
         {
             var http = new HttpClient();
             var login = new StringContent("{\"email\":\"tester@example.org\",\"password\":\"tester-password\"}", Encoding.UTF8, "application/json");
             string token = JsonNode.Parse(http.PostAsync(host.Backend.BaseUrl + "/auth/login/", login).Result.Content.ReadAsStringAsync().Result)["token"].ToString();
             http.DefaultRequestHeaders.Add("Authorization", "Token " + token);
-            return JsonNode.Parse(http.GetStringAsync(host.Backend.BaseUrl + "/scenes/" + AppStartHost.HallId + "/pois/").Result)["pois"].AsArray();
+            return http;
+        }
+
+        static JsonArray StoredPois(AppStartHost host) =>
+            JsonNode.Parse(SignedIn(host).GetStringAsync(host.Backend.BaseUrl + "/scenes/" + AppStartHost.HallId + "/pois/").Result)["pois"].AsArray();
+
+        [Fact]
+        public void PreviewOfTheSelectedPoiIsUploadedAsAPictureAndTheScreenshotKeySavesOne()
+        {
+            using var host = new AppStartHost();
+            SeedPois(host, Poi("Entrance", 5, Pose("Default", 1, 2)));
+            host.Build();
+            Assert.True(host.Until(host.InLobby));
+            host.StartSessionInHall();
+            Assert.True(host.Until(() => host.SceneLoaded() && POIManager.instance.availablePOIs.Count == 1));
+            var pois = POIManager.instance;
+
+            pois.SetSelectedPOI(pois.availablePOIs[0]);
+            var shot = pois.CapturePreviewScreenshot();
+            Assert.True(host.Until(() => shot.IsCompleted));
+            Assert.True(shot.Result);
+            byte[] preview = SignedIn(host).GetByteArrayAsync(host.Backend.BaseUrl + "/scenes/" + AppStartHost.HallId + "/pois/" + pois.availablePOIs[0].id + "/upload/image/").Result;
+            Assert.Equal(new byte[] { 0xFF, 0xD8 }, preview.Take(2)); // a JPEG
+
+            string folder = Path.Combine(DataCacheManager.instance.diskCachePath, "screenshots");
+            var key = ApplicationManager.instance.ixsaraIA.FindAction("ScreenshotKey");
+            key.Press(); UnityEngine.StandIn.Player.Step(AppStartHost.Dt); key.Release(); UnityEngine.StandIn.Player.Step(AppStartHost.Dt);
+            Assert.Single(Directory.GetFiles(folder, "Screenshot_*.png"));
         }
 
         [Fact]

@@ -44,6 +44,7 @@ namespace IxsaRa.Utility
                     {
                         if ("" != DataCacheManager.instance.diskCachePath)
                         {
+                            TakeScreenshot();
                         }
                     }
                 }
