@@ -19,18 +19,8 @@ namespace IxsaRa.Tests.App11
         public void ScenePlaneHangsOnItsFixtureClipsTheSubgroupsObjectsAndFollowsTheFixturesVisibility()
         {
             using var host = new AppStartHost(glod: true, editHall: hall => hall["clippingPlaneSettings"] = JsonNode.Parse(Cut));
-            host.Build();
-            Assert.True(host.Until(host.InLobby));
-            var glod = GLoDLoaderManager.instance;
-            bool checkedLicence = false;
-            glod.glodRuntimeInitializedEvent.AddListener(() => checkedLicence = true);
-            UserManager.instance.GetLocalUser().GetviewingSetupPlatformGO().transform.localPosition = new Vector3(0, 0, -8);
-            host.StartSessionInHall();
-            Assert.True(host.Until(() => checkedLicence));
-            Assert.False(glod.glodRuntime.IsRunning()); // the licence stand-in refuses; the runtime is run as Initialize does once granted
-            glod.glodRuntime.Run(UserManager.instance.GetLocalUser().GetViewingSetup().GetCameraGO(0).GetComponent<Camera>(), false);
-            Assert.True(host.Until(host.SceneLoaded));
-            GLoDObject pipe = glod.glodRuntime.GetGLoDObjects().Single(o => o.name == "Pipe_1"), tank = glod.glodRuntime.GetGLoDObjects().Single(o => o.name == "Tank_1");
+            var objects = SceneSessionTests.StreamedHall(host);
+            GLoDObject pipe = objects.Single(o => o.name == "Pipe_1"), tank = objects.Single(o => o.name == "Tank_1");
 
             var plane = Object.FindAnyObjectByType<ClippingPlane.ClippingPlane>(); // made by the ClippingPlaneManager from the Resources prefab
             Assert.NotNull(plane);

@@ -26,16 +26,21 @@ namespace IxsaRa.Tests.App11
         static JsonArray StoredPois(AppStartHost host) =>
             JsonNode.Parse(SignedIn(host).GetStringAsync(host.Backend.BaseUrl + "/scenes/" + AppStartHost.HallId + "/pois/").Result)["pois"].AsArray();
 
-        [Fact]
-        public void PreviewOfTheSelectedPoiIsUploadedAsAPictureAndTheScreenshotKeySavesOne()
+        static POIManager HallWithOnePoi(AppStartHost host)
         {
-            using var host = new AppStartHost();
             SeedPois(host, Poi("Entrance", 5, Pose("Default", 1, 2)));
             host.Build();
             Assert.True(host.Until(host.InLobby));
             host.StartSessionInHall();
             Assert.True(host.Until(() => host.SceneLoaded() && POIManager.instance.availablePOIs.Count == 1));
-            var pois = POIManager.instance;
+            return POIManager.instance;
+        }
+
+        [Fact]
+        public void PreviewOfTheSelectedPoiIsUploadedAsAPictureAndTheScreenshotKeySavesOne()
+        {
+            using var host = new AppStartHost();
+            var pois = HallWithOnePoi(host);
 
             pois.SetSelectedPOI(pois.availablePOIs[0]);
             var shot = pois.CapturePreviewScreenshot();
@@ -54,12 +59,7 @@ namespace IxsaRa.Tests.App11
         public void PoisAreAddedUpdatedAndDeletedInTheBackend()
         {
             using var host = new AppStartHost();
-            SeedPois(host, Poi("Entrance", 5, Pose("Default", 1, 2)));
-            host.Build();
-            Assert.True(host.Until(host.InLobby));
-            host.StartSessionInHall();
-            Assert.True(host.Until(() => host.SceneLoaded() && POIManager.instance.availablePOIs.Count == 1));
-            var pois = POIManager.instance;
+            var pois = HallWithOnePoi(host);
 
             var added = pois.AddNewPOI("Tank");
             Assert.True(host.Until(() => added.IsCompleted));

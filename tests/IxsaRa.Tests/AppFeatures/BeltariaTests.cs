@@ -260,10 +260,9 @@ namespace IxsaRa.Tests.AppFeatures
             Assert.False(pitSource.isPlaying);
         }
 
-        [Fact]
-        public void TaskSessionLoadsTasksSpawnsTargetsCollectsThemInGroupOrderAndSavesTheRankedResult()
+        /// <summary>The collision control and the task database of the hall, as the scene holds them.</summary>
+        internal static void AddTaskDatabase()
         {
-            using var host = InHallScene();
             var collisions = new GameObject("CollisionControl");
             collisions.SetActive(false);
             Offline(collisions.AddComponent<CollisionControl>());
@@ -272,6 +271,13 @@ namespace IxsaRa.Tests.AppFeatures
             dbGO.SetActive(false);
             Set(dbGO.AddComponent<TaskDatabaseManager>(), "taskSceneID", AppStartHost.HallId);
             dbGO.SetActive(true);
+        }
+
+        [Fact]
+        public void TaskSessionLoadsTasksSpawnsTargetsCollectsThemInGroupOrderAndSavesTheRankedResult()
+        {
+            using var host = InHallScene();
+            AddTaskDatabase();
             var (_, arm, _, _, _) = BuildArm();
             var tasks = TaskManager.instance;
 

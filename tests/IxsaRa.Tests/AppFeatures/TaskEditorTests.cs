@@ -20,14 +20,7 @@ namespace IxsaRa.Tests.AppFeatures
         static TaskManager TaskRoom(AppStartHost host)
         {
             host.EnterHall();
-            var collisions = new GameObject("CollisionControl");
-            collisions.SetActive(false);
-            Offline(collisions.AddComponent<CollisionControl>());
-            collisions.SetActive(true);
-            var dbGO = new GameObject("TaskDatabase");
-            dbGO.SetActive(false);
-            Set(dbGO.AddComponent<TaskDatabaseManager>(), "taskSceneID", AppStartHost.HallId);
-            dbGO.SetActive(true);
+            BeltariaTests.AddTaskDatabase();
 
             var taskPrefab = Prefab("TaskPrefab");
             Offline(taskPrefab.AddComponent<TaskDataObj>());

@@ -112,7 +112,7 @@ namespace IxsaRa.Tests.AppStart
     
         /// <summary>The hall with two streamed GLoD models, started behind the licence check the way
         /// tests/GraphicsContent do: the check refuses, then the runtime runs as Initialize does once granted.</summary>
-        static List<GLoDObject> StreamedHall(AppStartHost host)
+        internal static List<GLoDObject> StreamedHall(AppStartHost host)
         {
             var s = host.Build();
             Assert.True(host.Until(host.InLobby));
