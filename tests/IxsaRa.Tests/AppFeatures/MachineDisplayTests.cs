@@ -94,7 +94,7 @@ namespace IxsaRa.Tests.AppFeatures
             return label;
         }
 
-        static T InRoom<T>(GameObject go, string name) where T : NetworkObject
+        internal static T InRoom<T>(GameObject go, string name) where T : NetworkObject
         {
             var n = go.AddComponent<T>();
             n.registrationMode = NetworkRegistrationMode.Link;

@@ -10,14 +10,6 @@ namespace IxsaRa.Tests.AppFeatures
     [Collection("Engine")]
     public class QuizPanelTests : UiScene
     {
-        static T Linked<T>(GameObject go, string name) where T : NetworkObject
-        {
-            var c = go.AddComponent<T>();
-            c.registrationMode = NetworkRegistrationMode.Link;
-            c.networkName = name;
-            return c;
-        }
-
         [Fact]
         public void QuizPanelsSitOnTheMonitorTheAnswerLeadsBackAndReopeningStartsAtTheQuestion()
         {
@@ -29,11 +21,11 @@ namespace IxsaRa.Tests.AppFeatures
             var root = Node("QuizPanels");
             root.SetActive(false);
             var question = Node("Question", root.transform);
-            Linked<QuizManager>(question, "Quiz");
+            MachineDisplayTests.InRoom<QuizManager>(question, "Quiz");
             var answerGo = Node("Answer", root.transform);
             answerGo.SetActive(false);
             var back = Node("Back", answerGo.transform).AddComponent<Button>();
-            var answer = Linked<AnswerPanel>(answerGo, "QuizAnswer");
+            var answer = MachineDisplayTests.InRoom<AnswerPanel>(answerGo, "QuizAnswer");
             answer.backToQuiz = back;
             answer.QuizPanel = question;
             root.AddComponent<AttachQuizPanels>();

@@ -28,7 +28,7 @@ namespace IxsaRa.Tests.AppMZ
     [Collection("Engine")]
     public class AnnotationTests
     {
-        static T Net<T>(T obj, string name) where T : NetworkObject
+        internal static T Net<T>(T obj, string name) where T : NetworkObject
         {
             obj.networkName = name;
             obj.registrationMode = NetworkRegistrationMode.FromLocal;

@@ -17,12 +17,6 @@ namespace IxsaRa.Tests.AppMZ
     [Collection("Engine")]
     public class ListViewAppTests
     {
-        static T Net<T>(T obj, string name) where T : NetworkObject
-        {
-            obj.networkName = name;
-            obj.registrationMode = NetworkRegistrationMode.FromLocal;
-            return obj;
-        }
 
         static GameObject Rect(string name, Transform parent)
         {
@@ -36,7 +30,7 @@ namespace IxsaRa.Tests.AppMZ
         {
             GameObject go = Rect(name, parent);
             var scroll = go.AddComponent<ScrollRect>();
-            var view = Net(go.AddComponent<T>(), name);
+            var view = AnnotationTests.Net(go.AddComponent<T>(), name);
             scroll.viewport = Rect("Viewport", go.transform).GetComponent<RectTransform>();
             view.slot = Rect("Content", scroll.viewport);
             scroll.content = view.slot.GetComponent<RectTransform>();
@@ -64,9 +58,9 @@ namespace IxsaRa.Tests.AppMZ
             // the scene selection menu, as the tool opens it: a drag handle holding the menu
             GameObject handle = Rect("SceneSelectionMenu", null);
             handle.SetActive(false);
-            Net(handle.AddComponent<DragHandle>(), "SceneSelectionMenu");
+            AnnotationTests.Net(handle.AddComponent<DragHandle>(), "SceneSelectionMenu");
             GameObject menu = Rect("Menu", handle.transform);
-            Net(menu.AddComponent<NetworkObject>(), "SceneSelectionMenuContent");
+            AnnotationTests.Net(menu.AddComponent<NetworkObject>(), "SceneSelectionMenuContent");
             var list = ListView<SceneListView>(menu.transform, "SceneList", row);
             Rect("CloseButton", menu.transform).AddComponent<Button>();
             Rect("SwitchSceneButton", menu.transform).AddComponent<Button>();
@@ -102,7 +96,7 @@ namespace IxsaRa.Tests.AppMZ
             panel.SetActive(false);
             var scroll = panel.AddComponent<ScrollRect>();
             panel.AddComponent<ActiveSubgroupsInfoTable>(); // listens before its list registers
-            var list = Net(panel.AddComponent<StringListUIListView>(), "SubgroupsList");
+            var list = AnnotationTests.Net(panel.AddComponent<StringListUIListView>(), "SubgroupsList");
             scroll.viewport = Rect("Viewport", panel.transform).GetComponent<RectTransform>();
             list.slot = Rect("Content", scroll.viewport);
             scroll.content = list.slot.GetComponent<RectTransform>();
