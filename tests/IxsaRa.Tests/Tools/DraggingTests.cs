@@ -44,6 +44,21 @@ namespace IxsaRa.Tests.Tools
             Assert.Equal("", slot.GetDockedObjectId());
         }
         [Fact]
+        public void ASceneObjectDraggedHereMovesOnTheOtherUsersClient()
+        {
+            using var rig = new ToolRig(Dragging);
+            var box = Box(rig);
+            // the other user's scene holds the same object, linked by its name
+            var other = AppStart.SceneSessionTests.SecondClient(rig.Host, rig.Host.Scene);
+            var theirs = global::TelneMex.NetworkObject.AddNetworkObjectComponent<NetworkVisualObject>(new GameObject("Box1"),
+                global::TelneMex.NetworkRegistrationMode.Link, global::TelneMex.PersistenceLevel.Session, "Box1", other);
+            Assert.True(rig.Host.Until(theirs.IsReady));
+
+            rig.Drag(box.transform.position, new Vector3(-1, 2.4f, 5), frames: 5); // out of the slot's reach
+            Assert.True(box.transform.position.y > 2f);
+            Assert.True(rig.Host.Until(() => Vector3.Distance(theirs.transform.position, box.transform.position) < 1e-3f));
+        }
+        [Fact]
         public void AChangeOfTheActivePoiEndsARunningDrag()
         {
             using var rig = new ToolRig(Dragging);
