@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Text.Json.Nodes;
 using IxsaRa.Core;
 using IxsaRa.Database;
+using IxsaRa.GLoD;
 using IxsaRa.Tests.AppStart;
 using IxsaRa.Tests.Behavior;
 using IxsaRa.Textures;
@@ -100,6 +101,35 @@ namespace IxsaRa.Tests.AppMZ
                 return Vector3.Distance(new Vector3(3, 0, 1), position) < 1e-3f;
             }, 300));
             Assert.Equal(90f, rotation.eulerAngles.y, 1);
+        }
+
+        [Fact]
+        public void ModelObjectStreamsTheGlodModelAtItsSharedUrlAndParentsIt()
+        {
+            using var host = new AppStartHost(editHall: hall => hall["memoryUsageSettings"] = new JsonObject { ["gpuMemoryPercentageLimit_GLoD_Desktop"] = 0.5 });
+            string models = System.IO.Path.Combine(host.Dir, "data", "content", "models");
+            System.IO.Directory.CreateDirectory(models);
+            System.IO.File.WriteAllBytes(System.IO.Path.Combine(models, "Pump.glb"), Tests.GraphicsContent.ContentFiles.QuadGlb(1f, new[] { 0f, 0f, 0f }, new[] { 1f, 1f, 1f, 1f },
+                Tests.GraphicsContent.ContentFiles.Png(2, 2, (x, y) => new Color32(200, 200, 200, 255))));
+            host.EnterHall();
+            var glod = GLoDLoaderManager.instance;
+            Assert.True(glod.glodRuntimeInitialized);
+            Assert.False(glod.glodRuntime.IsRunning()); // the licence stand-in refuses; the runtime is run as Initialize does once granted
+            glod.glodRuntime.Run(UserManager.instance.GetLocalUser().GetViewingSetup().GetCameraGO(0).GetComponent<Camera>(), false);
+
+            GameObject root = SceneFields.InactiveRoot("Pump");
+            var model = root.AddComponent<ModelObject>();
+            model.networkName = root.name;
+            model.registrationMode = NetworkRegistrationMode.FromLocal;
+            root.transform.position = new Vector3(0, 1, 3);
+            root.SetActive(true);
+            model.SetPropertyValueFromString("url", host.Backend.BaseUrl + "/content/models/Pump.glb");
+            Assert.True(host.Until(() => model.GetComponentInChildren<GLBObject>() != null, 600)); // loaded when ready, its node streamed in view
+            GLoDObject streamed = model.GetComponentInChildren<GLoDObject>();
+            Assert.Equal("Pump", streamed.name);
+            Assert.Same(model.transform, streamed.transform.parent);
+            Assert.Equal(model.transform.position, streamed.transform.position);
+            Assert.NotNull(streamed.GetComponent<GLoDObjectVisualizationManager>());
         }
     }
 }
