@@ -303,12 +303,11 @@ namespace IxsaRa.RoomServer
         static byte[] PropertyFrame(uint id, ushort index, byte[] value) =>
             new WireWriter(Command.SetProperty).VarUInt(id).UShort(index).Bytes(value).ToArray();
 
-        /// <summary>The Register of an object as it stands, followed by its later property values.</summary>
+        /// <summary>The Register of an object as it stands: the client makes the object ready right after reading
+        /// it, so the Register carries the current property values, not only those it was registered with.</summary>
         void SendState(ClientConnection client, RoomObject o)
         {
             client.Send(RegisterFrame(o));
-            foreach (var p in o.properties) client.Send(PropertyFrame(o.id, p.Key, p.Value));
-            foreach (var index in o.contributions.Keys) client.Send(AggregateFrame(o, index));
         }
 
         byte[] RegisterFrame(RoomObject o, bool withProperties = true)
@@ -334,7 +333,13 @@ namespace IxsaRa.RoomServer
                     w.VarUInt(t.parent);
                 }
             }
-            return (withProperties ? w.Bytes(o.registeredProperties) : w).ToArray();
+            if (!withProperties) return w.ToArray();
+            w.Bytes(o.registeredProperties);
+            // Values set since the registration follow as further index/value pairs (as the client writes them in a
+            // Register); the client reads the pairs in order, so the latest value of each property wins.
+            foreach (var p in o.properties) w.VarUInt(p.Key).Bytes(p.Value);
+            foreach (var index in o.contributions.Keys) w.VarUInt(index).Bytes(Aggregates.Combine(TypeOf(o, index), o.contributions[index].Values));
+            return w.ToArray();
         }
 
         // ---- transforms ----

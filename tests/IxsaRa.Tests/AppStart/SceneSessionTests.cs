@@ -347,5 +347,33 @@ namespace IxsaRa.Tests.AppStart
             Assert.Equal(TextAnchor.MiddleCenter, layout.childAlignment);
             Assert.Null(theirs.GetComponent<HorizontalLayoutGroup>());
         }
+
+        [Fact]
+        public void AutoPositionedObjectTakesThePoseTheRoomHoldsWhenThisClientLinksItLater()
+        {
+            using var host = new AppStartHost();
+            var s = host.EnterHall();
+            NetworkConnection other = SecondClient(host, s);
+            NetworkObject Board(string name, INetworkConnection connection)
+            {
+                var go = new GameObject(name);
+                go.AddComponent<AutoPositioningBehaviour>();
+                return NetworkObject.AddNetworkObjectComponent<NetworkBehaviourCollection>(go, NetworkRegistrationMode.Link, PersistenceLevel.Deletable, "Board", connection);
+            }
+            NetworkObject theirs = Board("TheirBoard", other);
+            Assert.True(host.Until(theirs.IsReady));
+            theirs.SetPropertyValueFromString("positioningMode", "1"); // Transform, set after the object is in the room
+            theirs.SetPropertyValueFromString("initialTransform", "{\"position\":{\"x\":1,\"y\":2,\"z\":3},\"rotation\":{\"x\":0,\"y\":0.70710677,\"z\":0,\"w\":0.70710677},\"scale\":{\"x\":2,\"y\":2,\"z\":2}}");
+            host.Until(() => false, 5);
+            bool locked = false;
+            theirs.Lock(ok => locked = ok); // answered once the server has handled the values sent before it
+            Assert.True(host.Until(() => locked));
+
+            NetworkObject mine = Board("Board", null);
+            Assert.True(host.Until(mine.IsReady));
+            Assert.Equal(new Vector3(1, 2, 3), mine.transform.localPosition);
+            Assert.Equal(90f, mine.transform.localEulerAngles.y, 1);
+            Assert.Equal(new Vector3(2, 2, 2), mine.transform.localScale);
+        }
     }
 }
