@@ -1,8 +1,10 @@
 using IxsaRa.Core;
 using IxsaRa.Navigation;
+using IxsaRa.POI;
 using IxsaRa.PVS;
 using IxsaRa.Tests.AppStart;
 using IxsaRa.Tests.Behavior;
+using IxsaRa.ViewingSetupModule;
 using UnityEngine;
 using Xunit;
 
@@ -55,6 +57,33 @@ namespace IxsaRa.Tests.AppMZ
             host.Until(() => false, 2);
             Assert.Equal(Mathf.Repeat(head.transform.eulerAngles.y - 30f, 360f), light.transform.eulerAngles.y, 1);
             Assert.Equal(50f, light.transform.eulerAngles.x, 1);
+        }
+
+        [Fact]
+        public void OnAHeadsetTheFirstMoveLaterThanEightyFramesAfterAPoiJumpLevelsTheHorizon()
+        {
+            using var host = new AppStartHost();
+            App11.PoiNavigationTests.SeedPois(host, App11.PoiNavigationTests.Poi("Tank", 0, App11.PoiNavigationTests.Pose("Default", 5, 5)));
+            host.EnterHall();
+            UserManager.instance.GetLocalUser().GetViewingSetup().deviceType = ViewingSetup.DeviceType.HMD; // the headset rig
+            new GameObject("Valdetix").AddComponent<ValdetixManager>();
+            host.Until(() => false, 2);
+            var pois = POIManager.instance;
+            Assert.True(host.Until(() => pois.availablePOIs.Count == 1));
+            Transform platform = UserManager.instance.GetLocalUser().GetNavigationPlatform().transform;
+
+            Assert.True(pois.SetActivePOIByTitle("Tank"));
+            int jump = Time.frameCount;
+            Assert.True(host.Until(() => Vector3.Distance(platform.position, new Vector3(5, 0, 5)) < 0.01f));
+            Assert.True(Time.frameCount < jump + 80);
+            platform.rotation = Quaternion.Euler(10, 90, 5); // a move right after the jump is left as it is
+            host.Until(() => false, 2);
+            Assert.Equal(10f, platform.eulerAngles.x, 1);
+
+            host.Until(() => Time.frameCount > jump + 80, 200);
+            platform.rotation = Quaternion.Euler(-10, 90, 5); // the first move once the jump has settled
+            Assert.True(host.Until(() => Mathf.Abs(Mathf.DeltaAngle(0, platform.eulerAngles.x)) < 0.01f && Mathf.Abs(Mathf.DeltaAngle(0, platform.eulerAngles.z)) < 0.01f));
+            Assert.Equal(90f, platform.eulerAngles.y, 1);
         }
     }
 }
