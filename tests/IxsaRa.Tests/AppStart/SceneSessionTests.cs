@@ -349,28 +349,31 @@ namespace IxsaRa.Tests.AppStart
         }
 
         [Fact]
-        public void AutoPositionedObjectTakesThePoseTheRoomHoldsWhenThisClientLinksItLater()
+        public void AutoPositionedObjectsTakeThePoseTheRoomHoldsWhenThisClientLinksThemLaterOrHideForOtherRoles()
         {
             using var host = new AppStartHost();
             var s = host.EnterHall();
             NetworkConnection other = SecondClient(host, s);
+            UserManager.instance.GetLocalUser().SetUserRole("Visitor");
             NetworkObject Board(string name, INetworkConnection connection)
             {
-                var go = new GameObject(name);
+                var go = new GameObject(connection == null ? name : "Their" + name);
                 go.AddComponent<AutoPositioningBehaviour>();
-                return NetworkObject.AddNetworkObjectComponent<NetworkBehaviourCollection>(go, NetworkRegistrationMode.Link, PersistenceLevel.Deletable, "Board", connection);
+                return NetworkObject.AddNetworkObjectComponent<NetworkBehaviourCollection>(go, NetworkRegistrationMode.Link, PersistenceLevel.Deletable, name, connection);
             }
-            NetworkObject theirs = Board("TheirBoard", other);
-            Assert.True(host.Until(theirs.IsReady));
+            NetworkObject theirs = Board("Board", other), theirPanel = Board("TrainerPanel", other);
+            Assert.True(host.Until(() => theirs.IsReady() && theirPanel.IsReady()));
             theirs.SetPropertyValueFromString("positioningMode", "1"); // Transform, set after the object is in the room
+            theirPanel.SetPropertyValueFromString("roleFilter", "Trainer;Operator");
             theirs.SetPropertyValueFromString("initialTransform", "{\"position\":{\"x\":1,\"y\":2,\"z\":3},\"rotation\":{\"x\":0,\"y\":0.70710677,\"z\":0,\"w\":0.70710677},\"scale\":{\"x\":2,\"y\":2,\"z\":2}}");
             host.Until(() => false, 5);
             bool locked = false;
             theirs.Lock(ok => locked = ok); // answered once the server has handled the values sent before it
             Assert.True(host.Until(() => locked));
 
-            NetworkObject mine = Board("Board", null);
-            Assert.True(host.Until(mine.IsReady));
+            NetworkObject mine = Board("Board", null), panel = Board("TrainerPanel", null);
+            Assert.True(host.Until(() => mine.IsReady() && panel.IsReady()));
+            Assert.False(panel.gameObject.activeSelf); // the visitor is not in the panel's role filter
             Assert.Equal(new Vector3(1, 2, 3), mine.transform.localPosition);
             Assert.Equal(90f, mine.transform.localEulerAngles.y, 1);
             Assert.Equal(new Vector3(2, 2, 2), mine.transform.localScale);
