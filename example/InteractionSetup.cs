@@ -30,6 +30,9 @@ namespace IxsaRa.Example
             InteractionGO.AddComponent<FlashlightToolInitializer>().supportedSessionStatesList = scene;
             InteractionGO.AddComponent<SettingsToolInitializer>().supportedSessionStatesList = scene;
             InteractionGO.AddComponent<SceneSelectionToolInitializer>().supportedSessionStatesList = scene;
+            InteractionGO.AddComponent<CreateAnnotationToolInitializer>().supportedSessionStatesList = scene;
+            InteractionGO.AddComponent<CreateContentFrameToolInitializer>().supportedSessionStatesList = scene;
+            InteractionGO.AddComponent<EditToolInitializer>().supportedSessionStatesList = scene;
             InteractionGO.AddComponent<NavigationContextMenuInitializer>().supportedSessionStatesList = scene;
             InteractionGO.AddComponent<ToolSelectionContextMenuInitializer>().supportedSessionStatesList = scene;
             InteractionGO.SetActive(true);

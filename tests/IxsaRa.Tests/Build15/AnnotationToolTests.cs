@@ -16,16 +16,8 @@ namespace IxsaRa.Tests.Build15
     [Collection("Engine")]
     public class AnnotationToolTests
     {
-        /// <summary>The hall made editable; the initializer sits on the scene's interaction setup for the Scene state and sets up
-        /// the mouse origin as InteractionSetupInitializer.InitToolSetup does for each registered tool.</summary>
-        static ToolRig Editable<TInit>() where TInit : ToolInitializerBaseClass
-        {
-            var rig = new ToolRig(hall => hall["editable"] = true);
-            var init = InteractionSetup.InteractionGO.AddComponent<TInit>();
-            init.supportedSessionStatesList = new List<ApplicationManager.SessionState> { ApplicationManager.SessionState.SCENE };
-            init.InitTool(rig.Origin, rig.Rig);
-            return rig;
-        }
+        /// <summary>The program start in the hall, made editable; the annotation and edit tools are registered with the others.</summary>
+        static ToolRig Editable() => new ToolRig(hall => hall["editable"] = true);
 
         /// <summary>A fixture wall 5 m in front of the camera, facing it.</summary>
         static GameObject FixtureWall(ToolRig rig)
@@ -53,7 +45,7 @@ namespace IxsaRa.Tests.Build15
         [Fact]
         public void HoldingOnAFixtureCreatesALabelAnnotationStoredByTheBackend()
         {
-            using var rig = Editable<CreateAnnotationToolInitializer>();
+            using var rig = Editable();
             LabelAnnotationsManager.instance.annotationLabelPrefabs = new List<Canvas> { Resources.Load<Canvas>("Annotations/UILabelAnnotation") };
             var wall = FixtureWall(rig);
             rig.Select<CreateAnnotationTool>();
@@ -69,7 +61,7 @@ namespace IxsaRa.Tests.Build15
         [Fact]
         public void HoldingOnAnObjectOutsideAnyFixtureCreatesNoLabel()
         {
-            using var rig = Editable<CreateAnnotationToolInitializer>();
+            using var rig = Editable();
             LabelAnnotationsManager.instance.annotationLabelPrefabs = new List<Canvas> { Resources.Load<Canvas>("Annotations/UILabelAnnotation") };
             Transform cam = rig.Camera.transform;
             var wall = rig.Wall(cam.position + cam.forward * 5f, new Vector3(2, 2, 2));
@@ -86,7 +78,7 @@ namespace IxsaRa.Tests.Build15
         [Fact]
         public void HoldingOnAFixtureCreatesAContentFrameAndReleasingSavesIt()
         {
-            using var rig = Editable<CreateContentFrameToolInitializer>();
+            using var rig = Editable();
             ContentFramesManager.instance.contentFramePrefab = Resources.Load<GameObject>("Annotations/UIContentFrame");
             var wall = FixtureWall(rig);
             var log = new List<string>();
@@ -105,7 +97,7 @@ namespace IxsaRa.Tests.Build15
         [Fact]
         public void ClickingAnEditableObjectWithTheEditToolOpensItsEditor()
         {
-            using var rig = Editable<EditToolInitializer>();
+            using var rig = Editable();
             Transform cam = rig.Camera.transform;
             var wall = rig.Wall(cam.position + cam.forward * 5f, new Vector3(2, 2, 2));
             var prefabs = new GameObject("Prefabs");

@@ -13,7 +13,7 @@ namespace IxsaRa.Tests.Tools
         {
             using var rig = new ToolRig();
             var tools = InteractionSetupInitializer.instance.GetInitializedTools(rig.Origin).Select(t => t.toolName).ToList();
-            Assert.Equal(new[] { "RayPointerTool", "MeasurementTool", "ScribbleTool", "FlashlightTool", "SettingsTool", "SceneSelectionTool" }, tools);
+            Assert.Equal(new[] { "RayPointerTool", "MeasurementTool", "ScribbleTool", "FlashlightTool", "SettingsTool", "SceneSelectionTool", "CreateAnnotationTool", "CreateContentFrameTool", "EditTool" }, tools);
             Assert.Contains(InfoDisplayManager.instance.LogLines, l => l == "Init <MeasurementToolInitializer>");
         }
 
