@@ -15,10 +15,6 @@ namespace IxsaRa.Tests.App11
             using var host = new AppStartHost();
             SeedPois(host, Poi("A", 0, Pose("Default", 1, 0)), Poi("B", 1, Pose("Default", 2, 0)), Poi("C", 2, Pose("Default", 3, 0)));
             var s = host.Build();
-            var keys = s.Actions.AddActionMap("POI"); // the key actions of the application's input asset
-            for (int i = 0; i < 10; i++) keys.AddAction("PoiSelection_Key" + i);
-            foreach (var n in new[] { "StartStopTour", "SelectNextTour", "SelectPriorTour" }) keys.AddAction(n);
-            POIManager.instance.gameObject.AddComponent<POIManagerNumpadInput>();
             Assert.True(host.Until(host.InLobby));
             host.StartSessionInHall();
             var pois = POIManager.instance;

@@ -15,13 +15,8 @@ namespace IxsaRa.Tests.App11
         {
             using var host = new AppStartHost();
             SeedPois(host, Poi("A", 0, Pose("Default", 1, 0)), Poi("B", 1, Pose("Default", 2, 0)), Poi("C", 2, Pose("Default", 3, 0)));
-            var s = host.Build();
-            var tours = new GameObject("Tours"); // the scene's tour object, next to the POI manager
-            tours.transform.SetParent(s.SceneGO.transform);
-            tours.SetActive(false);
-            var tour = tours.AddComponent<TourManager>();
-            tour.networkName = "TourManager";
-            tours.SetActive(true);
+            host.Build();
+            var tour = TourManager.instance;
             var progress = new List<string>();
             tour.tourProgressInfoEvent.AddListener(progress.Add);
             Assert.True(host.Until(host.InLobby));
