@@ -31,7 +31,7 @@ namespace IxsaRa.Tests.AppFeatures
         {
             using var host = new AppStartHost();
             host.EnterHall();
-            var escape = host.Scene.Actions.FindActionMap("General").AddAction("EscapeKey"); // as the app's input asset holds it
+            var escape = host.Scene.Actions.FindAction("EscapeKey");
             escape.Enable();
             var menu = Node("ExitMenu");
             menu.SetActive(false);

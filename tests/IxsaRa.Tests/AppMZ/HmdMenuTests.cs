@@ -26,7 +26,7 @@ namespace IxsaRa.Tests.AppMZ
             using var host = new AppStartHost();
             host.EnterHall();
             InputActionMap hmd = ApplicationManager.instance.ixsaraIA.FindActionMap("HMD"); // the headset's bindings
-            InputAction button3 = hmd.AddAction("ControllerRightButton3"), head = hmd.AddAction("HeadTrackingState");
+            InputAction button3 = hmd.FindAction("ControllerRightButton3"), head = hmd.FindAction("HeadTrackingState");
             GameObject camera = ViewingSetupManager.instance.GetViewingSetup().GetCameraGO(0);
             camera.transform.rotation = Quaternion.Euler(20, 90, 0);
             var menu = new GameObject("SceneSelectionMenu").AddComponent<MenuPlacementHMD>();
