@@ -19,9 +19,6 @@ namespace IxsaRa.Tests.AppMZ
             host.Build();
             Assert.True(host.Until(host.InLobby));
             if (EventSystem.current == null) new GameObject("EventSystem").AddComponent<EventSystem>();
-            var manager = new GameObject("WorldSpaceKeyboardManager");
-            manager.transform.position = new Vector3(0, -50, 0); // the keyboard starts out of view
-            manager.AddComponent<WorldSpaceKeyboardManager>();
             return host;
         }
 
