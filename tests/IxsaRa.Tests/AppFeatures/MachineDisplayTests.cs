@@ -15,7 +15,7 @@ namespace IxsaRa.Tests.AppFeatures
     [Collection("Engine")]
     public class MachineDisplayTests : UiScene
     {
-        static FlowBehavior Route(GameObject parent, string name, Color front, Color back)
+        internal static FlowBehavior Route(GameObject parent, string name, Color front, Color back)
         {
             var route = parent.Child(name);
             route.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Flow"));

@@ -15,7 +15,7 @@ namespace IxsaRa.Tests.AppFeatures
     [Collection("Engine")]
     public class MachineLabTests : UiScene
     {
-        static Gear NewGear(string name, int teeth)
+        internal static Gear NewGear(string name, int teeth)
         {
             var go = new GameObject(name);
             go.SetActive(false);

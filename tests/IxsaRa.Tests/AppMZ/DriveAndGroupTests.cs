@@ -13,7 +13,7 @@ namespace IxsaRa.Tests.AppMZ
         public DriveAndGroupTests() { Player.Reset(); }
         public void Dispose() => Player.Reset();
 
-        static VarioDriveController BuildDrive(out Stellachse axis, out GameObject[] bolts)
+        internal static VarioDriveController BuildDrive(out Stellachse axis, out GameObject[] bolts)
         {
             GameObject root = SceneFields.InactiveRoot("VarioDrive");
             VarioDriveController controller = root.AddComponent<VarioDriveController>();
