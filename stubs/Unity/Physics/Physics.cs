@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine.Physics, RaycastHit and Collider.bounds (Unity engine): ray casts and sphere overlaps against the world
-// bounds of Box/Sphere/Capsule/Mesh colliders (spheres exactly), and trigger enter/exit messages when bounds start or stop
-// overlapping during a step. No dynamics.
+// bounds of Box/Sphere/Capsule/Mesh colliders (spheres exactly), and trigger enter/stay/exit messages when bounds start, keep
+// or stop overlapping during a step. No dynamics.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine.StandIn;
@@ -139,7 +139,7 @@ namespace UnityEngine
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Colliders(layerMask, queryTriggerInteraction).Where(c => c.bounds.SqrDistance(position) <= radius * radius).ToArray();
 
-        /// <summary>Sends OnTriggerEnter/OnTriggerExit(Collider other) to both objects when a pair with a trigger starts or stops overlapping (no exit when one of them was disabled or destroyed).</summary>
+        /// <summary>Sends OnTriggerEnter/OnTriggerExit(Collider other) to both objects when a pair with a trigger starts or stops overlapping (no exit when one of them was disabled or destroyed), OnTriggerStay each later step it still overlaps.</summary>
         static void UpdateTriggers()
         {
             var all = Object.FindObjectsOfType<Collider>().Where(c => c.Active).ToList();
@@ -152,6 +152,7 @@ namespace UnityEngine
                         now.Add(a.GetInstanceID() < b.GetInstanceID() ? (a, b) : (b, a));
                 }
             foreach (var pair in now.Where(p => !touching.Contains(p)).ToList()) Notify(pair, "OnTriggerEnter");
+            foreach (var pair in now.Where(touching.Contains).ToList()) Notify(pair, "OnTriggerStay");
             foreach (var pair in touching.Where(p => !now.Contains(p) && p.Item1.Active && p.Item2.Active).ToList()) Notify(pair, "OnTriggerExit"); // as in Unity, no exit for a collider disabled or destroyed inside
             touching.Clear();
             touching.UnionWith(now);
