@@ -166,9 +166,7 @@ namespace UnityEngine
         /// <summary>The texture's pixels as a JPEG (StbImageWriteSharp); rows are written top first.</summary>
         public byte[] EncodeToJPG(int quality = 75)
         {
-            int row = width * 4;
-            byte[] topFirst = new byte[Pixels.Length];
-            for (int y = 0; y < height; y++) System.Buffer.BlockCopy(Pixels, (height - 1 - y) * row, topFirst, y * row, row);
+            byte[] topFirst = FlipRows(Pixels, width, height);
             using var stream = new System.IO.MemoryStream();
             new StbImageWriteSharp.ImageWriter().WriteJpg(topFirst, width, height, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, stream, quality);
             return stream.ToArray();

@@ -30,16 +30,23 @@ namespace UnityEngine
                 width = image.Width;
                 height = image.Height;
                 // Unity keeps texture rows bottom first; the decoder gives them top first.
-                int row = image.Width * 4;
-                pixels = new byte[image.Data.Length];
-                for (int y = 0; y < image.Height; y++)
-                    Buffer.BlockCopy(image.Data, (image.Height - 1 - y) * row, pixels, y * row, row);
+                pixels = FlipRows(image.Data, image.Width, image.Height);
                 return true;
             }
             catch (Exception)
             {
                 return false;
             }
+        }
+
+        /// <summary>RGBA rows in the other order (bottom first to top first, or back).</summary>
+        internal static byte[] FlipRows(byte[] rgba, int width, int height)
+        {
+            int row = width * 4;
+            byte[] flipped = new byte[rgba.Length];
+            for (int y = 0; y < height; y++)
+                Buffer.BlockCopy(rgba, (height - 1 - y) * row, flipped, y * row, row);
+            return flipped;
         }
 
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
