@@ -20,24 +20,6 @@ namespace IxsaRa.Tests.AppFeatures
             return host;
         }
 
-        /// <summary>The label prefab as the scene's asset holds it: canvas, line, design, editor with its ray-start cube, visibility.</summary>
-        static Canvas LabelPrefab()
-        {
-            var label = Prefab("UILabelAnnotation");
-            var canvas = label.AddComponent<Canvas>();
-            label.AddComponent<LineRenderer>();
-            label.AddComponent<AnnotationDesign>();
-            label.AddComponent<AnnotationLineRendererUpdate>().rayStartingPoint = Node("RayStart", label.transform);
-            var ui = label.AddComponent<UILabelAnnotation>();
-            ui.registrationMode = NetworkRegistrationMode.FromLocal;
-            ui.networkName = "UILabelAnnotation";
-            var cube = Prefab("RayStartCube");
-            cube.AddComponent<IxsaRaRayInteractable>();
-            label.AddComponent<LabelAnnotationEditor>().draggableCube = cube;
-            label.AddComponent<AnnotationVisibilityController>();
-            return canvas;
-        }
-
         static T Stored<T>(AppStartHost host, string kind, int id) where T : class
         {
             T item = null;
@@ -52,14 +34,14 @@ namespace IxsaRa.Tests.AppFeatures
         {
             using var host = EditableHall();
             var labels = LabelAnnotationsManager.instance;
-            labels.annotationLabelPrefabs = new List<Canvas> { LabelPrefab() };
             var table = new GameObject("Table");
             table.transform.position = new Vector3(4, 0, 0);
             table.AddComponent<Fixture>();
 
-            // what the creation tool does: a label placed on the table, then stored
+            // what the creation tool does: the scene's label prefab placed on the table, then stored
             var placed = Object.Instantiate(labels.annotationLabelPrefabs[0]).GetComponent<UILabelAnnotation>();
             Assert.True(host.Until(placed.IsReady));
+            placed.SetPropertyValueFromString("text", "Valve DN50");
             placed.SetParentGameObject("Table");
             placed.transform.localPosition = new Vector3(0, 1, 0);
             labels.CreateNewAnnotationJson(placed.gameObject);
@@ -74,7 +56,7 @@ namespace IxsaRa.Tests.AppFeatures
             placed.GetComponent<AnnotationEditor>().UpdateAnnotationJson(); // the edit board's "done"
             Assert.True(host.Until(() => Stored<LabelAnnotation>(host, "labelAnnotation", id).scale == 2));
             var stored = Stored<LabelAnnotation>(host, "labelAnnotation", id);
-            Assert.Equal(("Table", Color.yellow, new Vector3(0, 1, 0)), (stored.gameObject, stored.color, stored.position));
+            Assert.Equal(("Table", Color.yellow, new Vector3(0, 1, 0), "Valve DN50"), (stored.gameObject, stored.color, stored.position, stored.text));
 
             // a new load of the scene's labels rebuilds it from the backend
             labels.Clear();
@@ -83,7 +65,7 @@ namespace IxsaRa.Tests.AppFeatures
             labels.Init(AppStartHost.HallId, true);
             UILabelAnnotation loaded = null;
             Assert.True(host.Until(() => (loaded = Object.FindObjectOfType<UILabelAnnotation>()) != null && loaded.GetScale() == 2));
-            Assert.Equal((id, Color.yellow), (loaded.GetAnnotationID(), loaded.GetDesign()));
+            Assert.Equal((id, Color.yellow, "Valve DN50"), (loaded.GetAnnotationID(), loaded.GetDesign(), loaded.bodyText.GetComponent<TMPro.TMP_Text>().text));
             BeltariaTests.Near(new Vector3(4, 1, 0), loaded.transform.position);
 
             // shown by the room-wide policy: off, on, or only while the user's platform scale is in the label's range
@@ -119,52 +101,6 @@ namespace IxsaRa.Tests.AppFeatures
             Assert.Equal(new[] { true }, modes);
         }
 
-        static T Networked<T>(GameObject go, string name) where T : NetworkObject
-        {
-            var n = go.AddComponent<T>();
-            n.registrationMode = NetworkRegistrationMode.FromLocal;
-            n.networkName = name;
-            return n;
-        }
-
-        static GameObject InstructionPrefab()
-        {
-            var panel = Prefab("UIInstruction");
-            panel.AddComponent<Canvas>();
-            panel.AddComponent<IxsaRaRayInteractable>();
-            var editor = panel.AddComponent<InstructionEditor>();
-            foreach (var (field, name) in new[] { ("AddPage", "AddPageButton"), ("DeletePage", "DeletePageButton") })
-            {
-                var b = Node(name, panel.transform);
-                b.AddComponent<UnityEngine.UI.Image>();
-                b.AddComponent<UnityEngine.UI.Button>();
-                Set(editor, field, Networked<IxsaRa.UI.UIButton>(b, name));
-            }
-            editor.editFooter = Node("EditFooter", panel.transform);
-            var ui = Networked<UIInstruction>(panel, "UIInstruction");
-            ui.scrollView = Node("InstructionScrollView", panel.transform);
-            ui.scrollView.AddComponent<UnityEngine.UI.ScrollRect>();
-            Node("PagesIndexText", panel.transform).AddComponent<UnityEngine.UI.LayoutElement>();
-            Node("Footer", panel.transform);
-            var picture = Node("Picture", panel.transform);
-            picture.AddComponent<ImageProperty>();
-            ui.image = Node("Image", picture.transform).AddComponent<UnityEngine.UI.Image>();
-            return panel;
-        }
-
-        static GameObject ContentFramePrefab()
-        {
-            var frame = Prefab("UIContentFrame");
-            frame.AddComponent<Canvas>();
-            frame.AddComponent<ContentFrameEditor>();
-            var ui = Networked<UIContentFrame>(frame, "UIContentFrame");
-            ui.slot = Node("Slot", frame.transform);
-            ui.titleText = Node("Title", frame.transform).AddComponent<TMPro.TextMeshProUGUI>();
-            ui.bodyText = Node("Body", frame.transform);
-            Node("Text", ui.bodyText.transform).AddComponent<TMPro.TextMeshProUGUI>();
-            return frame;
-        }
-
         static T Add<T>(AppStartHost host, string kind, T item) where T : class
         {
             T added = null;
@@ -177,11 +113,9 @@ namespace IxsaRa.Tests.AppFeatures
         public void ContentFramesAndInstructionsAreLoadedFromTheBackendAndInstructionPagesAreKeptThere()
         {
             using var host = EditableHall();
-            InstructionsManager.instance.instructionLabelPrefab = InstructionPrefab();
-            ContentFramesManager.instance.contentFramePrefab = ContentFramePrefab();
             var frame = Add(host, "contentFrame", new ContentFrameAnnotation { position = new Vector3(0, 2, 0), scale = 0.02f, textFontSize = 5, titleFontSize = 8, sizeFactor = 300, visibilityRange = new Range<float>(0, 10) });
             var instruction = Add(host, "instruction", new InstructionAnnotation { size = new Vector2(300, 400), footerVisibility = true,
-                pages = new List<InstructionPage> { new InstructionPage { title = "Open valve" }, new InstructionPage { title = "Close valve" } } });
+                pages = new List<InstructionPage> { new InstructionPage { title = "Open valve", text = "Turn left" }, new InstructionPage { title = "Close valve" } } });
             Assert.Equal(new[] { 1, 2 }, instruction.pages.ConvertAll(p => p.id)); // new pages are numbered
 
             // the scene's annotations are loaded again (as on entering the scene)
@@ -193,6 +127,8 @@ namespace IxsaRa.Tests.AppFeatures
             Assert.Equal(("UIContentFrameAnnotation" + frame.id, 0.02f, 5f, 300f), (shownFrame.name, shownFrame.GetScale(), shownFrame.GetTextFontSize(), shownFrame.GetSizeFactor()));
             Assert.Equal(8, shownFrame.titleText.fontSize);
             Assert.Equal(("UIInstructionAnnotation" + instruction.id, new Vector2(300, 400), "Close valve"), (panel.name, panel.GetSize(), panel.GetPages()[1].title));
+            TMPro.TMP_Text Shown(string path) => panel.transform.Find(path).GetComponent<TMPro.TMP_Text>();
+            Assert.Equal(("Open valve", "Turn left", "Schritt 1 von 2"), (Shown("InstructionScrollView/Content/Title").text, Shown("InstructionScrollView/Content/BodyText/Text").text, Shown("Footer/PagesIndexText").text));
 
             // a page added after the first one is numbered by the backend; one page's change and a deletion go to the page route
             var editor = panel.GetComponent<InstructionEditor>();
@@ -213,8 +149,8 @@ namespace IxsaRa.Tests.AppFeatures
         public void ContentFramesPictureIsShownAndSavedBackWithTheFrame()
         {
             using var host = EditableHall();
-            ContentFramesManager.instance.contentFramePrefab = Resources.Load<GameObject>("Annotations/UIContentFrame");
-            var frame = Add(host, "contentFrame", new ContentFrameAnnotation { position = new Vector3(0, 2, 0), scale = 0.02f, sizeFactor = 300, visibilityRange = new Range<float>(0, 10), imageUrl = "Textures/Pump" });
+            var frame = Add(host, "contentFrame", new ContentFrameAnnotation { position = new Vector3(0, 2, 0), scale = 0.02f, sizeFactor = 300, visibilityRange = new Range<float>(0, 10), imageUrl = "Textures/Pump",
+                title = "Pump P1", text = "Check the seal" });
             ContentFramesManager.instance.Clear();
             ContentFramesManager.instance.Init(AppStartHost.HallId, true);
             GameObject shownGo = null;
@@ -222,10 +158,13 @@ namespace IxsaRa.Tests.AppFeatures
             var shown = shownGo.GetComponent<UIContentFrame>();
             Assert.Equal("Textures/Pump", shown.GetPropertyValueAsString("image"));
             Assert.True(shown.transform.Find("Layout/Picture").gameObject.activeSelf);
+            Assert.Equal(("Pump P1", "Check the seal"), (shown.titleText.text, shown.transform.Find("Layout/Body").GetComponent<TMPro.TMP_Text>().text));
 
             shown.SetPropertyValueFromString("image", "Textures/Valve"); // another picture, then saved: the record is rebuilt from the frame
             ContentFramesManager.instance.UpdateAnnotationJson(frame.id);
             Assert.True(host.Until(() => Stored<ContentFrameAnnotation>(host, "contentFrame", frame.id).imageUrl == "Textures/Valve"));
+            var saved = Stored<ContentFrameAnnotation>(host, "contentFrame", frame.id);
+            Assert.Equal(("Pump P1", "Check the seal"), (saved.title, saved.text)); // the texts are kept
             shown.SetPropertyValueFromString("image", "");
             Assert.False(shown.transform.Find("Layout/Picture").gameObject.activeSelf); // no picture: hidden
         }

@@ -12,18 +12,6 @@ using Xunit;
 
 namespace IxsaRa.Tests.AppMZ
 {
-    /// <summary>A text field of an annotation prefab: the string property its annotation writes by name ("title", "text", "pageIndex"), shown on its text. Nothing in the project names the component that provides these.</summary>
-    public class PrefabTextField : global::TelneMex.NetworkBehaviour
-    {
-        public string property;
-
-        public override void Register(NetworkObject networkObject)
-        {
-            TMP_Text text = GetComponent<TMP_Text>();
-            networkObject.AddProperty(property, new NetworkProperty<string>(v => { if (text != null) text.text = v; }, ""));
-        }
-    }
-
     /// <summary>Annotations of the running app's scene (editable hall, room server on loopback) and their edit boards.</summary>
     [Collection("Engine")]
     public class AnnotationTests
@@ -40,14 +28,6 @@ namespace IxsaRa.Tests.AppMZ
             var go = new GameObject(name, typeof(RectTransform));
             if (parent != null) go.transform.SetParent(parent, false);
             return go;
-        }
-
-        static TMP_Text Field(Transform parent, string name, string property)
-        {
-            GameObject go = Rect(name, parent);
-            var text = go.AddComponent<TextMeshProUGUI>();
-            go.AddComponent<PrefabTextField>().property = property;
-            return text;
         }
 
         static UIText Text(Transform parent, string name)
@@ -103,47 +83,18 @@ namespace IxsaRa.Tests.AppMZ
             instructions.Add(saved, (a, e) => id = a.id);
             Assert.True(host.Until(() => id > 0));
 
-            // the instruction panel prefab the scene gives the InstructionsManager
-            var assets = new GameObject("Prefabs");
-            assets.SetActive(false); // a prefab asset never wakes
-            GameObject prefab = Rect("UIInstruction", assets.transform);
-            prefab.AddComponent<Canvas>();
-            var instruction = Net(prefab.AddComponent<UIInstruction>(), "UIInstruction");
-            var editor = prefab.AddComponent<InstructionEditor>();
-            prefab.AddComponent<IxsaRaRayInteractable>();
-            GameObject scroll = Rect("InstructionScrollView", prefab.transform);
-            scroll.AddComponent<ScrollRect>();
-            instruction.scrollView = scroll;
-            instruction.content = Rect("Content", scroll.transform);
-            instruction.content.AddComponent<ImageProperty>();
-            instruction.image = Rect("Image", instruction.content.transform).AddComponent<Image>();
-            TMP_Text title = Field(instruction.content.transform, "Title", "title"), body = Field(instruction.content.transform, "BodyText", "text");
-            GameObject footer = Rect("Footer", prefab.transform);
-            TMP_Text index = Field(footer.transform, "PagesIndexText", "pageIndex");
-            index.gameObject.AddComponent<LayoutElement>();
-            editor.editFooter = Rect("EditFooter", prefab.transform);
-            foreach (var name in new[] { "AddPage", "DeletePage" })
-            {
-                GameObject b = Rect(name, editor.editFooter.transform);
-                b.AddComponent<Image>();
-                b.AddComponent<Button>();
-                var button = b.AddComponent<UIButton>();
-                button.networkName = name;
-                button.registrationMode = NetworkRegistrationMode.LinkFromAncestor;
-                if (name == "AddPage") editor.AddPage = button; else editor.DeletePage = button;
-            }
-            InstructionsManager.instance.instructionLabelPrefab = prefab;
-
             host.StartSessionInHall();
             GameObject panel = null;
             Assert.True(host.Until(() => (panel = GameObject.Find("UIInstructionAnnotation" + id)) != null));
             var shown = panel.GetComponent<UIInstruction>();
             Assert.Equal("Schritt 1 von 2", shown.GetPageIndexText());
             Assert.Equal("Pumpe", shown.GetPropertyValueAsString("title"));
+            TMP_Text index = panel.transform.Find("Footer/PagesIndexText").GetComponent<TMP_Text>();
+            Assert.Equal(("Pumpe", "Schritt 1 von 2"), (panel.transform.Find("InstructionScrollView/Content/Title").GetComponent<TMP_Text>().text, index.text));
 
             shown.NextPage();
-            Assert.Equal("Schritt 2 von 2", shown.GetPageIndexText());
-            Assert.Equal("Motor starten", shown.GetPropertyValueAsString("text"));
+            Assert.Equal("Schritt 2 von 2", index.text);
+            Assert.Equal("Motor starten", panel.transform.Find("InstructionScrollView/Content/BodyText/Text").GetComponent<TMP_Text>().text);
             shown.NextPage(); // wraps round
             Assert.Equal("Schritt 1 von 2", shown.GetPageIndexText());
             shown.PrevPage();
@@ -169,16 +120,10 @@ namespace IxsaRa.Tests.AppMZ
             using var host = new AppStartHost(editHall: h => h["editable"] = true);
             host.EnterHall();
             Transform cam = Camera.main.transform;
-            // the label, as the label tool places it
-            GameObject labelGo = Rect("UILabelAnnotation");
-            labelGo.SetActive(false);
-            labelGo.transform.position = cam.position + new Vector3(2, 0, 0);
-            var line = labelGo.AddComponent<LineRenderer>();
-            labelGo.AddComponent<AnnotationDesign>();
-            var label = Net(labelGo.AddComponent<UILabelAnnotation>(), "UILabelAnnotation");
-            labelGo.AddComponent<LabelAnnotationEditor>();
-            labelGo.AddComponent<MenuOriantation>();
-            labelGo.SetActive(true);
+            // the scene's label prefab, as the label tool places it
+            GameObject labelGo = Object.Instantiate(LabelAnnotationsManager.instance.annotationLabelPrefabs[0].gameObject, cam.position + new Vector3(2, 0, 0), Quaternion.identity);
+            var line = labelGo.GetComponent<LineRenderer>();
+            var label = labelGo.GetComponent<UILabelAnnotation>();
             Assert.True(host.Until(label.IsReady));
             label.SetAnnotationID(4);
             Assert.Equal("UILabelAnnotation4", labelGo.name);
@@ -238,15 +183,9 @@ namespace IxsaRa.Tests.AppMZ
         {
             using var host = new AppStartHost(editHall: h => h["editable"] = true);
             host.EnterHall();
-            GameObject frameGo = Rect("ContentFrame");
-            frameGo.SetActive(false);
-            frameGo.AddComponent<ContentFrameEditor>();
-            var frame = Net(frameGo.AddComponent<UIContentFrame>(), "ContentFrame");
-            frame.titleText = Rect("Title", frameGo.transform).AddComponent<TextMeshProUGUI>();
-            frame.bodyText = Rect("Body", frameGo.transform);
-            TMP_Text body = Rect("Text", frame.bodyText.transform).AddComponent<TextMeshProUGUI>();
-            frame.slot = Rect("Slot", frameGo.transform);
-            frameGo.SetActive(true);
+            GameObject frameGo = Object.Instantiate(ContentFramesManager.instance.contentFramePrefab); // the scene's frame prefab
+            var frame = frameGo.GetComponent<UIContentFrame>();
+            TMP_Text body = frame.bodyText.GetComponent<TMP_Text>();
             Assert.True(host.Until(frame.IsReady));
             frame.SetAnnotationID(9); // then its stored values, as the ContentFramesManager applies them
             frame.SetScale(0.01f);

@@ -46,7 +46,6 @@ namespace IxsaRa.Tests.Build15
         public void HoldingOnAFixtureCreatesALabelAnnotationStoredByTheBackend()
         {
             using var rig = Editable();
-            LabelAnnotationsManager.instance.annotationLabelPrefabs = new List<Canvas> { Resources.Load<Canvas>("Annotations/UILabelAnnotation") };
             var wall = FixtureWall(rig);
             rig.Select<CreateAnnotationTool>();
 
@@ -62,7 +61,6 @@ namespace IxsaRa.Tests.Build15
         public void HoldingOnAnObjectOutsideAnyFixtureCreatesNoLabel()
         {
             using var rig = Editable();
-            LabelAnnotationsManager.instance.annotationLabelPrefabs = new List<Canvas> { Resources.Load<Canvas>("Annotations/UILabelAnnotation") };
             Transform cam = rig.Camera.transform;
             var wall = rig.Wall(cam.position + cam.forward * 5f, new Vector3(2, 2, 2));
             rig.Select<CreateAnnotationTool>();
@@ -79,7 +77,6 @@ namespace IxsaRa.Tests.Build15
         public void HoldingOnAFixtureCreatesAContentFrameAndReleasingSavesIt()
         {
             using var rig = Editable();
-            ContentFramesManager.instance.contentFramePrefab = Resources.Load<GameObject>("Annotations/UIContentFrame");
             var wall = FixtureWall(rig);
             var log = new List<string>();
             Application.LogCallback record = (text, stack, type) => log.Add(text);
