@@ -99,6 +99,8 @@ namespace IxsaRa.Tests.AppMZ
             Assert.Equal("Schritt 1 von 2", shown.GetPageIndexText());
             shown.PrevPage();
             Assert.Equal("Schritt 2 von 2", shown.GetPageIndexText());
+            shown.SetPropertyValueFromString("text", "Motor starten, 10 s warten"); // the page's text edited, then saved as the editor does
+            shown.UpdatePageJson();
 
             shown.CreateNewPage(); // after the current one, and saved with the instruction
             Assert.Equal("Schritt 3 von 3", shown.GetPageIndexText());
@@ -107,7 +109,7 @@ namespace IxsaRa.Tests.AppMZ
             Assert.True(host.Until(() =>
             {
                 if (polls++ % 30 == 0) instructions.Get(id.ToString(), (a, e) => stored = a);
-                return stored != null && stored.pages.Count == 3;
+                return stored != null && stored.pages.Count == 3 && (stored.pages[1].title, stored.pages[1].text) == ("Motor", "Motor starten, 10 s warten");
             }, 900));
             shown.DeletePage();
             Assert.Equal(2, shown.GetPages().Count);
