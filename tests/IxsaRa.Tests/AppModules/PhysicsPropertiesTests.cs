@@ -14,7 +14,7 @@ namespace IxsaRa.Tests.App11
         {
             var prefabs = new GameObject("Prefabs11");
             prefabs.SetActive(false);
-            prefabs.AddComponent<PrefabList>().prefabs.Add(Resources.Load<GameObject>("App11/Crate"));
+            prefabs.AddComponent<PrefabList>().prefabs.Add(Resources.Load<GameObject>("AppModules/Crate"));
             prefabs.SetActive(true);
             NetworkConnection a = Connect("A"), b = Connect("B");
             // the owner's crate, built as a manager script does: components first, then the networked collection

@@ -15,7 +15,7 @@ namespace IxsaRa.Tests.Interactables
         {
             var prefabs = new GameObject("Prefabs8");
             prefabs.SetActive(false);
-            prefabs.AddComponent<PrefabList>().prefabs = new[] { "SyncedLine", "Bin", "SnapPart", "NullValue", "Valve" }.Select(n => Resources.Load<GameObject>("Interactables8/" + n)).ToList();
+            prefabs.AddComponent<PrefabList>().prefabs = new[] { "SyncedLine", "Bin", "SnapPart", "NullValue", "Valve" }.Select(n => Resources.Load<GameObject>("Interactables/" + n)).ToList();
             prefabs.SetActive(true);
         }
 

@@ -17,7 +17,7 @@ namespace IxsaRa.Tests.Interactables
 
         static SerializableGameObject Crate(Vector3 bodyPosition)
         {
-            var crate = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Interactables8/Crate"));
+            var crate = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Interactables/Crate"));
             crate.transform.Find("Body").localPosition = bodyPosition;
             return crate.GetComponent<SerializableGameObject>();
         }
@@ -46,7 +46,7 @@ namespace IxsaRa.Tests.Interactables
             editor.Save();
             string json = editor.ToJson();
             Assert.Contains("\"id\":\"Lab Version 0\"", json);
-            Assert.Contains("\"prefabName\":\"Interactables8/Crate\"", json);
+            Assert.Contains("\"prefabName\":\"Interactables/Crate\"", json);
             Assert.Contains("\"position\":{\"x\":2.0", json);
 
             repository.NewVersion();                                          // a new version starts empty

@@ -22,8 +22,8 @@ namespace IxsaRa.Tests.UISlots
         {
             var go = SceneFields.InactiveRoot("[UISlots]");
             go.AddComponent<IxsaRa.UISlots.UISlots>()
-                .With("desktopCanvasPrefab", Resources.Load<GameObject>("UISlots8/DesktopCanvas"))
-                .With("phoneCanvasPrefab", Resources.Load<GameObject>("UISlots8/PhoneCanvas"))
+                .With("desktopCanvasPrefab", Resources.Load<GameObject>("UISlots/DesktopCanvas"))
+                .With("phoneCanvasPrefab", Resources.Load<GameObject>("UISlots/PhoneCanvas"))
                 .With("autoHideWhenEmpty", autoHide);
             go.SetActive(true);
             return go.GetComponent<IxsaRa.UISlots.UISlots>();
