@@ -54,7 +54,11 @@ namespace UnityEngine.XR.ARFoundation
 {
     using UnityEngine.XR.ARSubsystems;
 
-    public partial class ARAnchor : ARTrackable { }
+    public partial class ARAnchor : ARTrackable
+    {
+        public Pose pose => new Pose(transform.position, transform.rotation);
+        public System.Guid sessionId { get; set; }
+    }
 
     public class ARTrackablesChangedEventArgs<TTrackable> where TTrackable : ARTrackable
     {

@@ -1,14 +1,7 @@
-// Stand-in for audio download (UnityWebRequestMultimedia, DownloadHandlerAudioClip, AudioType) and AudioClip data (Unity engine): the MP3 bytes are fetched over HTTP and kept in the clip; no decoding, no audio output.
+// Stand-in for audio download (UnityWebRequestMultimedia, DownloadHandlerAudioClip, AudioType; Unity engine): the MP3 bytes are fetched over HTTP and kept in the clip; no decoding, no audio output.
 namespace UnityEngine
 {
     public enum AudioType { UNKNOWN = 0, ACC = 1, AIFF = 2, MPEG = 13, OGGVORBIS = 14, WAV = 20 }
-
-    public partial class AudioClip
-    {
-        internal byte[] encodedData;
-        public bool loadedData => encodedData != null;
-        public bool UnloadAudioData() { encodedData = null; return true; }
-    }
 }
 
 namespace UnityEngine.Networking

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Application (Unity engine): paths under a temp folder set by the host, platform, OpenURL recorded.
+// Stand-in for UnityEngine.Application (Unity engine): paths under a temp folder set by the host, platform, OpenURL recorded, deep links set or activated by the host.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -58,6 +58,17 @@ namespace UnityEngine
         {
             OpenedUrls.Clear();
             QuitRequested = false;
+        }
+
+        /// <summary>The deep link the app was opened with (set by the host); "" when none.</summary>
+        public static string absoluteURL { get; set; } = "";
+        public static event Action<string> deepLinkActivated;
+
+        /// <summary>Host side: opens a deep link while the app runs.</summary>
+        public static void ActivateDeepLink(string url)
+        {
+            absoluteURL = url;
+            deepLinkActivated?.Invoke(url);
         }
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine.Resources (Unity engine): prefabs read from Resources/<path>.prefab.json next to the program;
-// art (textures, sprites, materials, clips, ...) is a blank placeholder of the requested type.
+// art (textures, sprites, materials, clips, ...) is a blank placeholder of the requested type; text assets (.json .txt .bytes
+// .csv .xml, their bytes) and compute shaders (.compute, a placeholder: no shader source runs) are read from files under Resources/.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -111,6 +112,28 @@ namespace UnityEngine
             AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name)).FirstOrDefault(t => t != null)
             ?? Type.GetType(name) // "Namespace.Type, Assembly" for an assembly not loaded yet
             ?? throw new ArgumentException("Unknown component type in prefab: " + name);
+
+        static readonly string[] textExtensions = { ".json", ".txt", ".bytes", ".csv", ".xml" };
+
+        // Loaded assets are plain managed objects; nothing to release.
+        public static void UnloadAsset(Object assetToUnload) { }
+
+        static Object LoadAssetFile(string path, Type type)
+        {
+            string dir = Path.GetDirectoryName(Path.Combine(Root, path));
+            if (!Directory.Exists(dir)) return null;
+            string stem = Path.GetFileName(path);
+            foreach (string file in Directory.GetFiles(dir, stem + ".*"))
+            {
+                string ext = Path.GetExtension(file).ToLowerInvariant();
+                if (Path.GetFileNameWithoutExtension(file) != stem) continue;
+                if (textExtensions.Contains(ext) && type.IsAssignableFrom(typeof(TextAsset)))
+                    return new TextAsset(File.ReadAllBytes(file)) { name = stem };
+                if (ext == ".compute" && type.IsAssignableFrom(typeof(ComputeShader)))
+                    return new ComputeShader { name = stem };
+            }
+            return null;
+        }
     }
 
     public class ResourceRequest : AsyncOperation

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Screen, Cursor and FullScreenMode (Unity engine): window values held for the host.
+// Stand-in for UnityEngine.Screen, Display, Resolution, Cursor and FullScreenMode (Unity engine): window and display values held for the host.
 namespace UnityEngine
 {
     public enum FullScreenMode { ExclusiveFullScreen = 0, FullScreenWindow = 1, MaximizedWindow = 2, Windowed = 3 }
@@ -17,6 +17,10 @@ namespace UnityEngine
             Screen.width = width;
             Screen.height = height;
         }
+
+        public static bool fullScreen { get; set; }
+        public static Resolution currentResolution => new Resolution { width = width, height = height };
+        public static DisplayInfo mainWindowDisplayInfo => new DisplayInfo { width = width, height = height, refreshRate = new RefreshRate { numerator = 60, denominator = 1 } };
     }
 
     public static class Cursor
@@ -24,15 +28,30 @@ namespace UnityEngine
         public static bool visible { get; set; } = true;
     }
 
-    public static partial class Gizmos
+    public struct RefreshRate
     {
-        public static Color color { get; set; } = Color.white;
-        public static void DrawLine(Vector3 from, Vector3 to) { }
-        public static void DrawRay(Vector3 from, Vector3 direction) { }
+        public uint numerator;
+        public uint denominator;
+        public double value => denominator == 0 ? 0 : (double)numerator / denominator;
     }
 
-    public static partial class RenderSettings
+    public struct DisplayInfo
     {
-        public static Material skybox { get; set; }
+        public int width;
+        public int height;
+        public RefreshRate refreshRate;
+    }
+
+    public struct Resolution
+    {
+        public int width;
+        public int height;
+    }
+
+    public class Display
+    {
+        public static Display main { get; } = new Display();
+        public int systemWidth => Screen.width;
+        public int systemHeight => Screen.height;
     }
 }

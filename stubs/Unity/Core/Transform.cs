@@ -182,6 +182,13 @@ namespace UnityEngine
                 foreach (var c in ChildList) c.parentTransform = this;
             }
         }
+
+        public Vector3 InverseTransformVector(Vector3 v)
+        {
+            Vector3 d = Quaternion.Inverse(rotation) * v;
+            Vector3 s = lossyScale;
+            return new Vector3(d.x / s.x, d.y / s.y, d.z / s.z);
+        }
     }
 
     public partial class RectTransform : Transform
@@ -226,6 +233,29 @@ namespace UnityEngine
             {
                 anchorMin = r.anchorMin; anchorMax = r.anchorMax; pivot = r.pivot; sizeDelta = r.sizeDelta; anchored = r.anchored;
             }
+        }
+
+        public enum Axis { Horizontal = 0, Vertical = 1 }
+
+        /// <summary>Sets sizeDelta so that rect has the given size on that axis (the anchors' share of the parent counts).</summary>
+        public void SetSizeWithCurrentAnchors(Axis axis, float size)
+        {
+            float parentSize = 0f;
+            if (parent is RectTransform p) parentSize = axis == Axis.Horizontal ? p.rect.width : p.rect.height;
+            Vector2 d = sizeDelta;
+            if (axis == Axis.Horizontal) d.x = size - parentSize * (anchorMax.x - anchorMin.x);
+            else d.y = size - parentSize * (anchorMax.y - anchorMin.y);
+            sizeDelta = d;
+        }
+
+        /// <summary>Bottom-left, top-left, top-right, bottom-right, as Unity orders them.</summary>
+        public void GetWorldCorners(Vector3[] fourCornersArray)
+        {
+            Rect r = rect;
+            fourCornersArray[0] = TransformPoint(new Vector3(r.x, r.y, 0));
+            fourCornersArray[1] = TransformPoint(new Vector3(r.x, r.y + r.height, 0));
+            fourCornersArray[2] = TransformPoint(new Vector3(r.x + r.width, r.y + r.height, 0));
+            fourCornersArray[3] = TransformPoint(new Vector3(r.x + r.width, r.y, 0));
         }
     }
 }

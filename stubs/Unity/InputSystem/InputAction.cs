@@ -1,4 +1,5 @@
-// Stand-in for UnityEngine.InputSystem actions (Unity Input System package): actions, maps, assets and references whose values and phases the host sets.
+// Stand-in for UnityEngine.InputSystem actions (Unity Input System package): actions, maps, assets and references whose values and phases the host sets;
+// performed/canceled fire when the host presses/releases an enabled action, inProgress while the host holds it.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -57,6 +58,24 @@ namespace UnityEngine.InputSystem
             pressed = false;
             if (wasPressed) RaiseCanceled();
         }
+
+        public struct CallbackContext
+        {
+            internal InputAction source;
+            public InputAction action => source;
+            public InputActionPhase phase => source?.phase ?? InputActionPhase.Disabled;
+            public TValue ReadValue<TValue>() where TValue : struct => source.ReadValue<TValue>();
+        }
+
+        public event Action<CallbackContext> performed;
+        public event Action<CallbackContext> canceled;
+
+        public bool WasPerformedThisFrame() => WasPressedThisFrame();
+
+        void RaisePerformed() { if (enabled) performed?.Invoke(new CallbackContext { source = this }); }
+        void RaiseCanceled() { if (enabled) canceled?.Invoke(new CallbackContext { source = this }); }
+
+        public bool inProgress => enabled && IsPressed();
     }
 
     public sealed class InputActionMap

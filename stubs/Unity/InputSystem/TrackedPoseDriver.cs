@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.InputSystem.XR.TrackedPoseDriver (Unity Input System package): copies the pose of its position/rotation
-// actions to the transform when the input is updated, before the frame's Update calls (as the Input System does).
+// actions to the transform when the input is updated, before the frame's Update calls (as the Input System does); tracking state held.
 using System.Collections.Generic;
 using UnityEngine.StandIn;
 
@@ -25,5 +25,7 @@ namespace UnityEngine.InputSystem.XR
             if (positionInput.action != null) transform.localPosition = positionInput.action.ReadValue<Vector3>();
             if (rotationInput.action != null) transform.localRotation = rotationInput.action.ReadValue<Quaternion>();
         }
+
+        public InputActionProperty trackingStateInput;
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Input (legacy input manager, Unity engine): key presses set by the host for the next frame.
+// Stand-in for UnityEngine.Input (legacy input manager, Unity engine): key presses set by the host for the next frame, the pointer position the host sets (pixels).
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -33,6 +33,8 @@ namespace UnityEngine
             StandIn.Player.BeforeUpdate += () => { downThisFrame.Clear(); downThisFrame.UnionWith(pressed); pressed.Clear(); };
             StandIn.Player.ResetHooks += () => { pressed.Clear(); downThisFrame.Clear(); };
         }
+
+        public static Vector3 mousePosition { get; set; }
     }
 }
 

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.ColorUtility (Unity engine): HTML colour strings to and from Color.
+// Stand-in for UnityEngine.ColorUtility (Unity engine): HTML colour strings to and from Color, "RRGGBB" of a colour.
 using System.Globalization;
 
 namespace UnityEngine
@@ -48,6 +48,12 @@ namespace UnityEngine
                 case "grey": case "gray": color = new Color(0.5f, 0.5f, 0.5f, 1f); return true;
                 default: color = new Color(0f, 0f, 0f, 1f); return false;
             }
+        }
+
+        public static string ToHtmlStringRGB(Color color)
+        {
+            Color32 c = color;
+            return c.r.ToString("X2") + c.g.ToString("X2") + c.b.ToString("X2");
         }
     }
 }

@@ -69,5 +69,9 @@ namespace UnityEngine
         // sRGB to linear colour component.
         public static float GammaToLinearSpace(float c) =>
             c <= 0.04045f ? c / 12.92f : (float)Math.Pow((c + 0.055) / 1.055, 2.4);
+
+        public static float Tan(float f) => (float)System.Math.Tan(f);
+        public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
+        public static float DeltaAngle(float current, float target) { float d = Repeat(target - current, 360f); if (d > 180f) d -= 360f; return d; }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Rect (Unity engine): 2D rectangle by position and size.
+// Stand-in for UnityEngine.Rect (Unity engine): 2D rectangle by position and size; point containment (min inclusive, max exclusive).
 using System;
 using System.Globalization;
 
@@ -22,5 +22,7 @@ namespace UnityEngine
         public override int GetHashCode() => HashCode.Combine(x, y, width, height);
         public override string ToString() => string.Format(CultureInfo.InvariantCulture,
             "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", x, y, width, height);
+
+        public bool Contains(Vector3 point) => point.x >= x && point.x < x + width && point.y >= y && point.y < y + height;
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Vector2Int (Unity engine): integer 2D vector.
+// Stand-in for UnityEngine.Vector2Int (Unity engine): integer 2D vector with component indexer.
 using System;
 using System.Globalization;
 
@@ -20,5 +20,11 @@ namespace UnityEngine
         public override bool Equals(object obj) => obj is Vector2Int v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(x, y);
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0}, {1})", x, y);
+
+        public int this[int index]
+        {
+            get => index switch { 0 => x, 1 => y, _ => throw new IndexOutOfRangeException("Invalid Vector2Int index!") };
+            set { switch (index) { case 0: x = value; break; case 1: y = value; break; default: throw new IndexOutOfRangeException("Invalid Vector2Int index!"); } }
+        }
     }
 }

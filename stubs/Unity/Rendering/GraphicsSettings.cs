@@ -4,5 +4,7 @@ namespace UnityEngine.Rendering
     public static partial class GraphicsSettings
     {
         public static RenderPipelineAsset currentRenderPipeline => null;
+
+        public static RenderPipelineAsset defaultRenderPipeline => null;
     }
 }

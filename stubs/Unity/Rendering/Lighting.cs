@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine lights, reflection probes, RenderSettings and QualitySettings lighting values (Unity engine): values held; nothing is lit or rendered.
+// Stand-in for UnityEngine lights and reflection probes and the rendering enums of their settings (Unity engine): values held; nothing is lit or rendered.
 namespace UnityEngine
 {
     public enum LightType { Spot = 0, Directional = 1, Point = 2 }
@@ -29,24 +29,6 @@ namespace UnityEngine
 
         /// <summary>Nothing is rendered; the stand-in counts the requests.</summary>
         public int RenderProbe() => ++renderCount;
-    }
-
-    public static partial class RenderSettings
-    {
-        public static Rendering.AmbientMode ambientMode { get; set; } = Rendering.AmbientMode.Skybox;
-        public static Rendering.DefaultReflectionMode defaultReflectionMode { get; set; } = Rendering.DefaultReflectionMode.Skybox;
-        public static Color ambientLight { get; set; } = Color.white;
-        public static float ambientIntensity { get; set; } = 1f;
-        public static Color ambientSkyColor { get; set; } = Color.white;
-        public static Color ambientEquatorColor { get; set; } = Color.white;
-        public static Color ambientGroundColor { get; set; } = Color.white;
-        public static float reflectionIntensity { get; set; } = 1f;
-    }
-
-    public static partial class QualitySettings
-    {
-        public static int antiAliasing { get; set; }
-        public static int vSyncCount { get; set; } = 1;
     }
 }
 

@@ -1,4 +1,7 @@
-// Stand-in for UnityEngine.RenderTexture (Unity engine): plain holder of its description; Create allocates nothing.
+// Stand-in for UnityEngine.RenderTexture (Unity engine): plain holder of its description (also from a descriptor) and of RGBA pixels
+// in memory for readback; Create allocates nothing.
+using System;
+using UnityEngine.Experimental.Rendering;
 using UnityEngine.Rendering;
 
 namespace UnityEngine
@@ -26,5 +29,57 @@ namespace UnityEngine
         public bool IsCreated() => created;
         public void DiscardContents() { }
         public void Release() { created = false; }
+
+        public static RenderTexture active { get; set; }
+        public Experimental.Rendering.GraphicsFormat graphicsFormat;
+        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.ARGB32) { }
+
+        public bool useMipMap;
+        public bool autoGenerateMips = true;
+        int mipLevels = 1;
+        byte[] pixels;
+
+        public RenderTexture(RenderTextureDescriptor desc)
+        {
+            width = desc.width;
+            height = desc.height;
+            depth = desc.depthBufferBits;
+            graphicsFormat = desc.graphicsFormat;
+            useMipMap = desc.useMipMap;
+            autoGenerateMips = desc.autoGenerateMips;
+            enableRandomWrite = desc.enableRandomWrite;
+            mipLevels = !desc.useMipMap ? 1 : desc.mipCount > 0 ? desc.mipCount : (int)Math.Floor(Math.Log(Math.Max(1, Math.Max(width, height)), 2)) + 1;
+        }
+
+        public override int mipmapCount => mipLevels;
+
+        /// <summary>Pixels of the base level, cleared to zero on first use; mip levels are not kept.</summary>
+        internal byte[] Pixels => pixels ??= new byte[width * height * 4];
+
+        public void GenerateMips() { }
+    }
+
+    public struct RenderTextureDescriptor
+    {
+        public int width;
+        public int height;
+        public GraphicsFormat graphicsFormat;
+        public int depthBufferBits;
+        public int mipCount;
+        public bool useMipMap;
+        public bool autoGenerateMips;
+        public bool enableRandomWrite;
+
+        public RenderTextureDescriptor(int width, int height, GraphicsFormat colorFormat, int depthBufferBits)
+        {
+            this.width = width;
+            this.height = height;
+            graphicsFormat = colorFormat;
+            this.depthBufferBits = depthBufferBits;
+            mipCount = -1;
+            useMipMap = false;
+            autoGenerateMips = true;
+            enableRandomWrite = false;
+        }
     }
 }

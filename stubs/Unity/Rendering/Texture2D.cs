@@ -1,4 +1,5 @@
-// Stand-in for UnityEngine.Texture2D (Unity engine): LoadImage decodes PNG/JPEG with StbImageSharp and keeps the RGBA pixels; no GPU upload.
+// Stand-in for UnityEngine.Texture2D (Unity engine): LoadImage decodes PNG/JPEG with StbImageSharp and keeps the RGBA pixels (row 0
+// at the bottom) for pixel access, ReadPixels and EncodeToJPG (StbImageWriteSharp); no GPU upload.
 using System;
 using StbImageSharp;
 
@@ -50,5 +51,61 @@ namespace UnityEngine
         }
 
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
+
+        public Texture2D(int width, int height, Experimental.Rendering.GraphicsFormat format, int mipCount, Experimental.Rendering.TextureCreationFlags flags) : this(width, height) { }
+
+        public Color[] GetPixels() => new Color[width * height];
+
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) : this(width, height, textureFormat, mipChain) { }
+
+        internal byte[] Pixels => pixels ??= new byte[width * height * 4];
+
+        /// <summary>Raw RGBA32 bytes of the base level, bottom row first.</summary>
+        public void SetPixelData(byte[] data, int mipLevel, int sourceDataStartIndex = 0)
+        {
+            if (mipLevel != 0) return;
+            if (data.Length - sourceDataStartIndex < Pixels.Length)
+                throw new ArgumentException("Texture2D.SetPixelData: not enough data for the texture size.");
+            Buffer.BlockCopy(data, sourceDataStartIndex, Pixels, 0, Pixels.Length);
+        }
+
+        public bool Reinitialize(int width, int height)
+        {
+            this.width = width;
+            this.height = height;
+            pixels = null;
+            return true;
+        }
+
+        public Color GetPixel(int x, int y)
+        {
+            int i = (y * width + x) * 4;
+            return new Color32(Pixels[i], Pixels[i + 1], Pixels[i + 2], Pixels[i + 3]);
+        }
+
+        /// <summary>
+        /// Copies a region of RenderTexture.active into this texture at (destX, destY). Nothing is
+        /// rendered here, so a render target no one wrote pixels into reads blank.
+        /// </summary>
+        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
+        {
+            RenderTexture src = RenderTexture.active;
+            if (src == null)
+            {
+                for (int row = 0; row < (int)source.height; row++)
+                    Array.Clear(Pixels, ((destY + row) * width + destX) * 4, (int)source.width * 4);
+                return;
+            }
+            Graphics.CopyTexture(src, 0, 0, (int)source.x, (int)source.y, (int)source.width, (int)source.height, this, 0, 0, destX, destY);
+        }
+
+        /// <summary>The texture's pixels as a JPEG (StbImageWriteSharp); rows are written top first.</summary>
+        public byte[] EncodeToJPG(int quality = 75)
+        {
+            byte[] topFirst = FlipRows(Pixels, width, height);
+            using var stream = new System.IO.MemoryStream();
+            new StbImageWriteSharp.ImageWriter().WriteJpg(topFirst, width, height, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, stream, quality);
+            return stream.ToArray();
+        }
     }
 }

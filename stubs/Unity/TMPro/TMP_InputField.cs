@@ -1,6 +1,7 @@
 // Stand-in for TMPro.TMP_InputField (TextMeshPro package): keeps its text (shown on textComponent), focus and events as TMP does:
 // setting text fires onValueChanged, SetTextWithoutNotify fires nothing, selecting focuses the field and fires onSelect,
-// deselecting ends the focus. No caret, keyboard or text selection handling.
+// deselecting ends the focus, the host ends an edit with EndEdit; content type, font size and soft-keyboard flags are held.
+// No caret, keyboard, validation, label layout or text selection handling.
 using System;
 using UnityEngine;
 using UnityEngine.Events;
@@ -50,5 +51,24 @@ namespace TMPro
             base.OnDeselect(eventData);
             onDeselect.Invoke(current);
         }
+
+        public enum ContentType { Standard = 0, Autocorrected = 1, IntegerNumber = 2, DecimalNumber = 3, Alphanumeric = 4, Name = 5, EmailAddress = 6, Password = 7, Pin = 8, Custom = 9 }
+        public ContentType contentType = ContentType.Standard;
+
+        [UnityEngine.SerializeField] float m_GlobalPointSize = 14f;
+
+        public float pointSize { get => m_GlobalPointSize; set => m_GlobalPointSize = value; }
+
+        public readonly SubmitEvent onEndEdit = new SubmitEvent();
+
+        [System.Serializable] public class SubmitEvent : UnityEngine.Events.UnityEvent<string> { }
+
+        public void ForceLabelUpdate() { }
+
+        /// <summary>Host side: the user finished editing (fires onEndEdit with the current text).</summary>
+        public void EndEdit() => onEndEdit.Invoke(text);
+
+        public bool shouldHideSoftKeyboard;
+        public bool shouldHideMobileInput;
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for TextMeshPro text components (TextMeshPro package): hold their text, colour and font; no text layout.
+// Stand-in for TextMeshPro text components (TextMeshPro package): hold their text, colour, font, font size and alignment; no text layout.
 namespace TMPro
 {
     public abstract partial class TMP_Text : UnityEngine.UI.MaskableGraphic
@@ -8,6 +8,12 @@ namespace TMPro
         public virtual string text { get => m_text; set => m_text = value; }
         public virtual TMP_FontAsset font { get => m_fontAsset; set => m_fontAsset = value; }
         public void SetText(string sourceText) => text = sourceText;
+
+        public float fontSize = 36f;
+        public float fontSizeMin = 18f;
+        public float fontSizeMax = 72f;
+        public bool enableAutoSizing;
+        public TextAlignmentOptions alignment = TextAlignmentOptions.TopLeft;
     }
 
     public partial class TextMeshProUGUI : TMP_Text { }
@@ -16,4 +22,6 @@ namespace TMPro
 
     /// <summary>Font asset: a blank placeholder (no glyphs).</summary>
     public partial class TMP_FontAsset : UnityEngine.ScriptableObject { }
+
+    public enum TextAlignmentOptions { TopLeft = 257, Top = 258, Left = 513, Center = 514, Right = 516 }
 }

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.EventSystems (Unity UI): UIBehaviour, EventSystem, event data and the handler interfaces; no raycasting,
-// the host (or a test) calls the handlers as the EventSystem would.
+// the host (or a test) calls the handlers as the EventSystem would, sends the size-change message and sets the current module.
 using UnityEngine.Events;
 
 namespace UnityEngine.EventSystems
@@ -12,6 +12,8 @@ namespace UnityEngine.EventSystems
         protected virtual void OnDisable() { }
         protected virtual void OnDestroy() { }
         public virtual bool IsActive() => isActiveAndEnabled;
+
+        protected virtual void OnRectTransformDimensionsChange() { }
     }
 
     public partial class EventSystem : UIBehaviour
@@ -33,6 +35,9 @@ namespace UnityEngine.EventSystems
             if (selected != null)
                 foreach (var h in selected.GetComponents<ISelectHandler>()) h.OnSelect(data);
         }
+
+        /// <summary>The input module in use (set by the scene/host).</summary>
+        public BaseInputModule currentInputModule { get; set; }
     }
 
     public class BaseEventData
@@ -44,6 +49,8 @@ namespace UnityEngine.EventSystems
     public partial class PointerEventData : BaseEventData
     {
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
+
+        public Vector2 delta { get; set; }
     }
 
     public interface IEventSystemHandler { }

@@ -1,4 +1,5 @@
-// Stand-in for UnityEngine.UI graphics (Unity UI): Graphic, MaskableGraphic, Image hold their colour and sprite; nothing is drawn.
+// Stand-in for UnityEngine.UI graphics (Unity UI): Graphic, MaskableGraphic, Image hold their colour and sprite; a Graphic builds its
+// vertices into a VertexHelper and is marked for rebuild; nothing is drawn.
 // Values a scene sets are [SerializeField] fields (copied by Instantiate); events are readonly (each copy gets its own).
 using System;
 using UnityEngine.Events;
@@ -21,6 +22,10 @@ namespace UnityEngine.UI
 
         /// <summary>Unity rebuilds the mesh before drawing; nothing is drawn here.</summary>
         public virtual void SetVerticesDirty() { }
+
+        public virtual void SetAllDirty() { SetVerticesDirty(); }
+
+        protected virtual void OnPopulateMesh(VertexHelper vh) { vh.Clear(); }
     }
 
     public partial class MaskableGraphic : Graphic { }

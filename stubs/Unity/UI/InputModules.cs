@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.EventSystems input modules and raycast results (Unity UI): the current module and a hit as the host reports it; no UI raycasting.
+// Stand-in for UnityEngine.EventSystems.BaseInputModule and RaycastResult (Unity UI): a hit as the host reports it; no UI raycasting.
 namespace UnityEngine.EventSystems
 {
     public abstract class BaseInputModule : UIBehaviour { }
@@ -10,11 +10,5 @@ namespace UnityEngine.EventSystems
         public Vector3 worldPosition;
         public Vector3 worldNormal;
         public bool isValid => gameObject != null;
-    }
-
-    public partial class EventSystem
-    {
-        /// <summary>The input module in use (set by the scene/host).</summary>
-        public BaseInputModule currentInputModule { get; set; }
     }
 }

@@ -120,6 +120,8 @@ namespace UnityEngine.UI
         public virtual void OnPointerExit(PointerEventData eventData) { pointerInside = false; OnSetProperty(); }
         public virtual void OnSelect(BaseEventData eventData) { hasSelection = true; OnSetProperty(); }
         public virtual void OnDeselect(BaseEventData eventData) { hasSelection = false; OnSetProperty(); }
+
+        public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
     }
 
     public partial class Button : Selectable, IPointerClickHandler

@@ -24,9 +24,4 @@ namespace UnityEngine.UI
         public void AddVert(UIVertex v) => verts.Add(v);
         public void AddTriangle(int idx0, int idx1, int idx2) { indices.Add(idx0); indices.Add(idx1); indices.Add(idx2); }
     }
-
-    public partial class Graphic
-    {
-        protected virtual void OnPopulateMesh(VertexHelper vh) { vh.Clear(); }
-    }
 }

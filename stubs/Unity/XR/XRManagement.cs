@@ -7,6 +7,9 @@ namespace UnityEngine.XR.Management
     {
         public bool isInitializationComplete { get; private set; }
         public void InitializeLoaderSync() => isInitializationComplete = true;
+
+        /// <summary>No XR loader is active without a device; the host sets one for a stand-in device.</summary>
+        public XRLoader activeLoader { get; set; }
     }
 
     public class XRGeneralSettings

@@ -1,4 +1,5 @@
-// Stand-in for UnityEngine.XR / SubsystemManager (Unity engine XR module): no XR device is attached, so no input subsystem exists unless the host adds one.
+// Stand-in for UnityEngine.XR / SubsystemManager (Unity engine XR module): no XR device is attached, so no input subsystem exists unless
+// the host adds one, and the display subsystem reports no refresh rate.
 using System;
 using System.Collections.Generic;
 using UnityEngine.StandIn;
@@ -10,6 +11,12 @@ namespace UnityEngine.XR
 #pragma warning disable CS0067 // raised by a device; none is attached
         public event Action<XRInputSubsystem> trackingOriginUpdated;
 #pragma warning restore CS0067
+    }
+
+    public class XRDisplaySubsystem
+    {
+        /// <summary>No headset is attached: no refresh rate.</summary>
+        public bool TryGetDisplayRefreshRate(out float refreshRate) { refreshRate = 0; return false; }
     }
 }
 

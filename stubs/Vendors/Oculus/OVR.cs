@@ -1,4 +1,5 @@
-// Stand-in for the Meta/Oculus Integration (OVRInput, OVRManager boundary, OVRExtensions): no headset is attached; the host may connect controllers or configure a play area.
+// Stand-in for the Meta/Oculus Integration (OVRInput, OVRManager boundary and passthrough flag, OVRExtensions): no headset is attached;
+// the host may connect controllers or configure a play area.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -36,6 +37,8 @@ public partial class OVRManager : MonoBehaviour
 #pragma warning disable CS0067 // raised by the headset runtime; none is attached
     public static event Action InputFocusAcquired;
 #pragma warning restore CS0067
+
+    public bool isInsightPassthroughEnabled;
 }
 
 public static class OVRExtensions

@@ -1,7 +1,7 @@
-// Stand-in for UnityEngine.Texture (Unity engine), members used by 007/019: size and sampling settings only.
+// Stand-in for UnityEngine.Texture (Unity engine): size and sampling settings only.
 namespace UnityEngine
 {
-    public partial class Texture
+    public partial class Texture : Object
     {
         public static bool allowThreadedTextureCreation = true;
         public virtual int width { get; set; }
