@@ -9,7 +9,7 @@ namespace IxsaRa.Example
     /// The start scene's interaction part: the InteractionSetupInitializer with the tool initializers the
     /// scene holds (each registers its tool for the Scene state), the navigation-invite manager among the
     /// scene's modules, and the pointer initializer: once the desktop rig exists it gets its mouse interaction
-    /// origin, which PointersAndInteractionsInitializer equips for the device type, and on entering the Scene state the registered tools are
+    /// origin, which PointersAndInteractionsInitializer equips for the device type, and on first entering the Scene state the registered tools are
     /// initialised on every interaction origin.
     /// </summary>
     public static class InteractionSetup
@@ -66,10 +66,12 @@ namespace IxsaRa.Example
                 if (platform != null && platform.GetComponent<NavigationPlatformPoseSetterExtension>() == null)
                     platform.gameObject.AddComponent<NavigationPlatformPoseSetterExtension>();
             });
+            ViewingSetup toolsSetUpOn = null; // the rig whose origins hold the Scene state's tools (they stay on them between sessions)
             s.ApplicationManager.sessionStateChangedEvent.AddListener((now, before) =>
             {
-                if (now != ApplicationManager.SessionState.SCENE || now == before)
+                if (now != ApplicationManager.SessionState.SCENE || now == before || toolsSetUpOn == ViewingSetupManager.instance.GetViewingSetup())
                     return;
+                toolsSetUpOn = ViewingSetupManager.instance.GetViewingSetup();
                 // the menus' look, as the scene's MenuManager holds it
                 if (MenuManager.instance.GetActiveMenuStyle() == null)
                 {
@@ -85,8 +87,6 @@ namespace IxsaRa.Example
         {
             if (vs == null || vs.interactionOriginList.Count > 0)
                 return;
-            // the rig's camera is the main camera (tagged so in the rig prefab)
-            vs.GetCameraGO(0).tag = "MainCamera";
             var origin = new GameObject("MouseInteractionOrigin");
             origin.transform.SetParent(vs.GetCameraGO(0).transform, false);
             vs.interactionOriginList.Add(origin);

@@ -55,7 +55,7 @@ namespace UnityEngine
 
         public static AsyncOperation UnloadUnusedAssets() { var op = new AsyncOperation(); op.Complete(); return op; }
 
-        /// <summary>Builds the prefab asset: {name, layer, active, rect, components:[{type, fields}], children:[...]}.
+        /// <summary>Builds the prefab asset: {name, tag, layer, active, rect, position:[x,y,z] (local), components:[{type, fields}], children:[...]}.
         /// A field value {"ref": "child/path", "type": "Component type"} refers to an object inside the prefab (a list field takes an array of them).</summary>
         static GameObject ReadPrefab(JObject json)
         {
@@ -95,6 +95,8 @@ namespace UnityEngine
         {
             var go = new GameObject((string)json["name"] ?? "Prefab", json.Value<bool?>("rect") ?? false, true);
             go.layer = json.Value<int?>("layer") ?? 0;
+            go.tag = (string)json["tag"] ?? go.tag;
+            if (json["position"] is JArray p) go.transform.localPosition = new Vector3((float)p[0], (float)p[1], (float)p[2]);
             if (json.Value<bool?>("active") == false) go.SetActive(false);
             if (parent != null) go.transform.SetParentRaw(parent);
             foreach (JObject c in json["components"] as JArray ?? new JArray())

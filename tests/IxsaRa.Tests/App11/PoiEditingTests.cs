@@ -6,6 +6,7 @@ using System.Text.Json.Nodes;
 using IxsaRa.Core;
 using IxsaRa.POI;
 using IxsaRa.Tests.AppStart;
+using IxsaRa.ViewingSetupModule;
 using Xunit;
 using static IxsaRa.Tests.App11.PoiNavigationTests;
 
@@ -26,11 +27,18 @@ namespace IxsaRa.Tests.App11
         static JsonArray StoredPois(AppStartHost host) =>
             JsonNode.Parse(SignedIn(host).GetStringAsync(host.Backend.BaseUrl + "/scenes/" + AppStartHost.HallId + "/pois/").Result)["pois"].AsArray();
 
-        static POIManager HallWithOnePoi(AppStartHost host)
+        /// <summary>headset: the start scene's rig is a Quest with its controllers (no lobby menu for it yet, so the lobby is entered without it).</summary>
+        static POIManager HallWithOnePoi(AppStartHost host, bool headset = false)
         {
             SeedPois(host, Poi("Entrance", 5, Pose("Default", 1, 2)));
-            host.Build();
-            Assert.True(host.Until(host.InLobby));
+            var s = host.Build();
+            if (headset)
+            {
+                var rig = s.ViewingGO.GetComponent<ViewingSetupModuleInitializer>();
+                rig.deviceType = ViewingSetup.DeviceType.QUEST;
+                rig.navigationSetupType = NavigationSetupType.Type.HMD_CONTROLLERS;
+            }
+            Assert.True(host.Until(() => headset ? s.State == ApplicationManager.SessionState.LOBBY && s.SceneManager.GetSceneReferenceBySceneID(AppStartHost.HallId) != null : host.InLobby()));
             host.StartSessionInHall();
             Assert.True(host.Until(() => host.SceneLoaded() && POIManager.instance.availablePOIs.Count == 1));
             return POIManager.instance;
@@ -53,6 +61,26 @@ namespace IxsaRa.Tests.App11
             var key = ApplicationManager.instance.ixsaraIA.FindAction("ScreenshotKey");
             key.Press(); UnityEngine.StandIn.Player.Step(AppStartHost.Dt); key.Release(); UnityEngine.StandIn.Player.Step(AppStartHost.Dt);
             Assert.Single(Directory.GetFiles(folder, "Screenshot_*.png"));
+        }
+
+        [Fact]
+        public void AHeadsetStartReachesTheSceneWithoutExceptionsAndUploadsAPoiPreviewFromTheHeadCamera()
+        {
+            using var host = new AppStartHost();
+            var exceptions = new System.Collections.Generic.List<string>();
+            UnityEngine.Application.LogCallback record = (text, stack, type) => { if (type == UnityEngine.LogType.Exception) exceptions.Add(text); };
+            UnityEngine.Application.logMessageReceived += record;
+            try
+            {
+                var pois = HallWithOnePoi(host, headset: true);
+                pois.SetSelectedPOI(pois.availablePOIs[0]);
+                var shot = pois.CapturePreviewScreenshot();
+                Assert.True(host.Until(() => shot.IsCompleted));
+                Assert.True(shot.Result);
+                Assert.Equal("Head", UnityEngine.Camera.main.name);
+                Assert.Empty(exceptions);
+            }
+            finally { UnityEngine.Application.logMessageReceived -= record; }
         }
 
         [Fact]

@@ -1,6 +1,6 @@
 using System;
+using IxsaRa.Tests.AppStart;
 using IxsaRa.Tests.Behavior;
-using IxsaRa.Tests.TelneMex;
 using IxsaRa.UI;
 using TelneMex;
 using TMPro;
@@ -10,18 +10,19 @@ using Xunit;
 
 namespace IxsaRa.Tests.AppMZ
 {
-    /// <summary>The rhythm demo in a room: the metronome, timeline settings and sound objects on the room's shared clock.</summary>
+    /// <summary>The rhythm demo in a room joined from the program start: the metronome and sound objects on the room's shared clock,
+    /// the timeline settings the start scene's connection object holds.</summary>
     [Collection("Engine")]
-    public class RhythmTests : NetTest
+    public class RhythmTests : IDisposable
     {
+        readonly AppStartHost host = new AppStartHost();
         NetworkConnection connection;
         GameObject even, odd;
         Metronome metronome;
 
         void Room()
         {
-            connection = Connect("NetworkConnection");
-            NetworkObject.AddNetworkObjectComponent<SharedInterpolationSettings>(connection.gameObject, NetworkRegistrationMode.FromLocal, PersistenceLevel.Session, "Timeline", connection);
+            connection = host.EnterHall().NetworkConnection;
             GameObject root = SceneFields.InactiveRoot("Metronome");
             metronome = root.AddComponent<Metronome>();
             metronome.networkName = "Metronome";
@@ -34,11 +35,13 @@ namespace IxsaRa.Tests.AppMZ
             Assert.True(Pump(() => metronome.IsReady()));
         }
 
+        public void Dispose() => host.Dispose();
+
         /// <summary>
         /// Waits run their frames in real time too: frames faster than the wall clock carry the room clock ahead of the
         /// server's, and a clock more than 1 s ahead snaps back, leaving the metronome's last beat in its future.
         /// </summary>
-        new static bool Pump(Func<bool> until, int frames = 500) => Player.StepUntil(until, 0.02f, frames, 20);
+        static bool Pump(Func<bool> until, int frames = 500) => Player.StepUntil(until, 0.02f, frames, 20);
 
         /// <summary>Frames in real time (the room clock follows the frames and the server's time samples); after each the shown beat is the room time's.</summary>
         void Beats(float seconds, float beatTime, bool check = true)

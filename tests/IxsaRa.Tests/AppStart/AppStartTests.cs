@@ -99,6 +99,25 @@ namespace IxsaRa.Tests.AppStart
         }
 
         [Fact]
+        public void AfterALogoutTheLoginMenuShowsAgainAndTheUserLogsBackIntoTheLobby()
+        {
+            using var host = new AppStartHost();
+            var s = host.Build();
+            Assert.True(host.Until(host.InLobby));
+
+            s.StartControl.ToggleLogoutPanel(); // the lobby's logout button, then its confirmation
+            s.StartControl.Logout();
+            Assert.True(host.Until(() => s.State == State.LOGIN && s.LoginMenu.activeSelf));
+            Assert.False(File.Exists(CredentialsFile));
+
+            s.LoginManager.SetEmail("tester@example.org");
+            s.LoginManager.SetPassword("tester-password");
+            s.LoginManager.Login();
+            Assert.True(host.Until(host.InLobby));
+            Assert.False(s.LoginMenu.activeSelf);
+        }
+
+        [Fact]
         public void NewSessionCreatesTheRoomJoinsItAndLoadsTheScene()
         {
             using var host = new AppStartHost();
@@ -107,7 +126,8 @@ namespace IxsaRa.Tests.AppStart
             var listed = new List<IxsaRa.Database.RoomDescription>();
             s.RoomManager.roomAddedEvent.AddListener(listed.Add);
             int loadingsStarted = 0, loadingsCompleted = 0;
-            LoadingProgressAccumulator.Instance.OnLoadingStarted += () => loadingsStarted++;
+            bool panelShown = false; // the project's loading panel, shown while the scene loads
+            LoadingProgressAccumulator.Instance.OnLoadingStarted += () => { loadingsStarted++; panelShown |= GameObject.Find("LoadingPanel (Runtime)")?.GetComponent<LoadingPanelController>() != null; };
             LoadingProgressAccumulator.Instance.OnLoadingCompleted += () => loadingsCompleted++;
 
             s.NewSessionTab.EnableTab();
@@ -130,6 +150,8 @@ namespace IxsaRa.Tests.AppStart
             Assert.Equal(new Vector3(10, 4, 6), s.SceneManager.GetSceneDimensions());
             Assert.True(host.Until(() => loadingsCompleted > 0)); // the loading steps were reported and completed
             Assert.True(loadingsStarted > 0);
+            Assert.True(panelShown);
+            Assert.True(host.Until(() => GameObject.Find("LoadingPanel (Runtime)") == null, 60)); // closed after the load
         }
 
         [Fact]

@@ -21,30 +21,12 @@ namespace IxsaRa.Tests.LayerControl
             camera = new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
             camera.cullingMask = 1;
             var screen = new GameObject("LoadingScreen").AddComponent<LoadingScreenController>();
-            screen.SetLoadingPrefab(MakePanelPrefab());
+            screen.SetLoadingPrefab(Resources.Load<GameObject>("LoadingPanel")); // the project's panel, as the start scene hands it on
             new GameObject("Content").AddComponent<ContentLayerController>();
             accumulator = new GameObject("Loading").AddComponent<LoadingProgressAccumulator>();
         }
 
         public void Dispose() => Player.Reset();
-
-        /// <summary>The panel prefab: LoadingPanelController with its texts and slider, and FollowGaze.</summary>
-        static GameObject MakePanelPrefab()
-        {
-            var root = new GameObject("LoadingPanel");
-            var panel = root.AddComponent<LoadingPanelController>();
-            root.AddComponent<FollowGaze>();
-            foreach (var field in new[] { "titleText", "stepText", "percentText" })
-            {
-                var text = new GameObject(field).AddComponent<TextMeshProUGUI>();
-                text.transform.SetParent(root.transform, false);
-                typeof(LoadingPanelController).GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(panel, text);
-            }
-            var slider = new GameObject("slider").AddComponent<Slider>();
-            slider.transform.SetParent(root.transform, false);
-            typeof(LoadingPanelController).GetField("progressSlider", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(panel, slider);
-            return root;
-        }
 
         static string Text(string name) => GameObject.Find("LoadingPanel (Runtime)").transform.Find(name).GetComponent<TMP_Text>().text;
 
@@ -64,9 +46,9 @@ namespace IxsaRa.Tests.LayerControl
             accumulator.CompleteProcess(textures);
             // (0.5 * 3 + 1) / 4 = 0.625; the 15 Hz limit lets this update through after the step.
             Assert.Equal(0.625f, accumulator.TotalProgress, 3);
-            Assert.Equal("63%", Text("percentText"));
+            Assert.Equal("63%", Text("Percent"));
             Assert.Equal(0.625f, panelGo.GetComponentInChildren<Slider>().value, 3);
-            Assert.Equal("Scene", Text("stepText"));
+            Assert.Equal("Scene", Text("Step"));
 
             accumulator.CompleteProcess(scene);
             Assert.True(accumulator.IsLoading);

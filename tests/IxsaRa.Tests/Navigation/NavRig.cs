@@ -13,31 +13,13 @@ namespace IxsaRa.Tests.Navigation
     /// action asset, curtain, background, the two initializers; then the module initializer's Init.</summary>
     public sealed class NavRig
     {
-        public static readonly string[] ActionNames =
-        {
-            "AlternativeSteeringModeKey", "GroundfollowingToggle", "HorizonAlignmentKey", "MouseButtonLeft", "MouseButtonMiddle",
-            "MouseButtonRight", "MouseDelta", "MouseScreenSpacePos", "MouseScroll", "NavigationResetKey", "Rotate3D", "RotationModeKey",
-            "Scale", "SprintModeKey", "TeleportKey", "Translate3D",
-        };
-
         public readonly InputActionAsset Asset;
         public ViewingSetup ViewingSetup;
         public NavigationPlatform Platform;
 
         public NavRig()
         {
-            Asset = ScriptableObject.CreateInstance<InputActionAsset>();
-            Asset.AddActionMap("General");
-            Asset.AddActionMap("HMD");
-            var map = Asset.AddActionMap("Navigation");
-            foreach (var n in ActionNames) map.AddAction(n);
-            foreach (var side in new[] { "Right", "Left" })
-            {
-                for (int i = 0; i < 5; i++) map.AddAction("Controller" + side + "Button" + i);
-                for (int i = 0; i < 4; i++) map.AddAction("Controller" + side + "Value" + i);
-                map.AddAction("Controller" + side + "IsTracked");
-            }
-            map.Enable();
+            Asset = IxsaRa.Example.StartScene.CreateInputActions();
 
             var managers = new GameObject("Managers");
             managers.SetActive(false);

@@ -117,7 +117,6 @@ namespace IxsaRa.Tests.Navigation
             if (File.Exists(AnchorJsonStore.FilePath)) File.Delete(AnchorJsonStore.FilePath);
             var rig = new NavRig().Init(ViewingSetup.DeviceType.QUEST, NavigationSetupType.Type.HMD_CONTROLLERS);
             var head = rig.ViewingSetup.GetCameraGO(0);
-            head.tag = "MainCamera";
             head.transform.localPosition = new Vector3(0, 1.6f, 0);
             new GameObject("AR Session").AddComponent<ARSession>().subsystem.trackingState = TrackingState.Tracking;
             var wl = new GameObject("WorldLock");

@@ -148,8 +148,7 @@ namespace IxsaRa.Tests.Navigation
         public void TappingTheTeleportKeyJumpsToTheFloorUnderTheMouse()
         {
             var rig = Desktop();
-            var cam = rig.ViewingSetup.GetCameraGO(0).transform;
-            cam.localPosition = new Vector3(0, 1.7f, 0);
+            var cam = rig.ViewingSetup.GetCameraGO(0).transform; // the rig's eye height: 1.7 m
             cam.localRotation = Quaternion.Euler(30, 0, 0);
             rig.Value("MouseScreenSpacePos", new Vector2(Screen.width / 2f, Screen.height / 2f));
             rig.Press("TeleportKey");

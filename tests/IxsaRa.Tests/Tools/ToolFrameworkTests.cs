@@ -18,6 +18,22 @@ namespace IxsaRa.Tests.Tools
         }
 
         [Fact]
+        public void ASecondSessionKeepsOneSetOfToolsWithOneToolOn()
+        {
+            using var rig = new ToolRig();
+            rig.Host.Scene.ApplicationManager.SetSessionState(ApplicationManager.SessionState.LOBBY);
+            Assert.True(rig.Host.Until(rig.Host.InLobby));
+            rig.Host.StartSessionInHall();
+            Assert.True(rig.Host.Until(rig.Host.SceneLoaded));
+
+            Assert.Single(rig.Origin.GetComponents<MeasurementTool>());
+            Assert.Single(rig.Origin.GetComponents<ToolSelectionContextMenu>());
+            var tools = InteractionSetupInitializer.instance.GetInitializedTools(rig.Origin);
+            Assert.Equal(9, tools.Count);
+            Assert.Equal(new[] { "RayPointerTool" }, tools.Where(t => t.enabled).Select(t => t.toolName));
+        }
+
+        [Fact]
         public void TheRadialMenuSelectsTheRayPointerToolAndSwitchesToTheChosenTool()
         {
             using var rig = new ToolRig();
