@@ -121,7 +121,10 @@ namespace Galdatec.RalbeTorNexus
                     this.Authenticate(uwr);
                     yield return uwr.SendWebRequest();
                     if (uwr.result != UnityWebRequest.Result.Success)
+                    {
                         Debug.LogError(uwr.error);
+                        callback(false);
+                    }
                     else
                         handleIndexSpecular(uwr.downloadHandler.data, (usingDiskCacheSpecular) ? nodeOnDisk : "", callback);
                 }
@@ -193,7 +196,10 @@ namespace Galdatec.RalbeTorNexus
                     this.Authenticate(uwr);
                     yield return uwr.SendWebRequest();
                     if (uwr.result != UnityWebRequest.Result.Success)
+                    {
                         Debug.LogError(uwr.error);
+                        callback(false);
+                    }
                     else
                         loadHeaderU(uwr.downloadHandler.data, (cacheHeader && usingDiskCache) ? nodeOnDisk : "", callback);
                 }
@@ -248,7 +254,10 @@ namespace Galdatec.RalbeTorNexus
                     this.Authenticate(uwr);
                     yield return uwr.SendWebRequest();
                     if (uwr.result != UnityWebRequest.Result.Success)
+                    {
                         Debug.LogError(uwr.error);
+                        callback(false);
+                    }
                     else
                     {
                         handleTextureResU(uwr.downloadHandler.data, (usingDiskCache) ? nodeOnDisk : "");
@@ -282,7 +291,10 @@ namespace Galdatec.RalbeTorNexus
                     this.Authenticate(uwr);
                     yield return uwr.SendWebRequest();
                     if (uwr.result != UnityWebRequest.Result.Success)
+                    {
                         Debug.LogError(uwr.error);
+                        callback(false);
+                    }
                     else
                     {
                         handleIndexU(uwr.downloadHandler.data, (usingDiskCache) ? nodeOnDisk : "");

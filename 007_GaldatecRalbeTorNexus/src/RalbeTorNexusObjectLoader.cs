@@ -507,7 +507,7 @@ namespace Galdatec.RalbeTorNexus
             else
             {
                 // Both licence fields must be non-empty to start the check; loading only begins
-                // from the callback after a successful result.
+                // from the callback after a successful result; a refusal reports all (none) loaded.
                 if ("" != licenseID && "" != licenseKey)
                 {
                     StartCoroutine(RalbeTorLicenseCheck.CheckLicense(licenseID, licenseKey, moduleKey, moduleName, (result) =>
@@ -519,11 +519,17 @@ namespace Galdatec.RalbeTorNexus
                             StartLoading();
                         }
                         else
+                        {
                             Debug.LogError("License check failed");
+                            onAllLoaded.Invoke(nexusObjects);
+                        }
                     }));
                 }
                 else
+                {
                     Debug.Log("License check failed: no license ID or key");
+                    onAllLoaded.Invoke(nexusObjects);
+                }
             }
         }
 

@@ -38,14 +38,10 @@ namespace IxsaRa.Tests.App11
             host.Build();
             Assert.True(host.Until(host.InLobby));
             var glod = GLoDLoaderManager.instance;
-            bool checkedLicence = false;
-            glod.glodRuntimeInitializedEvent.AddListener(() => checkedLicence = true);
             Transform platform = UserManager.instance.GetLocalUser().GetviewingSetupPlatformGO().transform;
             platform.localPosition = new Vector3(-5, 0, -8);
+            SceneSessionTests.RunGLoDWhenRefused(); // the licence stand-in refuses GLoD; it is run as Initialize does once granted
             host.StartSessionInHall();
-            Assert.True(host.Until(() => checkedLicence));
-            Assert.False(glod.glodRuntime.IsRunning()); // the licence stand-in refuses GLoD; it is run as Initialize does once granted
-            glod.glodRuntime.Run(UserManager.instance.GetLocalUser().GetViewingSetup().GetCameraGO(0).GetComponent<Camera>(), false);
             PVSRuntime pvs = glod.pvsRuntime;
             Assert.True(host.Until(() => host.SceneLoaded() && pvs.running));
             GLoDObject pipe = glod.glodRuntime.GetGLoDObjects().Single(o => o.name == "Pipe_1"), tank = glod.glodRuntime.GetGLoDObjects().Single(o => o.name == "Tank_1");

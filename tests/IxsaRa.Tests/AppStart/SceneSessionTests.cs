@@ -110,22 +110,30 @@ namespace IxsaRa.Tests.AppStart
             Assert.True(host.Until(() => remote.activeSceneID.Get() == AppStartHost.HallId && host.SceneLoaded() && s.SceneManager.GetActiveSceneDescription().sceneName == "Test Hall"));
         }
     
-        /// <summary>The hall with two streamed GLoD models, started behind the licence check the way
-        /// tests/GraphicsContent do: the check refuses, then the runtime runs as Initialize does once granted.</summary>
+        /// <summary>Starts GLoD behind the licence check the way tests/GraphicsContent do: when the check has
+        /// refused (and logged it), the runtime runs as Initialize does once granted, so the scene waits for its models.</summary>
+        internal static void RunGLoDWhenRefused()
+        {
+            Application.LogCallback behind = null;
+            behind = (text, stack, type) =>
+            {
+                if (!text.Contains("licence refused")) return;
+                Application.logMessageReceived -= behind;
+                GLoDLoaderManager.instance.glodRuntime.Run(UserManager.instance.GetLocalUser().GetViewingSetup().GetCameraGO(0).GetComponent<Camera>(), false);
+            };
+            Application.logMessageReceived += behind;
+        }
+
+        /// <summary>The hall with two streamed GLoD models, started behind the licence check.</summary>
         internal static List<GLoDObject> StreamedHall(AppStartHost host)
         {
             var s = host.Build();
             Assert.True(host.Until(host.InLobby));
-            var glod = GLoDLoaderManager.instance;
-            bool checkedLicence = false;
-            glod.glodRuntimeInitializedEvent.AddListener(() => checkedLicence = true);
             UserManager.instance.GetLocalUser().GetviewingSetupPlatformGO().transform.localPosition = new Vector3(0, 0, -8);
+            RunGLoDWhenRefused();
             host.StartSessionInHall();
-            Assert.True(host.Until(() => checkedLicence));
-            Assert.False(glod.glodRuntime.IsRunning()); // refused
-            glod.glodRuntime.Run(UserManager.instance.GetLocalUser().GetViewingSetup().GetCameraGO(0).GetComponent<Camera>(), false);
             Assert.True(host.Until(host.SceneLoaded));
-            return glod.glodRuntime.GetGLoDObjects();
+            return GLoDLoaderManager.instance.glodRuntime.GetGLoDObjects();
         }
 
         [Fact]

@@ -53,14 +53,14 @@ namespace IxsaRa.Tests.RalbeTorNexus
             Directory.Delete(dir, true);
         }
 
-        /// <summary>Publishes the scene json and hall.nxs; maxCacheSizeByte 0 = the loader's own limit.</summary>
-        string Publish(byte[] nxs, ulong maxCacheSizeByte = 0)
+        /// <summary>Publishes the scene json and hall.nxs; maxCacheSizeByte 0 = the loader's own limit; more: further object configs.</summary>
+        string Publish(byte[] nxs, ulong maxCacheSizeByte = 0, string more = "")
         {
             File.WriteAllBytes(Path.Combine(dir, "content", "nexus", "hall.nxs"), nxs);
             File.WriteAllText(Path.Combine(dir, "content", "nexus", "scene.json"),
                 "{\"nexusLoadBalancingConfig\":{\"maxRequests\":1,\"maxCacheSizeByte\":" + maxCacheSizeByte + "},"
                 + "\"nexusObjectConfigs\":[{\"name\":\"Hall\",\"url\":\"" + backend.BaseUrl + "/content/nexus/hall.nxs\","
-                + "\"scale\":{\"x\":1,\"y\":1,\"z\":1},\"error\":2.5,\"maxPending\":1}]}");
+                + "\"scale\":{\"x\":1,\"y\":1,\"z\":1},\"error\":2.5,\"maxPending\":1}" + more + "]}");
             return backend.BaseUrl + "/content/nexus/scene.json";
         }
 
@@ -224,6 +224,18 @@ namespace IxsaRa.Tests.RalbeTorNexus
             // a clipping plane in front of the model (world z = 5, facing away) culls all of it
             nxo.UpdateClippingPlanes(new List<Galdatec.RalbeTorNexus.ClippingPlane> { new Galdatec.RalbeTorNexus.ClippingPlane(new Vector3(0, 0, 5), new Vector3(0, 0, 1)) });
             Assert.True(Player.StepUntil(() => loader.GetSummedTrianglesRenderedOfAllNexusObjects() == 0, 0.02f, 50, 0));
+        }
+
+        [Fact]
+        public void AMissingFileDropsItsObjectAndTheOthersLoad()
+        {
+            // public content is fetched without auth (as the app's is); this file is not there
+            var nxo = LoadBehindLicenceCheck(Publish(NexusFiles.Build(0.01f), more: ",{\"name\":\"Gone\",\"url\":\"" + backend.BaseUrl
+                + "/content/nexus/gone.nxs\",\"authString\":\"\",\"scale\":{\"x\":1,\"y\":1,\"z\":1}}"));
+
+            Assert.Equal("Hall", nxo.name);
+            Assert.Equal(1, Traverser(nxo).GetCurrentNumNexusObjects());
+            Assert.Contains(errors, e => e.Contains("could not init") && e.Contains("Gone"));
         }
 
         [Fact]

@@ -209,9 +209,9 @@ namespace IxsaRa.Core
             {
                 await glodRuntime.Initialize(camera, stereo);
 
-                // With models, the callback waits for onLoaded; without models nothing will load,
-                // so it runs right away.
-                if (hasModels)
+                // With models, the callback waits for onLoaded; without models, or with the licence
+                // refused (the runtime did not start), nothing will load, so it runs right away.
+                if (hasModels && glodRuntime.IsRunning())
                 {
                     if (callback != null)
                     {

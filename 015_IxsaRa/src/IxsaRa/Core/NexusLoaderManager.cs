@@ -139,7 +139,8 @@ namespace IxsaRa.Core
             }
         }
 
-        /// <summary>Downloads every node of all models into the disk cache, reporting progress.</summary>
+        /// <summary>Downloads every node of all models into the disk cache, reporting progress. The
+        /// traverser refuses to cache while it runs, so it pauses until caching is done.</summary>
         public void StartCacheAllModels()
         {
             if (traverser == null || nexusCachingInProgress)
@@ -148,8 +149,10 @@ namespace IxsaRa.Core
             }
             nexusCachingInProgress = true;
             nexusCachingInProgressEvent.Invoke(true);
+            traverser.SetRunning(false);
             traverser.CacheAllModels(4, (bool done) =>
             {
+                traverser.SetRunning(true);
                 nexusCachingInProgress = false;
                 nexusCachingInProgressEvent.Invoke(false);
             }, (float progress) => nexusCachingProgressChangedEvent.Invoke(progress));
