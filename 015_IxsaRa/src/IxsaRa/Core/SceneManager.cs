@@ -142,7 +142,7 @@ namespace IxsaRa.Core
             finished = (List<GameObject> _) =>
             {
                 Debug.Log($"All Nexus objects loaded");
-                tcs.TrySetResult(true);
+                tcs.SetResult(true);
                 NexusLoaderManager.instance.loader.onAllLoaded.RemoveListener(finished);
             };
 
@@ -151,9 +151,8 @@ namespace IxsaRa.Core
             NexusLoaderManager.instance.TryLoad();
 
             // If everything was already loaded, onAllLoaded may not fire again, so the task is
-            // completed here. If the event fired as well (a refused licence reports at once), the
-            // second result is ignored.
-            if (NexusLoaderManager.instance.AllLoaded())
+            // completed here, unless the event has fired already (a refused licence reports at once).
+            if (NexusLoaderManager.instance.AllLoaded() && !tcs.Task.IsCompleted)
             {
                 finished.Invoke(null);
             }
