@@ -151,9 +151,8 @@ namespace IxsaRa.Core
             NexusLoaderManager.instance.TryLoad();
 
             // If everything was already loaded, onAllLoaded may not fire again, so the task is
-            // completed here. If the event fires as well, SetResult would be called twice on the
-            // same source.
-            if (NexusLoaderManager.instance.AllLoaded())
+            // completed here, unless the event has fired already (a refused licence reports at once).
+            if (NexusLoaderManager.instance.AllLoaded() && !tcs.Task.IsCompleted)
             {
                 finished.Invoke(null);
             }
