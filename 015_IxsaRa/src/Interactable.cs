@@ -34,7 +34,8 @@ public class Interactable: MonoBehaviour
             rig.angularVelocity = Vector3.zero;
 
            
-            Vector3 vt = cam.ScreenToWorldPoint(Input.mousePosition);
+            // mousePosition.z is 0 (the camera itself): the depth is the held z's distance in front of the camera
+            Vector3 vt = cam.ScreenToWorldPoint(Input.mousePosition + Vector3.forward * (z - cam.transform.position.z));
             // The z captured on mouse down is kept, so the object moves only in x and y while
             // dragged.
             transform.position = new Vector3(vt.x, vt.y, z);

@@ -65,8 +65,8 @@ public class TrackerSettings : MonoBehaviour
             return;
         }
 
-        // The checks are independent, so with both toggles on the space is recentered by tracker 0
-        // and then by tracker 1.
+        // The checks are independent; with both toggles on, the second call restarts the countdown,
+        // so the space is recentred by slot 1.
         if (toggle_TrackerSlot0.isOn)
         {
             trackersSpaceRegisteration.TrackingSpaceRecenterByTracker(0);
@@ -143,6 +143,9 @@ public class TrackerSettings : MonoBehaviour
 
     public void TrackingSpaceRecenterByTracker(int trackerSlotID = 0)
     {
-        
+        if (trackersSpaceRegisteration != null)
+        {
+            trackersSpaceRegisteration.TrackingSpaceRecenterByTracker(trackerSlotID);
+        }
     }
 }

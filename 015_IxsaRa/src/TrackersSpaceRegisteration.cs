@@ -60,6 +60,9 @@ public class TrackersSpaceRegisteration : MonoBehaviour
     /// </summary>
     bool trackerToTrackerCalibrationInProcessFlag = false;
 
+    /// <summary>The opting-in scene object: where the chosen tracker belongs in the room.</summary>
+    private Transform trackerAnchor;
+
     private  PersistentSpatialAnchor persistentSpatialAnchor;
     // Use this for initialization
     void Start()
@@ -104,6 +107,7 @@ public class TrackersSpaceRegisteration : MonoBehaviour
         // Dropping the database makes the offset setters skip saving until an opting-in scene
         // creates a new one.
         trackerDB = null;
+        trackerAnchor = null;
         beltariaRemoteControlTrackerAnchorDict.Clear();
         //initial state is inactive to make initialization of grabbing easier
         viveTracker0.SetActive(false);
@@ -121,6 +125,7 @@ public class TrackersSpaceRegisteration : MonoBehaviour
                 if (trackingSpaceRegistrationByTrackerAnchor != null &&
                      trackingSpaceRegistrationByTrackerAnchor.enableFlag)
                 {
+                    trackerAnchor = go.transform;
                     //make sure they are active before loading data
                     viveTracker0.SetActive(true);
                     // The trackers must be active before the offsets are loaded.
@@ -227,9 +232,62 @@ public class TrackersSpaceRegisteration : MonoBehaviour
         return false;
     }
 
-   
+    /// <summary>
+    /// After a countdown (a beep at once and at 1, 2, 3 s, a high one at 4 s) the tracking space is moved at 6 s so that the
+    /// pose of the body worn on the slot (tracker0 and the slot's offset) meets the room's tracker anchor. Without a tracked
+    /// tracker0 or an anchor in the scene the failure sound plays and nothing moves. A running countdown is restarted.
+    /// </summary>
     public void TrackingSpaceRecenterByTracker(int trackerSlotID = 0)
     {
+        if (audioSource != null)
+        {
+            audioSource.pitch = 1;
+            audioSource.PlayOneShot(audioClipResetCountdown);
+        }
+        if (trackingSpaceResetCountdownCoroutine != null)
+        {
+            StopCoroutine(trackingSpaceResetCountdownCoroutine);
+        }
+        trackingSpaceResetCountdownCoroutine = TrackingSpaceResetCountdownCoroutine(trackerSlotID, 6);
+        StartCoroutine(trackingSpaceResetCountdownCoroutine);
+    }
+
+    IEnumerator TrackingSpaceResetCountdownCoroutine(int trackerSlotID, float timeout)
+    {
+        for (float timer = 0f; timer < timeout; )
+        {
+            yield return null;
+            float last = timer;
+            timer += Time.deltaTime;
+            for (int second = 1; second <= 4; second++)
+            {
+                if (last < second && timer >= second && audioSource != null)
+                {
+                    audioSource.pitch = second == 4 ? 2 : 1;
+                    audioSource.PlayOneShot(audioClipResetCountdown);
+                }
+            }
+        }
+
+        if (!IsTrackerActive(0) || trackerAnchor == null || trackingSpaceOffsetGO == null)
+        {
+            Debug.Log("TrackingSpaceRecenterByTracker: tracker0 untracked or no tracker anchor in the scene");
+            if (audioSource != null)
+            {
+                audioSource.PlayOneShot(audioClipResetFailure);
+            }
+            yield break;
+        }
+
+        // new space = anchor * inverse(tracked body) * space, so the body (a pose inside the space) lands on the anchor
+        Matrix4x4 trackerMat = viveTracker0.transform.localToWorldMatrix * GetTrackerOffsetMatrix(trackerSlotID).inverse;
+        Matrix4x4 spaceMat = trackerAnchor.localToWorldMatrix * trackerMat.inverse * trackingSpaceOffsetGO.transform.localToWorldMatrix;
+        trackingSpaceOffsetGO.transform.SetPositionAndRotation(spaceMat.GetPosition(), spaceMat.rotation);
+
+        if (audioSource != null)
+        {
+            audioSource.PlayOneShot(audioClipResetSuccess);
+        }
     }
 
     private void GetTrackerAnchorSettingsFromDB()

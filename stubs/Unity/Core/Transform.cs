@@ -17,9 +17,16 @@ namespace UnityEngine
 
         public bool hasChanged { get; set; } = true;
 
-        public Vector3 localPosition { get => localPos; set { localPos = value; hasChanged = true; } }
-        public Quaternion localRotation { get => localRot; set { localRot = value; hasChanged = true; } }
-        public Vector3 localScale { get => localScl; set { localScl = value; hasChanged = true; } }
+        /// <summary>As in Unity, a change of pose or parent marks the transform and all its descendants.</summary>
+        void MarkChanged()
+        {
+            hasChanged = true;
+            foreach (var c in ChildList) c.MarkChanged();
+        }
+
+        public Vector3 localPosition { get => localPos; set { localPos = value; MarkChanged(); } }
+        public Quaternion localRotation { get => localRot; set { localRot = value; MarkChanged(); } }
+        public Vector3 localScale { get => localScl; set { localScl = value; MarkChanged(); } }
 
         public Transform parent { get => parentTransform; set => SetParent(value, true); }
         public Transform root { get { var t = this; while (t.parentTransform != null) t = t.parentTransform; return t; } }
@@ -137,7 +144,7 @@ namespace UnityEngine
             parentTransform?.ChildList.Remove(this);
             parentTransform = p is null || p.destroyed ? null : p;
             parentTransform?.ChildList.Add(this);
-            hasChanged = true;
+            MarkChanged();
         }
 
         public bool IsChildOf(Transform p)

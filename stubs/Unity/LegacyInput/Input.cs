@@ -39,7 +39,7 @@ namespace UnityEngine
 namespace UnityEngine.StandIn
 {
     /// <summary>Host side of the legacy input stand-in.</summary>
-    public static class LegacyInput
+    public static partial class LegacyInput
     {
         /// <summary>The key reads as pressed down during the next frame's Update.</summary>
         public static void PressKey(KeyCode key) => Input.Press(key);

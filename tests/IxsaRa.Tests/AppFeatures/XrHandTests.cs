@@ -21,6 +21,34 @@ namespace IxsaRa.Tests.AppFeatures
     public class XrHandTests : UiScene
     {
         [Fact]
+        public void AnInteractableFollowsTheMouseWhileTheButtonIsHeld()
+        {
+            using var host = new AppStartHost();
+            host.EnterHall();
+            Transform cam = Camera.main.transform;
+            var box = GameObject.CreatePrimitive(PrimitiveType.Cube); // a scene's old mouse-drag object
+            box.AddComponent<Rigidbody>();
+            box.AddComponent<Interactable>();
+            box.transform.position = cam.position + new Vector3(0, 0, 5);
+            var centre = new Vector3(Screen.width / 2f, Screen.height / 2f, 0);
+            UnityEngine.Input.mousePosition = centre;
+            host.Until(() => false, 2);
+
+            UnityEngine.StandIn.LegacyInput.SetMouseButton(true); // pressed on the box
+            host.Until(() => false, 1);
+            UnityEngine.Input.mousePosition = centre + new Vector3(Screen.width / 4f, Screen.height / 8f, 0);
+            host.Until(() => false, 1);
+            Vector3 dragged = Camera.main.ScreenToWorldPoint(UnityEngine.Input.mousePosition + new Vector3(0, 0, 5)); // under the mouse, at its depth
+            Assert.True(Vector3.Distance(dragged, box.transform.position) < 1e-3f, box.transform.position + " vs " + dragged);
+
+            UnityEngine.StandIn.LegacyInput.SetMouseButton(false); // released: the box stays
+            host.Until(() => false, 1);
+            UnityEngine.Input.mousePosition = centre;
+            host.Until(() => false, 2);
+            Assert.True(Vector3.Distance(dragged, box.transform.position) < 1e-3f);
+        }
+
+        [Fact]
         public void TheHandGrabsTheTouchedDraggableAndTheSettingsGestureWaitsUntilItIsReleased()
         {
             using var host = new AppStartHost(editHall: hall => hall["draggingSettings"] = JsonNode.Parse(

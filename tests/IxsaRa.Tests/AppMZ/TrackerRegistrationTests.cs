@@ -17,7 +17,7 @@ namespace IxsaRa.Tests.AppMZ
         static Vector3 Round(Vector3 v) => new Vector3(Mathf.Round(v.x * 1000) / 1000, Mathf.Round(v.y * 1000) / 1000, Mathf.Round(v.z * 1000) / 1000);
 
         [Fact]
-        public void SlotOffsetsLoadFromTheSceneAndTheCalibrationSavesTrackerToTrackerOffset()
+        public void SlotOffsetsLoadFromTheSceneTheCalibrationSavesTrackerToTrackerOffsetAndResetMovesTheSpaceToTheAnchor()
         {
             using var host = new AppStartHost();
             host.EnterHall();
@@ -28,9 +28,11 @@ namespace IxsaRa.Tests.AppMZ
             things.Add(new BELTARIARemoteControlTrackerAnchor { name = "Tool", slotID = 1, offsetPos = new Vector3(0, 0.5f, 0) }, (t, e) => slot1 = t);
             Assert.True(host.Until(() => slot1 != null, 300));
 
+            var space = new GameObject("TrackingSpaceOffset");
             (GameObject go, InputAction state) Tracker(string name, Vector3 at)
             {
                 var go = new GameObject(name);
+                go.transform.SetParent(space.transform);
                 go.transform.position = at;
                 var state = new InputAction(name + "/trackingState");
                 go.AddComponent<TrackedPoseDriver>().trackingStateInput = new InputActionProperty(InputActionReference.Create(state));
@@ -41,11 +43,13 @@ namespace IxsaRa.Tests.AppMZ
             var registration = UserManager.instance.GetLocalUser().GetViewingSetup().gameObject.AddComponent<TrackersSpaceRegisteration>();
             registration.viveTracker0 = tracker0;
             registration.viveTracker1 = tracker1;
-            new GameObject("RoomAdjustment").AddComponent<TrackingSpaceRegistrationByTrackerAnchor>();
+            registration.trackingSpaceOffsetGO = space;
+            var anchor = new GameObject("RoomAdjustment").AddComponent<TrackingSpaceRegistrationByTrackerAnchor>().transform;
+            anchor.SetPositionAndRotation(new Vector3(3, 0, 4), Quaternion.Euler(0, 90, 0));
 
             GameObject panel = SceneFields.InactiveRoot("TrackerSettings");
             Button Btn(GameObject parent, string n) => parent.Child(n).AddComponent<Button>();
-            Btn(panel, "Button_ResetTrackingSpace");
+            var reset = Btn(panel, "Button_ResetTrackingSpace");
             panel.Child("Toggle_TrackerSlot0").AddComponent<Toggle>();
             var slotTool = panel.Child("Toggle_TrackerSlot1").AddComponent<Toggle>();
             var calibration = Btn(panel, "Button_TrackerToTrackerCalibration");
@@ -84,6 +88,12 @@ namespace IxsaRa.Tests.AppMZ
                 return saved != null && Round(saved.offsetPos) == new Vector3(0, 2, 0);
             }, 100));
             Assert.Equal("Tool", saved.name);
+
+            float clicked = Time.time;
+            reset.onClick.Invoke(); // slot 1 (tool) chosen: after the countdown the space moves so the tool meets the room's anchor
+            Assert.True(host.Until(() => Round(registration.GetMainTrackerWorldTransform().Value.GetPosition()) == anchor.position, 500));
+            Assert.True(Quaternion.Angle(anchor.rotation, registration.GetMainTrackerWorldTransform().Value.rotation) < 0.1f);
+            Assert.True(Time.time - clicked > 5.9f); // after the 6 s countdown
         }
     }
 }

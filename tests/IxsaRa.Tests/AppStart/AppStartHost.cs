@@ -5,6 +5,7 @@ using IxsaRa.Backend;
 using IxsaRa.Core;
 using IxsaRa.Example;
 using IxsaRa.RoomServer;
+using IxsaRa.ViewingSetupModule;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
@@ -104,9 +105,13 @@ namespace IxsaRa.Tests.AppStart
             File.WriteAllText(Path.Combine(dir, "glod.json"), new JsonObject { ["objects"] = objects }.ToJsonString());
         }
 
-        public StartScene Build(string email = "tester@example.org", string password = "tester-password")
+        /// <summary>device/navigation: the rig the scene's viewing initializer sets up (a desktop one as the example builds it).</summary>
+        public StartScene Build(string email = "tester@example.org", string password = "tester-password",
+            ViewingSetup.DeviceType device = ViewingSetup.DeviceType.DESKTOP, NavigationSetupType.Type navigation = NavigationSetupType.Type.KEYBOARD_MOUSE)
         {
             Scene = StartScene.Build(Backend.BaseUrl, email, password);
+            var rig = Scene.ViewingGO.GetComponent<ViewingSetupModuleInitializer>();
+            (rig.deviceType, rig.navigationSetupType) = (device, navigation);
             return Scene;
         }
 
@@ -121,7 +126,7 @@ namespace IxsaRa.Tests.AppStart
             return ok;
         }
 
-        public bool InLobby() => Scene.State == ApplicationManager.SessionState.LOBBY && Scene.LobbyMenu.activeSelf;
+        public bool InLobby() => Scene.State == ApplicationManager.SessionState.LOBBY && (Scene.LobbyMenu.activeSelf || Scene.StartControl.lobbyMenuWorldspace.activeSelf);
 
         /// <summary>What the user does in the lobby: New session, pick the hall, press Start; then wait for the scene.</summary>
         public void StartSessionInHall()
@@ -132,9 +137,9 @@ namespace IxsaRa.Tests.AppStart
         }
 
         /// <summary>Builds the start scene and goes through login and lobby into the hall, as the example runs it.</summary>
-        public StartScene EnterHall()
+        public StartScene EnterHall(ViewingSetup.DeviceType device = ViewingSetup.DeviceType.DESKTOP, NavigationSetupType.Type navigation = NavigationSetupType.Type.KEYBOARD_MOUSE)
         {
-            var s = Build();
+            var s = Build(device: device, navigation: navigation);
             Assert.True(Until(InLobby));
             StartSessionInHall();
             Assert.True(Until(SceneLoaded));

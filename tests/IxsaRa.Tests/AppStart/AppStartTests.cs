@@ -45,6 +45,25 @@ namespace IxsaRa.Tests.AppStart
             Assert.False(s.StartButton.interactable); // no room selected yet
         }
 
+        [Theory]
+        [InlineData(ViewingSetup.DeviceType.QUEST, NavigationSetupType.Type.HMD_CONTROLLERS, true)]
+        [InlineData(ViewingSetup.DeviceType.MOBILE, NavigationSetupType.Type.TOUCH, false)]
+        public void HeadsetAndMobileStartsShowTheirLoginAndLobbyMenusAndReachTheScene(ViewingSetup.DeviceType device, NavigationSetupType.Type navigation, bool worldSpace)
+        {
+            using var host = new AppStartHost();
+            var s = host.Build("", "", device, navigation); // no credentials: the user logs in with the menu
+            GameObject login = worldSpace ? s.LoginManager.loginMenuWorldspace : s.LoginMenu, lobby = worldSpace ? s.StartControl.lobbyMenuWorldspace : s.LobbyMenu;
+            Assert.True(host.Until(() => login.activeSelf));
+            s.LoginManager.SetEmail("tester@example.org");
+            s.LoginManager.SetPassword("tester-password");
+            s.LoginManager.Login();
+            Assert.True(host.Until(() => s.State == State.LOBBY && lobby.activeSelf));
+            Assert.False(login.activeSelf);
+            host.StartSessionInHall();
+            Assert.True(host.Until(host.SceneLoaded));
+            Assert.Equal(device, ViewingSetupManager.instance.GetViewingSetup().deviceType);
+        }
+
         [Fact]
         public void PasswordLoginSavesEncryptedCredentialsThatLogInOnTheNextStart()
         {

@@ -1,4 +1,3 @@
-using IxsaRa.Example;
 using IxsaRa.RayPointer;
 using IxsaRa.Tests.AppStart;
 using IxsaRa.ViewingSetupModule;
@@ -39,16 +38,13 @@ namespace IxsaRa.Tests.Build15
         }
 
         [Fact]
-        public void ATouchDesktopOriginFollowsTheFirstMovingTouchOnly()
+        public void TheMobileRigsTouchOriginFollowsTheFirstMovingTouchOnly()
         {
             using var host = new AppStartHost();
-            host.EnterHall();
-            var touchSetup = new GameObject("TouchSetup").AddComponent<ViewingSetup>();
-            touchSetup.deviceType = ViewingSetup.DeviceType.DesktopTouch;
-            var origin = new GameObject("TouchOrigin");
-            touchSetup.interactionOriginList.Add(origin);
-            InteractionSetup.InteractionGO.GetComponent<PointersAndInteractionsInitializer>().InitInteractors(touchSetup);
+            host.EnterHall(ViewingSetup.DeviceType.MOBILE, NavigationSetupType.Type.TOUCH);
+            var origin = ViewingSetupManager.instance.GetViewingSetup().interactionOriginList[0];
             Assert.Null(origin.GetComponent<PointerProxyMouse>());
+            Assert.NotNull(origin.GetComponent<PointerProxyTouch>());
 
             var at = new Vector2(Screen.width * 0.6f, Screen.height * 0.4f);
             Touch.SetActiveTouches(new Touch { touchId = 1, screenPosition = at, phase = TouchPhase.Began });

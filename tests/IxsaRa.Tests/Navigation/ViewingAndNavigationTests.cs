@@ -175,5 +175,17 @@ namespace IxsaRa.Tests.Navigation
             Assert.True(right.projectionMatrix.m02 < 0f);
             Assert.Equal(7680, Screen.width);
         }
+
+        [Fact]
+        public void StereoWallFrustaFollowTheTrackedHead()
+        {
+            var rig = new NavRig().Init(ViewingSetup.DeviceType.STEREO_PROJECTION, NavigationSetupType.Type.KEYBOARD_MOUSE);
+            NavRig.Frames(2);
+            var left = rig.ViewingSetup.GetCameraGO(0).GetComponent<Camera>();
+            float centred = left.projectionMatrix.m02;
+            rig.ViewingSetup.headGO.transform.localPosition += new Vector3(1f, 0, 0); // the tracked head steps right of the screen centre
+            NavRig.Frames(1);
+            Assert.True(left.projectionMatrix.m02 < centred - 0.1f); // the eye's frustum now leans left
+        }
     }
 }

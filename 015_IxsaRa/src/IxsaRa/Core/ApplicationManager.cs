@@ -15,7 +15,7 @@ namespace IxsaRa.Core
 {
     public class ApplicationManager : MonoBehaviour
     {
-        public enum SessionState { LOGIN, LOBBY, SCENE, NONE, INIT, IDLE };
+        public enum SessionState { LOGIN, LOBBY, SCENE, NONE, INIT, IDLE = LOGIN };
         
         public static ApplicationManager instance { get; private set; }
 
