@@ -95,6 +95,7 @@ namespace UnityEngine
         {
             var go = new GameObject((string)json["name"] ?? "Prefab", json.Value<bool?>("rect") ?? false, true);
             go.layer = json.Value<int?>("layer") ?? 0;
+            if (json["tag"] != null) go.tag = (string)json["tag"];
             if (json.Value<bool?>("active") == false) go.SetActive(false);
             if (parent != null) go.transform.SetParentRaw(parent);
             foreach (JObject c in json["components"] as JArray ?? new JArray())

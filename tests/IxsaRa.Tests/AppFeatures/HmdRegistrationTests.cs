@@ -29,7 +29,7 @@ namespace IxsaRa.Tests.AppFeatures
         {
             if (File.Exists(AnchorJsonStore.FilePath)) File.Delete(AnchorJsonStore.FilePath);
             using var host = new AppStartHost();
-            host.Build();
+            host.Build(device: ViewingSetup.DeviceType.QUEST, navigation: NavigationSetupType.Type.HMD_CONTROLLERS); // a headset start
             Assert.True(host.Until(host.InLobby));
             // the hall's registration panel: position and direction markers, the line between them, the button
             var panel = new GameObject("HighPrecisionRegistration");
@@ -53,7 +53,6 @@ namespace IxsaRa.Tests.AppFeatures
             var coordinator = wl.AddComponent<WorldLockCoordinator>();
             Set(coordinator, "anchorManager", wl.AddComponent<ARAnchorManager>());
             wl.SetActive(true);
-            vs.deviceType = ViewingSetup.DeviceType.HMD;
             var tracking = vs.gameObject.AddComponent<TrackingSpaceRegistrationHMD>();
             tracking.viewingSetup = vs;
             tracking.trackingSpaceOffsetGO = vs.GetCameraGO(0).transform.parent.gameObject;

@@ -161,7 +161,7 @@ namespace IxsaRa.Tests.AppFeatures
         public void ThePitHidesWhileTheHeadsetShowsTheRealRoom()
         {
             using var host = new AppStartHost();
-            host.EnterHall();
+            host.EnterHall(IxsaRa.ViewingSetupModule.ViewingSetup.DeviceType.QUEST, IxsaRa.ViewingSetupModule.NavigationSetupType.Type.HMD_CONTROLLERS); // a headset start
             var pit = SceneFields.InactiveRoot("Pit");
             GameObject.CreatePrimitive(PrimitiveType.Cube).transform.SetParent(pit.transform);
             pit.AddComponent<HidePitObj>();
@@ -170,7 +170,6 @@ namespace IxsaRa.Tests.AppFeatures
             var wall = pit.GetComponentInChildren<Renderer>();
             Assert.True(wall.enabled);
 
-            IxsaRa.ViewingSetupModule.ViewingSetupManager.instance.GetViewingSetup().deviceType = IxsaRa.ViewingSetupModule.ViewingSetup.DeviceType.META_QUEST;
             LightingAndVisualizationManager.instance.EnablePassthroughMode(true);
             Assert.False(wall.enabled);
             LightingAndVisualizationManager.instance.EnablePassthroughMode(false);

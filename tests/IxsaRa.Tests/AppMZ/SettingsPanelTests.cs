@@ -49,7 +49,7 @@ namespace IxsaRa.Tests.AppMZ
         public void CollocationPageOnAHeadsetShowsTheWorldLockAndResetsItsAnchors()
         {
             using var host = new AppStartHost();
-            host.EnterHall();
+            host.EnterHall(ViewingSetup.DeviceType.QUEST, NavigationSetupType.Type.HMD_CONTROLLERS); // a headset start
             new GameObject("AR Session").AddComponent<ARSession>().subsystem.trackingState = TrackingState.Tracking;
             GameObject worldLock = SceneFields.InactiveRoot("WorldLock");
             var anchors = worldLock.AddComponent<ARAnchorManager>();
@@ -59,7 +59,6 @@ namespace IxsaRa.Tests.AppMZ
             var table = coordinator.CreateAnchorAsync(new Vector3(1, 0, 2), Quaternion.identity, "table");
             Assert.True(host.Until(() => table.IsCompleted, 300));
             coordinator.SetWorldReference(new Vector3(1, 0, 2), Quaternion.identity);
-            UserManager.instance.GetLocalUser().GetViewingSetup().deviceType = ViewingSetup.DeviceType.HMD; // the headset rig
 
             GameObject page = SceneFields.InactiveRoot("Collocation");
             Button create = page.Child("Button_CreateAnchor").AddComponent<Button>(), reset = page.Child("Button_ResetAnchors").AddComponent<Button>();

@@ -64,8 +64,7 @@ namespace IxsaRa.Tests.AppMZ
         {
             using var host = new AppStartHost();
             App11.PoiNavigationTests.SeedPois(host, App11.PoiNavigationTests.Poi("Tank", 0, App11.PoiNavigationTests.Pose("Default", 5, 5)));
-            host.EnterHall();
-            UserManager.instance.GetLocalUser().GetViewingSetup().deviceType = ViewingSetup.DeviceType.HMD; // the headset rig
+            host.EnterHall(ViewingSetup.DeviceType.QUEST, NavigationSetupType.Type.HMD_CONTROLLERS); // a headset start
             new GameObject("Valdetix").AddComponent<ValdetixManager>();
             host.Until(() => false, 2);
             var pois = POIManager.instance;

@@ -46,9 +46,9 @@ namespace IxsaRa.Tests.AppStart
         }
 
         [Theory]
-        [InlineData(ViewingSetup.DeviceType.QUEST, NavigationSetupType.Type.HMD_CONTROLLERS, true)]
-        [InlineData(ViewingSetup.DeviceType.MOBILE, NavigationSetupType.Type.TOUCH, false)]
-        public void HeadsetAndMobileStartsShowTheirLoginAndLobbyMenusAndReachTheScene(ViewingSetup.DeviceType device, NavigationSetupType.Type navigation, bool worldSpace)
+        [InlineData(ViewingSetup.DeviceType.QUEST, NavigationSetupType.Type.HMD_CONTROLLERS, true, typeof(RayPointerToolInputBindingsHMD))]
+        [InlineData(ViewingSetup.DeviceType.MOBILE, NavigationSetupType.Type.TOUCH, false, typeof(RayPointerToolInputBindingsMobiles))]
+        public void HeadsetAndMobileStartsShowTheirLoginAndLobbyMenusAndReachTheScene(ViewingSetup.DeviceType device, NavigationSetupType.Type navigation, bool worldSpace, System.Type rayBindings)
         {
             using var host = new AppStartHost();
             var s = host.Build("", "", device, navigation); // no credentials: the user logs in with the menu
@@ -62,6 +62,7 @@ namespace IxsaRa.Tests.AppStart
             host.StartSessionInHall();
             Assert.True(host.Until(host.SceneLoaded));
             Assert.Equal(device, ViewingSetupManager.instance.GetViewingSetup().deviceType);
+            Assert.NotNull(ViewingSetupManager.instance.GetViewingSetup().interactionOriginList[0].GetComponent(rayBindings)); // the rig's own tool bindings
         }
 
         [Fact]
