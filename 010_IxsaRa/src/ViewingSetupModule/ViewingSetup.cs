@@ -67,7 +67,7 @@ namespace IxsaRa.ViewingSetupModule
             HMDHand = HMD_HAND,
             DesktopMouse = DESKTOP,
             DesktopPC = DESKTOP,
-            WORKSTATION = WEBGL,
+            WORKSTATION = DESKTOP,
             Android = MOBILE,
             Tablet = MOBILE,
             Mobiles = MOBILE,

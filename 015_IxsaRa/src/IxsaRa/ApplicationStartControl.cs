@@ -237,7 +237,7 @@ namespace IxsaRa
 
 
         /// <summary>
-        /// The first four device types get the screen-space menu, standalone HMD and automotive
+        /// The first three device types (WORKSTATION is the desktop) get the screen-space menu, standalone HMD and automotive
         /// display get the world-space one. Any other device type changes neither menu.
         /// </summary>
         private void EnableLobbyMenu(bool flag) {
@@ -249,7 +249,6 @@ namespace IxsaRa
                 case DeviceType.HMD_ASSISTED_MOBILE:
                 case DeviceType.WORKSTATION:
                 case DeviceType.CAVE:
-                case DeviceType.DESKTOP:
                     this.lobbyMenuScreenspace.SetActive(flag);
                     break;
 

@@ -219,12 +219,12 @@ namespace IxsaRa.Tests.AppStart
             Assert.True(host.Until(host.InLobby));
             var desktopOnly = new GameObject("DesktopOnly");
             desktopOnly.AddComponent<CheckForDesktopSetup>();
-            Assert.False(desktopOnly.activeSelf); // the rig is a DESKTOP one, not WORKSTATION / HMD_ASSISTED_MOBILE
+            Assert.True(desktopOnly.activeSelf); // the rig is a desktop (WORKSTATION) one
 
-            UserManager.instance.GetLocalUser().SetDeviceType(ViewingSetup.DeviceType.WORKSTATION);
-            var workstationOnly = new GameObject("WorkstationOnly");
-            workstationOnly.AddComponent<CheckForDesktopSetup>();
-            Assert.True(workstationOnly.activeSelf);
+            UserManager.instance.GetLocalUser().SetDeviceType(ViewingSetup.DeviceType.QUEST);
+            var onHeadset = new GameObject("OnHeadset");
+            onHeadset.AddComponent<CheckForDesktopSetup>();
+            Assert.False(onHeadset.activeSelf);
         }
     
         [Fact]
