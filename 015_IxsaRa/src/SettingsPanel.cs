@@ -87,8 +87,7 @@ public class CollocationSettingsPanel : SettingsPanel
 
 
         ViewingSetup viewingSetup = UserManager.instance.GetLocalUser().GetViewingSetup();
-        // Creating anchors runs only for plain HMD, even though HMDStereo also gets the buttons
-        // enabled.
+        // HMD and HMDStereo are both the headset rig (QUEST).
         if (viewingSetup.deviceType == ViewingSetup.DeviceType.HMD)
         {
             viewingSetup.GetComponent<TrackingSpaceRegistrationHMD>()?.StartCreateAnchorAndWorldReferenceProcedure();

@@ -1,6 +1,6 @@
 // Stand-in for Unity's mouse messages to colliders (Unity engine): before each Update, the collider under the mouse (a physics raycast
-// from the main camera through Input.mousePosition) gets OnMouseDown when the left button goes down; the pressed object then gets
-// OnMouseDrag each frame while the button is held and OnMouseUp when it is released. The host presses the button.
+// from the main camera through Input.mousePosition) gets OnMouseDown when the left button goes down, and the pressed object gets
+// OnMouseUp when it is released. The host holds the button.
 using UnityEngine.StandIn;
 
 namespace UnityEngine
@@ -29,8 +29,6 @@ namespace UnityEngine
                 mousePressed = cam != null && Physics.Raycast(cam.ScreenPointToRay(mousePosition), out RaycastHit hit) ? hit.collider.gameObject : null;
                 mousePressed?.SendMessage("OnMouseDown", SendMessageOptions.DontRequireReceiver);
             }
-            else if (mouseHeld && mousePressed != null)
-                mousePressed.SendMessage("OnMouseDrag", SendMessageOptions.DontRequireReceiver);
             else if (!mouseHeld && mouseWasHeld && mousePressed != null)
             {
                 mousePressed.SendMessage("OnMouseUp", SendMessageOptions.DontRequireReceiver);
