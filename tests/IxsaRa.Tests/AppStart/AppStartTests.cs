@@ -45,6 +45,26 @@ namespace IxsaRa.Tests.AppStart
             Assert.False(s.StartButton.interactable); // no room selected yet
         }
 
+        [Theory]
+        [InlineData(ViewingSetup.DeviceType.QUEST, NavigationSetupType.Type.HMD_CONTROLLERS, true, typeof(RayPointerToolInputBindingsHMD))]
+        [InlineData(ViewingSetup.DeviceType.MOBILE, NavigationSetupType.Type.TOUCH, false, typeof(RayPointerToolInputBindingsMobiles))]
+        public void HeadsetAndMobileStartsShowTheirLoginAndLobbyMenusAndReachTheScene(ViewingSetup.DeviceType device, NavigationSetupType.Type navigation, bool worldSpace, System.Type rayBindings)
+        {
+            using var host = new AppStartHost();
+            var s = host.Build("", "", device, navigation); // no credentials: the user logs in with the menu
+            GameObject login = worldSpace ? s.LoginManager.loginMenuWorldspace : s.LoginMenu, lobby = worldSpace ? s.StartControl.lobbyMenuWorldspace : s.LobbyMenu;
+            Assert.True(host.Until(() => login.activeSelf));
+            s.LoginManager.SetEmail("tester@example.org");
+            s.LoginManager.SetPassword("tester-password");
+            s.LoginManager.Login();
+            Assert.True(host.Until(() => s.State == State.LOBBY && lobby.activeSelf));
+            Assert.False(login.activeSelf);
+            host.StartSessionInHall();
+            Assert.True(host.Until(host.SceneLoaded));
+            Assert.Equal(device, ViewingSetupManager.instance.GetViewingSetup().deviceType);
+            Assert.NotNull(ViewingSetupManager.instance.GetViewingSetup().interactionOriginList[0].GetComponent(rayBindings)); // the rig's own tool bindings
+        }
+
         [Fact]
         public void PasswordLoginSavesEncryptedCredentialsThatLogInOnTheNextStart()
         {
@@ -221,12 +241,12 @@ namespace IxsaRa.Tests.AppStart
             Assert.True(host.Until(host.InLobby));
             var desktopOnly = new GameObject("DesktopOnly");
             desktopOnly.AddComponent<CheckForDesktopSetup>();
-            Assert.False(desktopOnly.activeSelf); // the rig is a DESKTOP one, not WORKSTATION / HMD_ASSISTED_MOBILE
+            Assert.True(desktopOnly.activeSelf); // the rig is a desktop (WORKSTATION) one
 
-            UserManager.instance.GetLocalUser().SetDeviceType(ViewingSetup.DeviceType.WORKSTATION);
-            var workstationOnly = new GameObject("WorkstationOnly");
-            workstationOnly.AddComponent<CheckForDesktopSetup>();
-            Assert.True(workstationOnly.activeSelf);
+            UserManager.instance.GetLocalUser().SetDeviceType(ViewingSetup.DeviceType.QUEST);
+            var onHeadset = new GameObject("OnHeadset");
+            onHeadset.AddComponent<CheckForDesktopSetup>();
+            Assert.False(onHeadset.activeSelf);
         }
     
         [Fact]
