@@ -56,7 +56,8 @@ namespace UnityEngine
         public static AsyncOperation UnloadUnusedAssets() { var op = new AsyncOperation(); op.Complete(); return op; }
 
         /// <summary>Builds the prefab asset: {name, layer, active, rect, components:[{type, fields}], children:[...]}.
-        /// A field value {"ref": "child/path", "type": "Component type"} refers to an object inside the prefab (a list field takes an array of them).</summary>
+        /// A field value {"ref": "child/path", "type": "Component type"} refers to an object inside the prefab (a list field takes an array of them);
+        /// {"resource": "path"} refers to another prefab asset under Resources/.</summary>
         static GameObject ReadPrefab(JObject json)
         {
             Player.LoadingAsset = true;
@@ -69,7 +70,9 @@ namespace UnityEngine
                 {
                     var f = Object.AllFields(c.GetType()).FirstOrDefault(x => x.Name == p.Name);
                     if (f == null) continue;
-                    if (p.Value is JObject o && o["ref"] != null)
+                    if (p.Value is JObject a && a["resource"] != null)
+                        f.SetValue(c, Load((string)a["resource"], f.FieldType));
+                    else if (p.Value is JObject o && o["ref"] != null)
                     {
                         var t = root.transform.Find((string)o["ref"]);
                         Object target = t == null ? null : o["type"] == null ? t.gameObject : (Object)t.GetComponent(FindType((string)o["type"]));

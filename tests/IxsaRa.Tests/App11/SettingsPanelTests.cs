@@ -13,68 +13,18 @@ namespace IxsaRa.Tests.App11
     [Collection("Engine")]
     public class SettingsPanelTests
     {
-        static GameObject Child(Transform parent, string name, params System.Type[] components)
+        /// <summary>The tab of the settings menu (as its prefab holds it) once the settings tool opened the menu.</summary>
+        static Transform OpenTab<T>(ToolRig rig) where T : SettingsPanel
         {
-            var go = new GameObject(name, components);
-            go.transform.SetParent(parent, false);
-            return go;
-        }
-
-        /// <summary>A labelled input field of the old UI kit: the wrapper and its TMP field.</summary>
-        static void Field(Transform panel, string name)
-        {
-            var wrapper = Child(panel, name);
-            Child(wrapper.transform, "InputField (TMP)", typeof(TMP_InputField));
-            wrapper.AddComponent<UIInputField>();
-        }
-
-        static void Text(Transform panel, string name)
-        {
-            var wrapper = Child(panel, name);
-            Child(wrapper.transform, "Text", typeof(TextMeshProUGUI));
-            wrapper.AddComponent<UIText>();
-        }
-
-        static void Slider(Transform panel, string name)
-        {
-            var wrapper = Child(panel, name);
-            wrapper.SetActive(false);
-            Child(wrapper.transform, "Text", typeof(TextMeshProUGUI));
-            Child(wrapper.transform, "Slider", typeof(Slider)).GetComponent<Slider>().maxValue = 10;
-            var slider = wrapper.AddComponent<UISlider>();
-            slider.minimumValueText = Child(wrapper.transform, "Min", typeof(TextMeshProUGUI)).GetComponent<TMP_Text>();
-            slider.maximumValueText = Child(wrapper.transform, "Max", typeof(TextMeshProUGUI)).GetComponent<TMP_Text>();
-            wrapper.SetActive(true);
-        }
-
-        static void Toggle(Transform panel, string name) => Child(panel, name, typeof(Toggle)).AddComponent<UIToggle>();
-
-        /// <summary>Adds a tab to the settings menu prefab (as the prefab holds it); returns the tab of the menu once the settings tool opened it.</summary>
-        static Transform OpenTab<T>(ToolRig rig, System.Action<Transform> controls) where T : SettingsPanel
-        {
-            var menuPrefab = Resources.Load<GameObject>("UISettingsMenu").GetComponentInChildren<SettingsToolMenu>(true);
-            var tab = Child(menuPrefab.transform, typeof(T).Name).transform;
-            controls(tab);
-            var panel = tab.gameObject.AddComponent<T>();
-            menuPrefab.settingsPanels.Add(panel);
-            typeof(T).GetField("uiBoard").SetValue(panel, menuPrefab.GetComponent<UIBoard>());
             rig.Select<SettingsTool>();
-            return Object.FindObjectsByType<T>(FindObjectsSortMode.None).Single(p => p != panel).transform;
+            return Object.FindObjectsByType<T>(FindObjectsSortMode.None).Single().transform;
         }
 
         [Fact]
         public void NavigationTabSetsSteeringSpeedNavigationGroupAndInviteAcceptance()
         {
             using var rig = new ToolRig();
-            Transform open = OpenTab<NavigationSettingsPanel>(rig, tab =>
-            {
-                foreach (var n in new[] { "Slider_translationVelocity", "Slider_rotationVelocity", "Slider_GroundfollowingPickHeightOffset", "Slider_GroundfollowingPickDistance", "Text_inviteFrontalOffset" })
-                    Slider(tab, n);
-                foreach (var n in new[] { "Toggle_GroundfollowingSupport", "Toggle_SteeringSupport", "Toggle_TeleportSupport", "Toggle_WorldgrabSupport", "Toggle_continuousInvite",
-                    "Toggle_continuousInviteVisualization", "Toggle_ContinuousInviteForcedAccept", "Toggle_ContinuousInviteConsentAccept", "Toggle_OnetimeInviteForcedAccept", "Toggle_OnetimeInviteConsentAccept" })
-                    Toggle(tab, n);
-                Field(tab, "Inputfield_NavigationGroup");
-            });
+            Transform open = OpenTab<NavigationSettingsPanel>(rig);
             var platform = UserManager.instance.GetLocalUser().GetNavigationPlatform();
 
             open.Find("Slider_translationVelocity/Slider").GetComponent<Slider>().value = 6;
@@ -88,25 +38,17 @@ namespace IxsaRa.Tests.App11
             Assert.Equal("Team B", UserManager.instance.GetLocalUser().GetNavigationGroup());
             open.Find("Toggle_OnetimeInviteConsentAccept").GetComponent<Toggle>().isOn = true;
             Assert.Equal(NetworkNavigationInvitePose.AcceptanceType.CONSENT, NavigationInviteManager.instance.GetAcceptanceTypeForOnetimeInvite());
+            open.Find("Toggle_continuousInvite").GetComponent<Toggle>().isOn = true;
+            Assert.True(NavigationInviteManager.instance.ContinuousInviteIsEnabled());
+            open.Find("Text_inviteFrontalOffset/Slider").GetComponent<Slider>().value = 1.5f;
+            Assert.Equal(1.5f, NavigationInviteManager.instance.GetInviteFrontalOffset());
         }
 
         [Fact]
         public void GeneralTabSetsFieldOfViewClipPlanesVolumeAndLabelVisibility()
         {
             using var rig = new ToolRig();
-            Transform open = OpenTab<GeneralSettingsPanel>(rig, tab =>
-            {
-                Text(tab, "Text_ModuleVersions");
-                foreach (var n in new[] { "Button_OpenPerformanceTool", "Button_ResetObjects" })
-                    Child(tab, n, typeof(Button));
-                foreach (var n in new[] { "Toggle_GuiVisibility", "Toggle_FadeAvatars" })
-                    Child(tab, n, typeof(Toggle));
-                foreach (var n in new[] { "Toggle_LabelsOff", "Toggle_LabelsOn", "Toggle_LabelsSizeDependent", "Toggle_ContentFramesOff", "Toggle_ContentFramesOn", "Toggle_ContentFramesSizeDependent" })
-                    Toggle(tab, n);
-                foreach (var n in new[] { "Slider_FoV", "Slider_nearPlane", "Slider_farPlane", "Slider_SettingsMenuVolume", "Slider_SceneContentVolume" })
-                    Slider(tab, n);
-                tab.Find("Slider_FoV/Slider").GetComponent<Slider>().maxValue = 120;
-            });
+            Transform open = OpenTab<GeneralSettingsPanel>(rig);
             var view = UserManager.instance.GetLocalUser().GetViewingSetup();
 
             open.Find("Slider_FoV/Slider").GetComponent<Slider>().value = 75;
@@ -119,23 +61,15 @@ namespace IxsaRa.Tests.App11
             open.Find("Toggle_LabelsOff").GetComponent<Toggle>().isOn = true;
             Assert.Equal(AnnotationsManager.VisibilityState.Off, LabelAnnotationsManager.instance.GetVisibilityState());
             Assert.StartsWith("IxsaRa: ", open.Find("Text_ModuleVersions").GetComponent<UIText>().GetText());
+            open.Find("Button_OpenPerformanceTool").GetComponent<Button>().onClick.Invoke();
+            Assert.NotNull(Object.FindAnyObjectByType<IxsaRa.Utility.PerformanceTool>());
         }
 
         [Fact]
         public void QualityTabSetsShadowsAndAntiAliasingAndShowsThatCullingIsOff()
         {
             using var rig = new ToolRig();
-            Transform open = OpenTab<QualitySettingsPanel>(rig, tab =>
-            {
-                Text(tab, "Text_statistics");
-                foreach (var n in new[] { "Slider_triangleBudget", "Slider_shadowType", "Slider_shadowQuality", "Slider_antiAliasing" })
-                    Slider(tab, n);
-                foreach (var n in new[] { "Toggle_SingleColorMode", "Toggle_WireframeMode", "Toggle_PassthroughMode", "Toggle_GlobalPassthroughMode", "Toggle_Primitive", "Toggle_Node",
-                    "Toggle_Object", "Toggle_InterleavedAsyncMode", "Toggle_DoubleSidedMode" })
-                    Toggle(tab, n);
-                Child(tab, "ToggleGroup_GLoDVisualizationModes", typeof(ToggleGroup));
-                Child(tab, "Button_cacheNexus", typeof(Image), typeof(Button)).AddComponent<UIButton>();
-            });
+            Transform open = OpenTab<QualitySettingsPanel>(rig);
             rig.Step(2);
 
             open.Find("Slider_shadowType/Slider").GetComponent<Slider>().value = 2;
@@ -149,15 +83,7 @@ namespace IxsaRa.Tests.App11
         public void NetworkTabSetsVoiceOptionsAndShowsTheServerWithoutItsQuery()
         {
             using var rig = new ToolRig();
-            Transform open = OpenTab<NetworkSettingsPanel>(rig, tab =>
-            {
-                Text(tab, "NetworkText_statistics");
-                foreach (var n in new[] { "Toggle_networkEnable", "Toggle_voiceEnable", "Toggle_mute", "Toggle_optimizeForMusic", "Toggle_enableSpatialization", "Toggle_spatial", "Toggle_statusDetail" })
-                    Toggle(tab, n);
-                Child(tab, "Dropdown_micSelect", typeof(TMP_Dropdown)).AddComponent<UIDropDown>();
-                Field(tab, "InputField_muteGroup");
-                Field(tab, "InputField_speakGroup");
-            });
+            Transform open = OpenTab<NetworkSettingsPanel>(rig);
             rig.Step(10);
 
             open.Find("Toggle_mute").GetComponent<Toggle>().isOn = true;
@@ -177,15 +103,7 @@ namespace IxsaRa.Tests.App11
         public void UserTabOfTheSettingsMenuShowsAndChangesAliasColourAndRole()
         {
             using var rig = new ToolRig();
-            Transform open = OpenTab<UserSettingsPanel>(rig, tab =>
-            {
-                Field(tab, "Inputfield_UserName");
-                Field(tab, "Inputfield_UserAlias");
-                Field(tab, "Inputfield_AvatarColor");
-                Child(tab, "Button_AvatarColorPreview", typeof(Image), typeof(Button)).AddComponent<UIImageButton>();
-                Text(tab, "Text_Role");
-                Child(tab, "Button_NextRole", typeof(Button));
-            });
+            Transform open = OpenTab<UserSettingsPanel>(rig);
             TMP_InputField Tmp(string name) => open.Find(name).GetComponentInChildren<TMP_InputField>();
             Assert.Equal("tester", open.Find("Inputfield_UserName").GetComponent<UIInputField>().GetText());
 
