@@ -4,7 +4,6 @@ using System.Text;
 using IxsaRa.Core;
 using IxsaRa.SceneObjects.Poi;
 using IxsaRa.Tests.AppStart;
-using TelneMex;
 using UnityEngine;
 using Xunit;
 
@@ -24,10 +23,7 @@ namespace IxsaRa.Tests.App11
             var http = SceneObjectTests.SignedIn(host);
             foreach (string poi in new[] { Gate, Boiler })
                 Assert.True(http.PostAsync(host.Backend.BaseUrl + "/scenes/" + AppStartHost.HallId + "/obj/create/scene/", new StringContent(poi, Encoding.UTF8, "application/json")).Result.IsSuccessStatusCode);
-            var s = host.Build();
-            var prefabs = s.NetworkGO.GetComponent<PrefabList>().prefabs;
-            prefabs.Add(Resources.Load<GameObject>("SceneObjects/Poi"));
-            prefabs.Add(Resources.Load<GameObject>("SceneObjects/PoiPose"));
+            host.Build();
             Assert.True(host.Until(host.InLobby));
             host.StartSessionInHall();
             Assert.True(host.Until(() => host.SceneLoaded() && PoiManager.instance.GetList().Count == 2)); // each registers once the room knows it

@@ -128,17 +128,8 @@ namespace IxsaRa.Tests.AppFeatures
         {
             using var host = new AppStartHost();
             host.EnterHall();
-            // the web-audio page and the local user's voice peer
-            var web = new GameObject("WebAudio");
-            web.SetActive(false);
-            web.AddComponent<WebGlOrVuplexMessenger>().webAudioUrl = "http://127.0.0.1/webaudio-resources/inapp.html";
-            web.SetActive(true);
-            var peerGo = new GameObject("AudioPeer");
-            peerGo.SetActive(false);
-            var peer = peerGo.AddComponent<AudioPeer>();
-            peer.registrationMode = NetworkRegistrationMode.FromLocal;
-            peer.networkName = "AudioPeer";
-            peerGo.SetActive(true);
+            Assert.True(host.Until(() => AvatarManager.instance.GetLocalAvatar() != null));
+            var peer = AvatarManager.instance.GetLocalAvatar().GetComponentInChildren<AudioPeer>(); // the local user's voice peer, on the avatar
             var canvas = Node("VoiceControls");
             canvas.SetActive(false);
             var ui = canvas.AddComponent<AudioControlUI>();

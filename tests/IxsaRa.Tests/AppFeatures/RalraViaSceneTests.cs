@@ -38,15 +38,7 @@ namespace IxsaRa.Tests.AppFeatures
         {
             using var host = new AppStartHost(editHall: hall => hall["draggingSettings"] = JsonNode.Parse(
                 "{\"draggableObjects\":[{\"objectId\":\"Ritterhelm\"},{\"objectId\":\"Krone\"}]}"));
-            var s = host.Build();
-            // the costume scenes' avatar carries the voice peer, and the web-audio page it talks to
-            var avatarPrefab = Resources.Load<GameObject>("RalraVia/AudioAvatar");
-            Set(s.SceneGO.GetComponent<AvatarManager>(), "avatarPrefab", avatarPrefab);
-            s.NetworkGO.GetComponent<PrefabList>().prefabs.Add(avatarPrefab);
-            var web = new GameObject("WebAudio");
-            web.SetActive(false);
-            web.AddComponent<WebGlOrVuplexMessenger>().webAudioUrl = "http://127.0.0.1/webaudio-resources/inapp.html";
-            web.SetActive(true);
+            host.Build();
             Assert.True(host.Until(host.InLobby));
             host.StartSessionInHall();
             Assert.True(host.Until(() => host.SceneLoaded() && AvatarManager.instance.GetLocalAvatar() != null));
@@ -59,7 +51,6 @@ namespace IxsaRa.Tests.AppFeatures
             }
             NexusLoaderManager.instance.loader.onAllLoaded.Invoke(new System.Collections.Generic.List<GameObject>(hats));
             Avatar me = AvatarManager.instance.GetLocalAvatar();
-            me.SetAssetPath("RalraVia/CostumeHMD"); // the user picked a costume with a hat slot
             Assert.True(host.Until(() => me.GetHeadwearSlotGO() != null && hats[1].GetComponent<DragHandle>() != null, 300));
 
             new GameObject("Elsterberg").AddComponent<RalraVia_Elsterberg_LocalComponentInitializer>();

@@ -239,5 +239,20 @@ namespace IxsaRa.Tests.AppStart
             CameraRaycastObjectRegistration.instance.DeregisterObject(cube);
             Assert.Equal(0, IxsaRa.CameraRaycast.LookupTable.Instance.GetGameObjectID(child));
         }
+
+        [Fact]
+        public void APanelAttachesToTheUISlotOfTheDesktopCanvas()
+        {
+            using var host = new AppStartHost();
+            host.Build();
+            Assert.True(host.Until(host.InLobby));
+            var slots = IxsaRa.UISlots.UISlots.Instance;
+            Assert.Equal(IxsaRa.UISlots.UICanvasMode.Desktop, slots.CurrentMode); // chosen from the viewing setup's device type
+            var panel = new GameObject("Panel", typeof(RectTransform));
+            panel.SetActive(false);
+            panel.AddComponent<IxsaRa.UISlots.AttachToUISlot>().attachSlot = IxsaRa.UISlots.UISlot.Stack;
+            panel.SetActive(true);
+            Assert.Same(slots.RootCanvas.transform.Find("StackContainer/AttachRoot_Stack"), panel.transform.parent);
+        }
     }
 }

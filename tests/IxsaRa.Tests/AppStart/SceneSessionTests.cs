@@ -378,5 +378,23 @@ namespace IxsaRa.Tests.AppStart
             Assert.Equal(90f, mine.transform.localEulerAngles.y, 1);
             Assert.Equal(new Vector3(2, 2, 2), mine.transform.localScale);
         }
+
+        [Fact]
+        public void TheUsersVoiceSettingsReachThePageAndASecondUsersPeerPairsWithIt()
+        {
+            using var host = new AppStartHost();
+            var s = host.EnterHall();
+            Assert.True(host.Until(() => AvatarManager.instance.GetLocalAvatar() != null && WebViewMessenger.Instance.isReady));
+            var page = Vuplex.WebView.Web.LastCreated;
+            Assert.True(host.Until(() => page.PostedMessages.Any(m => m.Contains("localAudioSettings")))); // through the avatar's AudioPeer
+
+            NetworkConnection other = SecondClient(host, s);
+            NetworkObject.SetInitializationOptions(other, 0, NetworkRegistrationMode.FromLocal, PersistenceLevel.Client, "Avatar");
+            var theirs = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Avatars/Avatar")).GetComponent<Avatar>();
+            NetworkObject.ClearInitializationOptions();
+            theirs.GetComponentInChildren<Peer>()._connection = other;
+            theirs.Initialize(true);
+            Assert.True(host.Until(() => page.PostedMessages.Any(m => m.Contains("\"type\":\"addPeer\",\"peerId\":" + other.GetId() + ",\"myId\":" + s.NetworkConnection.GetId()))));
+        }
     }
 }

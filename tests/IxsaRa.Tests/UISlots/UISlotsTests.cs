@@ -22,8 +22,8 @@ namespace IxsaRa.Tests.UISlots
         {
             var go = SceneFields.InactiveRoot("[UISlots]");
             go.AddComponent<IxsaRa.UISlots.UISlots>()
-                .With("desktopCanvasPrefab", Resources.Load<GameObject>("UISlots8/DesktopCanvas"))
-                .With("phoneCanvasPrefab", Resources.Load<GameObject>("UISlots8/PhoneCanvas"))
+                .With("desktopCanvasPrefab", Resources.Load<GameObject>("UISlots/DesktopCanvas"))
+                .With("phoneCanvasPrefab", Resources.Load<GameObject>("UISlots/PhoneCanvas"))
                 .With("autoHideWhenEmpty", autoHide);
             go.SetActive(true);
             return go.GetComponent<IxsaRa.UISlots.UISlots>();
@@ -84,7 +84,7 @@ namespace IxsaRa.Tests.UISlots
                 Assert.Equal("PhoneCanvas", host.RootCanvas.name);
                 Assert.False(host.RootCanvas.gameObject.activeSelf);          // nothing attached: hidden
                 host.Attach(Panel("Menu"), slot: UISlot.Stack);               // no stack root: falls back to the centre
-                Assert.Same(host.RootCanvas.transform.Find("AttachRoot_Center"), GameObject.Find("Menu").transform.parent);
+                Assert.Same(host.RootCanvas.transform.Find("CenterContainer/AttachRoot_Center"), GameObject.Find("Menu").transform.parent);
                 Assert.True(host.RootCanvas.gameObject.activeSelf);
             }
             finally
