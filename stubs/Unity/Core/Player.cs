@@ -72,8 +72,10 @@ namespace UnityEngine.StandIn
         /// <summary>Destroys every object and resets time, statics and the main-thread queue: a fresh player.</summary>
         public static void Reset()
         {
-            foreach (var go in gameObjects.Where(g => g.transform.parent == null).ToList())
-                try { go.DestroyNow(); } catch (Exception e) { Console.WriteLine(e); }
+            // objects that OnDisable/OnDestroy code creates while the others go (e.g. a lazy singleton) go too
+            for (int pass = 0; pass < 3; pass++)
+                foreach (var go in gameObjects.Where(g => g.transform.parent == null && !g.destroyed).ToList())
+                    try { go.DestroyNow(); } catch (Exception e) { Console.WriteLine(e); }
             gameObjects.Clear();
             behaviours.Clear();
             pendingDestroys.Clear();

@@ -6,6 +6,10 @@ using System.Text.Json.Nodes;
 using IxsaRa.Core;
 using IxsaRa.POI;
 using IxsaRa.Tests.AppStart;
+using IxsaRa.UI;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 using static IxsaRa.Tests.App11.PoiNavigationTests;
 
@@ -56,24 +60,30 @@ namespace IxsaRa.Tests.App11
         }
 
         [Fact]
-        public void PoisAreAddedUpdatedAndDeletedInTheBackend()
+        public void ThePoiListOpensItsEditingMenuWhichAddsUpdatesAndDeletesPoisInTheBackend()
         {
-            using var host = new AppStartHost();
+            using var host = new AppStartHost(editHall: h => h["editable"] = true);
             var pois = HallWithOnePoi(host);
+            Transform list = POISelectionMenu.instance.transform.Find("POIList");
+            Assert.True(list.Find("Toggle_EditMode").gameObject.activeSelf); // offered in an editable scene
+            list.Find("Toggle_EditMode").GetComponent<Toggle>().isOn = true;
+            Transform editing = POIEditingMenu.instance.transform;
+            Assert.True(POIEditingMenu.instance.IsEnabled());
 
-            var added = pois.AddNewPOI("Tank");
-            Assert.True(host.Until(() => added.IsCompleted));
-            Assert.Equal(2, added.Result.id);
-            Assert.Equal(15, added.Result.order); // ten after the highest order
-            Assert.Equal(new[] { "Entrance", "Tank" }, pois.availablePOIs.Select(p => p.poiId));
+            editing.Find("Button_AddPOI").GetComponent<Button>().onClick.Invoke();
+            Assert.True(host.Until(() => pois.availablePOIs.Count == 2));
+            Assert.Equal(15, pois.availablePOIs[1].order); // ten after the highest order
+            Assert.Equal("New POI", editing.Find("Inputfield_Title").GetComponent<UIInputField>().GetText()); // the new POI is selected
+            var title = editing.Find("Inputfield_Title").GetComponentInChildren<TMP_InputField>();
+            title.text = "Tank";
+            title.onDeselect.Invoke("Tank");
+            Assert.True(host.Until(() => StoredPois(host).Any(p => p["poiId"].ToString() == "Tank")));
 
-            added.Result.description = "Water tank";
-            bool updated = false;
-            pois.UpdatePOIParameters(added.Result, () => updated = true);
-            Assert.True(host.Until(() => updated));
-            Assert.Equal("Water tank", StoredPois(host).Single(p => p["poiId"].ToString() == "Tank")["description"].ToString());
-
-            pois.DeletePOI(pois.availablePOIs[0]);
+            UnityEngine.StandIn.Player.Step(1f); // a single click, not the second of a double click
+            list.Find("POIListView/Viewport/Content").GetChild(0).GetComponent<Button>().onClick.Invoke(); // the list's first entry
+            Assert.True(host.Until(() => pois.selectedPOI?.poiId == "Entrance"));
+            editing.Find("Button_OpenDeleteDialog").GetComponent<Button>().onClick.Invoke();
+            editing.Find("DeleteDialog/Button_ConfirmDelete").GetComponent<Button>().onClick.Invoke();
             Assert.True(host.Until(() => pois.availablePOIs.Count == 1));
             Assert.Equal(new[] { "Tank" }, StoredPois(host).Select(p => p["poiId"].ToString()));
         }
