@@ -29,5 +29,17 @@ namespace IxsaRa.Tests.App11
             Assert.True(open.IsLockedByMe());
             Assert.Equal("Pipes", open.slot.transform.GetChild(0).Find("Text_Subgroup").GetComponent<TMP_Text>().text);
         }
+
+        [Fact]
+        public void SettingsMenuInviteTableListsTheNavigationInvitesOfTheRoom()
+        {
+            using var rig = new ToolRig();
+            rig.Select<SettingsTool>();
+            var open = Object.FindObjectsByType<ActiveNavigationInviteInfoTable>(FindObjectsSortMode.None).Single().GetComponent<StringListUIListView>();
+            NavigationInviteManager.instance.OnetimeNavigationInvite(Matrix4x4.identity);
+            Assert.True(rig.Host.Until(() => open.GetEntries().Count == 1));
+            Assert.Equal(new[] { "tester", "onetime" }, open.GetEntries()[0].Take(2));
+            Assert.Equal("tester", open.slot.transform.GetChild(0).Find("Text_Invitor").GetComponent<TMP_Text>().text);
+        }
     }
 }
