@@ -167,11 +167,7 @@ namespace IxsaRa.Tests.AppMZ
         [Fact]
         public void PoiRowSelectsOnAClickAndActivatesOnADoubleClick()
         {
-            GameObject row = Prefab("PoiRow");
-            row.AddComponent<Image>();
-            row.AddComponent<Button>();
-            Node("Label", row.transform).AddComponent<TextMeshProUGUI>();
-            row.AddComponent<POIListEntry>();
+            GameObject row = Resources.Load<GameObject>("POISelectionMenu").transform.Find("Templates/POIListEntry").gameObject; // the POI list menu's row
             var list = ListView<POIListView>("POIList", row);
             list.gameObject.SetActive(true);
             Frames(1);
