@@ -56,6 +56,11 @@ namespace IxsaRa.Example
             invites.AddComponent<NavigationInviteManager>();
             // the other users' invites arrive as this prefab (by its network name)
             s.NetworkGO.GetComponent<TelneMex.PrefabList>().prefabs.Add(Resources.Load<GameObject>("Prefabs/NetworkNavigationInvitePose"));
+            // what the program spawns FromLocal reaches the other clients as these prefabs (by their network names)
+            var spawned = s.NetworkGO.GetComponent<TelneMex.PrefabList>().prefabs;
+            foreach (var path in new[] { "Prefabs/NetworkLineRenderer", "Prefabs/NetworkGeometryPrimitive", "Prefabs/NetworkGeometryPrefab", "Prefabs/TransformableUIText", "NetworkLight",
+                "UIElements/NetworkCanvas", "UIElements/NetworkPanel", "UIElements/NetworkButton", "UISettingsMenu", "UISceneSelectionMenu", "Annotations/UILabelAnnotation", "Annotations/UIContentFrame" })
+                if (!spawned.Contains(Resources.Load<GameObject>(path))) spawned.Add(Resources.Load<GameObject>(path));
 
             var vsInit = s.ViewingGO.GetComponent<ViewingSetupModuleInitializer>();
             vsInit.viewingAndNavigationSetupInitializedEvent.AddListener(() =>

@@ -257,19 +257,13 @@ namespace TelneMex
                     continue;
                 }
 
-                // Removed before the ownership check, so changes to objects owned by others are
-                // dropped rather than retried.
                 changes.Remove(objId);
-
-                // only send changes if we own the object
-                if(!obj.IsOwnedByMe()) {
-                    continue;
-                }
 
                 foreach (ushort channel in channels.Keys)
                 {
                     INetworkProperty val = channels[channel];
-                    if (val != null)
+                    // only send changes if we own the object; every client sends its own aggregate contribution
+                    if (val != null && (obj.IsOwnedByMe() || val.GetAggregateType() != AggregateType.NONE))
                     {
                         val.SendSetPropertyMessage(this,objId,channel);
                     }

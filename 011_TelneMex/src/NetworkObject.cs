@@ -165,6 +165,7 @@ namespace TelneMex
                 networkBaseName = gameObject.name;
                 networkName = gameObject.name;
                 linkAncestor = ancestor;
+                _connection = ancestor.connection; // the ancestor's id belongs to its connection
                 LinkFromAncestor();
             } else {
                 owned = false;

@@ -10,7 +10,6 @@ namespace TelneMex
         FromNetwork,
         LinkFromAncestor,
         LocalOnly,
-        ASSIGN,
         NoNetworkObject,
         // Aliases at the end, so no member before them moves.
         // Scene objects named uniquely on every client: linked by name.
@@ -32,6 +31,8 @@ namespace TelneMex
         // Task buttons each client makes for each shared task, named "DepthButton<task id>".
         LocalCreateFullSync = Link,
         // Handles kept on this client only (PersistenceLevel.LOCAL).
-        NONE = LocalOnly
+        NONE = LocalOnly,
+        // Parts of an avatar's model, named by the avatar per model and linked under it.
+        ASSIGN = LinkFromAncestor
     }
 }

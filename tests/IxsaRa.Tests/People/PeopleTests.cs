@@ -56,10 +56,10 @@ namespace IxsaRa.Tests.People
             avatar.AddHandTrackingStateChangedListener(h => hands = h);
             avatar.SetHandTrackingState(Tracking.RIGHT_HAND | Tracking.LEFT_CONTROLLER);
             Assert.True(hands);
-            var model = avatar.transform.Find("FemaleHMD(Clone)/Platform/TrackingSpaceOffset");
+            var model = avatar.transform.Find("FemaleHMD(Clone)/Platform_galdatec_FemaleHMD/TrackingSpaceOffset_galdatec_FemaleHMD"); // networked parts named per model
             Assert.True(model.Find("RightHand").gameObject.activeSelf);
-            Assert.False(model.Find("RightController").gameObject.activeSelf);
-            Assert.True(model.Find("LeftController").gameObject.activeSelf);
+            Assert.False(model.Find("RightController_galdatec_FemaleHMD").gameObject.activeSelf);
+            Assert.True(model.Find("LeftController_galdatec_FemaleHMD").gameObject.activeSelf);
 
             var events = new GameObject("RightHandTracking").AddComponent<XRHandTrackingEvents>();
             avatar.SetRightHandTrackingEvents(events);

@@ -326,14 +326,15 @@ namespace IxsaRa.Core
                     observedConnection = connection;
                     connection.AddPeerJoinedListener(OnPeerJoined);
                     connection.AddPeerLeftListener(OnPeerLeft);
-                }
-                connection.WhenReady(() =>
-                {
-                    if (AvatarManager.instance != null)
+                    // each time the room is ready: also after a reconnect, as a dropped connection takes the avatar along
+                    connection.AddRoomReadyListener(() =>
                     {
-                        AvatarManager.instance.InitAvatar(localUser, localUser.GetViewingSetup());
-                    }
-                });
+                        if (AvatarManager.instance != null)
+                        {
+                            AvatarManager.instance.InitAvatar(localUser, localUser.GetViewingSetup());
+                        }
+                    });
+                }
             }
             else if (oldState == ApplicationManager.SessionState.SCENE)
             {
