@@ -1,11 +1,18 @@
 using System.Linq;
+using System.Net.Http;
+using System.Text;
 using IxsaRa.Core;
+using IxsaRa.Interactables;
+using IxsaRa.People;
+using IxsaRa.SceneObjects;
 using IxsaRa.Tests.Tools;
 using IxsaRa.UI;
 using IxsaRa.ViewingSetupModule;
 using TelneMex;
 using UnityEngine;
+using UnityEngine.XR.Interaction.Toolkit.Interactors;
 using Xunit;
+using Avatar = IxsaRa.People.Avatar;
 
 namespace IxsaRa.Tests.AppStart
 {
@@ -96,7 +103,100 @@ namespace IxsaRa.Tests.AppStart
             rig.Select<SceneSelectionTool>();
             Assert.True(rig.Host.Until(() => Theirs<SceneListView>(other).Any(l => l.GetEntries().Count == 2), 300));
         }
+        [Fact]
+        public void TheAvatarsPlatformHeadAndHandPosesReachTheOtherUserAlsoAfterAReconnect()
+        {
+            using var host = new AppStartHost();
+            var s = host.EnterHall();
+            NetworkConnection other = SceneSessionTests.SecondClient(host, s);
+            Transform camera = UserManager.instance.GetLocalUser().GetViewingSetup().GetCameraGO(0).transform;
+            Transform platform = UserManager.instance.GetLocalUser().GetviewingSetupPlatformGO().transform;
+            bool PosesArrive(Vector3 head, Vector3 at, Vector3 hand)
+            {
+                camera.localPosition = head;
+                platform.localPosition = at;
+                Avatar local = null;
+                if (!host.Until(() => (local = AvatarManager.instance.GetLocalAvatar()) != null && local.IsReady())) return false;
+                local.SetHandTrackingState(Tracking.RIGHT_CONTROLLER);
+                local.SetRightControllerPosition(hand);
+                return host.Until(() => Theirs<Avatar>(other).SingleOrDefault() is Avatar copy && copy.GetHeadGO() != null && Near(copy.GetHeadGO().transform.localPosition, head)
+                    && Near(copy.GetPlatformPosition(), at) && Theirs<AvatarBodyPart>(other).Any(p => p.bodyPartType == AvatarBodyPartType.RIGHT_CONTROLLER && p.gameObject.activeSelf && Near(p.transform.localPosition, hand)));
+            }
+            Assert.True(PosesArrive(new Vector3(0.2f, 1.6f, 0.1f), new Vector3(3, 0, 0), new Vector3(0.3f, 1.2f, 0.4f)));
+            Avatar before = AvatarManager.instance.GetLocalAvatar();
+
+            host.Rooms.DropAllClients(); // both clients reconnect
+            Assert.True(host.Until(() => before == null));
+            Assert.True(PosesArrive(new Vector3(-0.2f, 1.5f, 0), new Vector3(0, 0, 2), new Vector3(-0.3f, 1.1f, 0.2f)));
+        }
+
+        [Fact]
+        public void ADeleteZonesWarningShowsForBothUsersWhileEitherHoldsAnObjectInside()
+        {
+            using var host = new AppStartHost();
+            var s = host.EnterHall();
+            NetworkConnection other = SceneSessionTests.SecondClient(host, s);
+            // each client's copy of the scene's bin with its warning, linked by name (the other user's elsewhere in this shared physics)
+            GameObject Bin(INetworkConnection connection, Vector3 at)
+            {
+                var bin = new GameObject("Bin");
+                bin.transform.position = at;
+                bin.AddComponent<BoxCollider>();
+                var warning = new GameObject("Warning");
+                warning.SetActive(false);
+                bin.AddComponent<DeleteZone>().deletionFeedbackObjects.Add(warning);
+                Assert.True(host.Until(NetworkObject.AddNetworkObjectComponent<NetworkBehaviourCollection>(bin, NetworkRegistrationMode.Link, PersistenceLevel.Scene, "Bin", connection).IsReady));
+                return warning;
+            }
+            GameObject mine = Bin(null, Vector3.zero), theirs = Bin(other, new Vector3(100, 0, 0));
+            var hand = new GameObject("Hand").AddComponent<XRDirectInteractor>();
+            BaseInteractable Held(Vector3 from)
+            {
+                var trash = new GameObject("Trash");
+                trash.transform.position = from + new Vector3(5, 0, 0);
+                var grab = trash.AddComponent<BaseInteractable>();
+                trash.AddComponent<BoxCollider>().size = Vector3.one * 0.2f;
+                trash.AddComponent<DeleteZoneInteractableExtension>();
+                host.Until(() => false, 1);
+                grab.interactionManager.SelectEnter(hand, grab);
+                grab.interactionManager.SelectExit(hand, grab); // the first release disarms its guard
+                grab.interactionManager.SelectEnter(hand, grab);
+                return grab;
+            }
+            bool Warned(bool on) => host.Until(() => mine.activeSelf == on && theirs.activeSelf == on, 300);
+
+            BaseInteractable myTrash = Held(Vector3.zero), theirTrash = Held(new Vector3(100, 0, 0));
+            theirTrash.transform.position = new Vector3(100.2f, 0, 0); // held inside by the other user (not the bin's owner)
+            Assert.True(Warned(true));
+            myTrash.transform.position = new Vector3(0.2f, 0, 0);
+            theirTrash.transform.position = new Vector3(105, 0, 0);
+            host.Until(() => false, 20);
+            Assert.True(Warned(true)); // still held inside here
+            myTrash.transform.position = new Vector3(5, 0, 0);
+            Assert.True(Warned(false));
+        }
+
+        [Fact]
+        public void ASceneHoldingALabelAnnotationIsSavedAndLoadsAgainWithItsVisibilityRange()
+        {
+            using var host = new AppStartHost(yard: true, editHall: hall => hall["sceneObjectsUrl"] = "obj/");
+            HttpClient http = App11.SceneObjectTests.SignedIn(host);
+            Assert.True(http.PostAsync(host.Backend.BaseUrl + "/scenes/" + AppStartHost.HallId + "/obj/create/scene/",
+                new StringContent("{\"type\":\"UILabelAnnotation\",\"uid\":\"Label-1\"}", Encoding.UTF8, "application/json")).Result.IsSuccessStatusCode);
+            host.EnterHall();
+            UILabelAnnotation Label() => SceneObjectManager.instance.GetComponentInChildren<UILabelAnnotation>();
+            Assert.True(host.Until(() => Label() != null));
+            UILabelAnnotation label = Label();
+            label.SetVisibilityRange(new Range<float>(2, 8));
+            NetworkObject.saveObjectEvent.Invoke(label);
+            Assert.True(host.Until(() => http.GetStringAsync(host.Backend.BaseUrl + "/scenes/" + AppStartHost.HallId + "/obj/").Result.Contains("visibilityRange"), 300));
+
+            // to the other scene and back: the hall's objects load again from the backend
+            SceneManager.instance.SetActiveSceneID(AppStartHost.YardId);
+            Assert.True(host.Until(() => host.SceneLoaded() && SceneManager.instance.GetActiveSceneID() == AppStartHost.YardId && Label() == null));
+            SceneManager.instance.SetActiveSceneID(AppStartHost.HallId);
+            Assert.True(host.Until(() => Label() != null));
+            Assert.Equal((2f, 8f), (Label().GetVisibilityRange().min, Label().GetVisibilityRange().max));
+        }
     }
 }
-
-

@@ -41,7 +41,7 @@ namespace IxsaRa.Tests.People
             avatar.AddAvatarChangedListener(() => changed++);
             avatar.Initialize(true);
             Assert.Equal(1, changed);
-            Assert.False(avatar.GetHeadGO().activeSelf); // hidden for self
+            Assert.False(avatar.GetHeadGO().transform.Find("HMD").gameObject.activeSelf); // hidden for self
 
             avatar.SetUserName("Ada");
             Assert.Equal("Ada", avatar.transform.Find("FemaleHMD(Clone)/NameTag/Text").GetComponent<TMP_Text>().text);
