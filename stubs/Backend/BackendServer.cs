@@ -1,6 +1,6 @@
 // Stand-in for the IxsaRa REST backend: sign-in from a settings file, rooms (pushed on /ws/rooms/),
-// scenes, app releases, user config, uploads, static content, a generic things/objects store and instruction pages,
-// on 127.0.0.1 only.
+// scenes, app releases, user config, uploads, static content, a generic things/objects store, instruction pages,
+// POIs with their poses and transitions and the FBGS wire pose, on 127.0.0.1 only.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -136,7 +136,7 @@ namespace IxsaRa.Backend
 				await SceneDescription(ctx, seg[1]);
 			else if (seg[0] == "scenes" && seg.Length == 3 && seg[2] == "pois" && method == "GET")
 				// the points of interest of a scene (POIManager reads them as { "pois": [...] })
-				await Json(ctx, 200, new JsonObject { ["pois"] = store.List(path) });
+				await Json(ctx, 200, PoiList(path));
 			else if (seg[0] == "scenes" && seg.Length == 3 && seg[2] == "user_start_pose" && method == "DELETE")
 				await Json(ctx, 200, new JsonObject());
 			else if (seg[0] == "app_release" && seg.Length == 3 && method == "GET")
@@ -157,6 +157,10 @@ namespace IxsaRa.Backend
 				await Results.File(file, "application/octet-stream", enableRangeProcessing: true).ExecuteAsync(ctx);
 			else if (seg[0] == "scenes" && seg.Length == 5 && seg[2] == "obj" && seg[3] == "create" && method == "POST")
 				await CreateSceneObject(ctx, seg);
+			else if (seg[0] == "scenes" && seg.Length >= 3 && seg[2] == "pois" && (method == "POST" || method == "PUT"))
+				await ChangePoi(ctx, method, seg);
+			else if (seg[0] == "scenes" && seg.Length == 4 && seg[2] == "update" && seg[3] == "fbgs" && method == "POST")
+				await SaveFbgsPose(ctx, seg[1]);
 			else if (seg.Length >= 6 && seg.Length <= 7 && seg[0] == "api" && seg[1] == "scenes" && seg[3] == "instruction" && seg[5] == "page")
 				await InstructionPage(ctx, method, seg);
 			else
@@ -365,6 +369,7 @@ namespace IxsaRa.Backend
 			JsonObject description = scene["description"]?.DeepClone() as JsonObject ?? new JsonObject();
 			if (!description.ContainsKey("id"))
 				description["id"] = id;
+			PlaceFbgsWire(id, description);
 			await Json(ctx, 200, description);
 		}
 

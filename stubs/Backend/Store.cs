@@ -139,13 +139,15 @@ namespace IxsaRa.Backend
 					collections[basePath] = items = new List<JsonObject>();
 				string key = IdKey(item);
 				JsonNode id = item[key];
+				// A client-sent id that is already taken in the collection is replaced like an empty one.
+				bool taken = Find(basePath, id?.ToString()) != null;
 				if (id is JsonValue v && v.GetValueKind() == JsonValueKind.Number)
 				{
 					// Numeric ids (e.g. POI.id) stay numeric: 0 means "new", so the next free number is given.
-					if (v.GetValue<double>() == 0)
+					if (v.GetValue<double>() == 0 || taken)
 						item[key] = items.Select(i => i[key] is JsonValue n && n.GetValueKind() == JsonValueKind.Number ? n.GetValue<long>() : 0).DefaultIfEmpty(0).Max() + 1;
 				}
-				else if (string.IsNullOrEmpty(id?.ToString()))
+				else if (string.IsNullOrEmpty(id?.ToString()) || taken)
 					item[key] = Guid.NewGuid().ToString();
 				items.Add(item);
 				Save();
@@ -192,6 +194,30 @@ namespace IxsaRa.Backend
 		private static string IdKey(JsonObject item)
 		{
 			return item.ContainsKey("uid") ? "uid" : "id";
+		}
+
+		// ---- entries kept in a list of their item (a POI's poses and transitions) ----
+
+		// Puts the entry into the item's list, replacing the entry that is the same (it keeps that entry's id), else
+		// adding it with the next free id; null when the item is not there.
+		public JsonObject PutEntry(string basePath, string id, string list, Func<JsonObject, bool> same, JsonObject entry)
+		{
+			lock (gate)
+			{
+				JsonObject item = Find(basePath, id);
+				if (item == null)
+					return null;
+				if (item[list] is not JsonArray entries)
+					item[list] = entries = new JsonArray();
+				JsonObject old = entries.OfType<JsonObject>().FirstOrDefault(same);
+				entry["id"] = old != null ? PageId(old) : entries.OfType<JsonObject>().Select(PageId).DefaultIfEmpty(0).Max() + 1;
+				if (old != null)
+					entries[entries.IndexOf(old)] = entry;
+				else
+					entries.Add(entry);
+				Save();
+				return (JsonObject)entry.DeepClone();
+			}
 		}
 
 		// ---- instruction pages: kept in the "pages" array of their instruction, numbered per instruction ----

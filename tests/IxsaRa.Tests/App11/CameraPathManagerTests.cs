@@ -12,17 +12,24 @@ namespace IxsaRa.Tests.App11
     [Collection("Engine")]
     public class CameraPathManagerTests
     {
-        [Fact]
-        public void HeadsetUserRecordsAPathPlaysItBackWithThePlatformAndGetsItBackPerScene()
+        /// <summary>The headset build of the start scene (camera paths are recorded on headsets), in the hall.</summary>
+        internal static Example.StartScene HeadsetInHall(AppStartHost host)
         {
-            using var host = new AppStartHost(yard: true);
             var s = host.Build();
-            var rig = s.ViewingGO.GetComponent<ViewingSetupModuleInitializer>(); // the headset build of the start scene
+            var rig = s.ViewingGO.GetComponent<ViewingSetupModuleInitializer>();
             rig.deviceType = ViewingSetup.DeviceType.QUEST;
             rig.navigationSetupType = NavigationSetupType.Type.HMD_CONTROLLERS;
             Assert.True(host.Until(() => s.State == ApplicationManager.SessionState.LOBBY)); // the world-space lobby menu
             host.StartSessionInHall();
             Assert.True(host.Until(host.SceneLoaded));
+            return s;
+        }
+
+        [Fact]
+        public void HeadsetUserRecordsAPathPlaysItBackWithThePlatformAndGetsItBackPerScene()
+        {
+            using var host = new AppStartHost(yard: true);
+            var s = HeadsetInHall(host);
             var paths = CameraExtensionsManager.instance;
             Transform platform = UserManager.instance.GetLocalUser().GetviewingSetupPlatformGO().transform;
 
@@ -50,7 +57,7 @@ namespace IxsaRa.Tests.App11
             Assert.True(host.Until(() => paths.GetMovementController().GetKeyframeCount() == 2));
         }
 
-        static void Press(Example.StartScene s, string action)
+        internal static void Press(Example.StartScene s, string action)
         {
             var a = s.Actions.FindAction(action);
             a.Press();

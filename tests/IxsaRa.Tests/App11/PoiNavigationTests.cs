@@ -2,10 +2,12 @@ using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json.Nodes;
+using IxsaRa.CameraExtensions;
 using IxsaRa.Core;
 using IxsaRa.POI;
 using IxsaRa.Tests.AppStart;
 using UnityEngine;
+using UnityEngine.StandIn;
 using Xunit;
 
 namespace IxsaRa.Tests.App11
@@ -52,6 +54,103 @@ namespace IxsaRa.Tests.App11
             pois.SetActivePOIByIndex(0);
             Assert.True(host.Until(() => Vector3.Distance(platform.position, new Vector3(1, 0, 2)) < 0.01f));
             Assert.False(pois.SetActivePOIByTitle("Nowhere"));
+        }
+
+        static Transform Platform => UserManager.instance.GetLocalUser().GetNavigationPlatform().transform;
+
+        static bool Near(Vector3 a, Vector3 b) => Vector3.Distance(a, b) < 0.01f;
+
+        static void Press(string action)
+        {
+            var a = ApplicationManager.instance.ixsaraIA.FindAction(action);
+            a.Press(); Player.Step(AppStartHost.Dt); a.Release(); Player.Step(AppStartHost.Dt);
+        }
+
+        /// <summary>The user enters the empty, editable hall: the app makes the "Start" POI with the user's pose (listed again by the backend).</summary>
+        static POIPose EmptyHallsStartPoi(AppStartHost host)
+        {
+            host.EnterHall();
+            var pois = POIManager.instance;
+            Assert.True(host.Until(() => pois.availablePOIs.Count == 1 && pois.availablePOIs[0].poses?.Count == 1));
+            Assert.Equal("Start", pois.availablePOIs[0].poiId);
+            POIPose start = pois.availablePOIs[0].poses[0];
+            Assert.True(host.Until(() => Near(Platform.position, new Vector3(1, 2, 3)))); // the centring on the scene (animated) ends after the pose is taken
+            Platform.position = start.position + new Vector3(7, 0, 7); // the user walks off
+            return start;
+        }
+
+        [Fact]
+        public void EnteringTheEmptySceneAgainPutsTheUserAtTheStartPoisPose()
+        {
+            using var host = new AppStartHost(yard: true, editHall: h => h["editable"] = true);
+            POIPose start = EmptyHallsStartPoi(host);
+            host.Scene.SceneManager.SetActiveSceneID(AppStartHost.YardId);
+            Assert.True(host.Until(() => host.SceneLoaded() && host.Scene.SceneManager.GetActiveSceneDescription().sceneName == "Test Yard"));
+            System.Threading.Thread.Sleep(600); // past the ownership debounce
+            host.Scene.SceneManager.SetActiveSceneID(AppStartHost.HallId);
+            Assert.True(host.Until(() => host.SceneLoaded() && host.Scene.SceneManager.GetActiveSceneDescription().sceneName == "Test Hall"
+                && POIManager.instance.GetActivePOI()?.poiId == "Start" && Near(Platform.position, start.position)));
+            Assert.Single(POIManager.instance.availablePOIs); // no second "Start"
+        }
+
+        [Fact]
+        public void TheNavigationResetKeyTakesTheUserBackToTheFirstPoi()
+        {
+            using var host = new AppStartHost(editHall: h => h["editable"] = true);
+            POIPose start = EmptyHallsStartPoi(host);
+            Press("NavigationResetKey");
+            Assert.True(host.Until(() => Near(Platform.position, start.position)));
+        }
+
+        [Fact]
+        public void APoseSavedForTheUsersRoleReplacesThatRolesPoseAndActivatingThePoiTakesTheUserThere()
+        {
+            using var host = new AppStartHost();
+            SeedPois(host, Poi("Entrance", 0, Pose("Default", 1, 2)), Poi("Tank", 1, Pose("Default", 5, 5)));
+            host.EnterHall();
+            var pois = POIManager.instance;
+            Assert.True(host.Until(() => pois.GetActivePOI()?.poiId == "Entrance"));
+            UserManager.instance.GetLocalUser().SetUserRole("operator");
+            pois.SetSelectedPOI(pois.GetPOIByPOIId("Tank"));
+            foreach (float x in new[] { 7f, 8f })
+            {
+                Platform.position = new Vector3(x, 0, 9);
+                var saved = pois.CreateOrUpdatePOIPose();
+                Assert.True(host.Until(() => saved.IsCompleted) && saved.Result);
+            }
+            // listed again with the operator's pose in place of the first one; the reload took the owner to the first POI
+            Assert.True(host.Until(() => pois.GetPOIByPOIId("Tank").poses.Count == 2 && pois.GetPOIByPOIId("Tank").poses.Any(p => p.role == "operator" && p.position.x == 8)
+                && Near(Platform.position, new Vector3(1, 0, 2))));
+            Assert.True(pois.SetActivePOIByTitle("Tank"));
+            Assert.True(host.Until(() => Near(Platform.position, new Vector3(8, 0, 9))));
+        }
+
+        [Fact]
+        public void ACameraFlightRecordedBetweenTwoPoisIsPlayedOnTheNextChangeBetweenThem()
+        {
+            using var host = new AppStartHost();
+            SeedPois(host, Poi("Entrance", 0, Pose("Default", 1, 2)), Poi("Tank", 1, Pose("Default", 5, 5)));
+            var s = CameraPathManagerTests.HeadsetInHall(host);
+            var pois = POIManager.instance;
+            Assert.True(host.Until(() => pois.GetActivePOI()?.poiId == "Entrance"));
+            var paths = CameraExtensionsManager.instance;
+            paths.SetEditActive(true);
+            foreach (float x in new[] { 10f, 20f })
+            {
+                Platform.position = new Vector3(x, 0, 0);
+                CameraPathManagerTests.Press(s, "SaveCameraKeyframe");
+            }
+            paths.SetTime(0.5f);
+            pois.CreateOrUpdatePOIAnimation(pois.GetPOIByPOIId("Entrance"), pois.GetPOIByPOIId("Tank"), paths.GetMovementController().GeneratePath());
+            // saved, listed with the Entrance POI after the reload (which takes the owner back there)
+            Assert.True(host.Until(() => pois.GetActivePOI()?.transitions.Count == 1 && Near(Platform.position, new Vector3(1, 0, 2))));
+            string url = pois.GetActivePOI().transitions[0].cameraPathUrl;
+            paths.SetEditActive(false);
+
+            float farthest = 0;
+            Assert.True(pois.SetActivePOIByTitle("Tank"));
+            Assert.True(host.Until(() => { farthest = Mathf.Max(farthest, Platform.position.x); return farthest > 15 && Near(Platform.position, new Vector3(5, 0, 5)); }), farthest + " " + Platform.position + " " + paths.GetCameraPathsDict().ContainsKey(url) + " " + url);
+            Assert.True(paths.GetCameraPathsDict().ContainsKey(url)); // fetched from the backend
         }
 
         [Fact]

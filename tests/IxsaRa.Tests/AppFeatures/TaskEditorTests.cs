@@ -114,6 +114,23 @@ namespace IxsaRa.Tests.AppFeatures
         }
     
         [Fact]
+        public void TwoNewTasksInARowAreTwoTasks()
+        {
+            using var host = new AppStartHost();
+            var tasks = TaskRoom(host);
+            Assert.True(host.Until(tasks.IsReady));
+            var ids = new List<string>();
+            for (int i = 0; i < 2; i++)
+            {
+                tasks.NewTask();
+                Assert.True(host.Until(() => !string.IsNullOrEmpty(tasks.GetActiveTaskID()) && !ids.Contains(tasks.GetActiveTaskID())));
+                ids.Add(tasks.GetActiveTaskID());
+            }
+            Assert.All(ids, id => Assert.Equal("New Task", tasks.GetTaskData(id).data.Get().name)); // the first was not overwritten
+            Assert.All(ids, id => Assert.Equal(id, Stored(host, id).id));
+        }
+
+        [Fact]
         public void TargetDraggedOutWithoutAnActiveTaskIsRemoved()
         {
             using var host = new AppStartHost();

@@ -59,6 +59,25 @@ namespace IxsaRa.Tests.Tools
             Assert.True(rig.Host.Until(() => Vector3.Distance(theirs.transform.position, box.transform.position) < 1e-3f));
         }
         [Fact]
+        public void TheFbgsWireDraggedByItsHandleIsThereAgainWhenTheSceneIsEnteredAgain()
+        {
+            using var rig = new ToolRig(hall => hall["visualizationObjectSettings"] = JsonNode.Parse("{\"visualizationObjects\":[{\"visualizationType\":\"FBGSWire\",\"name\":\"Wire\","
+                + "\"pos\":{\"x\":-1,\"y\":1.6,\"z\":5},\"handleScale\":0.3,\"url\":\"ws://127.0.0.1:1/fbgs\"}]}"), yard: true);
+            Transform Wire() => VisualizationObjectManager.instance.transform.Find("FBGS/Wire");
+            rig.Drag(Wire().position, new Vector3(1, 2, 5), frames: 5);
+            Vector3 dropped = Wire().position;
+            Assert.True(Vector3.Distance(dropped, new Vector3(1, 2, 5)) < 0.2f);
+
+            var scenes = rig.Host.Scene.SceneManager;
+            scenes.SetActiveSceneID(AppStart.AppStartHost.YardId);
+            Assert.True(rig.Host.Until(() => rig.Host.SceneLoaded() && Wire() == null));
+            System.Threading.Thread.Sleep(600); // past the ownership debounce
+            scenes.SetActiveSceneID(AppStart.AppStartHost.HallId);
+            Assert.True(rig.Host.Until(() => rig.Host.SceneLoaded() && Wire() != null));
+            Assert.True(Vector3.Distance(dropped, Wire().position) < 1e-3f);
+        }
+
+        [Fact]
         public void AChangeOfTheActivePoiEndsARunningDrag()
         {
             using var rig = new ToolRig(Dragging);
