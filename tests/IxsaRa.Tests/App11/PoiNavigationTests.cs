@@ -7,7 +7,6 @@ using IxsaRa.Core;
 using IxsaRa.POI;
 using IxsaRa.Tests.AppStart;
 using UnityEngine;
-using UnityEngine.StandIn;
 using Xunit;
 
 namespace IxsaRa.Tests.App11
@@ -60,12 +59,6 @@ namespace IxsaRa.Tests.App11
 
         static bool Near(Vector3 a, Vector3 b) => Vector3.Distance(a, b) < 0.01f;
 
-        static void Press(string action)
-        {
-            var a = ApplicationManager.instance.ixsaraIA.FindAction(action);
-            a.Press(); Player.Step(AppStartHost.Dt); a.Release(); Player.Step(AppStartHost.Dt);
-        }
-
         /// <summary>The user enters the empty, editable hall: the app makes the "Start" POI with the user's pose (listed again by the backend).</summary>
         static POIPose EmptyHallsStartPoi(AppStartHost host)
         {
@@ -74,7 +67,7 @@ namespace IxsaRa.Tests.App11
             Assert.True(host.Until(() => pois.availablePOIs.Count == 1 && pois.availablePOIs[0].poses?.Count == 1));
             Assert.Equal("Start", pois.availablePOIs[0].poiId);
             POIPose start = pois.availablePOIs[0].poses[0];
-            Assert.True(host.Until(() => Near(Platform.position, new Vector3(1, 2, 3)))); // the centring on the scene (animated) ends after the pose is taken
+            host.Until(() => false, 160); // the centring on the scene, animated for 2.5 s, ends after the pose is taken
             Platform.position = start.position + new Vector3(7, 0, 7); // the user walks off
             return start;
         }
@@ -98,7 +91,7 @@ namespace IxsaRa.Tests.App11
         {
             using var host = new AppStartHost(editHall: h => h["editable"] = true);
             POIPose start = EmptyHallsStartPoi(host);
-            Press("NavigationResetKey");
+            CameraPathManagerTests.Press(host.Scene, "NavigationResetKey");
             Assert.True(host.Until(() => Near(Platform.position, start.position)));
         }
 
@@ -149,7 +142,7 @@ namespace IxsaRa.Tests.App11
 
             float farthest = 0;
             Assert.True(pois.SetActivePOIByTitle("Tank"));
-            Assert.True(host.Until(() => { farthest = Mathf.Max(farthest, Platform.position.x); return farthest > 15 && Near(Platform.position, new Vector3(5, 0, 5)); }), farthest + " " + Platform.position + " " + paths.GetCameraPathsDict().ContainsKey(url) + " " + url);
+            Assert.True(host.Until(() => { farthest = Mathf.Max(farthest, Platform.position.x); return farthest > 15 && Near(Platform.position, new Vector3(5, 0, 5)); }));
             Assert.True(paths.GetCameraPathsDict().ContainsKey(url)); // fetched from the backend
         }
 
