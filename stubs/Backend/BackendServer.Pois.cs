@@ -13,18 +13,7 @@ namespace IxsaRa.Backend
 	{
 		private static readonly string[] PoiLists = { "poses", "transitions" };
 
-		/// <summary>GET /scenes/{scene}/pois/: the POIs with their lists, as { "pois": [...] }.</summary>
-		private JsonObject PoiList(string pois)
-		{
-			JsonArray list = store.List(pois);
-			foreach (JsonObject poi in list.OfType<JsonObject>())
-				foreach (string name in PoiLists)
-					if (poi[name] is not JsonArray)
-						poi[name] = new JsonArray();
-			return new JsonObject { ["pois"] = list };
-		}
-
-		/// <summary>POST /scenes/{s}/pois/ (new POI), PUT /scenes/{s}/pois/{poi}/ (its fields; its lists stay),
+		/// <summary>POST /scenes/{s}/pois/ (new POI, stored with its lists, listed by GET there), PUT /scenes/{s}/pois/{poi}/ (its fields; its lists stay),
 		/// POST /scenes/{s}/pois/{poi}/{role}/ (the role's pose) and POST /scenes/{s}/pois/{from}/to/{to}/{role}/ (a transition).</summary>
 		private async Task ChangePoi(HttpContext ctx, string method, string[] seg)
 		{

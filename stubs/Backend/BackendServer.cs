@@ -136,7 +136,7 @@ namespace IxsaRa.Backend
 				await SceneDescription(ctx, seg[1]);
 			else if (seg[0] == "scenes" && seg.Length == 3 && seg[2] == "pois" && method == "GET")
 				// the points of interest of a scene (POIManager reads them as { "pois": [...] })
-				await Json(ctx, 200, PoiList(path));
+				await Json(ctx, 200, new JsonObject { ["pois"] = store.List(path) });
 			else if (seg[0] == "scenes" && seg.Length == 3 && seg[2] == "user_start_pose" && method == "DELETE")
 				await Json(ctx, 200, new JsonObject());
 			else if (seg[0] == "app_release" && seg.Length == 3 && method == "GET")
