@@ -10,11 +10,11 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-namespace IxsaRa.Tests.AppMZ
+namespace IxsaRa.Tests.AppFeatures
 {
     /// <summary>Annotations of the running app's scene (editable hall, room server on loopback) and their edit boards.</summary>
     [Collection("Engine")]
-    public class AnnotationTests
+    public class AnnotationEditBoardTests
     {
         internal static T Net<T>(T obj, string name) where T : NetworkObject
         {

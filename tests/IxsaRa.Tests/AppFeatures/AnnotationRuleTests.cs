@@ -7,7 +7,7 @@ using TMPro;
 using UnityEngine;
 using Xunit;
 
-namespace IxsaRa.Tests.AppMZ
+namespace IxsaRa.Tests.AppFeatures
 {
     /// <summary>Rules of the content frame's parent search and of the material replacer (no room).</summary>
     [Collection("Engine")]

@@ -10,7 +10,7 @@ using UnityEngine;
 using UnityEngine.Events;
 using Xunit;
 
-namespace IxsaRa.Tests.Build15
+namespace IxsaRa.Tests.AppFeatures
 {
     /// <summary>The creation and edit tools of an editable hall, registered by their initializers on the scene's interaction setup.</summary>
     [Collection("Engine")]

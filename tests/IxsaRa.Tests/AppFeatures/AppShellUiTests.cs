@@ -10,7 +10,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
-using static IxsaRa.Tests.App11.PoiNavigationTests;
+using static IxsaRa.Tests.AppModules.PoiNavigationTests;
 
 namespace IxsaRa.Tests.AppFeatures
 {

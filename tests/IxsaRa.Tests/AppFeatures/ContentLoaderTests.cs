@@ -10,7 +10,7 @@ using TelneMex;
 using UnityEngine;
 using Xunit;
 
-namespace IxsaRa.Tests.AppMZ
+namespace IxsaRa.Tests.AppFeatures
 {
     /// <summary>Content loaders of the hall the app entered: textures and robot paths from the backend.</summary>
     [Collection("Engine")]

@@ -5,7 +5,7 @@ using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 
-namespace IxsaRa.Tests.AppMZ
+namespace IxsaRa.Tests.AppFeatures
 {
     [Collection("Engine")]
     public class DriveAndGroupTests : IDisposable

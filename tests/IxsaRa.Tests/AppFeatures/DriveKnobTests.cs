@@ -8,7 +8,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-namespace IxsaRa.Tests.Build15
+namespace IxsaRa.Tests.AppFeatures
 {
     /// <summary>The vario drive's speed knob: StelleinheitManipulatorCreator equips the scene object's linked Nexus twin, and the
     /// ray pointer tool turns it with the mouse (RotationManipulator) into the networked drive speed.</summary>

@@ -10,7 +10,7 @@ using UnityEngine.UI;
 using UnityEngine.XR.Hands;
 using Xunit;
 
-namespace IxsaRa.Tests.AppMZ
+namespace IxsaRa.Tests.AppFeatures
 {
     /// <summary>The headset menus on the local user's viewing setup in the hall (head, hand and controller stand-in devices set by the test).</summary>
     [Collection("Engine")]

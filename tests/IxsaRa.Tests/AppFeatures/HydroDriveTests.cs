@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using IxsaRa.Tests.AppMZ;
 using IxsaRa.Tests.Behavior;
 using IxsaRa.Tests.UI;
 using UnityEngine;

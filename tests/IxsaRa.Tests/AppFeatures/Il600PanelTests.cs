@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using IxsaRa.Behavior;
 using IxsaRa.Core;
-using IxsaRa.Tests.AppMZ;
 using IxsaRa.Tests.AppStart;
 using IxsaRa.Tests.Behavior;
 using TelneMex;

@@ -7,7 +7,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
-namespace IxsaRa.Tests.AppMZ
+namespace IxsaRa.Tests.AppFeatures
 {
     /// <summary>The world-space keyboard of headset menus, in the running app (lobby).</summary>
     [Collection("Engine")]

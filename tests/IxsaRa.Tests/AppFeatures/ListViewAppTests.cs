@@ -11,7 +11,7 @@ using UnityEngine.StandIn;
 using UnityEngine.UI;
 using Xunit;
 
-namespace IxsaRa.Tests.AppMZ
+namespace IxsaRa.Tests.AppFeatures
 {
     /// <summary>The scene list and subgroup list views in the running app (room server on loopback).</summary>
     [Collection("Engine")]
@@ -30,7 +30,7 @@ namespace IxsaRa.Tests.AppMZ
         {
             GameObject go = Rect(name, parent);
             var scroll = go.AddComponent<ScrollRect>();
-            var view = AnnotationTests.Net(go.AddComponent<T>(), name);
+            var view = AnnotationEditBoardTests.Net(go.AddComponent<T>(), name);
             scroll.viewport = Rect("Viewport", go.transform).GetComponent<RectTransform>();
             view.slot = Rect("Content", scroll.viewport);
             scroll.content = view.slot.GetComponent<RectTransform>();
@@ -58,9 +58,9 @@ namespace IxsaRa.Tests.AppMZ
             // the scene selection menu, as the tool opens it: a drag handle holding the menu
             GameObject handle = Rect("SceneSelectionMenu", null);
             handle.SetActive(false);
-            AnnotationTests.Net(handle.AddComponent<DragHandle>(), "SceneSelectionMenu");
+            AnnotationEditBoardTests.Net(handle.AddComponent<DragHandle>(), "SceneSelectionMenu");
             GameObject menu = Rect("Menu", handle.transform);
-            AnnotationTests.Net(menu.AddComponent<NetworkObject>(), "SceneSelectionMenuContent");
+            AnnotationEditBoardTests.Net(menu.AddComponent<NetworkObject>(), "SceneSelectionMenuContent");
             var list = ListView<SceneListView>(menu.transform, "SceneList", row);
             Rect("CloseButton", menu.transform).AddComponent<Button>();
             Rect("SwitchSceneButton", menu.transform).AddComponent<Button>();
@@ -96,7 +96,7 @@ namespace IxsaRa.Tests.AppMZ
             panel.SetActive(false);
             var scroll = panel.AddComponent<ScrollRect>();
             panel.AddComponent<ActiveSubgroupsInfoTable>(); // listens before its list registers
-            var list = AnnotationTests.Net(panel.AddComponent<StringListUIListView>(), "SubgroupsList");
+            var list = AnnotationEditBoardTests.Net(panel.AddComponent<StringListUIListView>(), "SubgroupsList");
             scroll.viewport = Rect("Viewport", panel.transform).GetComponent<RectTransform>();
             list.slot = Rect("Content", scroll.viewport);
             scroll.content = list.slot.GetComponent<RectTransform>();

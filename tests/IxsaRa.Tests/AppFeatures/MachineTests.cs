@@ -8,7 +8,7 @@ using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 
-namespace IxsaRa.Tests.AppMZ
+namespace IxsaRa.Tests.AppFeatures
 {
     /// <summary>The IL600 machine as its scene holds it: state machines, axes (named fixtures), animator and program runtime.</summary>
     [Collection("Engine")]

@@ -10,13 +10,13 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-namespace IxsaRa.Tests.AppMZ
+namespace IxsaRa.Tests.AppFeatures
 {
     /// <summary>The IL600 milling view, tool data and the typed list views, placed as their scenes hold them (no room).</summary>
     [Collection("Engine")]
     public class MillingAndListTests : UiScene
     {
-        public MillingAndListTests() { AppMZ.Offline.Connection(); }
+        public MillingAndListTests() { AppFeatures.Offline.Connection(); }
 
         static GameObject FixtureAt(string name, Vector3 position)
         {
@@ -149,7 +149,7 @@ namespace IxsaRa.Tests.AppMZ
             list.gameObject.AddComponent<Fixture>();
             list.gameObject.SetActive(true);
             GameObject machine = SceneFields.InactiveRoot("IL600");
-            var movement = AppMZ.Offline.Local(machine.AddComponent<MachineMovement>(), "MachineMovement");
+            var movement = AppFeatures.Offline.Local(machine.AddComponent<MachineMovement>(), "MachineMovement");
             machine.SetActive(true);
             var axes = IxsaRa.StateMachines.NetworkStatefulEntity.Create("ManualMovementAxis"); // as MachineStates hands them over
             movement.SetManualMovementAxisStates(new IxsaRa.StateMachines.State(axes, "None", true), new IxsaRa.StateMachines.State(axes, "X"),

@@ -8,7 +8,7 @@ using UnityEngine.InputSystem;
 using Xunit;
 using Touch = UnityEngine.InputSystem.EnhancedTouch.Touch;
 
-namespace IxsaRa.Tests.Build15
+namespace IxsaRa.Tests.AppFeatures
 {
     [Collection("Engine")]
     public class MobileMenuTests

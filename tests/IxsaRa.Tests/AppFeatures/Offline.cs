@@ -1,7 +1,7 @@
 using TelneMex;
 using UnityEngine;
 
-namespace IxsaRa.Tests.AppMZ
+namespace IxsaRa.Tests.AppFeatures
 {
     /// <summary>The room connection of a scene with no room server reachable, and scene objects set to run locally.</summary>
     internal static class Offline

@@ -8,7 +8,7 @@ using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 
-namespace IxsaRa.Tests.AppMZ
+namespace IxsaRa.Tests.AppFeatures
 {
     /// <summary>Physics toys of the demo scenes; the networked ones in the hall the app entered (its room).</summary>
     [Collection("Engine")]

@@ -7,7 +7,7 @@ using UnityEngine.StandIn;
 using Xunit;
 using Touch = UnityEngine.InputSystem.EnhancedTouch.Touch;
 
-namespace IxsaRa.Tests.Build15
+namespace IxsaRa.Tests.AppFeatures
 {
     /// <summary>PointersAndInteractionsInitializer equipping interaction origins per device type.</summary>
     [Collection("Engine")]

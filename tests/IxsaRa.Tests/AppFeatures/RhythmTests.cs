@@ -8,7 +8,7 @@ using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 
-namespace IxsaRa.Tests.AppMZ
+namespace IxsaRa.Tests.AppFeatures
 {
     /// <summary>The rhythm demo in a room joined from the program start: the metronome and sound objects on the room's shared clock,
     /// the timeline settings the start scene's connection object holds.</summary>

@@ -6,7 +6,7 @@ using UnityEngine;
 using Vuplex.WebView;
 using Xunit;
 
-namespace IxsaRa.Tests.AppMZ
+namespace IxsaRa.Tests.AppFeatures
 {
     /// <summary>Networked content loaders in a room (room server on loopback).</summary>
     [Collection("Engine")]

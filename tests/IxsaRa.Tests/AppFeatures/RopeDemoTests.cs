@@ -5,7 +5,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-namespace IxsaRa.Tests.AppMZ
+namespace IxsaRa.Tests.AppFeatures
 {
     /// <summary>The rope demo placed in the scene the app opens: its handles become draggable when the scene is set up.</summary>
     [Collection("Engine")]

@@ -11,7 +11,7 @@ using UnityEngine.StandIn;
 using UnityEngine.UI;
 using Xunit;
 
-namespace IxsaRa.Tests.AppMZ
+namespace IxsaRa.Tests.AppFeatures
 {
     /// <summary>Material overrides of the running app's scene (the switcher of the start scene) and the drive menu using it.</summary>
     [Collection("Engine")]

@@ -13,7 +13,7 @@ using UnityEngine.XR.ARSubsystems;
 using WorldLock;
 using Xunit;
 
-namespace IxsaRa.Tests.AppMZ
+namespace IxsaRa.Tests.AppFeatures
 {
     /// <summary>Settings panels of the running app (the start scene's version notice; the settings menu's collocation page).</summary>
     [Collection("Engine")]

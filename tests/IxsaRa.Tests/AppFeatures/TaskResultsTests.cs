@@ -9,7 +9,7 @@ using UnityEngine.UI;
 using vBELTARIA;
 using Xunit;
 
-namespace IxsaRa.Tests.AppMZ
+namespace IxsaRa.Tests.AppFeatures
 {
     /// <summary>The task results board of the vBELTARIA scene, in the hall the app entered, with the tasks in the backend.</summary>
     [Collection("Engine")]

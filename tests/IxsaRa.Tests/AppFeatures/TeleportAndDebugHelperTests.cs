@@ -6,10 +6,10 @@ using UnityEngine.StandIn;
 using UnityEngine.XR.ARFoundation;
 using Xunit;
 
-namespace IxsaRa.Tests.Build15
+namespace IxsaRa.Tests.AppFeatures
 {
     [Collection("Engine")]
-    public class SceneHelperTests
+    public class TeleportAndDebugHelperTests
     {
         static readonly Vector3 ChurchInside = new Vector3(4.648725f, -12.9686f, 33.64697f);
 

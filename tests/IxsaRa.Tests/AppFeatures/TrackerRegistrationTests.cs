@@ -8,7 +8,7 @@ using UnityEngine.InputSystem.XR;
 using UnityEngine.UI;
 using Xunit;
 
-namespace IxsaRa.Tests.AppMZ
+namespace IxsaRa.Tests.AppFeatures
 {
     /// <summary>Tracker room registration on the local user's viewing setup in the hall, its offsets in the backend's scene things.</summary>
     [Collection("Engine")]

@@ -8,7 +8,7 @@ using IxsaRa.ViewingSetupModule;
 using UnityEngine;
 using Xunit;
 
-namespace IxsaRa.Tests.AppMZ
+namespace IxsaRa.Tests.AppFeatures
 {
     /// <summary>The Valdetix scene logic in the hall the app entered.</summary>
     [Collection("Engine")]
@@ -63,7 +63,7 @@ namespace IxsaRa.Tests.AppMZ
         public void OnAHeadsetTheFirstMoveLaterThanEightyFramesAfterAPoiJumpLevelsTheHorizon()
         {
             using var host = new AppStartHost();
-            App11.PoiNavigationTests.SeedPois(host, App11.PoiNavigationTests.Poi("Tank", 0, App11.PoiNavigationTests.Pose("Default", 5, 5)));
+            AppModules.PoiNavigationTests.SeedPois(host, AppModules.PoiNavigationTests.Poi("Tank", 0, AppModules.PoiNavigationTests.Pose("Default", 5, 5)));
             host.EnterHall(ViewingSetup.DeviceType.QUEST, NavigationSetupType.Type.HMD_CONTROLLERS); // a headset start
             new GameObject("Valdetix").AddComponent<ValdetixManager>();
             host.Until(() => false, 2);

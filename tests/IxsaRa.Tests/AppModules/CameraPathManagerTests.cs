@@ -7,7 +7,7 @@ using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 
-namespace IxsaRa.Tests.App11
+namespace IxsaRa.Tests.AppModules
 {
     [Collection("Engine")]
     public class CameraPathManagerTests

@@ -10,7 +10,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-namespace IxsaRa.Tests.App11
+namespace IxsaRa.Tests.AppModules
 {
     /// <summary>The info tables in a tab of the settings menu the settings tool opens (room server on loopback).</summary>
     [Collection("Engine")]

@@ -7,7 +7,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-namespace IxsaRa.Tests.App11
+namespace IxsaRa.Tests.AppModules
 {
     /// <summary>The lobby's scene tile browser, placed in the lobby menu as its scene would hold it.</summary>
     [Collection("Engine")]

@@ -4,7 +4,7 @@ using TelneMex;
 using UnityEngine;
 using Xunit;
 
-namespace IxsaRa.Tests.App11
+namespace IxsaRa.Tests.AppModules
 {
     [Collection("Engine")]
     public class PhysicsPropertiesTests : NetTest

@@ -12,9 +12,9 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
-using static IxsaRa.Tests.App11.PoiNavigationTests;
+using static IxsaRa.Tests.AppModules.PoiNavigationTests;
 
-namespace IxsaRa.Tests.App11
+namespace IxsaRa.Tests.AppModules
 {
     [Collection("Engine")]
     public class PoiEditingTests

@@ -2,9 +2,9 @@ using IxsaRa.POI;
 using IxsaRa.Tests.AppStart;
 using UnityEngine.StandIn;
 using Xunit;
-using static IxsaRa.Tests.App11.PoiNavigationTests;
+using static IxsaRa.Tests.AppModules.PoiNavigationTests;
 
-namespace IxsaRa.Tests.App11
+namespace IxsaRa.Tests.AppModules
 {
     [Collection("Engine")]
     public class PoiNumpadTests

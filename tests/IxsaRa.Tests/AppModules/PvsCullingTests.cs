@@ -9,7 +9,7 @@ using IxsaRa.Tests.AppStart;
 using UnityEngine;
 using Xunit;
 
-namespace IxsaRa.Tests.App11
+namespace IxsaRa.Tests.AppModules
 {
     [Collection("Engine")]
     public class PvsCullingTests

@@ -6,7 +6,7 @@ using UnityEngine.UI;
 using IxsaRa.Tests.TelneMex;
 using Xunit;
 
-namespace IxsaRa.Tests.App11
+namespace IxsaRa.Tests.AppModules
 {
     [Collection("Engine")]
     public class StateMachineTests : NetTest

@@ -3,9 +3,9 @@ using IxsaRa.POI;
 using IxsaRa.Tests.AppStart;
 using UnityEngine;
 using Xunit;
-using static IxsaRa.Tests.App11.PoiNavigationTests;
+using static IxsaRa.Tests.AppModules.PoiNavigationTests;
 
-namespace IxsaRa.Tests.App11
+namespace IxsaRa.Tests.AppModules
 {
     [Collection("Engine")]
     public class TourTests

@@ -180,7 +180,7 @@ namespace IxsaRa.Tests.AppStart
         public void ASceneHoldingALabelAnnotationIsSavedAndLoadsAgainWithItsVisibilityRange()
         {
             using var host = new AppStartHost(yard: true, editHall: hall => hall["sceneObjectsUrl"] = "obj/");
-            HttpClient http = App11.SceneObjectTests.SignedIn(host);
+            HttpClient http = AppModules.SceneObjectTests.SignedIn(host);
             Assert.True(http.PostAsync(host.Backend.BaseUrl + "/scenes/" + AppStartHost.HallId + "/obj/create/scene/",
                 new StringContent("{\"type\":\"UILabelAnnotation\",\"uid\":\"Label-1\"}", Encoding.UTF8, "application/json")).Result.IsSuccessStatusCode);
             host.EnterHall();
