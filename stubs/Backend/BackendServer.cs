@@ -102,9 +102,13 @@ namespace IxsaRa.Backend
 			}
 			// Content files (/content/...) are public, like a CDN: GLB data is fetched without auth
 			// (GLoDLoaderManager sends no data auth string); byte ranges are served for packed files.
-			if (method == "GET" && seg.Length > 1 && seg[0] == "content" && ContentFile(seg) is string publicFile)
+			// A missing content file is 404, with or without a token.
+			if (method == "GET" && seg.Length > 1 && seg[0] == "content")
 			{
-				await Results.File(publicFile, "application/octet-stream", enableRangeProcessing: true).ExecuteAsync(ctx);
+				if (ContentFile(seg) is string publicFile)
+					await Results.File(publicFile, "application/octet-stream", enableRangeProcessing: true).ExecuteAsync(ctx);
+				else
+					await Error(ctx, 404, "Not found.");
 				return;
 			}
 			JsonObject user = UserOf(ctx.Request.Headers.Authorization.ToString(), "Token ");

@@ -229,9 +229,9 @@ namespace IxsaRa.Tests.RalbeTorNexus
         [Fact]
         public void AMissingFileDropsItsObjectAndTheOthersLoad()
         {
-            // public content is fetched without auth (as the app's is); this file is not there
+            // this file is not there
             var nxo = LoadBehindLicenceCheck(Publish(NexusFiles.Build(0.01f), more: ",{\"name\":\"Gone\",\"url\":\"" + backend.BaseUrl
-                + "/content/nexus/gone.nxs\",\"authString\":\"\",\"scale\":{\"x\":1,\"y\":1,\"z\":1}}"));
+                + "/content/nexus/gone.nxs\",\"scale\":{\"x\":1,\"y\":1,\"z\":1}}"));
 
             Assert.Equal("Hall", nxo.name);
             Assert.Equal(1, Traverser(nxo).GetCurrentNumNexusObjects());
