@@ -128,6 +128,7 @@ namespace IxsaRa.Tests.AppStart
             s.StartControl.ToggleLogoutPanel(); // the lobby's logout button, then its confirmation
             s.StartControl.Logout();
             Assert.True(host.Until(() => s.State == State.LOGIN && s.LoginMenu.activeSelf));
+            Assert.False(s.LobbyMenu.activeSelf);
             Assert.False(File.Exists(CredentialsFile));
 
             s.LoginManager.SetEmail("tester@example.org");

@@ -15,7 +15,7 @@ namespace IxsaRa.Core
 {
     public class ApplicationManager : MonoBehaviour
     {
-        public enum SessionState { LOGIN, LOBBY, SCENE, NONE, INIT, IDLE = LOGIN };
+        public enum SessionState { LOGIN, LOBBY, SCENE, NONE = LOGIN, INIT = LOGIN, IDLE = LOGIN };
         
         public static ApplicationManager instance { get; private set; }
 
