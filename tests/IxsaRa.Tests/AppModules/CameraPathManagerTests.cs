@@ -12,24 +12,11 @@ namespace IxsaRa.Tests.AppModules
     [Collection("Engine")]
     public class CameraPathManagerTests
     {
-        /// <summary>The headset build of the start scene (camera paths are recorded on headsets), in the hall.</summary>
-        internal static Example.StartScene HeadsetInHall(AppStartHost host)
-        {
-            var s = host.Build();
-            var rig = s.ViewingGO.GetComponent<ViewingSetupModuleInitializer>();
-            rig.deviceType = ViewingSetup.DeviceType.QUEST;
-            rig.navigationSetupType = NavigationSetupType.Type.HMD_CONTROLLERS;
-            Assert.True(host.Until(() => s.State == ApplicationManager.SessionState.LOBBY)); // the world-space lobby menu
-            host.StartSessionInHall();
-            Assert.True(host.Until(host.SceneLoaded));
-            return s;
-        }
-
         [Fact]
         public void HeadsetUserRecordsAPathPlaysItBackWithThePlatformAndGetsItBackPerScene()
         {
             using var host = new AppStartHost(yard: true);
-            var s = HeadsetInHall(host);
+            var s = host.EnterHall(ViewingSetup.DeviceType.QUEST, NavigationSetupType.Type.HMD_CONTROLLERS); // camera paths are recorded on headsets
             var paths = CameraExtensionsManager.instance;
             Transform platform = UserManager.instance.GetLocalUser().GetviewingSetupPlatformGO().transform;
 

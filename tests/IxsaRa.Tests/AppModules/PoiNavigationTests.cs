@@ -6,6 +6,7 @@ using IxsaRa.CameraExtensions;
 using IxsaRa.Core;
 using IxsaRa.POI;
 using IxsaRa.Tests.AppStart;
+using IxsaRa.ViewingSetupModule;
 using UnityEngine;
 using Xunit;
 
@@ -123,7 +124,7 @@ namespace IxsaRa.Tests.AppModules
         {
             using var host = new AppStartHost();
             SeedPois(host, Poi("Entrance", 0, Pose("Default", 1, 2)), Poi("Tank", 1, Pose("Default", 5, 5)));
-            var s = CameraPathManagerTests.HeadsetInHall(host);
+            var s = host.EnterHall(ViewingSetup.DeviceType.QUEST, NavigationSetupType.Type.HMD_CONTROLLERS); // camera paths are recorded on headsets
             var pois = POIManager.instance;
             Assert.True(host.Until(() => pois.GetActivePOI()?.poiId == "Entrance"));
             var paths = CameraExtensionsManager.instance;
