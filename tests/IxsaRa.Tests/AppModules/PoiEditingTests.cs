@@ -31,18 +31,15 @@ namespace IxsaRa.Tests.AppModules
         static JsonArray StoredPois(AppStartHost host) =>
             JsonNode.Parse(SignedIn(host).GetStringAsync(host.Backend.BaseUrl + "/scenes/" + AppStartHost.HallId + "/pois/").Result)["pois"].AsArray();
 
-        /// <summary>headset: the start scene's rig is a Quest with its controllers (no lobby menu for it yet, so the lobby is entered without it).</summary>
+        /// <summary>headset: the start scene's rig is a Quest with its controllers.</summary>
         static POIManager HallWithOnePoi(AppStartHost host, bool headset = false)
         {
             SeedPois(host, Poi("Entrance", 5, Pose("Default", 1, 2)));
-            var s = host.Build();
             if (headset)
-            {
-                var rig = s.ViewingGO.GetComponent<ViewingSetupModuleInitializer>();
-                rig.deviceType = ViewingSetup.DeviceType.QUEST;
-                rig.navigationSetupType = NavigationSetupType.Type.HMD_CONTROLLERS;
-            }
-            Assert.True(host.Until(() => headset ? s.State == ApplicationManager.SessionState.LOBBY && s.SceneManager.GetSceneReferenceBySceneID(AppStartHost.HallId) != null : host.InLobby()));
+                host.Build(device: ViewingSetup.DeviceType.QUEST, navigation: NavigationSetupType.Type.HMD_CONTROLLERS);
+            else
+                host.Build();
+            Assert.True(host.Until(host.InLobby));
             host.StartSessionInHall();
             Assert.True(host.Until(() => host.SceneLoaded() && POIManager.instance.availablePOIs.Count == 1));
             return POIManager.instance;
