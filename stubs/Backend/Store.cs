@@ -196,7 +196,7 @@ namespace IxsaRa.Backend
 			return item.ContainsKey("uid") ? "uid" : "id";
 		}
 
-		// ---- entries kept in a list of their item (a POI's poses and transitions) ----
+		// ---- entries kept in a list of their item (a POI's poses and transitions, an instruction's pages) ----
 
 		// Puts the entry into the item's list, replacing the entry that is the same (it keeps that entry's id), else
 		// adding it with the next free id; null when the item is not there.
@@ -247,23 +247,11 @@ namespace IxsaRa.Backend
 				JsonObject old = pageId == null ? null : pages.OfType<JsonObject>().FirstOrDefault(p => PageId(p).ToString() == pageId);
 				if (pageId != null && old == null)
 					return null;
-				JsonObject result;
-				if (page == null)
-				{
-					pages.Remove(old);
-					result = new JsonObject();
-				}
-				else
-				{
-					page["id"] = old != null ? PageId(old) : pages.OfType<JsonObject>().Select(PageId).DefaultIfEmpty(0).Max() + 1;
-					if (old != null)
-						pages[pages.IndexOf(old)] = page;
-					else
-						pages.Add(page);
-					result = (JsonObject)page.DeepClone();
-				}
+				if (page != null)
+					return PutEntry(basePath, instructionId, "pages", p => p == old, page); // in the old page's place, or added
+				pages.Remove(old);
 				Save();
-				return result;
+				return new JsonObject();
 			}
 		}
 
