@@ -1,7 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.Net.Http;
-using System.Text;
 using System.Text.Json.Nodes;
 using IxsaRa.Core;
 using IxsaRa.POI;
@@ -19,17 +17,8 @@ namespace IxsaRa.Tests.AppModules
     [Collection("Engine")]
     public class PoiEditingTests
     {
-        static HttpClient SignedIn(AppStartHost host)
-        {
-            var http = new HttpClient();
-            var login = new StringContent("{\"email\":\"tester@example.org\",\"password\":\"tester-password\"}", Encoding.UTF8, "application/json");
-            string token = JsonNode.Parse(http.PostAsync(host.Backend.BaseUrl + "/auth/login/", login).Result.Content.ReadAsStringAsync().Result)["token"].ToString();
-            http.DefaultRequestHeaders.Add("Authorization", "Token " + token);
-            return http;
-        }
-
         static JsonArray StoredPois(AppStartHost host) =>
-            JsonNode.Parse(SignedIn(host).GetStringAsync(host.Backend.BaseUrl + "/scenes/" + AppStartHost.HallId + "/pois/").Result)["pois"].AsArray();
+            JsonNode.Parse(SceneObjectTests.SignedIn(host).GetStringAsync(host.Backend.BaseUrl + "/scenes/" + AppStartHost.HallId + "/pois/").Result)["pois"].AsArray();
 
         /// <summary>headset: the start scene's rig is a Quest with its controllers.</summary>
         static POIManager HallWithOnePoi(AppStartHost host, bool headset = false)
@@ -55,7 +44,7 @@ namespace IxsaRa.Tests.AppModules
             var shot = pois.CapturePreviewScreenshot();
             Assert.True(host.Until(() => shot.IsCompleted));
             Assert.True(shot.Result);
-            byte[] preview = SignedIn(host).GetByteArrayAsync(host.Backend.BaseUrl + "/scenes/" + AppStartHost.HallId + "/pois/" + pois.availablePOIs[0].id + "/upload/image/").Result;
+            byte[] preview = SceneObjectTests.SignedIn(host).GetByteArrayAsync(host.Backend.BaseUrl + "/scenes/" + AppStartHost.HallId + "/pois/" + pois.availablePOIs[0].id + "/upload/image/").Result;
             Assert.Equal(new byte[] { 0xFF, 0xD8 }, preview.Take(2)); // a JPEG
 
             string folder = Path.Combine(DataCacheManager.instance.diskCachePath, "screenshots");

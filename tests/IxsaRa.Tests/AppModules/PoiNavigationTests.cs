@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Net.Http;
 using System.Text;
-using System.Text.Json.Nodes;
 using IxsaRa.CameraExtensions;
 using IxsaRa.Core;
 using IxsaRa.POI;
@@ -18,10 +17,7 @@ namespace IxsaRa.Tests.AppModules
         /// <summary>Stores POIs of the hall in the backend as the POI editor would.</summary>
         internal static void SeedPois(AppStartHost host, params string[] pois)
         {
-            var http = new HttpClient();
-            var login = new StringContent("{\"email\":\"tester@example.org\",\"password\":\"tester-password\"}", Encoding.UTF8, "application/json");
-            string token = JsonNode.Parse(http.PostAsync(host.Backend.BaseUrl + "/auth/login/", login).Result.Content.ReadAsStringAsync().Result)["token"].ToString();
-            http.DefaultRequestHeaders.Add("Authorization", "Token " + token);
+            var http = SceneObjectTests.SignedIn(host);
             foreach (string poi in pois)
                 Assert.True(http.PostAsync(host.Backend.BaseUrl + "/scenes/" + AppStartHost.HallId + "/pois/", new StringContent(poi, Encoding.UTF8, "application/json")).Result.IsSuccessStatusCode);
         }
