@@ -46,6 +46,17 @@ namespace IxsaRa.Tests.AppStart
             return connection;
         }
 
+        /// <summary>The other user's avatar: the same prefab, owned by that client, its linked peer belonging to the same client.</summary>
+        static Avatar OtherUsersAvatar(NetworkConnection other)
+        {
+            NetworkObject.SetInitializationOptions(other, 0, NetworkRegistrationMode.FromLocal, PersistenceLevel.Client, "Avatar");
+            var theirs = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Avatars/Avatar")).GetComponent<Avatar>();
+            NetworkObject.ClearInitializationOptions();
+            theirs.GetComponentInChildren<Peer>()._connection = other;
+            theirs.Initialize(true);
+            return theirs;
+        }
+
         static float NameTagAlpha(Avatar a) => a.transform.Find("FemaleHMD(Clone)/NameTag/Background").GetComponent<Image>().color.a;
 
         [Fact]
@@ -66,13 +77,8 @@ namespace IxsaRa.Tests.AppStart
             Assert.True(host.Until(() => local.GetHeadGO().transform.localPosition == camera.localPosition, 5));
             Assert.Equal(new Vector3(3, 0, 0), local.GetPlatformPosition());
 
-            // a second user's avatar (the same prefab, owned by that client) joins the room
-            NetworkConnection other = SecondClient(host, s);
-            NetworkObject.SetInitializationOptions(other, 0, NetworkRegistrationMode.FromLocal, PersistenceLevel.Client, "Avatar");
-            var theirs = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Avatars/Avatar")).GetComponent<Avatar>();
-            NetworkObject.ClearInitializationOptions();
-            theirs.GetComponentInChildren<Peer>()._connection = other; // its linked peer belongs to the same client
-            theirs.Initialize(true);
+            // a second user's avatar joins the room
+            Avatar theirs = OtherUsersAvatar(SecondClient(host, s));
             theirs.SetUserName("guest");
             Assert.True(host.Until(() => AvatarManager.instance.GetAllAvatars().Count == 2));
             Avatar copy = AvatarManager.instance.GetAllAvatars().Select(a => a.GetComponent<Avatar>()).Single(a => a != local);
@@ -397,11 +403,7 @@ namespace IxsaRa.Tests.AppStart
             Assert.True(host.Until(() => page.PostedMessages.Any(m => m.Contains("localAudioSettings")))); // through the avatar's AudioPeer
 
             NetworkConnection other = SecondClient(host, s);
-            NetworkObject.SetInitializationOptions(other, 0, NetworkRegistrationMode.FromLocal, PersistenceLevel.Client, "Avatar");
-            var theirs = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Avatars/Avatar")).GetComponent<Avatar>();
-            NetworkObject.ClearInitializationOptions();
-            theirs.GetComponentInChildren<Peer>()._connection = other;
-            theirs.Initialize(true);
+            OtherUsersAvatar(other);
             Assert.True(host.Until(() => page.PostedMessages.Any(m => m.Contains("\"type\":\"addPeer\",\"peerId\":" + other.GetId() + ",\"myId\":" + s.NetworkConnection.GetId()))));
         }
     }
