@@ -48,8 +48,7 @@ namespace IxsaRa.Tests.AppModules
             Assert.Equal(new byte[] { 0xFF, 0xD8 }, preview.Take(2)); // a JPEG
 
             string folder = Path.Combine(DataCacheManager.instance.diskCachePath, "screenshots");
-            var key = ApplicationManager.instance.ixsaraIA.FindAction("ScreenshotKey");
-            key.Press(); UnityEngine.StandIn.Player.Step(AppStartHost.Dt); key.Release(); UnityEngine.StandIn.Player.Step(AppStartHost.Dt);
+            CameraPathManagerTests.Press(host.Scene, "ScreenshotKey");
             Assert.Single(Directory.GetFiles(folder, "Screenshot_*.png"));
         }
 
