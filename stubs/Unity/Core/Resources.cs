@@ -58,7 +58,7 @@ namespace UnityEngine
 
         /// <summary>Builds the prefab asset: {name, tag, layer, active, rect, position:[x,y,z] (local), components:[{type, fields}], children:[...]}.
         /// A field value {"ref": "child/path", "type": "Component type"} refers to an object inside the prefab (a list field takes an array of them);
-        /// {"resource": "path"} refers to another prefab asset under Resources/.</summary>
+        /// {"resource": "path"} refers to another prefab asset under Resources/; {"calls": [...]} wires an event's persistent calls.</summary>
         static GameObject ReadPrefab(JObject json)
         {
             Player.LoadingAsset = true;
@@ -71,7 +71,16 @@ namespace UnityEngine
                 {
                     var f = Object.AllFields(c.GetType()).FirstOrDefault(x => x.Name == p.Name);
                     if (f == null) continue;
-                    if (p.Value is JObject a && a["resource"] != null)
+                    if (p.Value is JObject ev && ev["calls"] is JArray calls && f.GetValue(c) is Events.UnityEventBase e)
+                    {
+                        // persistent calls of an event: {"calls": [{"ref": "child/path" ("" = the root), "type": "Component type", "method": "Name"}]}
+                        foreach (JObject call in calls)
+                        {
+                            var t = (string)call["ref"] == "" ? root.transform : root.transform.Find((string)call["ref"]);
+                            e.persistentCalls.Add(new Events.UnityEventBase.PersistentCall { target = t.GetComponent(FindType((string)call["type"])), methodName = (string)call["method"] });
+                        }
+                    }
+                    else if (p.Value is JObject a && a["resource"] != null)
                         f.SetValue(c, Load((string)a["resource"], f.FieldType));
                     else if (p.Value is JObject o && o["ref"] != null)
                     {

@@ -1,4 +1,5 @@
-// Stand-in for UnityEngine.Events (Unity engine): UnityAction delegates and UnityEvents with runtime listeners.
+// Stand-in for UnityEngine.Events (Unity engine): UnityAction delegates and UnityEvents with runtime listeners and the
+// persistent calls an asset wires (a target object's public method without arguments).
 using System;
 using System.Collections.Generic;
 
@@ -16,11 +17,26 @@ namespace UnityEngine.Events
         [NonSerialized] internal List<Delegate> listeners = new List<Delegate>();
         internal List<Delegate> Listeners => listeners ?? (listeners = new List<Delegate>());
 
+        /// <summary>A call the asset wires: copied with the event on Instantiate, its target remapped into the clone.</summary>
+        [Serializable]
+        internal class PersistentCall
+        {
+            public Object target;
+            public string methodName;
+        }
+
+        [SerializeField] internal List<PersistentCall> persistentCalls = new List<PersistentCall>();
+
         public void RemoveAllListeners() => Listeners.Clear();
-        public int GetPersistentEventCount() => 0;
+        public int GetPersistentEventCount() => persistentCalls.Count;
 
         protected void InvokeAll(Action<Delegate> call)
         {
+            foreach (var p in persistentCalls.ToArray())
+            {
+                try { if (p.target != null) p.target.GetType().GetMethod(p.methodName, Type.EmptyTypes).Invoke(p.target, null); }
+                catch (System.Reflection.TargetInvocationException e) { Debug.LogException(e.InnerException); }
+            }
             foreach (var d in Listeners.ToArray())
             {
                 try { call(d); }

@@ -92,12 +92,13 @@ namespace IxsaRa.Tests.AppFeatures
             TMP_Text index = panel.transform.Find("Footer/PagesIndexText").GetComponent<TMP_Text>();
             Assert.Equal(("Pumpe", "Schritt 1 von 2"), (panel.transform.Find("InstructionScrollView/Content/Title").GetComponent<TMP_Text>().text, index.text));
 
-            shown.NextPage();
+            void Click(string button) => panel.transform.Find("Footer/" + button).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            Click("NextPage");
             Assert.Equal("Schritt 2 von 2", index.text);
             Assert.Equal("Motor starten", panel.transform.Find("InstructionScrollView/Content/BodyText/Text").GetComponent<TMP_Text>().text);
-            shown.NextPage(); // wraps round
+            Click("NextPage"); // wraps round
             Assert.Equal("Schritt 1 von 2", shown.GetPageIndexText());
-            shown.PrevPage();
+            Click("PrevPage");
             Assert.Equal("Schritt 2 von 2", shown.GetPageIndexText());
             shown.SetPropertyValueFromString("text", "Motor starten, 10 s warten"); // the page's text edited, then saved as the editor does
             shown.UpdatePageJson();
