@@ -81,7 +81,12 @@ namespace IxsaRa.AsyncTextures
                 // Recursion continues into the new left half, splitting again until a half matches
                 // the request exactly, so sizes that never halve down to an exact match end in
                 // null.
-                return Allocate(tile.left, reqW, reqH, commit);
+                var placed = Allocate(tile.left, reqW, reqH, commit);
+                if (placed == null) {
+                    tile.left = null;
+                    tile.right = null;
+                }
+                return placed;
             }
             else {
                 // A preview returns a detached tile at this leaf's corner without splitting, so it
@@ -130,6 +135,7 @@ namespace IxsaRa.AsyncTextures
             // A tile's size is taken from its longer side.
             int size = tile.width >= tile.height ? tile.width : tile.height;
             if (reqW * 2 > size) return null; //Max of request is the resolution
+            if (reqW > tile.width || reqH > tile.height) return null;
             // A match is a tile exactly twice the request along one axis and equal along the
             // other, e.g. a 512x256 request fits a 1024x256 or a 512x512 tile.
             if (reqW * 2 == tile.width && reqH == tile.height || reqW == tile.width && reqH * 2 == tile.height) {
@@ -148,7 +154,12 @@ namespace IxsaRa.AsyncTextures
                     tile.left = new TextureTile(tile.x, tile.y, tile.width, splitHeight, id, tile);
                     tile.right = new TextureTile(tile.x, tile.y + splitHeight, tile.width, tile.height - splitHeight, id, tile);
                 }
-                return BuddyAllocate(tile.left, reqW, reqH, commit);
+                var placed = BuddyAllocate(tile.left, reqW, reqH, commit);
+                if (placed == null) {
+                    tile.left = null;
+                    tile.right = null;
+                }
+                return placed;
             }
             else {
                 // As in Allocate, a preview is a detached tile with the requested size, not the
