@@ -25,12 +25,12 @@ namespace IxsaRa.AsyncTextures
             double bytesPerPixelWithMipmaps = BytesPerPixel * MipFactor;
             double targetPixelsDouble = footprintBytes / bytesPerPixelWithMipmaps;
 
-            // Rounded to the nearest whole pixel, e.g. 5,586,944 bytes / 5.32 gives about
-            // 1,050,177 pixels.
-            long targetPixels = (long)Math.Round(targetPixelsDouble);
+            // Snapped to the nearest power of two, e.g. 5,586,944 bytes / 5.32 gives about
+            // 1,050,177 pixels, which becomes 1,048,576.
+            long targetPixels = 1L << (int)Math.Max(0, Math.Round(Math.Log(targetPixelsDouble, 2)));
             var allAttempts = FindPowerOfTwoPairs(targetPixels);
 
-            // A pixel count that is not a power of two has no pairs, so most footprints return
+            // A pixel count that is not a power of two has no pairs and would return
             // 0x0.
             if (allAttempts.Count == 0) {
                 return (0, 0, allAttempts);

@@ -78,8 +78,7 @@ namespace IxsaRa.AsyncTextures
         /// <returns></returns>
         public TextureAllocationResult Allocate(long memoryFootprintInBytes)
         {
-            // The footprint becomes power-of-two dimensions; a footprint too small to yield any
-            // pair gives 0x0.
+            // The footprint becomes power-of-two dimensions.
             var resolution = TexturePoolingHelper.ComputeResolutionFromMemoryFootprint(memoryFootprintInBytes);
             int reqW = resolution.width;
             int reqH = resolution.height;

@@ -71,8 +71,9 @@ namespace IxsaRa.Tests.GraphicsContent
             // 1024x1024 RGBA with mips is about 1024*1024*4*1.33 bytes.
             var fit = TexturePoolingHelper.ComputeResolutionFromMemoryFootprint(5578424);
             Assert.Equal((1024, 1024), (fit.width, fit.height));
+            // About 188 pixels snap to 256, a 16x16 square.
             var odd = TexturePoolingHelper.ComputeResolutionFromMemoryFootprint(1000);
-            Assert.Equal((0, 0), (odd.width, odd.height));
+            Assert.Equal((16, 16), (odd.width, odd.height));
         }
 
         [Fact]
