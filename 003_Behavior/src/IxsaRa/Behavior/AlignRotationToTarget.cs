@@ -20,6 +20,7 @@ namespace IxsaRa.Behavior
         [SerializeField] private Vector3 localRotationAxis;
 
         private Vector3 startVecToTarget;
+        private bool startVecCaptured;
         // Start is called before the first frame update
         void Start()
         {
@@ -68,6 +69,7 @@ namespace IxsaRa.Behavior
             // as a whole does not change the angle. Both localTransformGO and offsetTransformGO
             // must be set at this point.
             startVecToTarget = localTransformGO.transform.worldToLocalMatrix * (alignmentTargetGO.transform.position - offsetTransformGO.transform.position);
+            startVecCaptured = true;
         }
 
         public void RotateToAlign()
@@ -76,6 +78,10 @@ namespace IxsaRa.Behavior
             if(alignmentTargetGO == null || localRotationAxis == Vector3.zero)
             {
                 return;
+            }
+            if (!startVecCaptured)
+            {
+                SetStartRotation();
             }
             Vector3 newVecToTarget = localTransformGO.transform.worldToLocalMatrix * (alignmentTargetGO.transform.position - offsetTransformGO.transform.position);
             
