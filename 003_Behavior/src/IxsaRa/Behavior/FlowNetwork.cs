@@ -84,7 +84,10 @@ namespace IxsaRa.Behavior
             FlowNode[] children = GetComponentsInChildren<FlowNode>();
             foreach (FlowNode n in children)
             {
-                flowNodes.Add(n);
+                if (!flowNodes.Contains(n))
+                {
+                    flowNodes.Add(n);
+                }
             }
         }
 
@@ -93,7 +96,10 @@ namespace IxsaRa.Behavior
             FlowConnection[] children = GetComponentsInChildren<FlowConnection>();
             foreach (FlowConnection c in children)
             {
-                connections.Add(c);
+                if (!connections.Contains(c))
+                {
+                    connections.Add(c);
+                }
             }
         }
 
