@@ -143,7 +143,7 @@ namespace IxsaRa.Tests.Behavior
             Assert.Equal(90f, turret.transform.localEulerAngles.y, 2);
             Assert.True(Quaternion.Angle(Quaternion.identity, rider.transform.rotation) < 0.01f);
             Assert.Same(mount.transform, tool.transform.parent);
-            Assert.Equal(new Vector3(0, 0.5f, 0), mount.transform.localPosition);
+            Assert.Equal(new Vector3(0, 0.5f, 0), tool.transform.localPosition);
 
             var helper = turret.AddComponent<AlignmentHelper>();
             helper.target = tool;

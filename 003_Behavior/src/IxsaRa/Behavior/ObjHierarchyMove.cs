@@ -64,10 +64,9 @@ namespace IxsaRa.Behavior
         {
             Debug.Log("Move obj " + fixture.transform.name + " to " + transform.name);
             fixture.gameObject.transform.SetParent(transform, worldPositionStays);
-            // The offsets are added to this object, not to the moved fixture, and again on every
-            // move.
-            transform.localPosition += posOffset;
-            transform.localEulerAngles += rotOffset;
+            // The moved fixture is placed at the offsets relative to this object.
+            fixture.gameObject.transform.localPosition = posOffset;
+            fixture.gameObject.transform.localEulerAngles = rotOffset;
         }
     }
 }
