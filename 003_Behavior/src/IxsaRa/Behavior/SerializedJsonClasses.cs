@@ -66,8 +66,9 @@ namespace IxsaRa.Behavior
     }
 
     /// <summary>
-    /// This base class is not [Serializable], so JsonUtility may leave out the inherited objectID.
+    /// This base class is [Serializable], so JsonUtility writes the inherited objectID.
     /// </summary>
+    [System.Serializable]
     public abstract class SerizalizedComponent
     {
         public int objectID;
