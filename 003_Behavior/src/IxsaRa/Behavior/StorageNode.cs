@@ -75,7 +75,7 @@ namespace IxsaRa.Behavior
             for (int i = 0; i < connections.Count; i++)
             {
                 FlowNode n = connections[i].GetConnectedNode(this);
-                if (n != null && n.GetValue() < amount)
+                if (n != null && n.GetValue() < Mathf.Min(amount, sourceValue))
                 {
                     // Outflow pressure is capped at sourceValue, so a large store pushes no harder
                     // than one holding sourceValue.
