@@ -453,6 +453,8 @@ namespace IxsaRa.CameraExtensions
             // Init path play values
             this.keyframeCount = this.selectedPosDollyPath.m_Waypoints.Length;
             this.keyframeCountChanged.Invoke(this.keyframeCount);
+            this.currentKeyframe = this.keyframeCount > 0 ? 0 : -1;
+            this.keyframeReached.Invoke(this.currentKeyframe);
             this.pathLoopedChanged.Invoke(this.selectedPosDollyPath.m_Looped);
 
             // Event system
@@ -650,17 +652,17 @@ namespace IxsaRa.CameraExtensions
 
         public void GenerateKeyframe()
         {
-            // Check if the camera is not null
-            if (this.cameraObj == null)
+            // Check if the camera and the selected paths are not null
+            if (this.cameraObj == null || this.selectedPosDollyPath == null || this.selectedAimDollyPath == null)
             {
                 return;
             }
 
-            // Keyframes are stored in this object's local space, matching the child paths whose
-            // waypoints are local.
-            Vector3 cameraPos = transform.InverseTransformPoint(this.cameraObj.transform.position);
+            // Keyframes are stored in the space of the selected paths, in which their waypoints
+            // are evaluated.
+            Vector3 cameraPos = this.selectedPosDollyPath.transform.InverseTransformPoint(this.cameraObj.transform.position);
             // The aim point is focusDistance units ahead along the camera's forward axis.
-            Vector3 aim = transform.InverseTransformPoint(this.cameraObj.transform.position + this.cameraObj.transform.forward * this.focusDistance);
+            Vector3 aim = this.selectedAimDollyPath.transform.InverseTransformPoint(this.cameraObj.transform.position + this.cameraObj.transform.forward * this.focusDistance);
             // The new keyframe goes straight after the current one, so with no current keyframe
             // (-1) it becomes index 0, and later keyframes are shifted up.
             int nextKeyframe = this.currentKeyframe + 1;
