@@ -460,7 +460,7 @@ namespace IxsaRa.GLoD {
                         primitiveToMeshTable[i][inner++] = meshId;
 
                         meshes[meshId++] = mesh;
-                        if(warmup) {
+                        if(warmup && null != mesh) {
                             cfg.triangleCount += (uint)mesh.triangles.Length / 3;
                         }
                     }
@@ -972,6 +972,7 @@ namespace IxsaRa.GLoD {
                         break;
                     }
                     default: {
+                        colorByteStride = -1;
                         break;
                     }
                 }
