@@ -1369,7 +1369,7 @@ namespace IxsaRa.GLoD
                 activeClippingPlaneCount = 0;
                 foreach (int v in clippingPlaneDict.Keys)
                 {
-                    if (clippingPlaneDict[v].enabledFlag)
+                    if (clippingPlaneDict[v].enabledFlag && activeClippingPlaneCount < clippingPlaneMatrices.Length)
                     {
                         ++activeClippingPlaneCount; 
                     }
@@ -1379,6 +1379,7 @@ namespace IxsaRa.GLoD
                 {
                     EnableClippingPlanesInShader(true);
                     UpdateClippingPlanesInShader();
+                    UpdateClippingPlaneVisualizationInShader();
                 }
                 else if(activeClippingPlaneCount == 0)
                 {
@@ -1412,7 +1413,7 @@ namespace IxsaRa.GLoD
 
         /// <summary>
         /// Packs the enabled planes in dictionary order into slots 0 to 5. Planes count as infinite
-        /// only when every enabled one is. More than six enabled planes overrun the arrays.
+        /// only when every enabled one is. Enabled planes past the sixth are not packed.
         /// </summary>
         private void UpdateClippingPlanesInShader()
         {
@@ -1423,7 +1424,7 @@ namespace IxsaRa.GLoD
             {
                 GLoDClippingPlane clippingPlane = clippingPlaneDict[v];
 
-                if (clippingPlane.enabledFlag)
+                if (clippingPlane.enabledFlag && cp_idx < clippingPlaneMatrices.Length)
                 {
                     clippingPlaneMatrices[cp_idx] = clippingPlane.matrix;
                     clippingPlanePositions[cp_idx] = new Vector4(clippingPlane.position.x, clippingPlane.position.y, clippingPlane.position.z, 1);
@@ -1466,7 +1467,7 @@ namespace IxsaRa.GLoD
             {
                 GLoDClippingPlane clippingPlane = clippingPlaneDict[v];
 
-                if (clippingPlane.enabledFlag)
+                if (clippingPlane.enabledFlag && cp_idx < clippingPlaneHighlighColors.Length)
                 {
                     clippingPlaneHighlighColors[cp_idx] = clippingPlane.planeColor;
                     // The first component is 1 or -1 to turn highlighting on or off in the shader.
