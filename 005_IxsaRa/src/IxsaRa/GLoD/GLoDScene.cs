@@ -303,8 +303,8 @@ public class GLBMeshManager : MonoBehaviour
 
     public void Register(Mesh mesh, ulong bytes)
     {
-        // Throws KeyNotFoundException for a mesh not created by AddSlot, or one created before
-        // Cleanup cleared the table.
+        // Throws KeyNotFoundException for a mesh not created by AddSlot, or one that was free
+        // when Cleanup destroyed it.
         var previousSize = gpuBytesUsed[mesh];
         var meshBytes = bytes;
         gpuBytesUsed[mesh] = meshBytes;
@@ -337,14 +337,14 @@ public class GLBMeshManager : MonoBehaviour
 
     public void Cleanup()
     {
-        // Only free meshes are destroyed; meshes still handed out stay alive and drop out of
-        // gpuBytesUsed, and freeSlots and gpuMemoryBytes are not reset.
+        // Only free meshes are destroyed; meshes still handed out stay alive and
+        // keep their gpuBytesUsed entries, and freeSlots and gpuMemoryBytes are not reset.
         foreach (var mesh in freeMeshes)
         {
             Destroy(mesh);
+            gpuBytesUsed.Remove(mesh);
         }
 
-        gpuBytesUsed.Clear();
         freeMeshes.Clear();
     }
 }
