@@ -265,6 +265,8 @@ namespace IxsaRa.GLoD
                         // The target is the budget minus the split's footprint. The failure check
                         // above ensures this unsigned subtraction cannot wrap.
                         ForceDelete(splitPayload, streamer.memMngr.maxGPUMemoryBytes - memoryFootprint, splitError, glod.childrens[splitPayload.nodeId]);
+                        TexturePoolingMemoryFootprint = streamer.memMngr.GetCurrentGPUMemoryBytes() + memoryFootprint;
+                        localMemoryFootprint = TexturePoolingMemoryFootprint;
 
                         // Try to collapse using LIFO first.
                         var potentialCollapses = new Dictionary<Payload, int>();
@@ -530,6 +532,16 @@ namespace IxsaRa.GLoD
                         var t = glod.Split(splitPayload.nodeId, textureAllocationResults);
                         await t;
                         currentFrameRefined &= !t.Result;
+                    }
+                    else if (texture_allocation_succeded)
+                    {
+                        for (int i = 0; i < textureAllocationResults.Count; i++)
+                        {
+                            if (textureAllocationResults[i] != null)
+                            {
+                                TexturePoolingManager.instance.Free(textureAllocationResults[i]);
+                            }
+                        }
                     }
                 }
             }
