@@ -74,9 +74,9 @@ namespace IxsaRa.GLoD
             {
                 double roundedError = Math.Round(instance.error, 6); // Round for custom precision ensurance
 
-                // The comparer rounds both sides, so looking up the unrounded error finds the
-                // bucket stored under the rounded key.
-                if (!sortedDict.ContainsKey(instance.error))
+                // Look up the same rounded key the bucket is stored under, so the check and the
+                // store agree at any comparer precision.
+                if (!sortedDict.ContainsKey(roundedError))
                 {
                     sortedDict[roundedError] = new List<Payload>(); // Initialize if the key doesn't exist
                 }
