@@ -68,9 +68,8 @@ namespace IxsaRa.Interactables
 
             var deleteZone = other.GetComponent<DeleteZone>();
 
-            // With this policy any trigger the held object enters deletes it, even one without a
-            // DeleteZone.
-            if (deletePolicy == DeletePolicy.OnTriggerEnter)
+            // With this policy any DeleteZone the held object enters deletes it.
+            if (deletePolicy == DeletePolicy.OnTriggerEnter && deleteZone != null)
             {
                 Delete();
                 return;
