@@ -125,27 +125,18 @@ namespace IxsaRa.Interactables
             interactor.hoverExited.RemoveListener(OnHoverExited);
             interactor.selectEntered.RemoveListener(OnSelectEntered);
             interactor.selectExited.RemoveListener(OnSelectExited);
-            hoveringInteractors.Remove(interactor);
-            selectingInteractors.Remove(interactor);
+            if (hoveringInteractors.Remove(interactor) && hoveringInteractors.Count == 0)
+                InvokeEvents(true, false);
+            if (selectingInteractors.Remove(interactor) && selectingInteractors.Count == 0)
+                InvokeEvents(false, true);
         }
 
         private void EvaluateInteractionState()
         {
-            // Counts before and after are compared so one pass over all interactors gives a change
-            // flag for each kind.
-            int oldHoverCount = hoveringInteractors.Count;
-            int oldSelectCount = selectingInteractors.Count;
-
             foreach(XRBaseInteractor interactor in interactors)
             {
-                // Each per-interactor call also raises events of its own, so the outer
-                // InvokeEvents can fire the same event a second time.
+                // Each per-interactor call raises the first and last events itself.
                 EvaluateInteractionState(interactor);
-            }
-
-            if (invokeEvents)
-            {
-                InvokeEvents(oldHoverCount != hoveringInteractors.Count, oldSelectCount != selectingInteractors.Count);
             }
         }
         private void EvaluateInteractionState(XRBaseInteractor interactor)
