@@ -38,6 +38,15 @@ namespace IxsaRa.Interactables
             ApplyAggregator(newAggregator);
         }
 
+        private void OnDestroy()
+        {
+            InteractorEventAggregator.instanceAdded.RemoveListener(OnInstanceAdded);
+            if(aggregator != null)
+            {
+                DisconnectAggregator();
+            }
+        }
+
         private void TrySetAggregatorIfNull()
         {
             if(aggregator == null)
