@@ -45,6 +45,7 @@ namespace IxsaRa.Interactables
         private bool isReady = false;
         
         private float lastUpdateTime;
+        private Vector3 lastSentAverage;
         
         [Header("Debug")]
         public bool verbose = false;
@@ -101,7 +102,7 @@ namespace IxsaRa.Interactables
                         SyncLinePoints();
                     break;
                 case UpdatePolicy.OnPointAverageChanged:
-                   // Lines whose points move but keep the same normalized sum are not sent under
+                   // Lines whose points move but keep the same mean are not sent under
                    // this policy.
                    SyncLinePointsIfPointAverageChanged();
                    break; 
@@ -117,18 +118,17 @@ namespace IxsaRa.Interactables
         private void SyncLinePoints(bool updatePoints = true)
         {
             UpdatePoints();
+            lastSentAverage = CalcPointsAverage();
             pointsProperty.Set(points);
             lastUpdateTime = Time.time;
         }
 
         private void SyncLinePointsIfPointAverageChanged()
         {
-            // The previous average uses the points cached on the last read, not the last sent
-            // points.
-            var prevAverage = CalcPointsAverage();
+            // The new average is compared with the average of the last sent points.
             UpdatePoints();
             var newAverage = CalcPointsAverage();
-            if ((prevAverage - newAverage).magnitude > pointAverageChangeThreshold)
+            if ((lastSentAverage - newAverage).magnitude > pointAverageChangeThreshold)
                 SyncLinePoints(false);
         }
 
@@ -219,10 +219,10 @@ namespace IxsaRa.Interactables
             foreach (var point in points)
                 accumulatedPoint += point;
             
-            // The sum's direction is returned, not the mean, so movement along the sum's direction
-            // changes nothing. Zero sum maps to zero, avoiding normalizing a zero vector.
-            if (accumulatedPoint.magnitude > 0)
-                return accumulatedPoint.normalized;
+            // The mean of the points is returned. An empty line maps to zero, avoiding a
+            // division by zero.
+            if (points.Count > 0)
+                return accumulatedPoint / points.Count;
             
             return Vector3.zero;
         }
