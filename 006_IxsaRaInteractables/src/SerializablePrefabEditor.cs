@@ -125,8 +125,12 @@ namespace IxsaRa.Interactables
 
         public IEnumerator LoadAsync(UnityAction<bool> afterLoadAction)
         {
-            // A second load while blocked is dropped without calling afterLoadAction.
-            if (isBlocked) yield break;
+            // A second load while blocked is dropped; afterLoadAction receives false.
+            if (isBlocked)
+            {
+                afterLoadAction?.Invoke(false);
+                yield break;
+            }
 
             isLoading = true;
             // Loading is clear-then-create; if the clear fails, nothing is created and the
@@ -234,8 +238,12 @@ namespace IxsaRa.Interactables
 
         private IEnumerator DestroyAllRegisteredSerializables()
         {
-            foreach (var serializable in _serializables.Values)
+            foreach (var serializable in _serializables.Values.ToList())
             {
+                // Objects that never became active get no destroy callback, so they are
+                // unregistered here.
+                if (!serializable.gameObject.activeInHierarchy)
+                    Unregister(serializable);
                 Destroy(serializable.gameObject);
             }
             // Destroy is deferred to the end of the frame, so the coroutine waits until every
