@@ -370,10 +370,10 @@ namespace IxsaRa.Interactables
 
             private Quaternion CalculateSnappedTargetRotation()
             {
-                // With zero or one step, the own target takes the other target's rotation as-is.
+                // With zero or one step, the own target faces against the other target and keeps its up.
                 if (ownSnapTarget.rotationSteps <= 1)
                 {
-                    return otherSnapTarget.transform.rotation;
+                    return Quaternion.LookRotation(-otherSnapTarget.transform.forward, otherSnapTarget.transform.up);
                 }
 
                 float upAngle = MathUtils.SignedAngle(otherSnapTarget.transform.up, ownSnapTarget.transform.up, -otherSnapTarget.transform.forward);
