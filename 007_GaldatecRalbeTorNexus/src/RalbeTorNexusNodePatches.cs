@@ -52,6 +52,8 @@ namespace Galdatec.RalbeTorNexus
         {
             if (debugVerbose == 1) { UnityEngine.Debug.LogWarning("Cleanup!"); }
 
+            Destroy(mesh);
+
             // A shared material is owned elsewhere, so neither it nor its texture is destroyed
             // here.
             if (useSharedMaterial) { return; }
