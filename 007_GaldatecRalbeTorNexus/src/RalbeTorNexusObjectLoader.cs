@@ -725,9 +725,8 @@ namespace Galdatec.RalbeTorNexus
             nxo.smoothness = j.smoothness;
             nxo.emissive = j.emissive;
 
-            // Only a null authString falls back to the loader-wide string; an empty string in the
-            // config is kept as is.
-            nxo.authString = null == j.authString ? dataAuthString : j.authString;
+            // A null or empty authString falls back to the loader-wide string.
+            nxo.authString = string.IsNullOrEmpty(j.authString) ? dataAuthString : j.authString;
             nxo.useSignature = useSignature;
 
             nxo.targetError = j.error;
