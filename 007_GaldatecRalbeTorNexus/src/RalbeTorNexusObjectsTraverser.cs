@@ -111,9 +111,9 @@ namespace Galdatec.RalbeTorNexus
         
         IEnumerator traversal ()
           {
-              // The queue is sized by totalNodesCount at creation, so objects added after the
-              // first traversal can push past its capacity.
-              if (visitQueue == null) // Should only occur when we've recently entered play mode as we do not
+              // The queue is sized by totalNodesCount at creation and rebuilt when objects added
+              // later raise the count past its capacity.
+              if (visitQueue == null || visitQueue.error.Length < totalNodesCount) // Null after entering play mode as we do not
                                       // serialize the visit queue.
               {
                   visitQueue = new RalbeTorPriorityQueueMulti(totalNodesCount);
