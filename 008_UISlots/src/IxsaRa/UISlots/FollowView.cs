@@ -93,18 +93,18 @@ namespace IxsaRa.UISlots
                 {
                     // Re-entering the box starts a slow-out ramp; leaving it starts a slow-in
                     // ramp.
-                    slowOutStartTime = Time.time;
+                    slowOutStartTime = Time.unscaledTime;
                 }
                 else if (!outOfBounds & newOutOfBounds)
                 {
-                    slowInStartTime = Time.time;
+                    slowInStartTime = Time.unscaledTime;
                 }
                 outOfBounds = newOutOfBounds;
 
                 // Ramps last slowInOutDuration and only apply in the matching bounds state, so
                 // only one can be active.
-                slowOutActive = Time.time - slowOutStartTime < slowInOutDuration && !outOfBounds;
-                slowInActive = Time.time - slowInStartTime < slowInOutDuration && outOfBounds;
+                slowOutActive = Time.unscaledTime - slowOutStartTime < slowInOutDuration && !outOfBounds;
+                slowInActive = Time.unscaledTime - slowInStartTime < slowInOutDuration && outOfBounds;
 
                 if (outOfBounds || slowInActive || slowOutActive)
                 {
@@ -114,12 +114,12 @@ namespace IxsaRa.UISlots
                     {
                         // Slow-out fades speed linearly from full to zero; at 0.375 s of 0.75 s
                         // the alpha is halved.
-                        posAlpha *= 1.0f - (Time.time - slowOutStartTime) / slowInOutDuration;  // speed at beginning of transition
+                        posAlpha *= 1.0f - (Time.unscaledTime - slowOutStartTime) / slowInOutDuration;  // speed at beginning of transition
                     }
                     else if (slowInActive)
                     {
                         // Slow-in raises speed linearly from zero to full over the same duration.
-                        posAlpha *= (Time.time - slowInStartTime) / slowInOutDuration;          // speed at end of transition
+                        posAlpha *= (Time.unscaledTime - slowInStartTime) / slowInOutDuration;          // speed at end of transition
                     }
                     transform.position = Vector3.Lerp(transform.position, goalPos, posAlpha);
 
@@ -129,11 +129,11 @@ namespace IxsaRa.UISlots
                         float rotAlpha = 1f - Mathf.Exp(-rotationSmoothing * dt);
                         if (slowOutActive)
                         {
-                            rotAlpha *= 1.0f - (Time.time - slowOutStartTime) / slowInOutDuration;  // speed at beginning of transition
+                            rotAlpha *= 1.0f - (Time.unscaledTime - slowOutStartTime) / slowInOutDuration;  // speed at beginning of transition
                         }
                         else if (slowInActive)
                         {
-                            rotAlpha *= (Time.time - slowInStartTime) / slowInOutDuration;          // speed at end of transition
+                            rotAlpha *= (Time.unscaledTime - slowInStartTime) / slowInOutDuration;          // speed at end of transition
                         }
                         transform.rotation = Quaternion.Slerp(transform.rotation, lookAtCameraRot, rotAlpha);
                     }
