@@ -159,7 +159,7 @@ namespace IxsaRa.UISlots {
             if (slot == UISlot.Center && target != null) {
                 // Destroy existing children in Center to avoid accumulation
                 for (int i = target.childCount - 1; i >= 0; i--) {
-                    Destroy(target.GetChild(i).gameObject);
+                    if (target.GetChild(i) != t) Destroy(target.GetChild(i).gameObject);
                 }
             }
 
