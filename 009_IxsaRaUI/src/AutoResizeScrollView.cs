@@ -97,7 +97,7 @@ public class AutoResizeScrollView : MonoBehaviour {
             // zero; e.g. content 300 with max 500 gives (300-300)/2.
             float offset = anchorTop ? 0f : (layoutElement.preferredHeight - contentHeight) / 2f;
             content.anchoredPosition = new Vector2(content.anchoredPosition.x, -offset);
-        } else {
+        } else if (scrollRect != null) {
             // Reached only when content overflows maxHeight; resets the scroll to the top or
             // bottom on every size change.
             scrollRect.verticalNormalizedPosition = anchorTop ? 1f : 0f;
