@@ -28,10 +28,11 @@ namespace IxsaRa.UI
             SetValueFromString(s);
         }
 
-        private void OnDestroy()
+        protected override void OnDestroy()
         {
             // Removes the listener that Awake added; input is set in Awake before anything else.
             input.onStringValueChangedLocally.RemoveListener(UpdateValue);
+            base.OnDestroy();
         }
 
         /// <summary>

@@ -50,6 +50,14 @@ namespace IxsaRa.UI
         }
 
 
+        protected virtual void OnDestroy()
+        {
+            if (target)
+            {
+                target.RemovePropertyValueChangedListener(propertyName, ValueChangedHandler);
+            }
+        }
+
         protected void ValueChangedHandler()
         {
             // Re-reads the value rather than taking it from the event, since the handler gets no

@@ -23,9 +23,10 @@ namespace IxsaRa.UI
             this.SetValueFromString(s);
         }
 
-        private void OnDestroy()
+        protected override void OnDestroy()
         {
             this.input.onValueChanged.RemoveListener(this.UpdateValue);
+            base.OnDestroy();
         }
         protected override void SetValueWithoutNotify(string value)
         {
