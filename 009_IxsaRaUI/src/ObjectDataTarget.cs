@@ -12,6 +12,7 @@ namespace IxsaRa.UI
     {
         public PropertyObject targetObject;
         public UnityEvent<PropertyObject> targetUpdated;
+        private bool started;
 
         private void OnDestroy() {
             // A null notification tells listeners the editor is gone.
@@ -25,14 +26,18 @@ namespace IxsaRa.UI
 
         public void OnTarget(UnityAction<PropertyObject> listener)
         {
-            // Late listeners receive nothing until the next SetTarget or Start.
+            // Listeners added after Start receive the current target at once.
             targetUpdated.AddListener(listener);
+            if(started && targetObject != null) {
+                listener.Invoke(targetObject);
+            }
         }
 
         /// <summary>
         /// Covers a target assigned in the Inspector, once every child Awake has subscribed.
         /// </summary>
         private void Start() {
+            started = true;
             if(targetObject != null) {
                 targetUpdated.Invoke(targetObject);
             }
