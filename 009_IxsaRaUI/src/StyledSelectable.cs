@@ -18,8 +18,10 @@ namespace IxsaRa.UI
             {
                 var button = GetComponent<Selectable>();
                 button.colors = style.colors;
-                // Throws when no child TMP_Text exists.
-                button.GetComponentInChildren<TMPro.TMP_Text>().font = style.fontAsset;
+                // Sets the font only when a child TMP_Text exists.
+                var text = button.GetComponentInChildren<TMPro.TMP_Text>();
+                if (text != null)
+                    text.font = style.fontAsset;
             }
         }
     }
