@@ -55,10 +55,10 @@ namespace IxsaRa.UI
     }
 
     /// <summary>
-    /// Shares the Slider menu path and file name, so both entries sit at the same place in the
+    /// Has its own menu path and file name, so it gets a separate entry in the
     /// create menu.
     /// </summary>
-    [CreateAssetMenu(menuName = "UI/Style/Slider", fileName = "SliderStyle")]
+    [CreateAssetMenu(menuName = "UI/Style/ColorPicker", fileName = "ColorPickerStyle")]
     public class ColorPickerStyle : ScriptableObject
     {
         public Color fillColor;
