@@ -65,7 +65,7 @@ namespace IxsaRa.UI
         {
             // Same count means each row maps to the same entry component by index, so only rows
             // whose data differs are refreshed in place.
-            if (_entries != null && _entries.Count == e.Count)
+            if (_entries != null && _entries.Count == e.Count && entryComponents.Count == e.Count)
             {
                 for (var i = 0; i < e.Count; i++)
                 {

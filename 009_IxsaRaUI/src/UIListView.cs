@@ -69,7 +69,7 @@ namespace IxsaRa.UI
         {
             // When the count matches, only changed items are rebound and the components are
             // reused; any count change rebuilds every entry and clears the selection reference.
-            if (_entries != null && _entries.Count == e.Count)
+            if (_entries != null && _entries.Count == e.Count && entryComponents.Count == e.Count)
             {
                 for (int i = 0; i < e.Count; i++)
                 {
