@@ -84,6 +84,7 @@ namespace IxsaRa.UI
             {
                 button = transform.GetComponentInChildren<Button>();
                 backgroundImage = button.transform.GetComponent<Image>();
+                button.onClick.AddListener(OnClickHandler);
             }
             // With the transition set to None, colours come only from ApplyItemState, so Unity's
             // built-in tinting cannot overwrite the networked state.
