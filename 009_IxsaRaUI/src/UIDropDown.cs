@@ -44,6 +44,10 @@ namespace IxsaRa.UI
             {
                 dropdown.interactable = false;
             }
+            else
+            {
+                dropdown.interactable = true;
+            }
         }
 
         /// <summary>
