@@ -39,10 +39,14 @@ namespace IxsaRa.UI
 
         private void AddLockRule()
         {
-            // This only disables input; nothing here turns it back on when the lock is released.
+            // Input is disabled while another participant holds the lock and enabled again once it is released.
             if (IsLockedByOther())
             {
                 inputField.interactable = false;
+            }
+            else
+            {
+                inputField.interactable = true;
             }
         }
 
