@@ -135,9 +135,9 @@ namespace IxsaRa.UI
 
         protected void EditItem(int index, T data)
         {
-            // The list from the property is changed in place and then set again, so the stored
-            // list is the same object being modified.
-            var entries = this.entries.Get();
+            // A copy of the list from the property is changed and then set, so the stored list
+            // stays untouched until the apply step compares it with the new one.
+            var entries = new List<T>(this.entries.Get());
             entries[index] = data;
             this.entries.Set(entries);
         }
