@@ -68,10 +68,14 @@ namespace IxsaRa.UI
         
         private void AddLockRule()
         {
-            // The slider is disabled only; nothing here enables it again after the lock ends.
+            // The slider is disabled while another participant holds the lock and enabled again when it ends.
             if (IsLockedByOther())
             {
                 slider.interactable = false;
+            }
+            else
+            {
+                slider.interactable = true;
             }
         }
 
