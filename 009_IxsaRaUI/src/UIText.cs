@@ -46,7 +46,9 @@ namespace IxsaRa.UI
             base.Awake();
             if(pendingText!=null)
             {
-                SetText(pendingText);
+                string queuedText=pendingText;
+                pendingText=null;
+                SetText(queuedText);
             }
         }
         /// <summary>
