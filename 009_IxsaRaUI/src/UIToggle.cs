@@ -34,10 +34,7 @@ namespace IxsaRa.UI
         /// </summary>
         private void AddLockRule()
         {
-            if(IsLockedByOther())
-            {
-                toggle.interactable = false;
-            }
+            toggle.interactable = !IsLockedByOther();
         }
         private void LocalValueChanged(bool newState)
         {
