@@ -317,9 +317,13 @@ namespace IxsaRa.Navigation
             {
                 transXZInput.y = 0;
             }
-            else if (Mathf.Abs(transXZInput.y) > Mathf.Abs(rotYPInput.y))
+            else if (Mathf.Abs(transXZInput.y) > Mathf.Abs(rotYPInput.x))
             {
                 rotYPInput.x = 0;
+            }
+            else if (Mathf.Abs(rotYPInput.x) > Mathf.Abs(transXZInput.y))
+            {
+                transXZInput.y = 0;
             }
             else
             {
