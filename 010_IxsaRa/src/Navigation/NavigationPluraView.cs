@@ -201,6 +201,10 @@ namespace IxsaRa.Navigation
                 {
                     steering.SetRotationMode(Steering.RotMode.YAW);
                 }
+                else if (steering.rotMode == Steering.RotMode.YAW)
+                {
+                    steering.SetRotationMode(Steering.RotMode.YAW_PITCH_ROLL);
+                }
             }
             //mode change------------(END)
 
