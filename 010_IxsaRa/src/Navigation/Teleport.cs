@@ -214,6 +214,7 @@ namespace IxsaRa.Navigation
       Vector3 targetPos = hitInfo.point;
       Quaternion targetRot = Quaternion.identity;
       Vector3 targetScale = Vector3.one;
+      if (keepUserScale == true) { targetScale = transform.lossyScale; }
       // Hit object is a wall
       if (Vector3.Angle(hitInfo.normal, Vector3.up) > 60)
       {
