@@ -17,6 +17,10 @@ namespace IxsaRa.Navigation
 		/// A MonoBehaviour is normally created by AddComponent, which uses the parameterless
 		/// constructor, so timeRange then stays 1 s.
 		/// </summary>
+		public TouchContactBuffer()
+		{
+		}
+
 		public TouchContactBuffer(float timeRange)
 		{
 			this.timeRange = timeRange;
