@@ -95,17 +95,17 @@ namespace IxsaRa.ViewingSetupModule
 		/// <param name="value">Prefab path</param>
 		private void ApplySetPrefabPath(string value)
         {
-			// Only the first path loads geometry; later paths are ignored while an instance
-			// exists. A path not found in Resources makes Instantiate fail.
-			if(geometryGO == null)
-            {
-				geometryGO = Instantiate(Resources.Load(value, typeof(GameObject))) as GameObject;
-				// Names the instance after the last path segment. Example: "Models/Chair" gives
-				// "Chair".
-				var strArray = value.Split(char.Parse("/"));
-				geometryGO.name = strArray[strArray.Length - 1];
-				geometryGO.transform.SetParent(transform, false);
-			}
+			// A new path replaces any existing instance. A path not found in Resources makes
+			// Instantiate fail.
+			if(geometryGO != null)
+				Destroy(geometryGO);
+
+			geometryGO = Instantiate(Resources.Load(value, typeof(GameObject))) as GameObject;
+			// Names the instance after the last path segment. Example: "Models/Chair" gives
+			// "Chair".
+			var strArray = value.Split(char.Parse("/"));
+			geometryGO.name = strArray[strArray.Length - 1];
+			geometryGO.transform.SetParent(transform, false);
         }
 
 		/// <summary>
