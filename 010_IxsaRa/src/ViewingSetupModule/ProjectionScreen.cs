@@ -18,6 +18,8 @@ namespace IxsaRa.ViewingSetupModule
 
         public UnityEvent screenPropertiesAppliedEvent = new UnityEvent();
 
+        private Vector2 appliedScreenSize;
+
         private void Start()
         {
             UpdateScreenProperties();
@@ -26,7 +28,11 @@ namespace IxsaRa.ViewingSetupModule
 
         void Update()
         {
-
+            if (screenSize != appliedScreenSize)
+            {
+                UpdateScreenProperties();
+                screenPropertiesAppliedEvent.Invoke();
+            }
         }
 
         void OnDrawGizmos()
@@ -51,6 +57,7 @@ namespace IxsaRa.ViewingSetupModule
             topRightCorner = new Vector3(screenSize.x * 0.5f, screenSize.y * 0.5f, 0);
             bottomRightCorner = new Vector3(screenSize.x * 0.5f, -screenSize.y * 0.5f, 0);
             bottomLeftCorner = new Vector3(-screenSize.x * 0.5f, -screenSize.y * 0.5f, 0);
+            appliedScreenSize = screenSize;
         }
     }
 }
