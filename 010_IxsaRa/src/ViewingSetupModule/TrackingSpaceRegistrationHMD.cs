@@ -37,6 +37,7 @@ namespace IxsaRa.ViewingSetupModule
         private Pose worldRefPose;
         private bool recenterRequiredFlag = false;
         private bool publishWorlReferenceUpdatedFlag = false;
+        private bool startCompleted = false;
 
         [Tooltip("Optional.  Drag the HMDBasePoseManipulator here for Vision Pro")]
         public HMDBasePoseManipulator hmdBasePoseManipulator;
@@ -79,6 +80,28 @@ namespace IxsaRa.ViewingSetupModule
             // Runs asynchronously. The flags are set only after WorldLock reports it is
             // initialised.
             WaitForWorldLockInitialization();
+            startCompleted = true;
+        }
+
+        void OnEnable()
+        {
+            // The first subscription happens in Start; this restores them after a disable.
+            if (!startCompleted)
+            {
+                return;
+            }
+
+            WorldLockCoordinator.Instance.OnWorldReferenceUpdated += OnNextWorldReferenceUpdatedEvent;
+
+            var inputs = new List<XRInputSubsystem>();
+            SubsystemManager.GetSubsystems(inputs);
+
+            foreach (var input in inputs)
+            {
+                input.trackingOriginUpdated += OnTrackingOriginUpdatedEvent;
+            }
+
+            OVRManager.InputFocusAcquired += OnInputFocusAcquiredEvent;
         }
 
         void OnDisable()
