@@ -55,9 +55,8 @@ namespace IxsaRa.ViewingSetupModule
 
         public void Init(ViewingSetup.DeviceType deviceType, NavigationSetupType.Type navigationSetupType)
         {
-            // Returns only when both are missing; one missing reference still reaches the calls
-            // below.
-            if (viewingSetupManager == null && navigationInitializer == null)
+            // Returns when either reference is missing, so neither call below runs without it.
+            if (viewingSetupManager == null || navigationInitializer == null)
                 return;
 
             this.deviceType = deviceType;
