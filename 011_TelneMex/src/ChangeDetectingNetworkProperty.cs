@@ -57,9 +57,8 @@ namespace TelneMex
 
         public override JToken GetAsJson() {
             Debug.LogWarning("SetFromJson not implemented for " + this.GetType().Name + ", going via string.");
-            // Uses the last value sent, which is default(T) before any send rather than the
-            // current value.
-            return JToken.FromObject(serializer.ToString(lastValue));
+            // Uses the current value.
+            return JToken.FromObject(serializer.ToString(GetValue()));
         }
         public override void PropagateFromJson(JToken json) {
             Debug.LogWarning("SetFromJson not implemented for " + this.GetType().Name + ", going via string.");
