@@ -175,8 +175,8 @@ namespace TelneMex
 
         public override void Disconnect()
         {
-            // Repeated calls or calls while not connected do nothing.
-            if (closing || !connected) return;
+            // Repeated calls or calls while neither connected nor connecting do nothing.
+            if (closing || (!connected && !connecting)) return;
             closing = true;
             if (ws != null)
             {
