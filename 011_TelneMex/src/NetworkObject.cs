@@ -188,6 +188,7 @@ namespace TelneMex
                 _connection = initializationOptions.connection;
                 id = initializationOptions.id;
                 registrationMode = initializationOptions.registrationMode;
+                persistenceLevel = initializationOptions.persistenceLevel;
                 if (initializationOptions.networkName != null) {
                     networkName = initializationOptions.networkName;
                 }
