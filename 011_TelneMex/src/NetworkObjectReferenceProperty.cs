@@ -56,9 +56,9 @@ namespace TelneMex
             if (!(EqualityComparer<NetworkObject>.Default.Equals(value, v)
                 && valueId == (v ? v.id : 0)))
             {
-                // Throws when v is null; a zero id is skipped so a reference is not set before the
+                // A null v clears the reference; a zero id is skipped so a reference is not set before the
                 // target has an id.
-                if (v.id != 0) {
+                if (!v || v.id != 0) {
                     Set(v);
                 }
             }
