@@ -104,7 +104,7 @@ namespace TelneMex {
         }
 
         public T FromJson(JToken json) {
-            return json.Value<T>();
+            return json.ToObject<T>(JsonSerializationSettings.jsonSerializer);
         }
 
         /// <summary>
