@@ -74,6 +74,12 @@ namespace Galdatec.RalbeTorPlayback
             {
                 recording       = true;
                 nextFrame       = Time.time;
+                firstFrame      = true;
+                numberOfKeyFrames = 0;
+                foreach (ObjectRecord r in objects)
+                {
+                    r.keyFrameData.Clear();
+                }
                 StartCoroutine(RecordCoroutine());
             }
         }
