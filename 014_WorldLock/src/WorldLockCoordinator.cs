@@ -156,7 +156,7 @@ namespace WorldLock
                 Debug.Log($"[WorldLock] Attempting to restore {_records.Count} anchors via ARFoundation persistence...");
                 int restoredCount = 0;
 
-                foreach (var r in _records)
+                foreach (var r in _records.ToList())
                 {
                     // Records without a platform id stay in _records without an anchor. They count
                     // against a full restore and can still be bound by proximity in
@@ -979,7 +979,7 @@ namespace WorldLock
                 arTrackableId = newAr.trackableId.ToString(),
                 platformUuid = persistedIdStr,
                 lastKnownWorldPose = SerializablePose.FromPose(new Pose(newAr.transform.position, newAr.transform.rotation)),
-                referenceFromAnchor = SerializableMatrix4x4.FromMatrix(Matrix4x4.TRS(worldReference.position, worldReference.rotation, Vector3.one)),
+                referenceFromAnchor = SerializableMatrix4x4.FromMatrix(Matrix4x4.TRS(newAr.transform.position, newAr.transform.rotation, Vector3.one).inverse * Matrix4x4.TRS(worldReference.position, worldReference.rotation, Vector3.one)),
                 userLabel = label ?? "shared",
                 createdUtc = DateTime.UtcNow,
                 lastUpdatedUtc = DateTime.UtcNow
