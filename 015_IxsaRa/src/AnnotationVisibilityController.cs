@@ -34,16 +34,31 @@ public class AnnotationVisibilityController : MonoBehaviour
 
         // Get the navigation platform 
         navigationPlatform = UserManager.instance.GetLocalUser().GetNavigationPlatform();
-        navigationPlatform.navScaleChangedEvent.AddListener((float scale) =>
-        {
-            UpdateVisibilityState();
-        });
+        navigationPlatform.navScaleChangedEvent.AddListener(OnNavScaleChanged);
 
         // Without that manager the policy keeps its default, Off, so the annotation stays hidden.
         if (LabelAnnotationsManager.instance != null)
         {
             SetVisibilityPolicy(LabelAnnotationsManager.instance.GetVisibilityState());
             LabelAnnotationsManager.instance.visibilityChange.AddListener(SetVisibilityPolicy);
+        }
+    }
+
+    private void OnNavScaleChanged(float scale)
+    {
+        UpdateVisibilityState();
+    }
+
+    private void OnDestroy()
+    {
+        if (navigationPlatform != null)
+        {
+            navigationPlatform.navScaleChangedEvent.RemoveListener(OnNavScaleChanged);
+        }
+
+        if (LabelAnnotationsManager.instance != null)
+        {
+            LabelAnnotationsManager.instance.visibilityChange.RemoveListener(SetVisibilityPolicy);
         }
     }
 
