@@ -47,6 +47,10 @@ public class BezierInterpolation : MonoBehaviour
     {
         if (startPoint != null && endPoint != null)
         {
+            if (sphere.Length > 0 && sphere[0] == null)
+            {
+                CreateVisualizationElements();
+            }
             AlignElementsAlongCurve();
         }
     }
