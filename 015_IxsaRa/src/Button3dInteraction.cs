@@ -40,7 +40,7 @@ public class Button3dInteraction : MonoBehaviour
 
     private void FixedUpdate()
     {
-        if (isActive)
+        if (isActive && (object)rayCollider != null)
         {
             //if hovering object does not exist anymore or is not active (parent active not checked)
             if (rayCollider == null || !rayCollider.gameObject.activeInHierarchy)
@@ -102,6 +102,7 @@ public class Button3dInteraction : MonoBehaviour
 
     private void OnTriggerExit(Collider other)
     {
+        rayCollider = null;
         buttonUp.Invoke();
 
         // Toggles stay active after exit until ResetButton is called.
