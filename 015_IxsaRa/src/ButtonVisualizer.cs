@@ -32,9 +32,9 @@ public class ButtonVisualizer : MonoBehaviour
             button = GetComponent<Button3dInteraction>();
         }
 
-        // The fallback only applies when the list is null; an empty serialized list makes
-        // NextState divide by zero.
-        if (states == null)
+        // The fallback applies when the list is null or empty, so NextState always has
+        // states to cycle through.
+        if (states == null || states.Count == 0)
         {
             states = new List<VisualizationState>();
             states.Add(new VisualizationState { name = "Default", color = Color.gray });
