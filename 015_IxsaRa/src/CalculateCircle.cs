@@ -48,6 +48,11 @@ public class CalculateCircle : MonoBehaviour
         }
         //formular for 3 vector middle point and radius calculation.
         Vector3 circleInfo = CircleCalc(newVector1,newVector2,newVector3);
+        if(float.IsNaN(circleInfo.x) || float.IsInfinity(circleInfo.x) || float.IsNaN(circleInfo.y) || float.IsInfinity(circleInfo.y)
+            || float.IsNaN(circleInfo.z) || float.IsInfinity(circleInfo.z))
+        {
+            return;
+        }
         Debug.Log("Center: "+circleInfo.x+"/"+circleInfo.y+", Radius: "+circleInfo.z);
         Vector3 newCenter = new Vector3(circleInfo.x,entries[0].y,circleInfo.y); // 3D Vector
         float newRadius = circleInfo.z;
