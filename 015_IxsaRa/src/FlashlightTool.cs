@@ -184,10 +184,10 @@ public class FlashlightTool : ToolBaseClass
                 }
                 else
                 {
-                    // In world space the scale argument is not applied when there is a parent;
-                    // localScale is set from the light's parent-relative matrix instead.
-                    var o2w = networkLight.transform.parent.worldToLocalMatrix * networkLight.transform.localToWorldMatrix;
-                    networkLight.transform.localScale = o2w.lossyScale;
+                    // In world space with a parent, localScale is the requested scale divided by
+                    // the parent's world scale.
+                    var ps = networkLight.transform.parent.lossyScale;
+                    networkLight.transform.localScale = new Vector3(scale.Value.x / ps.x, scale.Value.y / ps.y, scale.Value.z / ps.z);
                 }
             }
         }
