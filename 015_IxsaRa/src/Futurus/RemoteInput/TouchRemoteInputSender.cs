@@ -88,6 +88,9 @@ namespace Futurus.RemoteInput
             // relative reach; 0.2 at scale 0.5 gives 0.1.
             _maxLength = maxLength * transform.lossyScale.x;
             _touchDistance = touchDistance * transform.lossyScale.x;
+            _points[0] = transform.position;
+            _points[1] = transform.position + transform.forward * _maxLength;
+            _endpoint = _points[1];
 
             // Without a RemoteInputModule as the current input module nothing is sent;
             // registration is retried every frame.
@@ -138,6 +141,7 @@ namespace Futurus.RemoteInput
                 inRange.Invoke(raycast.isValid);
             }
             hasHit = raycast.isValid;
+            _hasHit = hasHit;
 
             if (!hasHit)
             {
