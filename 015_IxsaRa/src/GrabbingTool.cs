@@ -144,7 +144,7 @@ public class GrabbingTool : MonoBehaviour
                         // On desktop and mobile the start point is the mouse position in screen
                         // pixels, not a world position, so it must only be compared with
                         // CurrentPosition of the same user type.
-                        initialPosition = Mouse.current.position.ReadValue();
+                        initialPosition = userType == UserType.Mobile ? mouseScreenSpacePosAction.ReadValue<Vector2>() : Mouse.current.position.ReadValue();
                     }
                 }
             }
@@ -177,7 +177,7 @@ public class GrabbingTool : MonoBehaviour
         }
         else
         {
-            return Mouse.current.position.ReadValue();
+            return mouseScreenSpacePosAction.ReadValue<Vector2>();
         }
     }
 
