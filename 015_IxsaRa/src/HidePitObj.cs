@@ -20,6 +20,15 @@ public class HidePitObj : MonoBehaviour
         lightingManager.localPassthroughChangedEvent.AddListener(HideObjs);
     }
 
+    void OnDestroy()
+    {
+        // unregister HideObjs when this object goes away
+        if (lightingManager != null)
+        {
+            lightingManager.localPassthroughChangedEvent.RemoveListener(HideObjs);
+        }
+    }
+
     private void HideObjs(bool hidden)
     {
         // set hidden property
