@@ -514,6 +514,15 @@ public class HighlightSystem : NetworkObject
     {
         MaterialOverrideSwitcher.instance.Clear();
 
+        if (SelectionLabelForAllHighlightOptions)
+        {
+            ogs.label.GetComponent<LineRenderer>().material = RayMaterial;
+            var restEndPosition = UpdateLabelConnectionLines(ogs, ogs.labelUnhighlightedPos);
+            StartCoroutine(MoveFunction(ogs.label, ogs.label.transform.position, restEndPosition, 2));
+            ogs.label.GetComponent<LineRenderer>().SetPosition(1, restEndPosition);
+            ogs.label.transform.Find("Button").GetComponent<Image>().color = buttonColor;
+        }
+
         foreach (var item in ogs.objects)
         {
             if(animationManager.GetLinkedNexusObject(item))
