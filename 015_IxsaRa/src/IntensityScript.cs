@@ -29,6 +29,7 @@ public class IntensityScript : MonoBehaviour
     private WebSocketConnection _connection;
     private float _min_intensity;
     private float _max_intensity;
+    private int _sample_count;
 
     private void Awake()
     {
@@ -53,8 +54,8 @@ public class IntensityScript : MonoBehaviour
         _intensities_buffer = new List<float>();// this is reinitialized because the size of the list might change.
         float newMin = float.MaxValue; 
         float newMax = float.MinValue;
-        // The range comes from the previous message's min and max. On the first message both are
-        // 0, so the range is 0 and the division yields infinity or NaN.
+        // The range comes from the previous message's min and max. The first message uses its own
+        // min and max.
         float range = _max_intensity - _min_intensity;
         foreach (string str in strs)
         {
@@ -68,8 +69,17 @@ public class IntensityScript : MonoBehaviour
             {
                 newMax = num;
             }
-            float normalizedValue = (num-_min_intensity) / range;
-            _intensities_buffer.Add(normalizedValue);
+            _intensities_buffer.Add(num);
+        }
+        float offset = _initial_setup ? newMin : _min_intensity;
+        if (_initial_setup)
+        {
+            range = newMax - newMin;
+        }
+        for (int i = 0; i < _intensities_buffer.Count; i++)
+        {
+            float normalizedValue = range > 0f ? (_intensities_buffer[i] - offset) / range : 0f;
+            _intensities_buffer[i] = normalizedValue;
         }
         // On the first message the bounds become that message's min and max. After that, each
         // bound is averaged with the new value, so the bounds are a running blend.
@@ -104,7 +114,8 @@ public class IntensityScript : MonoBehaviour
     }
 
     /// <summary>
-    /// The first call lays out control points from the weights and object positions. Every call
+    /// The first call, and any call whose sample count differs from the previous one, lays out
+    /// control points from the weights and object positions. Every call
     /// duplicates one intensity at each interval boundary, so the buffer length matches the point
     /// count.
     /// </summary>
@@ -112,6 +123,12 @@ public class IntensityScript : MonoBehaviour
     {
         int totalCount = 0;
         float control_points_per_index = 0;
+        if (!_initial_setup && _intensities_buffer.Count != _sample_count)
+        {
+            _initial_setup = true;
+            _min_indicator_distance = float.MaxValue;
+        }
+        _sample_count = _intensities_buffer.Count;
 
         //calculate number of control points per interval and sum.
         if (_initial_setup)
@@ -178,7 +195,7 @@ public class IntensityScript : MonoBehaviour
         // Set Sample for indicator
         Material indicator_mat = Indicator.GetComponent<Renderer>().material;
         Color indicator_color = indicator_mat.color;
-        // _indicator_index is set only on the first pass, as the point closest to Indicator at
+        // _indicator_index is set only on layout passes, as the point closest to Indicator at
         // that moment.
         indicator_color.a = this._intensities_buffer[_indicator_index];
         indicator_mat.SetColor("_Color", indicator_color);
