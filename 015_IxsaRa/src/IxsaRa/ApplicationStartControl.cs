@@ -345,6 +345,8 @@ namespace IxsaRa
                     tif.interactable = false;
                 }
 
+                this.SetStartButtonInteractable(RoomManager.instance.GetActiveRoomDescription() != null);
+
             }
         }
 
