@@ -122,7 +122,7 @@ namespace IxsaRa.AudioContent
                         if(_clip != null) {
                             // Only successfully decoded clips are cached; a failed request is
                             // retried on the next call.
-                            audioClipDict.Add(url, _clip);
+                            audioClipDict[url] = _clip;
                             PlayAudioClip(_clip);
                         }
                     }
