@@ -201,7 +201,7 @@ public class CameraExtensionsManager : MonoBehaviour
         SceneManager.instance.sceneInitDoneEvent.AddListener(OnSceneChangedEvent);
 
         // Camera and platform are only set for headsets; on other setups they stay null and
-        // syncing or starting playback would throw.
+        // playback does not start and its end callback runs at once.
         if (ViewingSetupManager.instance.GetViewingSetup().screenType == ViewingSetup.ScreenType.HEADSET)
         {
             cameraObj = UserManager.instance.GetLocalUser().GetViewingSetup().GetCameraGO(0);
@@ -336,6 +336,12 @@ public class CameraExtensionsManager : MonoBehaviour
     {
         // The camera's offset in platform space and its local position are captured before
         // playback, to keep that relation while the platform is moved.
+        if (navPlatformGO == null || cameraObj == null)
+        {
+            callback?.Invoke();
+            return;
+        }
+
         Matrix4x4 relToNav = navPlatformGO.transform.worldToLocalMatrix * cameraObj.transform.localToWorldMatrix;
         initialCameraOffsetPos = relToNav.GetPosition();
         initialCameraLocalPos = cameraObj.transform.localPosition;
