@@ -109,7 +109,7 @@ namespace IxsaRa.Core
         
         private void Awake()
         {
-            if (instance != null && instance != this) { Destroy(this); return; }
+            if (instance != null && instance != this) { Destroy(gameObject); return; }
             else { instance = this; }
 
             QualitySettings.vSyncCount = 1;
@@ -129,6 +129,7 @@ namespace IxsaRa.Core
 
         private void OnEnable()
         { 
+            if (instance != this) { return; }
             StartDetectAvailableDevicesCoroutine();
             StartAllGameObjects();
         }
