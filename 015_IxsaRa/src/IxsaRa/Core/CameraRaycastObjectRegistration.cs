@@ -36,6 +36,10 @@ namespace IxsaRa.Core
         {
             // Cleaning LookupTable here drops every id, so the local list must be emptied too or
             // it would hold entries with no id.
+            if (instance != this)
+            {
+                return;
+            }
             LookupTable.Instance.CleanUp();
             registeredSceneObjects.Clear();
         }
