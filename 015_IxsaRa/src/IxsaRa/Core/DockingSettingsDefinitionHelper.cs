@@ -39,6 +39,9 @@ namespace IxsaRa.Core
             if (refObject == null)
                 return;
 
+            if (coordSysGO == null)
+                coordSysGO = IxsaRa.Utility.Utility.FindRecursive(gameObject, "CoordSys");
+
             // worldPositionStays false keeps CoordSys's local pose, so it takes on refObject's
             // frame.
             coordSysGO.transform.SetParent(refObject.transform, false);
