@@ -265,7 +265,7 @@ namespace IxsaRa.Core {
 
         /// <summary>
         /// Two passes: first collect unlocked slots within both tolerances and record the smallest
-        /// distance over all unlocked slots; then among candidates within 5% of that distance, pick
+        /// distance over those candidates; then among candidates within 5% of that distance, pick
         /// the one with the smallest angle. Example: nearest slot at 0.10, a candidate at 0.104
         /// qualifies, one at 0.106 does not. Returns null when no slot passes.
         /// </summary>
@@ -296,10 +296,9 @@ namespace IxsaRa.Core {
                 tempQuat.ToAngleAxis(out tempAngle, out tempAxis); // angle and axis of relative transform
 
                 // Assessing delta of objectToMove wrt to reconstructionAlignmentPose, rotation first
-                minTransDelta = Mathf.Min(minTransDelta, tempTransDelta);
-                // Range filtering happens after minTransDelta is updated, so an out-of-range slot
-                // can still set the 5% baseline and exclude farther in-range ones.
+                // Only in-range slots update minTransDelta, so the 5% baseline comes from candidates.
                 if(tempTransDelta <= maxTransDelta && tempAngle <= maxRotDelta) {
+                    minTransDelta = Mathf.Min(minTransDelta, tempTransDelta);
                     dockingSlotsCandidates.Add(ds);
                 }
             }
@@ -426,6 +425,8 @@ namespace IxsaRa.Core {
                 return;
 
             NetworkVisualObject networkComponent = dockingPreviewObject.GetComponent<NetworkVisualObject>();
+            if (networkComponent == null)
+                return;
             if(flag) {
                 // Visibility is only forced on after ownership of the preview is gained.
                 if (networkComponent.TakeOwnership()) {
@@ -447,6 +448,8 @@ namespace IxsaRa.Core {
             if (dockingPreviewObject == null)
                 return;
             NetworkVisualObject networkComponent = dockingPreviewObject.GetComponent<NetworkVisualObject>();
+            if (networkComponent == null)
+                return;
             networkComponent.TakeOwnership();
             networkComponent.SetParent(parent, false);
         }
@@ -454,7 +457,9 @@ namespace IxsaRa.Core {
         private void SetDockingPreviewObjectColor(Color color) {
             if (dockingPreviewObject == null)
                 return;
-            dockingPreviewObject.GetComponent<NetworkVisualObject>().SetColorOverride(color);
+            NetworkVisualObject networkComponent = dockingPreviewObject.GetComponent<NetworkVisualObject>();
+            if (networkComponent != null)
+                networkComponent.SetColorOverride(color);
         }
 
         private void SetInitialTransform(Transform transform1) {
