@@ -426,13 +426,21 @@ namespace IxsaRa.Core
 
         private Bounds GetBoundsOffAllModelObjects() 
         {
-            // Starts as a zero-size box at the origin, so the result always includes the origin,
-            // and with no models the center and size are zero.
+            // Starts from the first model's bounds; with no models the center and size are zero.
             Bounds combinedBounds = new Bounds(Vector3.zero, Vector3.zero);
+            bool hasBounds = false;
 
             foreach (IxsaRa.GLoD.GLoDObject glodObject in glodRuntime.GetGLoDObjects()) 
             {
-                combinedBounds.Encapsulate(glodObject.GetBoundsv2());
+                if (!hasBounds)
+                {
+                    combinedBounds = glodObject.GetBoundsv2();
+                    hasBounds = true;
+                }
+                else
+                {
+                    combinedBounds.Encapsulate(glodObject.GetBoundsv2());
+                }
             }
 
             return combinedBounds;
