@@ -15,7 +15,7 @@ namespace IxsaRa.Core
         GLoDObject glod;
 
         /// <summary>
-        /// Maps each loaded GLB GameObject to the material that Default render mode brings back.
+        /// Maps each renderer GameObject of the loaded GLBs to the material that Default render mode brings back.
         /// </summary>
         Dictionary<GameObject, Material> initialMaterialDict = new Dictionary<GameObject, Material>();
 
@@ -41,12 +41,12 @@ namespace IxsaRa.Core
             // again to each part as it arrives.
             glod.onLoaded.AddListener(go =>
             {
-                foreach (var mat in go.GetComponent<GLBObject>().materials)
+                foreach (MeshRenderer mr in go.GetComponentsInChildren<MeshRenderer>(true))
                 {
-                    // Only the first material of each GLB is kept, since the key is the
+                    // The material of each renderer is kept, keyed by the renderer's
                     // GameObject.
-                    if (!initialMaterialDict.ContainsKey(go))
-                        initialMaterialDict.Add(go, mat);
+                    if (!initialMaterialDict.ContainsKey(mr.gameObject))
+                        initialMaterialDict.Add(mr.gameObject, mr.sharedMaterial);
                 }
 
                 if (currentRenderMode == IObjectVisualizationManager.RenderMode.Transparent)
