@@ -61,12 +61,13 @@ namespace IxsaRa.Core
                 // the grab moment.
                 StartCoroutine("StopUIIntersection");
 
-                // These aborts come after the coroutine started, so UI raycast still gets turned
-                // off even though no drag begins.
+                // These aborts stop the pending coroutine, so UI raycast stays on when no drag
+                // begins.
                 if (dragHandle != null
                     && dragHandle.IsDockingSlotLocked())
                 {
                     Debug.Log("Object is grabbed from a locked docking slot -> abort");
+                    StopCoroutine("StopUIIntersection");
                     return;
                 }
 
@@ -74,11 +75,11 @@ namespace IxsaRa.Core
                     && !networkObject.Lock())
                 {
                     Debug.Log("Object is locked by an other network user -> abort");
+                    StopCoroutine("StopUIIntersection");
                     return;
                 }
 
-                // Without both values no drag starts, yet contactPos.Value below still runs and
-                // throws when contactPos is null.
+                // Without both values no drag starts and the network lock is released.
                 if (attachmentRoot != null
                     && contactPos != null)
                 {
@@ -86,6 +87,15 @@ namespace IxsaRa.Core
                     isDraggedFlag = true;
 
                     draggingStartStopEvent.Invoke(isDraggedFlag);
+                }
+                else
+                {
+                    if (networkObject != null)
+                    {
+                        networkObject.Unlock();
+                    }
+                    StopCoroutine("StopUIIntersection");
+                    return;
                 }
 
                 contactOffset = contactPos.Value - transform.position;
