@@ -92,14 +92,16 @@ namespace IxsaRa.Core
                     && contactPos != null)
                 {
                     this.tool = tool;
-                    // StartDragging stores the pointer-to-contact and contact-to-object offsets
-                    // and sets isDraggedFlag, so the event below reports true.
+                    // StartDragging stores the pointer-to-contact and contact-to-object offsets,
+                    // sets isDraggedFlag and raises the start event.
                     StartDragging(attachmentRoot, contactPos);
 
                     contactOffset = contactPos.Value - transform.position;
                     contactOffset = Quaternion.Inverse(transform.rotation) * contactOffset;
-
-                    draggingStartStopEvent.Invoke(isDraggedFlag);
+                }
+                else if (networkObject != null)
+                {
+                    networkObject.Unlock();
                 }
             }
             else
