@@ -147,6 +147,7 @@ namespace IxsaRa.Core
                     sphere.transform.localPosition = new Vector3(contactOffset.x / transform.lossyScale.x, contactOffset.y / transform.lossyScale.x, 0f);
 
                     StartDragging(attachmentRoot, sphere.transform.position);
+                    Destroy(sphere);
 
                     // Sets last-frame contact to the current pose so the first free-drag frame
                     // causes no jump.
