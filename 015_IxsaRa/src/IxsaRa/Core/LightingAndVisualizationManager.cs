@@ -19,6 +19,7 @@ namespace IxsaRa.Core
         GameObject avatarFallbackLight;
 
         private List<Light> lightList                = new List<Light>();
+        private GameObject viewDependentLightObject;
 
         private ShadowType shadowType;
         private ShadowQuality shadowQuality;
@@ -95,6 +96,11 @@ namespace IxsaRa.Core
                 DestroyImmediate(light.gameObject);
             }
             lightList.Clear();
+            if (viewDependentLightObject != null)
+            {
+                DestroyImmediate(viewDependentLightObject);
+                viewDependentLightObject = null;
+            }
             // Clearing turns passthrough on again, unless the global flag is still set, in which
             // case it stays on anyway.
             EnablePassthroughMode(true);
@@ -353,9 +359,10 @@ namespace IxsaRa.Core
                 float angle = ls.viewDependentDirectionalLightAngle;
 
                 Debug.Log("+++ Add ViewDependentDirectionalLight, Angle " + angle);
-                // This light is not added to lightList, so Clear does not destroy it and shadow
-                // changes do not affect it.
+                // This light is not added to lightList, so shadow changes do not affect it; Clear
+                // destroys it separately.
                 GameObject obj = new GameObject("ViewDependentDirectionalLight");
+                viewDependentLightObject = obj;
                 obj.transform.rotation = Quaternion.Euler(angle, 0.0f, 0.0f);
                 obj.transform.SetParent(this.transform, false);
                 obj.AddComponent<Light>();
