@@ -215,7 +215,7 @@ namespace IxsaRa.Core
             if (onetimeInvitePose != null) {
                 // Only one one-time pose exists at a time; the previous one is removed before the
                 // new prefab is instantiated.
-                DestroyImmediate(onetimeInvitePose);
+                DestroyImmediate(onetimeInvitePose.gameObject);
             }
 
             // The pose is parented to this manager with worldPositionStays false, so the prefab
