@@ -81,7 +81,17 @@ namespace IxsaRa.Core
         /// </summary>
         private void UpdatedHands(XRHandSubsystem subsystem, XRHandSubsystem.UpdateSuccessFlags successFlags, XRHandSubsystem.UpdateType updateType)
         {
-            if ((successFlags & XRHandSubsystem.UpdateSuccessFlags.RightHandRootPose) != 0)
+            bool tracking = (successFlags & XRHandSubsystem.UpdateSuccessFlags.RightHandRootPose) != 0;
+            if (tracking != handIsTracking)
+            {
+                handIsTracking = tracking;
+                if (_touchSender != null)
+                {
+                    TogglePointer(handIsTracking && !touchInRange);
+                }
+            }
+
+            if (tracking)
             {
                 indexTipJoint = subsystem.rightHand.GetJoint(XRHandJointID.IndexTip);
                 thumbTipJoint = subsystem.rightHand.GetJoint(XRHandJointID.ThumbTip);
@@ -106,6 +116,7 @@ namespace IxsaRa.Core
                 // pinches and a 2 cm gap does not.
                 bool pinching = distance < pinchThreshold;
                 SetPinchState(pinching);
+                UpdateLineRenderer();
 
                 if (debug && debugSphere != null)
                 {
@@ -146,7 +157,7 @@ namespace IxsaRa.Core
             if (lineRenderer == null) return;
 
             // All three joints must resolve for the ray to show. Otherwise the line is hidden for
-            // this transition.
+            // this update.
             if (wristJoint.TryGetPose(out Pose jointPose) && indexTipJoint.TryGetPose(out Pose indexTipPose) && thumbTipJoint.TryGetPose(out Pose thumbTipPose))
             {
                 lineRenderer.material.color = isPinching? pointerDownColor : pointerColor;
@@ -154,7 +165,7 @@ namespace IxsaRa.Core
                 lineRenderer.SetPosition(0, jointPose.position);
                 // The ray ends halfway between thumb tip and index tip.
                 lineRenderer.SetPosition(1, (Vector3.Lerp(thumbTipPose.position, indexTipPose.position, 0.5f)));
-                lineRenderer.enabled = true;
+                lineRenderer.enabled = handIsTracking && !touchInRange;
             }
             else
             {
