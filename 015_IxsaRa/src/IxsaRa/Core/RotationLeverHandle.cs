@@ -69,11 +69,11 @@ namespace IxsaRa.Core
                 // angles near the centre.
                 if ((diff).magnitude >= minRadius) // use distance to lever as radius
                 {
-                    var newRot = this.transform.localRotation * Quaternion.AngleAxis(curAngle, normal);
+                    var newRot = Quaternion.AngleAxis(curAngle, normal);
                     if (useConstraints)
                     {
                         // Under constraints the rotation is rebuilt from the clamped absolute
-                        // angle and no longer from the accumulated local rotation.
+                        // angle.
                         curAngle = Vector3.Angle(Vector3.forward, newRot * Vector3.forward);
                         curAngle = Mathf.Clamp(curAngle, minMaxAngle.x, minMaxAngle.y);
                         newRot = Quaternion.AngleAxis(curAngle, normal);
