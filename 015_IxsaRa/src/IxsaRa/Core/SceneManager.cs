@@ -49,6 +49,7 @@ namespace IxsaRa.Core
             if (instance != null && instance != this)
             {
                 Destroy(this);
+                return;
             }
             else
             {
@@ -77,7 +78,7 @@ namespace IxsaRa.Core
         {
             // Ignores repeated key presses while a reload is running, so two clear/init cycles
             // never overlap.
-            if (reloading)
+            if (reloading || activeSceneDescription == null || sceneUpdateInProgressFlag)
             {
                 return;
             }
@@ -320,13 +321,17 @@ namespace IxsaRa.Core
             Debug.Log("ApplyActiveSceneID: " + sceneID + " | " + (activeSceneDescription == null) + " | " + sceneUpdateInProgressFlag);
             // A scene change that arrives during a load waits here until that load ends. It then
             // re-checks whether the requested scene is already active.
-            await WaitUntilPendingSceneUpdateFinished();
+            do
+            {
+                await WaitUntilPendingSceneUpdateFinished();
+            } while (sceneUpdateInProgressFlag);
             if (activeSceneDescription != null && activeSceneDescription.id == sceneID)
             {
                 Debug.Log($"Scene <{activeSceneDescription.sceneName}> is already active!");
                 return;
             }
 
+            sceneUpdateInProgressFlag = true;
             if (activeSceneDescription != null)
             {
                 Debug.Log("ApplyActiveSCeneIDAsync " + sceneID + ", active " + activeSceneDescription?.id + "--> clear existing");
@@ -338,8 +343,8 @@ namespace IxsaRa.Core
             int _id = 0;
             await WaitUntilNetworkRoomReady();
 
-            // The flag is set only after the room wait, so a second change arriving during that
-            // wait sees no load in progress.
+            // The flag is already set before the clear and stays set through the room wait, so a
+            // second change arriving during that wait sees a load in progress.
             sceneUpdateInProgressFlag = true;
             isSceneLoaded = false;
             _id = LoadingProgressAccumulator.Instance.RegisterProcess("Loading Scene...", 1f);
@@ -352,6 +357,7 @@ namespace IxsaRa.Core
                 {
                     // The flags are reset so waiting scene changes are not blocked forever after a
                     // failed request.
+                    activeSceneDescription = null;
                     AbortSceneLoad();
                     return;
                 }
