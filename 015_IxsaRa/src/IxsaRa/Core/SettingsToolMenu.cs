@@ -19,6 +19,7 @@ namespace IxsaRa.Core
 
         private UIBoard uiBoard;
         private Button backToLobbyButton;
+        private UnityAction<string> userAliasChangedListener;
         public GameObject tabButtonsPanel;
 
         public List<SettingsPanel> settingsPanels;
@@ -49,11 +50,12 @@ namespace IxsaRa.Core
                 LockUIElement(uiBoard);
             });
             uiBoard.SetText(string.Format("Settings\nby <{0}>", UserManager.instance.GetLocalUser().GetUserAlias()));
-            // The listener is never removed, so the board title follows later alias changes while
+            // The listener is removed on destroy, so the board title follows later alias changes while
             // the menu exists.
-            UserManager.instance.GetLocalUser().userAliasChangedEvent.AddListener((string userAlias) => {
+            userAliasChangedListener = (string userAlias) => {
                 uiBoard.SetText(string.Format("Settings\nby <{0}>", userAlias));
-            });
+            };
+            UserManager.instance.GetLocalUser().userAliasChangedEvent.AddListener(userAliasChangedListener);
             LockUIElements();
             Utility.Utility.FindRecursive(this.gameObject, "NetworkButton_close").GetComponent<Button>().onClick.AddListener(CloseMenu);
             backToLobbyButton = Utility.Utility.FindRecursive(this.gameObject, "Button_BackToLobby").GetComponent<Button>();
@@ -86,6 +88,10 @@ namespace IxsaRa.Core
         private void OnDestroy()
         {
             destroyEvent.Invoke();
+            if (userAliasChangedListener != null)
+            {
+                UserManager.instance.GetLocalUser().userAliasChangedEvent.RemoveListener(userAliasChangedListener);
+            }
         }
 
         public void CloseMenu()
