@@ -187,7 +187,7 @@ namespace IxsaRa.Core
                     float distance = 0;
 
                     //Linetrace
-                    hit = plane.Raycast(ray, out distance);
+                    hit = plane.Raycast(ray, out distance) && distance <= dirLength;
 
                     // Plane.Raycast finds the infinite ray, so the distance is checked against the
                     // segment length to keep hits inside this segment.
