@@ -276,9 +276,8 @@ namespace IxsaRa.Core
         /// <param name="controller"></param>
         public virtual void StartStopAction(bool flag, GameObject controller = null)
         {
-            // While an XR interaction is ongoing neither start nor stop is handled, so a stop
-            // issued then is lost.
-            if (blockedByXRIT)
+            // While an XR interaction is ongoing no action is started; a stop is still handled.
+            if (blockedByXRIT && flag)
                 return;
             if (flag && controller == null)
                 controller = gameObject;
@@ -466,8 +465,7 @@ namespace IxsaRa.Core
             }
             else
             {
-                // Manipulation stops only if the last raycast hit something; with no hit,
-                // rotationTool stays set.
+                // Manipulation stops on release whether or not the last raycast hit something.
                 if (LastRaycastHitSomething())
                 {
                     if (rayPointer.hitInfo.gameObject != null)
@@ -486,6 +484,11 @@ namespace IxsaRa.Core
                             rotationTool = null;
                         }
                     }
+                }
+                else if (rotationTool != null)
+                {
+                    rotationTool.ChangeManipulationState(null, gameObject, false);
+                    rotationTool = null;
                 }
 
             }
