@@ -109,6 +109,12 @@ namespace IxsaRa.Core
                 }
             }
 
+            // A tool selected before the icon existed gets its image now.
+            if (selectedTool != null)
+            {
+                selectedToolIconButton.SetImage(selectedTool.iconPath);
+            }
+
             if (InfoDisplayManager.instance.inputBindingsDisplay != null)
             {
                 InfoDisplayManager.instance.inputBindingsDisplay.AddEntry("");
@@ -290,7 +296,10 @@ namespace IxsaRa.Core
             if (flag == true)
             {
                 selectedTool = tool;
-                selectedToolIconButton.SetImage(tool.iconPath);
+                if (selectedToolIconButton != null)
+                {
+                    selectedToolIconButton.SetImage(tool.iconPath);
+                }
             }
             else
             {
