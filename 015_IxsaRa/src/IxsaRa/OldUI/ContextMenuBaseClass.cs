@@ -316,8 +316,8 @@ namespace IxsaRa.OldUI
 
         void AddButtonListeners(GameObject go)
         {          
-            // Only PointerEnter updates hoveredButton. The PointerExit entry has no listener, so a
-            // button stays hovered after the ray leaves it.
+            // PointerEnter sets hoveredButton and PointerExit clears it when the ray leaves that
+            // button.
             EventTrigger trigger = go.AddComponent<EventTrigger>();
             EventTrigger.Entry entry = new EventTrigger.Entry();
             entry.eventID = EventTriggerType.PointerEnter;
@@ -326,7 +326,7 @@ namespace IxsaRa.OldUI
 
             EventTrigger.Entry exitEntry = new EventTrigger.Entry();
             exitEntry.eventID = EventTriggerType.PointerExit;
-
+            exitEntry.callback.AddListener((eventData) => { if (hoveredButton == go) hoveredButton = null; });
             trigger.triggers.Add(exitEntry);
         }
 
@@ -381,8 +381,9 @@ namespace IxsaRa.OldUI
             {
                 if (hoveredButton == item.gameObject)
                 {
-                    // Throws if the button was added without a function.
-                    item.function();
+                    // A button added without a function does nothing here.
+                    hoveredButton = null;
+                    item.function?.Invoke();
 
                     item.gameObject.GetComponent<NetworkButton>().SetItemState(NetworkUIElement.ItemState.NORMAL);
 
