@@ -103,7 +103,7 @@ namespace IxsaRa.OldUI
             TextMeshProUGUI _buttonText = _button.GetComponentInChildren<TextMeshProUGUI>();
 
             // Panels without a MenuTab keep their own name as the label, with the default font
-            // size and icon. They are not hidden here, and SelectTab would fail on them.
+            // size and icon. They are not hidden here, nor by SelectTab.
             if (tabPanel.GetComponent<MenuTab>() != null)
             {
                 _buttonText.text = tabPanel.GetComponent<MenuTab>().tabName;
@@ -150,7 +150,10 @@ namespace IxsaRa.OldUI
                 // shown. activeTab is set in the editor, so it may not have been shown yet.
                 if (activeTab != null)
                 {
-                    activeTab.GetComponent<MenuTab>().DisableTab();
+                    if (activeTab.GetComponent<MenuTab>() != null)
+                    {
+                        activeTab.GetComponent<MenuTab>().DisableTab();
+                    }
                     // This resets the colour on the panel's Image, not on the button. The button
                     // itself is reset just below.
                     activeTab.GetComponent<Image>().color = tabButtonPrefab.GetComponent<Image>().color;
@@ -161,9 +164,12 @@ namespace IxsaRa.OldUI
                 }
 
                 activeTab = panel;
-                activeTab.GetComponent<MenuTab>().EnableTab();
-
-                button.GetComponent<Image>().color = activeTab.GetComponent<MenuTab>().tabColor;
+                MenuTab menuTab = activeTab.GetComponent<MenuTab>();
+                if (menuTab != null)
+                {
+                    menuTab.EnableTab();
+                    button.GetComponent<Image>().color = menuTab.tabColor;
+                }
                 button.GetComponentInChildren<TMP_Text>().color = tabButtonTextColorSelectedState;
             }
         }
