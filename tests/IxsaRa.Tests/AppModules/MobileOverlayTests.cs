@@ -50,7 +50,7 @@ namespace IxsaRa.Tests.AppModules
             Assert.Equal("1:2.5", scale.text);
             platform.localScale = Vector3.one * 0.25f;
             rig.Step();
-            Assert.Equal("0.25:1", scale.text);
+            Assert.Equal("4:1", scale.text);
             B("Panel/Button_PriorGroup").onClick.Invoke();
             B("Panel/Group_Navigation/Button_ResetToSceneCenter").onClick.Invoke(); // on a desktop: the hall's centre at 1:1
             Assert.True(rig.Host.Until(() => scale.text == "1:1" && Vector3.Distance(platform.position, new Vector3(1, 2, 3)) < 1e-3f, 300));

@@ -524,7 +524,7 @@ namespace IxsaRa.OldUI
         }
         /// <summary>
         /// Scales of 1 and above read "1:x" with one decimal, for example 2.5 gives "1:2.5". Below
-        /// 1 the text reads "x:1" with two decimals, for example 0.25 gives "0.25:1".
+        /// 1 the text reads "x:1" with the reciprocal and two decimals, for example 0.25 gives "4:1".
         /// </summary>
         void UpdateScaleText(float value)
         {
@@ -533,7 +533,7 @@ namespace IxsaRa.OldUI
 
             if (value < 1.0f)
             {
-                text = string.Format("{0:0.##}:1", value);
+                text = string.Format("{0:0.##}:1", 1.0f / value);
             }
             text_ScaleLevel.text = text;
         }
