@@ -32,6 +32,15 @@ namespace IxsaRa.OldUI
             base.Awake();
         }
 
+        protected override void OnDestroy()
+        {
+            if(MenuManager.instance != null)
+            {
+                MenuManager.instance.activeMenuStyleChanged.RemoveListener(ApplyMenuStyle);
+            }
+            base.OnDestroy();
+        }
+
         protected abstract void ApplyMenuStyle(MenuStyle style);
 
         /// <summary>
