@@ -510,9 +510,8 @@ namespace IxsaRa.OldUI
 		#region GLoD Visualization Mode
 		private void GLoDVisualizationModeToggleGroupOnValueChanged()
 		{
-			// Every mode flag is cleared only when no toggle in the group is on. When switching
-			// from one mode to another, only the newly active flag is set here. Clearing the old
-			// flag depends on the earlier callback from the toggle that turned off.
+			// Every mode flag is cleared first, and then only the flag of the active toggle in
+			// the group is set again.
 			if (toggleGroup_GLoDVisualizationModes.ActiveToggles().ToArray().Length == 0)
 			{
 				GLoDLoaderManager.instance.glodRuntime.primitiveVisualization = false;
@@ -522,6 +521,9 @@ namespace IxsaRa.OldUI
 			}
 			else
 			{
+				GLoDLoaderManager.instance.glodRuntime.primitiveVisualization = false;
+				GLoDLoaderManager.instance.glodRuntime.nodeVisualization = false;
+				GLoDLoaderManager.instance.glodRuntime.objectVisualization = false;
 				Toggle activeToggle = this.toggleGroup_GLoDVisualizationModes.GetFirstActiveToggle();
 				if (activeToggle != null)
 				{
