@@ -29,7 +29,7 @@ namespace IxsaRa.OldUI
             }
             if (scrollBar == null)
             {
-                scrollBar = GetComponentInChildren<Scrollbar>().gameObject;
+                scrollBar = GetComponentInChildren<Scrollbar>(true).gameObject;
                 rightSpacing = scrollBar.GetComponent<RectTransform>().rect.width;
                 // Resizes when the scrollbar is enabled, because its appearance takes rightSpacing
                 // away from the usable width.
