@@ -309,6 +309,8 @@ namespace IxsaRa.POI
 
         private void SelectNextPassthroughMode(int inc = 1)
         {
+            if (poiManager.selectedPOI == null)
+                return;
             // Maps the stored -1, 0 or 1 to index 0 to 2; for example 1 + 1 with inc 1 gives (3 +
             // 2 + 1) % 3 = 0, wrapping to the first mode.
             var currentPassthroughMode = poiManager.selectedPOI.passthrough + 1;
@@ -335,6 +337,8 @@ namespace IxsaRa.POI
         /// </summary>
         private void SaveSubgroupVisibility()
         {
+            if (poiManager.selectedPOI == null)
+                return;
             List<string> forceOnList = new();
             List<string> forceOffList = new();
             // Default entries go into neither list; they are implied by omission.
