@@ -954,8 +954,7 @@ namespace IxsaRa.POI
                 Debug.Log("POI List received, but has no entries- create first poi and screenshot");
 
                 // Updates are deferred so the intermediate steps do not make other clients reload.
-                // If any step fails, it returns with deferDataUpdates still true, and later
-                // timestamp publishing and reloads stay blocked.
+                // If any step fails, deferDataUpdates is reset before returning.
                 deferDataUpdates = true;
 
                 Debug.Log("Centering Navigation on Scene");
@@ -975,6 +974,7 @@ namespace IxsaRa.POI
                 if (startPOI == null)
                 {
                     Debug.Log("Error creating default POI");
+                    deferDataUpdates = false;
                     return;
                 }
 
@@ -984,6 +984,7 @@ namespace IxsaRa.POI
                 if (!await CreateOrUpdatePOIPose())
                 {
                     Debug.Log("Error creating default POI pose");
+                    deferDataUpdates = false;
                     return;
                 }
 
@@ -991,6 +992,7 @@ namespace IxsaRa.POI
                 if (!await CapturePreviewScreenshot())
                 {
                     Debug.Log("Error creating default POI screenshot");
+                    deferDataUpdates = false;
                     return;
                 }
 
