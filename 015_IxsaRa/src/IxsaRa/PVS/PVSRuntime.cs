@@ -676,6 +676,12 @@ namespace IxsaRa.PVS
                     differentMap = true;
             }
 
+            if (missingInTree.Count > 0)
+            {
+                Debug.LogWarning("PVSRuntime: WARNING - cKdTree not combatible with current scene!");
+                return false;
+            }
+
             if(differentMap)
             {
                 Debug.LogWarning("PVSRuntime rewireing cKdTree!");
