@@ -43,12 +43,10 @@ namespace IxsaRa.SceneObjects.Editing
                 return;
             }
 
-            // The manager is looked up once, from the first non-null target, and is then reused
-            // for every later target.
-            if(objectVisualizationManager == null)
-            {
-                objectVisualizationManager = propertyObject.GetComponentInChildren<IObjectVisualizationManager>();
-            }
+            // The highlight on any previous target is cleared, and the manager is looked up from
+            // the new target.
+            this.EnableObjectHighlight(false);
+            objectVisualizationManager = propertyObject.GetComponentInChildren<IObjectVisualizationManager>();
 
             this.EnableObjectHighlight(true);
         }
