@@ -55,6 +55,11 @@ namespace IxsaRa.SceneObjects.Editing
 
         private void OnDestroy()
         {
+            IxsaRaRayInteractable rayInteractable = transform.parent.gameObject.GetComponent<IxsaRaRayInteractable>();
+            if (rayInteractable != null)
+            {
+                rayInteractable.draggingStartStopEvent.RemoveListener(OnDragEvent);
+            }
             if (!parentHadOwnInteractable)
             {
                 Destroy(transform.parent.gameObject.GetComponent<IxsaRaRayInteractable>());
