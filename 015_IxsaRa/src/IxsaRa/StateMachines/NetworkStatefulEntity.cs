@@ -59,9 +59,6 @@ namespace IxsaRa.StateMachines
                 Debug.Log(name + ": " + currentState.name + " -> " + nextState.name + " (from local)");
                 currentState = nextState;
                 currentState.Enter();
-                // Enter already invokes onActive through Activate, so listeners on onActive fire
-                // twice on a local transition.
-                currentState.onActive.Invoke();
                 TakeOwnership();
                 state.Set(currentState.name);
             }
@@ -83,10 +80,9 @@ namespace IxsaRa.StateMachines
         void applyState(string stateName)
         {
 
-            // The dictionary indexer throws for a name no state has registered under, so the null
-            // check after it does not cover unknown names.
-            State newState = states[stateName];
-            if (newState == null || newState == currentState) return;
+            // Names no state has registered under are ignored.
+            State newState;
+            if (!states.TryGetValue(stateName, out newState) || newState == null || newState == currentState) return;
 
             Debug.Log(name + ": " + currentState.name + " -> " + newState.name + " (from network, isReady: " + isReady + ")");
 
