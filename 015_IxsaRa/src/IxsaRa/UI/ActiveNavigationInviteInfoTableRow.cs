@@ -44,7 +44,7 @@ namespace IxsaRa.UI
         {
             // Runs before SetNavigationInvitePose too, and then navigationInvitePose is still
             // null.
-            if (navigationInvitePose.GetInviteType() == NetworkNavigationInvitePose.InviteType.ONE_TIME)
+            if (navigationInvitePose != null && navigationInvitePose.GetInviteType() == NetworkNavigationInvitePose.InviteType.ONE_TIME)
             {
                 // Remaining lifetime is shown as seconds, for example "12 sec".
                 SetRuntime(navigationInvitePose.GetRemainingLivetime().ToString() + " sec");
