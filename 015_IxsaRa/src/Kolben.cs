@@ -55,8 +55,8 @@ public class Kolben : MonoBehaviour
 
     public void Align()
     {
-        // Without an anchor rotationCenter is null, so only lookAt is checked.
-        if (lookAt == null) { return; }
+        // Without an anchor rotationCenter is null, so both are checked.
+        if (lookAt == null || rotationCenter == null) { return; }
 
         rotationCenter.transform.LookAt(lookAt.transform.position, rotationCenter.transform.up);        
     }
