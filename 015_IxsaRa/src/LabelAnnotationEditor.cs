@@ -107,9 +107,8 @@ public class LabelAnnotationEditor : AnnotationEditor
     {  
         if(rayStartEditingGO && !editingRay)
         {
-            // The new position is treated as relative to the parent and offset by the parent's
-            // world position only; parent rotation and scale are ignored.
-            rayStartEditingGO.transform.position = newPosition + (transform.parent != null ? transform.parent.position : Vector3.zero);
+            // The new position is relative to the label's parent, which is also the handle's parent.
+            rayStartEditingGO.transform.localPosition = newPosition;
         }
     }
 }
