@@ -252,14 +252,14 @@ public class LabelAnnotationsManager : AnnotationsManager
 
     public void ChangeVisibilityState()
     {
-        // Unknown becomes On, and On becomes Off; Off stays Off, so this never switches labels
-        // back on from Off.
+        // Unknown becomes On, On becomes Off, and Off becomes On again, so labels can be
+        // switched back on from Off.
         if (annotationsVisibilityState.Get() == VisibilityState.Unknown)
             SetVisibilityState(VisibilityState.On);
         else if (annotationsVisibilityState.Get() == VisibilityState.On)
             SetVisibilityState(VisibilityState.Off);
         else
-            SetVisibilityState(VisibilityState.Off);
+            SetVisibilityState(VisibilityState.On);
     }
 
     public override Annotation GetAnnotationJsonById(int annotationId)
