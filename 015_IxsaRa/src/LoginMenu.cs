@@ -35,15 +35,15 @@ public class LoginMenu : MonoBehaviour
 
     void OnEnable()
     {
-        // Clears the feedback text. Type 0 changes the color only if it equals the success or
-        // failure value.
-        UpdateFeedbackMessageText(0, "");
         //To add this gameobject to the refix-check-list
         ApplicationManager.instance.StartGameObject(gameObject);
 
         // Elements must be resolved before listeners are added and before the password cover and
         // button state touch them.
         AssignUIElements();
+        // Clears the feedback text. Type 0 changes the color only if it equals the success or
+        // failure value.
+        UpdateFeedbackMessageText(0, "");
         AssignUIEventListener();
         AssignLoginManagerListener();
         CoverPasswordInputField(hidePasswordInputFieldFlag);
@@ -116,19 +116,26 @@ public class LoginMenu : MonoBehaviour
             return;
         }
 
+        button_Login.onClick.RemoveListener(OnClickLoginButton);
+        button_DemoLogin.onClick.RemoveListener(LoginManager.instance.DemoLogin);
+        button_ShowPassword.onClick.RemoveListener(ShowPassword);
+        button_HidePassword.onClick.RemoveListener(HidePassword);
+
         button_Login.onClick.AddListener(OnClickLoginButton);
         // Demo login goes straight to LoginManager and does not read the input fields.
         button_DemoLogin.onClick.AddListener(LoginManager.instance.DemoLogin);
 
-        button_ShowPassword.onClick.AddListener(() =>
-        {
-            CoverPasswordInputField(false);
-        });
+        button_ShowPassword.onClick.AddListener(ShowPassword);
 
-        button_HidePassword.onClick.AddListener(() =>
-        {
-            CoverPasswordInputField(true);
-        });
+        button_HidePassword.onClick.AddListener(HidePassword);
+    }
+    void ShowPassword()
+    {
+        CoverPasswordInputField(false);
+    }
+    void HidePassword()
+    {
+        CoverPasswordInputField(true);
     }
     void AssignLoginManagerListener()
     {
