@@ -145,11 +145,12 @@ public class MachineStates : MonoBehaviour
 
     protected void Awake()
     {
-        // The first instance stays registered. A later duplicate has its component destroyed, but
-        // this Awake still runs to the end.
+        // The first instance stays registered. A later duplicate has its component destroyed, and
+        // this Awake stops there.
         if (instance != null && instance != this)
         {
             Destroy(this);
+            return;
         }
         else
         {
