@@ -125,6 +125,10 @@ public class MaterialOverrideSwitcher : MonoBehaviour
             return;
         }
 
+        if (this.activeOverrideType == OverrideType.Color && type != OverrideType.Color)
+        {
+            LightingAndVisualizationManager.instance.ApplyAmbientLightingSettingsFromDB();
+        }
         // Both fields are reset before the switch below, so an unrecognized type leaves the active
         // type at None.
         this.activeOverrideType = OverrideType.None;
