@@ -38,7 +38,7 @@ namespace Mechanics
 
                 //apply increment: 
 
-                applyGradient(lGradient);
+                applyGradient(-lGradient * Mathf.Rad2Deg);
 
 
                 lTolerance = Math.Abs(getTotalLength() - targetLength);
@@ -48,7 +48,7 @@ namespace Mechanics
             if (print)
                 Debug.Log("itCounter = " + i + "epsilon: " +lTolerance);
 #endif
-            return true;
+            return Math.Abs(getTotalLength() - targetLength) <= epsilon;
         }
 
         public void AddLink(float pLength, float pMinAngle, float pMaxAngle)
