@@ -119,7 +119,7 @@ public class MenuHandler : MonoBehaviour
             }
 
 
-            if (handInteraction)
+            if (handInteraction && attached)
             {
                 UpdateTransform();
             }
