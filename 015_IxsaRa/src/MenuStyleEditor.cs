@@ -85,6 +85,8 @@ public class MenuStyleEditor : MonoBehaviour
                 }
             }
 
+            while (File.Exists(path + "\\" + outputName + (counter > 0 ? "_" + counter : "") + ".json")) counter++;
+
             if (counter > 0) outputName = outputName + "_" + counter;
         }
 
