@@ -45,7 +45,7 @@ public class MicroscopeViewManager : MonoBehaviour
     void Update()
     {
         if(!initialized) {
-            SetImage();
+            ChangeViewedImage(currentViewedAxis);
             initialized = true;
         }
         if(initialized) {
