@@ -37,7 +37,7 @@ public class MobileToolsMenu : MonoBehaviour
                 });
                 mobilesMenuOverlay.scaleInputEvent.AddListener(navigationMobiles.OnScaleInputEvent);
 
-                NavigationInviteInputBindingsMobiles navigationInviteInputBindingsMobiles = GameObject.Find("NavigationInvitationManager").GetComponent<NavigationInviteInputBindingsMobiles>();
+                NavigationInviteInputBindingsMobiles navigationInviteInputBindingsMobiles = GameObject.Find("NavigationInvitationManager")?.GetComponent<NavigationInviteInputBindingsMobiles>();
                 if(navigationInviteInputBindingsMobiles != null)
                     mobilesMenuOverlay.onetimeNavigationInviteEvent.AddListener(navigationInviteInputBindingsMobiles.OnetimeNavigationInvite);
             }
