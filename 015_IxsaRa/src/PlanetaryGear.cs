@@ -147,7 +147,7 @@ public class PlanetaryGear : MonoBehaviour
         {
             // Planet speed from ring and carrier speeds scaled by planet/ring teeth, sign
             // inverted.
-            float planetRpm = -planet.GetTeeth() * (ring.GetRpm() + carrer.GetRpm()) / ring.GetTeeth();
+            float planetRpm = -planet.GetTeeth() * (ring.GetRpm() - carrer.GetRpm()) / ring.GetTeeth();
             planet.SetRpm(planetRpm);
             planet.RotateGear();
         }

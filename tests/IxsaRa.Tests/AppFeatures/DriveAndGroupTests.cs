@@ -115,7 +115,7 @@ namespace IxsaRa.Tests.AppFeatures
             gear.Rotate();
             Assert.Equal(8000f / 70f, ring.GetRpm(), 3);
             Assert.Equal(4000f / 70f, sun.GetRpm(), 3);
-            Assert.Equal(-20f * (8000f / 70f + 100f) / 60f, planet.GetRpm(), 3);
+            Assert.Equal(-20f * (8000f / 70f - 100f) / 60f, planet.GetRpm(), 3);
 
             gear.SetRatio(-0.5f); // sun faster
             gear.Rotate();
