@@ -25,7 +25,7 @@ public class ProgramMovementVelocityFactorCalculator : NetworkObject
     {
         // Rotation around y is clamped to 0..180 degrees and normalised, then rounded to two
         // places. 90 degrees gives 0.5.
-        float val = Mathf.Clamp(transform.localRotation.eulerAngles.y, 0, 180) / 180f;
+        float val = Mathf.Clamp(Mathf.DeltaAngle(90f, transform.localRotation.eulerAngles.y) + 90f, 0, 180) / 180f;
         val = (float)Math.Round(val, 2);
         SetVelocityFactor(val);
     }
