@@ -49,10 +49,13 @@ namespace RalraVia {
                     int _clientId = audioPeer.clientId.Get();
                     InitDockingSlotHelper(_avatar, bodyPartGO, "Headwear", new Vector3(0.0f, 0.0f, 0.0f), new Vector3(0.0f, 180.0f, 0.0f));
 
-                    // Unlike the Awake path, this adds no avatarChangedEvent listener and links
-                    // fixtures at once, without checking the scene-init flag.
+                    // Unlike the Awake path, this links fixtures at once, without checking
+                    // the scene-init flag.
                     AddDockingSlotRefToHeadwearObjects(_clientId);
                 }
+                _avatar.avatarChangedEvent.AddListener(delegate () {
+                    InitDockingSlotHelperForHeadwear(_avatar);
+                });
             }
         }
 
