@@ -73,10 +73,10 @@ public class RopeSimulator : MonoBehaviour
         Vector3 n1 = ropeHandle1.transform.position - ropeHandle1.GetAveragePosition();
         Vector3 n2 = ropeHandle2.transform.position - ropeHandle2.GetAveragePosition();
 
-        // The offset is rescaled to half the recent path length. A handle at rest gives zero
-        // magnitude and NaN.
-        n1 = n1 * (ropeHandle1.GetTotalLength() / n1.magnitude) * 0.5f;
-        n2 = n2 * (ropeHandle2.GetTotalLength() / n2.magnitude) * 0.5f;
+        // The offset is rescaled to half the recent path length. A handle at rest gives no
+        // offset.
+        n1 = n1.magnitude > 0f ? n1 * (ropeHandle1.GetTotalLength() / n1.magnitude) * 0.5f : Vector3.zero;
+        n2 = n2.magnitude > 0f ? n2 * (ropeHandle2.GetTotalLength() / n2.magnitude) * 0.5f : Vector3.zero;
 
         GameObject b1 = bezierPoints[2];
         // Each inner point sits a quarter of the way in from its end. It takes its own handle's
