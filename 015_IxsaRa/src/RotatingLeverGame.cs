@@ -141,6 +141,7 @@ public class RotatingLeverGame : NetworkObject
         }
         lever2.sections[newactiveSection].SetImageColor(Color.green);
 
+        TakeOwnership();
         lever2ActiveSection.Set(newactiveSection);
     }
 
