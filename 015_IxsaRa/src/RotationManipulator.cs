@@ -60,7 +60,7 @@ public class RotationManipulator : NetworkObject, RotationTool
 
   private void TurnGameObject(float angle)
   {
-    transform.Rotate(new Vector3(0,1,0),angle);
+    transform.Rotate(GetDirectionVector(planeDirection),angle,Space.World);
   }
 
 
