@@ -1,5 +1,6 @@
 using TelneMex;
 using System.Collections.Generic;
+using System.Globalization;
 using UnityEngine;
 using UnityEngine.UI;
 using IxsaRa.UI;
@@ -46,9 +47,9 @@ public class SelectTimeLineOffset : MonoBehaviour
         sharedInterpolationSettings.TakeOwnership();
         // The button text is read as a seconds value; text that is not a number makes float.Parse
         // throw before the tempo is set.
-        sharedInterpolationSettings.SetTimelineOffset(float.Parse(clicked.GetText()));
+        sharedInterpolationSettings.SetTimelineOffset(float.Parse(clicked.GetText(), CultureInfo.InvariantCulture));
         // Seconds per beat to BPM, e.g. text 0.5 gives 120 BPM.
-        metronome.SetBPM(60 / float.Parse(clicked.GetText()));
+        metronome.SetBPM(60 / float.Parse(clicked.GetText(), CultureInfo.InvariantCulture));
 
 
     }
