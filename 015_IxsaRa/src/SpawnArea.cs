@@ -17,7 +17,10 @@ public class SpawnArea : NetworkObject
         lockChange.AddListener(() =>
         {
             if (IsLockedByMe() || IsLockedByOther()) return;
-            Lock();
+            Lock((locked) =>
+            {
+                if (locked) Spawn();
+            });
         });
 
         Lock((locked) =>
