@@ -53,9 +53,8 @@ public class Stellventil : MonoBehaviour
 
         float distance = startPosBolt.x - pos.x;
 
-        // Speed is proportional to bolt offset; the Time.deltaTime and 10000 factors make it
-        // depend on frame time.
-        float speedVal = speed * distance * Time.deltaTime * 10000;
+        // Speed is proportional to bolt offset.
+        float speedVal = speed * distance;
 
         if (invert)
         {
@@ -67,7 +66,7 @@ public class Stellventil : MonoBehaviour
             visScript.SetFlowSpeed(speedVal);
         }
 
-        // Rotate multiplies by deltaTime again, so the angle change scales with deltaTime squared.
+        // Rotate multiplies by deltaTime, so the angle change scales with deltaTime.
         kippeinheit.Rotate(speedVal);
 
         // Keeps the valve at its original offset from the bolt.
