@@ -66,7 +66,10 @@ public class WebGlOrVuplexMessenger : WebViewMessenger
         Vuplex.WebView.Web.SetAutoplayEnabled(true); // https://developer.vuplex.com/webview/Web#SetAutoplayEnabled
         // Autoplay and camera and microphone access are needed by the web-audio page.
         Vuplex.WebView.Web.SetCameraAndMicrophoneEnabled(true);
-		Vuplex.WebView.Web.EnableRemoteDebugging();
+		if (Debug.isDebugBuild)
+		{
+			Vuplex.WebView.Web.EnableRemoteDebugging();
+		}
     }
 
     public string webAudioUrl = "https://webaudio.example/webaudio-resources/inapp.html";
