@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.Events;
 using IxsaRa.Core;
 using IxsaRa.UI;
 
@@ -15,6 +16,8 @@ public class UIContentFrameEditBoard : UIAnnotationEditBoard
     /// match, so a scale outside the list gives index -1.
     /// </summary>
     private List<float> scales = new List<float>(new float[] { 0.001f, 0.005f, 0.01f, 0.05f, 0.1f, 0.5f, 1f });
+    private Dictionary<UIToggle, UnityAction<bool>> visibilityRangeHandlers = new Dictionary<UIToggle, UnityAction<bool>>();
+    private Dictionary<UIToggle, UnityAction<bool>> fontSizeHandlers = new Dictionary<UIToggle, UnityAction<bool>>();
 
 
     protected override void ApplyAnnotationID(int value)
@@ -99,7 +102,11 @@ public class UIContentFrameEditBoard : UIAnnotationEditBoard
             editBoardScipt.scaleSlider.ready.RemoveAllListeners();
             editBoardScipt.scaleSlider.ready.AddListener(() =>
             {
-                editBoardScipt.scaleSlider.SetValue(scales.IndexOf(uiAnnotation.GetScale()));
+                int scaleIndex = scales.IndexOf(uiAnnotation.GetScale());
+                if (scaleIndex >= 0)
+                {
+                    editBoardScipt.scaleSlider.SetValue(scaleIndex);
+                }
                 editBoardScipt.scaleSlider.SetText("Scale: " + uiAnnotation.GetScale());
             });
         }
@@ -108,7 +115,8 @@ public class UIContentFrameEditBoard : UIAnnotationEditBoard
         if (editBoardScipt.visibilityRange)
         {
             List<UIToggle> VisibilityRangeToggles = editBoardScipt.visibilityRange.GetComponentsInChildren<UIToggle>().ToList();
-            // These listeners are not cleared first, so each call adds another set to the toggles.
+            // Earlier listeners are cleared first, so each call leaves one set on the toggles.
+            editBoardScipt.visibilityRangeText.ready.RemoveAllListeners();
             editBoardScipt.visibilityRangeText.ready.AddListener(() =>
             {
                 Range<float> oldValue = uiAnnotation.GetVisibilityRange();
@@ -129,7 +137,12 @@ public class UIContentFrameEditBoard : UIAnnotationEditBoard
                 editBoardScipt.visibilityRangeText.SetText("Visibility Range: [" + oldValue.min + ", " + oldValue.max + "]");
                 for (int n = 0; n < VisibilityRangeToggles.Count; n++)
                 {
-                    VisibilityRangeToggles[n].onValueChanged.AddListener((Value) =>
+                    UnityAction<bool> previousHandler;
+                    if (visibilityRangeHandlers.TryGetValue(VisibilityRangeToggles[n], out previousHandler))
+                    {
+                        VisibilityRangeToggles[n].onValueChanged.RemoveListener(previousHandler);
+                    }
+                    UnityAction<bool> handler = (Value) =>
                     {
                         if (Value)
                         {
@@ -144,7 +157,9 @@ public class UIContentFrameEditBoard : UIAnnotationEditBoard
                                 ContentFramesManager.instance.SetLatestVisibilityRange(value);
                             }
                         }
-                    });
+                    };
+                    visibilityRangeHandlers[VisibilityRangeToggles[n]] = handler;
+                    VisibilityRangeToggles[n].onValueChanged.AddListener(handler);
                 }
             });
         }
@@ -157,7 +172,12 @@ public class UIContentFrameEditBoard : UIAnnotationEditBoard
             List<UIToggle> FontSizeToggles = editBoardScipt.fontSize.GetComponentsInChildren<UIToggle>().ToList();
             for (int i = 0; i < FontSizeToggles.Count; i++)
             {
-                FontSizeToggles[i].onValueChanged.AddListener((Value) =>
+                UnityAction<bool> previousHandler;
+                if (fontSizeHandlers.TryGetValue(FontSizeToggles[i], out previousHandler))
+                {
+                    FontSizeToggles[i].onValueChanged.RemoveListener(previousHandler);
+                }
+                UnityAction<bool> handler = (Value) =>
                 {
                     if (Value)
                     {
@@ -171,8 +191,11 @@ public class UIContentFrameEditBoard : UIAnnotationEditBoard
                             ContentFramesManager.instance.SetLatestFontSize(value);
                         }
                     }
-                });
+                };
+                fontSizeHandlers[FontSizeToggles[i]] = handler;
+                FontSizeToggles[i].onValueChanged.AddListener(handler);
             }
+            editBoardScipt.fontSizeText.ready.RemoveAllListeners();
             editBoardScipt.fontSizeText.ready.AddListener(() =>
             {
                 List<UIToggle> FontSizeToggles = editBoardScipt.fontSize.GetComponentsInChildren<UIToggle>().ToList();
