@@ -142,6 +142,10 @@ public class UIInstruction : UIAnnotation
     // Update the annotations toggle image based on a visibility state change
     private void UpdateToggleAnnotationImage(AnnotationsManager.VisibilityState visibilityState)
     {
+        if (toggleAnnotations == null)
+        {
+            return;
+        }
         if (visibilityState == VisibilityState.On)
         {
              // The On and SizeDependent states both show the hide icon, since a click from either
