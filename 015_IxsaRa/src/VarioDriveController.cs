@@ -133,9 +133,9 @@ public class VarioDriveController : MonoBehaviour
         }
         else
         {
-            // Reverse maps onto n..1: with n = 6/11, value -1 gives 6/11 + 1/(5/11)... i.e. n +
-            // 1/(1-n), which exceeds 1 and is clamped in Update.
-            float result = neutralStelleinheitValue + (value / (1f - neutralStelleinheitValue)) * -1f;
+            // Reverse maps onto n..1: with n = 6/11, value -1 gives 6/11 + 5/11, i.e. n +
+            // (1-n) = 1.
+            float result = neutralStelleinheitValue + (value * (1f - neutralStelleinheitValue)) * -1f;
 
             SetStelleinheit(result);
         }
