@@ -38,6 +38,6 @@ public class WorldSpaceKeyboard : MonoBehaviour
         transform.position = go.transform.position + (go.transform.forward * relativeDistance * go.transform.lossyScale.x);
         // Copies only the yaw, keeping the keyboard upright.
         transform.rotation = Quaternion.Euler(0, go.transform.rotation.eulerAngles.y, 0);
-        transform.localScale = Vector3.one * scale * transform.lossyScale.x;
+        transform.localScale = Vector3.one * scale * go.transform.lossyScale.x;
     }
 }
