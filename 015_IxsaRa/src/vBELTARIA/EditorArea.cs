@@ -88,6 +88,7 @@ namespace vBELTARIA
             // Exit is raised even for objects that were not in the list.
             objExited.Invoke(other.gameObject);
             // areaEmpty fires only from an exit, never from a destroyed object being cleaned up.
+            CleanupList();
             if (objsInArea.Count == 0)
             {
                 areaEmpty.Invoke();
