@@ -31,6 +31,10 @@ namespace vBELTARIA
 
         protected override void OnDestroy()
         {
+            if (IxsaRa.Core.SceneManager.instance != null)
+            {
+                IxsaRa.Core.SceneManager.instance.localSceneLoadedEvent.RemoveListener(RegisterToManager);
+            }
             TaskManager.instance.DeregisterTaskObj(this);
             base.OnDestroy();
         }
@@ -44,6 +48,7 @@ namespace vBELTARIA
             else
             {
                 // With no TaskManager yet, registration waits for the local scene-loaded event.
+                IxsaRa.Core.SceneManager.instance.localSceneLoadedEvent.RemoveListener(RegisterToManager);
                 IxsaRa.Core.SceneManager.instance.localSceneLoadedEvent.AddListener(RegisterToManager);
             }
             
