@@ -512,6 +512,10 @@ namespace vBELTARIA
                 {
                     CleanupTaskTargetObjs(activeTaskData.data.Get().id);
                 }
+                else
+                {
+                    CleanupTaskTargetObjs("");
+                }
                 return;
             }
 
@@ -891,21 +895,21 @@ namespace vBELTARIA
                 {
                     return;
                 }
-                // The component is read from the root object here, unlike the child lookups used
-                // elsewhere.
-                target.GetComponent<TaskTargetObj>().SetState(TaskTargetObj.State.DISABLED);
+                // The component is read through a child lookup, like elsewhere.
+                target.GetComponentInChildren<TaskTargetObj>().SetState(TaskTargetObj.State.DISABLED);
 
                 SetTargetsCollected(targetsCollected.Get() + 1);
 
 
-                // The first target starts the timer and the last one stops it; with one target the
-                // first branch wins, so the finish never fires.
+                // The first target starts the timer and the last one stops it; with one target
+                // both happen.
                 if ((targetsCollected.Get() == 1))
                 {
                     //first target collected-start the timer
+                    localTimer = 0;
                     SetTimer(-1);
                 }
-                else if ((targetsCollected.Get() >= targetsInTask.Get()))
+                if ((targetsCollected.Get() >= targetsInTask.Get()))
                 {
                     //all targests collected stop timer
                     SetTimer(localTimer);
