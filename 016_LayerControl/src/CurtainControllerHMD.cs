@@ -45,9 +45,9 @@ namespace LayerControl
             curtainMaterial.renderQueue = 5000; // Rendered last, after overlays
             // With depth writes off, the curtain does not hide geometry that is drawn after it.
             curtainMaterial.SetInt("_ZWrite", 0);
-            // Back-face culling applies only if the chosen shader reads _Cull; setting it has no
-            // effect on shaders without that property.
-            curtainMaterial.SetInt("_Cull", (int)UnityEngine.Rendering.CullMode.Back);
+            // Culling is turned off so the faces show from inside the cylinder. This applies only
+            // if the chosen shader reads _Cull; setting it has no effect on shaders without that property.
+            curtainMaterial.SetInt("_Cull", (int)UnityEngine.Rendering.CullMode.Off);
 
             // Set initial material properties
             curtainMaterial.color = new Color(0, 0, 0, currentAlpha);
