@@ -133,7 +133,7 @@ namespace LayerControl
 
             // This is read before inserting, because the new process would otherwise make the
             // collection look non-empty.
-            bool wasEmpty = processes.Count == 0;
+            bool wasEmpty = processes.Count == 0 && !closeScheduled;
             processes[processId] = process;
 
             // Decrement expected weight — this portion is now tracked as an active process

@@ -74,9 +74,9 @@ namespace IxsaRa.Tests.LayerControl
             int b = accumulator.RegisterProcess("B", 1f);
             Player.Step(0.3f);
             Player.Step(0.1f);
-            // The panel stays open; the new batch starts again from 0 (residue is cleared on restart).
+            // The panel stays open; the new batch continues after A's residue, (1 + 0) / 2.
             Assert.NotNull(GameObject.Find("LoadingPanel (Runtime)"));
-            Assert.Equal(0f, accumulator.TotalProgress);
+            Assert.Equal(0.5f, accumulator.TotalProgress, 3);
             Assert.True(accumulator.IsLoading);
         }
     }
