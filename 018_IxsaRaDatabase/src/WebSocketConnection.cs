@@ -86,8 +86,7 @@ namespace IxsaRa.Database
                     connected = false;
                     connecting = false;
                     if (debug) Debug.Log("WebSocket Close (" + LogAddress + ")");
-                    // Any close, including one caused by Disconnect, asks for a reconnect unless
-                    // closing is set, and Disconnect does not set it.
+                    // Any close asks for a reconnect unless closing is set, which Disconnect does.
                     if (!closing) 
                         pleaseReconnectSoon = true;
                 }
@@ -109,8 +108,10 @@ namespace IxsaRa.Database
         {
             // connecting is cleared even when the method returns early, so a later TryConnect is
             // not blocked.
+            bool wasConnecting = connecting;
             connecting = false;
-            if (!connected)
+            closing = true;
+            if (!connected && !wasConnecting)
                 return;
             if (ws != null)
             {

@@ -49,12 +49,14 @@ namespace IxsaRa.Tests.Database
             Assert.True(Player.StepUntil(() => events.Count == 3));
             Assert.Equal(new[] { "added Alpha", "changed Beta", "removed Beta" }, events);
 
-            // The socket closes from the client side without "closing" set, so it reconnects after 3 s
-            // and the server replays the rooms that exist.
+            // A Disconnect stays closed past the 3 s retry; Connect opens the socket again and the
+            // server replays the rooms that exist.
             DatabaseTests.Await<RoomDescription>(cb => db.CreateRoom("Gamma", "", cb));
             Assert.True(Player.StepUntil(() => events.Count == 4));
             rooms.Disconnect();
             Assert.True(Player.StepUntil(() => !rooms.connected));
+            Assert.False(Player.StepUntil(() => rooms.connected, 0.1f, 60, 10), "no reconnect after Disconnect");
+            rooms.Connect();
             Assert.True(Player.StepUntil(() => rooms.connected, 0.1f, 2000), "reconnected");
             Assert.True(Player.StepUntil(() => events.Count == 5));
             Assert.Equal("added Gamma", events[4]);
