@@ -172,7 +172,7 @@ namespace VALTEZA.VolumetricVideo
                 current_offset += binary_size_of_2_component_int32_vector;
             }
 
-            if (this.did_enable_websocket && (websocket.ReadyState == WebSocketState.Open))
+            if (this.did_enable_websocket && (websocket != null) && (websocket.ReadyState == WebSocketState.Open))
             {
                 if(this.enable_verbose_network_debugging){
                   Debug.Log("Going to send: " + current_offset);
