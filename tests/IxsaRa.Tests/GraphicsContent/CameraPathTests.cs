@@ -65,6 +65,19 @@ namespace IxsaRa.Tests.GraphicsContent
         }
 
         [Fact]
+        public void AKeyframeStartsANewlySelectedPathAtTheCamera()
+        {
+            KeyframeAt(0); KeyframeAt(1); KeyframeAt(2);
+            rig.transform.position = new Vector3(10, 0, 0);
+            controller.AddNewEmptyPath();
+            controller.SelectPath(1);
+            KeyframeAt(0);
+            Player.Step(0.1f);
+            Assert.Equal(1, controller.GetKeyframeCount());
+            Assert.Equal(new Vector3(10, 0, 0), rig.transform.Find("posDollyCart").position);
+        }
+
+        [Fact]
         public void CameraFliesAlongKeyframesAndReportsThemInOrder()
         {
             KeyframeAt(0); KeyframeAt(1); KeyframeAt(2);
