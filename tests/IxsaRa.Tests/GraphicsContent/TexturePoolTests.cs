@@ -66,6 +66,15 @@ namespace IxsaRa.Tests.GraphicsContent
         }
 
         [Fact]
+        public void ASizeWithNoExactFitLeavesThePageWhole()
+        {
+            var pool = TexturePoolingManager.instance;
+            pool.Initialize(64, 1);
+            Assert.Null(pool.Allocate(48, 48));
+            Assert.NotNull(pool.Allocate(64, 64));
+        }
+
+        [Fact]
         public void FootprintMapsToPowerOfTwoSizeOrNone()
         {
             // 1024x1024 RGBA with mips is about 1024*1024*4*1.33 bytes.
