@@ -92,5 +92,22 @@ namespace IxsaRa.Tests.Interactables
             Assert.Null(skewed.connectedSnapTarget);
             Assert.Null(nearest.connectedSnapTarget);
         }
+
+        [Fact]
+        public void WithASingleRotationStepTheSnappedEndFacesTheSocket()
+        {
+            var (snap, grab, plug) = Part(new GameObject("Preview"));
+            plug.rotationSteps = 1;
+            var socket = Socket("Socket", plug.transform.position + new Vector3(0.1f, 0, 0.1f), 10);
+            socket.rotationSteps = 1;
+            var hand = new GameObject("Hand").AddComponent<XRDirectInteractor>();
+            Player.Step(0.02f);
+
+            grab.interactionManager.SelectEnter(hand, grab);
+            grab.interactionManager.SelectExit(hand, grab);
+
+            Assert.Same(socket, plug.connectedSnapTarget);
+            Assert.True(Vector3.Angle(plug.transform.forward, -socket.transform.forward) < 0.01f);
+        }
     }
 }
