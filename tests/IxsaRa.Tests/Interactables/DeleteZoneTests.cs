@@ -51,5 +51,34 @@ namespace IxsaRa.Tests.Interactables
             Assert.True(trash == null);
             Assert.False(warning.activeSelf);
         }
+
+        [Fact]
+        public void WithTheEntryPolicyOnlyADeleteZoneDeletesTheHeldObject()
+        {
+            var shelf = new GameObject("Shelf");
+            shelf.AddComponent<BoxCollider>().isTrigger = true;
+            var bin = new GameObject("Bin");
+            bin.transform.position = new Vector3(3, 0, 0);
+            bin.AddComponent<BoxCollider>();
+            bin.AddComponent<DeleteZone>();
+            var trash = new GameObject("Trash");
+            trash.transform.position = new Vector3(-3, 0, 0);
+            var grab = trash.AddComponent<IxsaRa.Interactables.BaseInteractable>();
+            trash.AddComponent<BoxCollider>().size = Vector3.one * 0.2f;
+            trash.AddComponent<DeleteZoneInteractableExtension>().deletePolicy = DeleteZoneInteractableExtension.DeletePolicy.OnTriggerEnter;
+            var hand = new GameObject("Hand").AddComponent<XRDirectInteractor>();
+            var manager = grab.interactionManager;
+            Player.Step(0.02f);
+            manager.SelectEnter(hand, grab);
+            manager.SelectExit(hand, grab);                                   // the first release only disarms the guard
+
+            manager.SelectEnter(hand, grab);
+            trash.transform.position = Vector3.zero;                          // carried through the shelf
+            Player.Step(0.02f);
+            Assert.False(trash == null);
+            trash.transform.position = new Vector3(3, 0, 0);
+            Player.Step(0.02f);
+            Assert.True(trash == null);
+        }
     }
 }
