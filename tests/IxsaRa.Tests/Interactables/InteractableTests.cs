@@ -92,6 +92,25 @@ namespace IxsaRa.Tests.Interactables
         }
 
         [Fact]
+        public void UnregisteringTheLastHoveringHandEndsTheInteraction()
+        {
+            var rig = SceneFields.InactiveRoot("Rig");
+            var hand = Hand("Hand", rig.transform);
+            var aggregator = rig.AddComponent<InteractorEventAggregator>();
+            var events = new List<string>();
+            aggregator.lastHoverExited.AddListener(() => events.Add("hover-"));
+            aggregator.lastInteractionEnded.AddListener(() => events.Add("end"));
+            rig.SetActive(true);
+            Player.Step(0.02f);
+            var box = new GameObject("Box").AddComponent<BaseInteractable>();
+            box.interactionManager.HoverEnter(hand, box);
+
+            aggregator.Unregister(hand);
+
+            Assert.Equal(new[] { "hover-", "end" }, events);
+        }
+
+        [Fact]
         public void GrabbingTheSpawnerHandsANewCopyToTheSameHand()
         {
             var template = new GameObject("Tool");
