@@ -125,6 +125,18 @@ namespace IxsaRa.Tests.UI
         }
 
         [Fact]
+        public void AToggleLockedByTheOtherClientIsUsableAgainOnceTheLockEnds()
+        {
+            var (toggleA, toggleB) = Pair<UIToggle>("Mute", go => { go.AddComponent<Toggle>(); Label(go); });
+            var toggle = toggleA.GetComponent<Toggle>();
+
+            toggleB.Lock();
+            Assert.True(Pump(() => !toggle.interactable));
+            toggleB.Unlock();
+            Assert.True(Pump(() => toggle.interactable));
+        }
+
+        [Fact]
         public void SliderDropDownAndInputFieldValuesReachTheOtherClient()
         {
             var (sliderA, sliderB) = Pair<UISlider>("Volume", go => { Node("Slider", go.transform).AddComponent<Slider>(); Label(go); Node("Max", go.transform).AddComponent<TextMeshProUGUI>(); },
