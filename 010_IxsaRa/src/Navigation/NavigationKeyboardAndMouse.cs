@@ -241,18 +241,21 @@ namespace IxsaRa.Navigation
             Vector3 transDir = this.translate3DIA.action.ReadValue<Vector3>();
             Vector3 rotDir   = this.rotate3DIA.action.ReadValue<Vector3>();
 
-            // Alternative mode drops the vertical translation. Otherwise the y axis belongs to
-            // whichever of translation y or rotation y is larger, and pitch from the keys is
-            // always dropped.
+            // Alternative mode drops the vertical translation. Otherwise the stronger of
+            // translation y and pitch wins, and if neither is stronger both are dropped.
             if (this.alternativeModeIA.action.IsPressed())
             {
                 transDir.y = 0;
             }
             else
             {
-                if (Mathf.Abs(transDir.y) > Mathf.Abs(rotDir.y))
+                if (Mathf.Abs(transDir.y) > Mathf.Abs(rotDir.x))
                 {
                     rotDir.x = 0.0f;
+                }
+                else if (Mathf.Abs(rotDir.x) > Mathf.Abs(transDir.y))
+                {
+                    transDir.y = 0.0f;
                 }
                 else
                 {
