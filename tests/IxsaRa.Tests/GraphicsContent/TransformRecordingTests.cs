@@ -75,5 +75,34 @@ namespace IxsaRa.Tests.GraphicsContent
             playback.Backward(1);
             Assert.Equal(positions[0], arm.transform.localPosition);
         }
+
+        [Fact]
+        public void ARecordingStartedAgainHoldsOnlyItsOwnFramesOnOneTimeline()
+        {
+            Player.Reset();
+            Directory.CreateDirectory(Application.streamingAssetsPath);
+            var record = new GameObject("Recorder").AddComponent<Record>();
+            record.Initialize("arm_twice.rec", new List<GameObject> { new GameObject("Arm") }, 10);
+            for (int take = 0; take < 2; take++)
+            {
+                record.StartRecording();
+                for (int i = 0; i < 20; i++) Player.Step(0.05f);
+                record.StopRecording();
+            }
+
+            var reader = new BinaryReader(new MemoryStream(File.ReadAllBytes(Path.Combine(Application.streamingAssetsPath, "arm_twice.rec"))));
+            reader.ReadInt32();
+            int frames = reader.ReadInt32();
+            reader.ReadInt32();
+            reader.ReadChars(reader.ReadInt32());
+            float last = -1;
+            for (int f = 0; f < frames; f++)
+            {
+                reader.ReadBytes(40);
+                float time = reader.ReadSingle();
+                Assert.True(time > last, "frame " + f + " at " + time + " after " + last);
+                last = time;
+            }
+        }
     }
 }
