@@ -95,5 +95,12 @@ namespace IxsaRa.Tests.TelneMex
             Player.Step(0.02f);
             Assert.Same(lamp, Fixture.Lookup("Lamp"));
         }
+
+        [Fact]
+        public void EnumValuesAreReadBackFromTheJsonTheyAreWrittenAs()
+        {
+            var serializer = Serializers.GetSerializer<PeerStatus>();
+            Assert.Equal(PeerStatus.IceClosed, serializer.FromJson(serializer.ToJson(PeerStatus.IceClosed)));
+        }
     }
 }
