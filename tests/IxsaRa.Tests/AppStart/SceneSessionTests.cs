@@ -188,6 +188,21 @@ namespace IxsaRa.Tests.AppStart
             host.Until(() => false, 2);
             Assert.Null(tank.GetComponentInChildren<BoundingBoxVisualization>(true));
         }
+
+        [Fact]
+        public void DefaultRenderModeBringsBackTheMaterialOfEachStreamedRenderer()
+        {
+            using var host = new AppStartHost(glod: true);
+            GLoDObject tank = StreamedHall(host).Single(o => o.name == "Tank_1");
+            Assert.True(host.Until(() => tank.GetComponentInChildren<GLBObject>() != null));
+            IObjectVisualizationManager look = tank.GetComponent<GLoDObjectVisualizationManager>();
+            MeshRenderer mr = tank.GetComponentInChildren<MeshRenderer>();
+            Material loaded = mr.sharedMaterial;
+
+            look.SetRenderMode(IObjectVisualizationManager.RenderMode.Transparent);
+            look.SetRenderMode(IObjectVisualizationManager.RenderMode.Default);
+            Assert.Same(loaded, mr.sharedMaterial);
+        }
     
         /// <summary>A fibre-optic shape sensor's server: sends one frame of two points when the wire connects.</summary>
         class WireService : WebSocketBehavior
