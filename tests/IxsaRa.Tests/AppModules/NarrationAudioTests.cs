@@ -56,5 +56,26 @@ namespace IxsaRa.Tests.AppModules
             Player.Reset();
             try { Directory.Delete(dir, true); } catch (IOException) { }
         }
+
+        [Fact]
+        public void TheSameNarrationRequestedTwiceWhileLoadingPlaysTwice()
+        {
+            Player.Reset();
+            string dir = Path.Combine(Path.GetTempPath(), "ixsara-audio-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(dir, "content"));
+            File.WriteAllBytes(Path.Combine(dir, "content", "intro.mp3"), new byte[] { 0xFF, 0xFB, 0x90, 0x00 });
+            File.WriteAllText(Path.Combine(dir, "settings.json"), "{\"users\":[],\"contentDir\":\".\"}");
+            Application.DataRoot = Path.Combine(dir, "player");
+            using var backend = BackendServer.Start(0, Path.Combine(dir, "settings.json"));
+            var go = new GameObject("AudioContent");
+            go.AddComponent<AudioSource>();
+            var audio = go.AddComponent<AudioContentManager>();
+
+            audio.PlayAudioClipFromURL(backend.BaseUrl + "/content/intro.mp3");
+            audio.PlayAudioClipFromURL(backend.BaseUrl + "/content/intro.mp3");
+            Assert.True(Player.StepUntil(() => AudioOutput.Played.Count == 2, 1f / 60f, 600, 2));
+            Player.Reset();
+            try { Directory.Delete(dir, true); } catch (IOException) { }
+        }
     }
 }
