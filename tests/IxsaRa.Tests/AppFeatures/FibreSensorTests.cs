@@ -86,5 +86,30 @@ namespace IxsaRa.Tests.AppFeatures
             Assert.Equal(new[] { 0, 1 / 3f, 2 / 3f, 2 / 3f, 1 }, values); // the bend's value is shared by both intervals
             Assert.Equal(1 / 3f, indicator.GetComponent<Renderer>().material.GetColor("_Color").a, 4); // nearest point: 1 m
         }
+
+        [Fact]
+        public void AMessageWithMoreSamplesLaysTheControlPointsOutAgain()
+        {
+            using var host = new AppStartHost();
+            host.EnterHall();
+            using var sensor = new LoopbackSensor();
+            GameObject Point(float x) { var p = new GameObject("Point"); p.transform.position = new Vector3(x, 0, 0); return p; }
+            var pipe = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
+            OpenFeed(pipe, sensor, host);
+            pipe.SetActive(false);
+            var script = pipe.AddComponent<IntensityScript>();
+            script.control_point_gameobjects = new[] { Point(0), Point(2), Point(3) };
+            script.control_point_weight_per_interval = new[] { 1, 1 };
+            script.Indicator = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+            pipe.SetActive(true);
+            Frames(1);
+            var material = pipe.GetComponent<Renderer>().material;
+
+            sensor.Send("10,20,30,40");
+            Assert.True(host.Until(() => material.GetInt("numberOfControlPoints") == 5));
+            sensor.Send("10,20,30,40,50,60");
+            Assert.True(host.Until(() => material.GetInt("numberOfControlPoints") == 7));
+            Assert.Equal(7, material.GetFloatArray("intensities").Length);
+        }
     }
 }
