@@ -52,6 +52,16 @@ namespace IxsaRa.Tests.AppFeatures
         }
 
         [Fact]
+        public void HalfReverseSetsTheStelleinheitHalfwayToFullReverse()
+        {
+            VarioDriveController controller = BuildDrive(out _, out _);
+            Player.Step(0.02f);
+            controller.SetNormalizedDrivingVelocity(-0.5f);
+            Player.Step(0.02f);
+            Assert.Equal((0.5454546f + 1f) / 2f, controller.stelleinheit, 4);
+        }
+
+        [Fact]
         public void SlowDrivingSnapsToNeutral()
         {
             VarioDriveController controller = BuildDrive(out _, out _);
