@@ -101,6 +101,17 @@ namespace IxsaRa.Tests.AppFeatures
             Assert.Equal(new[] { true }, modes);
         }
 
+        [Fact]
+        public void TheLabelToggleSwitchesHiddenLabelsBackOn()
+        {
+            using var host = new AppStartHost();
+            host.EnterHall();
+            var labels = LabelAnnotationsManager.instance;
+            labels.SetVisibilityState(AnnotationsManager.VisibilityState.Off);
+            labels.ChangeVisibilityState(); // the instruction panel's label button
+            Assert.Equal(AnnotationsManager.VisibilityState.On, labels.GetVisibilityState());
+        }
+
         static T Add<T>(AppStartHost host, string kind, T item) where T : class
         {
             T added = null;
