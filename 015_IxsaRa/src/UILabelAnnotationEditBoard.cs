@@ -143,6 +143,28 @@ public class UILabelAnnotationEditBoard : UIAnnotationEditBoard {
 
         if (editBoardScipt.visibilityRange)
         {
+            UnityAction<bool> rangeToggleChanged = Value =>
+            {
+                // if toggle-value has changed to true
+                if (Value == true)
+                {
+                    // The first active toggle decides the range, not necessarily the
+                    // toggle that just changed.
+                    if (editBoardScipt.visibilityRange.GetFirstActiveToggle() != null)
+                    {
+                        Range<float> newRange = editBoardScipt.visibilityRange.GetFirstActiveToggle().GetComponent<UIToggleRange>().range;
+                        //Save new range to networkProperty visibilityRange
+                        uiAnnotation.SetVisibilityRange(newRange);
+
+                        //apply display-text of new visibility-range-setting
+                        editBoardScipt.visibilityRangeText.SetText("Visibility Range: [" + newRange.min.ToString() + ", " + newRange.max.ToString() + "]");
+                    
+                        //save new range as default setting for new annotations
+                        annotationEditor.UpdateAnnotationJson();
+                        LabelAnnotationsManager.instance.SetLatestVisibilityRange(newRange);
+                    }                            
+                }
+            };
             editBoardScipt.visibilityRangeText.ready.AddListener(() =>
             {
                 Range<float> range = uiAnnotation.GetVisibilityRange();
@@ -166,32 +188,11 @@ public class UILabelAnnotationEditBoard : UIAnnotationEditBoard {
                 //Set DisplayText beside toggle-group to visibility-range setting in json-file
                 editBoardScipt.visibilityRangeText.SetText("Visibility Range: [" + range.min.ToString() + ", " + range.max.ToString() + "]");
 
-                // These listeners are added inside ready, so each ready call adds another set of
-                // listeners to the toggles.
+                // A listener left by an earlier ready call is removed first, so each toggle keeps one.
                 for (int i = 0; i < toggles.Count; i++)
                 {
-                    toggles[i].onValueChanged.AddListener(Value =>
-                    {
-                        // if toggle-value has changed to true
-                        if (Value == true)
-                        {
-                            // The first active toggle decides the range, not necessarily the
-                            // toggle that just changed.
-                            if (editBoardScipt.visibilityRange.GetFirstActiveToggle() != null)
-                            {
-                                Range<float> newRange = editBoardScipt.visibilityRange.GetFirstActiveToggle().GetComponent<UIToggleRange>().range;
-                                //Save new range to networkProperty visibilityRange
-                                uiAnnotation.SetVisibilityRange(newRange);
-
-                                //apply display-text of new visibility-range-setting
-                                editBoardScipt.visibilityRangeText.SetText("Visibility Range: [" + newRange.min.ToString() + ", " + newRange.max.ToString() + "]");
-                            
-                                //save new range as default setting for new annotations
-                                annotationEditor.UpdateAnnotationJson();
-                                LabelAnnotationsManager.instance.SetLatestVisibilityRange(newRange);
-                            }                            
-                        }
-                    });
+                    toggles[i].onValueChanged.RemoveListener(rangeToggleChanged);
+                    toggles[i].onValueChanged.AddListener(rangeToggleChanged);
                 }
             });
         }
