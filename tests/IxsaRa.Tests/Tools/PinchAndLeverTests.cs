@@ -48,6 +48,39 @@ namespace IxsaRa.Tests.Tools
         }
 
         [Fact]
+        public void AfterTheFingerLeavesTouchRangeTheTrackedHandDrivesThePointerAndItsRay()
+        {
+            Player.Reset();
+            try
+            {
+                var hands = new XRHandSubsystem();
+                XRGeneralSettings.Instance.Manager.activeLoader = new XRLoader().With(hands);
+                var touch = new GameObject("IndexTip").AddComponent<Futurus.RemoteInput.TouchRemoteInputSender>();
+                var pointer = new GameObject("RightHandPointer");
+                pointer.SetActive(false);
+                var line = pointer.AddComponent<LineRenderer>();
+                line.sharedMaterial = new Material((Shader)null) { color = Color.white };
+                var sender = pointer.AddComponent<Futurus.RemoteInput.ExampleRemoteInputSender>();
+                IxsaRa.Example.StartScene.Set(pointer.AddComponent<PinchDetector>(), "_touchSender", touch);
+                pointer.SetActive(true);
+                Player.Step(1f / 60f);
+
+                touch.inRange.Invoke(true);
+                touch.inRange.Invoke(false); // the fingertip leaves a touch panel
+                hands.rightHand.SetJointPose(XRHandJointID.Wrist, new Pose(new Vector3(0, 1, 0.2f), Quaternion.identity));
+                hands.rightHand.SetJointPose(XRHandJointID.ThumbTip, new Pose(new Vector3(0, 1, 0.4f), Quaternion.identity));
+                hands.rightHand.SetJointPose(XRHandJointID.IndexTip, new Pose(new Vector3(0.04f, 1, 0.4f), Quaternion.identity));
+                hands.RaiseUpdate(XRHandSubsystem.UpdateSuccessFlags.All); // tracked, not pinching
+                Player.Step(1f / 60f);
+                Assert.True(sender.enabled);
+                Assert.True(line.enabled);
+                Assert.Equal(new Vector3(0, 1, 0.2f), line.GetPosition(0)); // the ray starts at the wrist
+                Assert.Equal(new Vector3(0.02f, 1, 0.4f), line.GetPosition(1));
+            }
+            finally { Player.Reset(); }
+        }
+
+        [Fact]
         public void PressingOnALeverOpensItsPieMenuLockedAndPointingPicksASection()
         {
             using var rig = new ToolRig();
