@@ -37,6 +37,21 @@ namespace IxsaRa.Tests.AppModules
         }
 
         [Fact]
+        public void ReleasingAfterTheRayLeftAButtonRunsNoAction()
+        {
+            using var rig = new ToolRig();
+            var canvas = MenuManager.instance.GetComponentsInChildren<NetworkCanvas>(true).First(c => c.name.EndsWith("_ToolSelectionContextMenu"));
+            rig.Action("ContextMenuKey").Press(); rig.Step(2);
+            var measure = canvas.GetComponentsInChildren<NetworkButton>(true).Single(b => b.name.EndsWith("_2")).GetComponent<EventTrigger>();
+            measure.Invoke(EventTriggerType.PointerEnter, new PointerEventData(EventSystem.current));
+            measure.Invoke(EventTriggerType.PointerExit, new PointerEventData(EventSystem.current));
+            rig.Action("ContextMenuKey").Release(); rig.Step(2);
+
+            Assert.False(rig.Tool<MeasurementTool>().enabled);
+            Assert.False(canvas.gameObject.activeSelf);
+        }
+
+        [Fact]
         public void TheWheelStaysClosedWhileAnInputFieldHasFocus()
         {
             using var rig = new ToolRig();
