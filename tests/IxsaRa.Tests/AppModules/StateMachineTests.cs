@@ -47,5 +47,19 @@ namespace IxsaRa.Tests.AppModules
             press.Invoke(); // back in closed, the condition holds it there
             Assert.Same(closed, valve.GetCurrentState());
         }
+
+        [Fact]
+        public void ALocalTransitionFiresTheNewStatesActiveHooksOnce()
+        {
+            Connect("Client");
+            var valve = NetworkStatefulEntity.Create("Valve");
+            new State(valve, "Closed");
+            var open = new State(valve, "Open");
+            int active = 0;
+            open.onActive.AddListener(() => active++);
+
+            valve.Transition(open);
+            Assert.Equal(1, active);
+        }
     }
 }
