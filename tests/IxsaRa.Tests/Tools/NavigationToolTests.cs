@@ -54,6 +54,18 @@ namespace IxsaRa.Tests.Tools
             Assert.True(float.IsPositiveInfinity(pose.GetRemainingLivetime()));
         }
         [Fact]
+        public void ANewOnetimeInviteReplacesThePreviousPoseObject()
+        {
+            using var rig = new ToolRig();
+            var invites = NavigationInviteManager.instance;
+            int children = invites.transform.childCount;
+
+            invites.OnetimeNavigationInvite(Matrix4x4.identity);
+            invites.OnetimeNavigationInvite(Matrix4x4.Translate(Vector3.right));
+            rig.Step(2);
+            Assert.Equal(children + 1, invites.transform.childCount);
+        }
+        [Fact]
         public void TheSnappingMenuMovesThePlatformToTheSceneCentreAndResetsHome()
         {
             using var rig = new ToolRig();
