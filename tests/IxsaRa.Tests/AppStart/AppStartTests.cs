@@ -209,6 +209,22 @@ namespace IxsaRa.Tests.AppStart
         }
 
         [Fact]
+        public void ChoosingTheSceneAgainAfterAFailedSwitchLoadsItAgain()
+        {
+            using var host = new AppStartHost();
+            var s = host.Build();
+            Assert.True(host.Until(host.InLobby));
+            host.StartSessionInHall();
+            Assert.True(host.Until(host.SceneLoaded));
+            s.SceneManager.SetActiveSceneID("00000000-0000-0000-0000-000000000000"); // the hall is cleared, the request fails
+            Assert.True(host.Until(() => InfoDisplayManager.instance.LogLines.Any(l => l.StartsWith("Error getting scene configuration"))));
+            Assert.DoesNotContain(Object.FindObjectsOfType<Light>(), l => l.name == "Sun");
+
+            s.SceneManager.SetActiveSceneID(AppStartHost.HallId);
+            Assert.True(host.Until(() => host.SceneLoaded() && Object.FindObjectsOfType<Light>().Any(l => l.name == "Sun")));
+        }
+
+        [Fact]
         public void LeavingTheRoomReturnsToTheLobbyAndClearsTheScene()
         {
             using var host = new AppStartHost();
