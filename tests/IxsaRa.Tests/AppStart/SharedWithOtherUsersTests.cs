@@ -16,7 +16,7 @@ using Avatar = IxsaRa.People.Avatar;
 
 namespace IxsaRa.Tests.AppStart
 {
-    /// <summary>What the program creates in the room reaches a second user's client (issue 20).</summary>
+    /// <summary>What the program creates in the room reaches a second user's client.</summary>
     [Collection("Engine")]
     public class SharedWithOtherUsersTests
     {

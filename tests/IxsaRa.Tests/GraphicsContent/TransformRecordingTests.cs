@@ -24,7 +24,7 @@ namespace IxsaRa.Tests.GraphicsContent
             var objects = new List<GameObject> { arm };
 
             var record = new GameObject("Recorder").AddComponent<Record>();
-            record.Initialize("arm_issue6.rec", objects, 10);
+            record.Initialize("arm.rec", objects, 10);
             record.StartRecording();
             for (int i = 0; i < 40; i++)
             {
@@ -35,7 +35,7 @@ namespace IxsaRa.Tests.GraphicsContent
             record.StopRecording();
 
             // File: objects, frames, fps, then per object its name and frames of 44 bytes.
-            var reader = new BinaryReader(new MemoryStream(File.ReadAllBytes(Path.Combine(Application.streamingAssetsPath, "arm_issue6.rec"))));
+            var reader = new BinaryReader(new MemoryStream(File.ReadAllBytes(Path.Combine(Application.streamingAssetsPath, "arm.rec"))));
             Assert.Equal(1, reader.ReadInt32());
             int frames = reader.ReadInt32();
             Assert.Equal(10, reader.ReadInt32());
@@ -51,7 +51,7 @@ namespace IxsaRa.Tests.GraphicsContent
 
             arm.transform.localPosition = new Vector3(-3, -3, -3);
             var playback = new GameObject("Playback").AddComponent<Playback>();
-            playback.Initialize("arm_issue6.rec", objects);
+            playback.Initialize("arm.rec", objects);
             playback.Play();
             Assert.Equal(Playback.PlaybackMode.Play, playback.GetPlaybackMode());
             Assert.True(Player.StepUntil(playback.IsFinished, 0.05f));

@@ -21,7 +21,7 @@ namespace IxsaRa.Tests.VolumetricVideo
         static readonly float[] Positions = { 0, 0, 0, 1, 0, 0, 0, 1, 0, 1, 1, 0 };
         static readonly float[] Uvs = { 0, 0, 1, 0, 0, 1, 1, 1 };
 
-        static readonly string RecordingDir = Path.Combine(Resources.Root, "Issue7Video");
+        static readonly string RecordingDir = Path.Combine(Resources.Root, "RecordedVideo");
 
         public VolumetricVideoTests() { Player.Reset(); }
 
@@ -144,9 +144,9 @@ namespace IxsaRa.Tests.VolumetricVideo
             Directory.CreateDirectory(dir);
             File.WriteAllBytes(Path.Combine(dir, name + "_stream.bytes"), recording);
             File.WriteAllText(Path.Combine(dir, name + ".json"),
-                "{\"video_player_component_description\":{\"stream_file_resource_path\":\"Issue7Video/" + name + "_stream\",\"playback_framerate\":10.0,\"offset_in_seconds\":0.0}," +
-                "\"audio_player_component_description\":{\"stream_file_resource_path\":\"Issue7Video/" + name + "_audio\",\"offset_in_seconds\":0.0}}");
-            return "Issue7Video/" + name + ".json";
+                "{\"video_player_component_description\":{\"stream_file_resource_path\":\"RecordedVideo/" + name + "_stream\",\"playback_framerate\":10.0,\"offset_in_seconds\":0.0}," +
+                "\"audio_player_component_description\":{\"stream_file_resource_path\":\"RecordedVideo/" + name + "_audio\",\"offset_in_seconds\":0.0}}");
+            return "RecordedVideo/" + name + ".json";
         }
 
         static VolumetricVideoUpdater CreatePlayback(string jsonPath, out AudioSource audio, out MeshRenderer placeholder)
