@@ -356,7 +356,7 @@ namespace IxsaRa.GLoD
                                 int actualNodeId = collapsePair.Value;
                                 int triCount = 0;
                                 gLod.CollapseAndUpdate(actualNodeId, ref triCount);
-                                triangleCount -= (int)triCount;
+                                triangleCount -= triCount;
                                 // fitsMemory is true only if a mightCollapse entry was used; then
                                 // the frame no longer counts as refined.
                                 currentFrameRefined &= !fitsMemory;
@@ -622,8 +622,8 @@ namespace IxsaRa.GLoD
                         
                         gLoDObject.CollapseAndUpdate(toCollapseContainingNodeId, ref collapseTriangleCount);
                         currentFrameRefined = false;
-                        triangleCount -= (int)collapseTriangleCount;
-                        targetTriangleCount -= (int)collapseTriangleCount;
+                        triangleCount -= collapseTriangleCount;
+                        targetTriangleCount -= collapseTriangleCount;
                     }
                 }
             }
