@@ -194,7 +194,7 @@ namespace IxsaRa.ViewingSetupModule
             {
                 // Restores the field of view stored by SetFoV; this also writes it back to
                 // PlayerPrefs and needs camera 0 to exist already.
-                SetFoV((float)PlayerPrefs.GetFloat("FoV"));
+                SetFoV(PlayerPrefs.GetFloat("FoV"));
             }          
         }
 
