@@ -262,7 +262,7 @@ namespace IxsaRa.People
 
             handTrackingState = new NetworkProperty<int>(
                 val => ApplyHandTrackingState(val),
-                (int)0
+                0
             );
             AddProperty("handTrackingState", handTrackingState);
             
