@@ -826,7 +826,7 @@ namespace VALTEZA.VolumetricVideo
 
         static string _load_resource_JSON_text_file(string path, ref bool did_find_json_file)
         {
-            var json_file = Resources.Load<TextAsset>(path.Replace(".json", "")) as TextAsset;
+            var json_file = Resources.Load<TextAsset>(path.Replace(".json", ""));
             if(null != json_file)
             {
                 did_find_json_file = true;
@@ -1504,7 +1504,7 @@ namespace VALTEZA.VolumetricVideo
 
                     for(int i = 0; i < mesh_uvs.Length; i++)
                     {
-                        mesh_uvs[i] *= 1.0f/(float)m_current_texture_lod_scaling;
+                        mesh_uvs[i] *= 1.0f/m_current_texture_lod_scaling;
                     }
 
                     _uvBufferGPUWritable.SetData(mesh_uvs);
