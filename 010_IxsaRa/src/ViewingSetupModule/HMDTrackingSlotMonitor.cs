@@ -98,17 +98,17 @@ namespace IxsaRa.ViewingSetupModule
                 // timeStampList[0] exists.
                 RemoveOldMovementHistoryEntries(Time.time, ref timeStampList, ref positionHistoryList, ref rotationHistoryList);
 
-                float tmp = CalcTranslationJitterAverage();
-                float rmp = CalcRotationJitterAverage();
+                float transJitterAverage = CalcTranslationJitterAverage();
+                float rotJitterAverage = CalcRotationJitterAverage();
            
                 // ACTIVE needs both translation and rotation jitter above their active thresholds
                 // and STATIC needs both at or below the passive ones. Values between keep the
                 // current state, which gives hysteresis against flicker.
-                if (tmp > transJitterActiveStateThreshold && rmp > rotJitterActiveStateThreshold)
+                if (transJitterAverage > transJitterActiveStateThreshold && rotJitterAverage > rotJitterActiveStateThreshold)
                 {
                     SetActivityType(ActivityType.ACTIVE);
                 }
-                else if (tmp <= transJitterPassiveStateThreshold && rmp <= rotJitterPassiveStateThreshold)
+                else if (transJitterAverage <= transJitterPassiveStateThreshold && rotJitterAverage <= rotJitterPassiveStateThreshold)
                 {
                     SetActivityType(ActivityType.STATIC);
                 }
