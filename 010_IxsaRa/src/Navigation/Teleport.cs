@@ -61,7 +61,7 @@ namespace IxsaRa.Navigation
       // Init network line renderer
       {
         var lrPrefab = Resources.Load("Prefabs/NetworkLineRenderer", typeof(GameObject)) as GameObject;
-        var go = Instantiate(lrPrefab) as GameObject;
+        var go = Instantiate(lrPrefab);
         go.name += "_Teleport_LineRenderer";
         go.transform.SetParent(transform, false);
 
@@ -75,7 +75,7 @@ namespace IxsaRa.Navigation
       // Init network geometry primitive
       {
         var ngpPrefab = Resources.Load("Prefabs/NetworkGeometryPrimitive", typeof(GameObject)) as GameObject;
-        var go = Instantiate(ngpPrefab) as GameObject;
+        var go = Instantiate(ngpPrefab);
         go.name += "_Teleport_IntersectionPoint";
         go.transform.SetParent(transform, false);
 
@@ -90,7 +90,7 @@ namespace IxsaRa.Navigation
       // Init network geometry prefab (for target pose visualization)
       {
         var ngpPrefab = Resources.Load("Prefabs/NetworkGeometryPrefab", typeof(GameObject)) as GameObject;
-        var go = Instantiate(ngpPrefab) as GameObject;
+        var go = Instantiate(ngpPrefab);
         go.name += "_Teleport_PosePreview";
 
         avatarPreviewNGP = go.GetComponent<NetworkGeometryPrefab>();
