@@ -47,7 +47,7 @@ namespace TelneMex
         /// </summary>
         public static NetworkObject AddNetworkObjectComponent<T>(GameObject go, NetworkRegistrationMode registrationMode, PersistenceLevel persistenceLevel, string networkName, INetworkConnection connection = null) where T : NetworkObject {
             SetInitializationOptions(connection, 0, registrationMode, persistenceLevel, networkName);
-            NetworkObject ret = (NetworkObject)go.AddComponent<T>(); // may not be default NetworkObject
+            NetworkObject ret = go.AddComponent<T>(); // may not be default NetworkObject
             ClearInitializationOptions();
             return ret;
         }
