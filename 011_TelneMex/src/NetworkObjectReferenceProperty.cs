@@ -46,7 +46,7 @@ namespace TelneMex
             value = v;
             // Caches the id so a later check can tell when the same object has been given a new
             // id.
-            valueId = (uint)(v ? v.id : 0);
+            valueId = v ? v.id : 0;
             updated = true;
         }
 
