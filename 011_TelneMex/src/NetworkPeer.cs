@@ -161,8 +161,8 @@ namespace TelneMex
         }
         private void OnPeerStatusChange(Peer peer, PeerStatus status) {
             // Changes from peers that were never seen joining are ignored.
-            if(statusDict.ContainsKey((int)peer.clientId.Get())) {
-                statusDict[(int)peer.clientId.Get()].status = status;
+            if(statusDict.ContainsKey(peer.clientId.Get())) {
+                statusDict[peer.clientId.Get()].status = status;
                 changed = true;
             }
         }
