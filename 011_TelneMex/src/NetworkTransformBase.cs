@@ -277,7 +277,7 @@ namespace TelneMex {
 			writer.WriteVector3Long(quantScale);
 			lastScale = quantScale;
 
-			Compression.CompressVarUInt(writer, (uint)parentIdToSet);
+			Compression.CompressVarUInt(writer, parentIdToSet);
 		}
 
 		// This is meant to process data received back from the server. However, we should not be processing our own data
@@ -326,7 +326,7 @@ namespace TelneMex {
 
 				position = Compression.ScaleToFloat(vecLong, positionPrecision / (highPrecision ? highPrecisionFactor : 1f));
 			} else {
-				position = (Vector3)Compression.ScaleToFloat(lastPos, positionPrecision / (highPrecision ? highPrecisionFactor : 1f));
+				position = Compression.ScaleToFloat(lastPos, positionPrecision / (highPrecision ? highPrecisionFactor : 1f));
 			}
 			
 			Quaternion rotation;
