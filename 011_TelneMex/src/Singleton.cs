@@ -30,8 +30,7 @@ namespace TelneMex {
 
         protected virtual void Awake() {
             if (_instance == null) {
-                var instance = this as T;
-                _instance = instance;
+                _instance = this as T;
 
                 Initialize();
             } else if (_instance != this) {
