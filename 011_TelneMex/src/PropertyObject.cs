@@ -372,8 +372,7 @@ public class PropertyObject : MonoBehaviour, IFixture {
             // Children linked from an ancestor or kept local are not saved, and neither is
             // anything beneath them.
             if (no != null && no.registrationMode != NetworkRegistrationMode.LinkFromAncestor && no.registrationMode != NetworkRegistrationMode.LocalOnly) {
-                JObject json = no.ToJson(depth);
-                defs.Add(json);
+                defs.Add(no.ToJson(depth));
             }
         }
     }
