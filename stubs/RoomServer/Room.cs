@@ -243,8 +243,7 @@ namespace IxsaRa.RoomServer
             }
             if (id == 0) throw new InvalidOperationException("register without id");
             objects[id] = o;
-            byte[] register = RegisterFrame(o);
-            ToOthers(sender, register);
+            ToOthers(sender, RegisterFrame(o));
         }
 
         void HandleLock(ClientConnection sender, uint id)
