@@ -116,13 +116,13 @@ namespace TelneMex
         /// </summary>
         public static List<string> GetUnresolvedReferences()
         {
-            List<string> tmp = new List<string>();
+            List<string> unresolvedNames = new List<string>();
             foreach (KeyValuePair<string, UnityEvent<IFixture>> pair in onAvailable)
             {
                 string name = pair.Key;
-                if (!inventory.ContainsKey(name)) tmp.Add(name);
+                if (!inventory.ContainsKey(name)) unresolvedNames.Add(name);
             }
-            return tmp;
+            return unresolvedNames;
         }
 
         static void addUnresolved(string name, StackTrace stack)
