@@ -24,11 +24,11 @@ public class CreateDragHandle : MonoBehaviour
         // generate drag link if drag manager is present
         DragHandle dh = ObjectDraggingManager.instance.AddDragHandle(gameObject, networkName: this.name + namePostfix);
 
-        IxsaRaRayInteractable vr4iw = ObjectDraggingManager.instance.AddIxsaRaRayInteractable(gameObject);
+        IxsaRaRayInteractable rayInteractable = ObjectDraggingManager.instance.AddIxsaRaRayInteractable(gameObject);
 
         // connect drag link and rayInteractable
-        vr4iw.draggingStartStopEvent.AddListener(dh.OnDraggingStartStopEvent);
-        ObjectDraggingManager.instance.AddDragTrigger(gameObject, vr4iw);
+        rayInteractable.draggingStartStopEvent.AddListener(dh.OnDraggingStartStopEvent);
+        ObjectDraggingManager.instance.AddDragTrigger(gameObject, rayInteractable);
 
         if (CameraRaycastObjectRegistration.instance == null)
             return;
