@@ -30,7 +30,7 @@ public class FlashlightTool : ToolBaseClass
         if (networkLight == null)
         {
             // Loaded from Resources as "NetworkLight"; the setters below need it to exist.
-            var lg = (GameObject)Instantiate(Resources.Load("NetworkLight", typeof(GameObject))) as GameObject;
+            var lg = (GameObject)Instantiate(Resources.Load("NetworkLight", typeof(GameObject)));
             lg.transform.SetParent(this.transform, false);
             networkLight = lg.GetComponent<NetworkLight>();
         }
