@@ -42,22 +42,22 @@ public class CreateAnnotationToolBindingsHMD : MonoBehaviour
             return;
 
         //Enable
-        if (inputAdapter.GetValue(0) >= 0.2f && inputAdapter.GetValueLF(0) < 0.2f)
+        if (inputAdapter.GetValue(InputEnums.InputAdapterActionID.Trigger) >= 0.2f && inputAdapter.GetValueLF(InputEnums.InputAdapterActionID.Trigger) < 0.2f)
         {
             tool.Enable(true);
         }
-        if (inputAdapter.GetValue(0) < 0.2f && inputAdapter.GetValueLF(0) >= 0.2f)
+        if (inputAdapter.GetValue(InputEnums.InputAdapterActionID.Trigger) < 0.2f && inputAdapter.GetValueLF(InputEnums.InputAdapterActionID.Trigger) >= 0.2f)
         {
             StartCoroutine("FalseEnable");
         }
 
         //Input is true
-        if (inputAdapter.GetValue(0) >= 1f && inputAdapter.GetValueLF(0) < 1f)
+        if (inputAdapter.GetValue(InputEnums.InputAdapterActionID.Trigger) >= 1f && inputAdapter.GetValueLF(InputEnums.InputAdapterActionID.Trigger) < 1f)
         {
             click = ClickState.on;
             StartStopAction(true);
         }
-        else if (inputAdapter.GetValue(0) >= 1f)
+        else if (inputAdapter.GetValue(InputEnums.InputAdapterActionID.Trigger) >= 1f)
         {
             UpdateRay();
             if (click == ClickState.on)
@@ -75,7 +75,7 @@ public class CreateAnnotationToolBindingsHMD : MonoBehaviour
                 UpdateAnnotationPosition();
             }
         }
-        else if (inputAdapter.GetValue(0) >= 0.2f)
+        else if (inputAdapter.GetValue(InputEnums.InputAdapterActionID.Trigger) >= 0.2f)
         {
             UpdateRay();
             click = ClickState.off;
@@ -88,7 +88,7 @@ public class CreateAnnotationToolBindingsHMD : MonoBehaviour
         }
 
         //Input is false   
-        if (inputAdapter.GetValue(0) < 1f && inputAdapter.GetValueLF(0) >= 1f)
+        if (inputAdapter.GetValue(InputEnums.InputAdapterActionID.Trigger) < 1f && inputAdapter.GetValueLF(InputEnums.InputAdapterActionID.Trigger) >= 1f)
         {
             StartStopAction(false);
             tool.EndCreateAnnotation();
