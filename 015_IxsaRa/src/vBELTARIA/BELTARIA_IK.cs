@@ -157,8 +157,7 @@ namespace vBELTARIA
         /// </summary>
         float SwingArm(Vector3 targetPosition)
         {
-            float result = Vector3.SignedAngle(new Vector3(targetPosition.x, 0, targetPosition.z) - new Vector3(P0.transform.position.x, 0, P0.transform.position.z), P0.transform.parent.right * xDirectionArm, P0.transform.parent.up) * -xDirectionArm;
-            return result;
+            return Vector3.SignedAngle(new Vector3(targetPosition.x, 0, targetPosition.z) - new Vector3(P0.transform.position.x, 0, P0.transform.position.z), P0.transform.parent.right * xDirectionArm, P0.transform.parent.up) * -xDirectionArm;
         }
     }
 }
