@@ -544,8 +544,7 @@ public class HighlightSystem : NetworkObject
         {
             if (go.GetComponent<MeshRenderer>())
             {
-                var os = GetObjectStruct(go);
-                var o = (ObjectStruct)os;
+                var o = (ObjectStruct)GetObjectStruct(go);
                 go.GetComponent<MeshRenderer>().material = o.material;
                 objectStructs.Remove(o);
             }
