@@ -204,8 +204,8 @@ namespace IxsaRa
         public void JoinRoomAndStartSession(RoomDescription rd)
         {            
             // The token is appended as the only query parameter, so rd.url must not already
-            // contain one. The cast throws if the database is not AuthorizedDatabaseAccess.
-            networkConnection.GetComponent<NetworkConnection>().serverAddress = rd.url + "?token=" + ((AuthorizedDatabaseAccess)ApplicationManager.instance.database).GetAccessToken();
+            // contain one.
+            networkConnection.GetComponent<NetworkConnection>().serverAddress = rd.url + "?token=" + ApplicationManager.instance.database.GetAccessToken();
             Debug.Log("Join room " +rd.title+" | "+ rd.url);
             ApplicationManager.instance.SetSessionState(ApplicationManager.SessionState.SCENE);
         }
@@ -214,7 +214,7 @@ namespace IxsaRa
         {
             // Local time as year-month-day, then hour-minute, then seconds. User "u" gets
             // "Session-u-yyyyMMdd-HHmm-ss".
-            return "Session-" + ((AuthorizedDatabaseAccess)UserManager.instance.database).userData.username + "-" + DateTime.Now.ToString("yyyyMMdd-HHmm-ss"); // HH = 24 h, hh = 12 h
+            return "Session-" + UserManager.instance.database.userData.username + "-" + DateTime.Now.ToString("yyyyMMdd-HHmm-ss"); // HH = 24 h, hh = 12 h
         }
 
         public void GetSceneListForActiveRoom(Action<List<SceneReference>> callback)
