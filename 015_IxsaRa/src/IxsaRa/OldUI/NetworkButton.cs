@@ -74,7 +74,7 @@ namespace IxsaRa.OldUI
 
 			ApplyColor(menuStyle.itemNormalColor);
 
-			SetFont((menuStyle.font as TMP_FontAsset));
+			SetFont(menuStyle.font);
 			SetFontColor(menuStyle.itemFontColor);
 		}
 
