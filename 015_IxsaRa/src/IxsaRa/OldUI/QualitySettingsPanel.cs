@@ -309,8 +309,8 @@ namespace IxsaRa.OldUI
 				{
 					info += $"\nLoading: {NexusLoaderManager.instance.traverser.loading}";
 					// Bytes are divided by 1024², so 5,242,880 bytes shows as 5 MB.
-					info += $"\nTotal MB Selected Traverser: {(float)NexusLoaderManager.instance.traverser.totalBytesSelectedTraverser / (Mathf.Pow(1024f, 2f))}";
-					info += $"\nTotal MB Used Traverser: {(float)NexusLoaderManager.instance.traverser.totalBytesUsedTraverser / (Mathf.Pow(1024f, 2f))}";
+					info += $"\nTotal MB Selected Traverser: {NexusLoaderManager.instance.traverser.totalBytesSelectedTraverser / (Mathf.Pow(1024f, 2f))}";
+					info += $"\nTotal MB Used Traverser: {NexusLoaderManager.instance.traverser.totalBytesUsedTraverser / (Mathf.Pow(1024f, 2f))}";
 					info += $"\nTotal Triangles Rendered: {NexusLoaderManager.instance.traverser.totalTrianglesRendered}";
 					info += $"\nNon Linear Error Base: {NexusLoaderManager.instance.traverser.cfg.nonLinearErrorBase}";
 				}
@@ -394,7 +394,7 @@ namespace IxsaRa.OldUI
 				// place of 0. The inverse of this is done when the panel is set up.
 				if (value == 0)
 				{
-					GLoDLoaderManager.instance.SetTriangleBudget((uint)GLoDLoaderManager.instance.maxTriangleBudget, true);
+					GLoDLoaderManager.instance.SetTriangleBudget(GLoDLoaderManager.instance.maxTriangleBudget, true);
 				}
 				else
 				{
