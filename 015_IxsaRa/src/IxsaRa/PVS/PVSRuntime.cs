@@ -572,7 +572,7 @@ namespace IxsaRa.PVS
                     {
 
                         // now visit CKDTree to find the node
-                        KDTree.Node nextNode = cKDTreeDict[(int)cell.cKDTreeId].SearchNode(localCameraPos);
+                        KDTree.Node nextNode = cKDTreeDict[cell.cKDTreeId].SearchNode(localCameraPos);
                         onEnterKDTreeNode.Invoke(nextNode);
 
                         return nextNode;
