@@ -76,7 +76,7 @@ namespace IxsaRa.Utility
             }
             if (statsUpdate)
             {
-                framesPerSecond = Mathf.FloorToInt(((float)totalFrames) * 1000.0f / graphTimeLimit);
+                framesPerSecond = Mathf.FloorToInt(totalFrames * 1000.0f / graphTimeLimit);
                 fpsUpdateEvent.Invoke(framesPerSecond);
                 maxFrameTimeUpdateEvent.Invoke(maxFrameTime);
                 maxFrameTime = 0;
