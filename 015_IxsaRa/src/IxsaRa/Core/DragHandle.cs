@@ -509,8 +509,7 @@ namespace IxsaRa.Core {
         }
 
         private NetworkObject GetInitialParent() {
-            NetworkObject o = initialParent.Get();
-            return o;
+            return initialParent.Get();
         }
 
         public void SaveInitialTransformAndParent() {
