@@ -69,16 +69,14 @@ namespace IxsaRa.OldUI
                 {
                     if (buttonsAndPanels.Count > 0)
                     {
-                        GameObject gameObject = tabButtonsList[0];
-                        SelectTab(gameObject);
+                        SelectTab(tabButtonsList[0]);
                     }
                 }
                 else
                 {
                     // When the preset activeTab is not in the list, IndexOf returns -1 and this
                     // indexing throws.
-                    GameObject gameObject = tabButtonsList[buttonsAndPanels.Values.ToList().IndexOf(activeTab)];
-                    SelectTab(gameObject);
+                    SelectTab(tabButtonsList[buttonsAndPanels.Values.ToList().IndexOf(activeTab)]);
                 }
             }
         }
