@@ -28,9 +28,7 @@ namespace IxsaRa.PVS
             {
                 object obj = bf.Deserialize(ms);
 
-                KDTree tree = obj as KDTree;
-
-                return tree;
+                return obj as KDTree;
             }
         }
 
@@ -53,9 +51,7 @@ namespace IxsaRa.PVS
             {
                 object obj = bf.Deserialize(ms);
 
-                CKDTree tree = obj as CKDTree;
-
-                return tree;
+                return obj as CKDTree;
             }
         }
 
@@ -78,9 +74,7 @@ namespace IxsaRa.PVS
             {
                 object obj = bf.Deserialize(ms);
 
-                Dictionary<long, List<ushort>> tree = obj as Dictionary<long, List<ushort>>;
-
-                return tree;
+                return obj as Dictionary<long, List<ushort>>;
             }
         }
     }
