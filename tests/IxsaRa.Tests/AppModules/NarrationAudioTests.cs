@@ -12,16 +12,22 @@ namespace IxsaRa.Tests.AppModules
     [Collection("Engine")]
     public class NarrationAudioTests
     {
-        [Fact]
-        public void NarrationIsDownloadedOncePlayedFadedOutAndItsVolumeSaved()
+        /// <summary>A backend serving one narration file, and the player's data folder, in a fresh temporary folder.</summary>
+        static BackendServer NarrationBackend(out string dir)
         {
             Player.Reset();
-            string dir = Path.Combine(Path.GetTempPath(), "ixsara-audio-" + Guid.NewGuid().ToString("N"));
+            dir = Path.Combine(Path.GetTempPath(), "ixsara-audio-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(dir, "content"));
             File.WriteAllBytes(Path.Combine(dir, "content", "intro.mp3"), new byte[] { 0xFF, 0xFB, 0x90, 0x00 });
             File.WriteAllText(Path.Combine(dir, "settings.json"), "{\"users\":[],\"contentDir\":\".\"}");
             Application.DataRoot = Path.Combine(dir, "player");
-            var backend = BackendServer.Start(0, Path.Combine(dir, "settings.json"));
+            return BackendServer.Start(0, Path.Combine(dir, "settings.json"));
+        }
+
+        [Fact]
+        public void NarrationIsDownloadedOncePlayedFadedOutAndItsVolumeSaved()
+        {
+            var backend = NarrationBackend(out string dir);
             string url = backend.BaseUrl + "/content/intro.mp3";
 
             var go = new GameObject("AudioContent");
@@ -60,13 +66,7 @@ namespace IxsaRa.Tests.AppModules
         [Fact]
         public void TheSameNarrationRequestedTwiceWhileLoadingPlaysTwice()
         {
-            Player.Reset();
-            string dir = Path.Combine(Path.GetTempPath(), "ixsara-audio-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(dir, "content"));
-            File.WriteAllBytes(Path.Combine(dir, "content", "intro.mp3"), new byte[] { 0xFF, 0xFB, 0x90, 0x00 });
-            File.WriteAllText(Path.Combine(dir, "settings.json"), "{\"users\":[],\"contentDir\":\".\"}");
-            Application.DataRoot = Path.Combine(dir, "player");
-            using var backend = BackendServer.Start(0, Path.Combine(dir, "settings.json"));
+            using var backend = NarrationBackend(out string dir);
             var go = new GameObject("AudioContent");
             go.AddComponent<AudioSource>();
             var audio = go.AddComponent<AudioContentManager>();

@@ -195,7 +195,7 @@ namespace IxsaRa.Tests.AppStart
         }
 
         [Fact]
-        public void AnUnknownSceneIdIsReportedAndEndsTheLoad()
+        public void AnUnknownSceneIdIsReportedAndEndsTheLoadAndTheSceneCanBeChosenAgain()
         {
             using var host = new AppStartHost();
             var s = host.Build();
@@ -203,21 +203,9 @@ namespace IxsaRa.Tests.AppStart
             host.StartSessionInHall();
             Assert.True(host.Until(host.SceneLoaded));
 
-            s.SceneManager.SetActiveSceneID("00000000-0000-0000-0000-000000000000");
-            Assert.True(host.Until(() => InfoDisplayManager.instance.LogLines.Any(l => l.StartsWith("Error getting scene configuration"))));
-            Assert.True(host.Until(() => s.SceneManager.IsSceneLoaded && !s.SceneManager.GetSceneInitInProgressFlag()));
-        }
-
-        [Fact]
-        public void ChoosingTheSceneAgainAfterAFailedSwitchLoadsItAgain()
-        {
-            using var host = new AppStartHost();
-            var s = host.Build();
-            Assert.True(host.Until(host.InLobby));
-            host.StartSessionInHall();
-            Assert.True(host.Until(host.SceneLoaded));
             s.SceneManager.SetActiveSceneID("00000000-0000-0000-0000-000000000000"); // the hall is cleared, the request fails
             Assert.True(host.Until(() => InfoDisplayManager.instance.LogLines.Any(l => l.StartsWith("Error getting scene configuration"))));
+            Assert.True(host.Until(() => s.SceneManager.IsSceneLoaded && !s.SceneManager.GetSceneInitInProgressFlag()));
             Assert.DoesNotContain(Object.FindObjectsOfType<Light>(), l => l.name == "Sun");
 
             s.SceneManager.SetActiveSceneID(AppStartHost.HallId);
