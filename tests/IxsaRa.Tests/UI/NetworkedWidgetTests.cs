@@ -151,7 +151,10 @@ namespace IxsaRa.Tests.UI
             sliderA.SetValue(7);
             dropA.SetOptions(new List<string> { "Low", "High" });
             dropA.GetComponent<TMP_Dropdown>().value = 1;
-            inputA.GetComponentInChildren<TMP_InputField>().text = "Ada";
+            // The user selects the field before typing, which claims it whoever linked it first.
+            var field = inputA.GetComponentInChildren<TMP_InputField>();
+            field.OnSelect(null);
+            field.text = "Ada";
             Assert.True(Pump(() => sliderB.GetValue() == 7 && dropB.GetValue() == "High" && inputB.GetText() == "Ada"));
             Assert.Equal(10, sliderB.GetSlider().maxValue);
             Assert.Equal(7, sliderB.GetSlider().value);
