@@ -139,11 +139,12 @@ namespace IxsaRa.AsyncTextures
             int reqHRight = resolutionRight.height;
 
             for (int i = 0; i < pageCount; i++) {
-                // Both tiles are committed here, so a true result leaves the pair reserved in that
-                // page.
+                // Both tiles are committed to see whether the pair fits, then freed again.
                 var tileLeft = currentTexturePages[i].Allocate(reqWLeft, reqHLeft, true);
                 if (tileLeft != null) {
                     var tileRight = currentTexturePages[i].Allocate(reqWRight, reqHRight, true);
+                    if (tileRight != null) currentTexturePages[i].Free(tileRight);
+                    currentTexturePages[i].Free(tileLeft);
                     if (tileRight != null) {
                         return true;
                     }

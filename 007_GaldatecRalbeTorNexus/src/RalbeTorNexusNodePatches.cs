@@ -181,10 +181,19 @@ namespace Galdatec.RalbeTorNexus
                     mesh.SetVertexBufferData(nexusNode.vertexbuffer, 0, 0, (int)nexusNode.cpuGeometrySizeBytes - num_indices*2, 0, fastMeshSetting);
                     nexusNode.gpuGeometrySizeBytes = nexusNode.cpuGeometrySizeBytes;
                 }
+                else
+                {
+                    // float positions, then float normals, float uvs or byte colors where the node uses them
+                    var memLayout = new List<VertexAttributeDescriptor> { new VertexAttributeDescriptor(VertexAttribute.Position, VertexAttributeFormat.Float32, 3) };
+                    if (useNormals) memLayout.Add(new VertexAttributeDescriptor(VertexAttribute.Normal, VertexAttributeFormat.Float32, 3));
+                    if (nexusNode.hasTexture) memLayout.Add(new VertexAttributeDescriptor(VertexAttribute.TexCoord0, VertexAttributeFormat.Float32, 2));
+                    else if (nexusNode.hasColors) memLayout.Add(new VertexAttributeDescriptor(VertexAttribute.Color, VertexAttributeFormat.UNorm8, 4));
+                    mesh.SetVertexBufferParams(nexusNode.num_vertices, memLayout.ToArray());
+                    mesh.SetVertexBufferData(nexusNode.vertexbuffer, 0, 0, (int)nexusNode.cpuGeometrySizeBytes - num_indices*2, 0, fastMeshSetting);
+                    nexusNode.gpuGeometrySizeBytes = nexusNode.cpuGeometrySizeBytes;
+                }
             }
             
-            // When interleaved is set but no interleaved branch matches, no vertex buffer is
-            // configured at all, yet indices are still uploaded below.
             if (!interleaved)
             {
                 // Shadow-only rendering needs positions alone, so this is checked before any
@@ -286,6 +295,16 @@ namespace Galdatec.RalbeTorNexus
                     nexusNode.gpuGeometrySizeBytes = (ulong)(nexusNode.num_vertices * 3 * 4); // 12 // 12-bytes float 3
                     nexusNode.gpuGeometrySizeBytes += (ulong)(nexusNode.num_vertices * 3 * 4); // 12 // 12-bytes float 3
                     nexusNode.gpuGeometrySizeBytes += (ulong)(nexusNode.num_vertices * 4); // 4 // 1-byte uint8 4
+                }
+                else
+                {
+                    // float positions, and float normals where the node uses them
+                    var memLayout = new List<VertexAttributeDescriptor> { new VertexAttributeDescriptor(VertexAttribute.Position, VertexAttributeFormat.Float32, 3) };
+                    if (useNormals) memLayout.Add(new VertexAttributeDescriptor(VertexAttribute.Normal, VertexAttributeFormat.Float32, 3, 1));
+                    mesh.SetVertexBufferParams(nexusNode.num_vertices, memLayout.ToArray());
+                    mesh.SetVertexBufferData(nexusNode.vbo_postions, 0, 0, nexusNode.num_vertices * 3, 0, fastMeshSetting);
+                    if (useNormals) mesh.SetVertexBufferData(nexusNode.vbo_normals, 0, 0, nexusNode.num_vertices * 3, 1, fastMeshSetting);
+                    nexusNode.gpuGeometrySizeBytes = (ulong)(nexusNode.num_vertices * 3 * 4 * (useNormals ? 2 : 1)); // 12 or 24 // 12-bytes float 3 each
                 }
             }
 

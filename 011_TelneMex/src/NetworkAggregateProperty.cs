@@ -83,10 +83,8 @@ public class NetworkAggregateProperty<T> : SettableNetworkProperty<T> {
     /// Set the value from a string.
     /// Parsing it is up to the serializer.
     public override void SetFromString(string v) {
-        // Marks the own contribution dirty, yet the parsed value goes to the aggregate and to
-        // setter, not to ownValue.
         updated = true;
-        SetValue(serializer.FromString(v));
+        Set(serializer.FromString(v));
     }
 
     /// Get the value as a string.

@@ -94,10 +94,8 @@ namespace TelneMex
         /// (this is a convenience method, to be used for example for binding the value
         /// to a UI input element.
         public override void SetFromString(string v) {
-            // This flag is cleared again by SetValue, so a string set this way is not marked for
-            // sending.
             updated = true;
-            SetValue(serializer.FromString(v));
+            Set(serializer.FromString(v));
         }
 
         /// <summary>

@@ -4,7 +4,7 @@ namespace TelneMex
 {
 
     /// <summary>
-    /// Size of a GameObject, with the scale also driven by the same Vector2.
+    /// Size of a GameObject: a RectTransform takes it as its size, any other object as its scale.
     /// </summary>
     public class NetworkRectDimension : ChangeDetectingNetworkProperty<Vector2>
     {
@@ -25,8 +25,9 @@ namespace TelneMex
             // Setting Scale is for the local dimensions (text always has scale 1, for instance). 
             //   But also, less obviously, the scale cascades through scene hierarchy
             
-            // Set localscale from the Vector2, keeping the original z
-            go.transform.localScale = new Vector3(t.x, t.y, go.transform.localScale.z);
+            // Without a RectTransform, set localscale from the Vector2, keeping the original z
+            if (go.GetComponent<RectTransform>() == null)
+                go.transform.localScale = new Vector3(t.x, t.y, go.transform.localScale.z);
             if (go.GetComponent<RectTransform>() != null)
             {
                 go.GetComponent<RectTransform>().sizeDelta = value;

@@ -58,7 +58,7 @@ public class FlashlightTool : ToolBaseClass
 
         var cullingLayers = new List<string>();
         cullingLayers.Add("Avatars");
-        // The culling mask is replaced by this list, which holds only "Avatars".
+        // The layers of this list, only "Avatars", are left out of the light's culling mask.
         SetCullingMask(cullingLayers);
 
         scaleLF = transform.lossyScale.x;

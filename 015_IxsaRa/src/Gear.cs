@@ -19,6 +19,7 @@ public class Gear : MonoBehaviour
     [SerializeField]
     private int teeth;
 
+    [SerializeField]
     private GameObject radiusPointGameObject;
     private List<GearConnection> connectedGears;
     private List<AxisConnection> connectedAxis;

@@ -20,7 +20,7 @@ namespace IxsaRa.Navigation
         /// <summary>
         /// Used directly as seconds per sample in SampleParabolaPoint.
         /// </summary>
-        public float parabolaSamplingTimeStep = 10.0f;
+        public float parabolaSamplingTimeStep = 0.05f;
         public int parabolaMaxSegmentCount = 35;
 
 

@@ -43,6 +43,17 @@ namespace IxsaRa.Tests.GraphicsContent
         }
 
         [Fact]
+        public void CheckingWhetherAPairFitsReservesNothing()
+        {
+            var pool = TexturePoolingManager.instance;
+            pool.Initialize(1024, 1);
+            long half = (long)(512 * 512 * 5.32), whole = (long)(1024 * 1024 * 5.32);
+            Assert.False(pool.CanAllocate(half, whole)); // the left one fits, the right one not
+            Assert.True(pool.CanAllocate(half, half));
+            Assert.NotNull(pool.Allocate(1024, 1024));
+        }
+
+        [Fact]
         public void FullPageSpillsToNextPageAndFreedQuartersMergeBack()
         {
             var pool = TexturePoolingManager.instance;

@@ -142,6 +142,15 @@ namespace IxsaRa.Tests.Navigation
 
             Assert.True(teleport.ResetNavigationToLastPose());
             Assert.False(teleport.ResetNavigationToLastPose());
+
+            // the parabola with the selector's own sampling: a level shot at 10 m/s from 2 m lands sqrt(2*2/9.81) s later, 6.39 m ahead
+            Vector3 floor = rig.Platform.transform.position;
+            bool hit = false;
+            var points = new System.Collections.Generic.List<Vector3>();
+            var info = new IxsaRa.CameraRaycast.CameraRaycastObject.CrcHitInfo();
+            teleport.targetSelector.ParabolaIntersection(Matrix4x4.TRS(floor + new Vector3(0, 2, 0), Quaternion.identity, Vector3.one), ref hit, ref points, ref info);
+            Assert.True(hit);
+            Assert.True(Vector3.Distance(floor + new Vector3(0, 0, 6.39f), info.point) < 0.05f);
         }
 
         [Fact]

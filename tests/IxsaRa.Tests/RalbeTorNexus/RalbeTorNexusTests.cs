@@ -53,14 +53,14 @@ namespace IxsaRa.Tests.RalbeTorNexus
             Directory.Delete(dir, true);
         }
 
-        /// <summary>Publishes the scene json and hall.nxs; maxCacheSizeByte 0 = the loader's own limit; more: further object configs.</summary>
-        string Publish(byte[] nxs, ulong maxCacheSizeByte = 0, string more = "")
+        /// <summary>Publishes the scene json and hall.nxs; maxCacheSizeByte 0 = the loader's own limit; more: further object configs; hall: further settings of the hall.</summary>
+        string Publish(byte[] nxs, ulong maxCacheSizeByte = 0, string more = "", string hall = "")
         {
             File.WriteAllBytes(Path.Combine(dir, "content", "nexus", "hall.nxs"), nxs);
             File.WriteAllText(Path.Combine(dir, "content", "nexus", "scene.json"),
                 "{\"nexusLoadBalancingConfig\":{\"maxRequests\":1,\"maxCacheSizeByte\":" + maxCacheSizeByte + "},"
                 + "\"nexusObjectConfigs\":[{\"name\":\"Hall\",\"url\":\"" + backend.BaseUrl + "/content/nexus/hall.nxs\","
-                + "\"scale\":{\"x\":1,\"y\":1,\"z\":1},\"error\":2.5,\"maxPending\":1}" + more + "]}");
+                + "\"scale\":{\"x\":1,\"y\":1,\"z\":1},\"error\":2.5,\"maxPending\":1" + hall + "}" + more + "]}");
             return backend.BaseUrl + "/content/nexus/scene.json";
         }
 
@@ -165,6 +165,19 @@ namespace IxsaRa.Tests.RalbeTorNexus
             var uv = Patch(nxo, 0).GetComponent<MeshFilter>().sharedMesh.GetVertexAttributes()
                 .Single(a => a.attribute == UnityEngine.Rendering.VertexAttribute.TexCoord0);
             Assert.Equal(UnityEngine.Rendering.VertexAttributeFormat.UNorm16, uv.format);
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void NodeWithNeitherTextureNorColoursGetsItsPositions(bool interleaved)
+        {
+            var nxo = LoadBehindLicenceCheck(Publish(NexusFiles.Build(0.01f, positionsOnly: true), hall: ",\"useNormals\":false,\"interleaved\":" + (interleaved ? "true" : "false")));
+            Assert.True(Player.StepUntil(() => Patch(nxo, 0) != null && Patch(nxo, 0).activeSelf, 0.02f, 500, 2));
+
+            Mesh root = Patch(nxo, 0).GetComponent<MeshFilter>().sharedMesh;
+            Assert.Equal(new Vector3(1, 1, 0), root.vertices[3]);
+            Assert.Equal(60ul, nxo.nexusCache.getNode(0).gpuGeometrySizeBytes); // 4 positions and 6 indices
         }
 
         [Fact]

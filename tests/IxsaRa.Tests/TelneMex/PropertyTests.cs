@@ -35,6 +35,13 @@ namespace IxsaRa.Tests.TelneMex
             Assert.Equal(Color.red, onB.material.GetColor("_Color"));
             // The aggregate's value is what the server sums up, also for the client that set it.
             Assert.Equal(3, probe.votes.Get());
+            // The received size is the panel's rect size, not also its scale.
+            Assert.Equal(Vector3.one, onB.transform.Find("Panel").localScale);
+
+            // Values typed into a bound UI input are sent as well.
+            probe.count.SetFromString("7");
+            probe.votes.SetFromString("4");
+            Assert.True(Pump(() => onB.shownCount == 7 && onB.votes.Get() == 4));
         }
     }
 }

@@ -17,6 +17,11 @@ namespace IxsaRa.Tests.Tools
             Assert.True(light.enabled);
             Assert.Equal(tool.range * rig.Origin.transform.lossyScale.x, light.range, 3);
             Assert.Equal(tool.color, light.color);
+            // the avatars stay unlit, also when the same layers are set again
+            int avatars = 1 << LayerMask.NameToLayer("Avatars");
+            Assert.Equal(0, light.cullingMask & avatars);
+            tool.SetCullingMask(new System.Collections.Generic.List<string> { "Avatars" });
+            Assert.Equal(0, light.cullingMask & avatars);
 
             rig.Action("MouseButtonLeft").Press(); rig.Step(2); rig.Action("MouseButtonLeft").Release(); rig.Step();
             Assert.False(light.enabled);

@@ -28,10 +28,7 @@ namespace IxsaRa.Core
             tool.enableEvent.AddListener(OnEnableEvent);
         }
 
-        /// <summary>
-        /// Named UpdateAsync rather than Update, so Unity does not call it per frame on its own.
-        /// </summary>
-        private void UpdateAsync()
+        private void Update()
         {
             if (inputAdapter == null || tool == null)
                 return;

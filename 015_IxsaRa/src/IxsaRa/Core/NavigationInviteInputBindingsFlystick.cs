@@ -145,8 +145,13 @@ namespace IxsaRa.Core
 				&& activeInputAdapter.GetButtonStateUp(0)
 				&& teleport.teleportState == Teleport.TeleportState.Targeting)
 			{
-				// Here the chosen target only clears the previews; this path itself sends no
-				// invite.
+				teleport.SetTeleportState(Teleport.TeleportState.Idle);
+
+				// With no valid intersection there is no target pose, so no invite is sent.
+				if (teleport.currentTargetPose != null)
+				{
+					navigationInviteManager.OnetimeNavigationInvite(Matrix4x4.TRS(teleport.currentTargetPose.pos, teleport.currentTargetPose.rot, teleport.currentTargetPose.scale), true);
+				}
 				DestroyTeleportPosePreviews();				
 			}
 

@@ -151,13 +151,12 @@ namespace IxsaRa.Core
 
         private void ApplyCullingLayers(List<string> cullingLayers)
         {
-            // Each named layer is toggled with XOR, not set, so applying the same list twice
-            // restores the original mask.
+            // Each named layer is cleared from the mask, so applying the same list twice keeps it.
             foreach (string layer in cullingLayers)
             {
-                // NameToLayer returns -1 for an unknown name, and 1 << -1 sets bit 31, toggling
+                // NameToLayer returns -1 for an unknown name, and 1 << -1 is bit 31, clearing
                 // layer 31.
-                networkLight.cullingMask ^= 1 << LayerMask.NameToLayer(layer);
+                networkLight.cullingMask &= ~(1 << LayerMask.NameToLayer(layer));
             }
         }
     }
