@@ -143,9 +143,9 @@ namespace IxsaRa.AsyncTextures
                 var tileLeft = currentTexturePages[i].Allocate(reqWLeft, reqHLeft, true);
                 if (tileLeft != null) {
                     var tileRight = currentTexturePages[i].Allocate(reqWRight, reqHRight, true);
-                    if (tileRight != null) currentTexturePages[i].Free(tileRight);
                     currentTexturePages[i].Free(tileLeft);
                     if (tileRight != null) {
+                        currentTexturePages[i].Free(tileRight);
                         return true;
                     }
                 }

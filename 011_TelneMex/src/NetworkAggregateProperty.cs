@@ -83,7 +83,6 @@ public class NetworkAggregateProperty<T> : SettableNetworkProperty<T> {
     /// Set the value from a string.
     /// Parsing it is up to the serializer.
     public override void SetFromString(string v) {
-        updated = true;
         Set(serializer.FromString(v));
     }
 

@@ -94,7 +94,6 @@ namespace TelneMex
         /// (this is a convenience method, to be used for example for binding the value
         /// to a UI input element.
         public override void SetFromString(string v) {
-            updated = true;
             Set(serializer.FromString(v));
         }
 

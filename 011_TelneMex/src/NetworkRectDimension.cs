@@ -25,12 +25,14 @@ namespace TelneMex
             // Setting Scale is for the local dimensions (text always has scale 1, for instance). 
             //   But also, less obviously, the scale cascades through scene hierarchy
             
-            // Without a RectTransform, set localscale from the Vector2, keeping the original z
-            if (go.GetComponent<RectTransform>() == null)
-                go.transform.localScale = new Vector3(t.x, t.y, go.transform.localScale.z);
             if (go.GetComponent<RectTransform>() != null)
             {
                 go.GetComponent<RectTransform>().sizeDelta = value;
+            }
+            else
+            {
+                // Set localscale from the Vector2, keeping the original z
+                go.transform.localScale = new Vector3(t.x, t.y, go.transform.localScale.z);
             }
         }
 
