@@ -11,9 +11,9 @@ namespace WorldLock.UI
     public class AnchorUpdater : MonoBehaviour
     {
         [Header("Anchor Configuration")]
+        [Tooltip("Set this in code or Inspector - the logical ID of the anchor this updater controls")]
         [SerializeField] private Guid anchorId = Guid.Empty; // Logical anchor ID this updater controls
         
-        [Tooltip("Set this in code or Inspector - the logical ID of the anchor this updater controls")]
         public Guid AnchorId { get => anchorId; set => anchorId = value; }
         
         [Header("Update Configuration")]

@@ -728,7 +728,7 @@ namespace IxsaRa.GLoD
 
                     foreach (int child in children)
                     {
-                        if (candidate.nodeId == child)
+                        if (candidate.objectId == splitPayLoad.objectId && candidate.nodeId == child)
                         {
                             isChild = true;
                             break;
@@ -777,7 +777,7 @@ namespace IxsaRa.GLoD
 
                         foreach (int child in children)
                         {
-                            if (candidate.nodeId == child)
+                            if (candidate.objectId == splitPayLoad.objectId && candidate.nodeId == child)
                             {
                                 isChild = true;
                                 break;
@@ -785,6 +785,10 @@ namespace IxsaRa.GLoD
                         }
 
                         if (isChild)
+                            break;
+
+                        // As in ForceDelete, stop before a node with higher error than the split.
+                        if (gLoDObject.runtimeErrors[candidate.nodeId] > splitError)
                             break;
 
                         // Destroy.
